@@ -122,7 +122,7 @@ public sealed class GithubUpdates : IDisposable
                     }
                 }
                 await DownloadAsync(step.DeltaUrl!, asset, zip, new ChainProgress(ChildProgress), cancellation);
-                var inspected = package.Inspect(zip, allowDevelopment: false);
+                var inspected = package.Inspect(zip, local: false);
                 // Each downloaded delta must match its signed release manifest field by field
                 // before it is composed.
                 if (inspected.Kind != "delta" || inspected.BuildId != step.Manifest.BuildId ||
@@ -133,7 +133,7 @@ public sealed class GithubUpdates : IDisposable
                 progress?.Report(new UpdateProgress(label, 0, 0, false));
                 void ComposeProgress(UpdateProgress p) => progress?.Report(p with { Stage = label });
                 var composeProgress = new ChainProgress(ComposeProgress);
-                result = await Task.Run(() => package.Prepare(zip, source, next, allowDevelopment: false, composeProgress, cancellation),
+                result = await Task.Run(() => package.Prepare(zip, source, next, local: false, composeProgress, cancellation),
                     cancellation);
                 // Removes the previous intermediate tree once the next is built. The installation
                 // itself is never deleted.

@@ -21,6 +21,12 @@ public sealed record PackageManifest
 }
 public sealed record ReleaseAsset(string Name, long Length, string Sha256);
 
+/// <summary>
+/// One file of a package: its path relative to the installation, with forward slashes, its length
+/// and its lowercase SHA-256.
+/// </summary>
+public sealed record PackageFile(string Path, long Length, string Sha256);
+
 public sealed record ReleaseManifest
 {
     public int Schema { get; init; } = 1;

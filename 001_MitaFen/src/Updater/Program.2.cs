@@ -50,7 +50,7 @@ static class UpdaterWorkflowCheck
     {
         directory=Path.GetFullPath(directory);
         var target=Path.Combine(directory,"development");Directory.CreateDirectory(target);
-        UpdateJson.Write(Path.Combine(target,"version.json"),new{Version="dev-ui-test",Pass="development"});
+        UpdateJson.Write(Path.Combine(target,"version.json"),new{Version="dev-ui-test",Channel="development"});
         var handler=new WorkflowHttp(packages);
         var app=new Application();var window=new UpdaterWindow(target,false,false,new GithubUpdates(null,handler)){Title="MitaFen 更新器 · 交互测试"};
         // A pass needs a retry after the first check's 503 and another after the interrupted first
@@ -65,14 +65,14 @@ static class UpdaterWorkflowCheck
         internal int Checks,Downloads;internal bool Completed,Interrupted,Cancelled;
         internal WorkflowHttp(string packages)
         {
-            object Asset(string name,long length)=>new{Name=name,Size=length,Url=prefix+name};
+            object Asset(string name,long length)=>new{Name=name,Size=length,BrowserDownloadUrl=prefix+name};
             manifest=File.ReadAllBytes(Path.Combine(packages,"release.json"));signature=File.ReadAllBytes(Path.Combine(packages,"release.json.sig"));
             var signedManifest=UpdateTrust.Production.Verify<ReleaseManifest>(manifest,signature);
             zip=File.ReadAllBytes(Path.Combine(packages,signedManifest.Full!.Name));
             // Asset URLs are built from this prefix, and SendAsync matches manifest requests
             // against it exactly.
             prefix="https://github.com/symelio/MitaFen-Releases/releases/download/"+signedManifest.Version+"/";
-            listing=JsonSerializer.SerializeToUtf8Bytes(new[]{new{Draft=false,Prerelease=true,PublishedAt="2026-10-20T00:00:00Z",Body="# 更新说明\n用于验证下载速度、网络中断、取消和重试。此窗口只下载，不安装。",Assets=new[]{Asset("release.json",manifest.Length),Asset("release.json.sig",signature.Length),Asset(signedManifest.Full!.Name,zip.Length)}}});
+            listing=JsonSerializer.SerializeToUtf8Bytes(new[]{new{Draft=false,Prerelease=true,PublishedAt="2026-10-20T00:00:00Z",Body="# 更新说明\n用于验证下载速度、网络中断、取消和重试。此窗口只下载，不安装。",Assets=new[]{Asset("release.json",manifest.Length),Asset("release.json.sig",signature.Length),Asset(signedManifest.Full!.Name,zip.Length)}}},new JsonSerializerOptions{PropertyNamingPolicy=JsonNamingPolicy.SnakeCaseLower});
         }
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,CancellationToken cancellation)
         {

@@ -1,6 +1,7 @@
 namespace MitaFen.Updater;
 
 using System.Diagnostics;
+using System.IO;
 using MitaFen.Overlay;
 using MitaFen.UpdateCore;
 using System.Security.Cryptography;
@@ -68,7 +69,7 @@ internal static class Program
                 return 0;
             }
             // "--install" is recognised at any argument position.
-            _=new Application().Run(new UpdaterWindow(installation,args.Contains("--install"),workflow:false));
+            _=new Application().Run(new UpdaterWindow(installation,args.Contains("--install")));
             return 0;
         }
         catch(Exception exception)

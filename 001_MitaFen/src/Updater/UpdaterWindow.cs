@@ -101,14 +101,14 @@ internal sealed class UpdaterWindow:Window{string installation;readonly bool aut
    // 4 MiB in 2 s gives 2 MiB/s. The remaining 6 MiB at that rate gives 3 s.
    timedMeter.Reset(10*1024*1024);seconds=2;timedMeter.Observe(4*1024*1024);
    var sample=timedMeter.Sample();
-   Expect(sample.Speed==2*1024*1024&&sample.Remaining==3,"Speed and ETA use transferred bytes over elapsed time");
+   Expect(sample.BytesPerSecond==2*1024*1024&&sample.EtaSeconds==3,"Speed and ETA use transferred bytes over elapsed time");
    // No new bytes by 6 s, so speed must read 0 and the ETA must be unknown.
    seconds=6;sample=timedMeter.Sample();
-   Expect(sample.Speed==0&&sample.Remaining==null,"A stalled download clears stale speed and ETA");
+   Expect(sample.BytesPerSecond==0&&sample.EtaSeconds==null,"A stalled download clears stale speed and ETA");
    seconds=15;
    Expect(timedMeter.Describe().Contains("未收到数据"),"Waiting for data is explicit instead of appearing frozen");
    timedMeter.Reset(20*1024*1024);
-   Expect(timedMeter.Received==0&&timedMeter.Sample().Speed==0,"Retry or full fallback resets the previous transfer measurements");
+   Expect(timedMeter.Received==0&&timedMeter.Sample().BytesPerSecond==0,"Retry or full fallback resets the previous transfer measurements");
    window.SetAvailable(available);
    window.busy=true;
    using(var report=window.ProgressReporter())
@@ -155,7 +155,7 @@ internal sealed class UpdaterWindow:Window{string installation;readonly bool aut
   var bottom=new StackPanel{};Grid.SetRow(bottom,2);root.Children.Add(bottom);
   state.TextWrapping=TextWrapping.Wrap;transferInfo.TextWrapping=TextWrapping.Wrap;transferInfo.Margin=new(0,6,0,0);
   bottom.Children.Add(progress);bottom.Children.Add(state);bottom.Children.Add(transferInfo);bottom.Children.Add(errorInfo);var actions=new WrapPanel{Margin=new(0,16,0,0)};foreach(var action in new[]{install,retry,check,import,cancel,recover}){action.Margin=new(0,0,8,8);actions.Children.Add(action);}bottom.Children.Add(actions);
-  var links=new WrapPanel();var release=DesktopUiTheme.Action("GitHub 发布页面");release.Click+=(_,_)=>Process.Start(new ProcessStartInfo("https://releases.example/MitaFen-Releases/releases"){UseShellExecute=true});links.Children.Add(release);
+  var links=new WrapPanel();var release=DesktopUiTheme.Action("GitHub 发布页面");release.Click+=(_,_)=>Process.Start(new ProcessStartInfo(GithubUpdates.ReleasesPage){UseShellExecute=true});links.Children.Add(release);
   var log=DesktopUiTheme.Action("更新日志");log.Margin=new(8,0,0,0);log.Click+=(_,_)=>{var directory=UpdatePaths.Work(this.installation);Directory.CreateDirectory(directory);Process.Start(new ProcessStartInfo(directory){UseShellExecute=true});};links.Children.Add(log);
   openDownload.Margin=new(8,0,0,0);openDownload.Click+=(_,_)=>{if(downloadedPackage!=null)Process.Start(new ProcessStartInfo(System.IO.Path.GetDirectoryName(downloadedPackage)!){UseShellExecute=true});};links.Children.Add(openDownload);
   bottom.Children.Add(links);
@@ -309,7 +309,7 @@ internal sealed class UpdaterWindow:Window{string installation;readonly bool aut
    var destination=UpdatePaths.SafeFile(Path.Combine(UpdatePaths.Work(installation),"downloads"),update.Manifest.Full.Name);downloadedPackage=null;
    state.Text="正在连接 GitHub，准备下载全量包…";
    using(var report=ProgressReporter())await github.DownloadAsync(update.FullUrl,update.Manifest.Full,destination,report,token);
-   state.Text="正在验证全量包签名…";var inspected=await Task.Run(()=>new UpdatePackage(UpdateTrust.Production).Inspect(destination,full:true),token);
+   state.Text="正在验证全量包签名…";var inspected=await Task.Run(()=>new UpdatePackage(UpdateTrust.Production).Inspect(destination,local:true),token);
    // A package whose signature is valid is still rejected if its build id or sequence differs from
    // the release manifest.
    if(inspected.BuildId!=update.Manifest.BuildId||inspected.Sequence!=update.Manifest.Sequence)throw new InvalidDataException("下载包与发布清单不一致。");
@@ -320,7 +320,7 @@ internal sealed class UpdaterWindow:Window{string installation;readonly bool aut
  }
  async Task Import()
  {var dialog=new Microsoft.Win32.OpenFileDialog{Title="导入 MitaFen 全量更新包",Filter="全量更新包 (*.zip)|*.zip",CheckFileExists=true};if(dialog.ShowDialog(this)!=true)return;
-  Func<PackageManifest> inspect=()=>new UpdatePackage(UpdateTrust.Production).Inspect(dialog.FileName,full:true);
+  Func<PackageManifest> inspect=()=>new UpdatePackage(UpdateTrust.Production).Inspect(dialog.FileName,local:true);
   await Run(async token=>{var inspected=await Task.Run(inspect,token);
    // The sequence must be strictly greater, so reimporting the installed build fails.
    if(inspected.Sequence<=UpdateJson.Installed(installation).Sequence)throw new InvalidOperationException("所选包不是更新的构建。");
@@ -342,7 +342,7 @@ internal sealed class UpdaterWindow:Window{string installation;readonly bool aut
    state.Text="正在准备更新，尚未替换已安装程序…";
    using(var report=ProgressReporter())
    {
-    if(localZip!=null)await Task.Run(()=>new UpdatePackage(UpdateTrust.Production).Prepare(localZip,installation,System.IO.Path.Combine(work,"stage"),full:true,report,token),token);
+    if(localZip!=null)await Task.Run(()=>new UpdatePackage(UpdateTrust.Production).Prepare(localZip,installation,System.IO.Path.Combine(work,"stage"),local:true,report,token),token);
     else if(available!=null)await github.PrepareOnlineAsync(available,installation,work,report,token,onlinePlan);
     else throw new InvalidOperationException("请先选择更新。");
    }

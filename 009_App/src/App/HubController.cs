@@ -94,7 +94,7 @@ internal sealed partial class HubController : IDisposable
         // it.
         waitingForUpdateCommit = ReadOnlyPendingUpdateCommit();
         var extensionState = Path.Combine(logDirectory, "extensions.json");
-        var updateResult = ProcessLaunchMode.Executable(Path.Combine(AppContext.BaseDirectory, "updater", "MitaFen.Update.exe"));
+        var updateResult = ProcessLaunchMode.Executable(Path.Combine(AppContext.BaseDirectory, "updater", "MitaFen.Updater.exe"));
         extensions = new ExtensionService(extensionState, updateResult, testDirectory is null ? Path.Combine(AppContext.BaseDirectory, "manifest.json") : null, waitingForUpdateCommit, testDirectory is null ? Path.Combine(AppContext.BaseDirectory, "extensions.json") : Path.Combine(testDirectory, "Extension-Corpus"));
         extensions.DiagnosticLog = LogDiagnostic;
         extensions.HostHandler = CreateHostHandler();
@@ -123,9 +123,9 @@ internal sealed partial class HubController : IDisposable
         }
         // The process id in the name makes these events per process. Exit auto-resets so that one
         // signal triggers one exit.
-        exit = EventHandleFactory.CreateEvent(false, EventResetMode.AutoReset, "MitaFen.RuntimeExit." + Environment.ProcessId);
+        exit = EventHandleFactory.CreateEvent(false, EventResetMode.AutoReset, "Local\\MitaFen.Exit." + Environment.ProcessId);
         // Ready is manual-reset, so once set it stays signalled for every waiter.
-        ready = EventHandleFactory.CreateEvent(false, EventResetMode.ManualReset, "MitaFen.RuntimeReady." + Environment.ProcessId);
+        ready = EventHandleFactory.CreateEvent(false, EventResetMode.ManualReset, "Local\\MitaFen.Runtime.Ready." + Environment.ProcessId);
         LaunchDesktop();
         CreateTrayIcon();
         RegisterWaitHandles();
