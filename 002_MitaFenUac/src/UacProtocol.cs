@@ -4,6 +4,10 @@ namespace MitaFen.Uac;
 
 internal sealed record UacFrame(long Epoch, bool Secure, bool Ready, int X, int Y, int Width, int Height, int Bytes, string Error);
 
+internal sealed record UacInput(int Kind, int Flags, int Key, int X, int Y);
+
+internal sealed record UacRequest(string Display, UacInput[] Inputs);
+
 internal static class UacProtocol
 {
     internal const int MaxPixels = 67_108_864;

@@ -333,7 +333,7 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
         return new(
             Type: "row",
             Id: "summary",
-            Density: "compact",
+            Spacing: "compact",
             Children:
             [
                 StatusCell("summary-output", Items[0], "summaryOutput", Items[1]),
@@ -354,9 +354,9 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
                 : sleep && SleepActive
                     ? " · " + Localize(language, "summarySleep")
                     : "";
-            return new("stack", id, Density: "compact", Children: [
-                new("text", $"{id}-value", Text: new(text)),
-                new("text", $"{id}-label", Text: new(Localize(language, labelKey) + suffix))]);
+            return new("stack", id, Spacing: "compact", Children: [
+                new("text", $"{id}-value", Content: new(text)),
+                new("text", $"{id}-label", Content: new(Localize(language, labelKey) + suffix))]);
         }
     }
 
@@ -369,7 +369,7 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
             return new(
                 Type: "text",
                 Id: compactReason ? item.Action : $"{item.Action}-reason",
-                Text: compactReason
+                Content: compactReason
                     ? new(Key: CompactReason(item))
                     : Reason(value?.Reason ?? readError ?? "setting_not_supported"),
                 Label: new(Key: item.Label)
@@ -384,8 +384,8 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
     private UiNode CompactToggle(Control item, Guid? instanceId = null) =>
         new("toggle", item.Action, Label: new(Key: item.Label), ActionId: item.Action,
             Enabled: Writable(item),
-            Checked: Known(item, out var value) && value.Effective.GetBoolean(),
-            Density: "compact") { InstanceId = instanceId };
+            Value: Known(item, out var value) && value.Effective.GetBoolean(),
+            Spacing: "compact") { InstanceId = instanceId };
 
     /// <summary>
     /// When neither volume nor mute is known, only the reason text is shown instead of a row.
@@ -399,7 +399,7 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
     ) =>
         !Known(volume, out _) && !Known(mute, out _)
             ? CompactNumber(volume, compactReason, instanceId)
-            : new UiNode("row", id, Density: "compact", Children: [
+            : new UiNode("row", id, Spacing: "compact", Children: [
                 CompactNumber(volume, compactReason, instanceId),
                 CompactToggle(mute, instanceId)]);
 
@@ -669,26 +669,27 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
                     item.Action,
                     Enabled: Writable(item),
                     Checked: item.Toggle ? known && value.Effective.GetBoolean() : false,
-                    Instance: id
+                    InstanceId: id
                 );
             })
-            .Append(new("refresh", Instance: id))
-            .Append(new("sleep-mode", Enabled: SleepAvailable, Checked: SleepActive, Instance: id))
-            .Append(new("sleep-level", Instance: id))
+            .Append(new("refresh", InstanceId: id))
+            .Append(new("sleep-mode", Enabled: SleepAvailable, Checked: SleepActive, InstanceId: id))
+            .Append(new("sleep-level", InstanceId: id))
             .Concat(Shortcuts.Select(shortcut => new ActionState(
                 shortcut.Action,
                 Enabled: shortcut.ControlAction == "sleep-mode"
                     ? SleepAvailable
                     : Writable(Items.Single(i => i.Action == shortcut.ControlAction)),
-                Instance: id
+                InstanceId: id
             ))));
         // Workspace toggles carry no instance and are offered only while one exists, matching what
         // InvokeAsync requires.
         IEnumerable<ActionState> workspace = instances.Count == 0 ? [] : WorkspaceToggles.Select(toggle =>
             toggle.ControlAction == "sleep-mode"
-                ? new ActionState(toggle.Action, Enabled: SleepAvailable, Checked: SleepActive)
+                ? new ActionState(toggle.Action, InstanceId: null, Enabled: SleepAvailable, Checked: SleepActive)
                 : new ActionState(
                     toggle.Action,
+                    InstanceId: null,
                     Enabled: Writable(Items.Single(i => i.Action == toggle.ControlAction)),
                     Checked: Known(Items.Single(i => i.Action == toggle.ControlAction), out var value) &&
                         value.Effective.GetBoolean()
@@ -730,13 +731,13 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
             AudioRow("output-row", Items[0], Items[1], false, instanceId),
             AudioRow("microphone-row", Items[2], Items[3], false, instanceId),
             Known(Items[4], out _)
-                ? new UiNode("row", "brightness-row", Density: "compact", Children: [
+                ? new UiNode("row", "brightness-row", Spacing: "compact", Children: [
                     CompactNumber(Items[4], false, instanceId),
                     new UiNode("toggle", "sleep-mode", Label: new(Key: "sleepMode"),
-                        ActionId: "sleep-mode", Enabled: SleepAvailable, Checked: SleepActive)
+                        ActionId: "sleep-mode", Enabled: SleepAvailable, Value: SleepActive)
                         { InstanceId = instanceId }])
                 : CompactNumber(Items[4], false, instanceId),
-            new UiNode("row", "sleep-row", Density: "compact", Children: [
+            new UiNode("row", "sleep-row", Spacing: "compact", Children: [
                 new UiNode("number", "sleep-level", new("%"), new(Key: "sleepLevel"), "sleep-level",
                     true, false, SleepLevelPercent, 0, 100, 1, "compact") { InstanceId = instanceId },
                 new UiNode("button", "refresh", Label: new(Key: "refresh"), ActionId: "refresh")
@@ -745,12 +746,12 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
         // The read-only hint appears only when reading works, so it never hides a read error.
         if (readError is null &&
             (!Granted("host.settings.write") || !Granted("runtime.control"))) {
-            cells.Add(new("text", "permission-hint", Text: new(Key: "permissionReadOnly")));
+            cells.Add(new("text", "permission-hint", Content: new(Key: "permissionReadOnly")));
         }
         if (writeError is not null) {
-            cells.Add(new("text", "write-error", Text: Reason(writeError)));
+            cells.Add(new("text", "write-error", Content: Reason(writeError)));
         }
-        return new("stack", "management-controls", Density: "compact", Children: [.. cells]);
+        return new("stack", "management-controls", Spacing: "compact", Children: [.. cells]);
     }
 
     private UiNode ControlView() {
@@ -758,24 +759,24 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
             AudioRow("output-row", Items[0], Items[1], true),
             AudioRow("microphone-row", Items[2], Items[3], true),
             Known(Items[4], out _)
-                ? new UiNode("row", "brightness-row", Density: "compact", Children: [
+                ? new UiNode("row", "brightness-row", Spacing: "compact", Children: [
                     CompactNumber(Items[4], true),
                     new UiNode("toggle", "sleep-mode", Label: new(Key: "sleepMode"),
-                        ActionId: "sleep-mode", Enabled: SleepAvailable, Checked: SleepActive)])
+                        ActionId: "sleep-mode", Enabled: SleepAvailable, Value: SleepActive)])
                 : CompactNumber(Items[4], true),
-            new UiNode("row", "sleep-row", Density: "compact", Children: [
+            new UiNode("row", "sleep-row", Spacing: "compact", Children: [
                 new UiNode("number", "sleep-level", new("%"), new(Key: "sleepLevel"), "sleep-level",
                     true, false, SleepLevelPercent, 0, 100, 1),
                 new UiNode("button", "refresh", Label: new(Key: "refresh"), ActionId: "refresh")])
         };
         if (readError is null &&
             (!Granted("host.settings.write") || !Granted("runtime.control"))) {
-            cells.Add(new("text", "permission-hint", Text: new(Key: "permissionReadOnly")));
+            cells.Add(new("text", "permission-hint", Content: new(Key: "permissionReadOnly")));
         }
         if (writeError is not null) {
-            cells.Add(new("text", "write-error", Text: Reason(writeError)));
+            cells.Add(new("text", "write-error", Content: Reason(writeError)));
         }
-        return new("stack", "controls", Density: "compact", Children: [.. cells]);
+        return new("stack", "controls", Spacing: "compact", Children: [.. cells]);
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using MitaFen.ExtensionContracts;
 namespace MitaFen.Extensions;
-public sealed class ExtensionPackage
+public sealed partial class ExtensionPackage
 {
  public string BusinessType(WidgetContribution widget)=>widget.InstanceTypeId??widget.Id;
  public static readonly string[] HostCapabilities=["content.read","content.manage","workspace.read","workspace.manage","capture.read","capture.manage","layout.manage","runtime.control","settings.write","lifecycle.background","host.context.read","host.subscriptions","view.control","host.operations","network.local","files.json","host.catalog","host.execute","host.action-state","host.settings.read","host.settings.write"];

@@ -17,7 +17,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
         var saved = repository.Registry.Packages.Single(p => p.Id == id);
         if (saved.CandidatePath is null) throw new InvalidOperationException("没有候选更新。");
         var candidate = ExtensionPackage.Load(ExtensionPackage.Resolve(repository.Root, saved.CandidatePath));
-        if (candidate.Manifest.Id != id || repository.Registry.Instances.Where(i => i.PackageId == id).Any(i => !candidate.Manifest.Declarations.DataTypes.Exists(t => t.Name == i.Type && t.Current == i.DataVersion)))
+        if (candidate.Manifest.Id != id || repository.Registry.Instances.Where(i => i.ExtensionId == id).Any(i => !candidate.InstanceTypes.Any(t => t.Id == i.TypeId)))
             throw new InvalidOperationException("更新删除了仍有内容使用的业务类型，已保留旧版本。");
         // Only an enabled package, or a managed one whose data version changes, will run new code.
         // The code and capability checks below apply only in that case.
@@ -48,7 +48,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
                 }
                 // The global state (null id) is migrated first, then each instance of this
                 // package, all at the old data version.
-                foreach (var current in repository.Registry.Instances.Where(i => i.PackageId == id).Select(i => (Guid?)i.Id).Prepend(null))
+                foreach (var current in repository.Registry.Instances.Where(i => i.ExtensionId == id).Select(i => (Guid?)i.Id).Prepend(null))
                 {
                     var data = repository.ReadState(entry.Installed, current, entry.Package.Manifest.DataVersion);
                     JsonElement state = data.Data;
@@ -75,7 +75,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
                     // Rollback is dropped only after start, check and instance cleanup succeed.
                     var accepted = next with { Rollback = null };
                     if (next.Enabled) { await Start(replacement, token); if (replacement.State != "ready") throw new InvalidOperationException(replacement.Error); if (replacement.Process is not null) await replacement.Process.CheckAsync(token); await RestoreManagement(replacement, management, token); if (retainViews && !HasActivity(replacement)) await Sleep(replacement); }
-                    await repository.CommitAsync(r => r with { Instances = [.. r.Instances.Where(i => i.PackageId != id || candidate.Manifest.Declarations.DataTypes.Exists(t => t.Name == i.Type && t.Current == i.DataVersion))] }, token);
+                    await repository.CommitAsync(r => r with { Instances = [.. r.Instances.Where(i => i.ExtensionId != id || candidate.InstanceTypes.Any(t => t.Id == i.TypeId))] }, token);
                     replacement.Installed = accepted;
                 }
                 catch (Exception replacementFailure)

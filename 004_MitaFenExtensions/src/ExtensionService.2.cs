@@ -150,37 +150,39 @@ public sealed partial class ExtensionService : IAsyncDisposable
 
     public Task SetFeatureAsync(string id, string feature, bool enabled, CancellationToken ct = default) => Locked(async view =>
     {
-        if (!repository.Registry.Extensions.TryGetValue(id, out var installed)) throw new KeyNotFoundException();
+        var installed = repository.Registry.Packages.SingleOrDefault(p => p.Id == id) ?? throw new KeyNotFoundException();
         // An ordinal set drops duplicate feature keys before the list is saved.
         var disabled = installed.DisabledFeatures.ToHashSet(StringComparer.Ordinal);
         if (enabled) disabled.Remove(feature); else disabled.Add(feature);
-        repository.Registry.Extensions[id] = installed with { DisabledFeatures = [.. disabled] };
-        await repository.SaveRegistryAsync();
+        var next = installed with { DisabledFeatures = [.. disabled] };
+        await repository.CommitAsync(r => WithPackage(r, next), view);
+        if (entries.TryGetValue(id, out var entry))
+        {
+            entry.Installed = next;
+            // A running worker is told the new feature states; one that cannot take them is faulted.
+            try { if (entry.Process is not null) await entry.Process.CallAsync("features.changed", entry.Package.Features.Select(f => new FeatureState(f.Id, !next.DisabledFeatures.Contains(f.Id))).ToArray(), view); }
+            catch (Exception error) { await Fault(entry, error); }
+        }
         StructureChanged();
     }, ct, structure: true);
 
     public Task SetCapabilityAsync(string id, string capability, bool granted, CancellationToken ct = default) => Locked(async view =>
     {
-        if (!repository.Registry.Extensions.TryGetValue(id, out var installed)) throw new KeyNotFoundException();
-        if (FindEntry(installed.Id) is { Process: not null } running)
-        {
-            // The running process's capability runtime is changed before the grant is persisted.
-            // If that throws or is cancelled, including by the process stopping, the registry
-            // keeps the old grant.
-            var stop = running.Process!.Stopping;
-            using var link = CancellationTokenSource.CreateLinkedTokenSource(ct, stop);
-            await running.SettingsSemaphore.WaitAsync(link.Token);
-            try
-            {
-                if (granted) await EnsureCapabilityRuntimeAsync(running, capability, link.Token);
-                else await running.Process!.StopCapabilityRuntimeAsync(capability, link.Token);
-            }
-            finally { running.SettingsSemaphore.Release(); }
-        }
+        var installed = repository.Registry.Packages.SingleOrDefault(p => p.Id == id) ?? throw new KeyNotFoundException();
+        // Grants are taken when an extension starts, so a started one is put to sleep before the
+        // grant is persisted; it starts again with the new grants when next needed.
+        if (entries.GetValueOrDefault(installed.Id) is { State: "ready" } running) await Sleep(running);
         var granted_set = installed.GrantedCapabilities.ToHashSet(StringComparer.Ordinal);
         if (granted) granted_set.Add(capability); else granted_set.Remove(capability);
-        repository.Registry.Extensions[id] = installed with { GrantedCapabilities = [.. granted_set] };
-        await repository.SaveRegistryAsync();
+        var next = installed with { GrantedCapabilities = [.. granted_set] };
+        await repository.CommitAsync(r => WithPackage(r, next), view);
+        // A dormant entry is checked again, so a required grant moves it out of, or into,
+        // permission-required.
+        if (entries.TryGetValue(id, out var entry))
+        {
+            entry.Installed = next;
+            if (next.Enabled && entry.State is "dormant" or "permission-required") SetDormant(entry);
+        }
         StructureChanged();
     }, ct, structure: true);
 
@@ -190,12 +192,10 @@ public sealed partial class ExtensionService : IAsyncDisposable
         // unchanged name skips saving.
         var normalized = (name ?? "").Trim();
         if (normalized.Length is 0 or > 128) throw new ArgumentException("placement_name_invalid", nameof(name));
-        var index = repository.Registry.Instances.FindIndex(i => i.Id == id);
-        if (index < 0) throw new KeyNotFoundException("placement_not_found");
-        var instance = repository.Registry.Instances[index];
+        var instance = repository.Registry.Instances.SingleOrDefault(i => i.Id == id);
+        if (instance is null) throw new KeyNotFoundException("placement_not_found");
         if (string.Equals(instance.Name, normalized, StringComparison.Ordinal)) return;
-        repository.Registry.Instances[index] = instance with { Name = normalized };
-        await repository.SaveRegistryAsync();
+        await repository.CommitAsync(r => r with { Instances = r.Instances.Select(i => i.Id == id ? i with { Name = normalized } : i).ToArray() }, view);
         StructureChanged();
     }, ct, structure: true);
 
@@ -214,32 +214,27 @@ public sealed partial class ExtensionService : IAsyncDisposable
 
     public Task UninstallAsync(string id, bool clearData = false, CancellationToken ct = default, bool deleteSource = false) => Locked(async view =>
     {
-        if (!repository.Registry.Extensions.TryGetValue(id, out var e)) return;
+        var e = repository.Registry.Packages.SingleOrDefault(p => p.Id == id);
+        if (e is null) return;
         if (deleteSource) DeletePhysicalSource(e.SourceKey);
-        var running = FindEntry(id);
+        var running = entries.GetValueOrDefault(id);
+        // The record stays marked removed so a directory scan does not import it again; deleting
+        // the source drops it. Instances and their state go with clearData or deleteSource.
+        var next = e with { Enabled = false, Removed = true };
+        var instances = repository.Registry.Instances.Where(i => i.ExtensionId == id).Select(i => i.Id).ToArray();
+        await CommitUninstall(id, next, deleteSource, clearData, view);
+        if (clearData || deleteSource) foreach (var instance in instances) await repository.DeleteInstanceStateAsync(id, instance, view);
+        // Data is deleted only under the data root. The appended separator keeps a
+        // sibling such as root "C:\ws" from matching "C:\ws2\x". Case is ignored.
+        if (clearData && Path.GetFullPath(e.SourceKey) is var source &&
+            Path.GetFullPath(repository.Root) is var root && source.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            Directory.Delete(source, true);
         if (running is not null)
         {
-            using var gate = await running.Lifecycle.LockAsync(ct);
-            repository.Registry.Extensions.Remove(id);
-            repository.Registry.Instances.RemoveAll(i => i.ExtensionId == id);
-            var placements = repository.Registry.Placements.Where(p => p.ExtensionId == id).Select(p => p.Id).ToHashSet();
-            repository.Registry.Placements.RemoveAll(p => p.ExtensionId == id);
-            repository.Registry.View.Quick.RemoveAll(s => placements.Contains(s.PlacementId));
-            // The whole wrist layout is cleared if any of its slots used a removed placement.
-            if (repository.Registry.View.Wrist.Any(s => placements.Contains(s.PlacementId))) repository.Registry.View.Wrist = [];
-            // Rooms survive only while their root placement still exists.
-            repository.Registry.View.WorkspaceRooms = repository.Registry.View.WorkspaceRooms
-                .Where(r => repository.Registry.Placements.Any(p => p.Id == r.RootPlacementId)).ToArray();
-            // Data is deleted only under the workspace root. The appended separator keeps a
-            // sibling such as root "C:\ws" from matching "C:\ws2\x". Case is ignored.
-            if (clearData && Path.GetFullPath(e.SourceKey) is var source &&
-                Path.GetFullPath(repository.WorkspaceRoot) is var root && source.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                Directory.Delete(source, true);
-            // Window entries left without a placement are dropped before saving.
-            foreach (var key in repository.Registry.Windows.Keys.Where(k => !repository.Registry.Placements.Any(p => p.Id == k)).ToArray()) repository.Registry.Windows.Remove(key);
-            await repository.SaveRegistryAsync();
-            // The process is disposed only after the registry is saved.
-            if (running.Process is not null) await running.Process.DisposeAsync();
+            // The process is stopped only after the registry is saved.
+            if (running.Process is not null) await Sleep(running);
+            running.Installed = next; running.State = "removed";
+            if (deleteSource) entries.TryRemove(id, out _);
         }
         StructureChanged();
     }, ct, structure: true);
@@ -309,5 +304,27 @@ public sealed partial class ExtensionService : IAsyncDisposable
         operations.Enqueue(operation);
         Signal();
         return Task.FromResult(new CapabilityResult(true, ExtensionJson.Value(new { operationId = operation.Id, status = "queued" })));
+    }
+
+    /// <summary>
+    /// Null lets the request go on. Host interaction requests need the host.interaction feature and
+    /// a configured catalog; a command or settings write must pass the catalog's checks. The
+    /// catalog request itself is answered here with the catalog.
+    /// </summary>
+    CapabilityResult? ValidateInteractionRequest(Entry e, CapabilityRequest request)
+    {
+        if (request.Capability is not ("host.catalog" or "host.execute" or "host.action-state" or "host.settings.read" or "host.settings.write")) return null;
+        if (!Supports(e, "host.interaction")) return new CapabilityResult(false, ExtensionJson.Empty, "feature_required");
+        var catalog = Volatile.Read(ref interactionCatalog);
+        if (catalog is null) return new CapabilityResult(false, ExtensionJson.Empty, "host_unavailable");
+        try
+        {
+            if (request.Capability == "host.catalog") return new CapabilityResult(true, ExtensionJson.Value(catalog.Describe()));
+            if (request.Capability == "host.execute") catalog.Validate(ExtensionJson.Read<HostCommandRequest>(request.Parameters), c => Granted(e, c));
+            else if (request.Capability == "host.settings.write") catalog.Validate(ExtensionJson.Read<HostSettingsWrite>(request.Parameters), c => Granted(e, c));
+        }
+        catch (JsonException) { return new CapabilityResult(false, ExtensionJson.Empty, "invalid_request"); }
+        catch (Exception error) when (error is InvalidDataException or UnauthorizedAccessException) { return new CapabilityResult(false, ExtensionJson.Empty, error.Message); }
+        return null;
     }
 }

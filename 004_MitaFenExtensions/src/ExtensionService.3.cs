@@ -107,15 +107,14 @@ public sealed partial class ExtensionService : IAsyncDisposable
                         ? await HostHandler(e.Installed.Id, operation.Request, ct)
                         : new CapabilityResult(false, ExtensionJson.Empty, "host_unavailable");
                 }
-                // Only tracked view.control calls get this. The handler's data is replaced with
-                // ViewControlApplied(true) before the state is applied. If ApplyState fails, the
+                // Only tracked view.control calls get this. The handler's data is replaced with the
+                // applied view and state once ApplyViewControl has applied them. If that fails, the
                 // worker is faulted but this operation still reports success.
                 if (result is { Available: true } && operation.Tracked && operation.Request.Capability == "view.control")
                 {
-                    result = new CapabilityResult(true, ExtensionJson.Value(new ViewControlApplied(true)));
                     try
                     {
-                        await Locked(async token => await ApplyState(e, token), ct, false);
+                        await Locked(async token => result = await ApplyViewControl(operation, e, result, token), ct, false);
                     }
                     catch (Exception ex) when (!ct.IsCancellationRequested)
                     {
@@ -186,6 +185,49 @@ public sealed partial class ExtensionService : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Topics are polled at most every 250 ms. A worker gets a host event only when a topic's value
+    /// differs from the one it was last sent; the first poll after subscribing always sends.
+    /// </summary>
+    private async Task ProcessHostSubscriptions(CancellationToken ct)
+    {
+        if (Environment.TickCount64 < Interlocked.Read(ref nextSubscriptionCheck)) return;
+        Interlocked.Exchange(ref nextSubscriptionCheck, Environment.TickCount64 + 250);
+        foreach (var e in entries.Values.Where(v => v.Process is not null && !v.Subscriptions.IsEmpty).ToArray())
+        {
+            foreach (var subscription in e.Subscriptions.Values.ToArray())
+            {
+                var process = e.Process;
+                // Subscriptions of an older activation or a revoked permission are skipped.
+                if (process?.Activation != subscription.Activation || !Granted(e, TopicPermission(subscription.Topic))) continue;
+                CapabilityResult value;
+                try
+                {
+                    value = subscription.Topic switch
+                    {
+                        "context" => ReadHostContext(e),
+                        "content" => new(true, ExtensionJson.Value(repository.Registry.Instances.Where(i => i.ExtensionId == e.Installed.Id).ToArray())),
+                        _ => HostHandler is null ? new(false, ExtensionJson.Empty, "host_unavailable")
+                            : await HostHandler(e.Installed.Id, new CapabilityRequest(TopicPermission(subscription.Topic), ExtensionJson.Empty), ct)
+                    };
+                }
+                catch (Exception) when (!ct.IsCancellationRequested) { continue; }
+                var text = value.Data.GetRawText();
+                if (!value.Available || text == subscription.LastValue) continue;
+                subscription.LastValue = text;
+                subscription.Revision++;
+                try
+                {
+                    await process.CallAsync("host.event", new HostEvent(subscription.Id, "host.subscriptions", true, ExtensionJson.Value(new { data = value.Data })), ct);
+                }
+                catch (Exception ex) when (!ct.IsCancellationRequested)
+                {
+                    await FaultOperationWorker(e, subscription.Activation, ex, ct);
+                }
+            }
+        }
+    }
+
     private Task FaultOperationWorker(Entry e, Guid activation, Exception error, CancellationToken ct) => Locked(async token =>
     {
         var latest = entries.GetValueOrDefault(e.Installed.Id);
@@ -194,15 +236,15 @@ public sealed partial class ExtensionService : IAsyncDisposable
         {
             return;
         }
-        await e.Operations.InterruptAsync(token);
-        foreach (var lease in e.Management.Values)
+        e.Operations.Interrupt();
+        foreach (var lease in e.Management.Values.ToArray())
         {
-            await InvokeManagementSurface(e, "management.surface.unload", lease.Context.ViewId, null, token);
+            await DetachManagementLease(e, lease.Context.ViewId, token);
         }
         e.Management.Clear();
         await Fault(e, error);
         Dirty();
-        await WriteSnapshot(token);
+        Publish();
     }, ct, false);
 
     /// <summary>
@@ -421,7 +463,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
             throw;
         }
         var viewSnapshot = (e.Process?.Views ?? ContentViews(e)).FirstOrDefault(p =>
-            p.Context == ViewContextKind.Management && p.ViewId == context.ViewId);
+            IsContextView(p, context));
         // A rendered view for an older context revision is dropped, so the caller is never handed
         // a layout sized for the old context.
         if (viewSnapshot?.ContextRevision != context.ContextRevision)
@@ -456,7 +498,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
             {
                 Document = viewSnapshot.Document with
                 {
-                    Root = AttributeStreamingAssets(viewSnapshot.Document.Root)
+                    Root = Localize(viewSnapshot.Document.Root, e, context)
                 }
             };
         }
@@ -536,55 +578,40 @@ public sealed partial class ExtensionService : IAsyncDisposable
         await Locked(async token =>
         {
             var e = Ready(id);
-            ValidateInstanceTarget(e, action.InstanceId);
-            // The action must be listed, be of management type and be currently available.
-            if (!EffectiveActions(e).Actions.Any(current => current.Id == action.Id && current.Type == ActionContributionTypes.Management && current.Available))
+            var definition = e.Package.Manifest.Contributes.Actions.SingleOrDefault(a => IsInvokedAction(a, action));
+            // The action must be declared and enabled, target an owned instance of its type when it
+            // is instance-bound, and be listed as enabled and not busy.
+            if (definition is null || !ContributionEnabled(e, "action", definition.Id)
+                || (definition.Target == "instance" && !repository.Registry.Instances.Any(i => IsActionInstance(i, id, action, definition)))
+                || !EffectiveActions(e).Actions.Any(current => IsInvokedActionState(current, action) && current.Enabled && !current.Busy))
             {
                 result = new(false, "action_unavailable");
                 return;
             }
-            InstalledAction installed = new(id, "management", action.Id, true, action.InstanceId);
-            // Without a worker, a temporary 1×1 management view is attached. Pointer and key input
-            // are replayed to it, then the action runs. Each step runs only if the previous one
-            // was available.
-            if (e.Process == null)
+            // The invocation must name an open management view of this activation at its current
+            // context revision, and the rendered document must still show the action for that
+            // instance.
+            var view = (e.Process?.Views ?? ContentViews(e)).FirstOrDefault(v => IsActionView(v, action));
+            if (!e.Management.TryGetValue(action.ViewId, out var lease) || lease.Context.ActivationId != action.ActivationId
+                || lease.Context.ContextRevision != action.ContextRevision || view is null || view.ContextRevision != action.ContextRevision
+                || action.ViewRevision <= 0 || action.ViewRevision > view.Revision
+                || action.ActionStateRevision < 0 || action.ActionStateRevision > EffectiveActions(e).Revision
+                || !ActionTargetsInstance(view.Document.Root, action))
             {
-                if (action.InstanceId != null)
-                {
-                    result = new(false, "worker_required");
-                    return;
-                }
-                var view = new ManagementViewContext(Guid.NewGuid(), Guid.Empty, action.Id, 1, 1, 1, false, action.Language);
-                try
-                {
-                    e.Management[view.ViewId] = new ManagementLease(view, Environment.TickCount64);
-                    result = await InvokeManagementSurface(e, "management.surface.attach", view.ViewId, null, token);
-                    if (result.Available && action.Pointer != null)
-                    {
-                        result = await InvokeManagementSurface(e, "management.surface.pointer", view.ViewId,
-                            ExtensionJson.Value(new ManagementSurfacePointer(action.Pointer.Kind, action.Pointer.X, action.Pointer.Y, action.Pointer.Button, action.Pointer.DeltaX, action.Pointer.DeltaY, action.Pointer.Modifiers)), token);
-                    }
-                    if (result.Available && action.Key != null)
-                    {
-                        result = await InvokeManagementSurface(e, "management.surface.key", view.ViewId,
-                            ExtensionJson.Value(new ManagementSurfaceKey(action.Key.Kind, action.Key.Code, action.Key.Modifiers, action.Key.Text)), token);
-                    }
-                    if (result.Available)
-                    {
-                        result = await e.InvokeActionAsync(installed, action.Payload, ct);
-                    }
-                }
-                finally
-                {
-                    // The temporary lease is always unloaded and removed, so it never counts
-                    // toward page limits or expiry.
-                    await InvokeManagementSurface(e, "management.surface.unload", view.ViewId, null, token);
-                    e.Management.Remove(view.ViewId);
-                }
+                result = new(false, "stale_context");
                 return;
             }
-            result = await e.InvokeActionAsync(installed, action.Payload, ct);
-            await WriteSnapshot(token);
+            e.Package.ValidateArguments(action.ActionId, action.Parameters);
+            // Only a worker can run an extension action.
+            if (e.Process == null)
+            {
+                result = new(false, "worker_required");
+                return;
+            }
+            // A failed call faults the extension and is reported as an unsuccessful result.
+            try { result = await e.Process.CallAsync<ActionResult, ManagementActionInvocation>("management.invoke", action, token); }
+            catch (Exception error) { await Fault(e, error); result = new(false, e.Error); }
+            Publish();
         }, ct, false);
         return result;
     }
@@ -649,7 +676,9 @@ public sealed partial class ExtensionService : IAsyncDisposable
                 Guid.Empty,
                 "",
                 "unknown",
-                ExtensionJson.Empty)));
+                ExtensionJson.Empty,
+                null,
+                null)));
         }
         // Permission is rechecked against the tracked operation's own capability, so a revoked
         // grant blocks status and cancel.

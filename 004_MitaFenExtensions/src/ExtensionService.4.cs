@@ -187,8 +187,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
             packages = [new("registry", "扩展索引", "", "invalid", repository.Error, false, false, false, 0, [], null, false, "", "", 0, 0)];
         if (serviceError.Length > 0)
             packages = [.. packages, new ExtensionStatus("service", "扩展服务", "", "invalid", serviceError, false, false, false, 0, [], null, false, "", "", 0, 0)];
-        ExtensionLive[] live = [.. entries.Values.Select(e =>
-            new ExtensionLive(e.Package, e.State, e.Error, ContentViews(e), e.Candidate))];
+        ExtensionLive[] live = [.. entries.Values.Select(Live)];
         // Each publish increments revision, and the management snapshot carries the same value.
         // structureRevision moves only through StructureChanged.
         long next = ++revision;
@@ -197,8 +196,8 @@ public sealed partial class ExtensionService : IAsyncDisposable
             {
                 Providers = Providers(),
                 LocalDirectory = localDirectory,
-                SourceErrors = [.. sourceErrors.Where(p => !dismissedSourceErrors.Contains(p.Key))
-                .OrderBy(p => p.Key).Select(p => new ExtensionSourceError(p.Key, p.Value))]
+                SourceErrors = [.. sourceErrors.Where(p => ShowsSourceError(registry, p))
+                .OrderBy(p => p.Key).Select(p => SourceError(registry, p))]
             }));
     }
 

@@ -10,12 +10,11 @@ public sealed partial class ExtensionService : IAsyncDisposable
 {
     /// <summary>
     /// Waits up to 500 polls of 10 ms (about 5 s) for the entry to appear, then reports
-    /// "extension_unavailable" unless the entry is ready and declares the action. "open-content-ui"
-    /// is served locally only when ViewId parses as a Guid and its context is still live in the
-    /// process. Every other case goes to the process as a request.
+    /// "extension_unavailable" unless the entry is ready and declares the action. Otherwise
+    /// InvokeActionAsync checks and runs it, and a refusal comes back as the result's error.
     /// </summary>
-    public async Task<ActionResult> InvokeAsync(string extensionId, ActionInvocation action, CancellationToken ct = default) { var result = new ActionResult(false, "extension_unavailable"); await Locked(async token => { for (var restore = 0; !entries.TryGetValue(extensionId, out _) && restore++ < 500; await Task.Delay(10, token)) { } if (entries.TryGetValue(extensionId, out var entry) && entry.State == "ready" && entry.Package.Manifest.Actions.Any(a => a.Id == action.ActionId) && entry.Process is { } process) { if (action.ActionId == "open-content-ui" && !string.IsNullOrWhiteSpace(action.ViewId) && Guid.TryParse(action.ViewId, out var viewId) && entry.ContentContexts.TryGetValue(action.ViewId, out var context) && entry.Process.Contexts.Contains(context) && await entry.Process.OpenContentUi(viewId, await entry.Process.SnapshotView(context, token), token)) { entry.LastActivity = Environment.TickCount64; result = new(true, ""); } else { var response = await entry.Process.RequestAsync(ExtensionMessageKind.InvokeAction, action, token); result = response.Result ?? new(false, "invalid_response"); } } }, ct, false); return result; }
-    public Task ApplyUpdateAsync(string id, CancellationToken ct = default) => Locked(token => ApplyUpdate(id, token), ct, true);
+    public async Task<ActionResult> InvokeAsync(string extensionId, ActionInvocation action, CancellationToken ct = default) { var result = new ActionResult(false, "extension_unavailable"); await Locked(async token => { for (var restore = 0; !entries.TryGetValue(extensionId, out _) && restore++ < 500; await Task.Delay(10, token)) { } if (entries.TryGetValue(extensionId, out var entry) && entry.State == "ready" && entry.Package.Manifest.Contributes.Actions.Any(a => a.Id == action.ActionId)) { try { await InvokeActionAsync(extensionId, action, value => result = value, token); } catch (Exception error) when (error is InvalidOperationException or InvalidDataException) { result = new(false, error.Message); } } }, ct, false); return result; }
+    public Task ApplyUpdateAsync(string id, CancellationToken ct = default) => Locked(token => UpdateAsync(id, token), ct, true);
 
     private async Task RestoreManagement(Entry entry, ManagementLease[] leases, CancellationToken ct)
     {
@@ -145,30 +144,18 @@ public sealed partial class ExtensionService : IAsyncDisposable
         return process.SurfaceInputAsync(input, ct);
     }
 
-    public Task SelectProviderAsync(string slot, string key, CancellationToken ct = default)
+    public Task SelectProviderAsync(string slot, string? key, CancellationToken ct = default)
     {
-        return Locked(async token =>
-        {
-            var (_, providerId) = SplitProviderKey(key);
-            // Candidates from the extension named in the key come first, then higher versions.
-            // Versions compare ordinally, so "1.9.0" sorts above "1.10.0" because '9' > '1' at
-            // index 2.
-            var entries = this.entries.Values.Where(e => e.State == "ready" && (e.Package.Manifest.Contributes.Providers ?? []).Any(p => p.Id == providerId && (Slot(e, p.Slot)?.Selectable ?? false))).OrderByDescending(e => e.Package.Manifest.Id == SplitProviderKey(key).ExtensionId).ThenByDescending(e => e.Package.Manifest.Version, StringComparer.Ordinal).ToArray();
-            foreach (var entry in entries)
-            {
-                entry.Subscriptions.Clear();
-                entry.LastActivity = Environment.TickCount64;
-            }
-            await DispatchSlot(slot, "hostUpdate", token, false);
-        }, ct, true);
+        // SetProviderAsync checks and saves the choice; a null key clears the slot.
+        return Locked(token => SetProviderAsync(slot, key, token), ct, true);
     }
 
     /// <summary>
-    /// A provider is available only if its entry is ready, enabled, not removed and has a process
-    /// that is not closing. A missing process counts as closing. With no ActiveProviders map, every
-    /// resolved provider is reported active.
+    /// A provider is available only if its entry is ready, enabled, not removed, its feature is on and
+    /// its process, if it has one, is not closing. It is selected when the registry names its key
+    /// for its slot.
     /// </summary>
-    private HostProviderState[] Providers() => this.entries.Values.SelectMany(e => (e.Package.Manifest.Contributes.Providers ?? []).Select(p => { var slot = Slot(e, p.Slot); return new HostProviderState(e.Package.Manifest.Id, p.Id, p.Slot, slot?.Kind ?? p.Kind, p.Plugin, p.DisplayName, slot?.DisplayName ?? p.DisplayName, p.Cardinality, e.State == "ready" && slot is not null && e.Installed.Enabled && !e.Installed.Removed && !((e.Process?.Closing) ?? true), slot?.Selectable ?? false, slot?.Resolved == true && (e.Installed.ActiveProviders == null || (e.Installed.ActiveProviders.TryGetValue(p.Slot, out var active) && active == p.Id)) && e.State == "ready" && e.Installed.Enabled && !e.Installed.Removed && !((e.Process?.Closing) ?? true), slot?.ConfigRevision ?? 0); })).OrderBy(p => p.ExtensionId).ThenBy(p => p.Key).ToArray();
+    private HostProviderState[] Providers() => this.entries.Values.SelectMany(e => (e.Package.Manifest.Contributes.Providers ?? []).Select(p => { var key = e.Package.Manifest.Id + "/" + p.Id; return new HostProviderState(key, e.Package.Manifest.Id, p.Slot, e.Package.Text(e.Package.Manifest.NameKey, "zh-CN") + " · " + e.Package.Text(p.TitleKey, "zh-CN"), p.Value, e.State == "ready" && e.Installed.Enabled && !e.Installed.Removed && !e.Installed.DisabledFeatures.Contains(e.Package.Feature("provider", p.Id)) && e.Process?.Closing != true, repository.Registry.SelectedProviders.GetValueOrDefault(p.Slot) == key); })).OrderBy(p => p.ExtensionId).ThenBy(p => p.Key).ToArray();
 
     /// <summary>
     /// Enabled is checked before recursing, so a disabled node hides the actions of its whole

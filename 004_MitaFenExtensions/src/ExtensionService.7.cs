@@ -73,6 +73,12 @@ public sealed partial class ExtensionService : IAsyncDisposable {
     }
 
     /// <summary>
+    /// Every capability the manifest declares, required ones first, each listed once.
+    /// </summary>
+    private static string[] RequestedCapabilities(Entry e) =>
+        [.. e.Package.Manifest.Capabilities.Required.Concat(e.Package.Manifest.Capabilities.Optional).Distinct(StringComparer.Ordinal)];
+
+    /// <summary>
     /// With no process, the contexts and views come from the entry's content instead.
     /// </summary>
     private ExtensionLive Live(Entry e) =>

@@ -83,7 +83,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
         // A full refresh also forgets dismissals, so dismissed errors can reappear.
         sourceAttempts.Clear(); sourceErrors.Clear(); dismissedSourceErrors.Clear();
         foreach (var source in directorySources) { source.MarkFullNow(); await RefreshDirectorySource(source, token); }
-    }, ct, invalidate: true);
+    }, ct, structure: true);
 
     /// <summary>
     /// Dropping the attempt lets an unchanged fingerprint be imported again.
@@ -121,7 +121,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
         }
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException)
         {
-            Fail(source.Root, error.Message); return;
+            ReportSourceError(source.Root, error.Message); return;
         }
         foreach (var path in targets.Order(StringComparer.OrdinalIgnoreCase))
         {
@@ -182,9 +182,9 @@ public sealed partial class ExtensionService : IAsyncDisposable
                 }
                 // Successful import and update are both terminal; an unchanged
                 // fingerprint is not imported again.
-                if (sourceAttempts.TryGetValue(path, out var seen) && seen.Hash == packageFingerprint)
+                if (sourceAttempts.TryGetValue(path, out var seen) && seen.Fingerprint == packageFingerprint)
                 {
-                    if (seen.Refresh) changedState |= sourceErrors.Remove(path);
+                    if (seen.Automatic) changedState |= sourceErrors.Remove(path);
                     continue;
                 }
                 sourceAttempts.Remove(path);
@@ -192,7 +192,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
                 // archive bytes and cannot be compared with PackageHash; folders re-import only on
                 // a changed hash or a pending candidate.
                 if (previous?.PackageHash != packageFingerprint || previous?.CandidatePath is not null || !folder)
-                    await ImportPackage(path, automatic: false, ct);
+                    await ImportPackage(path, replaceSource: false, ct);
                 // ImportPackage is the single source of truth for the installed
                 // record; read it back rather than re-deriving it.
                 var installed = repository.Registry.Packages.Single(p => p.SourceKey.Equals(path, StringComparison.OrdinalIgnoreCase));
@@ -205,16 +205,16 @@ public sealed partial class ExtensionService : IAsyncDisposable
                     else restore.State = "disabled";
                     changedState = true;
                 }
-                // The attempt is recorded with Refresh false before ApplyUpdate, so if the update
+                // The attempt is recorded with Automatic false before UpdateAsync, so if the update
                 // throws, the same fingerprint is not imported again, its error survives later
                 // scans, and the source is not queued for retry.
                 sourceAttempts[path] = (packageFingerprint, false); attempted = true;
-                if (installed.CandidatePath is not null) await ApplyUpdate(installed.Id, ct, automatic: true);
+                if (installed.CandidatePath is not null) await UpdateAsync(installed.Id, ct, retainViews: true);
                 sourceAttempts[path] = (packageFingerprint, true); changedState = true;
                 changedState |= sourceErrors.Remove(path);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-            catch (Exception error) { Fail(path, error.Message); if (!attempted) source.Retry(path); }
+            catch (Exception error) { ReportSourceError(path, error.Message); if (!attempted) source.Retry(path); }
         }
         // Structure change is raised once per scan.
         if (changedState) StructureChanged();
@@ -251,9 +251,9 @@ public sealed partial class ExtensionService : IAsyncDisposable
         // The with copy keeps the shared runtimeContext untouched while Presentation is rewritten.
         // Without host.presentation it is dropped; without either workspace.read or capture.read,
         // contents and the stage window are stripped.
-        if (runtime is not null) { runtime = runtime with { }; runtime.Presentation = !Supports(e, "host.presentation") ? null
+        if (runtime is not null) { runtime = runtime with { Presentation = !Supports(e, "host.presentation") ? null
             : runtime.Presentation is { } presentation && !Granted(e, "workspace.read") && !Granted(e, "capture.read")
-            ? presentation with { Contents = [], StageWindowId = null } : runtime.Presentation; }
+            ? presentation with { Contents = [], StageWindowId = null } : runtime.Presentation }; }
         return new CapabilityResult(true,
             ExtensionJson.Value(new HostContextSnapshot(fresh, fresh ? runtime : null, contexts)));
     }

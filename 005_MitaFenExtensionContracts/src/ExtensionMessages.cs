@@ -260,11 +260,11 @@ public sealed class RpcLink : IAsyncDisposable
     private void Fail(Exception error)
     {
         Interlocked.CompareExchange(ref failure, error, null);
+        foreach (var entry in pending.Values)
+            entry.TrySetException(new IOException("extension_unavailable", error));
         stopping.Cancel();
         outgoing.Writer.TryComplete();
         incoming.Writer.TryComplete();
-        foreach (var entry in pending.Values)
-            entry.TrySetException(new IOException("extension_unavailable", error));
     }
 
     public async ValueTask DisposeAsync()

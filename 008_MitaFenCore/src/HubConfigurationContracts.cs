@@ -5,7 +5,8 @@ public enum DockSide
     Left,
     Right,
     Top,
-    Bottom
+    Bottom,
+    None
 }
 
 public enum ControllerButton
@@ -33,7 +34,9 @@ public enum GrabStickAction
 {
     None,
     Scale,
-    Distance
+    Distance,
+    OpenHandLayout,
+    Follow
 }
 
 /// <summary>

@@ -37,10 +37,10 @@ public sealed class HubProject
     public bool FlatWrist { get; set; }
     public bool WristFollowView { get; set; } = true;
     /// <summary>
-    /// A file without SchemaVersion loads as 15, because the initializer value stays.
+    /// A file without SchemaVersion loads as 1, because the initializer value stays.
     /// </summary>
-    public int SchemaVersion { get; set; } = 15;
-    public List<Workspace> Workspaces { get; set; } = new();
+    public int SchemaVersion { get; set; } = 1;
+    public List<Workspace> Workspaces { get; set; } = [new()];
     public Guid ActiveWorkspaceId { get; set; }
     public SharedWorkspaceOptions? WorkspaceOptions { get; set; }
     /// <summary>
@@ -49,7 +49,7 @@ public sealed class HubProject
     /// stored object and ignore source.
     /// </summary>
     public SharedWorkspaceOptions EnsureWorkspaceOptions(Workspace source)=>WorkspaceOptions??=JsonSerializer.Deserialize<SharedWorkspaceOptions>(JsonSerializer.Serialize(source))!;
-    public WristPreferences? Wrist { get; set; }
+    public WristPreferences? Wrist { get; set; } = new();
     public WristPreferences LeftWrist { get; set; } = new();
     /// <summary>
     /// This differs from the LeftWrist default only in RightHand being set.
@@ -79,7 +79,7 @@ public sealed class HubProject
     /// <summary>
     /// On load, a stored array replaces this default list rather than adding to it.
     /// </summary>
-    public WristMetric[] WristMetrics { get; set; } = [WristMetric.Battery,WristMetric.Cpu,WristMetric.GpuUtilization,WristMetric.Memory,WristMetric.PlayingTime,WristMetric.ConnectionStatus];
+    public WristMetric[] WristMetrics { get; set; } = [WristMetric.Cpu,WristMetric.Gpu,WristMetric.Memory];
     public bool ReduceMotion { get; set; }
     public bool HapticFeedback { get; set; }
     public int CapturePerformance { get; set; } = 0;
@@ -89,7 +89,7 @@ public sealed class HubProject
     public double OperationHintDistance { get; set; } = 0.95;
     public double OperationHintScale { get; set; } = 1;
     public int BackgroundReadabilityVersion { get; set; } = 1;
-    public double HintBackgroundTransparency { get; set; } = 78; public double HintHoverDelayMs { get; set; } = 450; public double HintVerticalDegrees { get; set; } = 28;
+    public double HintBackgroundTransparency { get; set; } = 78; public double HintHoverDelayMs { get; set; } = 450; public double HintVerticalDegrees { get; set; } = -15.5;
     public double SettingsBackgroundTransparency { get; set; } = .25; public double InterfaceBackgroundTransparency { get; set; } = .15;
     public bool DesktopInputEnabled { get; set; } = true;
     public bool SteamVrAutoStart { get; set; } = true;
@@ -97,7 +97,7 @@ public sealed class HubProject
     public int SimulatedHdr { get; set; } = 1;
     public double CaptureBrightness { get; set; } = 1;
     public double CaptureSharpness { get; set; }
-    public double DesktopScrollSpeed { get; set; }=0;
+    public double DesktopScrollSpeed { get; set; }=3;
     public int GrabStabilizationLevel { get; set; } = 1;
     public int PointerStabilizationLevel { get; set; } = 1;
     /// <summary>

@@ -358,7 +358,7 @@ public sealed class Workspace
             || HandPanels.Any(entry => entry.Key == FollowTarget.Head || !Enum.IsDefined(entry.Key)
                 || entry.Value is null || !entry.Value.Valid())
             || HandPanels.Values.Select(value => value.Target).Distinct().Count() != HandPanels.Count
-            || HandPanels.Values.Any(value => WindowTarget.TryId(value.Target, WindowTarget.Content, out Guid target)
+            || HandPanels.Values.Any(value => WindowTarget.TryId(value.Target, "content:", out Guid target)
                 && !ContentWindows.ContainsKey(target)))
             throw new InvalidDataException("Invalid spatial window state.");
     }
@@ -430,7 +430,7 @@ public sealed class Workspace
     {
         // Content targets whose id has a copy in contents point to that copy. Any other target
         // string is returned unchanged.
-        string Remap(string target) => WindowTarget.TryId(target, WindowTarget.Content, out Guid old) && contents.TryGetValue(old, out Guid copy)
+        string Remap(string target) => WindowTarget.TryId(target, "content:", out Guid old) && contents.TryGetValue(old, out Guid copy)
             ? WindowTarget.Content(copy) : target;
         foreach (WorkspaceToolbarConfiguration configuration in ToolbarConfigurations) configuration.OwnerId = Remap(configuration.OwnerId);
         foreach (WorkspaceToolbarPanel panel in ToolbarPanels)

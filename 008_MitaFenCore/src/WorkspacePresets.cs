@@ -31,7 +31,7 @@ public static class WorkspacePresets
         foreach (HubWindow w in copy.Windows) { w.Id = ids[w.Id]; if (w.AttachedTo is { } p) w.AttachedTo = ids.GetValueOrDefault(p); }
         // The indexer throws if a content key is not one of the copied windows.
         copy.ContentWindows = copy.ContentWindows.ToDictionary(entry => ids[entry.Key], entry => entry.Value);
-        copy.ReassignContentIdentity(original.Id, ids);
+        copy.RemapContent(original.Id, ids);
         foreach (HandPanelBinding binding in copy.HandPanels.Values) if (WindowTarget.TryId(binding.Target, "content:", out Guid id)) binding.Target = WindowTarget.Content(ids[id]);
         if (copy.KeyboardCenterWindowId is { } center) copy.KeyboardCenterWindowId = ids.GetValueOrDefault(center);
         if (copy.StageWindowId is { } stage) copy.StageWindowId = ids.GetValueOrDefault(stage);

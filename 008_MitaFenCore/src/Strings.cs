@@ -1,0 +1,6 @@
+namespace MitaFen.Core;
+
+internal static class Strings
+{
+    internal const string ControllerBindingsInvalid = "Invalid controller bindings.";
+}
