@@ -60,7 +60,6 @@ public sealed class ExtensionProcess : IAsyncDisposable
 
     public Guid Activation { get; } = Guid.NewGuid();
     public int ProcessId { get; private set; }
-    public CancellationToken Stopping => stopping.Token;
     public bool Closing => Volatile.Read(ref disposed) != 0 || Failed;
     public ViewContext[] Contexts { get { lock (sync) return [.. contexts.Values]; } }
     public ManagementViewContext[] ManagementContexts { get { lock (sync) return [.. management.Values]; } }
@@ -145,6 +144,7 @@ public sealed class ExtensionProcess : IAsyncDisposable
             await Task.WhenAny(connected, process.WaitForExitAsync(connect.Token));
             if (!connected.IsCompletedSuccessfully)
             {
+                ct.ThrowIfCancellationRequested();
                 await Task.WhenAny(process.WaitForExitAsync(CancellationToken.None), Task.Delay(500, CancellationToken.None));
                 Fail(process.HasExited ? $"extension_worker_exited ({process.ExitCode})" : "extension_worker_timeout");
                 throw new InvalidOperationException(FailureReason);
@@ -190,7 +190,7 @@ public sealed class ExtensionProcess : IAsyncDisposable
 
     private async Task<TResult> Send<TResult, TArg>(string method, TArg arg, CancellationToken ct, int timeoutMs = 10000)
     {
-        if (link is null || FailureReason is { } reason) throw new InvalidOperationException(Volatile.Read(ref failure) ?? "extension_unavailable");
+        if (link is null || FailureReason is not null) throw new InvalidOperationException(FailureReason ?? "extension_unavailable");
         JsonElement reply;
         try { reply = await link.CallAsync(method, arg, ct, timeoutMs); }
         catch (Exception error) when (error is IOException || error is OperationCanceledException && !ct.IsCancellationRequested)

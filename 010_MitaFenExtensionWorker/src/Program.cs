@@ -1,0 +1,178 @@
+using System.IO.Pipes;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Text.Json;
+using MitaFen.ExtensionContracts;
+
+namespace MitaFen.ExtensionWorker;
+
+/// <summary>
+/// Runs one managed extension for the host (004 ExtensionProcess). Arguments: pipe name,
+/// activation id, package root, entry assembly (package-relative) and entry type. Exit codes: 0
+/// after shutdown, 1 when the link ends otherwise, 2 bad arguments, 3 the extension cannot be
+/// loaded.
+/// </summary>
+public static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        if (args.Length != 5 || !Guid.TryParse(args[1], out var activation))
+        {
+            Console.Error.WriteLine("usage: MitaFen.ExtensionWorker <pipe> <activation> <package> <assembly> <type>");
+            return 2;
+        }
+        IExtension extension;
+        try { extension = Load(args[2], args[3], args[4]); }
+        catch (Exception error)
+        {
+            Console.Error.WriteLine("extension_load_failed: " + error.Message);
+            return 3;
+        }
+        using var pipe = new NamedPipeClientStream(".", args[0], PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        await pipe.ConnectAsync(10000);
+        var worker = new Worker(extension);
+        var link = new RpcLink(pipe, activation, worker.Handle);
+        worker.Link.SetResult(link);
+        // The host closes the link after the shutdown reply; a shut-down extension gets 5 s more.
+        while (!link.IsClosed && (worker.ShutdownAt is not { } at || Environment.TickCount64 - at < 5000))
+            await Task.Delay(100);
+        var failure = link.Failure;
+        await link.DisposeAsync();
+        if (worker.ShutdownAt is not null) return 0;
+        Console.Error.WriteLine("extension_link_closed: " + failure?.Message);
+        return 1;
+    }
+
+    /// <summary>
+    /// The package's assemblies load in their own context; the contracts assembly is the worker's
+    /// own, so the extension's IExtension is the one the worker calls.
+    /// </summary>
+    private static IExtension Load(string root, string entryAssembly, string entryType)
+    {
+        var fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var path = Path.GetFullPath(Path.Combine(fullRoot, entryAssembly));
+        if (!path.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("entry_outside_package");
+        var type = new PackageLoadContext(path).LoadFromAssemblyPath(path).GetType(entryType, true)!;
+        if (!typeof(IExtension).IsAssignableFrom(type)) throw new InvalidDataException("entry_not_extension");
+        return (IExtension)Activator.CreateInstance(type)!;
+    }
+
+    private sealed class PackageLoadContext(string entry) : AssemblyLoadContext(Path.GetFileNameWithoutExtension(entry))
+    {
+        protected override Assembly? Load(AssemblyName name)
+        {
+            if (name.Name == typeof(IExtension).Assembly.GetName().Name) return null;
+            var candidate = Path.Combine(Path.GetDirectoryName(entry)!, name.Name + ".dll");
+            return File.Exists(candidate) ? LoadFromAssemblyPath(candidate) : null;
+        }
+    }
+
+    private sealed record BackendCall(string Method, JsonElement Parameters);
+
+    /// <summary>
+    /// Serves the host's calls, one at a time in arrival order, on the extension.
+    /// </summary>
+    private sealed class Worker(IExtension extension)
+    {
+        internal readonly TaskCompletionSource<RpcLink> Link = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        internal long? ShutdownAt;
+
+        internal async Task<JsonElement> Handle(string kind, JsonElement payload, CancellationToken ct)
+        {
+            switch (kind)
+            {
+                case "extension.start":
+                    await extension.InitializeAsync(new Context(await Link.Task, ExtensionJson.Read<ExtensionBootstrap>(payload)), ct);
+                    // The host learns which optional interfaces the extension implements.
+                    return ExtensionJson.Value(new (bool, string)[]
+                    {
+                        (extension is IExtensionFeatures, "features"), (extension is IExtensionHostEvents, "host-events"),
+                        (extension is IExtensionManagement, "management"), (extension is IExtensionSurfaceInput, "surface-input")
+                    }.Where(i => i.Item1).Select(i => i.Item2).ToArray());
+                case "extension.ping":
+                    return ExtensionJson.Empty;
+                case "extension.shutdown":
+                    await extension.ShutdownAsync(ExtensionJson.Read<ShutdownReason>(payload), ct);
+                    ShutdownAt = Environment.TickCount64;
+                    return ExtensionJson.Empty;
+                case "instance.create":
+                    return ExtensionJson.Value(await extension.CreateInstanceAsync(ExtensionJson.Read<CreateInstanceRequest>(payload), ct)
+                        ?? throw new InvalidOperationException("instance_rejected"));
+                case "instance.restore":
+                    await extension.RestoreInstanceAsync(ExtensionJson.Read<InstanceContext>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "instance.deleted":
+                    await extension.DeleteInstanceAsync(ExtensionJson.Read<InstanceDeleted>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "view.attach":
+                    await extension.AttachViewAsync(ExtensionJson.Read<ViewContext>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "view.update":
+                    await extension.UpdateViewContextAsync(ExtensionJson.Read<ViewContext>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "view.detach":
+                    await extension.DetachViewAsync(ExtensionJson.Read<ViewClosed>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "action.invoke":
+                    return ExtensionJson.Value(await extension.InvokeAsync(ExtensionJson.Read<ActionInvocation>(payload), ct));
+                case "state.migrate":
+                    return ExtensionJson.Value(await extension.MigrateAsync(ExtensionJson.Read<MigrationInput>(payload), ct));
+                case "management.update":
+                    await Management().UpdateManagementViewAsync(ExtensionJson.Read<ManagementViewContext>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "management.detach":
+                    await Management().DetachManagementViewAsync(ExtensionJson.Read<ViewClosed>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "management.invoke":
+                    return ExtensionJson.Value(await Management().InvokeManagementAsync(ExtensionJson.Read<ManagementActionInvocation>(payload), ct));
+                case "features.changed":
+                    if (extension is IExtensionFeatures features) await features.FeaturesChangedAsync(ExtensionJson.Read<FeatureState[]>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "host.event":
+                    if (extension is IExtensionHostEvents events) await events.HostEventAsync(ExtensionJson.Read<HostEvent>(payload), ct);
+                    return ExtensionJson.Empty;
+                case "surface.input":
+                    return ExtensionJson.Value(extension is IExtensionSurfaceInput input
+                        ? await input.HandleSurfaceInputAsync(ExtensionJson.Read<SurfaceInputEvent>(payload), ct)
+                        : new SurfaceInputResult(false));
+                default:
+                    throw new InvalidOperationException("unknown_method");
+            }
+        }
+
+        private IExtensionManagement Management() =>
+            extension as IExtensionManagement ?? throw new InvalidOperationException("management_not_supported");
+    }
+
+    /// <summary>
+    /// What the extension calls: each member is one request to the host.
+    /// </summary>
+    private sealed class Context(RpcLink link, ExtensionBootstrap bootstrap) :
+        IExtensionContext, IExtensionStateContext, IExtensionBackendContext, IExtensionSurfaceContext
+    {
+        public ExtensionBootstrap Bootstrap => bootstrap;
+
+        private async ValueTask<T> Call<T, TArg>(string kind, TArg payload, CancellationToken ct)
+        {
+            var reply = await link.CallAsync(kind, payload, ct, 10000);
+            return typeof(T) == typeof(JsonElement) ? (T)(object)reply : ExtensionJson.Read<T>(reply);
+        }
+
+        public async ValueTask PublishViewAsync(ViewSnapshot snapshot, CancellationToken ct) =>
+            await Call<JsonElement, ViewSnapshot>("view.publish", snapshot, ct);
+        public async ValueTask PublishActionsAsync(ActionStateSnapshot snapshot, CancellationToken ct) =>
+            await Call<JsonElement, ActionStateSnapshot>("actions.publish", snapshot, ct);
+        public ValueTask<SaveResult> SaveStateAsync(StateWrite request, CancellationToken ct) =>
+            Call<SaveResult, StateWrite>("state.save", request, ct);
+        public ValueTask<CapabilityResult> RequestCapabilityAsync(CapabilityRequest request, CancellationToken ct) =>
+            Call<CapabilityResult, CapabilityRequest>("capability.request", request, ct);
+        public ValueTask<VersionedData> ReadStateAsync(StateRead request, CancellationToken ct) =>
+            Call<VersionedData, StateRead>("state.read", request, ct);
+        public ValueTask<JsonElement> RequestBackendAsync(string method, JsonElement parameters, CancellationToken ct) =>
+            Call<JsonElement, BackendCall>("backend.request", new BackendCall(method, parameters), ct);
+        public ValueTask<SurfaceStreamLease> OpenSurfaceStreamAsync(SurfaceStreamRequest request, CancellationToken ct) =>
+            Call<SurfaceStreamLease, SurfaceStreamRequest>("surface.open", request, ct);
+        public async ValueTask CloseSurfaceStreamAsync(Guid streamId, CancellationToken ct) =>
+            await Call<JsonElement, Guid>("surface.close", streamId, ct);
+    }
+}
