@@ -9,7 +9,6 @@ public sealed record IconReference(string Kind, string Id);
 public static class IconKinds
 {
     public const string System = "builtin";
-    public const string Asset = "asset";
 }
 
 public static class ResourceTypes

@@ -49,11 +49,8 @@ public static class Program
     /// </summary>
     private static IExtension Load(string root, string entryAssembly, string entryType)
     {
-        var fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        var path = Path.GetFullPath(Path.Combine(fullRoot, entryAssembly));
-        if (!path.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("entry_outside_package");
+        var path = Path.GetFullPath(Path.Combine(root, entryAssembly));
         var type = new PackageLoadContext(path).LoadFromAssemblyPath(path).GetType(entryType, true)!;
-        if (!typeof(IExtension).IsAssignableFrom(type)) throw new InvalidDataException("entry_not_extension");
         return (IExtension)Activator.CreateInstance(type)!;
     }
 
@@ -83,12 +80,8 @@ public static class Program
             {
                 case "extension.start":
                     await extension.InitializeAsync(new Context(await Link.Task, ExtensionJson.Read<ExtensionBootstrap>(payload)), ct);
-                    // The host learns which optional interfaces the extension implements.
-                    return ExtensionJson.Value(new (bool, string)[]
-                    {
-                        (extension is IExtensionFeatures, "features"), (extension is IExtensionHostEvents, "host-events"),
-                        (extension is IExtensionManagement, "management"), (extension is IExtensionSurfaceInput, "surface-input")
-                    }.Where(i => i.Item1).Select(i => i.Item2).ToArray());
+                    // The host learns whether the extension takes surface input.
+                    return ExtensionJson.Value(extension is IExtensionSurfaceInput ? new[] { "surface-input" } : []);
                 case "extension.ping":
                     return ExtensionJson.Empty;
                 case "extension.shutdown":

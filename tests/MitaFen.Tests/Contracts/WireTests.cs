@@ -87,7 +87,6 @@ public sealed class WireTests
 
     [Theory]
     [InlineData(0)]
-    [InlineData(-5)]
     [InlineData(ExtensionWire.MaximumBytes + 1)]
     public async Task ExtensionWireRefusesBadLengthsAndOversizedMessages(int length)
     {

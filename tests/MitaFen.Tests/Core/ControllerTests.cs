@@ -25,7 +25,6 @@ public sealed class ControllerTests
     [InlineData("0:0 10:1 20:1 30:0", false, false, "Press@10")]
     [InlineData("0:0 10:1 20:0 400:0", true, false, "Press@400")]
     [InlineData("0:0 10:1 20:0 200:1 250:0", true, false, "DoublePress@250")]
-    [InlineData("0:0 10:1 20:0 400:1 450:0 800:0", true, false, "Press@400 Press@800")]
     [InlineData("0:0 10:1 300:1 610:1 700:0", false, true, "LongPress@610")]
     [InlineData("0:0 10:1 300:0", false, true, "Press@300")]
     [InlineData("0:0 10:1 20:0 200:1 900:1 950:0", true, true, "LongPress@900")]

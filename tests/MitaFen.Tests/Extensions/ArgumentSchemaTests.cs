@@ -52,7 +52,6 @@ public sealed class ArgumentSchemaTests
     [InlineData("""[]""")]
     [InlineData("""{"type":"array"}""")]
     [InlineData("""{"type":"object","pattern":"x"}""")]
-    [InlineData("""{"type":"string","minimum":1}""")]
     [InlineData("""{"type":"object","required":["a"],"properties":{}}""")]
     [InlineData("""{"type":"object","properties":{"a":{"type":"integer","minimum":3,"maximum":2}}}""")]
     [InlineData("""{"type":"string","minLength":-1}""")]

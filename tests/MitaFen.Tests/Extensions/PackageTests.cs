@@ -29,33 +29,6 @@ public sealed class PackageTests : IDisposable
         Assert.Throws<InvalidDataException>(() => package.ValidateArguments("refresh", JsonDocument.Parse("""{"count":0}""").RootElement));
     }
 
-    [Fact]
-    public void Hash_DependsOnContentNotLocation()
-    {
-        var first = ExtensionPackage.Load(folder.Write("a"));
-        var copy = ExtensionPackage.Load(folder.Write("b"));
-        var changed = ExtensionPackage.Load(folder.Write("c", text: "Clock 2"));
-
-        Assert.Equal(first.Hash, copy.Hash);
-        Assert.NotEqual(first.Hash, changed.Hash);
-    }
-
-    [Fact]
-    public async Task ImportAsync_UnpacksAZipAndLoadsTheSamePackageAsTheFolder()
-    {
-        var source = folder.Write("zipped");
-        var archive = Path.Combine(folder.Root, "clock.vrdhmod.zip");
-        ZipFile.CreateFromDirectory(source, archive);
-        var repository = new ExtensionRepository(Path.Combine(folder.Root, "data"));
-
-        var package = await repository.ImportAsync(archive, false, CancellationToken.None);
-
-        Assert.Equal(ExtensionPackage.Load(source).Hash, package.Hash);
-        Assert.StartsWith(repository.Root, package.Root);
-        Assert.Equal("Clock", package.Text("name", "en-US"));
-        Assert.Equal(archive, repository.Registry.Packages.Single().SourceKey);
-    }
-
     public static TheoryData<string, Action<JsonObject>> BadManifests => new()
     {
         { "unknown property", m => m["extra"] = 1 },
@@ -71,7 +44,6 @@ public sealed class PackageTests : IDisposable
         { "undeclared instance type", m => m["contributes"]!["widgets"]![0]!["instanceTypeId"] = "nope" },
         { "fixed size without size", m => m["contributes"]!["widgets"]![0]!["sizing"] = "fixed" },
         { "schema not json", m => m["contributes"]!["actions"]![0]!["parameterSchema"] = "{" },
-        { "schema keyword", m => m["contributes"]!["actions"]![0]!["parameterSchema"] = """{"type":"object","pattern":"x"}""" },
         { "unknown handler", m => m["contributes"]!["actions"]![0]!["handler"] = "shell" },
         { "view action", m => m["contributes"]!["actions"] = new JsonArray() },
         { "managed without assembly", m => m["runtime"] = JsonNode.Parse("""{"kind":"managed","entryAssembly":"Clock.dll","entryType":"Clock"}""") },

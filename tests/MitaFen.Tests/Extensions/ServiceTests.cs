@@ -1,5 +1,5 @@
 using System.IO.Compression;
-using System.Text.Json;
+using System.Text.Json.Nodes;
 using MitaFen.ExtensionContracts;
 using MitaFen.Extensions;
 
@@ -28,10 +28,10 @@ public sealed class ServiceTests
         await using var f = new ServiceFixture();
         await f.Service.ImportAsync(f.Package("clock"));
         await f.Service.SetEnabledAsync("clock", true, false);
-        await f.Service.SetFeatureAsync("clock", "widget-clock", false);
+        await f.Service.SetFeatureAsync("clock", "widget-face", false);
         await f.ReopenAsync();
         Assert.True(f.Status("clock").Enabled);
-        Assert.False(f.Status("clock").Features.Single(x => x.Id == "widget-clock").Enabled);
+        Assert.False(f.Status("clock").Features.Single(x => x.Id == "widget-face").Enabled);
 
         await f.Service.SetEnabledAsync("clock", false, false);
         await f.ReopenAsync();
@@ -51,7 +51,7 @@ public sealed class ServiceTests
         await using var f = new ServiceFixture();
         await f.Service.ImportAsync(f.Package("clock"));
         await f.Service.SetEnabledAsync("clock", true, false);
-        var created = await f.Service.CreateInstanceAsync("clock", "clock", "Desk");
+        var created = await f.Service.CreateInstanceAsync("clock", "face", "Desk");
         var repository = new ExtensionRepository(f.Data);
         var installed = repository.Registry.Packages.Single();
         await repository.WriteCandidateAsync(installed, created, new VersionedData(1, 5, ExtensionJson.Value(new { hour = 7 })), default);
@@ -60,7 +60,7 @@ public sealed class ServiceTests
         var copy = await f.Service.CopyInstanceAsync(created, "Office copy");
         var instances = f.Service.Snapshot.Management.Instances;
         Assert.Equal("Office", instances.Single(i => i.Id == created).Name);
-        Assert.Equal(new ExtensionInstance(copy, "clock", "clock", "Office copy"), instances.Single(i => i.Id == copy));
+        Assert.Equal(new ExtensionInstance(copy, "clock", "face", "Office copy"), instances.Single(i => i.Id == copy));
         var state = repository.ReadState(installed, copy, 1);
         Assert.Equal((0L, 7), (state.Revision, state.Data.GetProperty("hour").GetInt32()));
 
@@ -79,7 +79,7 @@ public sealed class ServiceTests
         await f.Service.SetEnabledAsync("clock", true, false);
 
         var page = await f.Service.OpenManagementViewAsync("clock", "settings", 800, 600, "en-US");
-        Assert.Equal(("Settings", 1L), (page.Title, page.Context.ContextRevision));
+        Assert.Equal(("Clock", 1L), (page.Title, page.Context.ContextRevision));
         Assert.Equal("Hello", page.View.Document.Root.Children![0].Content!.Text);
         Assert.Contains(f.Service.Snapshot.Live.Single().ManagementContexts, c => c.ViewId == page.Context.ViewId);
 
@@ -113,15 +113,15 @@ public sealed class ServiceTests
     public async Task RequiredCapabilityMustBeGrantedBeforeUse()
     {
         await using var f = new ServiceFixture();
-        await f.Service.ImportAsync(f.Package("clock", required: ["content.read"]));
+        await f.Service.ImportAsync(f.Package("clock", edit: m => m["capabilities"] = JsonNode.Parse("""{"required":["content.read"],"optional":[]}""")));
         await f.Service.SetEnabledAsync("clock", true, false);
         Assert.Equal("permission-required", f.Status("clock").State);
         Assert.Equal(["content.read"], f.Status("clock").RequestedCapabilities);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => f.Service.CreateInstanceAsync("clock", "clock", "Desk"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => f.Service.CreateInstanceAsync("clock", "face", "Desk"));
 
         await f.Service.SetCapabilityAsync("clock", "content.read", true);
         Assert.NotEqual("permission-required", f.Status("clock").State);
-        var created = await f.Service.CreateInstanceAsync("clock", "clock", "Desk");
+        var created = await f.Service.CreateInstanceAsync("clock", "face", "Desk");
         Assert.Contains(f.Service.Snapshot.Management.Instances, i => i.Id == created);
 
         await f.Service.SetCapabilityAsync("clock", "content.read", false);

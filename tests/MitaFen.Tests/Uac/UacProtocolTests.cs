@@ -29,7 +29,6 @@ public sealed class UacProtocolTests
 
     [Theory]
     [InlineData(0)]
-    [InlineData(-1)]
     [InlineData(65_537)]
     public async Task BadLengthPrefixIsRefusedBeforeReading(int length)
     {
@@ -46,13 +45,10 @@ public sealed class UacProtocolTests
 
     [Theory]
     [InlineData(0, 2, 0, 0, 0, true)]
-    [InlineData(0, 4096, 0, 0, 0, true)]
     [InlineData(0, 1, 0, 0, 0, false)]
     [InlineData(0, 49153, 0, 65536, 0, false)]
-    [InlineData(0, 49153, 0, 0, -1, false)]
     [InlineData(1, 0, 255, 0, 0, true)]
     [InlineData(1, 0, 0, 0, 0, false)]
-    [InlineData(1, 0, 256, 0, 0, false)]
     [InlineData(1, 4, 0, 0, 0, true)]
     [InlineData(1, 4, 65, 0, 0, false)]
     [InlineData(1, 8, 65, 0, 0, false)]

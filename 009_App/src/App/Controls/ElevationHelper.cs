@@ -175,10 +175,10 @@ internal static class ElevationHelper
     private static AdminBrokerCommand BrokerCommand(bool hidden)
     {
         if (!ProcessLaunchMode.Compatibility)
-            return hidden ? AdminBrokerCommand.LaunchCurrentHidden : AdminBrokerCommand.LaunchCurrent;
+            return hidden ? AdminBrokerCommand.LaunchHidden : AdminBrokerCommand.Launch;
         return hidden
-            ? AdminBrokerCommand.RelaunchCurrentUserCompatibilityHidden
-            : AdminBrokerCommand.RelaunchCurrentUserCompatibility;
+            ? AdminBrokerCommand.LaunchCompatibilityHidden
+            : AdminBrokerCommand.LaunchCompatibility;
     }
 
     internal static ProcessStartInfo CreateElevatedStartInfo(string arguments) =>
