@@ -170,7 +170,7 @@ private sealed class ExtensionStepChecks{
     public Rect pageBounds;
     public Button duplicateWidget;
     public CheckBox feature;
-    public WidgetPlacement wrist;
+    public ContributionItem wrist;
     public Task dropSecond;
     public CheckContext Probe;
     public Func<ListBoxItem,bool> ChoiceRowFilter;
@@ -402,7 +402,7 @@ private sealed class ExtensionStepChecks{
         return AutomationProperties.GetAutomationId(checkBox)==Localization.UiStrings.lA()+this.ExtensionId;
     }
 
-    internal bool MatchesExtensionKind(WidgetPlacement placement)
+    internal bool MatchesExtensionKind(ContributionItem placement)
     {
         return placement.ExtensionId==this.ExtensionId && placement.Kind==Localization.UiStrings.jP();
     }
@@ -414,7 +414,7 @@ private sealed class ExtensionStepChecks{
         return AutomationProperties.GetAutomationId(comboBox)==Localization.UiStrings.MJ()+this.ExtensionId+Localization.UiStrings.asX()+this.wrist.Id;
     }
 
-    internal bool MatchesWristId(WidgetPlacement placement)
+    internal bool MatchesWristId(ContributionItem placement)
     {
         return placement.Kind==Localization.UiStrings.jP() && placement.Id==this.wrist.Id;
     }

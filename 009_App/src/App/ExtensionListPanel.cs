@@ -923,7 +923,7 @@ internal sealed class ExtensionListPanel : StackPanel
             selectedWorkspace = workspaces[0].Id;
         }
         ExtensionWorkspace workspace = workspaces.Single(space => space.Id == selectedWorkspace);
-        WorkspaceEntry[] entries = workspace.Entries.Where(entry => entry.ExtensionId == extension).ToArray();
+        ContributionItem[] entries = workspace.Entries.Where(entry => entry.ExtensionId == extension).ToArray();
         if (entries.Length == 0)
         {
             return;
@@ -962,7 +962,7 @@ internal sealed class ExtensionListPanel : StackPanel
         };
         AutomationProperties.SetAutomationId(spaces, UiStrings.Mf() + extension);
         settings.Children.Add(spaces);
-        foreach (WorkspaceEntry entry in entries)
+        foreach (ContributionItem entry in entries)
         {
             settings.Children.Add(ThemeHelper.CreateTextBlock(Localizer.Format(entry.Kind == UiStrings.jP() ? UiStrings.Mg() : UiStrings.MG(), new object[] { entry.Title }), 12.5, true));
             // The first choice is the remove entry with an empty id. Untyped entries add one

@@ -360,19 +360,6 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
         editor.Children.Add(add);
     }
 
-    private static IEnumerable<T> FindDescendants<T>(DependencyObject parent) where T : DependencyObject
-    {
-        int count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent);
-        for (var i = 0; i < count; i++)
-        {
-            DependencyObject child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
-            if (child is T match)
-                yield return match;
-            foreach (T descendant in FindDescendants<T>(child))
-                yield return descendant;
-        }
-    }
-
     internal void ValidateLayout(Action<bool, string> add)
     {
         // The list must fill at least 88% of the panel width; a 1000 px panel needs a list at

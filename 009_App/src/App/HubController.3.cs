@@ -281,19 +281,6 @@ namespace App {
             public Func<ExtensionInstance, bool> matchesInstance;
             public Func<ExtensionInstance, bool> matchesInstanceId;
 
-            /// <summary>
-            /// state10 starts at -1 before Start. Start runs the body synchronously up to its first
-            /// incomplete await, and the returned Task completes with the OperationResult.
-            /// </summary>
-            internal Task<OperationResult> ExecuteAsync() {
-                InstanceRequestState stateMachine = default;
-                stateMachine.builder = AsyncTaskMethodBuilder<OperationResult>.Create();
-                stateMachine.owner = this;
-                stateMachine.state10 = -1;
-                stateMachine.builder.Start(ref stateMachine);
-                return stateMachine.builder.Task;
-            }
-
             internal bool MatchesInstanceAndExtension(ExtensionInstance instance) {
                 // Requires both the instance id and the extension id to match, unlike
                 // MatchesInstance, which checks the instance id alone.
@@ -302,14 +289,6 @@ namespace App {
 
             internal bool MatchesInstance(ExtensionInstance instance) {
                 return instance.Id == request.InstanceId;
-            }
-
-            private partial struct InstanceRequestState : IAsyncStateMachine {
-                public int state10;
-                public AsyncTaskMethodBuilder<OperationResult> builder;
-                public ExtensionCommandRunner owner;
-                private TaskAwaiter voidAwaiter;
-                private TaskAwaiter<Guid> guidAwaiter;
             }
         }
     }

@@ -352,7 +352,7 @@ internal sealed partial class HudPainter {
         return [.. lines];
     }
     internal SettingsLayout BuildDialogPanel(string title, Action onClose, string closeLabel = "关闭", bool compact = false, bool vertical = false, ActionButton2? leadingAction = null, ActionButton2? trailingAction = null) {
-        var layout = SettingsLayout.a(this.width, this.height, this.Metrics, compact);
+        var layout = SettingsLayout.Create(this.width, this.height, this.Metrics, compact: compact);
         // The leading button takes the start of the title area, and the title moves right and
         // narrows by the button and a gap, to at least 1 wide.
         if (leadingAction is not null) {

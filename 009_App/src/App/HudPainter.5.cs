@@ -34,4 +34,15 @@ internal sealed partial class HudPainter
 
     internal sealed partial record GlyphRun2(TextRun Run, Rect Bounds, FormattedText Glyphs, int Line,
         bool IsKey = false, int KeyGroup = -1);
+
+    /// <summary>
+    /// Text laid out by LayoutText: the placed runs, the bounds of each line, and the total height.
+    /// </summary>
+    internal sealed record TextBlock2(IReadOnlyList<GlyphRun2> Runs, IReadOnlyList<Rect> Lines, double Height);
+
+    /// <summary>
+    /// A run placed on the line being built but not yet flushed. BlockHeight is the height of its
+    /// key group, if it belongs to one; OffsetY moves it down inside that group.
+    /// </summary>
+    private sealed record PendingRun(TextRun Run, FormattedText? Glyphs, double X, double Width, double Height, double? BlockHeight, double OffsetY, int KeyGroup);
 }

@@ -13,11 +13,11 @@ using Desktop;
 using Launcher;
 using Localization;
 using MitaFen.UpdateCore;
-using Controls = Wpf.Ui.Controls;
+using UiControls = Wpf.Ui.Controls;
 
 namespace App;
 
-sealed partial class MainWindow : Controls.FluentWindow
+sealed partial class MainWindow : UiControls.FluentWindow
 {
   private sealed partial class ApplicationStartup
   {
@@ -333,8 +333,8 @@ sealed partial class MainWindow : Controls.FluentWindow
       StackPanel section = new StackPanel { Visibility = System.Windows.Visibility.Collapsed };
       catHost.Children.Add(section);
       Owner.settingsCategories[handler.key] = section;
-      Controls.Button button = ThemeHelper.CreateButton(handler.key, false);
-      button.Appearance = Controls.ControlAppearance.Transparent;
+      UiControls.Button button = ThemeHelper.CreateButton(handler.key, false);
+      button.Appearance = UiControls.ControlAppearance.Transparent;
       button.MinHeight = 32;
       button.Padding = new Thickness(14, 5, 14, 5);
       button.Margin = new Thickness(0, 0, 4, 0);
@@ -423,8 +423,8 @@ sealed partial class MainWindow : Controls.FluentWindow
   {
     public TextBlock currentEntryText;
     public bool selectedCompat;
-    public Controls.Button defaultBtn;
-    public Controls.Button compatBtn;
+    public UiControls.Button defaultBtn;
+    public UiControls.Button compatBtn;
     public TextBlock statusMsg;
     public MainWindow Owner;
 

@@ -107,31 +107,6 @@ namespace App
             }
         }
 
-        private async void StartWidgetRefresh(HudClient remote)
-        {
-            if (loadingDesktopWidgets) return;
-            // This is set before the await so summary ticks during the fetch do not start a second
-            // request. The finally block clears it on both success and failure.
-            loadingDesktopWidgets = true;
-            try
-            {
-                var configuration = await remote.GetWidgetsAsync();
-                desktopWidgetRevision = remote.Snapshot.WidgetRevision;
-                desktopWidgets = configuration;
-                // Success clears the back-off, so the next revision change fetches at once.
-                nextDesktopWidgetRetry = 0;
-                RefreshWidgetSummary();
-            }
-            catch
-            {
-                // After a failure the revision stays unchanged, so the fetch is retried, but no
-                // sooner than 10 s later. A failure at 42,000 ms on connectionClock allows the
-                // next try at 52,000 ms.
-                nextDesktopWidgetRetry = connectionClock.Elapsed.TotalMilliseconds + 10000;
-            }
-            finally { loadingDesktopWidgets = false; }
-        }
-
         private void RefreshWidgetSummary()
         {
             widgetSummaryRows.Children.Clear();

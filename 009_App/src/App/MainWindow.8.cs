@@ -62,7 +62,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             lookup.Probe = probe;
             lookup.runtime = Path.Combine(lookup.Probe.output, UiStrings.Cu());
             Directory.CreateDirectory(lookup.runtime);
-            lookup.Probe.owner = Process.Start(global::App.Controls.ProcessLauncher.A(new string[3]
+            lookup.Probe.owner = Process.Start(global::App.Controls.ProcessLauncher.CreateStartInfo(new string[3]
             {
             UiStrings.gE(),
             lookup.runtime,
@@ -378,7 +378,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             throw new Exception(UiStrings.Il());
     }
 
-    internal static int RunDesktopSmoke(string directory)
+    internal static int RunUpdateCheck(string directory)
     {
         DirectoryCheckState state = default;
         state.directory = directory;

@@ -12,6 +12,30 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 {
     private sealed partial class InclusiveTreeEnumerable<T0> : IEnumerable<T0>, IEnumerable, IEnumerator<T0>, IEnumerator, IDisposable where T0 : DependencyObject
     {
+        private int State;
+        private T0 CurrentItem;
+        private readonly int ThreadId;
+        private DependencyObject root;
+        public DependencyObject Origin;
+        private HashSet<DependencyObject> Visited;
+        private Queue<DependencyObject> Queue;
+        private DependencyObject Node;
+
+        public InclusiveTreeEnumerable(int initialState)
+        {
+            State = initialState;
+            ThreadId = Environment.CurrentManagedThreadId;
+        }
+
+        [DebuggerHidden]
+        void IDisposable.Dispose()
+        {
+            Visited = null;
+            Queue = null;
+            Node = null;
+            State = -2;
+        }
+
         /// <summary>
         /// Breadth-first walk over both the logical and the visual tree. It starts at the root and
         /// includes it, yielding every node that is a T0. State 0 means not started, 1 means

@@ -98,9 +98,9 @@ namespace App
 
         Task<OperationResult>? pendingInvoke;
 
-        readonly Dictionary<string, u> documentSurfaceInputs = [];
+        readonly Dictionary<string, SurfacePresenter> documentSurfaceInputs = [];
 
-        u? surfacePresentation;
+        SurfacePresenter? surfacePresentation;
 
         (Guid View, Guid Activation, long Context)? surfacePresentationContext;
 
@@ -835,7 +835,7 @@ namespace App
             if (!result.Ok) throw new InvalidOperationException(result.Error);
             var lease = JsonSerializer.Deserialize<SurfaceStreamLease>(result.Data, ExtensionJson.Options);
             if (lease is null || disposed || suspended) return;
-            surfacePresentation = new u(extension, context, lease, request, image =>
+            surfacePresentation = new SurfacePresenter(extension, context, lease, request, image =>
             {
                 // Frames from an older context or after suspension are dropped.
                 if (!disposed && !suspended && surfacePresentationContext == stamp)
@@ -876,8 +876,8 @@ namespace App
                 // revisions still match.
                 if (!result.Ok || !JsonSerializer.Deserialize<bool>(result.Data, ExtensionJson.Options) || disposed || suspended || snapshot?.View?.Revision != target.Frame || snapshot!.Context.ContextRevision != target.Context) return;
                 if (!documentSurfaceInputs.TryGetValue(id, out var input))
-                    documentSurfaceInputs[id] = input = new u(extension, current.Context, null, request, _ => { }, ex => log?.Invoke(ex.ToString()), image);
-                input.A(frame, target);
+                    documentSurfaceInputs[id] = input = new SurfacePresenter(extension, current.Context, null, request, _ => { }, ex => log?.Invoke(ex.ToString()), image);
+                input.ShowFrame(frame, target);
             }
             catch (Exception ex) when (ex is IOException or InvalidOperationException or JsonException)
             {

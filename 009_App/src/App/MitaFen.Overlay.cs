@@ -12,6 +12,7 @@ using Vortice.DXGI;
 using Windows.Graphics.Capture;
 using WinRT;
 using App.Controls;
+using MitaFen.Uac;
 using Color4 = Vortice.Mathematics.Color4;
 using Box = Vortice.Mathematics.Box;
 
@@ -48,7 +49,7 @@ internal static class FrameProtocol
         // A payload that deserializes to null, such as the JSON literal null, is rejected.
         return JsonSerializer.Deserialize<T>(b) ?? throw new InvalidDataException("Overlay IPC message was empty.");
     }
-    internal static void ValidateInputBatch(FrameRequest i)
+    internal static void ValidateInputBatch(UacRequest i)
     {
         if (i.Display == null || i.Display.Length > 64 || i.Inputs == null || i.Inputs.Length > 128) throw new InvalidDataException("Overlay input size exceeded.");
         foreach (var e in i.Inputs)
@@ -63,7 +64,7 @@ internal static class FrameProtocol
             if (!valid) throw new InvalidDataException("Invalid overlay input event.");
         }
     }
-    internal static void ValidateFrameHeader(FrameResponse c)
+    internal static void ValidateFrameHeader(UacFrame c)
     {
         // A ready frame must be non-empty and secure, and carry either no bytes or exactly
         // Width*Height*4. A frame that is not ready must carry no bytes. At the 4096x4096 limit

@@ -7,6 +7,34 @@ namespace App
         sealed partial class DescendantEnumerator<T> : System.Collections.Generic.IEnumerable<T>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<T>, System.Collections.IEnumerator, System.IDisposable
             where T : System.Windows.DependencyObject
         {
+            private int state31;
+            private T current;
+            private readonly int initialThreadId;
+            private System.Windows.DependencyObject parent;
+            public System.Windows.DependencyObject source;
+            private int childIndex;
+            private System.Collections.Generic.IEnumerator<T> childEnumerator;
+
+            public DescendantEnumerator(int state)
+            {
+                state31 = state;
+                initialThreadId = System.Environment.CurrentManagedThreadId;
+            }
+
+            /// <summary>
+            /// An open child enumerator (state -3, or 2 after a child's yield) is disposed as well.
+            /// </summary>
+            [System.Diagnostics.DebuggerHidden]
+            void System.IDisposable.Dispose()
+            {
+                if(state31 == -3 || state31 == 2)
+                {
+                    this.DisposeChildEnumerator();
+                }
+                childEnumerator = null;
+                state31 = -2;
+            }
+
             /// <summary>
             /// Yields the parent itself first when it is a T, then every T under each visual child
             /// in child order, so a T nested inside another T is yielded as well. States: 0 not

@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using MitaFen.Shell;
+using HubController = MitaFen.Shell.HubController;
 
 namespace Desktop
 {
@@ -74,7 +75,7 @@ namespace Desktop
             if (disposed || !Enabled) return;
             // With a live session, Connect only forwards the headset connection flag to the frame
             // source and never opens a second session.
-            if (session != null) { (frames as R)?.A(session.HeadsetConnected); return; }
+            if (session != null) { (frames as Dispatch.IFramePump)?.SetActive(session.HeadsetConnected); return; }
             // While Waiting, nothing happens until the runtime reports available, and then
             // retrying is re-enabled.
             if (State == ServiceState.Waiting)
@@ -134,7 +135,7 @@ namespace Desktop
                     LastFrameTimestamp = Stopwatch.GetTimestamp();
                 }
                 else session.Pause();
-                (frames as R)?.A(session.HeadsetConnected);
+                (frames as Dispatch.IFramePump)?.SetActive(session.HeadsetConnected);
                 // Pause sets Paused, and it is overwritten with Stopped so the runtime's own
                 // shutdown is not retried. Handlers run after the session is already disposed.
                 if (session.ShutdownRequested) { Pause(); State = ServiceState.Stopped; RuntimeShutdown?.Invoke(); return; }

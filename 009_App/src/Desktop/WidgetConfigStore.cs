@@ -17,7 +17,7 @@ sealed class WidgetConfigStore : IWidgetConfigurationStore
 	/// Created on first use, so nothing is read or seeded until something asks for the shared
 	/// store.
 	/// </summary>
-	static readonly Lazy<WidgetConfigStore> shared = new(() => new WidgetConfigStore(Path.Combine(global::App.Controls.w.Root, UiStrings.Cp())));
+	static readonly Lazy<WidgetConfigStore> shared = new(() => new WidgetConfigStore(Path.Combine(global::App.Controls.Roots.Root, UiStrings.Cp())));
 
 	readonly string path;
 	int revision;

@@ -493,6 +493,18 @@ internal static class AppBootstrap
 
         public double HeadsetHz => 90d;
 
+        public bool HeadsetConnected => Connected;
+
+        public bool ShutdownRequested => false;
+
+        public string BackgroundStage => UiStrings.Blank();
+
+        public string InputWarning => UiStrings.Blank();
+
+        public object DiagnosticSnapshot => new { Connected, native, shown, reads, hits };
+
+        public object MemoryResources => new { overlays = overlay == null ? 0 : 1, poses = poses.Length };
+
         public void Start()
         {
             if (native)

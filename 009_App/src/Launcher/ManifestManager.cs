@@ -261,7 +261,7 @@ internal static class ManifestManager
                 array[i].Dispose();
             }
         }
-        ProcessStartInfo startInfo = global::App.Controls.ProcessLauncher.A([Localization.UiStrings.pw()]);
+        ProcessStartInfo startInfo = global::App.Controls.ProcessLauncher.CreateStartInfo([Localization.UiStrings.pw()]);
         startInfo.CreateNoWindow = true;
         return Process.Start(startInfo);
     }

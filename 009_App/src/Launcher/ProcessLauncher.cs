@@ -2,9 +2,10 @@ using System.Diagnostics;
 using System.Threading;
 using System.Windows;
 using App;
+using Launcher;
 using Localization;
 
-namespace Launcher;
+namespace App.Controls;
 
 internal static class ProcessLauncher
 {
@@ -43,5 +44,17 @@ internal static class ProcessLauncher
 
         application.Run(window);
         return 0;
+    }
+
+    /// <summary>
+    /// Starts this same executable with the given arguments, without the shell, so callers can
+    /// still set its environment.
+    /// </summary>
+    internal static ProcessStartInfo CreateStartInfo(string[] args)
+    {
+        var info = new ProcessStartInfo(Environment.ProcessPath!) { UseShellExecute = false };
+        foreach (var argument in args)
+            info.ArgumentList.Add(argument);
+        return info;
     }
 }

@@ -74,13 +74,13 @@ static class StoreTests
 
         public uint Sequence => sequence;
 
-        public ClipboardEntry? GetNext(bool textOnly)
+        public ClipboardEntry? ReadClipboard(bool textOnly)
         {
             if (Busy) throw new ExternalException();
             return !textOnly || next?.Image == null ? next : null;
         }
 
-        public void Write(ClipboardEntry entry)
+        public void WriteClipboard(ClipboardEntry entry)
         {
             if (Busy) throw new ExternalException();
             written = entry;

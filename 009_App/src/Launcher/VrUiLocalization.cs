@@ -132,7 +132,7 @@ namespace Launcher
         public static string DirectoryPath { get; private set; } = Path.Combine(AppContext.BaseDirectory, "Localization");
         public static IReadOnlyList<LanguagePack> Available => packs.Values.OrderBy(x => x.Code, StringComparer.Ordinal).ToArray();
         public static string WindowsLanguage { get; private set; } = DisplayLanguage().Name;
-        public static string PreferencePath { get; private set; } = Path.Combine(w.Root, "language.json");
+        public static string PreferencePath { get; private set; } = Path.Combine(Roots.Root, "language.json");
         public static IReadOnlyList<string> Errors { get; private set; } = Array.Empty<string>();
         [DllImport("kernel32.dll")] private static extern ushort GetUserDefaultUILanguage();
         public static string Translate(string text) => Current.Translate(text);
@@ -147,7 +147,7 @@ namespace Launcher
         public static void Initialize(bool load = true, string directory = null, string systemLanguage = null, string preferencePath = null)
         {
             DirectoryPath = directory ?? Path.Combine(AppContext.BaseDirectory, "Localization");
-            PreferencePath = preferencePath ?? Path.Combine(w.Root, "language.json");
+            PreferencePath = preferencePath ?? Path.Combine(Roots.Root, "language.json");
             WindowsLanguage = systemLanguage ?? DisplayLanguage().Name; Selection = "System";
             // A missing property or a non-string value is logged and leaves the selection at
             // "System".
@@ -245,7 +245,7 @@ namespace Launcher
             // Writing a temp file and then moving it over the target means the preference file is
             // never left half-written.
             Directory.CreateDirectory(Path.GetDirectoryName(PreferencePath)!);
-            File.WriteAllText(PreferencePath + ".tmp", JsonSerializer.Serialize(new beh<string>(Selection), json));
+            File.WriteAllText(PreferencePath + ".tmp", JsonSerializer.Serialize(new LanguagePreference<string>(Selection), json));
             File.Move(PreferencePath + ".tmp", PreferencePath, true);
         }
         private static LanguagePack Load(string code)

@@ -86,6 +86,30 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     }
     public void HideAllPanels() => DisposeStage(false);
     string IHeadsetSession.BackgroundStage => diagnosticStage;
+    /// <summary>
+    /// Set while the host has suspended the session: frames still run, and every surface stays
+    /// hidden as while the dashboard is open.
+    /// </summary>
+    private bool suspended;
+    void IHeadsetSession.Start() => Connect();
+    void IHeadsetSession.Stop() => RunFrame();
+    /// <summary>
+    /// A frame the pacing skips only keeps capture moving, so the next frame finds fresh content.
+    /// </summary>
+    void IHeadsetSession.Pause() => gpuCapture?.Pump();
+    void IHeadsetSession.Resume() => ActivateWorkspace();
+    void IHeadsetSession.Flush() => DeactivateWorkspace();
+    void IHeadsetSession.Reset()
+    {
+        suspended = true;
+        ResetKeyboard();
+    }
+    void IHeadsetSession.Update()
+    {
+        // The next frame paints and captures at once instead of waiting for its timers.
+        suspended = false;
+        nextUi = nextCapture = 0;
+    }
     public void RunFrame()
     {
         using var trace = surfaceGroup.BeginBatch();
@@ -93,7 +117,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         traceOpening = false;
         diagnosticStage = UiStrings.WorkspaceTickStarting();
         RefreshLanguageState();
-        sourceFrame.Begin();
+        sourceFrame.BeginFrame();
         liveTrace?.BeginFrame();
         var frameTime = FrameTime;
         try { CheckWorkspaceIdle(); }
@@ -101,7 +125,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             ReportOpeningTiming();
             diagnosticStage = UiStrings.PostTick();
-            sourceFrame.End();
+            sourceFrame.EndFrame();
             liveTrace?.RecordFrame(frameTime, HeadsetHz, WorkspaceShown, settingsOpen, keyboardOpen, wrist?.Visible == true,
                 dragHand >= 0 ? dragKind! : gesture.Phase == WorkspacePhase.Grabbing ? UiStrings.Grabbing() : UiStrings.Hidden(),
                 Active.Windows.Count, wristSampler.LastDurationMs, wristSampleTask is { IsCompleted: false },
@@ -205,9 +229,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         { sourceRefreshVersion = sourceVersion; sourceRefresh = Task.Run<List<CaptureSource>>(ScreenCapturer2.GetScreens); nextSources = now + 2000; }
         diagnosticStage = UiStrings.RuntimeFrame();
         dashboardVisible = OpenVR.Overlay.IsDashboardVisible();
-        // While the dashboard is open it takes precedence over practice, custom placement and the
-        // workspace.
-        if (dashboardVisible) ResetKeyboard();
+        // While the dashboard is open or the session is suspended, that takes precedence over
+        // practice, custom placement and the workspace.
+        if (dashboardVisible || suspended) ResetKeyboard();
         else if (practiceRuntime != null) UpdatePracticeFrame(now);
         else if (customPlacement) RunCustomPlacement(now);
         else UpdateWorkspace(now);

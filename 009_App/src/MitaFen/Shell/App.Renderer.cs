@@ -228,14 +228,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
             ordered.Add(new ToolbarItem(
                 Expanded
-                    ?Localization.UiStrings.RenderNormalName
-                    :Localization.UiStrings.RenderEditedName,
+                    ?Localization.UiStrings.RenderNormalName()
+                    :Localization.UiStrings.RenderEditedName(),
                 Expanded
-                    ?Localization.UiStrings.TrackedHardwareCollapseHiddenApps
-                    :Localization.UiStrings.TrackedHardwareExpandHiddenApps,
+                    ?Localization.UiStrings.TrackedHardwareCollapseHiddenApps()
+                    :Localization.UiStrings.TrackedHardwareExpandHiddenApps(),
                 Expanded
-                    ?Localization.UiStrings.TrackedHardwareCollapseHiddenApps
-                    :Localization.UiStrings.TrackedHardwareExpandHiddenApps,
+                    ?Localization.UiStrings.TrackedHardwareCollapseHiddenApps()
+                    :Localization.UiStrings.TrackedHardwareExpandHiddenApps(),
                 toggle,
                 Expanded,
                 true));

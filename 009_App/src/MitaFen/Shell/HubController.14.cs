@@ -31,7 +31,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                 if(string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("MITAFEN_INPUT_PROCESS_ID")))
                     throw new InvalidOperationException("launchedThroughRuntime");
                 var error=Valve.VR.EVRInitError.None;
-                Valve.VR.OpenVR.Init(ref error,Valve.VR.EVRApplicationType.Background,UiStrings.DefaultArgument());
+                Valve.VR.OpenVR.Init(ref error,Valve.VR.EVRApplicationType.VRApplication_Background,UiStrings.DefaultArgument());
                 if(error!=Valve.VR.EVRInitError.None)throw new InvalidOperationException(error.ToString());
             }
             checks.service.ImportAsync(Path.Combine(sourceDirectory,"General")).GetAwaiter().GetResult();
@@ -88,7 +88,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                     var from=pose.Translation;
                     coordinates.Ray=new()
                     {
-                        eOrigin=Valve.VR.ETrackingUniverseOrigin.Standing,vSource=new()
+                        eOrigin=Valve.VR.ETrackingUniverseOrigin.TrackingUniverseStanding,vSource=new()
                         {
                             v0=from.X,v1=from.Y,v2=from.Z
                         },vDirection=new()

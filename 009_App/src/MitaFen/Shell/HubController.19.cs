@@ -14,7 +14,6 @@ using App;
 using App.Controls;
 using App.Host;
 using Launcher;
-using OpenVRBindings;
 using MitaFen.Core;
 using MitaFen.Extensions;
 using MitaFen.UpdateCore;

@@ -67,7 +67,7 @@ sealed partial class HubController
             }
         }
 
-        this.sourceFrame.B();
+        this.sourceFrame.Invalidate();
         // Sources is replaced only after the matching pass above, which relies on the old list;
         // the resize pass below reads the new one.
         this.Sources = sources;
@@ -225,13 +225,6 @@ sealed partial class HubController
         }
     }
 
-    internal string SerializeProject()
-    {
-        this.RememberWidgetScope();
-        Project.ActiveWorkspaceId = Active.Id;
-        return this.bL();
-    }
-
     internal string LoadProject(HubProject project)
     {
         // Teardown runs while the old project is still assigned, before it is replaced.
@@ -353,7 +346,7 @@ sealed partial class HubController
 
     internal HubProject DeserializeProject()
     {
-        return JsonSerializer.Deserialize<HubProject>(this.bL());
+        return JsonSerializer.Deserialize<HubProject>(this.SerializeProject());
     }
 
     internal string ApplyWidgetCommand(ContributionChange change)
@@ -362,7 +355,7 @@ sealed partial class HubController
         // Marks the widget menu for rebuild and makes the UI and accessory refreshes due at once.
         widgetMenuDirty = true;
         nextUi = nextAccessories = 0d;
-        return this.bL();
+        return this.SerializeProject();
     }
 
     internal string HandleCapabilityRequest(CapabilityRequest request)
@@ -437,7 +430,7 @@ sealed partial class HubController
         }
 
         nextUi = nextAccessories = 0d;
-        return this.bL();
+        return this.SerializeProject();
     }
 
     private void ApplyLayoutCapability(CapabilityRequest request)

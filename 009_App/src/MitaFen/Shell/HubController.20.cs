@@ -123,7 +123,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     internal static void CheckPoseFilter(Action<bool, string> check)
     {
-        PoseSmoother smoother = new PoseSmoother();
+        global::Launcher.PoseSmoother smoother = new global::Launcher.PoseSmoother();
         Matrix4x4 target = Matrix4x4.CreateRotationY(0.1f) * Matrix4x4.CreateTranslation(0.08f, 0f, 0f);
         // An unseeded smoother passes the input through unchanged.
         check(smoother.Smooth(target, 0d, 2) == target, UiStrings.UnseededPoseCheck());
@@ -260,7 +260,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         check(FrameRateLimiter.ClampRate(72d) == 72d && FrameRateLimiter.ClampRate(90d) == 90d && FrameRateLimiter.ClampRate(120d) == 120d, UiStrings.SupportedRatesCheck());
         check(FrameRateLimiter.ClampRate(144d) == 120d && FrameRateLimiter.ClampRate(double.NaN) == 60d, UiStrings.RateClampCheck());
 
-        PoseSmoother smoother = new PoseSmoother();
+        global::Launcher.PoseSmoother smoother = new global::Launcher.PoseSmoother();
         Matrix4x4 origin = Matrix4x4.Identity;
         smoother.Seed(origin, 0d);
         Matrix4x4 nudged = origin;

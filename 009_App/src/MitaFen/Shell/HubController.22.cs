@@ -68,7 +68,7 @@ internal sealed partial class HubController
                     DelegateCache.Instance.OnNoteF, null, oo, null, false);
                 // Once savedSnapshot is assigned, a save with no change must not reach the writer:
                 // revision stays 0 and no request is counted.
-                fg.savedSnapshot = fg.bL();
+                fg.savedSnapshot = fg.SerializeProject();
                 fg.SaveProject();
                 report.AppendCheck(oo.CurrentRevision == 0L && counter.requests == 0, UiStrings.aFw());
             }
@@ -85,7 +85,7 @@ internal sealed partial class HubController
                     using HubController fj = new HubController(DelegateCache.Instance.OnNoteG, false,
                         Path.Combine(report.directory, UiStrings.xy()), DelegateCache.Instance.OnNoteH, null, fi, null, false);
                     fj.persist = true;
-                    fj.savedSnapshot = fj.bL();
+                    fj.savedSnapshot = fj.SerializeProject();
                     string name = fj.Active.Name;
                     fj.Active.Name = UiStrings.aFX();
                     fj.SaveProject();

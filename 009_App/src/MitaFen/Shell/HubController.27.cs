@@ -41,7 +41,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         hitView.Hits.Single(static hit => hit.Source == SurfaceHitSource.RefreshButton).Activate(0);
         save(hitTest.RenderWidget(askKey, hitView), WidgetProbe.c());
         // Activating refresh selects the first page and brings in the page controls.
-        expect(hitView.NotePage == hitPage.NotePages[0].Id && hitView.Hits.Any(static hit => hit.Source == WidgetProbe.abf) && hitView.Hits.Any(static hit => hit.Source == SurfaceHitSource.PageControl), WidgetProbe.d());
+        expect(hitView.NotePage == hitPage.NotePages[0].Id && hitView.Hits.Any(static hit => hit.Source == WidgetProbe.abf()) && hitView.Hits.Any(static hit => hit.Source == SurfaceHitSource.PageControl), WidgetProbe.d());
         hitView.Hits.Single(static hit => hit.Source == SurfaceHitSource.NextPageButton).Activate(0);
         hitTest.RenderWidget(askKey, hitView);
         SetWidgetScroll(hitView, GetMaxScroll(hitView));

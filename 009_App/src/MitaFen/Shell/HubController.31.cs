@@ -256,7 +256,7 @@ namespace MitaFen.Shell
                 CopyStateTo(practice);
                 var renderTime = practice.FrameTime;
                 practice.StabilizeAim(renderTime);
-                practice.sourceFrame.A();
+                practice.sourceFrame.BeginFrame();
                 try
                 {
                     practice.UpdateWorkspace(renderTime);
@@ -271,7 +271,7 @@ namespace MitaFen.Shell
                 }
                 finally
                 {
-                    practice.sourceFrame.a();
+                    practice.sourceFrame.EndFrame();
                 }
             }
 
@@ -484,12 +484,13 @@ namespace MitaFen.Shell
                 return 0;
             }
 
+            var stick = new GrabStickContext { action = action, primary = primary };
             for (var i = 0; i < 2; i++)
             {
                 // A hand becomes ready only after its stick returns inside the 0.22 dead zone.
                 // Centering the stick also releases ownership, so a stick held over from earlier
                 // cannot start scrolling.
-                if (!IsGrabActionPrimary(i, action, primary))
+                if (!IsGrabActionPrimary(i, ref stick))
                 {
                     ready[i] = false;
                     if (owner == i)
@@ -507,12 +508,12 @@ namespace MitaFen.Shell
             {
                 // When neither hand owns the scroll, the primary hand wins a tie. Claiming
                 // ownership gives a haptic pulse.
-                if (IsGrabActionPrimary(primary, action, primary) && ready[primary] && Math.Abs(hands[primary].Scroll) >= 0.22f)
+                if (IsGrabActionPrimary(primary, ref stick) && ready[primary] && Math.Abs(hands[primary].Scroll) >= 0.22f)
                 {
                     owner = primary;
                     PulseHaptic(owner);
                 }
-                else if (IsGrabActionPrimary(1 - primary, action, primary) && ready[1 - primary] && Math.Abs(hands[1 - primary].Scroll) >= 0.22f)
+                else if (IsGrabActionPrimary(1 - primary, ref stick) && ready[1 - primary] && Math.Abs(hands[1 - primary].Scroll) >= 0.22f)
                 {
                     owner = 1 - primary;
                     PulseHaptic(owner);
@@ -524,7 +525,7 @@ namespace MitaFen.Shell
             var other = 1 - owner;
             // While the owner scrolls, a push on the other hand clears its ready flag. It must
             // re-center before it can take over.
-            if (IsGrabActionPrimary(other, action, primary) && Math.Abs(hands[other].Scroll) >= 0.22f)
+            if (IsGrabActionPrimary(other, ref stick) && Math.Abs(hands[other].Scroll) >= 0.22f)
                 ready[other] = false;
             return hands[owner].Scroll;
         }

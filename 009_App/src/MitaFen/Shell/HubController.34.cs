@@ -212,7 +212,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (pressedControl?.Continuous == true) return false;
         if (!pointer.TryAcquire(hand, null)) return false;
         learningScroll = new(hit.Kind, hand, view2.Generation, entry.Key, pressedTrack, point.Y,
-            view2.Offsets.GetValueOrDefault(entry.Key), region2.OffsetForThumb(point.Y), pressedTrack ? null : pressedControl) { Panning = pressedTrack };
+            view2.Offsets.GetValueOrDefault(entry.Key), region2.ThumbOffsetAt(point.Y), pressedTrack ? null : pressedControl) { Panning = pressedTrack };
         if (pressedTrack) SetScrollOffset(view2, entry.Key, region2.OffsetForThumb(point.Y, learningScroll.Grab));
         return true;
     }

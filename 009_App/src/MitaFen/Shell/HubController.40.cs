@@ -459,7 +459,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // Checked inside the surface scope, so a second Connect call is a no-op.
                 if (connected) return;
                 EVRInitError error = EVRInitError.None;
-                OpenVR.Init(ref error, EVRApplicationType.Overlay);
+                OpenVR.Init(ref error, EVRApplicationType.VRApplication_Overlay);
                 // A failed Init is shut down before throwing, so no half-open OpenVR session is
                 // left behind. The message carries the EVRInitError value.
                 if (error != EVRInitError.None) { OpenVR.Shutdown(); throw new InvalidOperationException($"{Localization.UiStrings.OpenVRInitializationFailed()}{error}{Localization.UiStrings.ConfirmationPeriod()}"); }

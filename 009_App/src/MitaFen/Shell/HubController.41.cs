@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Numerics;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Media.Imaging;

@@ -205,7 +205,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// Writes the active workspace id and widget scope into Project before serializing. Dirty and
     /// the paint key therefore update Project as a side effect.
     /// </summary>
-    string SerializeProject()
+    internal string SerializeProject()
     {
         Project.ActiveWorkspaceId = Active.Id;
         RememberWidgetScope();
@@ -429,7 +429,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (snapshot == savedSnapshot && File.Exists(config)) return;
         ProjectStore.Save(config, Project);
         savedSnapshot = snapshot;
-        checkpoint.Record(savedSnapshot);
+        checkpoint.MarkPersisted(savedSnapshot);
         // The backup is removed only after a synchronous save has completed without throwing.
         if (File.Exists(config + ".v2backup")) File.Delete(config + ".v2backup");
     }

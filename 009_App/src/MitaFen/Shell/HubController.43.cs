@@ -436,7 +436,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     {
                         // A content drag moves opposite to the pointer: moving the pointer up 30
                         // px raises the offset by 30. Offsets are clamped in SetScrollOffset.
-                        SetScrollOffset(settingsPanTarget, settingsPanThumb ? panRange.A(pointerY, settingsThumbOffset) : settingsPanStart + settingsPanY - pointerY);
+                        SetScrollOffset(settingsPanTarget, settingsPanThumb ? panRange.OffsetForThumb(pointerY, settingsThumbOffset) : settingsPanStart + settingsPanY - pointerY);
                     }
                 }
                 return true;
@@ -478,11 +478,11 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         settingsPanY = point.Y;
         settingsPanStart = range.Offset;
         settingsPanButton = thumb ? null : button;
-        settingsThumbOffset = range.A(point.Y);
+        settingsThumbOffset = range.ThumbOffsetAt(point.Y);
         settingsPanContentKey = BuildPanContentKey(target);
         if (thumb)
         {
-            SetScrollOffset(target, range.A(point.Y, settingsThumbOffset));
+            SetScrollOffset(target, range.OffsetForThumb(point.Y, settingsThumbOffset));
         }
         return true;
     }

@@ -13,7 +13,6 @@ using MitaFen.Extensions;
 namespace MitaFen.Shell;
 
 internal sealed partial class HubController : IHeadsetSession, IDisposable {
-private ExtensionTextState extensionText;
 private static double RoundLayout(double width) => Math.Round(width, 4);
 private void PublishExtensionViews(
 ExtensionSnapshot latest)

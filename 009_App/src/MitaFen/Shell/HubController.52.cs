@@ -13,9 +13,6 @@ namespace MitaFen.Shell;
 
 internal sealed partial class HubController : IHeadsetSession, IDisposable
 {
-    [DllImport("user32.dll")]
-    private static extern uint GetDoubleClickTime();
-
     private ActionFrame BuildLayout(string key, PanelState view,
         ToolbarItem[]? extensions, bool pruneStale = false)
     {

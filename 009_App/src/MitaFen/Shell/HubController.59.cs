@@ -138,7 +138,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// <summary>
     /// The line is recorded before the throw, so a failure stays in checks.
     /// </summary>
-    private static void AddCheckResult(bool passed, string message, ref CheckState state)
+    private static void AddCheckResult(bool passed, string message, ref CheckContext state)
     {
         state.checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
         if (!passed)
@@ -147,7 +147,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
     }
 
-    private static void SaveRasterPng(BitmapSource image, string name, ref CheckState state)
+    private static void SaveRasterPng(BitmapSource image, string name, ref CheckContext state)
     {
         PngBitmapEncoder encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(image));
@@ -157,7 +157,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
     }
 
-    private static void SaveSurfacePixels(OverlaySurface surface, string name, ref CheckState state)
+    private static void SaveSurfacePixels(OverlaySurface surface, string name, ref CheckContext state)
     {
         // Swaps the first and third byte of every 4-byte pixel so the buffer matches the Bgra32
         // layout it is wrapped in below.

@@ -236,7 +236,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         // Only one read or action runs at a time.
         if (vrSettingsRead != null || vrSettingsAction != null || vrSettingsStopped || FrameTime < vrSettingsNextPoll) return;
-        SettingsLayout layout = SettingsLayout.Compute(SettingsWidth, SettingsHeight, SettingsTheme.Metrics, true);
+        SettingsLayout layout = SettingsLayout.Create(SettingsWidth, SettingsHeight, SettingsTheme.Metrics, true);
         loader.width = Math.Clamp((int)layout.Content.Width, 240, 4096);
         // For example, a content height that leaves 80 after FlatWristPageTop is raised to 120.
         loader.height = Math.Clamp((int)layout.Content.Height - FlatWristPageTop, 120, 4096);

@@ -8,66 +8,6 @@ namespace MitaFen.Shell;
 
 internal sealed partial class HubController : IHeadsetSession, IDisposable
 {
-    private sealed partial class HelpTopic : IEquatable<HelpTopic>
-    {
-        /// <summary>
-        /// The hint dictionary is compared by reference, so two topics with equal content in
-        /// separate dictionaries hash and compare as different. The multiply wraps on overflow
-        /// unless checked arithmetic is on. A null string hashes to 0.
-        /// </summary>
-        public override int GetHashCode()
-        {
-            int hash = EqualityComparer<Type>.Default.GetHashCode(EqualityContract);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(id2);
-            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(chapter);
-            hash = hash * -1521134295 + EqualityComparer<Dictionary<string, HelpAction>>.Default.GetHashCode(hints);
-            return hash;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return Equals(obj as HelpTopic);
-        }
-
-        public bool Equals(HelpTopic other)
-        {
-            if (ReferenceEquals(this, other))
-            {
-                return true;
-            }
-            if (other is null || EqualityContract != other.EqualityContract)
-            {
-                return false;
-            }
-            return EqualityComparer<string>.Default.Equals(id2, other.id2)
-                && EqualityComparer<string>.Default.Equals(chapter, other.chapter)
-                && EqualityComparer<Dictionary<string, HelpAction>>.Default.Equals(hints, other.hints);
-        }
-
-        /// <summary>
-        /// The copy shares the original's hint dictionary, so a clone stays equal to its source,
-        /// and changes to either one's hints show in both.
-        /// </summary>
-        public HelpTopic Clone()
-        {
-            return new HelpTopic(this);
-        }
-
-        private HelpTopic(HelpTopic original)
-        {
-            id2 = original.id2;
-            chapter = original.chapter;
-            hints = original.hints;
-        }
-
-        public void Deconstruct(out string topicId, out string topicChapter, out Dictionary<string, HelpAction> topicHints)
-        {
-            topicId = Id;
-            topicChapter = Chapter;
-            topicHints = Hints;
-        }
-    }
-
     /// <summary>
     /// Panning sits outside the positional list but is still an instance field, so the record's
     /// equality also compares it.
@@ -104,6 +44,106 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private record PointerHit(string Kind, OverlaySurface Surface, Vector2 Uv, float Distance, HubWindow Window = null);
     private sealed record SettingsPage(string[] Groups);
 
+    private sealed record KeyLabel(string Key, string Label);
+
+    private sealed record EntryChoice(string Label, MitaFen.ExtensionContracts.ToolbarEntry Entry);
+
+    /// <summary>
+    /// One entry of the host target list that extensions receive. Open, InstanceId and ViewId stay
+    /// null where the target has no such state.
+    /// </summary>
+    private sealed record HostTargetDescriptor(MitaFen.ExtensionContracts.HostTarget Target, string? Name, bool? Open, Guid? InstanceId, string? ViewId);
+
+    /// <summary>
+    /// The settings hit and scroll state of one rendered frame, kept so a later frame can put it
+    /// back. The lists and the card map are copied by the caller where needed.
+    /// </summary>
+    private sealed record LayoutSnapshot(List<HitRegion> Hits, List<ListRow> ReorderRegions, Dictionary<Guid, System.Windows.Rect> Cards,
+        double Scale, System.Windows.Point Origin, double Offset, bool Layout, bool Position, System.Windows.Rect Presets,
+        System.Windows.Rect LayoutArea, System.Windows.Rect Viewport, System.Windows.Rect Track, double ScrollMax,
+        ScrollRegion? PresetRegion, ScrollRegion? ScreenRegion, ScrollRegion? PopupRegion, System.Windows.Rect Popup,
+        ScrollRegion? NavRegion, ScrollRegion? ConfigurationRegion);
+
+    /// <summary>
+    /// The solved toolbar slot of one panel, with the inputs it was solved for, so it is solved
+    /// again only when they change, and the eased move towards it.
+    /// </summary>
+    private sealed class ToolbarPlacement
+    {
+        public IReadOnlyList<Vector2[]> Obstacles = Array.Empty<Vector2[]>();
+        public DockLayout? Request;
+        public object? Scope;
+        public DockSlot? Selection;
+        public long Revision;
+        public int Solves;
+        public Vector3 MotionOffset;
+        public double MotionStarted;
+    }
+
+    /// <summary>
+    /// A panel or content window being carried by the drag hand towards another hand, the
+    /// workspace or out of it. Destination is the receiving hand, or -1 for none.
+    /// </summary>
+    private sealed class SpatialTransfer
+    {
+        public string Target;
+        public Guid Workspace;
+        public HubWindow? Content;
+        public Guid? ReturningContent;
+        public ContentWindowTransaction? Transaction;
+        public Matrix4x4 Start;
+        public Matrix4x4 Body;
+        public Matrix4x4 Plane;
+        public float Width;
+        public float Height;
+        public Vector3 GrabPoint;
+        public Matrix4x4 Preview;
+        public Matrix4x4 PopOutOrigin;
+        public Matrix4x4? PopOutPose;
+        public readonly ProjectionMotion PopOutMotion = new();
+        public float BodyWidth;
+        public float OriginalBodyWidth;
+        public int Destination = -1;
+        public bool Detached;
+        public bool PopOutCandidate;
+        public bool RayCandidate;
+        public float RayDistance;
+        public bool WorkspaceCandidate;
+    }
+
+    /// <summary>
+    /// The fade of one hint or notice surface: Value runs from 0 to 1 towards Wanted, stepped from
+    /// Time, and Pose, Width and Direction place the surface.
+    /// </summary>
+    private sealed class NoticeAnimation
+    {
+        public bool Wanted;
+        public float Value;
+        public double Time;
+        public Matrix4x4 Pose;
+        public float Width;
+        public float Direction;
+    }
+
+    /// <summary>
+    /// A system notification on screen. Remaining counts down in milliseconds while it is the
+    /// front notice; Position slides from From to Target starting at MoveAt.
+    /// </summary>
+    private sealed class ExpiringItem(SystemNotification item, double remaining)
+    {
+        public SystemNotification Item { get; } = item;
+        public double Remaining = remaining;
+        public bool Closing;
+        public OverlaySurface? Surface;
+        public bool Placed;
+        public float Position;
+        public float From;
+        public float Target;
+        public double MoveAt;
+        public bool Painted;
+        public int PaintKey;
+    }
+
     private sealed partial class NumberEditState : IEquatable<NumberEditState>
     {
         private readonly string label3;
@@ -139,6 +179,46 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             builder.Append('}');
             return builder.ToString();
+        }
+
+        private bool PrintMembers(StringBuilder builder)
+        {
+            builder.Append(nameof(Label)).Append(" = ").Append(Label);
+            builder.Append(", ").Append(nameof(Buffer)).Append(" = ").Append(Buffer);
+            builder.Append(", ").Append(nameof(Apply)).Append(" = ").Append(Apply);
+            builder.Append(", ").Append(nameof(KeyboardWasOpen)).Append(" = ").Append(KeyboardWasOpen);
+            return true;
+        }
+
+        public override int GetHashCode()
+        {
+            int hash = EqualityComparer<Type>.Default.GetHashCode(EqualityContract);
+            hash = hash * -1521134295 + EqualityComparer<string>.Default.GetHashCode(label3);
+            hash = hash * -1521134295 + EqualityComparer<TextEditBuffer>.Default.GetHashCode(buffer);
+            hash = hash * -1521134295 + EqualityComparer<Action<double>>.Default.GetHashCode(apply);
+            hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(keyboardWasOpen);
+            return hash;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as NumberEditState);
+        }
+
+        public bool Equals(NumberEditState other)
+        {
+            if (ReferenceEquals(this, other))
+            {
+                return true;
+            }
+            if (other is null || EqualityContract != other.EqualityContract)
+            {
+                return false;
+            }
+            return EqualityComparer<string>.Default.Equals(label3, other.label3)
+                && EqualityComparer<TextEditBuffer>.Default.Equals(buffer, other.buffer)
+                && EqualityComparer<Action<double>>.Default.Equals(apply, other.apply)
+                && keyboardWasOpen == other.keyboardWasOpen;
         }
     }
 }

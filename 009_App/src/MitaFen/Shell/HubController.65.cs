@@ -216,10 +216,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // package. ToArray runs the filter once, here, rather than every time the set's
             // widgets are read.
             WidgetTypeMatcher typeMatcher = new WidgetTypeMatcher();
-            typeMatcher.matcher = pair;
+            typeMatcher.matcher = (pair.instance, pair.live);
             return new InstanceWidgetSet<InstanceLivePair<ExtensionInstance, ExtensionLive>, WidgetContribution[]>(
-                typeMatcher.matcher,
-                typeMatcher.matcher.live.Package.Manifest.Contributes.Widgets.Where(typeMatcher.MatchesInstanceType).ToArray());
+                pair,
+                typeMatcher.matcher.Live.Package.Manifest.Contributes.Widgets.Where(typeMatcher.MatchesInstanceType).ToArray());
         }
 
         internal IEnumerable<WidgetContribution> GetWidgets(InstanceWidgetSet<InstanceLivePair<ExtensionInstance, ExtensionLive>, WidgetContribution[]> set)
@@ -1021,10 +1021,6 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         internal Guid GetWidgetId(WidgetDefinition definition)
         {
             return definition.Id;
-        }
-
-        internal void IgnoreTextR(string text)
-        {
         }
 
         internal void IgnoreCountO(uint count)

@@ -896,7 +896,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private sealed class MediaContext
     {
         public HubController host;
-        public MediaSession media;
+        public NowPlaying media;
         public Rect box;
         public double controlWidth;
         public HudPainter menu;

@@ -473,7 +473,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         for (var panel = 0; panel < WristPanelCount; panel++)
         {
-            var pageId = WristPages[WristPage(panel)].Id;
+            var pageId = WristPages[WristPageAt(panel)].Id;
             hash.Add(pageId);
             var live = LiveView(pageId, "time"); var ready = LiveView(pageId, UiStrings.we());
             if (live != null) { hash.Add(live.ActivationId); hash.Add(live.ContextRevision); hash.Add(live.Revision); }

@@ -340,5 +340,71 @@ namespace MitaFen.Shell
             public ControllerState held;
             public bool vertical;
         }
+
+        private struct BodyHolder
+        {
+            public global::Widgets.StackPanel2 Value2;
+        }
+
+        private struct ViewportSpec
+        {
+            public int width;
+        }
+
+        private struct OutlineHolder
+        {
+            public bool outline;
+        }
+
+        private struct FractionHolder
+        {
+            public double fraction;
+        }
+
+        private struct LookAtHolder
+        {
+            public Matrix4x4 lookAt;
+        }
+
+        private struct HarnessScope
+        {
+            public HubController Owner;
+        }
+
+        private struct HarnessState
+        {
+            public HubController Owner;
+            public ControllerState neutral;
+        }
+
+        private struct GrabStickContext
+        {
+            public GrabStickAction action;
+            public int primary;
+        }
+
+        private struct HitTestContext
+        {
+            public HubController Owner;
+            public bool synthetic;
+            public Func<ControllerState, PointerHit?> hitTest;
+        }
+
+        private struct ChangeSet
+        {
+            public Dictionary<string, JsonElement> changes;
+        }
+
+        private struct ImageFrame
+        {
+            public System.Windows.Media.Imaging.BitmapSource image;
+            public byte[] pixels;
+            public int stride;
+        }
+
+        private struct LayoutShift
+        {
+            public double Offset2;
+        }
     }
 }

@@ -226,7 +226,7 @@ internal sealed partial class HubController {
             // still unset. Moving this after the flip would seed it with the new value.
             project.KeyboardAutoHide ??= Owner.Project.KeyboardAutoPopup;
             Owner.Project.KeyboardAutoPopup = !Owner.Project.KeyboardAutoPopup;
-            Owner.autoKeyboard.a();
+            Owner.autoKeyboard.Refresh();
             Owner.nextUi = 0d;
         }
 
@@ -262,7 +262,7 @@ internal sealed partial class HubController {
             // Same order as ToggleKeyboardAutoPopup: seed first, then flip.
             project.KeyboardAutoHide ??= Owner.Project.KeyboardAutoPopup;
             Owner.Project.KeyboardAutoPopup = !Owner.Project.KeyboardAutoPopup;
-            Owner.autoKeyboard.a();
+            Owner.autoKeyboard.Refresh();
             Owner.nextUi = 0d;
         }
 

@@ -17,9 +17,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 {
     internal static int RunSelfCheck(string directory, bool renderLive = false)
     {
-        // CheckState must be a value type, because assigning a field of a default reference would
+        // CheckContext must be a value type, because assigning a field of a default reference would
         // throw. It is passed by ref to every AddCheckResult so all checks share one instance.
-        CheckState state = default;
+        CheckContext state = default;
         state.directory = directory;
         Directory.CreateDirectory(state.directory);
         state.checks = new List<string>();

@@ -507,13 +507,13 @@ internal sealed partial class HubController
     private CaptureSource? FindSourceWithFrame(HubWindow window)
     {
         var source = FindSourceForWindow(window);
-        return source?.IsWindow == true ? sourceFrame.Resolve(source, WindowHelper.RefreshWindow) : source;
+        return source?.IsWindow == true ? sourceFrame.Read(source, WindowHelper.RefreshWindow) : source;
     }
 
     private CaptureSource? FindSourceFrame(HubWindow window)
     {
         var source = FindSourceForWindow(window);
-        return source?.IsWindow == true ? sourceFrame.Resolve(source) : source;
+        return source?.IsWindow == true ? sourceFrame.Read(source) : source;
     }
 
     private static void ApplySourceInfo(HubWindow window, CaptureSource source)

@@ -74,13 +74,13 @@ internal sealed partial class HubController
     private static SettingsLayout GetWidgetLayout(WidgetView view)
     {
         if (view.Definition.Kind == UiStrings.NP())
-            return SettingsLayout.a(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics, false);
+            return SettingsLayout.Create(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics, false);
         string kind = view.Definition.Kind;
-        // The two chooser kinds get layout A. Its last argument is true once the content is taller
+        // The two chooser kinds reserve the scrollbar track once the content is taller
         // than the widget height less 12; for a 300 px widget, content of 290 px already counts.
         return kind == UiStrings.anM() || kind == UiStrings.anm()
-            ? SettingsLayout.A(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics, view.ContentHeight > GetWidgetHeight(view) - 12)
-            : SettingsLayout.a(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics);
+            ? SettingsLayout.Create(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics, view.ContentHeight > GetWidgetHeight(view) - 12)
+            : SettingsLayout.Create(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics);
     }
 
     private static Rect GetContentRect(WidgetView view)
@@ -216,7 +216,7 @@ internal sealed partial class HubController
                 if (widgetScrollPanning)
                 {
                     if (widgetScrollThumb)
-                        SetWidgetScroll(view, view.Painted.Scroll.A(y, widgetThumbOffset));
+                        SetWidgetScroll(view, view.Painted.Scroll.OffsetForThumb(y, widgetThumbOffset));
                     else
                         SetWidgetScroll(view, widgetScrollStartOffset + widgetScrollStartY - y);
                 }
@@ -288,8 +288,8 @@ internal sealed partial class HubController
             {
                 // The grab offset keeps the thumb from jumping so that its centre sits under the
                 // pointer.
-                widgetThumbOffset = region.A(scope.point.Y);
-                SetWidgetScroll(target, region.A(scope.point.Y, widgetThumbOffset));
+                widgetThumbOffset = region.ThumbOffsetAt(scope.point.Y);
+                SetWidgetScroll(target, region.OffsetForThumb(scope.point.Y, widgetThumbOffset));
             }
             widgetScrollButton = target.Hits.FirstOrDefault(scope.ContainsPoint);
             return true;

@@ -569,7 +569,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// carries the source, its capture rate and a width chosen from how large its panels appear in
     /// the headset.
     /// </summary>
-    private CaptureItem[] BuildCaptureRecords(
+    private FrameStreamHub.CaptureItem[] BuildCaptureRecords(
         IEnumerable<HubWindow> windows,
         double timestamp)
     {
@@ -610,7 +610,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
         }
 
-        List<CaptureItem> targets = [];
+        List<FrameStreamHub.CaptureItem> targets = [];
         // Windows without a capture source are dropped. Grouping by source id yields exactly one
         // capture record per source, however many panels show it.
         foreach (var group in windows
@@ -721,7 +721,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private void SubmitDesktopTexture(
         HubWindow window,
         OverlaySurface surface,
-        ConsumedStream result)
+        FrameStreamHub.ConsumedStream result)
     {
         // Version 0 must be rejected here because -0 equals 0. Otherwise a provisional marker and
         // a full marker for that version would be indistinguishable, and the full submit would be

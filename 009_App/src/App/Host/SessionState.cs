@@ -1,0 +1,3 @@
+namespace App.Host;
+
+internal sealed record SessionState(bool Connected, bool WorkspaceShown, string Name, int SourceCount, string Status);

@@ -1,0 +1,21 @@
+using System.Collections;
+using System.Collections.Generic;
+
+namespace App;
+
+/// <summary>
+/// A read-only list of exactly one item, for callers that take a list but have a single value.
+/// </summary>
+internal sealed class SingleItemList<T>(T item) : IReadOnlyList<T>
+{
+    public T this[int index] => index == 0 ? item : throw new ArgumentOutOfRangeException(nameof(index));
+
+    public int Count => 1;
+
+    public IEnumerator<T> GetEnumerator()
+    {
+        yield return item;
+    }
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
