@@ -38,6 +38,8 @@ public sealed record ExtensionStatus(
     public Dictionary<string, string> WidgetContentTypes { get; init; } = new();
     public ExtensionWidgetRegistration[] Widgets { get; init; } = Array.Empty<ExtensionWidgetRegistration>();
     public bool IsBundled { get; init; }
+    /// <summary>True while the extension's worker is still starting.</summary>
+    public bool IsLoading => State == "starting";
 }
 public sealed record ExtensionWidgetRegistration(
     string Id,

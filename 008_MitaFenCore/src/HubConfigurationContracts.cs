@@ -57,5 +57,7 @@ public enum WristMetric
     VideoMemory,
     SteamVrFps,
     CpuTemperature,
-    GpuTemperature
+    GpuTemperature,
+    CpuFrameTime,
+    GpuFrameTime
 }

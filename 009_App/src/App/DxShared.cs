@@ -42,7 +42,7 @@ internal sealed partial class TextureRing
                 var published = false;
                 try
                 {
-                    if (!TryAcquire(slot.Mutex)) continue;
+                    if (!Acquire(slot.Mutex)) continue;
                     try
                     {
                         gpu.Context.CopyResource(slot.Texture, desktop);
@@ -58,6 +58,18 @@ internal sealed partial class TextureRing
                 finally { Volatile.Write(ref slot.State, published ? 1 : found); }
             }
         return false;
+    }
+
+    /// <summary>
+    /// Takes the keyed mutex with key 0 without waiting. A timeout (WAIT_TIMEOUT) or abandoned wait
+    /// comes back as a success code other than S_OK, which the wrapper's AcquireSync does not
+    /// report, so the method is called through the vtable (slot 8 after IUnknown, IDXGIObject and
+    /// IDXGIDeviceSubObject) and only S_OK counts as acquired.
+    /// </summary>
+    internal static unsafe bool Acquire(IDXGIKeyedMutex mutex)
+    {
+        var vtable = *(void***)mutex.NativePointer;
+        return ((delegate* unmanaged[Stdcall]<nint, ulong, uint, int>)vtable[8])(mutex.NativePointer, 0, 0) == 0;
     }
 
     internal bool TryReleaseAll()

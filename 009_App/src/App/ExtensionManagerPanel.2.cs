@@ -47,7 +47,7 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
             autoSaveTimer.Stop();
             // With restart set, the draft is saved now instead of after the delay.
             if (restart)
-                RunGuardedAsync(SaveDraftAsync);
+                RunGuardedAsync(SaveConfigurationAsync);
             else
                 autoSaveTimer.Start();
         }
@@ -61,13 +61,14 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
         // expanded row.
         var wasEditing = expandedItem is not null || index >= 0;
         refreshing = true;
+        var adder = new ListItemAdder { Owner = this, preferredSelection = preferredSelection };
         itemsSource.Clear();
         // Row 0 is always the global settings row, tagged Guid.Empty, so definition i sits at row
         // i + 1 and extension rows come after all definitions.
-        AddItem(Localizer.Translate(UiStrings.ep()), Localizer.Translate(UiStrings.ig()), Guid.Empty);
+        adder.AddItem(Localizer.Translate(UiStrings.ep()), Localizer.Translate(UiStrings.ig()), Guid.Empty);
         foreach (WidgetDefinition definition in draft.Definitions)
         {
-            AddItem(definition.Name, definition.Kind == UiStrings.eq()
+            adder.AddItem(definition.Name, definition.Kind == UiStrings.eq()
                 ? definition.GetNotePages().Count == 0
                     ? Localizer.Translate(UiStrings.iG())
                     : Localizer.Format(UiStrings.er(), definition.GetNotePages().Count)
@@ -181,7 +182,7 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
 
         Task ConfirmSelectedDeleteAsync()
         {
-            return UpdateCoordinator.Current.ExtensionCommands.DeleteConfirm(BuiltInExtensionIdentifiers.WidgetManager);
+            return SelectExtensionAsync(instanceId, retainedSelection);
         }
     }
 
@@ -353,8 +354,9 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
         editor.Children.Add(title);
         var rows = new StackPanel();
         editor.Children.Add(rows);
-        BuildRows();
-        Button add = CreateHeaderButton(UiStrings.iq(), AddButton);
+        var buttons = new ButtonsEditContext { Owner = this, rows = rows, draft = draft };
+        buttons.BuildRows();
+        Button add = CreateHeaderButton(UiStrings.iq(), buttons.AddButton);
         add.HorizontalAlignment = HorizontalAlignment.Left;
         add.Margin = new Thickness(0, 8, 0, 0);
         editor.Children.Add(add);

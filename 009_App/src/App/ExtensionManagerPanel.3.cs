@@ -272,7 +272,7 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
             limit.SelectedItem = 50;
             try
             {
-                view.SaveDraftAsync().GetAwaiter().GetResult();
+                view.SaveConfigurationAsync().GetAwaiter().GetResult();
                 // This is reached only if the save did not fail. It is not an IOException, so it
                 // escapes the catch below.
                 throw new InvalidOperationException(UiStrings.Jk());
@@ -293,7 +293,7 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
             check(view.editor.Children.OfType<TextBox>().First().Text == UiStrings.Jm() &&
                   state.Saved.Definitions.Count == 0, UiStrings.Jn());
             state.Fail = false;
-            view.SaveDraftAsync().GetAwaiter().GetResult();
+            view.SaveConfigurationAsync().GetAwaiter().GetResult();
             check(!state.Saved.TextOnly && state.Saved.HistoryLimit == 50 &&
                   state.Saved.Definitions[0].Name == UiStrings.Jm(), UiStrings.JO());
             check(!view.HasChanges, UiStrings.Jo());
@@ -304,7 +304,7 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
             view.draft.Definitions.Last().Buttons[0].Chord = UiStrings.Jp();
             try
             {
-                view.SaveDraftAsync().GetAwaiter().GetResult();
+                view.SaveConfigurationAsync().GetAwaiter().GetResult();
                 throw new InvalidOperationException(UiStrings.JQ());
             }
             catch (FormatException)

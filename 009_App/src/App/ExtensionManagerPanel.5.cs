@@ -144,7 +144,7 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
 
         try
         {
-            await SaveDraftAsync();
+            await SaveConfigurationAsync();
         }
         catch (Exception exc)
         {
@@ -254,6 +254,54 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
         public Button? DeleteButton { get; set; }
         public bool IsExpanded { get; private set; }
         public override string ToString() => DisplayTitle;
+
+        /// <summary>
+        /// A list row: a header button with the title, the subtitle and a chevron that turns when
+        /// the body opens, the row's action buttons beside it, and the body slot below, collapsed
+        /// until the row is expanded. Clicking the header calls activate.
+        /// </summary>
+        public WidgetItemContent(Action activate)
+        {
+            DisplayTitle = string.Empty;
+            TitleText = new TextBlock { FontSize = 14, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+            SubtitleText = new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            chevronRotation = new RotateTransform();
+            ChevronText = ThemeHelper.CreateIconText(UiStrings.kf(), 12, UiStrings.dF());
+            ChevronText.Margin = new Thickness(12, 0, 0, 0);
+            ChevronText.IsHitTestVisible = false;
+            ChevronText.RenderTransformOrigin = new Point(0.5, 0.5);
+            ChevronText.RenderTransform = chevronRotation;
+            var headerContent = new Grid();
+            headerContent.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            headerContent.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            headerContent.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            Grid.SetColumn(SubtitleText, 1);
+            Grid.SetColumn(ChevronText, 2);
+            headerContent.Children.Add(TitleText);
+            headerContent.Children.Add(SubtitleText);
+            headerContent.Children.Add(ChevronText);
+            Header = new Wpf.Ui.Controls.Button
+            {
+                Appearance = Wpf.Ui.Controls.ControlAppearance.Secondary,
+                Padding = new Thickness(14, 8, 8, 8),
+                MinHeight = 48,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                VerticalContentAlignment = VerticalAlignment.Center,
+                Content = headerContent,
+            };
+            Header.Click += (_, _) => activate();
+            Actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 8, 4) };
+            var heading = new Grid();
+            heading.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            heading.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            Grid.SetColumn(Actions, 1);
+            heading.Children.Add(Header);
+            heading.Children.Add(Actions);
+            BodySlot = new Border { Visibility = Visibility.Collapsed, IsHitTestVisible = false, ClipToBounds = true, VerticalAlignment = VerticalAlignment.Top };
+            Children.Add(heading);
+            Children.Add(BodySlot);
+        }
         public void SetExpanded(bool expanded)
         {
             if (IsExpanded == expanded) return;

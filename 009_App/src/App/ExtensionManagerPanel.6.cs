@@ -345,6 +345,13 @@ namespace App
             {
                 return owner.owner.HandleDeleteAsync(owner.item, delete);
             }
+
+            internal async void OnDeleteClick(object sender, RoutedEventArgs e)
+            {
+                // The delete delegate is created on first use and kept; failures are reported by
+                // RunGuardedAsync like every other panel action.
+                await owner.owner.RunGuardedAsync(deleteAction ??= DeleteItemAsync);
+            }
         }
     }
 }

@@ -59,7 +59,7 @@ internal sealed partial class ExtensionManagerPanel : global::System.Windows.Con
         /// </summary>
         internal async global::System.Threading.Tasks.Task RunAsync()
         {
-            await this.Owner.SaveDraftAsync();
+            await this.Owner.SaveConfigurationAsync();
             // TrySetResult lets whichever of save, confirm or cancel finishes first decide the
             // result. Later calls are ignored.
             this.completion.TrySetResult(true);

@@ -20,7 +20,7 @@ namespace App {
         /// Built-in editor check; check reports a pass/fail condition with its label, save records
         /// the state under a name.
         /// </summary>
-        private async Task RunEditorLayoutCheckAsync(Action<bool, string> check, Action<string> save) {
+        internal async Task RunEditorLayoutCheckAsync(Action<bool, string> check, Action<string> save) {
             OperationCompletion completion = new OperationCompletion();
             completion.Owner = this;
             OnSelectionIndexChanged(2);
@@ -86,7 +86,7 @@ namespace App {
         /// Resolves to whether the owner may close: false while busy, true when nothing is unsaved,
         /// otherwise the prompt's answer.
         /// </summary>
-        private async Task<bool> WaitForOwnerExitAsync() {
+        internal async Task<bool> WaitForOwnerExitAsync() {
             ConfirmationFlow flow = new ConfirmationFlow();
             flow.Owner = this;
             if (busy) {
@@ -116,7 +116,7 @@ namespace App {
             }
         }
 
-        private async Task SelectCreationOptionAsync(ExtensionListItem option) {
+        internal async Task SelectCreationOptionAsync(ExtensionListItem option) {
             OptionKeyMatcher matcher = new OptionKeyMatcher();
             matcher.option = option;
             ExtensionListItem[] options = await LoadCreationOptionsAsync();
@@ -133,7 +133,7 @@ namespace App {
                     throw new InvalidOperationException(Localizer.Translate(UiStrings.iH()));
                 }
                 AddDefinition(matcher.option.Kind);
-                await SaveDraftAsync();
+                await SaveConfigurationAsync();
                 return;
             }
             Guid? existing = matcher.option.Existing;
@@ -155,7 +155,7 @@ namespace App {
             await RefreshExtensionListAsync();
         }
 
-        private async Task<ExtensionListItem[]> LoadCreationOptionsAsync() {
+        internal async Task<ExtensionListItem[]> LoadCreationOptionsAsync() {
             // Used only when no request handler is set.
             List<ExtensionListItem> fallback = ExtensionListBuilder.BuildListForSnapshot(new ExtensionSnapshot(0L, 0L, Array.Empty<ExtensionLive>(), new ExtensionManagementSnapshot(0L, Array.Empty<ExtensionStatus>(), Array.Empty<ExtensionInstance>())), LocalizationManager.Current.Code).ToList();
             if (extensionRequest == null) {

@@ -421,7 +421,7 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
     /// Negative clears selection and collapses the open row; an index with no row falls back to the
     /// first row, and an empty list leaves selection unchanged.
     /// </summary>
-    private void SelectIndex(int index)
+    internal void SelectIndex(int index)
     {
         if (index < 0)
         {
@@ -495,8 +495,8 @@ internal sealed partial class ExtensionManagerPanel : UserControl, IDisposable
         layout.Children.Add(status);
         layout.Children.Add(managerContent);
 
-        AddHeaderButton(UiStrings.ic(), UiStrings.iD(), UiStrings.id(), RefreshDialogAsync);
-        duplicateWidget = AddHeaderButton(UiStrings.HI(), UiStrings.iE(), UiStrings.hq(), PromptAsync);
+        AddHeaderButton(UiStrings.ic(), UiStrings.iD(), UiStrings.id(), ShowCreationDialogAsync);
+        duplicateWidget = AddHeaderButton(UiStrings.HI(), UiStrings.iE(), UiStrings.hq(), DuplicateSelectedAsync);
         list.BorderThickness = new Thickness(0);
         list.Padding = new Thickness(0);
         list.Background = Brushes.Transparent;

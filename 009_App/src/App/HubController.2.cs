@@ -169,7 +169,7 @@ internal sealed partial class HubController : IDisposable
             }
             else if (kind == UiStrings.ca() || kind == UiStrings.cc())
             {
-                Task changed = RunOfflineProjectCommandAsync(item);
+                Task changed = SubmitConfigurationAsync(item);
                 // Completed tasks are pruned before adding, so the list holds only work that
                 // Dispose still needs to wait for.
                 pendingWrites.RemoveAll(static task => task.IsCompleted);
@@ -179,7 +179,7 @@ internal sealed partial class HubController : IDisposable
             }
             else if (kind == UiStrings.cD() || kind == UiStrings.cd() || kind == UiStrings.ce())
             {
-                Task changed = HandleMailboxCommandAsync(item);
+                Task changed = ApplyPresetAsync(item);
                 pendingWrites.RemoveAll(static task => task.IsCompleted);
                 pendingWrites.Add(changed);
 
@@ -262,7 +262,7 @@ internal sealed partial class HubController : IDisposable
             else if (kind == UiStrings.CZ())
             {
                 SnapshotSaveContext save = new SnapshotSaveContext();
-                save.fix = operations;
+                save.Operations = operations;
                 // The snapshot is taken here on the UI thread, before the background save runs.
                 save.snapshot = CreateDiagnosticSnapshot();
                 RunInBackground(item, save.SaveSnapshot);
@@ -291,7 +291,7 @@ internal sealed partial class HubController : IDisposable
             }
             else if (kind == UiStrings.ci())
             {
-                RunShutdownCommandAsync(item);
+                _ = ShutdownAsync(item);
 
                 return;
             }
@@ -610,7 +610,7 @@ internal sealed partial class HubController : IDisposable
         MitaFen.Shell.HubController? extension = service.RuntimeOwner;
         if (extension is not null)
         {
-            RecordPresets(extension.cp());
+            RecordPresets(extension.ExportProject());
         }
         else if (presetSaveRevision != persistence.CurrentRevision)
         {
@@ -783,7 +783,7 @@ internal sealed partial class HubController : IDisposable
             return new ShutdownReply(false, UiStrings.asd());
         }
 
-        return await PrepareUpdateAsync();
+        return await PrepareShutdown();
     }
 
     /// <summary>Queues the ordered shutdown on the dispatcher.</summary>

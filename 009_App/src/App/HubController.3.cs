@@ -165,8 +165,8 @@ namespace App {
             internal async Task SavePresetAsync() {
                 // The long returned by the first persistence call is what the second one awaits,
                 // so the two calls must stay in this order.
-                long revision = capabilityCheck.host.persistence.A(capabilityCheck.host.PresetConfigPath, JsonSerializer.Serialize(runtime.DeserializeProject()));
-                await capabilityCheck.host.persistence.A(revision);
+                long revision = capabilityCheck.host.persistence.Enqueue(capabilityCheck.host.PresetConfigPath, JsonSerializer.Serialize(runtime.DeserializeProject()));
+                await capabilityCheck.host.persistence.WaitForRevision(revision);
             }
         }
 
@@ -195,7 +195,7 @@ namespace App {
             /// The task is returned without awaiting, so failures surface to whoever awaits it.
             /// </summary>
             internal Task LoadAsync() {
-                return owner.capabilityCheck.host.persistence.A(revision);
+                return owner.capabilityCheck.host.persistence.WaitForRevision(revision);
             }
         }
 
@@ -234,7 +234,7 @@ namespace App {
 
         private sealed class SurfaceOperation {
             public HubController host;
-            public SurfaceStreamRequest request;
+            public HostSurfaceRequest request;
             public string kind;
             public Func<ViewSnapshot, bool> viewFilter;
 

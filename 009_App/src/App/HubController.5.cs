@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -59,13 +60,13 @@ internal sealed partial class HubController
             new DispatchPump(Host.dispatcher, action, LogSink ??= WriteLog, LoggingEnabled ??= IsLoggingEnabled);
 
         internal void WriteLog(string message) =>
-            Host.logs.A(UiStrings.ST(), (object)(message + UiStrings.ase() + Host.service?.BackgroundStage));
+            Host.logs.LogEvent(UiStrings.ST(), (object)(message + UiStrings.ase() + Host.service?.BackgroundStage));
 
         internal bool IsLoggingEnabled() => Host.logs.Enabled;
 
         internal SessionSnapshot GetState() => Host.State;
 
-        internal void OnTick(object sender, EventArgs e) => Host.h();
+        internal void OnTick(object sender, EventArgs e) => Host.Poll();
 
         internal void RunStartup()
         {
@@ -95,7 +96,7 @@ internal sealed partial class HubController
             {
                 // Start hidden if the command-line flag, the environment variable or the stored
                 // flag asks for it.
-                Host.A(Environment.GetCommandLineArgs().Contains(UiStrings.oU()) || Environment.GetEnvironmentVariable(UiStrings.cm()) == UiStrings.cn() || Host.ReadStartHiddenFlag());
+                Host.LaunchDesktop(Environment.GetCommandLineArgs().Contains(UiStrings.oU()) || Environment.GetEnvironmentVariable(UiStrings.cm()) == UiStrings.cn() || Host.ReadStartHiddenFlag());
             }
         }
     }
@@ -106,12 +107,12 @@ internal sealed partial class HubController
         public SessionMessage Request;
 
         internal Task<OperationResult> SerializeWidgets() =>
-            Task.FromResult(new OperationResult(true, JsonSerializer.Serialize(Host.widgets.a()), UiStrings.Bx(), null));
+            Task.FromResult(new OperationResult(true, JsonSerializer.Serialize(Host.widgets.Capture()), UiStrings.Bx(), null));
 
         internal async Task<OperationResult> ApplyWidgetConfig()
         {
             var value = JsonSerializer.Deserialize<MitaFen.Core.WidgetConfiguration>(Request.Data) ?? throw new InvalidDataException();
-            var count = await Host.widgets.A(value, Request.Revision);
+            var count = await Host.widgets.SaveAsync(value, Request.Revision);
             return new OperationResult(true, count.ToString(), UiStrings.Bx(), null);
         }
 
@@ -128,7 +129,7 @@ internal sealed partial class HubController
             {
                 // Posted to the dispatcher without waiting, so the result returns before the
                 // refresh runs.
-                Host.dispatcher.BeginInvoke(new Action(Host.i));
+                Host.dispatcher.BeginInvoke(new Action(Host.BeginShutdown));
             }
             return new OperationResult(success, UiStrings.Bx(), UiStrings.BAp(), null);
         }
@@ -141,7 +142,7 @@ internal sealed partial class HubController
 
         internal async Task<OperationResult> SaveSnapshot()
         {
-            await Operations.Host.logs.A(Operations.Request.Data, HubController.I(), snapshot);
+            await Operations.Host.logs.ExportBundleAsync(Operations.Request.Data, MitaFen.UpdateCore.UpdateJson.Installed(AppContext.BaseDirectory).Version, snapshot);
             return new OperationResult(true, UiStrings.Bx(), UiStrings.Bx(), null);
         }
     }

@@ -56,29 +56,9 @@ internal sealed partial class HubController : IDisposable
                 {
                     activeWorkspaceId = project.ActiveWorkspaceId,
                     caller = service.RuntimeOwner?.GetHostTargets(caller) ?? ExtensionJson.Value(Array.Empty<object>()),
-                    workspaces = project.Workspaces.Select(workspace => new
-                    {
-                        id = workspace.Id,
-                        name = workspace.Name,
-                        stageMode = workspace.StageMode,
-                        mode = workspace.Mode == WorkspaceMode.Desktop ? HostCapabilities.WorkspaceDesktop : HostCapabilityValues.HardwareKeyboard,
-                        windows = workspace.Windows.Select(window => new
-                        {
-                            id = window.Id,
-                            title = window.Title,
-                            description = window.Description,
-                            kind = window.Kind,
-                            ready = window.HasReadyFirstFrame,
-                            visible = window.Visible,
-                            x = window.X,
-                            y = window.Y,
-                            width = window.Width,
-                            height = window.Height,
-                            stageTargetId = window.StageTargetId,
-                            dockSide = window.DockSide,
-                            stageWeight = window.StageWeight
-                        })
-                    }),
+                    // Each workspace with its windows, in the same shape as the host's workspace
+                    // snapshot.
+                    workspaces = project.Workspaces.Select(DelegateCache.WorkspaceSnapshotSelector ??= DelegateCache.Instance.ToWorkspaceSnapshot),
                     keyboardLayout = HostProviderSlots.Resolve(extensions.Snapshot.Providers, UiStrings.KeyboardLayoutSlot(), project.KeyboardLayout),
                     interfaceFontScale = project.InterfaceFontScale,
                     reduceMotion = HostProviderSlots.Resolve(extensions.Snapshot.Providers, UiStrings.ReduceMotionSlot(), project.ReduceMotion)
@@ -108,7 +88,7 @@ internal sealed partial class HubController : IDisposable
                                 project.DesktopTouchMode
                                     ? UiStrings.SurfaceInputDesktop()
                                     : UiStrings.SurfaceInputHardwareKeyboard(),
-                                projectedWorkspace.Windows.Select(HostCapabilities.ProjectContentPresentation).ToArray());
+                                projectedWorkspace.Windows.Select(new PresentationBuilder { workspace = projectedWorkspace, ItemMatcher = new ItemWorkspaceState { item = item!, Project = new ProjectFilter { project = project } } }.BuildPresentation).ToArray());
                         item![UiStrings.PresentationKey()] = JsonSerializer.SerializeToNode(presentationSnapshot, ExtensionJson.Options);
                     }
                     data = ExtensionJson.Value(workspace);
@@ -170,8 +150,8 @@ internal sealed partial class HubController : IDisposable
 
             // Success is reported only after this revision's save has finished. A save failure
             // throws to the caller.
-            var revision = persistence.QueueSave(PresetConfigPath, json);
-            await persistence.WaitForSaveAsync(revision);
+            var revision = persistence.Enqueue(PresetConfigPath, json);
+            await persistence.WaitForRevision(revision);
             // The record is read back from the saved JSON rather than from project, because a
             // runtime-handled edit never touched project.
             return new(true, HubProjectHelpers.BuildWorkspaceRecord(JsonSerializer.Deserialize<HubProject>(json)!, beforeWorkspaceIds, beforeWindowIds), null);
@@ -232,8 +212,8 @@ internal sealed partial class HubController : IDisposable
                     HubProjectHelpers.ApplyExtensionEdit(project, extensions.Snapshot, change);
                     json = JsonSerializer.Serialize(project);
                 }
-                var revision = persistence.QueueSave(PresetConfigPath, json);
-                await persistence.WaitForSaveAsync(revision);
+                var revision = persistence.Enqueue(PresetConfigPath, json);
+                await persistence.WaitForRevision(revision);
                 // Reached only after the queued revision has been saved.
                 command.Completion.TrySetResult(new OperationResult(true, UiStrings.DefaultText(), UiStrings.DefaultText(), null));
             }

@@ -92,21 +92,22 @@ internal sealed partial class HubController : IDisposable
         }
         // This must be read before the extension service is constructed, because it is passed to
         // it.
-        waitingForUpdateCommit = ReadOnlyPendingUpdateCommit();
+        waitingForUpdateCommit = IsUpdatePending();
         var extensionState = Path.Combine(logDirectory, "extensions.json");
         var updateResult = ProcessLaunchMode.Executable(Path.Combine(AppContext.BaseDirectory, "updater", "MitaFen.Updater.exe"));
-        extensions = new ExtensionService(extensionState, updateResult, testDirectory is null ? Path.Combine(AppContext.BaseDirectory, "manifest.json") : null, waitingForUpdateCommit, testDirectory is null ? Path.Combine(AppContext.BaseDirectory, "extensions.json") : Path.Combine(testDirectory, "Extension-Corpus"));
+        // The worker sits beside this executable and the bundled packages under Extensions; a
+        // test run loads only its own corpus. Startup is deferred while an update waits to be
+        // committed, and CompleteCancelledUpdate activates it.
+        extensions = new ExtensionService(extensionState, AppContext.BaseDirectory, testDirectory is null ? Path.Combine(AppContext.BaseDirectory, "Extensions") : null, waitingForUpdateCommit, testDirectory is null ? Path.Combine(logDirectory, "Extensions") : Path.Combine(testDirectory, "Extension-Corpus"));
         extensions.DiagnosticLog = LogDiagnostic;
         extensions.HostHandler = CreateHostHandler();
         widgets = testDirectory is null ? WidgetConfigStore.Shared : new WidgetConfigStore(Path.Combine(logDirectory, "widget-layouts.json"));
         configuredWidgetRevision = widgets.Revision;
-        service = new RuntimeConnector(factory ?? (() => SelectSource()), available ?? (() => OpenVr.Available && OpenVr.WaitForServices(3000)), () =>
-        {
-            var profile = widgets.Capture();
-            // The history count is capped at 24 entries, so an animation of 0.5 with a history
-            // limit of 40 yields 0.5 + 24 × 0.35 + 2 = 10.9.
-            return profile.Configuration.AnimationDurationSeconds + Math.Min(profile.Configuration.HistoryLimit, 24) * 0.35 + 2;
-        }, work => RestoreWorkingSet.Start(work, testDirectory is null), LogDiagnostic);
+        var startup = new StartupContext { Host = this, factory = factory, testDirectory = testDirectory, launchDesktop = launchDesktop };
+        // Without a factory the headset session is the overlay's own, and VR counts as available
+        // only while the runtime process and a headset are present. Frames are paced by the
+        // dispatcher pump, timed against this controller's clock.
+        service = new RuntimeConnector(factory ?? startup.CreateService, available ?? startup.HasFactory, startup.ElapsedMilliseconds, startup.StartTimedScope, LogDiagnostic);
         // BuildState reads service, widgets, logs and extensions, so they must exist first. State
         // must also be set before the pipe server is created, because that server serves it. The
         // tray does not exist yet, so the first snapshot reports it as unavailable.
@@ -126,14 +127,13 @@ internal sealed partial class HubController : IDisposable
         exit = EventHandleFactory.CreateEvent(false, EventResetMode.AutoReset, "Local\\MitaFen.Exit." + Environment.ProcessId);
         // Ready is manual-reset, so once set it stays signalled for every waiter.
         ready = EventHandleFactory.CreateEvent(false, EventResetMode.ManualReset, "Local\\MitaFen.Runtime.Ready." + Environment.ProcessId);
-        LaunchDesktop();
         CreateTrayIcon();
         RegisterWaitHandles();
-        service.RuntimeShutdown += ExitRuntime;
+        service.RuntimeShutdown += BeginShutdown;
         application.SessionEnding += OnSessionEnding;
         dispatcher.UnhandledException += OnDispatcherUnhandledException;
         timer = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromMilliseconds(250) };
-        timer.Tick += (_, _) => UpdateSleepState();
+        timer.Tick += startup.OnTick;
         timer.Start();
         logs.LogEvent("RuntimeStartup", ProcessLauncher.StartupResult);
         logs.LogEvent("RuntimeIdentity", new
@@ -143,14 +143,9 @@ internal sealed partial class HubController : IDisposable
             UiThreadId = Environment.CurrentManagedThreadId,
             Session = session,
         });
-        // The window is created after the constructor returns, once the dispatcher processes the
-        // queue.
-        dispatcher.BeginInvoke(() =>
-        {
-            var view = new MainWindow(this);
-            var hidden = ReadStartHiddenFlag();
-            if (!hidden) { view.Show(); view.Activate(); }
-        });
+        // Startup runs after the constructor returns, once the dispatcher processes the queue. The
+        // desktop window is its own process, launched there unless launchDesktop is false.
+        dispatcher.BeginInvoke(startup.RunStartup);
     }
 
     private Task<CapabilityResult> RouteCapabilityRequest(string extension, CapabilityRequest request, CancellationToken ct)
@@ -162,10 +157,13 @@ internal sealed partial class HubController : IDisposable
             return BridgeHelpers.ExecuteCapabilityAsync(request, ct);
         }
         // An extension not in the live snapshot gets Guid.Empty as its activation.
-        var activation = extensions.Snapshot.Live.FirstOrDefault(v => v.Id == extension)?.Activation ?? Guid.Empty;
+        var activation = extensions.Snapshot.Live.FirstOrDefault(v => v.Package.Manifest.Id == extension)?.Activation ?? Guid.Empty;
         // The call runs at Background priority on the UI dispatcher. Unwrap flattens the nested
         // task, and the token also cancels a call that has not started yet.
-        return dispatcher.InvokeAsync(() => InvokeExtensionCapabilityAsync(extension, activation, request, ct), DispatcherPriority.Background, ct).Task.Unwrap();
+        // Workspace and capture requests go to the project; host interaction requests are checked
+        // against the extension's grants first.
+        var router = new CapabilityRouter { extension = extension, request = request, Host = this, activation = activation, Token = ct };
+        return dispatcher.InvokeAsync(router.Route, DispatcherPriority.Background, ct).Task.Unwrap();
     }
 
     private Func<string, CapabilityRequest, CancellationToken, Task<CapabilityResult>> CreateHostHandler()
@@ -181,7 +179,7 @@ internal sealed partial class HubController : IDisposable
 
     internal static void ValidateHostSettingsQuery(HostSettingsQuery query, HostCatalogSnapshot catalog, Func<string, bool> granted)
     {
-        var scoped = catalog.Settings.Where(v => v.Kind == query.Kind).ToArray();
+        var scoped = catalog.Settings.Where(v => v.TargetKinds.Contains(query.Target.Kind)).ToArray();
         // An unknown kind fails as invalid data before any permission is checked.
         if (scoped.Length == 0)
         {
@@ -224,7 +222,7 @@ internal sealed partial class HubController : IDisposable
         }
         try
         {
-            dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(PollCommands));
+            dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(ProcessQueuedPoll));
         }
         catch (InvalidOperationException)
         {
@@ -239,8 +237,8 @@ internal sealed partial class HubController : IDisposable
         // The callbacks run on pool threads, so work is marshalled to the UI dispatcher. Because
         // executeOnlyOnce is false, each signal of these handles posts again until they are
         // unregistered.
-        exitWait = ThreadPool.RegisterWaitForSingleObject(exit, (_, _) => _ = application.Dispatcher.BeginInvoke(ExitRuntime), null, Timeout.Infinite, false);
-        wakeWait = ThreadPool.RegisterWaitForSingleObject(wake, (_, _) => _ = application.Dispatcher.BeginInvoke(PresentFromSignal), null, Timeout.Infinite, false);
+        exitWait = ThreadPool.RegisterWaitForSingleObject(exit, (_, _) => _ = application.Dispatcher.BeginInvoke(BeginShutdown), null, Timeout.Infinite, false);
+        wakeWait = ThreadPool.RegisterWaitForSingleObject(wake, (_, _) => _ = application.Dispatcher.BeginInvoke(ShowDesktop), null, Timeout.Infinite, false);
     }
 
     private void PostToDispatcher(Action action)
@@ -329,13 +327,13 @@ internal sealed partial class HubController : IDisposable
         try
         {
             var menu = new ContextMenuStrip();
-            var open = menu.Items.Add("Open workspace", null, (_, _) => ShowFromSignal());
-            var workspace = menu.Items.Add("Hide VR workspace", null, (_, _) => RequestSideEffectFreeSleep());
+            var open = menu.Items.Add("Open workspace", null, OnOpenDesktopClick);
+            var workspace = menu.Items.Add("Hide VR workspace", null, OnToggleWorkspaceClick);
             var recover = menu.Items.Add("Show windows", null, (_, _) => SafeRecovery.Run(dispatcher));
             menu.Items.Add(new ToolStripSeparator());
-            var connection = menu.Items.Add("Disable VR connection", null, (_, _) => ToggleConnection());
-            var compatibility = menu.Items.Add("Run compatibility check", null, (_, _) => service.RenewCompatibility());
-            var quit = menu.Items.Add("Quit", null, (_, _) => ExitRuntime());
+            var connection = menu.Items.Add("Disable VR connection", null, OnToggleServiceClick);
+            var compatibility = menu.Items.Add("Run compatibility check", null, OnInitializeClick);
+            var quit = menu.Items.Add("Quit", null, OnQuitClick);
             menu.Opening += (_, _) =>
             {
                 // Menu items are recomputed each time the menu opens, so they reflect current
@@ -343,8 +341,8 @@ internal sealed partial class HubController : IDisposable
                 open.Visible = sleeping;
                 workspace.Visible = desktopActive && desktop is not null && !preparingUpdate && !waitingForUpdateCommit;
                 connection.Text = service.Enabled ? "Disable VR connection" : "Enable VR connection";
-                compatibility.Visible = AppRestartDecision.CanRestart(extensions.Snapshot.Management.Active, waitingForUpdateCommit);
-                compatibility.Text = service.State == BridgeState.CompatibilityRequired ? "Run compatibility check" : "Re-evaluate in-process extensions";
+                compatibility.Visible = AppRestartDecision.CanRestart(extensions.Snapshot.Live.Any(live => live.ManagementContexts.Length > 0), waitingForUpdateCommit);
+                compatibility.Text = service.State == ServiceState.CompatibilityRequired ? "Run compatibility check" : "Re-evaluate in-process extensions";
             };
             // A missing resource throws here and is handled below, leaving the runtime without a
             // tray.
@@ -359,7 +357,7 @@ internal sealed partial class HubController : IDisposable
                 ContextMenuStrip = menu,
                 Visible = true
             };
-            primaryTray.DoubleClick += (_, _) => ShowFromSignal();
+            primaryTray.DoubleClick += OnTrayClick;
         }
         catch (Exception ex)
         {
@@ -404,7 +402,7 @@ internal sealed partial class HubController : IDisposable
         DesktopSleepRequested = sleeping && desktopHidden && primaryTray is not null && !preparingUpdate,
         PrimaryTrayAvailable = primaryTray is not null,
         HeadsetConnected = service.HeadsetConnected,
-        PresetRevision = CurrentPresetRevision(),
+        PresetRevision = GetPresetRevision(),
         ExtensionRevision = extensions.Snapshot.Revision,
         ExtensionStructureRevision = extensions.Snapshot.StructureRevision
     };
@@ -432,7 +430,7 @@ internal sealed partial class HubController : IDisposable
 
     private void OnSessionEnding(object sender, SessionEndingCancelEventArgs e)
     {
-        ExitRuntime();
+        BeginShutdown();
     }
 
     /// <summary>Builds diagnostics from retained immutable snapshots; no frame, extension, or synchronous provider call occurs.</summary>
@@ -451,23 +449,9 @@ internal sealed partial class HubController : IDisposable
             {
                 Revision = extensionState.Revision,
                 StructureRevision = extensionState.StructureRevision,
-                Packages = extensionState.Management.Packages.Select(v => new
-                {
-                    v.PackageHash,
-                    v.Identifier,
-                    v.Version,
-                    v.State,
-                    v.RequestedRuntime,
-                    v.EffectiveRuntime,
-                    v.IncludeInLaunch,
-                    v.Loadable,
-                    v.RestartRequired,
-                    v.ExitCode,
-                    v.LogStatus,
-                    v.LogPaths,
-                }).ToArray(),
-                Sources = extensionState.Management.SourceErrors.Select(v => new { v.Path, v.EntrySchemaVersion, v.Error }).ToArray(),
-                Providers = extensionState.Providers.Select(v => new { v.Capability, v.Extension, v.ProviderKind, v.ProviderHash, v.Enabled, v.Attention }).ToArray()
+                Packages = extensionState.Management.Packages.Select(DelegateCache.ExtensionStatusSelector ??= DelegateCache.Instance.ToExtensionStatusSnapshot).ToArray(),
+                Sources = extensionState.Management.SourceErrors.Select(DelegateCache.SourceErrorSelector ??= DelegateCache.Instance.ToSourceErrorSnapshot).ToArray(),
+                Providers = extensionState.Providers.Select(DelegateCache.ProviderStateSelector ??= DelegateCache.Instance.ToProviderSnapshot).ToArray()
             },
             Logs = logs.GetBufferedEvents()
         };

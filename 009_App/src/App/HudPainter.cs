@@ -315,7 +315,7 @@ internal sealed partial class HudPainter
         Dictionary<int, double> measured = new();
         // Caret x positions are cached per index, and the index is clamped to 0..title.Length.
         // Out-of-range buffer positions therefore measure as the nearest end.
-        double Measure(int index) => measured.TryGetValue(index, out double value) ? value : measured[index] = raw.HitTestTextPosition(Math.Max(0, Math.Min(title.Length, index))).X;
+        double Measure(int index) => measured.TryGetValue(index, out double value) ? value : measured[index] = HitTestTextPosition(raw, Math.Max(0, Math.Min(title.Length, index))).X;
         double caretX = Measure(buffer?.Caret ?? title.Length);
         // Scrolls so the caret stays inside the width minus 36. For example, width 200 with the
         // caret at 190 gives an offset of 26. Inactive fields never scroll.
@@ -346,7 +346,7 @@ internal sealed partial class HudPainter
             int index = 0;
             // Picks the nearest character boundary. On a tie the lower index wins.
             for (int i = 1; i <= title.Length; i++) if (Math.Abs(Measure(i) - point) < Math.Abs(Measure(index) - point)) index = i;
-            target.Caret = index;
+            target.Move(index, false);
             changed?.Invoke();
         }
         Hits.Add(new(bounds, MoveCaretHorizontal, false, details, null, false, details, null));
@@ -359,7 +359,7 @@ internal sealed partial class HudPainter
         // highlights all account for it.
         FormattedText text = new(title + UiStrings.CaretToken(), language.Culture, TextFlow, new(language.FontFamily), 18 * fontScale, CreateBrush(theme.Text), density) { MaxTextWidth = inner.Width };
         Dictionary<int, Rect> glyphs = new();
-        Rect Glyph(int index) => glyphs.TryGetValue(index, out Rect value) ? value : glyphs[index] = text.HitTestTextPosition(index);
+        Rect Glyph(int index) => glyphs.TryGetValue(index, out Rect value) ? value : glyphs[index] = HitTestTextPosition(text, index);
         Rect caret = Glyph(buffer?.Caret ?? title.Length);
         // Scrolls vertically only as far as needed to keep the caret's bottom inside the inner
         // area.
@@ -390,7 +390,7 @@ internal sealed partial class HudPainter
                 double distance = dx * dx + dy * dy;
                 if (distance < best) { best = distance; index = i; }
             }
-            target.Caret = index;
+            target.Move(index, false);
             changed?.Invoke();
         }
         // Activations that supply only x use the vertical middle of the field.

@@ -27,7 +27,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
       {
         // Positioned at -10000,-10000, never activated and kept off the taskbar, so the check can
         // render without showing a visible window.
-        window = new MainWindow(true, null, false, null, fxc.process, fxc.session)
+        window = new MainWindow(true, null, false, null, host.process, host.session)
         {
           WindowStartupLocation = System.Windows.WindowStartupLocation.Manual,
           Left = -10000,
@@ -38,7 +38,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
         window.Show();
         // Gives the window 400 ms to load and render once before background work starts.
         await Task.Delay(400);
-        window.RunBackgroundWork();
+        window.RequestExit();
 
         long deadline = Environment.TickCount64 + 3000;
         // Polls in 20 ms steps for at most 3000 ms, so a stuck exit request cannot hang startup.
@@ -60,21 +60,21 @@ sealed partial class MainWindow : UiControls.FluentWindow
         bitmap.Render(window);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
-        using (var file = File.Create(Path.Combine(fxc.directory, "desktop-hub-smoke.png")))
+        using (var file = File.Create(Path.Combine(host.directory, "desktop-hub-smoke.png")))
           encoder.Save(file);
-        fxc.allowExit();
-        window.RunBackgroundWork();
+        host.allowExit();
+        window.RequestExit();
         deadline = Environment.TickCount64 + 3000;
         while (window.IsVisible && Environment.TickCount64 < deadline)
           await Task.Delay(20);
         // Passes only if the second background run both hid the window and set the exiting flag
         // within 3000 ms.
-        fxc.result.TrySetResult(!window.IsVisible && window.exiting);
+        host.result.TrySetResult(!window.IsVisible && window.exiting);
       }
       catch (Exception exception)
       {
         // TrySet* leaves an already set result in place instead of throwing inside the handler.
-        fxc.result.TrySetException(exception);
+        host.result.TrySetException(exception);
       }
       finally
       {
@@ -161,7 +161,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
 
     internal async Task<Preset[]> SendCommandAsync(WorkspaceCommand command)
     {
-      Owner.debugLogs.A(UiStrings.BAy(), command.Operation + UiStrings.Ke() + command.ExpectedName);
+      Owner.debugLogs.LogText(UiStrings.BAy(), command.Operation + UiStrings.Ke() + command.ExpectedName);
       OperationResult response = await remote.SendAsync(UiStrings.cc(), JsonSerializer.Serialize(command), 0);
       return JsonSerializer.Deserialize<Preset[]>(response.Data) ?? Array.Empty<Preset>();
     }
@@ -189,7 +189,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
       // refresh is skipped in that case.
       try
       {
-        Owner.debugLogs.A(UiStrings.asN(), label);
+        Owner.debugLogs.LogText(UiStrings.asN(), label);
         action();
         Owner.RefreshStatus();
       }
@@ -210,7 +210,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
       // This entry runs the periodic work instead of navigating.
       if (name == UiStrings.Er())
       {
-        Owner.RunPeriodicWork();
+        Owner.OpenWidgets();
         return;
       }
       Owner.NavigatePage(name);
@@ -289,12 +289,12 @@ sealed partial class MainWindow : UiControls.FluentWindow
 
     internal void StartService()
     {
-      Owner.service.C();
+      Owner.service.Start();
     }
 
     internal void StopService()
     {
-      Owner.service.c();
+      Owner.service.Pause();
     }
 
     internal void UpdateDashboardLayout()
@@ -317,12 +317,12 @@ sealed partial class MainWindow : UiControls.FluentWindow
 
     internal void StopServiceOnHide()
     {
-      Owner.service.c();
+      Owner.service.Pause();
     }
 
     internal void StartServiceOnShow()
     {
-      Owner.service.C();
+      Owner.service.Start();
     }
 
     internal StackPanel AddSettingsCategory(string key, string icon)
@@ -412,7 +412,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
 
     internal void OnMouseDown(object sender, MouseButtonEventArgs e)
     {
-      Owner.RunPeriodicWork();
+      Owner.OpenWidgets();
       // A negative index means the row selects nothing.
       if (targetIndex >= 0)
         Owner.widgetManager?.OnSelectionIndexChanged(targetIndex);

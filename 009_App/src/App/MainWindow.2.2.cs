@@ -14,13 +14,13 @@ internal sealed partial class MainWindow : FluentWindow
         try
         {
             // Either manager can veto the exit by returning false, which leaves the window open.
-            if (this.widgetManager is not null && !await this.widgetManager.e())
+            if (this.widgetManager is not null && !await this.widgetManager.WaitForOwnerExitAsync())
             {
                 this.exitRequested = false;
                 return;
             }
 
-            if (this.extensionManager is not null && !await this.extensionManager.c())
+            if (this.extensionManager is not null && !await this.extensionManager.IsIdleAsync())
             {
                 this.exitRequested = false;
                 return;

@@ -35,7 +35,7 @@ sealed partial class MainWindow
                 // Progress runs over 260 ms and is clamped at 1. With 14 ms ticks that is about 19
                 // frames; at 130 ms p is 0.5.
                 var p = Math.Min(sw.Elapsed.TotalMilliseconds / 260.0, 1);
-                var eased = NavWidthAnimation.OutCubic(p);
+                var eased = MitaFen.Shell.HubController.EaseOutCubic(p);
                 // Example: collapsing from 220 to 64 with eased 0.5 gives 220 + (-156 * 0.5) =
                 // 142.
                 var w = fromWidth + ((targetWidth - fromWidth) * eased);

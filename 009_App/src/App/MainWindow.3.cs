@@ -36,7 +36,7 @@ namespace App
                 if (desktopPage == UiStrings.eg() || settingsCategory == UiStrings.eg()) ShowSettingsCategory(UiStrings.ec(), false);
                 // The workspace refreshes only when the page actually changes, not on repeated
                 // navigation to the same page.
-                if (changed) RefreshWorkspaceAsync();
+                if (changed) _ = LoadConfigurationHistoryAsync();
             }
             else if (canonicalPage == UiStrings.Eq() && presetManager is not null) presetManager.RefreshAsync(true);
             desktopPage = page;
@@ -337,7 +337,7 @@ namespace App
                 using var stream = System.IO.File.Create(System.IO.Path.Combine(outputDirectory, lang.Code + UiStrings.eW()));
                 encoder.Save(stream);
             }
-            window.RunBackgroundWork();
+            window.RequestExit();
         }
         private void RefreshHostCaptions()
         {

@@ -107,14 +107,14 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
             while (window.configurationBusy) {
                 PumpUntilElapsed(30);
             }
-            WaitForTask(window.RefreshWorkspaceAsync());
+            WaitForTask(window.LoadConfigurationHistoryAsync());
             report.Log(window.configurationHistory != null && window.configurationRevisions.Items.Count >= 2, UiStrings.fE());
             report.Log(window.configurationRevisions != null && window.configurationRevisions.Items.OfType<ListBoxItem>().All(x => x.IsEnabled), UiStrings.fe());
             window.configurationRevisions.SelectedItem = window.configurationRevisions.Items.OfType<ListBoxItem>().Single(selector.MatchesRevision);
             report.CaptureWindow(UiStrings.cD());
             // The first press with a revision selected only arms a confirmation: Cancel becomes
             // visible and the file is still untouched.
-            WaitForTask(window.StartHostAsync());
+            WaitForTask(window.RestoreConfigurationAsync());
             report.Log(window.configurationConfirmed && window.configurationCancel.Visibility == Visibility.Visible && oldBytes.SequenceEqual(File.ReadAllBytes(configurationPath)), UiStrings.fF());
             selector.selectedRow = window.configurationRevisions.SelectedItem;
             // Selecting another row must disarm the pending confirmation without writing anything.
@@ -123,9 +123,9 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
             window.configurationRevisions.SelectedItem = selector.selectedRow;
             // With the revision selected again, one press arms and the second confirms the
             // restore.
-            WaitForTask(window.StartHostAsync());
+            WaitForTask(window.RestoreConfigurationAsync());
             report.CaptureWindow(UiStrings.fG());
-            WaitForTask(window.StartHostAsync());
+            WaitForTask(window.RestoreConfigurationAsync());
             var oldProject = ProjectStore.Load(configurationPath);
             report.Log(oldProject.Workspaces[0].Id == configurationProject.Workspaces[0].Id && oldProject.Workspaces[0].Windows.Count == 4, UiStrings.fg());
             report.Log(ProjectStore.Load(configurationPath + UiStrings.fH()).Workspaces[0].Name == UiStrings.fB() && otherBytes.SequenceEqual(File.ReadAllBytes(configurationPath + UiStrings.cW())), UiStrings.fh());
@@ -268,7 +268,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
             LocalizationManager.SelectLanguage(UiStrings.fR());
             manager.Dispose();
             host.widgetManager = null;
-            host.RunBackgroundWork();
+            host.RequestExit();
             application.Shutdown();
             // Written in finally, so the report exists even after an exception.
             File.WriteAllLines(Path.Combine(context.directory, UiStrings.fK()), context.checks);

@@ -211,7 +211,7 @@ namespace App
                 // Rethrows any exception from the flow so it is recorded as a failure.
                 flow.GetAwaiter().GetResult();
                 run.host.NavigatePage(UiStrings.Ep());
-                run.host.RunBackgroundWork();
+                run.host.RequestExit();
                 PumpFramesFor(180);
                 // After the background work, the exit request must still be set, the window
                 // visible and the Er page shown.
@@ -255,7 +255,7 @@ namespace App
                     run.CaptureWindow(local, UiStrings.gC() + matcher.language.Code);
                     local.widgetManager.Dispose();
                     local.widgetManager = null;
-                    local.RunBackgroundWork();
+                    local.RequestExit();
                 }
                 // Restores the fR language after the loop, before the resource dictionaries are
                 // counted.
@@ -272,7 +272,7 @@ namespace App
             {
                 // The manager is disposed and the field cleared before the background work runs,
                 // and the application is shut down last.
-                manager.Dispose(); run.host.widgetManager = null; run.host.RunBackgroundWork(); application.Shutdown();
+                manager.Dispose(); run.host.widgetManager = null; run.host.RequestExit(); application.Shutdown();
             }
             return run.checks.Any(DelegateCache.Instance.StartsWithBasePrefix) ? 1 : 0;
         }

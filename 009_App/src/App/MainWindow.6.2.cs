@@ -12,7 +12,7 @@ internal sealed partial class MainWindow : FluentWindow
         try
         {
             // The widget manager can veto the shutdown.
-            if (this.widgetManager is not null && !await this.widgetManager.e())
+            if (this.widgetManager is not null && !await this.widgetManager.WaitForOwnerExitAsync())
             {
                 return new(false, global::Localization.UiStrings.aTG());
             }

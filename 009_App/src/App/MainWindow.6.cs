@@ -77,7 +77,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             };
             probe.window.Show();
             // The host timer is stopped so periodic work runs only when the check calls
-            // RunPeriodicWork itself. This keeps the widget setup in step with the checks that
+            // OpenWidgets itself. This keeps the widget setup in step with the checks that
             // follow it.
             probe.window.hostTimer.Stop();
             probe.window.NavigatePage(UiStrings.Es());
@@ -103,7 +103,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // File.Copy throws if the destination already exists. Reusing an output folder from an
             // earlier run therefore fails at this step and ends in the catch block.
             File.Copy(probe.packagePath, packagePath1);
-            scenario.dropFirst = probe.window.extensionManager.ImportPackagesAsync([packagePath1]);
+            scenario.dropFirst = probe.window.extensionManager.ImportPaths([packagePath1]);
             // The import is polled until the task has completed, and only then is GetResult
             // called. Calling GetResult while the task is still running would block the dispatcher
             // that the import needs to finish. Calling it after completion rethrows any fault,
@@ -160,18 +160,18 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 probe.ReadInfo().Catalog.Packages.Single().ProcessId == 0, UiStrings.HA());
             probe.Log(!FindVisualChildren<System.Windows.Controls.Button>(probe.window.extensionManager).Any(DelegateCache.ButtonFilterSix ??= DelegateCache.Instance.HasAutomationPrefixR),
                 UiStrings.Ha());
-            // RunPeriodicWork is called by hand because the host timer was stopped, and the widget
+            // OpenWidgets is called by hand because the host timer was stopped, and the widget
             // manager appears only after it has run.
-            probe.window.RunPeriodicWork();
+            probe.window.OpenWidgets();
             WaitUntilTruePumped(probe.HasWidgetManager);
             PumpFramesEvery(100);
             scenario.manager = probe.window.widgetManager;
             probe.Log(FindVisualChildren<System.Windows.Controls.Button>(probe.window).Count(DelegateCache.ButtonFilterSeven ??= DelegateCache.Instance.MatchesIdAutomation)
                 == 1, UiStrings.HB());
-            var kinds = WaitForTaskResultPumped(scenario.manager.LoadItemsAsync());
+            var kinds = WaitForTaskResultPumped(scenario.manager.LoadCreationOptionsAsync());
             probe.Log(kinds.Any(DelegateCache.PluginFilterOne ??= DelegateCache.Instance.IsKindEq) && kinds.Any(DelegateCache.PluginFilterTwo ??= DelegateCache.Instance.IsKindFo) &&
                 kinds.Any(scenario.MatchesExtension), UiStrings.Hb());
-            probe.creator = scenario.manager.CreateChooser(kinds);
+            probe.creator = scenario.manager.CreateCreationDialog(kinds);
             probe.creator.WindowStartupLocation = System.Windows.WindowStartupLocation.Manual;
             probe.creator.Left = -10000;
             probe.creator.Top = 0;
@@ -190,7 +190,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             probe.Log(scenario.choiceList.Items.Count == 3 && scenario.choiceList.SelectedItem == null &&
                 !FindVisualChildren<System.Windows.Controls.Button>(probe.creator).Single(DelegateCache.ButtonFilterEight ??= DelegateCache.Instance.HasJmAutomationId).IsEnabled,
                 UiStrings.Hc());
-            scenario.staleCreation = scenario.manager.CreateInstanceAsync(choice);
+            scenario.staleCreation = scenario.manager.SelectCreationOptionAsync(choice);
             WaitUntilTruePumped(scenario.IsStaleCreationCompleted);
             var rejected = false;
             try
@@ -433,8 +433,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 var retainedInstanceId = probe.ReadInfo().Catalog.Instances.Single().Id;
                 // A second instance of the same widget must get a name different from the first,
                 // so two distinct names are expected.
-                var second = WaitForTaskResultPumped(scenario.manager.LoadItemsAsync()).First(scenario.MatchesExtensionRecord);
-                renameCheck.secondCreation = scenario.manager.CreateInstanceAsync(second);
+                var second = WaitForTaskResultPumped(scenario.manager.LoadCreationOptionsAsync()).First(scenario.MatchesExtensionRecord);
+                renameCheck.secondCreation = scenario.manager.SelectCreationOptionAsync(second);
                 WaitUntilTruePumped(renameCheck.IsSecondCreationCompleted);
                 renameCheck.secondCreation.GetAwaiter().GetResult();
                 probe.Log(probe.ReadInfo().Catalog.Instances.Select(DelegateCache.ExtensionNameSelector ??= DelegateCache.Instance.GetInstanceName).Distinct().Count()
@@ -456,7 +456,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     throw new InvalidOperationException(cleanupConfigure.Error);
                 }
 
-                renameCheck.afterDeletion = WaitForTaskResultPumped(scenario.manager.LoadItemsAsync()).First(scenario.MatchesExtensionRecordEntry);
+                renameCheck.afterDeletion = WaitForTaskResultPumped(scenario.manager.LoadCreationOptionsAsync()).First(scenario.MatchesExtensionRecordEntry);
                 probe.Log(probe.ReadInfo().Catalog.Instances.All(renameCheck.HasDifferentName),
                     UiStrings.Hq());
             }
@@ -496,7 +496,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     },
                 },
             };
-            probe.window.extensionManager.Render(longUntrusted);
+            probe.window.extensionManager.RenderCatalog(longUntrusted);
             probe.window.UpdateLayout();
             PumpFramesEvery(30);
             probe.Log(!(probe.FindButtonById(UiStrings.Ht() + id)).IsVisible &&
@@ -516,7 +516,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     },
                 },
             };
-            probe.window.extensionManager.Render(settings);
+            probe.window.extensionManager.RenderCatalog(settings);
             PumpFramesEvery(30);
             if (!FindVisualChildren<ExpanderCard>(probe.window.extensionManager).Single(scenario.MatchesRowDetail)
                 .IsExpanded)
@@ -532,7 +532,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             probe.ClickButton(UiStrings.gs() + id + UiStrings.HV(), false);
             // The real catalog is rendered again so the remaining steps work on actual service
             // state.
-            probe.window.extensionManager.Render(initial);
+            probe.window.extensionManager.RenderCatalog(initial);
             PumpFramesEvery(30);
             probe.Log(extension.Features.Length != 0 && extension.Author.Length > 0,
                 UiStrings.Hw());
@@ -593,18 +593,18 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             {
                 LocalizationManager.SelectLanguage(language.Code);
                 probe.window.RefreshHostCaptions();
-                probe.window.extensionManager.Render(probe.ReadInfo());
+                probe.window.extensionManager.RenderCatalog(probe.ReadInfo());
                 probe.SaveScreenshot(UiStrings.ha() + language.Code, null);
                 probe.Log(probe.AllTextVisibleInManager(), UiStrings.hB() + language.Code);
             }
 
             LocalizationManager.SelectLanguage(UiStrings.fR());
             probe.window.RefreshHostCaptions();
-            probe.window.extensionManager.Render(probe.ReadInfo());
+            probe.window.extensionManager.RenderCatalog(probe.ReadInfo());
             probe.Log(!FindVisualChildren<System.Windows.Controls.Button>(probe.window.extensionManager)
                     .Any(DelegateCache.ButtonFilterThirteen ??= DelegateCache.Instance.HasMbPrefix) && !FindVisualChildren<ManagementPage>(probe.window.extensionManager).Any(),
                 UiStrings.hb());
-            probe.window.extensionManager.Render(probe.ReadInfo());
+            probe.window.extensionManager.RenderCatalog(probe.ReadInfo());
             var expand = UiStrings.gt() + id;
             probe.ClickButton(expand, false);
             probe.Log(probe.ReadInfo().Catalog.Packages.Length == 1, UiStrings.hC());
@@ -633,7 +633,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                 UiStrings.hd());
             // The package is installed again from its original full path, to confirm that
             // reinstalling after removal works.
-            scenario.dropSecond = probe.window.extensionManager.ImportPackagesAsync([Path.GetFullPath(probe.packagePath)]);
+            scenario.dropSecond = probe.window.extensionManager.ImportPaths([Path.GetFullPath(probe.packagePath)]);
             WaitUntilTruePumped(scenario.IsSecondDropCompleted);
             scenario.dropSecond.GetAwaiter().GetResult();
             probe.Log(probe.ReadInfo().Catalog.Packages.Length == 1,

@@ -54,7 +54,7 @@ internal sealed partial class MainWindow : FluentWindow
         // error.
         if (restored)
         {
-            await this.RefreshWorkspaceAsync();
+            await this.LoadConfigurationHistoryAsync();
             this.configurationStatus.Text = global::Launcher.Localizer.Translate(global::Localization.UiStrings.aTI());
         }
     }

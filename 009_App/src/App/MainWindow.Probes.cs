@@ -264,7 +264,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 				// With a local service no command is sent and only the local log setting changes.
 				if (Window.service is HudClient remote)
 					await remote.SendAsync(UiStrings.cf(), UiStrings.Pa(), 0);
-				Window.debugLogs.A(true);
+				Window.debugLogs.SetEnabled(true);
 				Window.nextDebugSnapshot = Window.nextMemorySnapshot = Window.nextRecentMemory = 0d;
 			}
 			catch (Exception ex)
@@ -281,7 +281,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 			{
 				if (Window.service is HudClient remote)
 					await remote.SendAsync(UiStrings.cf(), UiStrings.Ph(), 0);
-				Window.debugLogs.A(false);
+				Window.debugLogs.SetEnabled(false);
 				Window.debugStatus.Text = Localizer.Translate(UiStrings.II());
 			}
 			catch (Exception ex)
@@ -305,7 +305,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 			export.IsEnabled = false;
 			try
 			{
-				Window.debugLogs.A(UiStrings.asN(), UiStrings.BAW());
+				Window.debugLogs.LogText(UiStrings.asN(), UiStrings.BAW());
 				var remote = Window.service as HudClient;
 				if (remote != null)
 				{
@@ -323,11 +323,11 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 					}
 					// A null hostLog adds nothing, because Concat treats null as empty.
 					var hostText = string.Concat(Window.hostDetail, Environment.NewLine, Window.hostLog?.ToString());
-					await DiagnosticsExporter.A(dialog.FileName, ReadManifestVersion(), remote.Snapshot, remoteData, hostText, Window.debugLogs.A());
+					await DiagnosticsExporter.A(dialog.FileName, ReadManifestVersion(), remote.Snapshot, remoteData, hostText, Window.debugLogs.GetBufferedEvents());
 				}
 				else
 				{
-					await Window.debugLogs.A(dialog.FileName, ReadManifestVersion(), Window.service.DiagnosticSnapshot);
+					await Window.debugLogs.ExportBundleAsync(dialog.FileName, ReadManifestVersion(), Window.service.DiagnosticSnapshot);
 				}
 				Window.debugStatus.Text = UiStrings.BAw();
 			}

@@ -26,7 +26,7 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
     /// <summary>
     /// Bar, icon and title of each sidebar item from CreateDesktopNavButton, keyed by display name.
     /// </summary>
-    private readonly global::System.Collections.Generic.Dictionary<string, (global::System.Windows.Controls.Border, global::System.Windows.Controls.TextBlock, global::System.Windows.Controls.TextBlock)> desktopNavItems;
+    private readonly global::System.Collections.Generic.Dictionary<string, (global::System.Windows.Controls.Border Row, global::System.Windows.Controls.TextBlock Icon, global::System.Windows.Controls.TextBlock Label)> desktopNavItems;
     private readonly global::System.Collections.Generic.Dictionary<string, global::System.Windows.Controls.StackPanel> settingsCategories;
     private readonly global::System.Collections.Generic.Dictionary<string, (global::Wpf.Ui.Controls.Button, global::System.Windows.Controls.TextBlock, global::System.Windows.Controls.TextBlock)> settingsCategoryTabs;
     private string? settingsCategory;
@@ -148,14 +148,14 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
         configurationCard.Children.Add(configurationDetails);
         configurationStatus = global::App.ThemeHelper.CreateTextBlock(UiStrings.Bx(), 13, true); configurationStatus.Margin = new global::System.Windows.Thickness(0, 8, 0, 12);
         configurationCard.Children.Add(configurationStatus);
-        configurationCheckpoint = CreateActionButton(UiStrings.dU(), StartupLoadAsync, false);
-        configurationRestore = CreateActionButton(UiStrings.du(), RefreshAsync, false);
+        configurationCheckpoint = CreateActionButton(UiStrings.dU(), () => _ = RefreshConfigurationHistoryAsync(), false);
+        configurationRestore = CreateActionButton(UiStrings.du(), () => _ = RestoreConfigurationAsync(), false);
         // Cancel starts collapsed, and ShowConfigurationHistory collapses it again on every
         // refresh.
         configurationCancel = CreateActionButton(UiStrings.dV(), ResetConfigurationSelection, false); configurationCancel.Visibility = global::System.Windows.Visibility.Collapsed;
         // The second button is created inline and not stored, so RefreshConfigurationButtons never
         // changes its enabled state.
-        AddButtonRow(configurationCard, configurationCheckpoint, CreateActionButton(UiStrings.dv(), ApplyRemoteStateAsync, false), configurationRestore, configurationCancel);
+        AddButtonRow(configurationCard, configurationCheckpoint, CreateActionButton(UiStrings.dv(), () => _ = LoadConfigurationHistoryAsync(), false), configurationRestore, configurationCancel);
         // History is still null here, so Restore and Checkpoint start disabled, while the list and
         // Cancel follow configurationBusy.
         RefreshConfigurationButtons();
@@ -336,7 +336,7 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
         settingsCategory = ao;
         // Runs on every call for this category, including reselecting the one already shown. The
         // returned task is not awaited.
-        if (ao == UiStrings.dY()) { RefreshWorkspaceAsync(); }
+        if (ao == UiStrings.dY()) { _ = LoadConfigurationHistoryAsync(); }
         // Only the newly selected panel slides in, and only on a real change with ap true.
         // Reselecting the current category just reapplies visibility.
         foreach (var (category, panel) in settingsCategories) { bool selected = category == ao; panel.Visibility = selected ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed; if (selected && annotatedAccountEditBaseTransition && ap) { global::App.ThemeHelper.SlideInVertical(panel, 8, 160); } }

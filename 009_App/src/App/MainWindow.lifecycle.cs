@@ -264,11 +264,11 @@ internal sealed partial class MainWindow : FluentWindow
             }
 
             // With a HudClient service, the close is still cancelled when not hiding to the tray,
-            // and RunBackgroundWork takes over instead.
+            // and RequestExit takes over instead.
             if (!Owner.exiting && Owner.service is HudClient)
             {
                 e.Cancel = true;
-                Owner.RunBackgroundWork();
+                Owner.RequestExit();
             }
         }
 
@@ -288,7 +288,7 @@ internal sealed partial class MainWindow : FluentWindow
                 return;
             }
 
-            Owner.service.Stop();
+            Owner.service.Connect();
             Owner.RefreshDebugState();
             if (wake?.WaitOne(0) ?? false)
                 Owner.ShowWindow();
@@ -332,11 +332,11 @@ internal sealed partial class MainWindow : FluentWindow
 
         internal void OnDashboardRequested(object? sender, EventArgs e) => Owner.ShowWindow();
 
-        internal void OnWorkspaceAction(object? sender, EventArgs e) => Owner.RestartService();
+        internal void OnWorkspaceAction(object? sender, EventArgs e) => Owner.service.ToggleWorkspace();
 
-        internal void OnServiceToggle(object? sender, EventArgs e) => Owner.service.Flush();
+        internal void OnServiceToggle(object? sender, EventArgs e) => Owner.ToggleService();
 
-        internal void OnExitRequested(object? sender, EventArgs e) => Owner.ToggleService();
+        internal void OnExitRequested(object? sender, EventArgs e) => Owner.RequestExit();
 
         /// <summary>
         /// An async void handler has no caller to observe its exceptions, so every one is caught
@@ -367,7 +367,7 @@ internal sealed partial class MainWindow : FluentWindow
             }
         }
 
-        internal void OnSettingsRequested(object? sender, EventArgs e) => Owner.RunBackgroundWork();
+        internal void OnSettingsRequested(object? sender, EventArgs e) => Owner.RequestExit();
 
         internal void OnTrayMenuOpening(object? sender, CancelEventArgs e)
         {
@@ -424,7 +424,7 @@ internal sealed partial class MainWindow : FluentWindow
             // The value-changed callback exists only in diagnostic runs. It is cached in a static
             // field, so every host gets the same delegate.
             Action<uint>? valueChanged = diagnostic ? (DelegateCache.UintHandler ??= DelegateCache.Instance.OnValueChanged) : null;
-            return new HubController(log, !diagnostic, null, valueChanged, Owner.hostTheme, null, null, false);
+            return new global::MitaFen.Shell.HubController(log, !diagnostic, null, valueChanged, Owner.hostTheme, null, null, false);
         }
 
         internal bool IsOnlineAvailable() => !offline && MainWindow.IsAnotherInstanceRunning();
@@ -438,7 +438,7 @@ internal sealed partial class MainWindow : FluentWindow
         internal IDisposable CreateDispatchScope(Action action) =>
             new DispatchPump(Owner.Dispatcher, action, LogMessageAction ??= LogDebugMessage, IsDebugEnabledFunc ??= IsDebugLoggingEnabled);
 
-        internal void LogDebugMessage(string message) => Owner.debugLogs.Write(UiStrings.ST(), message);
+        internal void LogDebugMessage(string message) => Owner.debugLogs.LogText(UiStrings.ST(), message);
 
         internal bool IsDebugLoggingEnabled() => Owner.debugLogs.Enabled;
 

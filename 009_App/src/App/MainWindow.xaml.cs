@@ -85,22 +85,22 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     private void OnLogExpanded(object sender, RoutedEventArgs e) => UpdateLogPanel();
     private void OnLogCollapsed(object sender, RoutedEventArgs e) => UpdateLogPanel();
 
-    private void ExpandLog() => RunUpdateAsync(true);
+    private void ExpandLog() => CheckForUpdatesAsync(true);
 
     private void CollapseLog() => LaunchUpdater(false);
 
-    private void OnHideClicked(object sender, RoutedEventArgs e) => RunUpdateAsync(false);
+    private void OnHideClicked(object sender, RoutedEventArgs e) => CheckForUpdatesAsync(false);
 
     private void OnVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
-        if (IsVisible) RunUpdateAsync(false);
+        if (IsVisible) CheckForUpdatesAsync(false);
     }
 
     /// <summary>
     /// InvokeAsync over an async handler yields a task of a task, so Unwrap makes callers wait for
     /// the handler to finish rather than just to start. This can be called from any thread.
     /// </summary>
-    private Task<ShutdownReply> InvokeShutdownAsync() => Dispatcher.InvokeAsync(HandleShutdownRequestAsync).Task.Unwrap();
+    private Task<ShutdownReply> InvokeShutdownAsync() => Dispatcher.InvokeAsync(RequestShutdownAsync).Task.Unwrap();
 
     /// <summary>
     /// BeginInvoke defers the refresh until the dispatcher finishes its current work.
@@ -113,7 +113,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     /// </summary>
     private async void RunUpdatesAsync()
     {
-        await RefreshSidebarState();
+        RefreshSidebarState();
     }
 
     private void OnClosed(object? sender, EventArgs e)

@@ -831,7 +831,7 @@ namespace App
                 ReleaseSurfaces();
                 surfacePresentationContext = stamp;
             }
-            var result = await request(UiStrings.Cb(), JsonSerializer.Serialize(new SurfaceStreamRequest(extension, context.ViewId, context.ActivationId, context.ContextRevision, null, 0), ExtensionJson.Options)).ConfigureAwait(true);
+            var result = await request(UiStrings.Cb(), JsonSerializer.Serialize(new HostSurfaceRequest(extension, context.ViewId, context.ActivationId, context.ContextRevision, null, 0), ExtensionJson.Options)).ConfigureAwait(true);
             if (!result.Ok) throw new InvalidOperationException(result.Error);
             var lease = JsonSerializer.Deserialize<SurfaceStreamLease>(result.Data, ExtensionJson.Options);
             if (lease is null || disposed || suspended) return;
@@ -871,7 +871,7 @@ namespace App
                 var current = snapshot;
                 if (current?.View is not { } view) return;
                 var target = new ExtensionViewTarget(extension, current.Context.ViewId, current.Context.ActivationId, current.Context.ContextRevision, view.Revision);
-                var result = await request(UiStrings.Cc(), JsonSerializer.Serialize(new SurfaceStreamRequest(extension, target.View, target.Activation, target.Context, null, target.Frame), ExtensionJson.Options)).ConfigureAwait(true);
+                var result = await request(UiStrings.Cc(), JsonSerializer.Serialize(new HostSurfaceRequest(extension, target.View, target.Activation, target.Context, null, target.Frame), ExtensionJson.Options)).ConfigureAwait(true);
                 // The frame is used only if the host accepted it and the view and context
                 // revisions still match.
                 if (!result.Ok || !JsonSerializer.Deserialize<bool>(result.Data, ExtensionJson.Options) || disposed || suspended || snapshot?.View?.Revision != target.Frame || snapshot!.Context.ContextRevision != target.Context) return;

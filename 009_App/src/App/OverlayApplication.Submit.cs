@@ -39,7 +39,7 @@ internal sealed partial class HubController : IDisposable
                     {
                         // The preset load starts once and its task is cached, so concurrent or
                         // later requests await the same load.
-                        presetProjectLoad ??= Task.Run(LoadPresetProject);
+                        presetProjectLoad ??= Task.Run(LoadStoredProject);
                         projectHolder.offline = await presetProjectLoad;
                     }
                 }
@@ -60,7 +60,7 @@ internal sealed partial class HubController : IDisposable
                     projectHolder.offline.ActiveWorkspaceId = projectHolder.offline.Workspaces[0].Id;
                 }
                 long revision = 0;
-                if (command.Request.Kind == UiStrings.WorkspaceCommandKind())
+                if (command.Request.Kind == UiStrings.cc())
                 {
                     WorkspaceCommand workspaceCommand = JsonSerializer.Deserialize<WorkspaceCommand>(command.Request.Data) ?? throw new InvalidDataException();
                     string configuration;
@@ -77,14 +77,14 @@ internal sealed partial class HubController : IDisposable
                         WorkspaceCommands.Apply(projectHolder.offline, workspaceCommand);
                         configuration = JsonSerializer.Serialize(projectHolder.offline);
                     }
-                    revision = persistence.Save(PresetConfigPath, configuration);
+                    revision = persistence.Enqueue(PresetConfigPath, configuration);
                 }
-                Preset[] presets = service.RuntimeOwner?.GetPresets() ?? WorkspaceCommands.CreatePresets(projectHolder.offline);
-                PublishPresets(presets);
+                Preset[] presets = service.RuntimeOwner?.ExportProject() ?? WorkspaceCommands.CreatePresets(projectHolder.offline);
+                RecordPresets(presets);
                 string serializedRuntimeProjects = JsonSerializer.Serialize(presets);
                 // Revision 0 means no workspace command was saved, so there is nothing to flush.
                 // Presets are published before the flush completes.
-                if (revision > 0) await persistence.Save(revision).ConfigureAwait(false);
+                if (revision > 0) await persistence.WaitForRevision(revision).ConfigureAwait(false);
                 command.Completion.TrySetResult(new OperationResult(true, serializedRuntimeProjects, UiStrings.Empty(), null));
             }
             catch (Exception exception)
@@ -109,12 +109,12 @@ internal sealed partial class HubController : IDisposable
                 offlineHolder.path = PresetConfigPath;
                 string latestConfigJson = service.RuntimeOwner?.SerializeProject() ?? persistence.Latest ?? await Task.Run(offlineHolder.ReadFileText);
                 string kind = command.Request.Kind;
-                if (kind == UiStrings.PresetListKind() || kind == UiStrings.PresetSaveKind())
+                if (kind == UiStrings.cD() || kind == UiStrings.ce())
                 {
                     // An empty configuration is never stored as a revision.
-                    if (command.Request.Kind == UiStrings.PresetSaveKind() && latestConfigJson.Length > 0)
+                    if (command.Request.Kind == UiStrings.ce() && latestConfigJson.Length > 0)
                     {
-                        await configurationStorage.SaveRevisionAsync(offlineHolder.path, latestConfigJson);
+                        await configurationStorage.BackupSnapshotAsync(offlineHolder.path, latestConfigJson);
                     }
                     ConfigurationRevision[] revisions = await Task.Run(offlineHolder.ReadHistory);
                     command.Completion.TrySetResult(new OperationResult(
@@ -138,13 +138,13 @@ internal sealed partial class HubController : IDisposable
                 // restore.
                 try
                 {
-                    await persistence.Save(persistence.CurrentRevision);
+                    await persistence.WaitForRevision(persistence.CurrentRevision);
                 }
                 catch (IOException exception)
                 {
                     LogDiagnostic(exception.ToString());
                 }
-                HubProject loadedProject = await configurationStorage.RestoreRevisionAsync(offlineHolder.path, request3.Revision, latestConfigJson);
+                HubProject loadedProject = await configurationStorage.RestoreProjectAsync(offlineHolder.path, request3.Revision, latestConfigJson);
                 if (stopping)
                     throw new InvalidOperationException(LocalizationManager.Translate(UiStrings.RevisionConflictKey()));
                 string currentJson = service.RuntimeOwner?.SerializeProject() ?? persistence.Latest ?? await Task.Run(offlineHolder.ReadFileTextOrEmpty);
@@ -163,8 +163,8 @@ internal sealed partial class HubController : IDisposable
                     : JsonSerializer.Serialize(loadedProject);
                 try
                 {
-                    long revision = persistence.Save(offlineHolder.path, revisionText);
-                    await persistence.Save(revision);
+                    long revision = persistence.Enqueue(offlineHolder.path, revisionText);
+                    await persistence.WaitForRevision(revision);
                 }
                 catch
                 {
@@ -173,15 +173,15 @@ internal sealed partial class HubController : IDisposable
                     // still owns the project and still serializes to what we loaded. Otherwise the
                     // newer state is left alone.
                     if (runtime2 is null && service.RuntimeOwner is null && persistence.Latest == revisionText)
-                        persistence.Save(offlineHolder.path, latestConfigJson);
+                        persistence.Enqueue(offlineHolder.path, latestConfigJson);
                     else if (runtime2 is not null && runtime2 == service.RuntimeOwner && runtime2.SerializeProject() == revisionText)
-                        persistence.Save(offlineHolder.path, runtime2.LoadProject(previousProject));
+                        persistence.Enqueue(offlineHolder.path, runtime2.LoadProject(previousProject));
                     throw;
                 }
                 // Later offline reads that fall back to the preset load get the restored project,
                 // not the one loaded earlier.
                 presetProjectLoad = Task.FromResult(loadedProject);
-                if (flag) service.Enable();
+                if (flag) service.Start();
                 PublishState();
                 command.Completion.TrySetResult(new OperationResult(true, UiStrings.Empty(), UiStrings.Empty(), null));
             }
@@ -228,13 +228,13 @@ internal sealed partial class HubController : IDisposable
         bool wasEnabled = service.Enabled;
         try
         {
-            service.Disable();
+            service.Pause();
             PublishState();
             long revision = persistence.CurrentRevision;
             // Only writes pending at this moment are awaited. WaitAsync throws TimeoutException
             // after 10 seconds, which lands in the failure path.
             Task writes = Task.WhenAll([revision > 0
-                ? persistence.Save(revision) : Task.CompletedTask,
+                ? persistence.WaitForRevision(revision) : Task.CompletedTask,
                 Task.WhenAll(pendingWrites.ToArray())])
                 .WaitAsync(TimeSpan.FromSeconds(10));
             await writes;
@@ -249,7 +249,7 @@ internal sealed partial class HubController : IDisposable
         catch (Exception exception)
         {
             preparingUpdate = false;
-            if (wasEnabled) service.Enable();
+            if (wasEnabled) service.Start();
             PublishState();
             return new ShutdownReply(
                 false,

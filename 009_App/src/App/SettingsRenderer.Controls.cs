@@ -288,7 +288,7 @@ internal sealed partial class HudPainter
             var toggleLabel = LocalizationManager.Lookup(MarkupAccess.Read(() => L.UI.Common.ListToggleTooltip)) + MarkupAccess.Read(() => L.UI.Common.NaturalTextSeparator) + item.Title;
             if (item.ToggleEnabled)
             {
-                DrawToggle(item.Enabled, () => item.Toggle(), toggleLabel, toggle);
+                DrawToggle(item.Enabled, () => item.Toggle(!item.Enabled), toggleLabel, toggle);
                 // The hit is clipped to the list so a partly scrolled row cannot take clicks
                 // outside the list.
                 Hits[^1] = Hits[^1] with { Bounds = Rect.Intersect(Hits[^1].Bounds, bounds) };

@@ -15,7 +15,7 @@ internal sealed partial class HubController : IDisposable
     if(owner is not null)return owner.DeserializeProject();
     var s=this.persistence.Latest;
     if(s is not null)return System.Text.Json.JsonSerializer.Deserialize<HubProject>(s)!;
-    this.presetProjectLoad??=System.Threading.Tasks.Task.Run(GetPresetProject);
+    this.presetProjectLoad??=System.Threading.Tasks.Task.Run(LoadStoredProject);
     var result=await this.presetProjectLoad;
     // The owner and snapshot are checked again because either may appear during the await.
     var currentOwner=this.service.RuntimeOwner;
@@ -32,12 +32,12 @@ internal sealed partial class HubController : IDisposable
     try{var ready=await this.WaitForReadyAsync();
         command.Completion.TrySetResult(new global::App.Host.OperationResult(ready,
         Localization.UiStrings.Bx(),Localization.UiStrings.Bx(),(global::Launcher.SessionSnapshot)null));
-        if(ready)this.dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,new Action(this.Refresh));}
+        if(ready)this.dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,new Action(this.Poll));}
     catch(Exception ex){command.Completion.TrySetResult(new global::App.Host.OperationResult(false,
         Localization.UiStrings.Bx(),ex.Message,(global::Launcher.SessionSnapshot)null));}
     }
     private async System.Threading.Tasks.Task RefreshPresetAsync()
-    {if(await this.WaitForReadyAsync())this.Refresh();}
+    {if(await this.WaitForReadyAsync())this.Poll();}
 }
 
 internal sealed class ProjectIOException(

@@ -139,4 +139,11 @@ internal sealed class HudClient : HostService, IDisposable
     public object DiagnosticSnapshot => this.Snapshot;
     public object MemoryResources => new ProcessMemoryResource<int>(this.ProcessId);
     public void Dispose() => this.stop.Cancel();
+    // The controls of HostService, forwarded to the host under the names above.
+    void HostService.Start() => RequestRefresh();
+    void HostService.Connect() => OnIdle();
+    void HostService.Pause() => RequestPriorityUpdate();
+    void HostService.ToggleWorkspace() => SetWorkspaceVisibility();
+    void HostService.Suspend() => RequestPause();
+    void HostService.Resume() => RequestResume();
 }

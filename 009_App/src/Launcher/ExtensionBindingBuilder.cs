@@ -20,7 +20,7 @@ internal static class ExtensionBindingBuilder
         // name means no action.
         foreach (string action in Enum.GetValues<ControllerButton>().Select(ControllerBindingDefaults.Action).Distinct().Where(action => action.Length > 0))
         {
-            choices.Add(new ControllerInputMapping(LocalizationManager.Lookup("controller_dashboard" + action), new ControllerBinding(0, 0, ControllerGesture.None, action), null, null));
+            choices.Add(new ControllerInputMapping(LocalizationManager.Lookup("controller_dashboard" + action), new ControllerBinding(0, 0, ControllerGesture.Press, action), null, null));
         }
 
         // Only packages in these states contribute; any other state leaves their actions out of
@@ -36,9 +36,9 @@ internal static class ExtensionBindingBuilder
                 }
 
                 string label = live.Package.Text(action.LabelKey, language);
-                if (!action.IsInstanceScoped)
+                if (action.Target != "instance")
                 {
-                    choices.Add(new ControllerInputMapping(label, new ControllerBinding(0, 0, ControllerGesture.None, action.Id, live.Package.Manifest.Id), packageName, action.DefaultInputBinding));
+                    choices.Add(new ControllerInputMapping(label, new ControllerBinding(0, 0, ControllerGesture.Press, action.Id, live.Package.Manifest.Id), packageName, action.DefaultInputBinding));
                     continue;
                 }
 
@@ -51,7 +51,7 @@ internal static class ExtensionBindingBuilder
                     // The instance name is appended only when there is more than one, so a single
                     // instance keeps the plain label.
                     choices.Add(new ControllerInputMapping(instances.Length > 1 ? label + " / " + instance.Name : label,
-                        new ControllerBinding(0, 0, ControllerGesture.None, action.Id, live.Package.Manifest.Id, instance.Id), packageName, action.DefaultInputBinding));
+                        new ControllerBinding(0, 0, ControllerGesture.Press, action.Id, live.Package.Manifest.Id, instance.Id), packageName, action.DefaultInputBinding));
                 }
             }
         }
@@ -85,11 +85,11 @@ internal static class ExtensionBindingBuilder
         // Indexed by the enum's numeric value, so this order must match ControllerButton, and a
         // value past the end throws.
         string[] buttons = ["Menu", "Grip", "Trigger", "TouchpadPress", "TouchpadTouch", "A", "B"];
-        // Every gesture other than double click and long press, None included, maps to the short
+        // Every gesture other than double click and long press, Press included, maps to the short
         // key.
         string gestureLabel = gesture switch
         {
-            ControllerGesture.DoubleClick => "controller_gesture_double",
+            ControllerGesture.DoublePress => "controller_gesture_double",
             ControllerGesture.LongPress => "controller_gesture_long",
             _ => "controller_gesture_short"
         };

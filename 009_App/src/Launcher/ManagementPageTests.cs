@@ -114,7 +114,7 @@ internal static class ManagementPageTests
 		Guid view,
 		Guid activation)
 	{
-		var request = JsonSerializer.Deserialize<SurfaceStreamRequest>(
+		var request = JsonSerializer.Deserialize<HostSurfaceRequest>(
 			payload,
 			ExtensionJson.Options)
 			       ?? throw new InvalidDataException();
@@ -148,7 +148,8 @@ internal static class ManagementPageTests
 		state.page = new ManagementPage(
 			UiStrings.qx(),
 			UiStrings.cH(),
-			state.HandleRequest);
+			state.HandleRequest,
+			static _ => { });
 		try
 		{
 			window.Content =
@@ -618,7 +619,8 @@ internal static class ManagementPageTests
 		state.page = new ManagementPage(
 			UiStrings.Rw(),
 			UiStrings.RX(),
-			state.HandleRequest);
+			state.HandleRequest,
+			static _ => { });
 		try
 		{
 			var controls = new InputControls();
@@ -1310,8 +1312,7 @@ internal static class ManagementPageTests
 			if (phase % 3 != 0)
 			{
 				editor = new UiNode(UiStrings.Le(), UiStrings.aVM(), Children: [input, status]);
-				editor.Variant = phase % 3 == 1 ? UiStrings.Lj() : UiStrings.LK();
-				editor.Value = true;
+				editor = editor with { Variant = phase % 3 == 1 ? UiStrings.Lj() : UiStrings.LK(), Value = true };
 			}
 			else
 			{

@@ -49,7 +49,7 @@ internal sealed partial class PipeServer : IDisposable
 				bool own = false;
 				try
 				{
-					string name = pipeName + (urgent ? "-control-" : "-");
+					string name = pipeName + (urgent ? Localization.UiStrings.DedicatedPipeSuffix() : Localization.UiStrings.SharedPipeSuffix());
 					var direction = PipeDirection.InOut;
                     // Must match the semaphore capacities (8 and 2): a slot is taken before each
                     // instance is created, so the pipe's instance limit is never exceeded.

@@ -9,6 +9,42 @@ namespace App.Controls;
 
 internal static class ProcessLauncher
 {
+    private static long started;
+    private static int loaded;
+    private static string mode = "";
+
+    /// <summary>
+    /// Assemblies loaded since Initialize. The scheduler trace reports it, so a slow frame can be
+    /// matched with late loading.
+    /// </summary>
+    internal static int Loaded => Volatile.Read(ref loaded);
+
+    /// <summary>
+    /// How this process started: the start mode, the milliseconds from Initialize to now and the
+    /// assemblies loaded so far.
+    /// </summary>
+    internal static object StartupResult => new { Mode = mode, ElapsedMs = Stopwatch.GetElapsedTime(started).TotalMilliseconds, Loaded };
+
+    /// <summary>
+    /// Runs first in every start: the startup clock begins and assembly loads are counted.
+    /// </summary>
+    internal static void Initialize()
+    {
+        started = Stopwatch.GetTimestamp();
+        AppDomain.CurrentDomain.AssemblyLoad += (_, _) => Interlocked.Increment(ref loaded);
+    }
+
+    /// <summary>
+    /// Records the start mode. A background start comes from Windows startup, so it goes on only
+    /// while a startup registration (the startup copy or the autostart task) is still enabled.
+    /// </summary>
+    internal static bool ShouldStart(string[] args)
+    {
+        var background = args.Contains(UiStrings.BackgroundStartArgument());
+        mode = args.Length == 0 ? UiStrings.NormalStartArgument() : args[0];
+        return !background || StartupManager.Enabled || AutostartManager.TaskExists();
+    }
+
     /// <summary>
     /// Needs at least three arguments. Returns 2 for bad arguments or a parent not running this
     /// same executable, and 0 when another helper already serves that parent.

@@ -115,6 +115,8 @@ namespace Launcher
             return output.ToString();
         }
         public string Format(string key, params object[] args) => string.Format(Culture, Lookup(key), args);
+        public string ConnectionFailed => Lookup(UiStrings.ConnectionFailed());
+        public string ExtensionFailed => Lookup(UiStrings.ExtensionFailed());
     }
     internal static class LocalizationManager
     {
@@ -129,6 +131,10 @@ namespace Launcher
         /// </summary>
         public static Translator Current => Volatile.Read(ref current);
         public static string Selection { get; private set; } = "System";
+        /// <summary>
+        /// The follow-Windows choice. Its Code is the value Selection holds while it is chosen.
+        /// </summary>
+        public static class System { public const string Code = "System"; }
         public static string DirectoryPath { get; private set; } = Path.Combine(AppContext.BaseDirectory, "Localization");
         public static IReadOnlyList<LanguagePack> Available => packs.Values.OrderBy(x => x.Code, StringComparer.Ordinal).ToArray();
         public static string WindowsLanguage { get; private set; } = DisplayLanguage().Name;
@@ -137,6 +143,7 @@ namespace Launcher
         [DllImport("kernel32.dll")] private static extern ushort GetUserDefaultUILanguage();
         public static string Translate(string text) => Current.Translate(text);
         public static string Lookup(string key) => Current.Lookup(key);
+        public static string Ready => Lookup(UiStrings.Ready());
         private static readonly Regex monitorTitle = new(@"^\s*螢幕\d+\s*$", RegexOptions.CultureInvariant | RegexOptions.NonBacktracking);
         /// <summary>
         /// Only titles that match the monitor title pattern are translated, and never when preserve
@@ -203,7 +210,7 @@ namespace Launcher
                     var expected = Formats(sourceText);
                     if (!expected.SequenceEqual(Formats(item.Value))) throw new InvalidDataException("語言修訂改變了格式參數：" + item.Key);
                     if (expected.Length != 0)
-                        try { _ = System.Text.CompositeFormat.Parse(item.Value); }
+                        try { _ = global::System.Text.CompositeFormat.Parse(item.Value); }
                         catch (FormatException ex) { throw new InvalidDataException(UiStrings.TV() + item.Key, ex); }
                 }
             }

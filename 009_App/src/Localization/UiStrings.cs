@@ -1865,6 +1865,7 @@ internal static class UiStrings
     public static string ComponentScrollCheck() => nameof(ComponentScrollCheck);
     public static string ConfigurationFileName() => nameof(ConfigurationFileName);
     public static string ConfirmationPeriod() => nameof(ConfirmationPeriod);
+    public static string ConnectionFailed() => nameof(ConnectionFailed);
     public static string ContentHandleKey() => nameof(ContentHandleKey);
     public static string ContentKeyPrefix() => nameof(ContentKeyPrefix);
     public static string ContentKind() => nameof(ContentKind);
@@ -2149,6 +2150,7 @@ internal static class UiStrings
     public static string ExtensionCallQueued() => nameof(ExtensionCallQueued);
     public static string ExtensionCallResultPrefix() => nameof(ExtensionCallResultPrefix);
     public static string ExtensionCheckCommand() => nameof(ExtensionCheckCommand);
+    public static string ExtensionFailed() => nameof(ExtensionFailed);
     public static string ExtensionsDataFolder() => nameof(ExtensionsDataFolder);
     public static string ExtensionStateMatch() => nameof(ExtensionStateMatch);
     public static string Ey() => nameof(Ey);
@@ -3503,6 +3505,7 @@ internal static class UiStrings
     public static string Rn() => nameof(Rn);
     public static string RO() => nameof(RO);
     public static string Ro() => nameof(Ro);
+    public static string ro() => nameof(ro);
     public static string RotationConvergesCheck() => nameof(RotationConvergesCheck);
     public static string RowNodeType() => nameof(RowNodeType);
     public static string RP() => nameof(RP);

@@ -16,7 +16,7 @@ internal static partial class AutostartManager
             {
                 if (ConfigureTask(enabled, sid) != 0)
                     throw new InvalidOperationException(
-                        Loc.Get("Overlay_Autostart_UpdateFailed"));
+                        Launcher.LocalizationManager.Lookup("Overlay_Autostart_UpdateFailed"));
                 return;
             }
             // Without elevation, the change is delegated to an elevated helper. It receives the
@@ -27,9 +27,9 @@ internal static partial class AutostartManager
                     ? TaskConstants.EnableAction
                     : TaskConstants.DisableAction) + " " + sid);
             using var process = Process.Start(info) ?? throw new InvalidOperationException(
-                Loc.Get("Overlay_Autostart_LaunchFailed"));
+                Launcher.LocalizationManager.Lookup("Overlay_Autostart_LaunchFailed"));
             await process.WaitForExitAsync();
-            if (process.ExitCode != 0) throw new InvalidOperationException(Loc.Get("Overlay_Autostart_UpdateFailed"));
+            if (process.ExitCode != 0) throw new InvalidOperationException(Launcher.LocalizationManager.Lookup("Overlay_Autostart_UpdateFailed"));
         });
     }
 }

@@ -202,7 +202,7 @@ internal static partial class AutostartManager
                 var overlay = Path.Combine(AppContext.BaseDirectory,
                     TaskConstants.OverlayExecutableName);
                 if (!File.Exists(overlay)) throw new FileNotFoundException(
-                    Loc.Get("Overlay_Autostart_MissingExecutable"), overlay);
+                    LocalizationManager.Lookup("Overlay_Autostart_MissingExecutable"), overlay);
                 // Flag 6 creates or updates the task. Logon type 3 uses the interactive token, so
                 // no password is stored.
                 registered = folder.RegisterTask(TaskName,

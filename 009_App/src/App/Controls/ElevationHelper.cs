@@ -14,7 +14,7 @@ namespace App.Controls;
 internal static class ElevationHelper
 {
     internal static string? StartupMessage { get; private set; } =
-        OverlayLocalization.Get("StartupElevation.Message.ElevationRequested");
+        LocalizationManager.Lookup("StartupElevation.Message.ElevationRequested");
 
     internal static bool IsAdministrator
     {
@@ -49,7 +49,7 @@ internal static class ElevationHelper
         {
             if (!IsAdministrator)
             {
-                StartupMessage = OverlayLocalization.Get("StartupElevation.Message.ElevationRequired");
+                StartupMessage = LocalizationManager.Lookup("StartupElevation.Message.ElevationRequired");
                 return true;
             }
             if (!AutostartManager.TaskExists() || !StartupManager.Enabled)
@@ -153,14 +153,14 @@ internal static class ElevationHelper
                 $"{OverlayCli.ElevationCommandPrefix}{Environment.ProcessId}{OverlayCli.ArgumentSeparator}{token}")));
             if (process == null)
             {
-                report(OverlayLocalization.Get("StartupElevation.Message.ElevationNotCompleted"));
+                report(LocalizationManager.Lookup("StartupElevation.Message.ElevationNotCompleted"));
                 return false;
             }
             // If the prompted process has already exited, its signal does not count as
             // confirmation.
             if (!await Task.Run(() => ready.WaitOne(30000)) || process.HasExited)
             {
-                report(OverlayLocalization.Get("StartupElevation.Message.ElevationNotConfirmed"));
+                report(LocalizationManager.Lookup("StartupElevation.Message.ElevationNotConfirmed"));
                 return false;
             }
             return true;
@@ -196,7 +196,7 @@ internal static class ElevationHelper
         // 1223 is the Win32 ERROR_CANCELLED code, raised when the user declines the UAC prompt.
         // Every other failure is reported as not completed.
         return exception is Win32Exception { NativeErrorCode: 1223 }
-            ? OverlayLocalization.Get("StartupElevation.Message.ElevationDenied")
-            : OverlayLocalization.Get("StartupElevation.Message.ElevationNotCompleted");
+            ? LocalizationManager.Lookup("StartupElevation.Message.ElevationDenied")
+            : LocalizationManager.Lookup("StartupElevation.Message.ElevationNotCompleted");
     }
 }

@@ -153,6 +153,16 @@ internal sealed class InputSender : IDisposable
         SendMouse(new() { type = 0, mouse = new() { dx = absolute.x, dy = absolute.y, dwFlags = 0xC001 } });
     }
 
+    /// <summary>
+    /// A zero relative move: the cursor stays where it is, but held buttons get a fresh move
+    /// event, so a drag whose ray has left the window keeps running.
+    /// </summary>
+    public void SendRelativeMotion()
+    {
+        if (!Enabled) return;
+        SendMouse(new() { type = 0, mouse = new() { dwFlags = 0x0001 } });
+    }
+
     public void PressButton(uint button = 2)
     {
         // Repeated presses are ignored, as is a left press while a contact is down.

@@ -73,6 +73,27 @@ namespace App.Controls
         }
 
         /// <summary>
+        /// True when some point of the width x height rectangle centred on surface (in its local
+        /// x, y plane) lies within angleDegrees of the head's forward axis, local -Z.
+        /// </summary>
+        public static bool IsInView(System.Numerics.Matrix4x4 head, System.Numerics.Matrix4x4 surface, float width, float height, double angleDegrees)
+        {
+            if (!System.Numerics.Matrix4x4.Invert(surface, out System.Numerics.Matrix4x4 inverse))
+                return false;
+            System.Numerics.Vector3 eye = head.Translation;
+            System.Numerics.Vector3 forward = System.Numerics.Vector3.Normalize(System.Numerics.Vector3.TransformNormal(-System.Numerics.Vector3.UnitZ, head));
+            // The point straight ahead at the surface's distance, moved onto the surface plane and
+            // clamped to the rectangle, is the rectangle point nearest the line of sight.
+            System.Numerics.Vector3 ahead = System.Numerics.Vector3.Transform(eye + forward * System.Numerics.Vector3.Distance(eye, surface.Translation), inverse);
+            System.Numerics.Vector3 nearest = System.Numerics.Vector3.Transform(new System.Numerics.Vector3(
+                Math.Clamp(ahead.X, -width / 2, width / 2), Math.Clamp(ahead.Y, -height / 2, height / 2), 0), surface);
+            System.Numerics.Vector3 toward = nearest - eye;
+            if (toward.LengthSquared() < 1e-12f)
+                return true;
+            return System.Numerics.Vector3.Dot(System.Numerics.Vector3.Normalize(toward), forward) >= Math.Cos(angleDegrees * Math.PI / 180);
+        }
+
+        /// <summary>
         /// Casts a ray along the pointer's local -Z onto the surface's local z = 0 plane, giving
         /// point in surface-local units. Fails if surface cannot be inverted.
         /// </summary>

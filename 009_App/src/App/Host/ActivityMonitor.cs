@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using Windows.UI.Notifications.Management;
 
 namespace App.Host;

@@ -11,5 +11,6 @@ internal enum ServiceState
     Connected,
     Retrying,
     Paused,
-    Stopped
+    Stopped,
+    CompatibilityRequired
 }

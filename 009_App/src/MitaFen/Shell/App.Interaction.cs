@@ -84,7 +84,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (ResolveVisibleTarget(UiStrings.KeyboardWindow()).Length == 0 && GetDockParent(UiStrings.KeyboardWindow()) == null)
             HideKeyboard();
     }
-    public void HideAllPanels() => DisposeStage(false);
+    public void HideAllPanels() => HideAllSurfaces();
     string IHeadsetSession.BackgroundStage => diagnosticStage;
     /// <summary>
     /// Set while the host has suspended the session: frames still run, and every surface stays
@@ -96,7 +96,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// <summary>
     /// A frame the pacing skips only keeps capture moving, so the next frame finds fresh content.
     /// </summary>
-    void IHeadsetSession.Pause() => gpuCapture?.Pump();
+    void IHeadsetSession.Pause() => gpuCapture?.ApplyPublished();
     void IHeadsetSession.Resume() => ActivateWorkspace();
     void IHeadsetSession.Flush() => DeactivateWorkspace();
     void IHeadsetSession.Reset()
@@ -112,7 +112,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     }
     public void RunFrame()
     {
-        using var trace = surfaceGroup.BeginBatch();
+        using var trace = surfaceGroup.EnterScope();
         openingTickStart = Stopwatch.GetTimestamp();
         traceOpening = false;
         diagnosticStage = UiStrings.WorkspaceTickStarting();
@@ -127,7 +127,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             diagnosticStage = UiStrings.PostTick();
             sourceFrame.EndFrame();
             liveTrace?.RecordFrame(frameTime, HeadsetHz, WorkspaceShown, settingsOpen, keyboardOpen, wrist?.Visible == true,
-                dragHand >= 0 ? dragKind! : gesture.Phase == WorkspacePhase.Grabbing ? UiStrings.Grabbing() : UiStrings.Hidden(),
+                dragHand >= 0 ? dragKind! : gesture.Phase == WorkspacePhase.Preview ? UiStrings.Grabbing() : UiStrings.Hidden(),
                 Active.Windows.Count, wristSampler.LastDurationMs, wristSampleTask is { IsCompleted: false },
                 wristSystem?.LastMediaMs ?? 0, wristSystem?.LastNotificationMs ?? 0);
             diagnosticStage = UiStrings.Idle();
@@ -136,7 +136,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private void CheckWorkspaceIdle(Action? beforeInput = null)
     {
         if (!connected || input == null) return;
-        gpuCapture?.Pump();
+        gpuCapture?.ApplyPublished();
         SyncExtensions();
         diagnosticStage = UiStrings.PollEvents();
         var vrEvent = default(VREvent_t);
@@ -175,7 +175,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
         }
         diagnosticStage = UiStrings.HandPrepare();
-        var poses = input.ReadHands();
+        var poses = input.Poll();
         hands[0] = poses.Item1;
         hands[1] = poses.Item2;
         if (uacDesktop != null)
@@ -242,14 +242,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (input == null) return;
         // In single-hand mode one valid hand is enough, unless a grab is under way with no owning
         // hand. Otherwise both hands must be valid.
-        var bothHandsVisible = input.HeadValid && (Project.SingleHandMode && (gesture.Phase != WorkspacePhase.Grabbing || gesture.SingleHandOwner >= 0)
+        var bothHandsVisible = input.HeadValid && (Project.SingleHandMode && (gesture.Phase != WorkspacePhase.Preview || gesture.SingleHandOwner >= 0)
             ? hands.Any(hand => hand.Valid) : hands.All(hand => hand.Valid));
-        // The phase is captured before UpdateHandVisibility, which may change it. Pending
+        // The phase is captured before UpdateGesture, which may change it. Pending
         // controller actions run only on frames where the phase stayed the same and no grab is in
         // progress.
         var oldPhase = gesture.Phase;
-        UpdateHandVisibility(now, bothHandsVisible);
-        ProcessPendingControllerActions(input.HeadValid && oldPhase == gesture.Phase && gesture.Phase != WorkspacePhase.Grabbing
+        UpdateGesture(now, bothHandsVisible);
+        ProcessPendingControllerActions(input.HeadValid && oldPhase == gesture.Phase && gesture.Phase != WorkspacePhase.Preview
             && practiceRuntime == null && !isPractice);
         if (!input.HeadValid) { ResetKeyboard(); return; }
         if (oldPhase != gesture.Phase)
@@ -258,28 +258,28 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             FinishDrag(); CloseKeyboard(true);
             // Entering Grabbing takes the current placement as the preview reference and resets
             // the distance offset and pose filter, so the preview starts where the workspace is.
-            if (gesture.Phase == WorkspacePhase.Grabbing)
+            if (gesture.Phase == WorkspacePhase.Preview)
             {
                 ResetPlacementState();
                 previewDistanceOffset = 0; previewDistanceTime = now; previewReference = GetPlacementMatrix();
-                placementPoseFilter.Reset(previewReference, now);
+                placementPoseFilter.Seed(previewReference, now);
                 previewBasis = ApplyAdaptivePlacement(previewReference, true);
                 previewDepthAxis = Vector3.Normalize(Vector3.TransformNormal(-Vector3.UnitZ, input.Head));
             }
-            if (gesture.Phase == WorkspacePhase.Idle) edit = false;
+            if (gesture.Phase == WorkspacePhase.Hidden) edit = false;
             // Finishing a grab records the placement, then makes both hands release, so the grab
             // button does not immediately act on the placed workspace.
-            if (oldPhase == WorkspacePhase.Grabbing && gesture.Phase == WorkspacePhase.Grabbed) { RecordPlacementOffset(false); waitForRelease[0] = waitForRelease[1] = true; }
+            if (oldPhase == WorkspacePhase.Preview && gesture.Phase == WorkspacePhase.Visible) { RecordPlacementOffset(false); waitForRelease[0] = waitForRelease[1] = true; }
             nextCapture = 0;
         }
-        if (gesture.Phase == WorkspacePhase.Grabbing)
+        if (gesture.Phase == WorkspacePhase.Preview)
         {
             UpdatePreviewDistance(now); UpdateGroupPlacement(GetPlacementMatrix());
         }
         if (!isPractice && input.OverrideAvailable) UpdateFloatingLayoutEdit(now);
         // The calls above can start practice mode, which owns the rest of the frame.
         if (practiceRuntime != null) return;
-        UpdatePanelPoses(false);
+        UpdatePanelGrabs(false);
         ApplyPracticeState();
         UpdatePositionPreview();
         UpdateHover();
@@ -309,7 +309,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (now >= nextStatus)
         {
             Status = $"{gesture.Phase}{UiStrings.StatusHead()}{input.HeadValid}{UiStrings.StatusLeftHand()}{hands[0].Valid}{UiStrings.StatusSeparator()}{hands[0].Bound}{UiStrings.StatusRight()}{hands[1].Valid}{UiStrings.StatusSeparator()}{hands[1].Bound}" +
-                $"{UiStrings.StatusCapture()}{CapturedFrames}{UiStrings.StatusSubmit()}{SubmittedFrames}{UiStrings.StatusDesktopInput()}{desktopInput.Events}{UiStrings.StatusOverride()}{input.OverrideAvailable}{UiStrings.StatusLeft()}{input.IsHandOverridden(0)}{UiStrings.StatusRight()}{input.IsHandOverridden(1)}";
+                $"{UiStrings.StatusCapture()}{CapturedFrames}{UiStrings.StatusSubmit()}{SubmittedFrames}{UiStrings.StatusDesktopInput()}{desktopInput.Events}{UiStrings.StatusOverride()}{input.OverrideAvailable}{UiStrings.StatusLeft()}{input.IsCaptured(0)}{UiStrings.StatusRight()}{input.IsCaptured(1)}";
             nextStatus = now + 1000;
         }
         // Button states are stored after all handling, so next frame's edge checks compare against
@@ -350,7 +350,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     }
     private bool IsHandOverGroup(ControllerState hand)
     {
-        if (!hand.Valid || !hand.AimAvailable || gesture.Phase != WorkspacePhase.Grabbed || !projection.Ready
+        if (!hand.Valid || !hand.AimAvailable || gesture.Phase != WorkspacePhase.Visible || !projection.Ready
             || !MatrixMath.TryHitTest(hand.PointerPose, groupPose, out var uv, out _))
             return false;
         // Hit UV is scaled to workspace units with Y flipped. With WorkspaceUnits of 1000, uv
@@ -360,7 +360,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// <summary>
     /// This reads as (grabbed and not idle-hidden) or the hand workspace is visible.
     /// </summary>
-    private bool CanGrabWrist => gesture.Phase == WorkspacePhase.Grabbed && !idle.Hidden || HandWorkspaceVisible;
+    private bool CanGrabWrist => gesture.Phase == WorkspacePhase.Visible && !idle.Hidden || HandWorkspaceVisible;
     /// <summary>
     /// Starts a drag of one panel kind by one hand. A wrist grab is redirected to the hand-wrist
     /// target, and frame maps to the hand-frame kind. Hidden panels are ignored, as are panels that
@@ -408,7 +408,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (kind == UiStrings.WorkspaceDrag())
         {
             worldLevelSnapped = false;
-            bottomBar.Restart(FrameTime);
+            bottomBar.Expand(FrameTime);
             nextAccessories = 0;
             workspaceScalePivot = GetStageCenter();
             groupDragStartPose = groupPose;

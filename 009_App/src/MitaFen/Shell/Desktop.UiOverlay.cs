@@ -49,7 +49,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 			new(hints, UiStrings.GestureHintMoveHere(), UiStrings.GestureHintMoveAction()),
 			new(UiStrings.GestureHintGrip(), UiStrings.GestureHintIsHere(), UiStrings.FloatingStagePlacementReady())
 		}.Where(IsPlacementIconFree).ToArray());
-		if (gesture.Phase == WorkspacePhase.DockOffered && gesture.SingleHandOwner >= 0) return new(UiStrings.DockOfferTitle(), new CancelCue[]
+		if (gesture.Phase == WorkspacePhase.Preview && gesture.SingleHandOwner >= 0) return new(UiStrings.DockOfferTitle(), new CancelCue[]
 		{
 			new(hints, gesture.SingleHandOwner == 0
 				? UiStrings.GestureHintPullLeftHand() : UiStrings.GestureHintPullRightHand(), UiStrings.GestureHintMoveAction()),
@@ -58,7 +58,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 					? UiStrings.GestureHintRightHandKey() : UiStrings.GestureHintLeftHandKey()), UiStrings.GestureHintHoldForDropOptions()),
 			PlacementCancelCue
 		}.Where(IsPlacementIconFreeAlt).ToArray());
-		if (gesture.Phase == WorkspacePhase.DockOffered)
+		if (gesture.Phase == WorkspacePhase.Preview)
 		{
 			var desktopLayout = new CancelCue(hints, UiStrings.GestureHintDropPanelOnDesktop(), UiStrings.GestureHintMoveAction());
 			string handHere = SharedOptions.Follow switch
@@ -213,7 +213,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 			GetViewForKey(panel)?.Toolbar.Surface?.SetSortOrder(PanelOrderFor(panel));
 		foreach (string learning in LearningWindowKeys)
 		{
-			var view = LearningViewFor(learning);
+			var view = surfaces(learning);
 			view.Surface?.SetSortOrder(PanelOrderFor(learning));
 			view.Toolbar.Surface?.SetSortOrder(PanelOrderFor(learning));
 		}

@@ -14,6 +14,10 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
 {
     private sealed partial class DockLinkPair
     {
+        public MitaFen.Core.DockPanelState parent;
+
+        public MitaFen.Core.PanelDock link;
+
         /// <summary>
         /// The pose is recomputed from the parent state on each call, so it reflects the parent
         /// only as of that call.
@@ -324,7 +328,7 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
             this.runtime.gesture.DoubleGrab(MitaFen.Core.FollowTarget.Head);
             this.runtime.gesture.CommitPreview();
             this.runtime.projection.Complete();
-            this.runtime.idle.A();
+            this.runtime.idle.Reset();
         }
 
         internal void ActivateToolbarLabel(string label)
@@ -774,7 +778,7 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
         /// <summary>
         /// The text is fitted to the available width before it is drawn.
         /// </summary>
-        internal void ApplyBinding(HudPainter painter, System.Windows.Rect bounds) => this.Host.A(painter, this.key, this.value, HubController.FitRectToWidth(painter, bounds, this.value), false);
+        internal void ApplyBinding(HudPainter painter, System.Windows.Rect bounds) => this.Host.Button(painter, this.key, this.value, HubController.FitRectToWidth(painter, bounds, this.value), false);
     }
 
     private sealed class ChordApplier
@@ -785,7 +789,7 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
 
         public BindingApplier Applier;
 
-        internal void ApplyChord(HudPainter painter, System.Windows.Rect bounds) => this.Applier.Host.A(painter, this.chordKey, this.chordValue, HubController.FitRectToWidth(painter, bounds, this.chordValue), false);
+        internal void ApplyChord(HudPainter painter, System.Windows.Rect bounds) => this.Applier.Host.Button(painter, this.chordKey, this.chordValue, HubController.FitRectToWidth(painter, bounds, this.chordValue), false);
     }
 
     private sealed class PresetContext
@@ -794,7 +798,7 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
 
         public HubController Host;
 
-        internal void ApplySummon(HudPainter painter, System.Windows.Rect bounds) => this.Host.A(painter, UiStrings.aRQ(), this.summonValue, HubController.FitRectToWidth(painter, bounds, this.summonValue), false);
+        internal void ApplySummon(HudPainter painter, System.Windows.Rect bounds) => this.Host.Button(painter, UiStrings.aRQ(), this.summonValue, HubController.FitRectToWidth(painter, bounds, this.summonValue), false);
     }
 
     private sealed class BothApplier
@@ -803,7 +807,7 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
 
         public HubController Host;
 
-        internal void ApplyBoth(HudPainter painter, System.Windows.Rect bounds) => this.Host.A(painter, UiStrings.ajh(), this.bothValue, HubController.FitRectToWidth(painter, bounds, this.bothValue), false);
+        internal void ApplyBoth(HudPainter painter, System.Windows.Rect bounds) => this.Host.Button(painter, UiStrings.ajh(), this.bothValue, HubController.FitRectToWidth(painter, bounds, this.bothValue), false);
     }
 
     private sealed class SourceWindowFilter
@@ -834,7 +838,7 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
         {
             // The notification is sent before the action runs, so it is issued even if the action
             // throws.
-            this.Host.Z(UiStrings.aJY());
+            this.Host.CloseWindow(UiStrings.aJY());
             this.action.Invoke();
         }
     }

@@ -21,7 +21,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 	/// Layout, separator, then either an identity while the UAC desktop is blocked or the keyboard
 	/// provider's raw JSON, or nothing when there is no such provider.
 	/// </summary>
-	string KeyboardDefinitionKey => KeyboardLayout.ToString() + Tr("input.divide.short") + (uacDesktop?.Blocked == true ? Tr("keyboard.sasIdentity") : extensionSnapshot.Providers.FirstOrDefault(provider => provider.TypeName == KnownExtensions.KeyboardType)?.Value.GetRawText());
+	string KeyboardDefinitionKey => KeyboardLayout.ToString() + Tr("input.divide.short") + (uacDesktop?.Blocked == true ? Tr("keyboard.sasIdentity") : extensionSnapshot.Providers.FirstOrDefault(provider => provider.Slot == KnownExtensions.KeyboardType)?.Value.GetRawText());
 	/// <summary>
 	/// Custom width is the widest row at 62 px per unit plus 40 px margin, at least 934; a 15-unit
 	/// row gives 930 + 40 = 970.
@@ -47,7 +47,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		if (input is null || !input.HeadValid) return;
 		if (fromPrompt) autoKeyboard.OpenPrompt();
 		else autoKeyboard.Close();
-		keyboardIdle.Restart(FrameTime);
+		keyboardIdle.MarkActivity(FrameTime);
 		CloseKeyboard(true);
 		FinishDrag();
 		keyboardOpen = true;
@@ -80,7 +80,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		// Keyboard height in meters is KeyboardMeters scaled by height over width; the offset is
 		// minus half the sum of that and the third metric, less another 0.04.
 		keyboardPose = MatrixMath.Translate(presetPlacement.Item1, 0f, -(presetPlacement.Item3 + KeyboardMeters * KeyboardHeight / KeyboardWidth) / 2f - 0.04f, FloatingPanelGap);
-		keyboardView.Idle.Restart();
+		keyboardView.Idle.Reset();
 		SavePanelDocks(true);
 		ApplyKeyboardPlacement();
 		nextUi = nextAccessories = 0;
@@ -115,7 +115,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
 	void SendKeyPress(ushort keyCode, bool touchDown, params ushort[] modifiers)
 	{
-		keyboardIdle.Restart(FrameTime);
+		keyboardIdle.MarkActivity(FrameTime);
 		lastModifierTap = null;
 		// Practice mode sends nothing but still clears latches.
 		if (isPractice) { ClearModifierLatches(); SyncKeyboardModifiers(); return; }
@@ -128,12 +128,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		{
 			SyncKeyboardModifiers();
 			// Native modifiers are released first so the chord carries only the listed modifiers.
-			if (modifiers.Length > 0) { ReleaseNativeModifiers(); if (touchDown) desktopInput.PressDown(keyCode, modifiers); else desktopInput.Press(keyCode, modifiers); }
-			else if (touchDown) desktopInput.PressDown(keyCode);
-			else desktopInput.Press(keyCode);
+			if (modifiers.Length > 0) { ReleaseNativeModifiers(); if (touchDown) desktopInput.ReleaseChord(keyCode, modifiers); else desktopInput.PressChord(keyCode, modifiers); }
+			else if (touchDown) desktopInput.ReleaseChord(keyCode);
+			else desktopInput.PressChord(keyCode);
 		}
-		catch (PauseRequestException failure) { DisableDesktopInput(failure, -1); }
-		finally { ClearModifierLatches(); try { SyncKeyboardModifiers(); } catch (PauseRequestException failure) { DisableDesktopInput(failure, -1); } nextUi = 0; }
+		catch (PauseRequestException failure) { HandleInputDenied(failure, -1); }
+		finally { ClearModifierLatches(); try { SyncKeyboardModifiers(); } catch (PauseRequestException failure) { HandleInputDenied(failure, -1); } nextUi = 0; }
 	}
 
 	static Point GetCenter(Rect rect) => new(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
@@ -141,8 +141,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 	void SetKeyboardLayout(int value)
 	{
 		// Both provider slots are notified before the layout value changes.
-		NotifyProviderSlotChanged(SettingsSnapshot.KeyboardDefinitionKey);
-		NotifyProviderSlotChanged(SettingsSnapshot.KeyboardLayoutKey);
+		NotifyProviderSlotChanged(KnownExtensions.KeyboardType);
+		NotifyProviderSlotChanged(global::Localization.UiStrings.jt());
 		Project.KeyboardLayout = value;
 		ResetKeyboardState();
 	}
@@ -180,7 +180,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		// While the cache holds the empty placeholder and no scene is deferred, the last completed
 		// scene is rasterized instead.
 		if (ReferenceEquals(cachedKeyboard, emptySettingsRaster) && HudPainter.DeferScene is null)
-			cachedKeyboard = cachedKeyboardScene?.Raster();
+			cachedKeyboard = cachedKeyboardScene?.RenderBitmap();
 		var now = FrameTime;
 		keyboardMotion.Reduced = ReducedMotion;
 		var pointerEntries = new List<(Point Point, bool Pressed)>();
@@ -230,6 +230,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		frame.DrawIconButton(Tr("wrist.hide"), new(KeyboardWidth - 52, 12, 32, 32), HideKeyboard, false, null, null, false);
 		var caps = LocalTextEditing ? presetNameCaps : desktopInput.IsKeyToggled(20);
 		var shift = keyboardModifiers.Contains((ushort)16);
+		var keyActions = new KeyboardPanelActions { Host = this, Renderer = frame, caps = caps, shift = shift };
+		void DrawKey(string label, ushort key, Rect bounds, bool extended) => keyActions.DrawKey(label, key, bounds, extended);
+		void DrawKeyRow(double top, (string Label, ushort Key, double Weight)[] keys) => keyActions.DrawKeyRow(top, keys);
+		void DrawWinKeyButton(Rect bounds) => keyActions.DrawWinKeyButton(bounds);
 		if (CustomKeyboard is { } customLayout)
 		{
 			DrawKey(Tr("input.escape"), 27, new(20, 12, 54, 32), false);

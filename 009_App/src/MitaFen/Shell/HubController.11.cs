@@ -53,7 +53,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // History must list both owned and non-owned revisions, newest first: each entry's
             // Time is no earlier than the next one's.
             r(s.configurationRevisions.Any(p => p.Owns) && s.configurationRevisions.Any(p => !p.Owns) &&
-                s.configurationRevisions.Zip(s.configurationRevisions.Skip(1)).All(pair => pair.First.Time >= pair.Second.Time), "ownerã¨é¸æå¯è½ãªå±¥æ­´ãçæåä»æ¸ãããª" + (char)0x89E3);
+                s.configurationRevisions.Zip(s.configurationRevisions.Skip(1)).All(pair => pair.First.CreatedAt >= pair.Second.CreatedAt), "ownerã¨é¸æå¯è½ãªå±¥æ­´ãçæåä»æ¸ãããª" + (char)0x89E3);
             // Restoring with the default selection must neither leave a confirmation pending nor
             // change the active configuration.
             s.RestoreSelectedConfiguration();
@@ -89,7 +89,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             s.configurationRevisions = Enumerable.Range(0, 20).Select(index => latest with
             {
                 Id = latest.Id + index.ToString(CultureInfo.InvariantCulture),
-                Time = latest.Time.AddDays(-index)
+                CreatedAt = latest.CreatedAt.AddDays(-index)
             }).ToArray();
             s.GetSettingsBitmap();
             var region = s.configurationRegion;
@@ -117,8 +117,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             AwaitTask(s.configurationBackupTask);
             s.configurationRead.GetAwaiter().GetResult();
             s.CompleteConfigurationRead();
-            r(s.configurationRevisions.Any(p => p.Summary == "New" + (char)0x8A2D + "\0") &&
-                s.configurationRevisions.Any(p => p.Summary == "Pending" + (char)0x4FDD + "\0"), "å¾©åç¢ºèªä¸­ã®ç·¨éãå±¥æ­´ã¸åæ ããã¦ãã¾ãã");
+            r(s.configurationRevisions.Any(p => p.WorkspaceName == "New" + (char)0x8A2D + "\0") &&
+                s.configurationRevisions.Any(p => p.WorkspaceName == "Pending" + (char)0x4FDD + "\0"), "å¾©åç¢ºèªä¸­ã®ç·¨éãå±¥æ­´ã¸åæ ããã¦ãã¾ãã");
         }
         finally { Directory.Delete(directory, true); }
     }
@@ -241,14 +241,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                         session.hands[1] = new ControllerState(2u, true, Matrix4x4.CreateTranslation(0.2f, 0f, -0.2f), false, false, 0f, true, false, 0f, false, false, null, true, null, null, false, false, false);
                         session.gesture.DoubleGrab(FollowTarget.Head);
                         session.gesture.CommitPreview();
-                        Check(session.TryAttachToHand(UiStrings.cG(), hand), UiStrings.Yk() + label);
+                        Check(session.OpenOrMoveHandPanel(UiStrings.cG(), hand), UiStrings.Yk() + label);
                         session.FindHandPanel(UiStrings.cG()).AlwaysVisible = true;
                         session.FindHandPanel(UiStrings.cG()).DesktopTouchMode = true;
-                        session.Tick(10, false);
+                        session.UpdateHandPanels(10, false);
                         // 1 - hand selects the other controller, which grabs and then releases.
-                        Check(session.TryGrabWithHand(1 - hand, UiStrings.Xh()), UiStrings.YL() + label);
+                        Check(session.BeginHandMove(1 - hand, UiStrings.Xh()), UiStrings.YL() + label);
                         var released = session.hands[1 - hand] with { Grip = false };
-                        Check(session.TryReleaseHand(released), UiStrings.Yl() + label);
+                        Check(session.BeginHandMove(released), UiStrings.Yl() + label);
                         var binding = session.FindHandPanel(UiStrings.cG());
                         Check(binding.BodySize is null && binding.ReturnBodySize is null, UiStrings.YM() + label);
                         workspaceId = session.Active.Id;

@@ -59,7 +59,7 @@ internal sealed partial class HubController
             window.Active.ToolbarEdge = edge;
             window.Active.ToolbarAlignment = alignment;
             // workspaceActionHits is filled by rendering, so it is read only after this call.
-            var image = window.RenderWorkspaceActionToolbarFrame();
+            var image = window.RenderWorkspaceToolbar();
             var rect = window.GetStageFocusRect();
             var loose = window.GetStageViewMatrix();
             var occupied = loose.Translation;
@@ -160,18 +160,18 @@ internal sealed partial class HubController
             "add sources are grouped without exposing the skin footer card");
         var sourceGallery = chooser.RenderBitmap();
         if (directory != null) SavePng(sourceGallery, Path.Combine(directory, "ws-open-source-gallery.png"));
-        window.RenderWorkspaceActionToolbarFrame();
+        window.RenderWorkspaceToolbar();
         var sourceAction = window.workspaceActionHits.FirstOrDefault(DelegateCache.Instance.HasAqeLabel);
         check(sourceAction != null, "source action is available from the workspace toolbar");
         // The null-conditional call leaves a missing action to the check above instead of
         // throwing.
         sourceAction?.Activate(0);
         // Rendering fills addChooser.Hits before it is queried.
-        var sourcePalette = window.RenderChooserOverlay();
+        var sourcePalette = window.RenderAddChooser();
         if (directory != null)
         {
             SavePng(sourcePalette, Path.Combine(directory, "ws-open-source-palette.png"));
-            SavePng(window.RenderSourcePickerFrame(), Path.Combine(directory, UiStrings.yp()));
+            SavePng(window.BuildCatalogImage(), Path.Combine(directory, UiStrings.yp()));
         }
         check(window.addChooser.Open && window.addChooser.Hits.Any(DelegateCache.Instance.HasObTooltip)
             && window.addChooser.Hits.Any(DelegateCache.Instance.HasSkTooltip),
@@ -179,10 +179,10 @@ internal sealed partial class HubController
         window.addChooser.Hits.Single(DelegateCache.Instance.HasObLabel).Activate(0);
         check(!window.addChooser.Open && window.sourcePicker == UiStrings.yq(), "cancelled choice reopens the picker");
         window.EndSourcePicker();
-        window.ShowAddChooser();
+        window.ToggleAddChooser();
         // The chooser is reopened and rendered again, so the hits are rebuilt before the second
         // choice.
-        window.RenderChooserOverlay();
+        window.RenderAddChooser();
         window.addChooser.Hits.Single(DelegateCache.Instance.HasSkLabel).Activate(0);
         check(!window.addChooser.Open && window.widgetMenuOpen, UiStrings.yr());
         window.widgetMenuOpen = false;

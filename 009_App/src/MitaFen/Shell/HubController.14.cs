@@ -1,3 +1,4 @@
+using System.IO;
 using System.Numerics;
 using System.Text.Json;
 using App;
@@ -50,7 +51,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                 var restored=bridge.runtime;
                 // The grab, commit and completion steps bring the views back into a paintable
                 // state. The same steps reopen them after the Hide below.
-                restored.gesture.DoubleGrab(Core.FollowTarget.Dashboard);restored.gesture.CommitPreview();restored.projection.Complete();restored.SyncExtensions();
+                restored.gesture.DoubleGrab(Core.FollowTarget.Head);restored.gesture.CommitPreview();restored.projection.Complete();restored.SyncExtensions();
                 restored.SyncWidgetViews(restored.EnumerateWidgetDefinitions().ToArray());
                 var instances=restored.widgetViews.Values.Where(bridge.MatchesExtensionId).ToArray();
                 // Exactly two instances with distinct definition ids are expected. Single below
@@ -62,9 +63,9 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                 }
                 restored.Active.ExtensionWristBindings[UiStrings.WristBindingKey()]=bridge.item;
                 restored.wasWristShown=true;
-                restored.SelectWristPage(Array.FindIndex(restored.WristPages,p=>p==WristPage.Input));
+                restored.ShowWrist(Array.FindIndex(restored.WristPages,p=>p.Id==UiStrings.WristBindingKey()));
                 ShowDialog(bridge.HasThreeViews);
-                bridge.details=instances.Single(i=>i.Definition.Title=="Details");
+                bridge.details=instances.Single(i=>i.Definition.Name=="Details");
                 var link=$"{UiStrings.WidgetKeyPrefix()}{bridge.details.Definition.Id}";
                 restored.RenderWidget(link,bridge.details);
                 if(withHeadset)
@@ -76,7 +77,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                     coordinates.surface.SetPlacement(Matrix4x4.CreateTranslation(0,-100,-2),0.65f,1);coordinates.surface.SetVisible(true);
                     checks.AppendResult(Valve.VR.OpenVR.Overlay.IsOverlayVisible(coordinates.surface.Handle)&&
                         coordinates.surface.ReadOverlayPixels().Any(b=>b!=0),"https");
-                    var target=bridge.details.Hits.Single(h=>h.Id==UiStrings.WidgetClose());
+                    var target=bridge.details.Hits.Single(h=>h.Label==UiStrings.WidgetClose());
                     // The UV point is the centre of the close button over the logical size. For
                     // example, X=500, Width=40 and LogicalWidth=560 give (500+20)/560 ≈ 0.929.
                     coordinates.uCoord=(float)((target.Bounds.X+target.Bounds.Width/2)/coordinates.surface.LogicalWidth);
@@ -86,7 +87,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                     // along z so the ray, pointing down -Z, starts in front of the surface.
                     var pose=MatrixMath.Translate(coordinates.surface.Pose,(coordinates.uCoord-0.5f)*coordinates.surface.Width,(0.5f-coordinates.vCoord)*coordinates.surface.Height,0.4f);
                     var from=pose.Translation;
-                    coordinates.Ray=new()
+                    coordinates.ray=new()
                     {
                         eOrigin=Valve.VR.ETrackingUniverseOrigin.TrackingUniverseStanding,vSource=new()
                         {
@@ -101,18 +102,18 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                     coordinates.intersection=default;
                     checks.AppendResult(SpinWait.SpinUntil(coordinates.IsHitAtUv,1000),"intersection");
                 }
-                bridge.details.Hits.Single(h=>h.Id==UiStrings.WidgetMinimize()).Activate(0.5f);
+                bridge.details.Hits.Single(h=>h.Label==UiStrings.WidgetMinimize()).Activate(0.5f);
                 checks.AppendResult(restored.extensionText is not null,"field");
                 restored.extensionText.Buffer.SelectAll();restored.extensionText.Buffer.Insert("hello");restored.CommitTextEdit();
                 restored.SendKeyPress((ushort)13,false,Array.Empty<ushort>());
                 restored.RenderWidget(link,bridge.details);
-                var http=bridge.details.Hits.Single(h=>h.Id==UiStrings.WidgetRefresh());
+                var http=bridge.details.Hits.Single(h=>h.Label==UiStrings.WidgetRefresh());
                 // With the views hidden, activating refresh must neither paint nor queue any
                 // extension call.
                 restored.gesture.Hide();
                 http.Activate(0);
                 checks.AppendResult(!restored.IsViewPaintable(link,bridge.details)&&restored.extensionCalls.Count==0,"hidden");
-                restored.gesture.DoubleGrab(Core.FollowTarget.Dashboard);restored.gesture.CommitPreview();restored.projection.Complete();
+                restored.gesture.DoubleGrab(Core.FollowTarget.Head);restored.gesture.CommitPreview();restored.projection.Complete();
                 checks.AppendResult(restored.IsViewPaintable(link,bridge.details),"shown");
                 http.Activate(0);
                 ShowDialog(bridge.HasTwoMatchingViews);
@@ -142,7 +143,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                 checks.AppendResult(restored.Active.Windows.Single().Width==400,"locked");
                 // Unlock before undoing. A single undo must land on 320, so neither refused edit
                 // may leave an undo step.
-                restored.Active.Windows[0].Locked=false;restored.UndoLayout();
+                restored.Active.Windows[0].Locked=false;restored.Undo();
                 checks.AppendResult(restored.Active.Windows.Single().Width==320,"restore");
 
                 bridge.source=new CaptureSource(UiStrings.SmokeSourceId(),"Integration Source",new System.Drawing.Rectangle(0,0,1920,1080),60,UiStrings.DefaultArgument(),0,UiStrings.DefaultArgument(),UiStrings.DefaultArgument());
@@ -172,7 +173,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                 // nothing to it.
                 var desktopInputsBeforeRelease=bridge.desktopInputs;
                 restored.Project.DesktopInputEnabled=false;restored.RenderKeyboard();
-                checks.AppendResult(!restored.keyboardHits.Any(h=>h.DesktopInput)&&bridge.desktopInputs==desktopInputsBeforeRelease,"spatial");
+                checks.AppendResult(!restored.keyboardHits.Any(h=>(h.RepeatKey??h.ModifierKey)is not null)&&bridge.desktopInputs==desktopInputsBeforeRelease,"spatial");
                 // Turn desktop input back on so the later checks run with it enabled.
                 restored.Project.DesktopInputEnabled=true;
                 checks.service.SelectProviderAsync(UiStrings.ThirdProviderSlot(),UiStrings.ThirdProvider()).GetAwaiter().GetResult();
@@ -230,7 +231,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                         // No definitions are supplied, yet the exported project must still hold
                         // the layout, the placement and the dock.
                         missingRestored.SyncWidgetViews(Array.Empty<Core.WidgetDefinition>());
-                        var missingProject=JsonSerializer.Deserialize<Core.HubProject>(missingRestored.ExportProjectJson());
+                        var missingProject=JsonSerializer.Deserialize<Core.HubProject>(missingRestored.SerializeProject());
                         checks.AppendResult(missingProject!.WidgetLayouts.ContainsKey(detailsId)&&
                             missingProject.WidgetPlacements[detailsId].Open&&missingProject.Workspaces.Single()
                             .Widgets.Docks.ContainsKey($"{UiStrings.WidgetKeyPrefix()}{persistedId}"),"fallbackPreserved");

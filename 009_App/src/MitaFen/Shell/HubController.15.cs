@@ -28,7 +28,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		verifier.check = check;
 		verifier.save = save;
 		verifier.service = service;
-		verifier.key = Key + verifier.instance.ToString();
+		verifier.key = WidgetKeyPrefix + verifier.instance.ToString();
 		verifier.view = verifier.Harness.widgetViews[verifier.key];
 		verifier.now = 10000;
 		verifier.view.Pose = Matrix4x4.CreateTranslation(0, -100, -2);
@@ -141,7 +141,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 			LayoutHeight = 420,
 			Pose = Matrix4x4.CreateTranslation(0, -100, -2)
 		};
-		extraKey = Key + extraView.Definition.Id.ToString();
+		extraKey = WidgetKeyPrefix + extraView.Definition.Id.ToString();
 		verifier.Harness.widgetViews[extraKey] = extraView;
 		verifier.Harness.panelDocksLoaded = true;
 		verifier.Harness.panelDocks.Attach(verifier.key, new MitaFen.Core.PanelDock(extraKey, MitaFen.Core.DockSide.Right, 0, 35, null));
@@ -325,7 +325,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 			check(originalWidgets.All(fixture.MatchesSingleInstanceName),
 				"original widget v10 permission and identity failure");
 			versioned.SyncWidgetViews(originalWidgets);
-			versioned.widgetViews[Key + originalWidgets[0].Id.ToString()].Open = true;
+			versioned.widgetViews[WidgetKeyPrefix + originalWidgets[0].Id.ToString()].Open = true;
 			foreach(double scale in new[] { .8, 1.0, 1.25 })
 			{
 				versioned.Project.InterfaceFontScale = scale;

@@ -74,7 +74,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // settled layout.
                 run.runtime.Project.ReduceMotion = true;
                 run.runtime.interfaceMotion.Reduced = true;
-                run.runtime.gesture.DoubleGrab(FollowTarget.Disabled);
+                run.runtime.gesture.DoubleGrab(FollowTarget.Head);
                 run.runtime.gesture.CommitPreview();
                 run.runtime.projection.Complete();
                 run.runtime.SyncWidgetViews([.. run.runtime.EnumerateWidgetDefinitions()]);
@@ -99,7 +99,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 run.runtime.SavePanel(run.toolbarPanel);
                 // FindIndex yields -1 when no wrist page matches, and that value is passed on
                 // unchanged.
-                run.runtime.SelectWristPage(Array.FindIndex(run.runtime.WristPages, DelegateCache.Instance.IsAuIdMatch));
+                run.runtime.ShowWrist(Array.FindIndex(run.runtime.WristPages, DelegateCache.Instance.IsAuIdMatch));
                 run.runtime.wasWristShown = true;
                 run.runtime.SyncExtensions();
                 run.Recorder.WaitUntilTrue(run.IsFirstInstanceReady, Localization.UiStrings.aAh());
@@ -175,12 +175,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 { Subpages = [new(Localization.UiStrings.Hr(), Localization.UiStrings.hg()), new(Localization.UiStrings.HX(), Localization.UiStrings.aAt())] };
                 run.ReplaceContextsAndViews(run.wristContext, twoPages);
                 run.runtime.SelectSubpage(Localization.UiStrings.aAU(), 1);
-                run.Recorder.RecordCheck(run.runtime.GetSelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.HX(), Localization.UiStrings.aAu());
+                run.Recorder.RecordCheck(run.runtime.SelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.HX(), Localization.UiStrings.aAu());
                 // Only the context revision changes. The selected subpage must survive it, no
                 // pending subpage may remain, and both subpages must still be listed.
                 var nextContext = run.wristContext with { ContextRevision = run.wristContext.ContextRevision + 1L };
                 run.ReplaceContextsAndViews(nextContext, twoPages);
-                run.Recorder.RecordCheck(run.runtime.FindPendingSubpage(Localization.UiStrings.aAU(), Localization.UiStrings.jP()) is null && run.runtime.GetSelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.HX() && run.runtime.GetSubpages(Localization.UiStrings.aAU()).Length == 2, Localization.UiStrings.aAV());
+                run.Recorder.RecordCheck(run.runtime.FindPendingSubpage(Localization.UiStrings.aAU(), Localization.UiStrings.jP()) is null && run.runtime.SelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.HX() && run.runtime.WristSubpages(Localization.UiStrings.aAU()).Length == 2, Localization.UiStrings.aAV());
                 // The same two subpages in swapped order. The selection follows the id, so its
                 // index moves from 1 to 0.
                 var reordered = twoPages with
@@ -189,16 +189,16 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     Subpages = [twoPages.Subpages[1], twoPages.Subpages[0]]
                 };
                 run.ReplaceContextsAndViews(nextContext, reordered);
-                run.Recorder.RecordCheck(run.runtime.GetSelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.HX() && run.runtime.FindSubpageIndex(Localization.UiStrings.aAU()) == 0, Localization.UiStrings.aAv());
+                run.Recorder.RecordCheck(run.runtime.SelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.HX() && run.runtime.FindSubpageIndex(Localization.UiStrings.aAU()) == 0, Localization.UiStrings.aAv());
                 // While the wrist slot is bound to the second instance, the first instance's
                 // subpage selection must not be reported. The binding is restored right after.
                 run.runtime.Active.ExtensionWristBindings[Localization.UiStrings.aAU()] = run.second;
-                run.Recorder.RecordCheck(run.runtime.GetSelectedSubpage(Localization.UiStrings.aAU()) is null, Localization.UiStrings.aAW());
+                run.Recorder.RecordCheck(run.runtime.SelectedSubpage(Localization.UiStrings.aAU()) is null, Localization.UiStrings.aAW());
                 run.runtime.Active.ExtensionWristBindings[Localization.UiStrings.aAU()] = run.first;
                 // The selected subpage is dropped, so the selection must fall back to the one
                 // remaining subpage.
                 run.ReplaceContextsAndViews(nextContext, reordered with { Subpages = [twoPages.Subpages[0]] });
-                run.Recorder.RecordCheck(run.runtime.GetSelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.Hr(), Localization.UiStrings.aAw());
+                run.Recorder.RecordCheck(run.runtime.SelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.Hr(), Localization.UiStrings.aAw());
                 // Restores the runtime to its state before the subpage steps, so later renders do
                 // not see the replaced views or stored selections.
                 run.runtime.extensionSnapshot = run.baseline;
@@ -292,7 +292,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 run.Recorder.RecordCheck(run.runtime.settingsHits.Any(DelegateCache.Instance.HasGlobalLabelB), Localization.UiStrings.aaj());
                 List<(string, bool, Action)> options = [];
                 run.runtime.AppendExtensionOptions(Localization.UiStrings.aaK(), options);
-                run.Recorder.RecordCheck(options.Any(DelegateCache.Instance.GetKeyWidth) && options.Any(DelegateCache.Instance.GetTupleItem) && options.Any(run.IsPendingTaskEntry), Localization.UiStrings.aak());
+                run.Recorder.RecordCheck(options.Any(DelegateCache.Instance.GetKeyWidth) && options.Any(DelegateCache.Instance.GetTupleItem) && options.Any(run.IsPendingTaskMatch), Localization.UiStrings.aak());
                 options.Single(DelegateCache.Instance.IsFirstItemC).Item3();
                 run.Recorder.RecordCheck(run.runtime.Active.ExtensionWristBindings[Localization.UiStrings.aAU()] == run.second, Localization.UiStrings.aaL());
                 var panel = run.runtime.ExportPanels().Single(run.IsSameToolbarPanel);

@@ -38,22 +38,22 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         // The first two points must be in view and the third, at x = 5 with the first point's
         // other arguments, must not. This covers both outcomes.
-        check(MatrixMath.IsWithinView(Matrix4x4.Identity, Matrix4x4.CreateTranslation(1.5f, 0f, -1f), 2f, 0.1f, 45d), UiStrings.acV());
-        check(MatrixMath.IsWithinView(Matrix4x4.Identity, Matrix4x4.CreateTranslation(0f, 0.8f, -1f), 10f, 0.1f, 45d), UiStrings.acv());
-        check(!MatrixMath.IsWithinView(Matrix4x4.Identity, Matrix4x4.CreateTranslation(5f, 0f, -1f), 2f, 0.1f, 45d), UiStrings.acW());
+        check(MatrixMath.IsInView(Matrix4x4.Identity, Matrix4x4.CreateTranslation(1.5f, 0f, -1f), 2f, 0.1f, 45d), UiStrings.acV());
+        check(MatrixMath.IsInView(Matrix4x4.Identity, Matrix4x4.CreateTranslation(0f, 0.8f, -1f), 10f, 0.1f, 45d), UiStrings.acv());
+        check(!MatrixMath.IsInView(Matrix4x4.Identity, Matrix4x4.CreateTranslation(5f, 0f, -1f), 2f, 0.1f, 45d), UiStrings.acW());
         using (var scratchpad = CreatePracticeSession())
         {
             var target = CreateWidget(scratchpad, UiStrings.acw());
             // Hand 1 is invalid, so only hand 0 can make the panel show.
             scratchpad.hands[1] = scratchpad.hands[1] with { Valid = false };
-            scratchpad.AttachToHand(target.Item1, 0);
+            scratchpad.OpenOrMoveHandPanel(target.Item1, 0);
             scratchpad.FindHandPanel(target.Item1).AutoHide = true;
             var preview = scratchpad.GetPanelMetrics(target.Item1, target.Item2);
             // The head looks straight at the panel and is then turned 50° about Y. The panel must
             // still count as shown that far off centre.
             scratchpad.input = CreateHeadInput(Matrix4x4.CreateRotationY(50f * (float)Math.PI / 180f) * MatrixMath.LookAt(Vector3.Zero, -preview.Item1.Translation), true);
-            scratchpad.UpdateWristPanels(1000, false);
-            scratchpad.UpdateWristPanels(1121, false);
+            scratchpad.UpdateHandPanels(1000, false);
+            scratchpad.UpdateHandPanels(1121, false);
             check(scratchpad.IsTargetShown(target.Item1), UiStrings.acX());
         }
         foreach (var hand in new[] { 0, 1 })
@@ -66,25 +66,25 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             guard.hands[hand] = guard.hands[hand] with { Pose = Matrix4x4.CreateTranslation(hand == 0 ? -0.2f : 0.2f, -1.1f, -0.7f) };
             var wristStart = Matrix4x4.CreateRotationX(-1f);
             guard.input = CreateHeadInput(wristStart, true);
-            guard.AttachToHand(subject.Item1, hand);
+            guard.OpenOrMoveHandPanel(subject.Item1, hand);
             guard.FindHandPanel(subject.Item1).AutoHide = true;
-            guard.UpdateWristPanels(1000, false);
-            guard.UpdateWristPanels(1121, false);
+            guard.UpdateHandPanels(1000, false);
+            guard.UpdateHandPanels(1121, false);
             check(guard.IsTargetShown(subject.Item1), UiStrings.acY() + hand);
             // A turn of π about Y faces the head directly away from the wrist.
             guard.input = CreateHeadInput(Matrix4x4.CreateRotationY((float)Math.PI), true);
             // Hiding is tested over 3001 ms (1200 to 4201), revealing over 121 ms. The two spans
             // are not interchangeable.
-            guard.UpdateWristPanels(1200, false);
-            guard.UpdateWristPanels(4201, false);
+            guard.UpdateHandPanels(1200, false);
+            guard.UpdateHandPanels(4201, false);
             check(!guard.IsTargetShown(subject.Item1), UiStrings.acy() + hand);
             guard.input = CreateHeadInput(wristStart, true);
-            guard.UpdateWristPanels(4300, false);
-            guard.UpdateWristPanels(4421, false);
+            guard.UpdateHandPanels(4300, false);
+            guard.UpdateHandPanels(4421, false);
             check(guard.IsTargetShown(subject.Item1), UiStrings.acZ() + hand);
             check(guard.TrySetPanelPinning(subject.Item1, null, null, null, out _, false), UiStrings.acz() + hand);
-            guard.UpdateWristPanels(4500, false);
-            guard.UpdateWristPanels(4600, false);
+            guard.UpdateHandPanels(4500, false);
+            guard.UpdateHandPanels(4600, false);
             // After pinning succeeds, the panel stays hidden through 100 ms of updates. The host
             // state must not ask to reveal it either.
             check(!guard.IsTargetShown(subject.Item1) && !guard.BuildViewHostState(subject.Item1, subject.Item2).RevealInView, UiStrings.aDA() + hand);
@@ -92,7 +92,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // The other hand returns 0.3 along the panel's z. A single update after that must
             // reveal the panel without a long timed span.
             guard.hands[1 - hand] = guard.hands[1 - hand] with { Valid = true, Pose = MatrixMath.Translate(wrist.Item1, 0f, 0f, 0.3f) };
-            guard.UpdateWristPanels(4700, false);
+            guard.UpdateHandPanels(4700, false);
             check(guard.IsTargetShown(subject.Item1), UiStrings.aDa() + hand);
             guard.ShowWindowToolbar(subject.Item1, null);
             // Once the window toolbar is shown, pinning with the last argument true must fail. The
@@ -107,33 +107,33 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 scope.Owner.Project.WristVisibilityLevel = visibility;
                 var subject = CreateWidget(scope.Owner, UiStrings.aDC());
                 scope.Owner.hands[1] = scope.Owner.hands[1] with { Valid = false };
-                scope.Owner.AttachToHand(subject.Item1, 0);
+                scope.Owner.OpenOrMoveHandPanel(subject.Item1, 0);
                 scope.Owner.FindHandPanel(subject.Item1).AutoHide = true;
                 var view = new LookAtHolder { lookAt = MatrixMath.LookAt(Vector3.Zero, -scope.Owner.GetHandPanelPose(subject.Item1).Translation) };
                 // One below the showing angle, so the panel sits just inside it for each
                 // WristViewAngleLevel.
                 RotateLookAt(CustomizationPolicy.WristViewAngle(visibility, false) - 1, ref scope, ref view);
-                scope.Owner.UpdateWristPanels(1000, false);
-                scope.Owner.UpdateWristPanels(1121, false);
+                scope.Owner.UpdateHandPanels(1000, false);
+                scope.Owner.UpdateHandPanels(1121, false);
                 check(scope.Owner.IsTargetShown(subject.Item1), UiStrings.aDc() + visibility);
                 // At 15 past the showing angle, a 400 ms span must not yet hide a panel that is
                 // already shown.
                 RotateLookAt(CustomizationPolicy.WristViewAngle(visibility, false) + 15, ref scope, ref view);
-                scope.Owner.UpdateWristPanels(1200, false);
-                scope.Owner.UpdateWristPanels(1600, false);
+                scope.Owner.UpdateHandPanels(1200, false);
+                scope.Owner.UpdateHandPanels(1600, false);
                 check(scope.Owner.IsTargetShown(subject.Item1), UiStrings.aDD() + visibility);
                 // The hiding angle comes from WristViewAngle(visibility, true). It is held for a
                 // 3001 ms span, compared with 400 ms at the showing angle.
                 RotateLookAt(CustomizationPolicy.WristViewAngle(visibility, true) + 15, ref scope, ref view);
-                scope.Owner.UpdateWristPanels(1700, false);
-                scope.Owner.UpdateWristPanels(4701, false);
+                scope.Owner.UpdateHandPanels(1700, false);
+                scope.Owner.UpdateHandPanels(4701, false);
                 check(!scope.Owner.IsTargetShown(subject.Item1), UiStrings.aDd() + visibility);
                 // This is the same angle that left the panel shown at 109, but now the panel is
                 // already hidden and must stay hidden. Showing and hiding therefore depend on the
                 // current state, not on one angle.
                 RotateLookAt(CustomizationPolicy.WristViewAngle(visibility, false) + 15, ref scope, ref view);
-                scope.Owner.UpdateWristPanels(4800, false);
-                scope.Owner.UpdateWristPanels(5200, false);
+                scope.Owner.UpdateHandPanels(4800, false);
+                scope.Owner.UpdateHandPanels(5200, false);
                 check(!scope.Owner.IsTargetShown(subject.Item1), UiStrings.aDE() + visibility);
             }
             finally { scope.Owner?.Dispose(); }
@@ -177,7 +177,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // the project (checked at 154, 214 and 271).
         var previous = scratchpad.Project;
         var snapshot = JsonSerializer.Serialize(scratchpad.Project);
-        scratchpad.OpenHelp(null, false);
+        scratchpad.ShowHelp(null, false);
         check(ReferenceEquals(scratchpad.Project, previous), UiStrings.aDf());
         // The topic order is fixed. The loops below walk HelpTopics by index and expect exactly
         // this sequence.
@@ -199,7 +199,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         foreach (var topic in Enumerable.Reverse(HelpTopics))
         {
             var matcher = new TopicBoundsMatcher { topic = topic };
-            scratchpad.ShowHelpTopic(UiStrings.Hr());
+            scratchpad.OpenHelpTopic(UiStrings.Hr());
             scratchpad.helpView.Offsets[1] = 0;
             scratchpad.RenderHelp();
             HitRegion target = null;
@@ -214,7 +214,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 }
 
                 var region = scratchpad.helpView.Regions[1];
-                scratchpad.ScrollHelpRegion(scratchpad.helpView, 1, scratchpad.helpView.Offsets[1] + region.Viewport.Height / 2);
+                scratchpad.SetScrollOffset(scratchpad.helpView, 1, scratchpad.helpView.Offsets[1] + region.Viewport.Height / 2);
                 scratchpad.RenderHelp();
             }
 
@@ -224,7 +224,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             check(scratchpad.helpTopic == matcher.topic.Id, UiStrings.aDh() + matcher.topic.Id);
         }
 
-        scratchpad.ShowHelpTopic(HelpTopics[0].Id);
+        scratchpad.OpenHelpTopic(HelpTopics[0].Id);
         scratchpad.RenderHelp();
         // The first topic must have no pinned label and the last no focus label. Single() also
         // throws if a label is missing or appears twice.
@@ -249,7 +249,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.helpView.LayoutWidth = 480;
         scratchpad.helpView.LayoutHeight = 384;
         scratchpad.helpView.Offsets[1] = 0;
-        scratchpad.ShowHelpTopic(UiStrings.kS());
+        scratchpad.OpenHelpTopic(UiStrings.kS());
         scratchpad.RenderHelp();
         var regions = new
         {
@@ -259,12 +259,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // At 480×384 both regions must scroll, or the offset checks below prove nothing.
         check(regions.right.Viewport.Right < regions.left.Viewport.Left && regions.right.Max > 0 && regions.left.Max > 0,
             UiStrings.aDk());
-        scratchpad.ScrollHelpRegion(scratchpad.helpView, 0, regions.left.Max);
+        scratchpad.SetScrollOffset(scratchpad.helpView, 0, regions.left.Max);
         scratchpad.RenderHelp();
         // Scrolling region 0 must leave region 1 at 0.
         check(scratchpad.helpView.Offsets[0] == regions.left.Max && scratchpad.helpView.Offsets.GetValueOrDefault(1) == 0,
             UiStrings.aDL());
-        scratchpad.ScrollHelpRegion(scratchpad.helpView, 1, regions.right.Max);
+        scratchpad.SetScrollOffset(scratchpad.helpView, 1, regions.right.Max);
         scratchpad.RenderHelp();
         check(
             scratchpad.helpView.Offsets[0] == regions.left.Max && scratchpad.helpView.Offsets[1] == regions.right.Max,
@@ -278,7 +278,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.helpView.LayoutWidth = textSize.w;
         scratchpad.helpView.LayoutHeight = textSize.h;
         scratchpad.helpView.Offsets[1] = 0;
-        scratchpad.ShowHelpTopic(UiStrings.Hr());
+        scratchpad.OpenHelpTopic(UiStrings.Hr());
         scratchpad.RenderHelp();
         scratchpad.helpView.Pose = Matrix4x4.CreateTranslation(0f, 0f, -2f);
         scratchpad.hands[0] = guard with
@@ -307,7 +307,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.UpdatePanelGrabs(false);
         // A plain grab, moved 0.08 on x and released, must keep its new pose.
         check(scratchpad.helpView.Pose != regularPose, UiStrings.aDn());
-        check(scratchpad.spatialTransfer == null && !scratchpad.AttachToHand(UiStrings.Wi(), 0), UiStrings.aDO());
+        check(scratchpad.spatialTransfer == null && !scratchpad.OpenOrMoveHandPanel(UiStrings.Wi(), 0), UiStrings.aDO());
         // The help window must not be docked or saved into the project.
         check(!scratchpad.panelDocks.Links.ContainsKey(UiStrings.Wi())
             && JsonSerializer.Serialize(scratchpad.Project) == snapshot, UiStrings.aDo());
@@ -315,19 +315,19 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.gesture.CommitPreview();
         scratchpad.hands[0] = guard;
         scratchpad.hands[1] = guard with { Device = 2 };
-        scratchpad.UpdateWorkspaceGesture(0, true);
+        scratchpad.UpdateGesture(0, true);
         scratchpad.hands[0] = scratchpad.hands[0] with { Grip = true };
         scratchpad.hands[1] = scratchpad.hands[1] with { Grip = true };
-        scratchpad.UpdateWorkspaceGesture(10, true);
+        scratchpad.UpdateGesture(10, true);
         scratchpad.hands[0] = guard;
         scratchpad.hands[1] = guard with { Device = 2 };
-        scratchpad.UpdateWorkspaceGesture(90, true);
+        scratchpad.UpdateGesture(90, true);
         scratchpad.hands[0] = scratchpad.hands[0] with { Grip = true };
         scratchpad.hands[1] = scratchpad.hands[1] with { Grip = true };
-        scratchpad.UpdateWorkspaceGesture(170, true);
+        scratchpad.UpdateGesture(170, true);
         // A double grab and release twice, at 0, 10, 90 and 170, must end Idle and leave help
         // open.
-        check(scratchpad.gesture.Phase == WorkspacePhase.Idle && scratchpad.helpView.Open, UiStrings.aDP());
+        check(scratchpad.gesture.Phase == WorkspacePhase.Hidden && scratchpad.helpView.Open, UiStrings.aDP());
         scratchpad.CloseWindow(UiStrings.Wi());
         scratchpad.persist = true;
         scratchpad.Project.GuidedTutorialSeen = true;
@@ -346,17 +346,17 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             Bound = false
         };
         // With both hands invalid and unbound, the tutorial must not open help.
-        scratchpad.UpdateGuidedTutorial(200);
-        scratchpad.UpdateGuidedTutorial(900);
+        scratchpad.PromptFirstRunHelp(200);
+        scratchpad.PromptFirstRunHelp(900);
         check(!scratchpad.helpView.Open, UiStrings.aDp());
         scratchpad.hands[0] = guard;
         scratchpad.hands[1] = guard with { Device = 2 };
-        scratchpad.UpdateGuidedTutorial(1000);
-        scratchpad.UpdateGuidedTutorial(1600);
+        scratchpad.PromptFirstRunHelp(1000);
+        scratchpad.PromptFirstRunHelp(1600);
         check(scratchpad.helpView.Open && !scratchpad.Project.GuidedTutorialCompleted, UiStrings.aDQ());
         scratchpad.CloseWindow(UiStrings.Wi());
-        scratchpad.UpdateGuidedTutorial(2000);
-        scratchpad.UpdateGuidedTutorial(HandRevealMilliseconds);
+        scratchpad.PromptFirstRunHelp(2000);
+        scratchpad.PromptFirstRunHelp(HandRevealMilliseconds);
         check(!scratchpad.helpView.Open, UiStrings.aDq());
         // The saved file must keep the tutorial seen but not completed. Closing help must not
         // store a layout for it.
@@ -367,8 +367,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             reopened.input = new OpenVrInputSource(Matrix4x4.Identity, true, true);
             reopened.hands[0] = guard;
             reopened.hands[1] = guard with { Device = 2 };
-            reopened.UpdateGuidedTutorial(1000);
-            reopened.UpdateGuidedTutorial(1600);
+            reopened.PromptFirstRunHelp(1000);
+            reopened.PromptFirstRunHelp(1600);
             // A new session on the same file must show help again, because the tutorial was not
             // completed.
             check(reopened.helpView.Open && !reopened.Project.GuidedTutorialCompleted, UiStrings.aDr());
@@ -419,7 +419,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                             scratchpad.helpView.LayoutHeight = layoutCase.size.Item2;
                             foreach (var topic in HelpTopics)
                             {
-                                scratchpad.ShowHelpTopic(topic.Id);
+                                scratchpad.OpenHelpTopic(topic.Id);
                                 scratchpad.RenderHelp();
                                 run.Check(scratchpad.helpView.Hits.All(layoutCase.IsWithinViewport),
                                     UiStrings.aDv() + language + UiStrings.jr() + scale + UiStrings.jr() +
@@ -437,7 +437,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                                             scratchpad.RenderHelp,
                                             scratchpad.helpView),
                                         UiStrings.aDX());
-                                    scratchpad.ScrollHelpRegion(scratchpad.helpView, 0, scratchpad.helpView.Regions[0].Max);
+                                    scratchpad.SetScrollOffset(scratchpad.helpView, 0, scratchpad.helpView.Regions[0].Max);
                                     run.SaveAnnotatedPng(
                                         CaptureWithDeferredRaster(
                                             scratchpad.RenderHelp,
@@ -455,7 +455,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 scratchpad.helpView.LayoutHeight = textSize.Item2;
                 foreach (var topic in HelpTopics)
                 {
-                    scratchpad.ShowHelpTopic(topic.Id);
+                    scratchpad.OpenHelpTopic(topic.Id);
                     run.SaveAnnotatedPng(
                         CaptureWithDeferredRaster(
                             scratchpad.RenderHelp,
@@ -464,7 +464,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     // A second, scrolled image is saved only for topics whose region 0 can scroll.
                     if (scratchpad.helpView.Regions[0].Max > 0)
                     {
-                        scratchpad.ScrollHelpRegion(scratchpad.helpView, 0, scratchpad.helpView.Regions[0].Max);
+                        scratchpad.SetScrollOffset(scratchpad.helpView, 0, scratchpad.helpView.Regions[0].Max);
                         run.SaveAnnotatedPng(
                             CaptureWithDeferredRaster(
                                 scratchpad.RenderHelp,
@@ -475,7 +475,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
                 scratchpad.helpView.LayoutWidth = 480;
                 scratchpad.helpView.LayoutHeight = 384;
-                scratchpad.ShowHelpTopic(UiStrings.Hr());
+                scratchpad.OpenHelpTopic(UiStrings.Hr());
                 // The smallest size with the largest font scale.
                 scratchpad.ApplyInterfaceFontScale(1.25);
                 run.SaveAnnotatedPng(
@@ -483,7 +483,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                         scratchpad.RenderHelp,
                         scratchpad.helpView),
                     UiStrings.aDZ());
-                scratchpad.ShowHelpTopic(UiStrings.kS());
+                scratchpad.OpenHelpTopic(UiStrings.kS());
                 run.SaveAnnotatedPng(
                     CaptureWithDeferredRaster(
                         scratchpad.RenderHelp,
@@ -531,7 +531,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             Pose = Matrix4x4.CreateTranslation(20f, 0f, .5f)
         };
-        scratchpad.UpdateIdleHiding(2100, true, false);
+        scratchpad.CaptureSchedule(2100, true, false);
         check(scratchpad.idle.Hidden, UiStrings.ada());
         scratchpad.hands[0] = scratchpad.hands[0] with
         {
@@ -541,10 +541,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // previousTrigger is cleared before each update so no trigger edge is seen. The reveal
         // comes from the hand pose alone.
         scratchpad.previousTrigger[0] = false;
-        scratchpad.UpdateIdleHiding(2200, true, false);
+        scratchpad.CaptureSchedule(2200, true, false);
         check(!scratchpad.idle.Hidden, UiStrings.adB());
         scratchpad.previousTrigger[0] = false;
-        scratchpad.UpdateIdleHiding(2300, true, false);
+        scratchpad.CaptureSchedule(2300, true, false);
         // One update after being revealed, both waitForRelease flags must be set. A trigger still
         // held from the reveal then does not act on the workspace.
         check(!scratchpad.idle.Hidden && scratchpad.waitForRelease[0] && scratchpad.waitForRelease[1],
@@ -563,8 +563,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The tap happens at the same time as the first idle update. With PresetHideSeconds = 1,
         // the update at 4200 is past the hide delay.
         scratchpad.HandleModifierTap(17, HandRevealMilliseconds);
-        scratchpad.UpdateIdleHiding(HandRevealMilliseconds, true, false);
-        scratchpad.UpdateIdleHiding(4200, true, false);
+        scratchpad.CaptureSchedule(HandRevealMilliseconds, true, false);
+        scratchpad.CaptureSchedule(4200, true, false);
         check(scratchpad.idle.Hidden && scratchpad.nativeModifiers.Count == 0
             && scratchpad.keyboardModifierLatches.Count == 0, UiStrings.adC());
         // Same tap and timing with the keyboard undocked: idle hiding still happens, but modifier
@@ -572,8 +572,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.keyboardDocked = false;
         scratchpad.idle.Reset();
         scratchpad.HandleModifierTap(17, 5000);
-        scratchpad.UpdateIdleHiding(5000, true, false);
-        scratchpad.UpdateIdleHiding(6200, true, false);
+        scratchpad.CaptureSchedule(5000, true, false);
+        scratchpad.CaptureSchedule(6200, true, false);
         check(scratchpad.idle.Hidden && scratchpad.nativeModifiers.Contains(17), UiStrings.adc());
         // Releases modifier 17, left held by the undocked case, so it does not stay down after
         // this check.

@@ -49,7 +49,7 @@ sealed partial class HubController
         foreach (HubWindow window in Project.Workspaces.SelectMany((workspace) => workspace.Windows))
         {
             CaptureSource current = this.Sources.FirstOrDefault((source) => source.StableId == window.SourceStableId);
-            if (current is { IsWindow: true }) this.ApplySourceInfo(window, current);
+            if (current is { IsWindow: true }) ApplySourceInfo(window, current);
 
             // A replacement is searched for only when the stable id is absent from the new list
             // and either lacks the prefix or its handle check returns the given value.
@@ -57,12 +57,12 @@ sealed partial class HubController
                 && (!window.SourceStableId.StartsWith(UiStrings.Sp(), StringComparison.OrdinalIgnoreCase)
                     || WindowHelper.ValidateWindowHandle(window.SourceStableId) == UiStrings.SO()))
             {
-                CaptureSource match = this.MatchSource(window, sources);
+                CaptureSource match = MatchSource(window, sources);
                 if (match is not null)
                 {
                     window.SourceId = match.Id;
                     window.SourceStableId = match.StableId;
-                    this.ApplySourceInfo(window, match);
+                    ApplySourceInfo(window, match);
                 }
             }
         }
@@ -85,7 +85,7 @@ sealed partial class HubController
                 CaptureSource source = this.FindSourceWithFrame(window);
                 if (source is null) continue;
                 CaptureSource previous = this.FindSourceForWindow(window);
-                if (previous is { IsWindow: true }) this.ApplySourceInfo(window, previous);
+                if (previous is { IsWindow: true }) ApplySourceInfo(window, previous);
                 window.SourceId = source.Id;
                 window.SourceStableId = source.StableId;
                 // Keeps the source's aspect ratio at the window's current width, e.g. width 2 and
@@ -135,7 +135,7 @@ sealed partial class HubController
         configurationReadStarted = true;
         // Copied to a local so the background read uses the path as it was when the read began.
         string path = config;
-        configurationRead = Task.Run(() => ConfigurationHistory.ReadRevisions(path));
+        configurationRead = Task.Run(() => ConfigurationHistory.Read(path).ToArray());
         configurationRevision++;
         nextUi = 0d;
     }
@@ -506,8 +506,8 @@ sealed partial class HubController
     internal CapabilityResult GetCapabilityResult()
     {
         return new CapabilityResult(true, ExtensionJson.Value(
-            new CaptureSnapshot<IEnumerable<SourceRecord<string, string, bool, int, int>>, IEnumerable<CaptureEntry<Guid, bool>>, Guid, string>(
-                Sources.Select((source) => new SourceRecord<string, string, bool, int, int>(source.Id, source.Title,
+            new CaptureSnapshot<IEnumerable<WindowSourceRecord<string, string, bool, int, int>>, IEnumerable<CaptureEntry<Guid, bool>>, Guid, string>(
+                Sources.Select((source) => new WindowSourceRecord<string, string, bool, int, int>(source.Id, source.Name,
                     source.IsWindow, source.Bounds.Width, source.Bounds.Height)),
                 Active.Windows.Select(this.CreateWindowCaptureState),
                 Active.Id,
@@ -535,7 +535,7 @@ sealed partial class HubController
         {
             WidgetDefinition definition = pair.Value.Definition;
             ExtensionInstance instance = extensionSnapshot.Management.Instances.FirstOrDefault((candidate) =>
-                candidate.Id == definition.InstanceId);
+                candidate.Id == definition.ExtensionInstanceId);
             // When an extension id is given, widgets of this kind are skipped unless their
             // instance belongs to that extension. A widget whose instance is not found is skipped
             // too.
@@ -560,7 +560,7 @@ sealed partial class HubController
     {
         string mode = HandWorkspaceCompact
             ? UiStrings.Hz()
-            : gesture.Phase == WorkspacePhase.Open ? UiStrings.Wj() : UiStrings.WJ();
+            : gesture.Phase == WorkspacePhase.Visible ? UiStrings.Wj() : UiStrings.WJ();
         HostContentPresentation[] contents = Active.Windows.Select(this.CreateContentPresentation).ToArray();
         string state = HubProjectHelpers.ComputeWorkspaceStateHash(Active);
         Guid? stageWindowId = Active.StageMode ? this.GetStageWindow()?.Id : null;

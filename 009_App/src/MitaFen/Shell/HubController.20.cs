@@ -69,12 +69,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             RunSettingsOpenSequence(ref state);
             check(state.Owner.layoutDragHand == 0, UiStrings.SettingsLayoutDragCheck());
             // The handover below must leave the layout text identical to this snapshot.
-            snapshot = state.Owner.CreateSnapshot();
+            snapshot = state.Owner.SerializeProject();
             state.Owner.hands[1] = state.neutral with { Device = 2u, Grip = true };
             state.Owner.UpdateLayoutDrag(DelegateCache.Instance.CreateEmptySpec, true);
             check(state.Owner.layoutDragHand == 0 && state.Owner.dragHand < 0, UiStrings.LayoutDragHoldsCheck());
             state.Owner.UpdateLayoutDrag(DelegateCache.Instance.CreateWindowSpecIfDevice, true);
-            check(state.Owner.layoutDragHand < 0 && state.Owner.dragHand == 1 && state.Owner.dragKind == UiStrings.SettingsKind() && state.Owner.CreateSnapshot() == snapshot, UiStrings.LayoutDragHandoverCheck());
+            check(state.Owner.layoutDragHand < 0 && state.Owner.dragHand == 1 && state.Owner.dragKind == UiStrings.SettingsKind() && state.Owner.SerializeProject() == snapshot, UiStrings.LayoutDragHandoverCheck());
 
             RunSettingsOpenSequence(ref state);
             state.Owner.hands[1] = state.neutral with { Device = 2u, Grip = true };
@@ -93,14 +93,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
             RunSettingsOpenSequence(ref state);
             state.Owner.layoutWidth *= 1.5;
-            snapshot = state.Owner.CreateSnapshot();
+            snapshot = state.Owner.SerializeProject();
             ApplyGripTrigger(0d, false, ref state);
             ApplyGripTrigger(10d, true, ref state);
             ApplyGripTrigger(60d, false, ref state);
             ApplyGripTrigger(120d, true, ref state);
-            check(state.Owner.gesture.Phase == WorkspacePhase.Idle && state.Owner.layoutDragHand < 0 && state.Owner.dragHand < 0, UiStrings.GestureEndsIdleCheck());
+            check(state.Owner.gesture.Phase == WorkspacePhase.Hidden && state.Owner.layoutDragHand < 0 && state.Owner.dragHand < 0, UiStrings.GestureEndsIdleCheck());
             // The grip and trigger sequence must not alter the widened layout captured above.
-            check(state.Owner.CreateSnapshot() == snapshot, UiStrings.LayoutUnchangedCheck());
+            check(state.Owner.SerializeProject() == snapshot, UiStrings.LayoutUnchangedCheck());
             check(state.Owner.waitForRelease.All(DelegateCache.Instance.ReturnValue), UiStrings.ReleaseWaitClearedCheck());
 
             RunSettingsOpenSequence(ref state);
@@ -224,7 +224,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The next slot is set before the snapshot is built. Skipped or throwing attempts still
         // wait 500 ms before the next try.
         nextCheckpoint = now + 500d;
-        string snapshot = CreateSnapshot();
+        string snapshot = SerializeProject();
         if (!checkpoint.ShouldReport(now, snapshot, savedSnapshot))
         {
             return;
@@ -363,7 +363,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             };
             HubWindow restored = new HubWindow
             {
-                SourceKind = CaptureKind.Window,
+                SourceKind = CaptureKind.Application,
                 Name = UiStrings.NamedSourceTitle(),
                 SourceWindowTitle = UiStrings.NamedSourceTitle(),
                 SourceApplicationPath = named.ApplicationPath,
@@ -374,7 +374,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             check(MatchSource(restored, new List<CaptureSource> { named, named with { Id = UiStrings.OtherSourceId(), Window = new IntPtr(124) } }) is null, UiStrings.AmbiguousSourceCheck());
             // A stored application path that differs rejects the candidate.
             check(MatchSource(restored, new List<CaptureSource> { named with { ApplicationPath = UiStrings.OtherApplicationPath() } }) is null, UiStrings.PathMismatchCheck());
-            HubWindow titled = new HubWindow { SourceKind = CaptureKind.Window, Name = UiStrings.NamedSourceTitle() };
+            HubWindow titled = new HubWindow { SourceKind = CaptureKind.Application, Name = UiStrings.NamedSourceTitle() };
             // With no stored path or class, the window title alone is enough to match.
             check(MatchSource(titled, new List<CaptureSource> { named }) == named, UiStrings.SourceMatchedByNameCheck());
             check(MatchSource(titled, new List<CaptureSource> { named with { Name = UiStrings.OtherWindowTitle() } }) is null, UiStrings.NameMismatchCheck());

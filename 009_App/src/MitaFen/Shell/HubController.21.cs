@@ -144,7 +144,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     session.widget.LayoutWidth = WidgetWidth; session.widget.LayoutHeight = 420;
                     session.widget.Pose = Matrix4x4.CreateTranslation(0, -100, -2);
                     other.Pose = Matrix4x4.CreateTranslation(4, -100, -2);
-                    session.runtime.gesture.DoubleGrab(FollowTarget.Hand);
+                    session.runtime.gesture.DoubleGrab(FollowTarget.Head);
                     session.runtime.gesture.CommitPreview();
                     session.runtime.projection.Complete();
                     // Both hands start tracked with grip off. Hand 0's grip is switched on only
@@ -196,7 +196,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
                     // After this call the widget must again show the scaled layout, 640 x 448 at
                     // 1.137.
-                    session.runtime.cm();
+                    session.runtime.Undo();
                     session.WaitForReady();
                     session.Query.Logger.CheckAndWrite(session.widget.LayoutWidth == 640 && session.widget.LayoutHeight == 448 && Math.Abs(session.widget.Scale - 1.137) < .000000001, UiStrings.aeS());
                     session.Query.Logger.CheckAndWrite(session.ApplyViewControl(DelegateCache.Instance.ApplyPinnedAutoHide).Success && session.widget.Pinned && session.widget.AutoHide, UiStrings.aes());
@@ -209,10 +209,10 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     // The low-opacity request sits between the two pointer calls. It must fail
                     // with a specific error and leave Opacity at 1, while the later high-opacity
                     // request succeeds with .63.
-                    session.runtime.pointer.A(0, null);
+                    session.runtime.pointer.TryAcquire(0, null);
                     HostEvent fade = session.ApplyViewControl(DelegateCache.Instance.ApplyLowOpacity);
 
-                    session.runtime.pointer.A();
+                    session.runtime.pointer.Release();
 
                     session.Query.Logger.CheckAndWrite(!fade.Success && fade.Error == UiStrings.WD() && session.widget.Opacity == 1, UiStrings.aeV());
 
@@ -276,7 +276,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     HostViewContext handView = ExtensionJson.Read<HostContextSnapshot>(session.InvokeCapability(UiStrings.ll(), new EmptyRequest()).Data).Views.Single(DelegateCache.Instance.IsContributionMatchD);
                     ViewPlacementContext placement = handView.State?.Placement;
 
-                    session.Query.Logger.CheckAndWrite(placement is not null && placement.Reference == UiStrings.Wx() && placement.Pose is not null && handView.State.Placement.Pose == ToHostPose(session.runtime.FindHandPanel(session.key).Mounts[FollowTarget.None]), UiStrings.aFd());
+                    session.Query.Logger.CheckAndWrite(placement is not null && placement.Reference == UiStrings.Wx() && placement.Pose is not null && handView.State.Placement.Pose == ToHostPose(session.runtime.FindHandPanel(session.key).Mounts[FollowTarget.LeftHand]), UiStrings.aFd());
                     session.Query.Logger.CheckAndWrite(session.ApplyViewControl(DelegateCache.Instance.ApplyAutoHide).Success, UiStrings.aFE());
                     session.Query.Logger.CheckAndWrite(session.ApplyViewControl(DelegateCache.Instance.ApplyOperationMnAlt).Success, UiStrings.aFe());
 
@@ -381,7 +381,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
                         string windowTarget = WindowTarget.Content(run.first.Id);
 
-                        run.session.Query.Logger.CheckAndWrite(run.session.runtime.a(windowTarget, 0), UiStrings.aFp());
+                        run.session.Query.Logger.CheckAndWrite(run.session.runtime.OpenOrMoveHandPanel(windowTarget, 0), UiStrings.aFp());
                         run.session.runtime.SyncExtensions();
 
                         HostContextSnapshot presented = ExtensionJson.Read<HostContextSnapshot>(run.session.InvokeCapability(UiStrings.ll(), new EmptyRequest()).Data);
@@ -390,14 +390,15 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                         run.session.Query.Logger.CheckAndWrite(content is not null && content.Kind == UiStrings.wc() && content.Hand == UiStrings.No() && content.DesktopInputMode == UiStrings.nh() && presented.Runtime.Presentation.DesktopInputMode == UiStrings.nI(), UiStrings.aFQ());
 
                         run.session.runtime.FindHandPanel(windowTarget).DesktopTouchMode = true;
-                        run.session.runtime.T(windowTarget);
+                        run.session.runtime.SwitchHand(windowTarget);
                         run.session.runtime.SyncExtensions();
                         presented = ExtensionJson.Read<HostContextSnapshot>(run.session.InvokeCapability(UiStrings.ll(), new EmptyRequest()).Data);
 
                         HostContentPresentation touched = presented.Runtime.Presentation.Contents.Single(run.MatchesPresentedWindowId);
 
                         run.session.Query.Logger.CheckAndWrite(touched is not null && touched.Hand == UiStrings.Nq() && touched.DesktopInputMode == UiStrings.nI(), UiStrings.aFq());
-                        run.session.Query.Logger.CheckAndWrite(run.session.runtime.ShowWindowToolbar(windowTarget, null) && run.session.runtime.TryReturnContentWindow(run.first.Id), UiStrings.aFR());
+                        run.session.runtime.ShowWindowToolbar(windowTarget, null);
+                        run.session.Query.Logger.CheckAndWrite(run.session.runtime.TryReturnContentWindow(run.first.Id), UiStrings.aFR());
                         run.session.Query.Logger.CheckAndWrite(run.session.runtime.Active.Windows.Any(run.MatchesFirstWindow) && !run.session.runtime.Active.ContentWindows.ContainsKey(run.first.Id), UiStrings.aFr());
                     }
 

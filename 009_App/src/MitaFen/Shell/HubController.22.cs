@@ -18,7 +18,7 @@ internal sealed partial class HubController
 {
     internal static int RunPersistenceChecks(string fa)
     {
-        CheckReportWriter report = new CheckReportWriter();
+        BackupContext report = new BackupContext();
         report.directory = fa;
         Directory.CreateDirectory(report.directory);
         report.checks = new List<string>();
@@ -287,8 +287,8 @@ internal sealed partial class HubController
             Workspace workspace = JsonSerializer.Deserialize<Workspace>(
                 JsonSerializer.Serialize(fc.Active))!;
             fa.Invoke(workspace.StageHeight == height, UiStrings.afM());
-            fc.a(UiStrings.cG(), 0);
-            fc.b(2000.0, false);
+            fc.OpenOrMoveHandPanel(UiStrings.cG(), 0);
+            fc.UpdateHandPanels(2000.0, false);
             // MiniWorkspaceScale must not depend on which window is on stage.
             float num2 = fc.MiniWorkspaceScale;
             foreach (HubWindow window3 in fc.Active.Windows)
@@ -379,7 +379,7 @@ internal sealed partial class HubController
             // the stage bounds.
             fa.Invoke(r.IsWindowHidden(all[all.Length - 1]) && r.GetStageBounds().Contains(r.GetVisibleWindowRect(all[all.Length - 1])),
                 UiStrings.afS() + func.edge);
-            r.a(UiStrings.cG(), 0);
+            r.OpenOrMoveHandPanel(UiStrings.cG(), 0);
             HandPanelBinding handBinding = r.FindHandPanel(UiStrings.cG());
             handBinding.AutoHide = true;
             handBinding.RevealInView = false;
@@ -402,22 +402,22 @@ internal sealed partial class HubController
                 (float)(0 - workspaceCenterY) / r.WorkspaceUnits, .3f) };
             // Hand 1 is placed on the gap between the shelf and the stage window, so the hand
             // panel must be both shown and hovered.
-            r.b(1000d, false);
+            r.UpdateHandPanels(1000d, false);
             fa.Invoke(r.IsTargetShown(UiStrings.cG()) && r.IsHandOverPanel(UiStrings.cG(), r.handWorkspaceView, false),
                 UiStrings.afs() + func.edge);
             // Hand 1 is lost at the 1100 call, and the panel must still be shown at 4099, just
             // under 3000 later.
             r.hands[1] = r.hands[1] with { Valid = false };
-            r.b(1100d, false);
-            r.b(4099d, false);
+            r.UpdateHandPanels(1100d, false);
+            r.UpdateHandPanels(4099d, false);
             fa.Invoke(r.IsTargetShown(UiStrings.cG()), UiStrings.afT() + func.edge);
             r.hands[1] = r.hands[1] with { Valid = true };
-            r.b(4100d, false);
+            r.UpdateHandPanels(4100d, false);
             fa.Invoke(r.IsTargetShown(UiStrings.cG()), UiStrings.aft() + func.edge);
             // Lost again at 4200, the panel must be gone by 7200, so auto-hide really takes
             // effect.
             r.hands[1] = r.hands[1] with { Valid = false };
-            r.b(4200d, false); r.b(7200d, false);
+            r.UpdateHandPanels(4200d, false); r.UpdateHandPanels(7200d, false);
             fa.Invoke(!r.IsTargetShown(UiStrings.cG()), UiStrings.afU() + func.edge);
             r.ShowWindowToolbar(UiStrings.cG(), null);
             Matrix4x4 groupPose = r.GetWorkspaceOffsetPose();

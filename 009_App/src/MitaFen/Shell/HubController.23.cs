@@ -114,7 +114,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var other = service.CreateInstanceAsync(extension, type, UiStrings.aGd(), CancellationToken.None).GetAwaiter().GetResult();
         // Re-read on every call so each invocation carries the current context revision.
         ViewContext FindContext() => service.Snapshot.Live.Single().Contexts.Single(x => x.InstanceId == instance && x.WorkspaceId == workspace);
-        ActionInvocation Invocation() => new(actionId, parameters, FindContext());
+        ActionInvocation Invocation() {
+            var context = FindContext();
+            return new(Guid.NewGuid(), context.ActivationId, actionId, context.InstanceId, context.WorkspaceId, parameters, context.Kind, context.ViewId, 0, 0, context.ContextRevision) { Source = new ActionOriginContext(context.Kind, context.ContributionId, context.ViewId, context.ContextRevision) };
+        }
         void InvokeAndCheck(Func<ActionInvocation, ActionInvocation> change, string error, string message) {
             var result = service.InvokeAsync(extension, change(Invocation()), CancellationToken.None).GetAwaiter().GetResult();
             check(!result.Success && result.Error == error, message);
@@ -126,16 +129,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         InvokeAndCheck(x => x with { InstanceId = other }, UiStrings.aGe(), UiStrings.aGF());
         InvokeAndCheck(static x => x with { ViewId = Guid.NewGuid() }, UiStrings.aGe(), UiStrings.aGf());
         InvokeAndCheck(static x => x with { ContextRevision = x.ContextRevision + 1 }, UiStrings.aGe(), UiStrings.aGG());
-        InvokeAndCheck(static x => x with { SourceContributionId = Guid.NewGuid().ToString() }, UiStrings.aGe(), UiStrings.aGg());
+        InvokeAndCheck(static x => x with { Source = x.Source! with { ContributionId = Guid.NewGuid().ToString() } }, UiStrings.aGe(), UiStrings.aGg());
         InvokeAndCheck(static x => x with { WorkspaceId = Guid.NewGuid() }, UiStrings.aGe(), UiStrings.aGH());
         // A foreign ActivationId is refused with its own error, unlike the other mismatches.
         InvokeAndCheck(static x => x with { ActivationId = Guid.NewGuid() }, UiStrings.Wt(), UiStrings.aGh());
         InvokeAndCheck(static x => x with { Source = null }, UiStrings.aGe(), UiStrings.aGI());
         // ViewRevision is given the context revision; the call is expected to be refused.
         InvokeAndCheck(static x => x with { ViewRevision = x.ContextRevision }, UiStrings.aGe(), UiStrings.aGi());
-        // Position and AspectRatio are unwrapped with !.Value, so a context without them throws
-        // here.
-        var desired = service.Snapshot.Live.Single().Contexts.Select(static x => new DesiredExtensionView(x.InstanceId, x.WorkspaceId, x.Position!.Value, x.AspectRatio!.Value)).ToArray();
+        var desired = service.Snapshot.Live.Single().Contexts.Select(static x => new DesiredExtensionView(x.InstanceId, x.Kind, x.ContributionId, x.WorkspaceId, x.Width, x.Height, x.Visible, x.Language, x.FontScale, x.SubpageId)).ToArray();
         try {
             // Built while the view is still visible, so the only thing that changes is visibility,
             // not the context the call carries.
@@ -176,7 +177,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     check(string.Concat(source.Where(x => !char.IsWhiteSpace(x))) == string.Concat(rendered.Where(x => !char.IsWhiteSpace(x))), UiStrings.aGK() + topic.Id + UiStrings.jr() + scale + UiStrings.jr() + width);
                     check(layout.Runs.All(x => x.Bounds.Left >= 0 && x.Bounds.Right <= width), UiStrings.aGk() + topic.Id + UiStrings.jr() + scale + UiStrings.jr() + width);
                     // Key runs are left out because they may extend past their line box.
-                    check(layout.Runs.Where(x => !x.Run.IsKey).All(x => layout.Lines[x.Line].Top <= x.Bounds.Top && x.Bounds.Bottom <= layout.Lines[x.Line].Bottom), UiStrings.aGL() + topic.Id + UiStrings.jr() + scale + UiStrings.jr() + width);
+                    check(layout.Runs.Where(x => !x.IsKey).All(x => layout.Lines[x.Line].Top <= x.Bounds.Top && x.Bounds.Bottom <= layout.Lines[x.Line].Bottom), UiStrings.aGL() + topic.Id + UiStrings.jr() + scale + UiStrings.jr() + width);
                     check(layout.Lines.Zip(layout.Lines.Skip(1)).All(p => p.First.Bottom <= p.Second.Top), UiStrings.aGl() + topic.Id + UiStrings.jr() + scale + UiStrings.jr() + width);
                     foreach (var line in layout.Runs.GroupBy(x => x.Line)) {
                         check(line.All(x => line.All(y => ReferenceEquals(x, y) || !x.Bounds.IntersectsWith(y.Bounds))), UiStrings.aGM() + topic.Id + UiStrings.jr() + scale + UiStrings.jr() + width + UiStrings.jr() + line.Key);
@@ -192,7 +193,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 check(mixed.Lines[0].Height < mixed.Lines[1].Height && mixed.Lines[^1].Height == mixed.Lines[0].Height, UiStrings.aGP() + scale + UiStrings.jr() + width);
                 var mixedIcons = mixed.Runs.Where(x => x.Run.Icon.Length > 0).ToArray();
                 check(mixedIcons.All(x => x.Bounds.Width > x.Bounds.Height), UiStrings.aGp() + scale + UiStrings.jr() + width);
-                var keys = renderer.LayoutText(UiStrings.aGQ(), width, HelpBodySize).Runs.Where(x => x.Run.IsKey).ToArray();
+                var keys = renderer.LayoutText(UiStrings.aGQ(), width, HelpBodySize).Runs.Where(x => x.IsKey).ToArray();
                 check(keys.Select(x => x.Line).Distinct().Count() == 1, UiStrings.aGq() + scale + UiStrings.jr() + width);
                 for (var i = 0; i < keys.Length - 1; i++) {
                     if (keys[i + 1].Run.Icon.Length > 0) {

@@ -32,7 +32,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         run.directory = directory;
         Directory.CreateDirectory(run.directory);
         run.checks = new List<string>();
-        run.service = new ExtensionService(Path.Combine(run.directory, "Data"), Path.Combine(AppContext.BaseDirectory, "Extensions"), false, null);
+        run.service = new ExtensionService(Path.Combine(run.directory, "Data"), AppContext.BaseDirectory, false, null);
         run.host = null;
         try
         {
@@ -78,7 +78,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             var running = overlay.vrSettingsSnapshot;
             driver.form = overlay.extensionForms[overlay.VrSettingsFormKey];
             run.SaveScreenshot(overlay.GetSettingsBitmap(), "extension-form.png");
-            run.WriteCheck(driver.form.Nodes.Any(node => node.Kind == UiNodeKind.Text) && driver.form.Nodes.Any(node => node.Kind == UiNodeKind.Button), "bundled ProxiTok extension paints its settings form on the panel");
+            run.WriteCheck(driver.form.Nodes.Any(node => node.Type == UiNodeKind.Text) && driver.form.Nodes.Any(node => node.Type == UiNodeKind.Button), "bundled ProxiTok extension paints its settings form on the panel");
             driver.field = driver.form.Node("displayText");
             overlay.settingsHits.Single(driver.MatchesSettingsLabel).Activate!(0f);
             run.WriteCheck(overlay.extensionText?.Management?.ViewId == running.Context.ViewId && overlay.keyboardOpen, "selecting a widget focuses the visible keyboard proxy on the same running ProxiTok service");
@@ -99,7 +99,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             driver.ActivateSettingsItem("reset");
             // Both the action and the dirty flag must clear before state is read from disk through
             // a separate repository.
-            run.WaitUntil(run.SettingsActionIsNull);
+            run.WaitUntil(run.HasNoSettingsAction);
             run.WaitUntil(driver.IsFormClean);
             var repository = new ExtensionRepository(run.service.Root);
             var installed = repository.Registry.Packages.Single();
@@ -278,6 +278,67 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         public List<string> checks = new();
         public ExtensionService service = null!;
         public HubController? host;
+
+        /// <summary>
+        /// Polls for up to 10 seconds, syncing the extensions first and, once the floating panel
+        /// exists, painting it as the frame loop does.
+        /// </summary>
+        internal void WaitUntil(Func<bool> condition)
+        {
+            long deadline = Environment.TickCount64 + 10000;
+            do
+            {
+                host!.SyncExtensions();
+                if (host.settings is not null) host.UpdateSettingsRaster();
+                if (condition()) return;
+                Thread.Sleep(15);
+            }
+            while (Environment.TickCount64 < deadline);
+            throw new TimeoutException("Settings check timed out.");
+        }
+
+        internal void WriteCheck(bool passed, string message)
+        {
+            checks.Add((passed ? "PASS " : "FAIL ") + message);
+        }
+
+        internal void SaveScreenshot(BitmapSource? image, string name)
+        {
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(image));
+            using var stream = File.Create(Path.Combine(directory, name));
+            encoder.Save(stream);
+        }
+
+        internal bool HasSettingsView() => host!.vrSettingsSnapshot?.View is not null && host.extensionForms.ContainsKey(host.VrSettingsFormKey);
+
+        internal bool HasNoSettingsAction() => host!.vrSettingsAction is null;
+
+        internal bool HasNoDetachedActions() => host!.vrSettingsDetachedActions.Count == 0;
+
+        internal bool HasSettingsSnapshot() => host!.vrSettingsSnapshot?.View is not null;
+
+        internal bool HasSettingsSnapshotView() => host!.vrSettingsSnapshot is { View: not null } snapshot
+            && host.extensionSnapshot.Live.Any(live => live.ManagementContexts.Any(context => context.ViewId == snapshot.Context.ViewId));
+
+        internal bool HasNoManagementContexts() => host!.vrSettingsRead is null && host.extensionSnapshot.Live.All(live => live.ManagementContexts.Length == 0);
+
+        internal bool HasSettingsSnapshotPage() => host!.vrSettingsSnapshot is { } snapshot && snapshot.Context.ContributionId == host.vrSettingsPage;
+
+        internal bool HasNoManagementViews() => host!.vrSettingsSnapshot is null && host.extensionSnapshot.Live.All(live => live.ManagementContexts.Length == 0);
+
+        internal bool HasSettingsPage() => host!.VrSettingsVisible && host.vrSettingsSnapshot?.View is not null;
+
+        internal bool HasSettingsContent() => host!.VrSettingsHasContent;
+
+        internal bool SettingsHasFrames() => host!.settings!.Frames > 0 && host.lastSettingsRaster is not null;
+
+        internal bool HasSettingsLayout()
+        {
+            if (!host!.VrSettingsHasContent) return false;
+            host.GetSettingsBitmap();
+            return host.settingsHits.Count > 0;
+        }
     }
 
     private sealed partial class ManagementFormDriver
@@ -287,5 +348,28 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         public ExtensionFormState form = null!;
         public UiNode field = null!;
         public Guid previousView;
+
+        internal void CountDesktopInput(uint code)
+        {
+            desktopInput++;
+        }
+
+        internal bool IsFormClean() => !form.IsDirty;
+
+        internal bool HasNoNewManagementView() => checks2.host!.vrSettingsSnapshot is null
+            && checks2.host.extensionSnapshot.Live.All(live => live.ManagementContexts.All(context => context.ViewId == previousView));
+
+        internal bool MatchesSettingsLabel(HitRegion hit) => hit.Label == DelegateCache.Instance.ResolveUiText(field.Label);
+
+        /// <summary>
+        /// Lays the panel out, then activates the hit that carries the node's label, as a click on
+        /// the panel would.
+        /// </summary>
+        internal void ActivateSettingsItem(string id)
+        {
+            string label = DelegateCache.Instance.ResolveUiText(form.Node(id).Label);
+            checks2.host!.GetSettingsBitmap();
+            checks2.host.settingsHits.Single(hit => hit.Label == label).Activate(0f);
+        }
     }
 }

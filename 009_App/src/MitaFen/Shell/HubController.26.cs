@@ -40,7 +40,7 @@ internal sealed partial class HubController : IDisposable
 			foreach (float position in new[] { -1f, 0f, 1f })
 				foreach (float gap in new[] { -80f, -40.445244f, 0f, 25f, 40.445244f, 43.39575f, 80f })
 				{
-					DockLinkPair pair = new();
+					DockPoseFactory pair = new();
 					PanelDockGraph graph = new();
 					// The parent is rotated on two axes and moved, so edges and normals are not
 					// axis-aligned. The target starts at .3 × .25, the same start size passed to

@@ -37,23 +37,23 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         string askKey = WidgetProbe.a() + hitPage.Id;
         hitTest.widgetViews[askKey] = hitView;
         save(hitTest.RenderWidget(askKey, hitView), WidgetProbe.h());
-        expect(hitView.NotePage is null && hitView.Hits.All(hit => hit.Source != SurfaceHitSource.PageControl), WidgetProbe.b());
-        hitView.Hits.Single(static hit => hit.Source == SurfaceHitSource.RefreshButton).Activate(0);
+        expect(hitView.NotePage is null && hitView.Hits.All(hit => hit.Label != SurfaceHitSource.PageControl), WidgetProbe.b());
+        hitView.Hits.Single(static hit => hit.Label == SurfaceHitSource.RefreshButton).Activate(0);
         save(hitTest.RenderWidget(askKey, hitView), WidgetProbe.c());
         // Activating refresh selects the first page and brings in the page controls.
-        expect(hitView.NotePage == hitPage.NotePages[0].Id && hitView.Hits.Any(static hit => hit.Source == WidgetProbe.abf()) && hitView.Hits.Any(static hit => hit.Source == SurfaceHitSource.PageControl), WidgetProbe.d());
-        hitView.Hits.Single(static hit => hit.Source == SurfaceHitSource.NextPageButton).Activate(0);
+        expect(hitView.NotePage == hitPage.NotePages[0].Id && hitView.Hits.Any(static hit => hit.Label == WidgetProbe.abf()) && hitView.Hits.Any(static hit => hit.Label == SurfaceHitSource.PageControl), WidgetProbe.d());
+        hitView.Hits.Single(static hit => hit.Label == SurfaceHitSource.NextPageButton).Activate(0);
         hitTest.RenderWidget(askKey, hitView);
         SetWidgetScroll(hitView, GetMaxScroll(hitView));
         double scroll = hitView.Scroll;
         hitTest.RenderWidget(askKey, hitView);
         WidgetNotePage lastPage = hitPage.NotePages.Last();
-        hitView.Hits.Single(hit => hit.Source == SurfaceHitSource.PageButton(lastPage.Id)).Activate(0);
+        hitView.Hits.Single(hit => hit.Label == SurfaceHitSource.PageButton(lastPage.Id)).Activate(0);
         hitTest.RenderWidget(askKey, hitView);
         SetWidgetScroll(hitView, GetMaxScroll(hitView));
         hitTest.RenderWidget(askKey, hitView);
         expect(hitView.NoteLines.Last().Contains(WidgetCatalog.EmptyNoteText) && hitView.Scroll > 0, WidgetProbe.e());
-        hitView.Hits.Single(static hit => hit.Source == SurfaceHitSource.PreviousPageButton).Activate(0);
+        hitView.Hits.Single(static hit => hit.Label == SurfaceHitSource.PreviousPageButton).Activate(0);
         hitTest.RenderWidget(askKey, hitView);
         // This compares against the scroll recorded on page 2, with a 0.01 tolerance for layout
         // rounding.
@@ -67,7 +67,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         hitPage.NotePages.Clear();
         save(hitTest.RenderWidget(askKey, hitView), WidgetProbe.m());
         // With no pages left, the refresh button must disappear.
-        expect(hitView.Hits.All(static hit => hit.Source != SurfaceHitSource.RefreshButton), WidgetProbe.n());
+        expect(hitView.Hits.All(static hit => hit.Label != SurfaceHitSource.RefreshButton), WidgetProbe.n());
         foreach (double fontScale in new[] { .8, 1.25 })
         {
             hitTest.Project.InterfaceFontScale = fontScale;
@@ -78,7 +78,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             hitView.LayoutWidth = 350;
             hitView.LayoutHeight = 238;
             save(hitTest.RenderWidget(askKey, hitView), WidgetProbe.q() + fontScale);
-            expect(hitView.Hits.All(static hit => hit.Source != SurfaceHitSource.RefreshButton), WidgetProbe.r() + fontScale);
+            expect(hitView.Hits.All(static hit => hit.Label != SurfaceHitSource.RefreshButton), WidgetProbe.r() + fontScale);
             // The page is cleared after each pass so that the next pass starts from an empty note.
             hitPage.NotePages.Clear();
         }
@@ -100,7 +100,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             WidgetDefinition dragPanel = new() { Id = Guid.Empty, Name = WidgetCatalog.Names[1], Kind = WidgetCatalogState.WidgetKind };
             WidgetDefinition closed = new() { Name = WidgetProbe.s(), Kind = WidgetCatalogState.NoteKind };
             WidgetDefinition[] definitions = [root, samplePanel, dragPanel, closed];
-            string project = Path.Combine(directory, ProjectStore.Name);
+            string project = Path.Combine(directory, global::Localization.UiStrings.ConfigurationFileName());
             using (HubController test = new(_ => { }, false, project, _ => { }, null, null, null, false))
             {
                 test.Project = new();
@@ -192,7 +192,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             WriteCheckReport(IsSamePoseAlternate(openSourcePose, restored.widgetViews[WidgetViewKey(samplePanel)].Pose), WidgetProbe.at(), ref context);
             restored.SyncWidgetViews([samplePanel, dragPanel, closed]);
             // Dropping a definition must remove its placement and every dock that points at it.
-            WriteCheckReport(!restored.Project.WidgetPlacements.ContainsKey(root.Id) && !restored.panelDocks.Links.Values.Any(dock => ReferenceEquals(dock.Other, WidgetViewKey(root))), WidgetProbe.ae(), ref context);
+            WriteCheckReport(!restored.Project.WidgetPlacements.ContainsKey(root.Id) && !restored.panelDocks.Links.Values.Any(dock => ReferenceEquals(dock.Parent, WidgetViewKey(root))), WidgetProbe.ae(), ref context);
             using (HubController fallback = new(_ => { }, false, null, _ => { }, null, null, null, false))
             {
                 fallback.Project = JsonSerializer.Deserialize<HubProject>(WidgetProbe.af())!;

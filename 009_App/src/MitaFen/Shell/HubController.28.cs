@@ -27,7 +27,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         spy.gesture.CommitPreview();
         spy.projection.Complete();
         var controls = new[] { L.fP(), L.Gl(), L.Gm(), L.aIp(), L.aIQ(), L.aIq(), L.aIR(), L.aIr(), L.aIS(), L.aIs(), L.aIT(), L.aIt(), L.aIU(), L.aIu(), L.dv(), L.aIV() };
-        var definition = new WidgetDefinition { Name = L.fm(), Buttons = [.. controls.Select(name => new WidgetButton(name))] };
+        var definition = new WidgetDefinition { Name = L.fm(), Buttons = [.. controls.Select(name => new WidgetButton { Label = name })] };
         var key = L.wD() + definition.Id;
         var open = new WidgetView { Definition = definition, Open = true, Visible = true, LayoutHeight = 230, Pose = Matrix4x4.CreateTranslation(0.7f, -100, -2) };
         var text = new WidgetDefinition { Name = L.fM(), Kind = L.eq(), Text = L.aIv() };
@@ -59,7 +59,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         capture.ApplyZoom(200, true);
         check(WaitForSurface(shown, true) && !spy.widgetViews[L.wD() + text.Id].Open, L.aIy());
         // First throws if every hit name starts with "Widget".
-        var firstControl = open.Hits.First(hit => !hit.Name.StartsWith("Widget"));
+        var firstControl = open.Hits.First(hit => !hit.Label.StartsWith("Widget"));
         var bounds = firstControl.Bounds;
         // The centre of the control's bounds is normalised by the logical size. For example, X 20
         // and width 100 on a logical width of 400 give (20 + 50) / 400 = 0.175.

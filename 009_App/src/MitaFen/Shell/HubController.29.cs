@@ -35,7 +35,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         Directory.CreateDirectory(context.directory);
         context.checks = new List<string>();
-        context.runtime = new HubController(new Action<string>(DelegateCache.Instance.IgnoreMessage), false, null, new Action<uint>(DelegateCache.Instance.IgnoreInput), null, null, null, false);
+        context.runtime = new HubController(new Action<string>(DelegateCache.Instance.IgnoreTextR), false, null, new Action<uint>(DelegateCache.Instance.IgnoreCountP), null, null, null, false);
         int result;
         try
         {
@@ -99,7 +99,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     // 125.
                     context.SavePng(context.runtime.RenderOpacityImage(), Strings.aiv() + ((int)(scale * 100d)).ToString());
                     FormattedText label = new FormattedText(LocalizationManager.Current.Lookup(Strings.aiu()) + Strings.aiW(), LocalizationManager.Current.Culture, FlowDirection.LeftToRight, new Typeface(LocalizationManager.Current.FontFamily), 12d * scale, Brushes.White, 1d);
-                    context.AppendCheck(label.WidthIncludingTrailingWhitespace <= 152d && context.runtime.opacityHits.All(DelegateCache.Instance.FitsOpacityRow), Strings.aiw() + scale.ToString());
+                    context.AppendCheck(label.WidthIncludingTrailingWhitespace <= 152d && context.runtime.opacityHits.All(DelegateCache.Instance.FitsHeaderArea), Strings.aiw() + scale.ToString());
                 }
                 // The scale is reset so that later renders use the default size.
                 context.runtime.Project.InterfaceFontScale = 1d;
@@ -112,9 +112,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 context.SavePng(context.runtime.RenderOpacityImage(), Strings.aix());
                 context.AppendCheck(context.runtime.Active.Opacity == 0.72 && context.view.Opacity == 0.63, Strings.aiY());
                 context.runtime.RenderWorkspaceActions();
-                context.runtime.workspaceActionHits.Single(DelegateCache.Instance.IsWorkspaceOpacityHit).Activate(0f);
-                context.AppendCheck(context.runtime.RenderWorkspaceActions(), Strings.aiy());
-                context.AppendCheck(context.runtime.workspaceActionHits.Any(DelegateCache.Instance.IsOpacityActive), Strings.aiZ());
+                context.runtime.workspaceActionHits.Single(DelegateCache.Instance.HasAiuLabelC).Activate(0f);
+                context.SavePng(context.runtime.RenderWorkspaceActions(), Strings.aiy());
+                context.AppendCheck(context.runtime.workspaceActionHits.Any(DelegateCache.Instance.HasAiuLabelD), Strings.aiZ());
                 context.runtime.ClearOpacityTarget(null);
 
                 // Remember runs before serialising, so the round trip sees the active workspace's
@@ -145,7 +145,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 context.runtime.projection.Complete();
 
                 context.view.AutoHide = true;
-                context.view.Idle.A();
+                context.view.Idle.Reset();
                 // The two updates are 1200 apart against a hide delay of 1. The widget must end up
                 // hidden but still open.
                 context.runtime.PresetHideSeconds = 1;
@@ -175,7 +175,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     context.runtime.RenderToolbar(context.key, (PanelState)context.view, items);
                     int collapsedCount = context.view.Toolbar.Hits.Count;
                     context.AppendCheck(!context.view.Toolbar.Hits.Any(DelegateCache.Instance.IsOverflowHit), Strings.aJe() + counter.count.ToString() + Strings.aJF());
-                    context.view.Toolbar.Hits.Single(DelegateCache.Instance.IsExpandToggle).Activate(0f);
+                    context.view.Toolbar.Hits.Single(DelegateCache.Instance.HasLELabel).Activate(0f);
 
                     BitmapSource expandedImage = context.runtime.RenderToolbar(context.key, (PanelState)context.view, items);
                     expanded.expandedSize = context.runtime.ViewToolbarSize((PanelState)context.view, items);
@@ -184,7 +184,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     // toolbar height.
                     context.AppendCheck(expandedHits.Count == collapsedCount + counter.count && expanded.expandedSize.Item2 == HandWristToolbarHeight && expandedHits.Select(DelegateCache.Instance.HitHeight).Distinct().Count() == 1, Strings.aJf() + counter.count.ToString() + Strings.aJF());
                     bool evenlySpaced = expandedHits.All(expanded.FitsExpandedSize)
-                        && expandedHits.Zip(expandedHits.Skip(1), DelegateCache.Instance.HitSpacing).Distinct().Single() > 0d
+                        && expandedHits.Zip(expandedHits.Skip(1), DelegateCache.Instance.GapBetween).Distinct().Single() > 0d
                         && expandedHits.Last().Label == Strings.aiq();
                     context.AppendCheck(evenlySpaced, Strings.aJG() + counter.count.ToString() + Strings.aJF());
 
@@ -206,13 +206,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                             edgeCheck.vertical = edge >= 2;
                             double[] gaps = edgeHits.Zip(edgeHits.Skip(1), edgeCheck.MeasureGap).ToArray();
                             bool uniform = edgeHits.Count == expandedHits.Count
-                                && edgeHits.Select(DelegateCache.Instance.EdgeHitLabel).SequenceEqual(expandedHits.Select(DelegateCache.Instance.RowHitLabel))
+                                && edgeHits.Select(DelegateCache.Instance.GetLabel).SequenceEqual(expandedHits.Select(DelegateCache.Instance.GetLabelB))
                                 && edgeHits.All(edgeCheck.FitsEdge)
                                 && (edgeCheck.vertical
                                     ? edgeCheck.edgeSize.Item1 == HandWristToolbarHeight && edgeHits.Select(DelegateCache.Instance.HitWidth).Distinct().Count() == 1
-                                    : edgeCheck.edgeSize.Item2 == HandWristToolbarHeight && edgeHits.Select(DelegateCache.Instance.HitRowHeight).Distinct().Count() == 1)
+                                    : edgeCheck.edgeSize.Item2 == HandWristToolbarHeight && edgeHits.Select(DelegateCache.Instance.HitHeight).Distinct().Count() == 1)
                                 && gaps.Distinct().Count() == 1
-                                && gaps.All(DelegateCache.Instance.IsPositiveSpacing);
+                                && gaps.All(DelegateCache.Instance.IsPositive);
                             context.AppendCheck(uniform, Strings.aJg() + edge.ToString() + Strings.aJH() + counter.count.ToString() + Strings.aJF());
                             // Exactly one hit must carry the item label for this count, or Single
                             // throws.
@@ -245,7 +245,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     {
                         context.SavePng(expandedImage, Strings.aJJ());
                     }
-                    expandedHits.Single(DelegateCache.Instance.IsCollapseToggle).Activate(0f);
+                    expandedHits.Single(DelegateCache.Instance.HasLELabelB).Activate(0f);
                     context.runtime.RenderToolbar(context.key, (PanelState)context.view, items);
                     // Collapsing must restore the hit count seen before expanding.
                     context.AppendCheck(!context.view.Toolbar.Expanded && context.view.Toolbar.Hits.Count == collapsedCount, Strings.aJj() + counter.count.ToString() + Strings.aJF());
@@ -263,7 +263,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 context.runtime.ToggleOpacityTarget(context.key);
                 BitmapSource opacityImage = context.runtime.RenderOpacityImage();
                 size = context.runtime.ViewToolbarSize((PanelState)context.view, Array.Empty<ToolbarItem>());
-                Rect opacityButton = context.view.Toolbar.Hits.Single(DelegateCache.Instance.IsOpacityButton).Bounds;
+                Rect opacityButton = context.view.Toolbar.Hits.Single(DelegateCache.Instance.HasAiuLabel).Bounds;
                 // The widget is drawn at x = 32, y = 24 and is 280 tall, so its bottom is at 304.
                 // The toolbar is centred over WidgetWidth and starts 8 pixels lower.
                 double toolbarLeft = 32d + (WidgetWidth - size.Item1) / 2d;

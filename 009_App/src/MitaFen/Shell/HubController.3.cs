@@ -41,7 +41,7 @@ namespace MitaFen.Shell
 
         private string Localize(string name)
         {
-            return LocalizationManager.Current.A(UiStrings.Wo(), new object[] { name });
+            return LocalizationManager.Current.Format(UiStrings.Wo(), new object[] { name });
         }
 
         private void CreateWidgetInstance(string extension, string type, Guid workspace, string kind = "widget", string contribution = "", string name = null)
@@ -311,7 +311,7 @@ namespace MitaFen.Shell
         {
             if (!settingsOpen)
             {
-                I(true);
+                HideAllPanels();
             }
             // This is checked again because the call above may leave settings closed.
             if (!settingsOpen)
@@ -447,7 +447,7 @@ namespace MitaFen.Shell
                     extensionHiddenViews.Remove(key);
                 }
                 nextUi = nextAccessories = 0d;
-                B(extensions.Snapshot);
+                ApplyExtensionSnapshot(extensions.Snapshot);
             }
             return result;
         }

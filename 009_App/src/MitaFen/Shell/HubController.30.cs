@@ -71,7 +71,7 @@ m.ApplyScaleAndRefresh(5901);fc(!m.bar.Visible&&!m.bar.Interactive&&!opacityBubb
 m.view.Pinned=true;gesture.Hide();m.ApplyScaleAndRefresh(6100);var pointer=CreateCenteredPointer(m.view.Surface,280,140);
 fc(m.view.Surface.Visible&&!m.view.Surface.Interactive&&FindHitTarget(pointer,null)?.Kind!=m.key&&!HandEngagedBy(0,FindHitTarget(pointer,null)),Localization.UiStrings.aJt());
 m.view.Pinned=false;m.ApplyScaleAndRefresh(6200);fc(!m.view.Surface.Visible&&m.view.Open,Localization.UiStrings.aJU());
-gesture.DoubleGrab(FollowTarget.Hand);gesture.CommitPreview();projection.Complete();
+gesture.DoubleGrab(FollowTarget.Head);gesture.CommitPreview();projection.Complete();
 hands[0]=pointer;m.ApplyScaleAndRefresh(6300);fc(m.view.Surface.Visible&&m.view.Surface.Interactive&&!m.bar.Visible,Localization.UiStrings.aJu());
 ShowWindowToolbar(m.key,6300d);m.ApplyScaleAndRefresh(6300);
 m.view.Toolbar.Hits.Single(DelegateCache.Instance.IsCloseHit).Activate(0f);m.ApplyScaleAndRefresh(6400);
@@ -104,7 +104,7 @@ void ReportOpeningTiming(){if(!traceOpening)return;var ms=Stopwatch.GetElapsedTi
 DockPreview FindDockPreview(HubWindow moving,double screenX,double screenY)
 {var search=new DockSearchContext{moving=moving};DockPreview best=null;double bestDistance=double.MaxValue;var bestAlignment=0d;
 // ToDictionary throws if two shown windows share an Id.
-var occupied=Active.Windows.Where(w=>w.ShowsWindow).ToDictionary(w=>w.Id,w=>w.Box);
+var occupied=Active.Windows.Where(Active.Presents).ToDictionary(w=>w.Id,w=>new LayoutBox(w.X,w.Y,w.Width,w.Height));
 // The gap between the moving window's centre and the target's centre along the docking edge,
 // taking the moving window's top-left at the screen point.
 double center(LayoutBox b,bool horizontal)=>horizontal?screenY+layoutHeight/2-b.Y-b.Height/2:screenX+layoutWidth/2-b.X-b.Width/2;
@@ -139,7 +139,7 @@ string ResolveWindowTarget(PanelState view)=>view==dialogView?Localization.UiStr
 /// returned; unknown keys give null.
 /// </summary>
 PanelState GetViewForKey(string fa)
-{if(FindHelpView(fa)is{} places)return places;SyncLayoutsWithProject();return fa==Localization.UiStrings.cH()?settingsView:fa==Localization.UiStrings.ks()?keyboardView:fa==Localization.UiStrings.vP()?sourceView:fa==Localization.UiStrings.WI()?widgetMenuView:null;}
+{if(surfaces(fa)is{} places)return places;SyncLayoutsWithProject();return fa==Localization.UiStrings.cH()?settingsView:fa==Localization.UiStrings.ks()?keyboardView:fa==Localization.UiStrings.vP()?sourceView:fa==Localization.UiStrings.WI()?widgetMenuView:null;}
 void SyncLayoutsWithProject()
 {if(windowLayoutProject==Project)return;windowLayoutProject=Project;
 // A saved layout overrides these defaults. The settings height is 560 × SettingsScale clamped to
@@ -147,11 +147,11 @@ void SyncLayoutsWithProject()
 foreach(string fa in new[]{Localization.UiStrings.cH(),Localization.UiStrings.ks(),Localization.UiStrings.vP(),Localization.UiStrings.WI()}){var bh=fa==Localization.UiStrings.cH()?settingsView:fa==Localization.UiStrings.ks()?keyboardView:fa==Localization.UiStrings.vP()?sourceView:widgetMenuView;var fd=fa==Localization.UiStrings.cH()?new WindowLayoutState(1000,(int)Math.Round(560*Math.Clamp(Project.SettingsScale,.8,2)),1,1):fa==Localization.UiStrings.ks()?new WindowLayoutState(KeyboardWidth,KeyboardHeight,Project.KeyboardScale,1):fa==Localization.UiStrings.vP()?new WindowLayoutState(760,(int)Math.Round(550*Math.Clamp(Project.SettingsScale,.65,1.6)),1,1):new WindowLayoutState(WidgetWidth,Project.WidgetPickerHeight>0?Project.WidgetPickerHeight:WidgetHeight,1,1);var state=Project.WindowLayouts.GetValueOrDefault(fa)??fd;
 // Generation and Dirty force the views to repaint at the new size.
 bh.LayoutWidth=state.Width;bh.LayoutHeight=state.Height;bh.Scale=state.Scale;bh.Opacity=state.Opacity;bh.Dirty=true;bh.Generation++;}}
-bool IsWindowOpen(string fa)=>FindHelpView(fa)is{} places?places.Open:fa==Localization.UiStrings.cH()?settingsOpen:fa==Localization.UiStrings.ks()?keyboardOpen:fa==Localization.UiStrings.vP()?sourcePicker!=Localization.UiStrings.Bx():fa==Localization.UiStrings.WI()&&widgetMenuOpen;
+bool IsWindowOpen(string fa)=>surfaces(fa)is{} places?places.Open:fa==Localization.UiStrings.cH()?settingsOpen:fa==Localization.UiStrings.ks()?keyboardOpen:fa==Localization.UiStrings.vP()?sourcePicker!=Localization.UiStrings.Bx():fa==Localization.UiStrings.WI()&&widgetMenuOpen;
 /// <summary>
 /// Only ever closes the window.
 /// </summary>
-void ToggleWindow(string fa){if(IsHelpViewKey(fa)){CloseHelpView(fa);return;}ResetWorkspace();
+void ToggleWindow(string fa){if(surfaces(fa)is not null){CloseWindow(fa);return;}ResetWorkspace();
 if(fa==Localization.UiStrings.cH()){EndSourcePicker();settingsOpen=false;}
 else if(fa==Localization.UiStrings.ks())HideKeyboard();
 else if(fa==Localization.UiStrings.vP())EndSourcePicker();
@@ -187,10 +187,10 @@ var(minimumWidth,minimumHeight,maxWidth,maxHeight)=GetSizeLimits(fa,fb);var(widt
 // Only resizable presentations clamp the defaults to their size limits.
 return ClassifyPresentation(fa).CanResizeArea?new(WindowSizePolicy.Default(width,minimumWidth,maxWidth),WindowSizePolicy.Default(height,minimumHeight,maxHeight)):new(width,height);}
 void SaveLayoutState(string fa,PanelState fb)
-{if(fa==Localization.UiStrings.cG()||IsHelpViewKey(fa))return;if(FindHandPanel(fa) is{} binding){if(fb is not ContentWindowState)binding.BodySize=new(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));binding.Scale=fb.Scale;return;}
+{if(fa==Localization.UiStrings.cG()||surfaces(fa)is not null)return;if(FindHandPanel(fa) is{} binding){if(fb is not ContentWindowState)binding.BodySize=new(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));binding.Scale=fb.Scale;return;}
 // The keyboard scale is also mirrored into Project.KeyboardScale.
 if(fb is ContentWindowState content){content.State.Scale=fb.Scale;return;}if(IsSpecialTarget(fa)){Project.WindowLayouts[fa]=new WindowLayoutState(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),fb.Scale,fb.Opacity);if(fa==Localization.UiStrings.ks())Project.KeyboardScale=fb.Scale;}
-else if(fb is WidgetView panel)SaveWidgetLayout(panel);}
+else if(fb is WidgetView panel)UseLiveSize(panel);}
 void MarkViewDirty(string fa,PanelState fb)
 {fb.Dirty=true;if(fa==Localization.UiStrings.WI())widgetMenuDirty=true;if(fa==Localization.UiStrings.vP())sourcePaintAt=0;nextUi=0;
 }

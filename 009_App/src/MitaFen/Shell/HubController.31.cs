@@ -29,7 +29,7 @@ namespace MitaFen.Shell
                 // Step 0 counts any change into or out of Hidden, or into Minimized. Changes among
                 // the other phases do not count.
                 if (gesture.Phase == WorkspacePhase.Hidden || practiceLastPhase == WorkspacePhase.Hidden ||
-                    gesture.Phase == WorkspacePhase.Minimized)
+                    gesture.Phase == WorkspacePhase.Hidden)
                     CompletePracticeStep(0);
                 practiceLastPhase = gesture.Phase;
                 // Clearing the cached paint keys forces the hint and actions panels to redraw on
@@ -154,13 +154,13 @@ namespace MitaFen.Shell
                 // the press that opened practice is not replayed inside it.
                 practice.waitForRelease[0] = practice.waitForRelease[1] = true;
                 if (connected)
-                    using (practice.surfaceGroup.a()) practice.InitializePanels();
+                    using (practice.surfaceGroup.EnterScope()) practice.InitializePanels();
                 practice.ActivateWorkspace();
-                practice.bottomBar.a(practice.FrameTime);
+                practice.bottomBar.Expand(practice.FrameTime);
                 practice.practiceLastPhase = practice.gesture.Phase;
                 if (input?.HeadValid == true)
                     practice.SetNormalGroupPose(MatrixMath.Translate(input.Head, 0.4f, -0.08f, -1.5f));
-                practice.OpenHelp(practice.helpTopic, overview);
+                practice.ShowHelp(practice.helpTopic, overview);
                 if (input?.HeadValid == true)
                 {
                     // The actions panel sits below and in front of the head and faces back toward
@@ -190,9 +190,9 @@ namespace MitaFen.Shell
             if (input == null)
                 return;
             if (connected)
-                input.a();
+                input.UpdateActionSets();
             else
-                for (var i = 0; i < 2; i++) input.A(i, false);
+                for (var i = 0; i < 2; i++) input.SetCaptured(i, false);
         }
 
         private void StartPractice(string topic, bool overview = false)
@@ -201,9 +201,9 @@ namespace MitaFen.Shell
             if (isPractice)
             {
                 if (overview)
-                    ShowHelpOverview();
+                    ShowWelcome();
                 else
-                    ShowHelpTopic(topic);
+                    OpenHelpTopic(topic);
                 return;
             }
 
@@ -211,9 +211,9 @@ namespace MitaFen.Shell
             if (practiceRuntime != null)
             {
                 if (overview)
-                    practiceRuntime.ShowHelpOverview();
+                    practiceRuntime.ShowWelcome();
                 else
-                    practiceRuntime.ShowHelpTopic(topic);
+                    practiceRuntime.OpenHelpTopic(topic);
                 return;
             }
 
@@ -222,12 +222,12 @@ namespace MitaFen.Shell
             var practice = CreatePracticeRuntime(topic, overview);
             ResetWorkspace();
             ResetModifierState();
-            captureLatch.A();
+            captureLatch.ClearHeld();
             ReleaseInputCapture();
-            gpuCapture?.A();
+            gpuCapture?.Pause();
             if (focusMonitor != null)
                 focusMonitor.Enabled = false;
-            surfaceGroup.A();
+            surfaceGroup.HideAllSurfaces();
             practiceRuntime = practice;
             helpShownThisSession = true;
         }
@@ -248,10 +248,10 @@ namespace MitaFen.Shell
         private void UpdatePracticeFrame(double now)
         {
             var practice = practiceRuntime;
-            surfaceGroup.A();
+            surfaceGroup.HideAllSurfaces();
             // The practice runtime reads the latest hand and binding state from this controller
             // each frame. It does not poll input itself.
-            using (practice.surfaceGroup.a())
+            using (practice.surfaceGroup.EnterScope())
             {
                 CopyStateTo(practice);
                 var renderTime = practice.FrameTime;
@@ -299,9 +299,9 @@ namespace MitaFen.Shell
             // The field is cleared before disposal, so any re-entry during teardown sees no active
             // runtime.
             practiceRuntime = null;
-            practice.surfaceGroup.A();
+            practice.surfaceGroup.HideAllSurfaces();
             practice.Dispose();
-            captureLatch.A();
+            captureLatch.ClearHeld();
             ReleaseInputCapture();
             // As at start, buttons still held from practice must be released before the main
             // workspace reacts to them.
@@ -310,7 +310,7 @@ namespace MitaFen.Shell
             // Zeroing the timers makes UI, capture and accessory refreshes run on the next frame.
             nextUi = nextCapture = nextAccessories = 0;
             if (confirmed)
-                FinishPractice();
+                MarkTutorialCompleted();
         }
 
         private void RefreshWindowView(MitaFen.Core.HubWindow hubWindow, OverlaySurface surface)
@@ -387,7 +387,7 @@ namespace MitaFen.Shell
             }
             if (keyboardModifierLatches.Values.Contains(ModifierLatch.Once))
                 return UiStrings.aKU();
-            return helpTopic == UiStrings.ku() && gesture.Phase == WorkspacePhase.Minimized
+            return helpTopic == UiStrings.ku() && gesture.Phase == WorkspacePhase.Hidden
                 ? UiStrings.jm()
                 : UiStrings.Bx();
         }
@@ -448,7 +448,7 @@ namespace MitaFen.Shell
         {
             return LocalizationManager.Lookup(action switch
             {
-                GrabStickAction.Size => UiStrings.aKX(),
+                GrabStickAction.Scale => UiStrings.aKX(),
                 GrabStickAction.Distance => UiStrings.aKx(),
                 _ => UiStrings.aKY()
             });
@@ -468,8 +468,8 @@ namespace MitaFen.Shell
                                                                 spatialTransfer is { Detached: true, Content: not null });
 
         private bool SecondaryGrabStickEnabled => dragHand >= 0 && anchorHand < 0 &&
-                                                  Project.SecondaryGrabStick != GrabStickAction.Disabled &&
-                                                  (Project.SecondaryGrabStick == GrabStickAction.Size ||
+                                                  Project.SecondaryGrabStick != GrabStickAction.None &&
+                                                  (Project.SecondaryGrabStick == GrabStickAction.Scale ||
                                                    GrabDistanceAvailable) &&
                                                   dragKind != UiStrings.Oi();
 
@@ -534,7 +534,7 @@ namespace MitaFen.Shell
         {
             // Undefined enum values are ignored, and the primary stick can never be set to
             // Disabled.
-            if (!Enum.IsDefined(action) || primary && action == GrabStickAction.Disabled)
+            if (!Enum.IsDefined(action) || primary && action == GrabStickAction.None)
                 return;
             ResetWorkspace();
             ResetStickGrab();
@@ -610,17 +610,19 @@ namespace MitaFen.Shell
         private void FilterHandPoses(int hand)
         {
             var now = clock.Elapsed.TotalMilliseconds;
-            grabPoseFilter.A(hands[hand].Pose, now);
-            grabAimFilter.A(hands[hand].RayPose, now);
+            grabPoseFilter.Seed(hands[hand].Pose, now);
+            grabAimFilter.Seed(hands[hand].RayPose, now);
         }
 
         private ControllerState FilterHandState(ControllerState state)
         {
             var now = clock.Elapsed.TotalMilliseconds;
             // The filtered values go on a clone, so the caller's raw state stays unfiltered.
-            var copy = state.Clone();
-            copy.Pose = grabPoseFilter.A(state.Pose, now, Project.GrabStabilizationLevel);
-            copy.Aim = grabAimFilter.A(state.RayPose, now, Project.GrabStabilizationLevel);
+            var copy = state with
+            {
+                Pose = grabPoseFilter.Smooth(state.Pose, now, Project.GrabStabilizationLevel),
+                Aim = grabAimFilter.Smooth(state.RayPose, now, Project.GrabStabilizationLevel)
+            };
             return copy;
         }
 
@@ -702,7 +704,7 @@ namespace MitaFen.Shell
             return UiStrings.Bx();
         }
 
-        private bool HandWorkspaceCompact => FindHandPanel(UiStrings.cG()) != null && gesture.Phase == WorkspacePhase.Minimized;
+        private bool HandWorkspaceCompact => FindHandPanel(UiStrings.cG()) != null && gesture.Phase == WorkspacePhase.Hidden;
 
         private bool HandWorkspaceVisible => HandWorkspaceCompact && IsTargetShown(UiStrings.cG()) && !handWorkspaceView.Idle.Hidden;
 
@@ -711,7 +713,7 @@ namespace MitaFen.Shell
             if (GetFollowTargetIndex(target) is >= 0 and var i && handPanels[i].Shown &&
                 FindHandPanel(target) is { Collapsed: false } entry && ResolvePanel(target) is { } panel &&
                 (IsSpecialTarget(target) ? IsWindowOpen(target) : panel.Open))
-                return target != UiStrings.cG() || gesture.Phase == WorkspacePhase.Minimized;
+                return target != UiStrings.cG() || gesture.Phase == WorkspacePhase.Hidden;
             return false;
         }
 

@@ -301,7 +301,7 @@ internal sealed partial class HubController
 
     private bool OpenOrMoveHandPanel(string window, int hand)
     {
-        if (MenuWindowLocked(window))
+        if (Learning(window))
         {
             return false;
         }
@@ -335,7 +335,7 @@ internal sealed partial class HubController
             width = Math.Min(width, (double)0.18f * content.Content.Width / content.Content.Height);
         }
 
-        HoverToken(null);
+        ClearOpacityTarget(null);
         ResetWorkspace();
         if (!SpawnWindow(Active, window, hand, width))
         {
@@ -386,12 +386,12 @@ internal sealed partial class HubController
             pose = panelPose.Value;
         }
 
-        HoverToken(null);
+        ClearOpacityTarget(null);
         ResetWorkspace();
         // The binding is read before it is removed, because the release below needs it.
         var panel = Active.HandPanels[(FollowTarget)hand];
         Active.HandPanels.Remove((FollowTarget)hand);
-        if (window != WindowTarget.Workspace && ResolvePanel(window) is not ContentWindowState && gesture.Phase == WorkspacePhase.Idle)
+        if (window != WindowTarget.Workspace && ResolvePanel(window) is not ContentWindowState && gesture.Phase == WorkspacePhase.Hidden)
         {
             ActivateWorkspace();
         }
@@ -411,7 +411,7 @@ internal sealed partial class HubController
             return;
         }
 
-        HoverToken(null);
+        ClearOpacityTarget(null);
         CloseKeyboard(true);
         var moving = Active.HandPanels[(FollowTarget)previous];
         // If the other hand holds a panel, the two swap hands. Otherwise the old slot is emptied.
@@ -507,7 +507,7 @@ internal sealed partial class HubController
                         || GetLayoutWidth(dragWindowKey, widget) != layout.Width
                         || GetLayoutHeight(dragWindowKey, widget) != layout.Height))
                 {
-                    RestoreWindowDragSnapshot(windowDragSnapshot);
+                    Remember(windowDragSnapshot);
                 }
                 SaveLayoutState(dragWindowKey, widget);
             }
@@ -536,7 +536,7 @@ internal sealed partial class HubController
         ClearResizeFeedback();
         ClearOpacityTarget(null);
         CloseKeyboard(true);
-        windowDragSnapshot = CaptureWindowDragSnapshot(null);
+        windowDragSnapshot = State(null);
         dragHand = hand;
         dragKind = windowKey;
         dragWindow = null;
@@ -556,7 +556,7 @@ internal sealed partial class HubController
         ResetStickGrab();
         FilterHandPoses(hand);
         worldLevelSnapped = false;
-        RevealToken(target == WindowTarget.Workspace ? WindowPockets.Workspace : target, null);
+        ShowWindowToolbar(target == WindowTarget.Workspace ? WindowPockets.Workspace : target, null);
         return true;
     }
 
@@ -797,7 +797,7 @@ internal sealed partial class HubController
                 hit = buttonPress;
             }
             hit = ResolveMouseHit(hand, hit);
-            if (hit == null || gesture.Phase == WorkspacePhase.Warming)
+            if (hit == null || gesture.Phase == WorkspacePhase.Preview)
             {
                 handDots[hand]?.SetVisible(false);
                 handRays[hand]?.SetVisible(false);

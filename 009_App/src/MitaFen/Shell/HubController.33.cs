@@ -134,14 +134,14 @@ internal sealed partial class HubController
     {
         var id = binding.Target;
         RevealPanel(id);
-        ReleaseHandBinding(binding);
+        ApplyDisplayedBodySize(binding);
         // The dock link is removed before SavePanelDocks, so the dropped panel is saved as
         // free-standing.
         panelDocks.Links.Remove(id);
         if (id == UiStrings.cG() && !binding.Collapsed)
         {
             gesture.Hide();
-            gesture.DoubleGrab(FollowTarget.Follow);
+            gesture.DoubleGrab(SharedOptions.Follow);
             gesture.CommitPreview();
             idle.Reset();
             SetNormalGroupPose(pose);
@@ -186,7 +186,7 @@ internal sealed partial class HubController
         get
         {
             if (HandWristTarget.Length == 0) return null;
-            var hand = Project.Wrist.RightHand ? FollowTarget.Right : FollowTarget.Left;
+            var hand = Project.Wrist.RightHand ? FollowTarget.RightHand : FollowTarget.LeftHand;
             if (!Project.HandWristLayouts.TryGetValue(hand, out var layout))
                 Project.HandWristLayouts[hand] = layout = new HandWristLayoutPreferences();
             return layout;
@@ -201,7 +201,7 @@ internal sealed partial class HubController
     /// <summary>
     /// If any condition fails, this returns UiStrings.Bx().
     /// </summary>
-    string HandWristTarget => Active.HandPanels.TryGetValue(Project.Wrist.RightHand ? FollowTarget.Right : FollowTarget.Left, out var binding) && !binding.Collapsed &&
+    string HandWristTarget => Active.HandPanels.TryGetValue(Project.Wrist.RightHand ? FollowTarget.RightHand : FollowTarget.LeftHand, out var binding) && !binding.Collapsed &&
         binding.Target is var target && (target != UiStrings.cG() || HandWorkspaceCompact) && ResolvePanel(target) is { } window &&
         (IsSpecialTarget(target) ? IsWindowOpen(target) : window.Open) && IsPanelVisible2(target, window) ? target : UiStrings.Bx();
     bool FlatWristPresentation => Project.FlatWrist || HandWristTarget.Length > 0;
@@ -234,7 +234,7 @@ internal sealed partial class HubController
     /// The width is HelpGap plus each entry's size plus 6 px between entries. For example, three 32
     /// px entries give HelpGap + 96 + 12.
     /// </summary>
-    static int MeasureToolbarWidth(ToolbarItem[] actions) => HelpGap + actions.Sum(GetEntryHeight) + 6 * Math.Max(0, actions.Length - 1);
+    static int MeasureToolbarWidth(ToolbarItem[] actions) => HelpGap + actions.Sum(DelegateCache.Instance.GetEntryHeight) + 6 * Math.Max(0, actions.Length - 1);
     int PresentedHandWristToolbarWidth => MeasureToolbarWidth(GetWristToolbarEntries());
     (Matrix4x4 Pose, float Width, float Height) ComputeToolbarPose(string key)
     {
@@ -320,7 +320,7 @@ internal sealed partial class HubController
                 handWristTimeBounds = b;
                 e.DrawButton(action.Label, b, action.Invoke, action.Selected, true, false, true, 26, true, true, false, true, Palette.Attention);
             }
-            else DrawToolbarEntry(e, action, b, false);
+            else DrawToolbarAction(e, action, b, false);
             x += b.Width + 6;
         }
         handWristToolbarHits = e.Hits;

@@ -69,7 +69,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             Rect bodyScroll = new(reel.X + menuWidth + gap, reel.Y, Math.Max(1, reel.Width - menuWidth - gap - scrollReserve), reel.Height);
             r.DrawSection(menuScroll, false);
             var menuStack = new StackPanel2 { Gap = r.Metrics.SmallGap };
-            foreach (var topicGroup in HelpTopics.GroupBy(t => t.Category))
+            foreach (var topicGroup in HelpTopics.GroupBy(t => t.Chapter))
             {
                 string chapterTitle = LocalizationManager.Lookup(L.HelpChapterPrefix + topicGroup.Key);
                 menuStack.AddChild(new CustomElement(
@@ -280,7 +280,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // returns is not used here, and the previous hook is restored in finally.
         HudPainter.DeferScene = scene =>
         {
-            item.Job = StaRenderer.RenderScene(key, scene, item.Generation, false);
+            item.Job = (item.Raster ??= new StaRenderer()).RenderScene(key, scene, item.Generation, false);
             return null;
         };
         try
@@ -373,7 +373,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             float scale = GetPixelScale(key, item);
             item.Pose = PlaceDockedPanels(key, head, item.LayoutWidth * scale, item.LayoutHeight * scale, key != DialogKey);
         }
-        item.Idle.Show(); nextUi = 0;
+        item.Idle.Reset(); nextUi = 0;
     }
 
     void CloseWindow(string key)
@@ -391,7 +391,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         if (!persist || helpShownThisSession || Project.GuidedTutorialCompleted) return;
         bool ready = input?.HeadValid == true && hands.All(h => !h.Grip && !h.Trigger) &&
-            gesture.Phase != WorkspacePhase.Resizing && !settingsOpen && !pointer.Busy && dragHand < 0;
+            gesture.Phase != WorkspacePhase.Preview && !settingsOpen && !pointer.Busy && dragHand < 0;
         if (!ready)
         {
             helpReadySince = -1;
@@ -424,6 +424,6 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// counts as busy.
     /// </summary>
     bool IsHostInteractionBusy(bool allowButtonPress) => !(dragHand < 0 && layoutDragHand < 0 && windowResize == null && (!pointer.Busy || allowButtonPress && buttonPress != null) &&
-        gesture.Phase != WorkspacePhase.Resizing) || practiceRuntime != null;
+        gesture.Phase != WorkspacePhase.Preview) || practiceRuntime != null;
     bool HostInteractionBusy => HostInteractionTransactionBusy || StageMoving;
 }

@@ -18,10 +18,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             var snapshot = HostSettingsMapper.CreateSnapshot(DeserializeProject(), query.Target, extensionSnapshot.Providers, HostCommandRevision);
             if (query.Target.Kind == UiStrings.OverlayTargetKind()) {
                 var dynamic = SettingsCatalog.GetSettingValues(connected && !isPractice, screenDimmer);
-                // Keeps only the ungrouped stored values and appends the current dynamic ones. The
+                // Keeps the stored values the dynamic ones don't replace and appends the dynamic ones. The
                 // revision hashes the base revision together with those values, so a change in
                 // dynamic state also changes the revision.
-                snapshot = snapshot with { Values = snapshot.Values.Where(v => string.IsNullOrEmpty(v.Group)).Concat(dynamic).ToArray(), Revision = HostCatalog.ComputeHash(new { snapshot.Revision, dynamic }) };
+                snapshot = snapshot with { Values = snapshot.Values.Where(v => dynamic.All(d => d.Key != v.Key)).Concat(dynamic).ToArray(), Revision = HostCatalog.ComputeHash(new { snapshot.Revision, dynamic }) };
             }
             if (query.Target.Kind == UiStrings.LaunchesTargetKind())
                 snapshot = snapshot with { Values = snapshot.Values.Select(ApplyAutoHideSetting).ToArray() };
@@ -48,7 +48,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var id = args.Target.Id!;
         if (!CanMutatePanel(id, out var entry, out var error)) return FailureResult(error!);
         // ToDictionary throws on a duplicate key. Keys are matched case-sensitively.
-        var changeSet = new ChangeSet { changes = args.Changes.ToDictionary(c => c.Key, c => c.Value.AsJsonElement(), StringComparer.Ordinal) };
+        var changeSet = new ChangeSet { changes = args.Changes.ToDictionary(c => c.Key, c => c.Value, StringComparer.Ordinal) };
         var live = FindHandPanel(id);
         var pinned = TryGetBoolChange(UiStrings.PinnedKey(), ref changeSet);
         var autoHide = TryGetBoolChange(UiStrings.AutoHideKey(), ref changeSet);
@@ -75,7 +75,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             if (pinned is not null) entry.Pinned = pinned.Value;
             if (autoHide is not null) entry.AutoHide = autoHide.Value;
         }
-        entry.Idle.Refresh(); ApplyPanelState(id, entry, false); entry.Toolbar.Painted = UiStrings.LayoutSignature(); nextUi = nextAccessories = 0;
+        entry.Idle.Reset(); ApplyPanelState(id, entry, false); entry.Toolbar.Painted = UiStrings.LayoutSignature(); nextUi = nextAccessories = 0;
         // The settings are read again so the reply carries the values after the write.
         return new(true, ExtensionJson.Value(new { changed = true, snapshot = ReadSettings(new(args.Target, null)) }), null);
     }

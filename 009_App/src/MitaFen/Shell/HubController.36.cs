@@ -274,7 +274,7 @@ internal sealed partial class HubController
 				// The raster is published only if the context key still matches the one recorded
 				// when the job was started. If settings, locale or font scale changed meanwhile,
 				// the result is dropped.
-				if (accept && pendingKeyboardContext == KeyboardContextKey() && keyboard.A(job.Result))
+				if (accept && pendingKeyboardContext == KeyboardContextKey() && keyboard.UploadUiUpdate(job.Result))
 				{
 					keyboardHits = pendingKeyboardHits;
 					publishedKeyboardContext = pendingKeyboardContext;
@@ -364,6 +364,6 @@ internal sealed partial class HubController
 
 	private static string WindowLabel(HubWindow window)
 	{
-		return LocalizationManager.TranslateTitle(window.Name, window.SourceKind == CaptureKind.Window);
+		return LocalizationManager.TranslateTitle(window.Name, window.SourceKind == CaptureKind.Application);
 	}
 }

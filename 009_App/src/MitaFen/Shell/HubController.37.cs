@@ -89,11 +89,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // by the map scale. At a map scale of 0.5 this gives a bias of 48, an align distance of 24
         // and a move tolerance of 6.
         layoutTargetBias = physical ? .02 * WorkspaceUnits : 24 / targetUnit;
-        if (extensionSnapshot.Providers.Any(provider => provider.HasPath("layoutEditor.targetMagnetism")))
+        if (extensionSnapshot.Providers.Any(provider => provider.Slot == "layout.snapDistance"))
         {
             // The extension option replaces the bias in both drag modes. It is read as
             // workspace-unit fractions with a default of .02.
-            layoutTargetBias = GetExtensionOption<double>("layoutEditor.targetMagnetism", .02) * WorkspaceUnits;
+            layoutTargetBias = ResolveProviderSlot<double>("layout.snapDistance", .02) * WorkspaceUnits;
         }
         layoutAlignDistance = physical ? .008 * WorkspaceUnits : 12 / targetUnit;
         layoutMoveTolerance = physical ? .001 * WorkspaceUnits : 3 / targetUnit;
@@ -130,11 +130,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return;
         }
         layoutPosition = new(x, y);
-        layoutCandidate = PreviewLayoutDrop(window, x, y);
+        layoutCandidate = FindDockPreview(window, x, y);
         // When the candidate layout places the dragged window, the preview snaps to that box
         // instead of following the pointer.
         if (layoutCandidate is not null &&
-            layoutCandidate.Boxes.TryGetValue(window.Id, out LayoutBox? box))
+            layoutCandidate.Boxes.TryGetValue(window.Id, out LayoutBox box))
         {
             layoutPosition = new(box.X, box.Y);
         }
@@ -145,7 +145,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// commit without a drop candidate.
     /// </summary>
     private bool LayoutCanCommit =>
-        layoutInside && (layoutCandidate is not null || Active.Windows.Count(window => window.StateKind == HubWindowState.Normal) == 1);
+        layoutInside && (layoutCandidate is not null || Active.Windows.Count(Active.Presents) == 1);
 
     private void TryCommitLayoutDrag()
     {
@@ -157,7 +157,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return;
         }
         if (layoutCandidate is null &&
-            Active.Windows.Count(item => item.StateKind == HubWindowState.Normal) != 1)
+            Active.Windows.Count(Active.Presents) != 1)
         {
             return;
         }
@@ -188,7 +188,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private void ApplyLayoutEdit(LayoutEditResult result, Guid moving)
     {
-        CloseWindowMenu(null);
+        HideWindowToolbar();
         Active.Windows = result.Workspace.Windows;
         Active.Layout = result.Workspace.Layout;
         // The anchor shift is converted from layout units to pose units. Y is negated.
@@ -239,8 +239,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             (KindSettings, renderedSettings),
             (KindSourcePicker, sourcePicker != string.Empty),
             (KindWidgetMenu, widgetMenuOpen && WidgetsWorkspaceReady),
-            (KindHelp, helpView.Open),
-            (KindDialog, dialogView.Open)
+            (LeftKey, helpView.Open),
+            (DialogKey, dialogView.Open)
         })
         {
             PanelState window = GetViewForKey(kind);
@@ -359,7 +359,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         SyncPanelDocks();
         // Snapshot and pre-drag link must be taken before the link is removed below.
-        windowDragSnapshot = CapturePersistentSnapshot(panel);
+        windowDragSnapshot = State(panel);
         dragDockBefore = panelDocks.Links.GetValueOrDefault(panel);
         panelDockPreview = dragDockBefore;
         dragDockSizeBefore = BuildDockPanelStates(settingsOpen, keyboardOpen).GetValueOrDefault(panel);
@@ -518,7 +518,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 dragDockBefore?.ScaleRatio !=
                     panelDocks.Links.GetValueOrDefault(dragKind)?.ScaleRatio))
             {
-                RestorePersistentSnapshot(windowDragSnapshot);
+                Remember(windowDragSnapshot);
             }
             SaveLayoutState(dragKind, final);
             ApplyPanelState(dragKind, final, true);
@@ -636,7 +636,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             if (current is { } candidate)
             {
                 panelDockPreview = candidate.dock;
-                panelSnapSurface ??= new(Strings.PanelSnapSurface, FloatingPanelOrder)
+                panelSnapSurface ??= new("panelSnap", FloatingPanelOrder)
                 { Interactive = false };
                 // The outline keeps a logical width of 500 and follows the candidate's aspect. A
                 // 0.4 by 0.2 candidate gives a height of 250.

@@ -61,7 +61,7 @@ internal sealed partial class HubController
 
             if (parent == UiStrings.WorkspaceKey() || parent.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal))
             {
-                if (gesture.Phase == WorkspacePhase.Opening || HandWorkspaceMoving || (gesture.Phase == WorkspacePhase.Open && !projection.Ready)) return false;
+                if (gesture.Phase == WorkspacePhase.Preview || HandWorkspaceMoving || (gesture.Phase == WorkspacePhase.Visible && !projection.Ready)) return false;
             }
 
             key = parent;
@@ -85,7 +85,7 @@ internal sealed partial class HubController
             DockPanelState state = panelDocks.Resolve(key, states, 0f, HasHandPanel);
             return state.Visible ? (link, state.Pose, state.Width, state.Height) : null;
         }
-        (PanelDock Link, Matrix4x4 Pose, float W, float H)? candidate = panelDocks.Candidate(key, HasValidDetailSizes(states), 0f, panelDockPreview, HasHandPanel);
+        (PanelDock Link, Matrix4x4 Pose, float W, float H)? candidate = panelDocks.Candidate(key, states, 0f, panelDockPreview, HasHandPanel);
         if (!candidate.HasValue)
         {
             return null;
@@ -478,7 +478,7 @@ internal sealed partial class HubController
     private void RecordPlacementOffset(bool force = false)
     {
         if (customPlacement || !SharedOptions.AdaptivePosition || suppressPlacementMemory
-            || !force && gesture.Phase != WorkspacePhase.Open
+            || !force && gesture.Phase != WorkspacePhase.Visible
             || input?.HeadValid != true || GetWindowsBounds().IsEmpty)
             return;
         if (!Matrix4x4.Invert(input.Head, out Matrix4x4 headInverse))
@@ -733,9 +733,9 @@ internal sealed partial class HubController
 
     internal (string, string) GetIconAndPrompt()
     {
-        if (gesture.Phase == WorkspacePhase.Closed)
+        if (gesture.Phase == WorkspacePhase.Hidden)
             return (UiStrings.MoveReadyIcon(), LocalizationManager.Current.Code == UiStrings.SourceLanguageCode() ? UiStrings.MoveReadyPhasePrompt() : LocalizationManager.Lookup(UiStrings.MoveReadyPromptKey()));
-        if (gesture.Phase == WorkspacePhase.Opening)
+        if (gesture.Phase == WorkspacePhase.Preview)
             return (UiStrings.MoveModeIcon(), LocalizationManager.Current.Code == UiStrings.SourceLanguageCode() ? UiStrings.MoveModePhasePrompt() : LocalizationManager.Lookup(UiStrings.MoveModePhasePromptKey()));
 
         PromptCard[] items = GetPromptItems();

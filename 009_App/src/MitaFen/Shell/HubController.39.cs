@@ -19,7 +19,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
             Workspace item=Project.Workspaces[workspaceTabStart+i];
             // Each tab is 117 wide on a 125 step, leaving an 8-pixel gap. The per-iteration item
             // is captured so each tab switches to its own workspace.
-            g.DrawButton(item.Name,new Rect(72+i*125,114,117,34),()=>SwitchWorkspace(item),item.Id==Active.Id,true,false,true,12,true,true,false,false,null);
+            g.DrawButton(item.Name,new Rect(72+i*125,114,117,34),()=>SelectWorkspace(item.Id),item.Id==Active.Id,true,false,true,12,true,true,false,false,null);
         }
         g.DrawButton(Localization.UiStrings.NextLabel(),new Rect(578,114,28,34),ScrollWorkspaceTabsForward,false,workspaceTabStart+4<Project.Workspaces.Count,false,true,14,true,false,false,false,null);
         g.DrawButton(Localization.UiStrings.AddLabel(),new Rect(616,114,40,34),ResetWorkspaceTabs,false,true,false,true,14,true,false,false,false,null);
@@ -47,5 +47,5 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
     public bool Connected=>connected;
     bool IHeadsetSession.HeadsetConnected=>connected&&headConnected;
     SessionState IHeadsetSession.SessionStatus=>new(Connected,WorkspaceShown,Active.Name,Active.Windows.Count,Status);
-    internal bool WorkspaceShown=>gesture.Phase!=WorkspacePhase.Dormant;
+    internal bool WorkspaceShown=>gesture.Phase!=WorkspacePhase.Hidden;
 }

@@ -56,7 +56,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		{
 			presentation = attachment == 0 ? KeyboardPresentation.Wrist : KeyboardPresentation.Hand;
 			// If there is no stored mount for this target, the computed follow placement is used.
-			pose = binding.Mounts.TryGetValue((FollowTarget)attachment, out var mounted) ? ToHostPose(mounted) : ToHostPose(FollowPlacement(attachment));
+			pose = binding.Mounts.TryGetValue((FollowTarget)attachment, out var mounted) ? ToHostPose(mounted) : ToHostPose(ToPlacementPose(GetDefaultHandMount(attachment)));
 		}
 		else if (dock is not null) presentation = KeyboardPresentation.Dock;
 		else
@@ -135,7 +135,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		// 0.929.
 		var worldScale = (handBinding is not null ? ResolvePanelScale(id, view, handBinding) : 0.0011607142857142858) * viewScale;
 		return new(visibility ? KeyboardPresentation.Hand : WristHostModes.OnWrist, hand < 0 ? null : hand == 0 ? CapabilityNames.Left : CapabilityNames.Right,
-			surface.Width, surface.Height, IsViewPaintable(id, view), ViewSize(width * worldScale), ViewSize(height * worldScale));
+			surface.Width, surface.Height, IsViewPaintable(id, view), RoundLayout(width * worldScale), RoundLayout(height * worldScale));
 	}
 
 	private ViewWindowContext BuildWristViewContext(string? pageId = null, bool preferTransition = false)
@@ -146,7 +146,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		var height = preferTransition ? WristStripHeight : GetDetailHeight(pageId ?? WristPages[WristPageIndex].Id);
 		var surface = (FlatWristPresentation ? 0.26 : 0.26f) * scale * 0.48 / gridColumns;
 		return new(WristKey, Project.Wrist.RightHand ? CapabilityNames.Right : CapabilityNames.Left,
-			WristInformationWidth, height, !preferTransition && wasWristShown && (pageId is null ? wristDetailOpen : IsPageDetailOpen(pageId)) && ExtensionContentReady, ViewSize((gridColumns - HelpGap) * surface), ViewSize(height * surface));
+			WristInformationWidth, height, !preferTransition && wasWristShown && (pageId is null ? wristDetailOpen : IsPageDetailOpen(pageId)) && ExtensionContentReady, RoundLayout((gridColumns - HelpGap) * surface), RoundLayout(height * surface));
 	}
 
 	private string ExtensionLanguage => LocalizationManager.Current.Culture.Name;
@@ -166,13 +166,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		from contribution in widgets
 		select BuildWidgetDefinition(extension, live, contribution);
 
-	private string? FindWidgetViewKey(Guid instance, string? definitionId = null) => widgetViews.FirstOrDefault(pair => pair.Value.Definition.ExtensionInstanceId == instance && (definitionId is null || pair.Value.Definition.ExtensionDefinitionId == definitionId)).Key;
+	private string? FindWidgetViewKey(Guid instance, string? definitionId = null) => widgetViews.FirstOrDefault(pair => pair.Value.Definition.ExtensionInstanceId == instance && (definitionId is null || pair.Value.Definition.ExtensionViewId == definitionId)).Key;
 
 	private bool IsWidgetAvailable(WidgetDefinition definition)
 	{
 		// Only extension widgets depend on a live package. Other kinds are always available.
 		if (definition.Kind != ExtensionRoles.Widget) return true;
-		var extension = extensionSnapshot.Management.Instances.FirstOrDefault(value => value.InstanceId == definition.ExtensionInstanceId);
+		var extension = extensionSnapshot.Management.Instances.FirstOrDefault(value => value.Id == definition.ExtensionInstanceId);
 		var live = extensionSnapshot.Live.FirstOrDefault(value => value.Package.Manifest.Id == extension?.TypeId);
 		var viewId = definition.ExtensionViewId ?? extension?.TypeId;
 		var active = live is not null && viewId is not null && (live.State == ExtensionStates.Open || live.State == ExtensionStates.Ready || live.State == ExtensionStates.Responsive);
@@ -183,12 +183,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 	private WidgetSize? ResolveWidgetSize(Guid id)
 	{
 		var definition = widgetViews.GetValueOrDefault(WidgetKeyPrefix + id)?.Definition;
-		var extension = extensionSnapshot.Management.Instances.FirstOrDefault(value => value.InstanceId == id);
+		var extension = extensionSnapshot.Management.Instances.FirstOrDefault(value => value.Id == id);
 		var live = extensionSnapshot.Live.FirstOrDefault(value => value.Package.Manifest.Id == extension?.TypeId);
 		if (live is null) return null;
 		// The result is null when there is no live package or no contribution with the
 		// definition's id.
-		return live.Package.Manifest.Contributes.Widgets.FirstOrDefault(value => value.Id == definition?.ExtensionDefinitionId)?.Size;
+		return live.Package.Manifest.Contributes.Widgets.FirstOrDefault(value => value.Id == definition?.ExtensionViewId)?.Size;
 	}
 
 	private void SyncExtensions()
@@ -225,7 +225,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 			if (structureChanged) cachedKeyboardState = ContentState.Loading;
 			// This folds each live package's revision, state and icon references into one string.
 			// Any difference from the loaded key starts a reload.
-			desiredExtensionIconKey = string.Join('\n', snapshot.Live.Select(live => live.Revision + ":" + live.State + ":" + string.Join('\0', live.Package.Manifest.Contributes.Settings.Select(setting => setting.Icon)) + ':' + string.Join('\0', live.Package.Manifest.Contributes.Widgets.Select(widget => widget.Icon))));
+			desiredExtensionIconKey = string.Join('\n', snapshot.Live.Select(live => live.Package.Hash + ":" + live.State + ":" + string.Join('\0', live.Package.Manifest.Contributes.Actions.Select(setting => setting.Icon)) + ':' + string.Join('\0', live.Package.Manifest.Contributes.Widgets.Select(widget => widget.Icon))));
 			if (structureChanged)
 			{
 				wristPages = null;
@@ -251,7 +251,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 					}
 				}
 				var instance = pair.Value.Definition.Id;
-				var (candidate, _, snapshotView) = ResolveExtensionView(pair.Value.Definition.ExtensionInstanceId ?? instance, CapabilityNames.Surface, pair.Value.Definition.ExtensionViewId);
+				var (candidate, _, snapshotView) = ResolveRuntime(pair.Value.Definition.ExtensionInstanceId ?? instance, CapabilityNames.Surface, pair.Value.Definition.ExtensionViewId);
 				var content = candidate is null ? null : candidate.Contexts.FirstOrDefault(value => PackageContextMatch(value, pair.Value.Definition.ExtensionViewId));
 				// The frame is disposed at the end of each loop pass.
 				using var frame = content is null || candidate is null ? null : extensions.GetSurfaceFrame(candidate.Package.Manifest.Id, content.ViewId, candidate.Activation, content.ContextRevision, false);
@@ -271,18 +271,18 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		}
 		RefreshExtensionIcons(snapshot);
 		// The array copy lets completed calls be removed while looping.
-		foreach (var call in extensionCalls.Where(value => value.Task.IsCompleted).ToArray())
+		foreach (var call in extensionCalls.Where(value => value.Call.IsCompleted).ToArray())
 		{
 			extensionCalls.Remove(call);
 			// The acknowledgement is dropped in every case but only runs for a task that succeeded
 			// with a successful result.
-			if (extensionAcknowledgements.Remove(call.Task, out var acknowledgement) && call.Task.IsCompletedSuccessfully && call.Task.Result.Success) acknowledgement();
+			if (extensionAcknowledgements.Remove(call.Call, out var acknowledgement) && call.Call.IsCompletedSuccessfully && call.Call.Result.Success) acknowledgement();
 			// A task fault gives its message, a failed result gives its error, and otherwise the
 			// result is Ready.
-			var feedback = !call.Task.IsCompletedSuccessfully ? call.Task.Exception?.GetBaseException().Message ?? LocalizationManager.Current.ConnectionFailed
-				: !call.Task.Result.Success ? call.Task.Result.Error ?? LocalizationManager.Current.ExtensionFailed : LocalizationManager.Ready;
+			var feedback = !call.Call.IsCompletedSuccessfully ? call.Call.Exception?.GetBaseException().Message ?? LocalizationManager.Current.ConnectionFailed
+				: !call.Call.Result.Success ? call.Call.Result.Error ?? LocalizationManager.Current.ExtensionFailed : LocalizationManager.Ready;
 			// Feedback is only shown when the call's workspace is still active.
-			if (Active.Id == call.Workspace) foreach (var widget in widgetViews.Values.Where(item => item.Definition.ExtensionInstanceId == call.Instance)) { widget.Feedback = feedback; widget.Dirty = true; }
+			if (Active.Id == call.Item) foreach (var widget in widgetViews.Values.Where(item => item.Definition.ExtensionInstanceId == call.Window)) { widget.Feedback = feedback; widget.Dirty = true; }
 			if (feedback.Length > 0) log("Extension: " + feedback);
 		}
 		// A deferred drag action waits until no extension call is pending.
@@ -299,13 +299,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 				var live = snapshot.Live.SelectMany(item => item.Contexts).FirstOrDefault(current => current.ViewId == context.ViewId);
 				// Editing stops when its context is gone, its activation or revision changed, or
 				// it is no longer editable.
-				if (live is not { } || live.ActivationId != context.ActivationId || live.ContextRevision != context.ContextRevision || !Editable(live)) EndTextEdit(false, false);
+				if (live is not { } || live.ActivationId != context.ActivationId || live.ContextRevision != context.ContextRevision || !IsContextInteractive(live)) EndTextEdit(false, false);
 			}
 		}
 		ValidateTextEditTarget();
 		PruneInactiveViews();
 		DispatchQueuedResults();
-		SyncExtensionSurfaces(snapshot);
+		PublishExtensionViews(snapshot);
 	}
 
 	private void RefreshExtensionIcons(ExtensionSnapshot snapshot)
@@ -337,14 +337,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 			var icons = new Dictionary<string, BitmapSource>();
 			foreach (var package in packages)
 			{
-				var settings = package.Manifest.Contributes.Settings.Select(setting => setting.Icon);
+				var settings = package.Manifest.Contributes.Actions.Select(setting => setting.Icon);
 				// Only start-menu widget icons are loaded, though the key above covers every
 				// widget icon.
 				var widgets = package.Manifest.Contributes.Widgets.Where(definition => definition.Id == ExtensionRoles.StartMenu).Select(definition => definition.Icon);
 				foreach (var reference in settings.Concat(widgets))
-					if (!string.IsNullOrWhiteSpace(reference) && !icons.ContainsKey(reference))
+					if (!string.IsNullOrWhiteSpace(reference) && !icons.ContainsKey(package.Hash + Localization.UiStrings.jr() + reference))
 					{
-						try { if (ExtensionIconUiImage.Load(package, reference) is { } image) icons[reference] = image; }
+						try { if (ExtensionIconUiImage.Load(package, reference) is { } image) icons[package.Hash + Localization.UiStrings.jr() + reference] = image; }
 						catch (Exception exception) when (!ExtensionExceptionPolicy.CaseNotHandled(exception)) { }
 					}
 			}

@@ -174,7 +174,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         /// One flag per practice step, five steps.
         /// </summary>
         private readonly bool[] practiceStepDone = new bool[5];
-        private WorkspacePhase practiceLastPhase = WorkspacePhase.Stage;
+        private WorkspacePhase practiceLastPhase = WorkspacePhase.Hidden;
         private readonly bool[] distanceStickReady = new bool[2];
         private int distanceStickOwner = -1;
         private readonly global::Launcher.PoseSmoother grabPoseFilter = new();
@@ -419,7 +419,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             persist = load;
             // Without an explicit path, the file name is localized and lives under the application
             // root.
-            config = configPath ?? Path.Combine(AppPaths.Root, Localization.UiStrings.ConfigurationFileName());
+            config = configPath ?? Path.Combine(Roots.Root, Localization.UiStrings.ConfigurationFileName());
             // Practice mode has no screen sources, so the seeding below adds no windows there.
             Sources = practice ? [] : ScreenCapturer2.GetScreens();
             // The latest snapshot is passed only when a snapshot writer exists, otherwise null.
@@ -430,9 +430,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // FindIndex returns -1 when no workspace is active. Math.Max clamps that to 0, so a
             // project without an active workspace opens the first one.
             spaceIndex = Math.Max(0,Project.Workspaces.FindIndex(IsActiveWorkspace));
-            // Only for a fresh project: at most two non-Android screens become windows, in the
-            // order the capturer returned them.
-            if (!restored) foreach (CaptureSource desktop in Sources.Where(desktop => !desktop.IsAndroid).Take(2)) AddWindowFromSource(desktop);
+            // Only for a fresh project: at most two screens (displays, not windows) become
+            // windows, in the order the capturer returned them.
+            if (!restored) foreach (CaptureSource desktop in Sources.Where(desktop => !desktop.IsWindow).Take(2)) AddWindowFromSource(desktop);
             // Every loaded workspace is forced to zero gap and reflowed, so saved gap values are
             // overridden on each start.
             foreach(global::MitaFen.Core.Workspace item in Project.Workspaces){item.Gap = 0;item.Reflow();}

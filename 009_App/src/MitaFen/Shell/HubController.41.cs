@@ -22,9 +22,9 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   AnimateStageScroll(i);
   SyncContentWindows();
   UpdateHandPresentation(i);
-  UpdateGesture(i,gesture.Phase==WorkspacePhase.Cancelling);
-  bool renderable=gesture.Phase==WorkspacePhase.Settled||HandWorkspaceVisible;
-  var preview=gesture.Phase==WorkspacePhase.Cancelling;
+  UpdateGesture(i,gesture.Phase==WorkspacePhase.Preview);
+  bool renderable=gesture.Phase==WorkspacePhase.Visible||HandWorkspaceVisible;
+  var preview=gesture.Phase==WorkspacePhase.Preview;
   UpdateOpeningTrace(i,preview,renderable);
   // The headset refresh rate is queried at most every two seconds.
   if(i>=nextFrequency){
@@ -35,27 +35,27 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
    nextFrequency=i+2000d;
   }
   UpdateProjection(i,renderable,preview);
-  UpdateReveal(i,renderable,preview);
+  CaptureSchedule(i,renderable,preview);
   var moved=traceOpening?Stopwatch.GetTimestamp():0L;
-  UpdateOutline(renderable,preview,preview&&projection.Travel<1||!preview&&projection.Progress>0&&!projection.Ready,false);
+  BuildOutline(renderable,preview,preview&&projection.Travel<1||!preview&&projection.Progress>0&&!projection.Ready,false);
   if(traceOpening){
    openingOutlineMs=Stopwatch.GetElapsedTime(moved).TotalMilliseconds;
    moved=Stopwatch.GetTimestamp();
   }
   diagnosticStage=UiStrings.ob();
-  liveTrace?.Mark(LiveTracePhases.PresentCapture);
-  var activeFrames=Active.Windows.Any(w=>w.Id==mouseWindow);
+  liveTrace?.EndStage(LiveTracePhases.PresentCapture);
+  var activeFrames=Active.Windows.Any(w=>w.Id==pointer.Window);
 
   // Full capture wins whenever the mouse window is active. Otherwise preview, or a renderable but
   // unready projection, asks for Preview, and a non-renderable or idle-hidden workspace asks for
   // None.
-  var phase=activeFrames?FrameStreamHub.CaptureMode.Full:preview||renderable&&!projection.Ready?FrameStreamHub.CaptureMode.Preview:
-   !renderable||idle.Hidden&&!HandWorkspaceVisible?FrameStreamHub.CaptureMode.None:FrameStreamHub.CaptureMode.Full;
-  var filters=phase==FrameStreamHub.CaptureMode.None?Array.Empty<FrameStreamHub.CaptureItem>():
-   BuildCaptureRecords(Active.Windows.Where(ContentVisible),i);
+  var phase=activeFrames?FrameStreamHub.CaptureMode.Live:preview||renderable&&!projection.Ready?FrameStreamHub.CaptureMode.Preview:
+   !renderable||idle.Hidden&&!HandWorkspaceVisible?FrameStreamHub.CaptureMode.Paused:FrameStreamHub.CaptureMode.Live;
+  var filters=phase==FrameStreamHub.CaptureMode.Paused?Array.Empty<FrameStreamHub.CaptureItem>():
+   BuildCaptureRecords(Active.Windows.Where(IsWindowVisible),i);
   gpuCapture?.ApplyRequest(
    filters,
-   [.. Project.Workspaces.SelectMany(ws=>ws.Windows).Select(SourceKey),
+   [.. Project.Workspaces.SelectMany(ws=>ws.Windows).Select(DelegateCache.Instance.GetWindowSourceId),
     ..filters.Select(f=>f.Source.Id)],
    phase,Project.CaptureBrightness,Project.SimulatedHdr,
    Project.CaptureSharpness);
@@ -63,18 +63,18 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   CapturedFrames=gpuCapture?.AcquiredFrames??0;
   if(traceOpening){openingCaptureMs=Stopwatch.GetElapsedTime(moved).TotalMilliseconds;}
   diagnosticStage=UiStrings.aOe();
-  liveTrace?.Mark(LiveTracePhases.CaptureScheduling);
+  liveTrace?.EndStage(LiveTracePhases.CaptureScheduling);
   // A hand driving the mouse on an active window closes the keyboard and makes both hands wait for
   // release.
   if(mouseHand>=0)foreach(var workspace in Active.Windows){
-   if(workspace.Id!=mouseWindow)continue;
+   if(workspace.Id!=pointer.Window)continue;
    CloseKeyboard(true);
    waitForRelease[0]=waitForRelease[1]=true;break;
   }
   var reveal=projection.Reveal;
   // ToArray snapshots the stale keys so the dictionary can be modified inside the loop.
   foreach(var key in windows.Keys.Where(k=>!Active.Windows.Any(w=>w.Id==k)).ToArray()){
-   windows[key].Dispose();windows.Remove(key);submittedDesktop.Remove(key);ClearRecoveryFor(key);
+   windows[key].Dispose();windows.Remove(key);submittedDesktop.Remove(key);ForgetWindowRecovery(key);
   }
   CompleteRecovery();
   foreach(var workspace in Active.Windows){
@@ -102,7 +102,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
      var sample=gpuCapture.UpsertStream(source);
      // A failure schedules a retry two seconds later. A sample that arrives clears both the
      // failure and any pending recovery.
-     if(sample.Available){captureFailures.Remove(source.Id);ClearRecoveryFor(workspace.Id);}else if(sample.Error!=null)captureFailures[source.Id]=i+2000;
+     if(sample.Available){captureFailures.Remove(source.Id);ForgetWindowRecovery(workspace.Id);}else if(sample.Error!=null)captureFailures[source.Id]=i+2000;
      SubmitDesktopTexture(workspace,surface,sample);
     }else captureFailures[workspace.SourceId]=i+2000;
    }if(captureFailures.ContainsKey(workspace.SourceId))QueueRecovery(workspace,bounds,i);}
@@ -135,10 +135,10 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   }
   UpdateStageDragHighlight(i);if(i>=nextCapture)nextCapture=i+2000;
   diagnosticStage=UiStrings.jP();
-  liveTrace?.Mark(LiveTracePhases.Capture);
+  liveTrace?.EndStage(LiveTracePhases.Capture);
   var handToolsMoved=UpdateHandToolPlacement(i,preview);
   diagnosticStage=UiStrings.aOf();
-  liveTrace?.Mark(LiveTracePhases.ContentSubsurfaces);
+  liveTrace?.EndStage(LiveTracePhases.ContentSubsurfaces);
   var settingsOpen=this.settingsOpen&&!preview;
   var handControls=renderable&&!idle.Hidden&&projection.Ready&&!GetWindowsBounds().IsEmpty&&(edit||gesture.LayoutHeld)&&dragHand<0;
   var keyboardWanted=keyboardOpen&&!preview&&(!keyboardDocked||renderable&&!idle.Hidden);
@@ -159,9 +159,9 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
    if(handToolsMoved)RepaintWrist(i);
    if(settingsOpen&&(settingsRasterJob!=null||SettingsSizePending||nextUi==0||settings.Frames==0||ControlsMoving||hoverKind==UiStrings.cH()||i>=nextSettingsPaint)){
     // Settings are repainted at least every 500 ms while open.
-    var raster=Stopwatch.GetTimestamp();UpdateSettingsRaster();liveTrace?.Mark(LiveTracePhases.SettingsRaster,raster);nextSettingsPaint=i+500;
+    var raster=Stopwatch.GetTimestamp();UpdateSettingsRaster();liveTrace?.AddStageElapsed(LiveTracePhases.SettingsRaster,raster);nextSettingsPaint=i+500;
    }
-   if(keyboardWanted&&(keyboardRasterJob!=null||nextUi==0||keyboard.Frames==0||!cachedKeyboardMotionComplete||hoverKind==UiStrings.ks()||i>=nextKeyboardPaint)){var raster=Stopwatch.GetTimestamp();RefreshKeyboardRaster();liveTrace?.Mark(LiveTracePhases.KeyboardRaster,raster);nextKeyboardPaint=i+500;}
+   if(keyboardWanted&&(keyboardRasterJob!=null||nextUi==0||keyboard.Frames==0||!cachedKeyboardMotionComplete||hoverKind==UiStrings.ks()||i>=nextKeyboardPaint)){var raster=Stopwatch.GetTimestamp();RefreshKeyboardRaster();liveTrace?.AddStageElapsed(LiveTracePhases.KeyboardRaster,raster);nextKeyboardPaint=i+500;}
    if(handControls)tools.UploadBitmap(BuildToolbarBitmap());
    // While UI is moving, the next repaint is due immediately; otherwise it waits 100 ms.
    nextUi=i+(UiMoving?0:100);
@@ -178,10 +178,10 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   tools.UpdateFade(handControls,i,ReducedMotion,true);RefreshToolbarPlacements();
   var cursorPaint=Stopwatch.GetTimestamp();
   UpdateWorkspaceBars(i);
-  liveTrace?.Mark(LiveTracePhases.CursorRaster,cursorPaint);
+  liveTrace?.AddStageElapsed(LiveTracePhases.CursorRaster,cursorPaint);
   var frameLimitPaint=Stopwatch.GetTimestamp();
   UpdateStage(i);
-  liveTrace?.Mark(LiveTracePhases.PresentationComposite,frameLimitPaint);
+  liveTrace?.AddStageElapsed(LiveTracePhases.PresentationComposite,frameLimitPaint);
   PaintWidgets(i);
   AdvanceContentAnimations(i);
   FinishFrame(i);
@@ -192,8 +192,8 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  /// <summary>
  /// An idle workspace is activated first; edit mode toggles only once the workspace is settled.
  /// </summary>
- void ToggleEdit(){if(gesture.Phase==WorkspacePhase.Idle)ActivateWorkspace();
-  if(gesture.Phase!=WorkspacePhase.Settled)return;
+ void ToggleEdit(){if(gesture.Phase==WorkspacePhase.Hidden)ActivateWorkspace();
+  if(gesture.Phase!=WorkspacePhase.Visible)return;
   FinishDrag();CloseKeyboard(true);edit=!edit;nextUi=0;}
  internal BitmapSource BuildToolbarBitmap(){var r=BuildRenderContext(UiStrings.OJ(),740,48);
   r.DrawButton(UiStrings.aOG(),new(640,8,94,30),ReloadSources,false,true,false,true,OpacityPaddingX,true,false,false,false,null);
@@ -203,9 +203,9 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   r.DrawSliderRow(UiStrings.aiu(),new(150,4,154,40),selected?.Opacity??1,SetSelectedOpacity,true);
   r.DrawButton(selected?.Locked==true?UiStrings.aOH():UiStrings.aOg(),new(316,8,100,30),ToggleSelectedLock,selected?.Locked==true,selected!=null,false,true,OpacityPaddingX,true,false,false,false,null);
   // Compacting needs at least two windows and none with placement paused.
-  r.DrawButton(UiStrings.aOh(),new(424,8,96,30),RequestCompact,false,Active.Windows.Count>1&&!Active.Windows.Any(w=>w.PlacementPaused),false,true,OpacityPaddingX,true,false,false,false,null);
-  r.DrawButton(UiStrings.Gm(),new(528,8,50,30),UndoLayout,false,CanUndoLayout,false,true,OpacityPaddingX,true,false,false,false,null);
-  r.DrawButton(UiStrings.aIp(),new(582,8,50,30),RedoLayout,false,CanRedoLayout,false,true,OpacityPaddingX,true,false,false,false,null);
+  r.DrawButton(UiStrings.aOh(),new(424,8,96,30),RequestCompact,false,Active.Windows.Count>1&&!Active.Windows.Any(w=>w.Locked),false,true,OpacityPaddingX,true,false,false,false,null);
+  r.DrawButton(UiStrings.Gm(),new(528,8,50,30),Undo,false,CanUndoLayout,false,true,OpacityPaddingX,true,false,false,false,null);
+  r.DrawButton(UiStrings.aIp(),new(582,8,50,30),Redo,false,CanRedoLayout,false,true,OpacityPaddingX,true,false,false,false,null);
   // Hit regions are kept for hit testing against the bitmap just rendered.
   toolHits=r.Hits;return r.RenderBitmap();
  }
@@ -215,7 +215,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  /// Windows outside the active workspace are ignored. Undo is recorded before the lock flips.
  /// </summary>
  void ToggleWindowLock(HubWindow window){if(!Active.Windows.Contains(window))return;
-  FinishDrag();RecordUndo(null);window.Locked=!window.Locked;
+  FinishDrag();StepLayout(null);window.Locked=!window.Locked;
   log.Invoke(UiStrings.Sr()+(window.Locked?UiStrings.aOi():UiStrings.aOI())+UiStrings.aOJ()+window.Name);
   waitForRelease[0]=waitForRelease[1]=true;nextUi=0;}
 
@@ -224,23 +224,23 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  /// Width is clamped to between max(60, 20×aspect) and 1600, and height keeps the aspect ratio. For
  /// example, 400×300 scaled by 2 gives 800×600 before snapping.
  /// </summary>
- void FitSelectedWindow(double i){if(!Active.StageMode&&selected is{Locked:false}selection){sizeMagnet.Reset();var width=Math.Clamp(i==0?GetSwitchDurationFor(selection):SnapToWindowAspects(selection,selection.Width*i),Math.Max(60,20*selection.Width/selection.Height),1600);RecordUndo(null);ResizeDragWindow(selection,width,width*selection.Height/selection.Width);}}
+ void FitSelectedWindow(double i){if(!Active.StageMode&&selected is{Locked:false}selection){sizeMagnet.Reset();var width=Math.Clamp(i==0?GetSwitchDurationFor(selection):SnapToWindowAspects(selection,selection.Width*i),Math.Max(60,20*selection.Width/selection.Height),1600);StepLayout(null);ResizeDragWindow(selection,width,width*selection.Height/selection.Width);}}
  /// <summary>
  /// Keeps the pivot window fixed in space while the action rearranges the layout. If the pivot's X
  /// moves from 100 to 40, the group pose shifts by +60/WorkspaceUnits. Stage mode restores the
  /// starting pose instead. Undo is recorded before the action runs.
  /// </summary>
- void RunWithPivot(Action action,HubWindow pivot=null){var start=GetWorkspaceOffsetPose();var startPosition=SerializeStageState();RecordUndo(null);pivot??=Active.Windows.FirstOrDefault(w=>w.Visible);var pivotX=pivot?.X??0;var pivotY=pivot?.Y??0;action();if(startPosition!=SerializeStageState())ClearPlacementOffsets();if(Active.StageMode)SetNormalGroupPose(start);else if(pivot is{Visible:true}&&Active.Windows.Contains(pivot)){
+ void RunWithPivot(Action action,HubWindow pivot=null){var start=GetWorkspaceOffsetPose();var startPosition=SerializeStageState();StepLayout(null);pivot??=Active.Windows.FirstOrDefault(w=>w.Visible);var pivotX=pivot?.X??0;var pivotY=pivot?.Y??0;action();if(startPosition!=SerializeStageState())ClearPlacementOffsets();if(Active.StageMode)SetNormalGroupPose(start);else if(pivot is{Visible:true}&&Active.Windows.Contains(pivot)){
   groupPose=MatrixMath.Translate(groupPose,(float)(pivotX-pivot.X)/WorkspaceUnits,(float)(-(pivotY-pivot.Y))/WorkspaceUnits,0);
  }
  // Forces the UI and capture schedules to refresh on the next frame.
  nextUi=nextCapture=0;}
  void AddWindowFromSource(CaptureSource window){
   // Height is a sixth of the source's pixel height.
-  HubWindow workspace=new(){SourceKind=window.IsWindow?CaptureKind.Window:CaptureKind.Display,Name=window.Name,SourceId=window.Id,SourceStableId=window.StableId,SourceApplicationPath=window.ApplicationPath,SourceWindowClass=window.WindowClass,SourceWindowTitle=window.Name,Width=ComputeUnitSize(window),Height=window.Bounds.Height/6d};
+  HubWindow workspace=new(){SourceKind=window.IsWindow?CaptureKind.Application:CaptureKind.Monitor,Name=window.Name,SourceId=window.Id,SourceStableId=window.StableId,SourceApplicationPath=window.ApplicationPath,SourceWindowClass=window.WindowClass,SourceWindowTitle=window.Name,Width=ComputeUnitSize(window),Height=window.Bounds.Height/6d};
   RunWithPivot(()=>Active.Windows.Add(workspace));selected=workspace;
  }
- void HideAllSurfaces(){practiceActions?.SetVisible(false);practiceHint?.SetVisible(false);practiceSecondaryHint?.SetVisible(false);ClearSettingsState(false);workspaceToolbar.Settings.Hide();HideToolbarMenus();ClosePresetChooser();CloseAddChooser();emptyWorkspace?.SetVisible(false);HideSurfaces();
+ void HideAllSurfaces(){practiceActions?.SetVisible(false);practiceHint?.SetVisible(false);practiceSecondaryHint?.SetVisible(false);ClearSettingsState(false);workspaceToolbar.Settings.Hide();ResetHandPanelState();ClosePresetChooser();CloseAddChooser();emptyWorkspace?.SetVisible(false);HideSurfaces();
   foreach(var animation in noticeAnimations.Values){animation.Wanted=false;animation.Value=0;}
   ResetNotices();DismissStartupSplash();
   sourceWindow?.SetVisible(false);
@@ -287,7 +287,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   try{ResetModifierState();CloseKeyboard(true);
   desktopInput.Dispose();uacDesktop?.Dispose();uacDesktop=null;}
   finally{
-  if(connected&&input!=null)try{input.Stop();}catch(Exception ex){log.Invoke(UiStrings.aOK()+ex.Message);}
+  if(connected&&input!=null)try{input.UpdateActionSets();}catch(Exception ex){log.Invoke(UiStrings.aOK()+ex.Message);}
   foreach(var surface in windows.Values)surface.Dispose();windows.Clear();gpuCapture?.Dispose();gpuCapture=null;
   ClearNotices();DisposeStageTitles();positionOutline?.Dispose();stageListSurface?.Dispose();stageDragHighlight?.Dispose();customPlacementSurface?.Dispose();barTooltip?.Dispose();keyboardSnapBorder?.Dispose();grabFocus?.Dispose();editModeHint?.Dispose();workspaceActions?.Dispose();keyboardLauncher?.Dispose();DisposeKeyboardExtras();keyboard?.Dispose();
   wristRing?.Dispose();wristRingLower?.Dispose();wristTime?.Dispose();wristDate?.Dispose();tools?.Dispose();cursor?.Dispose();frame?.Dispose();handWristToolbar?.Dispose();wrist?.Dispose();settings?.Dispose();
@@ -300,7 +300,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
 
  void ResetInteractionState(){learningScroll=null;ReleaseWindowResize();ResetWidgetScroll();ResetScrollCapture();buttonPress=null;buttonControl=null;mouseLastDragHit=null;sourceScrollHand=settingsPanHand=-1;dragCoordinateSources.Clear();
   stagePressWindow=null;stagePanning=false;stageDragTarget=null;mousePressHit=null;mouseDragStarted=false;
-  heldKey=null;mouseHand=-1;mouseButtons=0;pointer.Reset();sliderCapture=null;sliderSurface=null;}
+  heldKey=null;mouseHand=-1;mouseButtons=0;pointer.Release();sliderCapture=null;sliderSurface=null;}
 
  void ResetWorkspace(){EndNumberEdit();EndTextEdit(false,false);HideWindowToolbar();ClosePresetChooser();CloseAddChooser();stageDeleteWorkspace=null;CancelLayoutDrag();FinishDrag();CloseKeyboard(true);}
 
@@ -310,7 +310,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  /// ResetInteractionState.
  /// </summary>
  CaptureSource GetDragCoordinateSource(CaptureSource source){var i=string.IsNullOrEmpty(source.StableId)?source.Id:source.StableId;if(!dragCoordinateSources.TryGetValue(i,out var captured))dragCoordinateSources[i]=captured=source;return captured;}
- void SendPointerToDesktop(CaptureSource source,Vector2 point){try{desktopInput.MovePointer(GetDragCoordinateSource(source),point.X,point.Y,(mouseButtons&40u)!=0,false,true);}
+ void SendPointerToDesktop(CaptureSource source,Vector2 point){try{desktopInput.MoveTo(GetDragCoordinateSource(source),point.X,point.Y,(mouseButtons&40u)!=0,false,true);}
   catch(PauseRequestException exception)when(!exception.PauseAll){
   desktopInput.ResetDenial();}}
  /// <summary>

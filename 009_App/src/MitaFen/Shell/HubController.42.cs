@@ -252,11 +252,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         _ = SharedOptions;
         RememberWidgetScope();
         EndPresetRename();
-        ReleaseActiveInput();
-        ClearTransientUi();
+        ResetWorkspace();
+        ResetWorkspacePickers();
         // Grab phase and pose are read before deactivation, so the new workspace can take over an
         // ongoing grab at the same pose.
-        bool grabbing = gesture.Phase == WorkspacePhase.Grabbing;
+        bool grabbing = gesture.Phase == WorkspacePhase.Preview;
         var previousStageTransform = GetWorkspaceOffsetPose();
         DeactivateWorkspace();
         projection.Reset();
@@ -282,16 +282,16 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         _ = SharedOptions;
         RememberWidgetScope();
         EndPresetRename();
-        ReleaseActiveInput();
-        ClearTransientUi();
-        bool grabbing = gesture.Phase == WorkspacePhase.Grabbing;
+        ResetWorkspace();
+        ResetWorkspacePickers();
+        bool grabbing = gesture.Phase == WorkspacePhase.Preview;
         var previousStageTransform = GetWorkspaceOffsetPose();
         DeactivateWorkspace();
         projection.Reset();
         projectionTarget = false;
         int number = 1;
         while (Project.Workspaces.Any(item => item.Name == "Рабочая область " + number)) number++;
-        var createdWorkspace = new Workspace { Name = "Рабочая область " + number, Gap = 0, StageMode = ReadOption("stageMode", false) };
+        var createdWorkspace = new Workspace { Name = "Рабочая область " + number, Gap = 0, StageMode = ResolveProviderSlot(Localization.UiStrings.vy(), false) };
         Project.Workspaces.Add(createdWorkspace);
         spaceIndex = Project.Workspaces.Count - 1;
         selected = null;
@@ -324,7 +324,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         captureFailures.Clear();
         nextCapture = 0;
         // Sources with handle 0 are counted as frames, the rest as elements.
-        ShowNotice("Список обновлён: рамок " + Sources.Count(item => item.Handle == 0) + ", элементов " + Sources.Count(item => item.Handle != 0));
+        ShowNotice("Список обновлён: рамок " + Sources.Count(item => item.Window == 0) + ", элементов " + Sources.Count(item => item.Window != 0));
     }
 
     void HandleSourceClick(CaptureSource item)
@@ -354,7 +354,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         CloseKeyboard(true);
         RunWithPivot(() =>
         {
-            ResetCaptureState();
+            ForgetWindowRecovery(w.Id);
             Active.Windows.Remove(w);
         }, null);
         // Selection moves to the window now at the removed index, or to the last window if the
@@ -400,7 +400,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             catch (PauseRequestException ex)
             {
-                HandleInputFailure(ex, -1);
+                HandleInputDenied(ex, -1);
             }
         }
         // Both keyboard modes end after any text, including when typing fails.
@@ -467,7 +467,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
     }
 
-    BitmapSource? lastSettingsRaster => lastSettingsScene?.Render(null);
+    BitmapSource? lastSettingsRaster => lastSettingsScene?.RenderBitmap(null);
 
     static BitmapSource CreateBlankBitmap()
     {

@@ -35,7 +35,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     private void UpdateSettingsRaster()
     {
         CompleteConfigurationRead();
-        bool completeFrame = sourcePicker == Localization.UiStrings.Bx() && workspaceMenu == Localization.UiStrings.Bx() && workspaceSelect == Localization.UiStrings.Bx() && layoutDragHand < 0 && sliderCapture == null && (settingsPanHand >= 0 || Array.Exists(hands, static candidate => candidate.Pointer) && hoverKind == Localization.UiStrings.cH());
+        bool completeFrame = sourcePicker == Localization.UiStrings.Bx() && workspaceMenu == Localization.UiStrings.Bx() && workspaceSelect == Localization.UiStrings.Bx() && layoutDragHand < 0 && sliderCapture == null && (settingsPanHand >= 0 || Array.Exists(hands, static candidate => candidate.Trigger) && hoverKind == Localization.UiStrings.cH());
         var job = settingsRasterJob;
         if (job != null)
         {
@@ -139,7 +139,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
     private string BuildRasterContext()
     {
-        return $"{SettingsNavigationKey}{Localization.UiStrings.jr()}{ToolbarSettingsCacheKey}{Localization.UiStrings.jr()}{Active.Id}{Localization.UiStrings.jr()}{page}{Localization.UiStrings.jr()}{preferenceGroup}{Localization.UiStrings.jr()}{workspaceMenu}{Localization.UiStrings.jr()}{sourcePicker}{Localization.UiStrings.jr()}{workspaceSelect}{Localization.UiStrings.jr()}{selected?.Id}{Localization.UiStrings.jr()}{global::Launcher.LocalizationManager.Current.Revision}{Localization.UiStrings.jr()}{Project.InterfaceFontScale}{Localization.UiStrings.jr()}{vrSettingsRevision}{Localization.UiStrings.jr()}{extensionSnapshot.StructureRevision}{Localization.UiStrings.jr()}{string.Join(';', foldedSettings)}";
+        return $"{SettingsNavigationKey}{Localization.UiStrings.jr()}{ToolbarSettingsCacheKey}{Localization.UiStrings.jr()}{Active.Id}{Localization.UiStrings.jr()}{page}{Localization.UiStrings.jr()}{preferenceGroup}{Localization.UiStrings.jr()}{workspaceMenu}{Localization.UiStrings.jr()}{sourcePicker}{Localization.UiStrings.jr()}{workspaceSelect}{Localization.UiStrings.jr()}{selected?.Id}{Localization.UiStrings.jr()}{(global::Launcher.LocalizationManager.Current.Revision)}{Localization.UiStrings.jr()}{Project.InterfaceFontScale}{Localization.UiStrings.jr()}{vrSettingsRevision}{Localization.UiStrings.jr()}{extensionSnapshot.StructureRevision}{Localization.UiStrings.jr()}{string.Join(';', foldedSettings)}";
     }
 
     private bool IsRasterContextCurrent()
@@ -269,7 +269,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         {
             return false;
         }
-        if (!pointer.A(hand))
+        if (!pointer.TryAcquire(hand, null))
         {
             return false;
         }
@@ -394,7 +394,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         // The navigation column uses a narrow key, so its buttons stay clickable while panel
         // content changes. Every other region uses the full cache key, which drops the click if
         // anything on the panel changed between press and release.
-        return category == 4 ? $"{Localization.UiStrings.aPG()}{ComponentCategory}{Localization.UiStrings.jr()}{SettingsWidth}{Localization.UiStrings.jr()}{SettingsHeight}{Localization.UiStrings.jr()}{global::Launcher.LocalizationManager.Current.Revision}{Localization.UiStrings.jr()}{settingsNavRegion?.Viewport}" : BuildSettingsCacheKey();
+        return category == 4 ? $"{Localization.UiStrings.aPG()}{ComponentCategory}{Localization.UiStrings.jr()}{SettingsWidth}{Localization.UiStrings.jr()}{SettingsHeight}{Localization.UiStrings.jr()}{(global::Launcher.LocalizationManager.Current.Revision)}{Localization.UiStrings.jr()}{settingsNavRegion?.Viewport}" : BuildSettingsCacheKey();
     }
 
     private bool HandlePanInput(int hand, global::App.Controls.ControllerState controller, PointerHit hit)
@@ -465,7 +465,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         {
             return false;
         }
-        if (!pointer.A(hand))
+        if (!pointer.TryAcquire(hand, null))
         {
             return false;
         }
@@ -541,7 +541,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             }
             // Grip-only setup removes trigger bindings, so a trigger tap binding on either hand
             // means the setup no longer matches the preset.
-            return handSummonMode[0] == 2 && (GetControllerBinding(0, ControllerButton.Trigger, ControllerGesture.Tap).ActionId.Length > 0 || GetControllerBinding(1, ControllerButton.Trigger, ControllerGesture.Tap).ActionId.Length > 0);
+            return handSummonMode[0] == 2 && (GetControllerBinding(0, ControllerButton.Trigger, ControllerGesture.Press).ActionId.Length > 0 || GetControllerBinding(1, ControllerButton.Trigger, ControllerGesture.Press).ActionId.Length > 0);
         }
     }
 
@@ -585,7 +585,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         {
             // Grip-only mode removes trigger bindings from both hands. SetHandSummonMode removes
             // them only for the hand it sets.
-            if (Active.ControllerBindings.RemoveAll(static binding => binding.ControllerButton == ControllerButton.Trigger) > 0)
+            if (Active.ControllerBindings.RemoveAll(static binding => binding.Button == ControllerButton.Trigger) > 0)
             {
                 controllerBindingRevision++;
             }
@@ -600,7 +600,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         // mode on the next read.
         SyncSummonProjectState();
         handSummonMode[hand] = mode;
-        if (mode == 2 && Active.ControllerBindings.RemoveAll(binding => binding.Hand == hand && binding.ControllerButton == ControllerButton.Trigger) > 0)
+        if (mode == 2 && Active.ControllerBindings.RemoveAll(binding => binding.Hand == hand && binding.Button == ControllerButton.Trigger) > 0)
         {
             controllerBindingRevision++;
         }
@@ -616,10 +616,10 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             Project.SingleHandGripOnly = handSummonMode[1 - hand] == 2;
         }
         ResetWorkspace();
-        ShowStatus(Localization.UiStrings.aJY());
+        CloseWindow(Localization.UiStrings.aJY());
         Project.SingleHandMode = active;
         // A pending gesture was started under the old mode, so it is cancelled.
-        if (gesture.Phase == WorkspacePhase.Pending)
+        if (gesture.Phase == WorkspacePhase.Preview)
         {
             gesture.Cancel();
         }
@@ -644,7 +644,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         // true afterwards.
         SyncSummonProjectState();
         twoHandSummonEnabled = enabled;
-        if (gesture.Phase == WorkspacePhase.Pending)
+        if (gesture.Phase == WorkspacePhase.Preview)
         {
             gesture.Cancel();
         }
@@ -659,12 +659,12 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     private void ApplySingleHandMode(bool enabled)
     {
         ResetWorkspace();
-        ShowStatus(Localization.UiStrings.aJY());
+        CloseWindow(Localization.UiStrings.aJY());
         Project.SingleHandMode = enabled;
         twoHandSummonEnabled = true;
         handSummonMode[0] = handSummonMode[1] = enabled ? Project.SingleHandGripOnly ? 2 : 1 : 0;
         syncedSummonProject = (Project.SingleHandMode, Project.SingleHandGripOnly);
-        if (gesture.Phase == WorkspacePhase.Pending)
+        if (gesture.Phase == WorkspacePhase.Preview)
         {
             gesture.Cancel();
         }
@@ -691,14 +691,14 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
     private float ReadScaleStick()
     {
-        return ResolveGrabScroll(GrabStickAction.ScaleUp, scaleStickReady, ref scaleStickOwner);
+        return ResolveGrabScroll(GrabStickAction.Scale, scaleStickReady, ref scaleStickOwner);
     }
 
     private bool PanelGrabbed =>
         dragHand >= 0 && IsManagedTarget(dragKind);
 
     private FollowTarget PlacementFollow =>
-        gesture.Phase == WorkspacePhase.Pending && gesture.SingleHandOwner >= 0 ? (FollowTarget)gesture.SingleHandOwner : SharedOptions.Follow;
+        gesture.Phase == WorkspacePhase.Preview && gesture.SingleHandOwner >= 0 ? (FollowTarget)gesture.SingleHandOwner : SharedOptions.Follow;
 
     private System.Numerics.Matrix4x4 GetPlacementMatrix() =>
         PlacementFollow switch

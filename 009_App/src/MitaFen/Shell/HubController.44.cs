@@ -823,7 +823,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             spatialTransfer = null;
             HideTransferHints();
-            return ShowWindowToolbar(transfer.Target, popOutPose);
+            return CloseOrDocumentHandPanel(transfer.Target, popOutPose);
         }
 
         if (!transfer.Detached)
@@ -900,7 +900,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         spatialTransfer = null;
         HideTransferHints();
-        AttachWindowToHand(transfer.Target, transfer.Destination);
+        OpenOrMoveHandPanel(transfer.Target, transfer.Destination);
         return true;
     }
 
@@ -908,5 +908,5 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// Halfway between a point offset on the hand pose and the local offset applied to the palm or
     /// ray pose.
     /// </summary>
-    private Vector3 GetHandBlendPosition(int hand) => Vector3.Lerp(MatrixMath.Translate(hands[hand].Pose, 0, 0.1f, -0.02f).Translation, (GetHandLocalOffset(hand) * GetPalmOrRayPose(hand)).Translation, 0.5f);
+    private Vector3 GetHandBlendPosition(int hand) => Vector3.Lerp(MatrixMath.Translate(hands[hand].Pose, 0, 0.1f, -0.02f).Translation, (GetDefaultHandMount(hand) * GetPalmOrRayPose(hand)).Translation, 0.5f);
 }

@@ -22,7 +22,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // Stage UI shows only in stage mode with a non-empty window layout, and while inspecting a
         // ready, unhidden projection or while the hand workspace is visible.
         bool stageActive = Active.StageMode
-            && (gesture.Phase == WorkspacePhase.Inspecting && projection.Ready && !idle.Hidden || HandWorkspaceVisible)
+            && (gesture.Phase == WorkspacePhase.Visible && projection.Ready && !idle.Hidden || HandWorkspaceVisible)
             && !GetWindowsBounds().IsEmpty;
         if (!stageActive)
         {
@@ -35,7 +35,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         // The bar needs the inspecting path. A visible hand workspace alone keeps the titles but
         // hides the bar, and so does a moving one.
-        bool barVisible = gesture.Phase == WorkspacePhase.Inspecting && projection.Ready && !idle.Hidden && !HandWorkspaceMoving;
+        bool barVisible = gesture.Phase == WorkspacePhase.Visible && projection.Ready && !idle.Hidden && !HandWorkspaceMoving;
         if (!barVisible)
         {
             stageBarWorkspace = default(Guid?);
@@ -231,7 +231,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private void BeginStagePress(int side, HubWindow window)
     {
         Matrix4x4 plane = GetStageTransform(GetStageBounds());
-        if (MatrixMath.TryHitTest(hands[side].PointerPose, plane, out var hit, out var _) && pointer.A(side, window.Id))
+        if (MatrixMath.TryHitTest(hands[side].PointerPose, plane, out var hit, out var _) && pointer.TryAcquire(side, window.Id))
         {
             stagePressWindow = window;
             // In horizontal mode the axis is negated so that, in both orientations, dragging moves
@@ -301,7 +301,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 stageOffsets[Active.Id] = offset;
                 stageScrollTargets[Active.Id] = offset;
                 stageDragTarget = null;
-                idle.A();
+                idle.Reset();
             }
         }
     }
@@ -335,7 +335,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private string GetWindowStatusText(HubWindow window)
     {
-        if (window.SourceKind != CaptureKind.Window)
+        if (window.SourceKind != CaptureKind.Application)
         {
             if (FindSourceForWindow(window) == null)
             {
@@ -475,7 +475,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         focus.Window7 = w;
         ResetWorkspace();
         RunWithPivot(focus.RemoveWindow, null);
-        A(focus.Window7.Id);
+        ForgetWindowRecovery(focus.Window7.Id);
         selected = GetStageWindow() ?? Active.Windows.FirstOrDefault();
         removePending = null;
         waitForRelease[0] = waitForRelease[1] = true;
@@ -621,7 +621,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         else
         {
             // The yaw is animated per workspace key. It is null outside stage mode.
-            yaw = (float)interfaceMotion.A(Localization.UiStrings.apF() + Active.Id.ToString(), GetStageListRotation(), frameTime, 220.0);
+            yaw = (float)interfaceMotion.Animate(Localization.UiStrings.apF() + Active.Id.ToString(), GetStageListRotation(), frameTime, 220.0);
         }
 
         stageShelfRenderedYaw = yaw;
@@ -795,7 +795,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private void SetStageMode(bool enabled)
     {
         ResetWorkspace();
-        av((string)null);
+        StepLayout((string)null);
         // The pose is captured before the mode flip and handed to SetNormalGroupPose afterwards.
         Matrix4x4 before = GetWorkspaceOffsetPose();
         SnapshotStageMotion();
@@ -811,7 +811,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         SetNormalGroupPose(before);
         ClearPlacementOffsets();
-        idle.A();
+        idle.Reset();
         nextUi = 0.0;
         waitForRelease[0] = waitForRelease[1] = true;
     }
@@ -819,7 +819,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private void SwitchToEdgeDock()
     {
         ResetWorkspace();
-        av((string)null);
+        StepLayout((string)null);
         // This toggles between edges 2 and 3. Any other edge goes to 2.
         SetStageEdge(StageEdge == 2 ? 3 : 2);
         ClearPlacementOffsets();
@@ -838,7 +838,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         Active.StageWindowId = window.Id;
         SetNormalGroupPose(before);
         selected = window;
-        idle.A();
+        idle.Reset();
         nextUi = 0.0;
     }
 
@@ -864,13 +864,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // -1 marks the dismiss time and step as not set yet.
         startupSplashDismissAt = -1.0;
         startupSplashStep = -1;
-        startupSplashFollower.A();
+        startupSplashFollower.Reset();
     }
 
     private void DismissStartupSplash()
     {
         startupSplash?.SetVisible(false);
-        startupSplashFollower.A();
+        startupSplashFollower.Reset();
         // Dismissing before the splash is shown leaves it unfinished.
         if (startupSplashStartedAt >= 0.0)
         {

@@ -56,7 +56,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         // Any interaction starts the 180 ms departure fade; keeping the first time stops each
         // frame restarting it.
-        if (gesture.Phase != WorkspacePhase.Inactive || settingsOpen || helpView.Open || dialogView.Open)
+        if (gesture.Phase != WorkspacePhase.Hidden || settingsOpen || helpView.Open || dialogView.Open)
         {
             startupSplashDismissAt = startupSplashDismissAt >= 0 ? startupSplashDismissAt : now;
         }
@@ -490,7 +490,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var context = CreateToolbarContext(target);
         var custom = ResolvePanel(target) is WidgetView { Definition.Kind: var kind } && kind == WidgetKinds.Custom;
         // The detach and configuration buttons are offered only for custom widgets.
-        return ToolbarSlots.Where(slot => custom || slot.Slot != Slot.WidgetDetachButton && slot.Slot != Slot.WidgetConfigurationButton).ToArray();
+        return ToolbarSlots.Where(slot => custom || slot.Id != Slot.WidgetDetachButton && slot.Id != Slot.WidgetConfigurationButton).ToArray();
     }
     ToolbarContext CreateToolbarContext(string target, string slot = null)
     {
@@ -517,11 +517,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     static string GetToolbarOwnerId(ToolbarContext context) => context.Owner.Kind == Slot.Dashboard ? Slot.Dashboard : context.Owner.Id;
     ToolbarUserConfiguration FindUserToolbarConfiguration(ToolbarContext context)
     {
-        var stored = Active.ToolbarConfigurations.FirstOrDefault(item => item.Slot == context.Slot && item.Owner == GetToolbarOwnerId(context));
+        var stored = Active.ToolbarConfigurations.FirstOrDefault(item => item.Slot == context.Slot && item.OwnerId == GetToolbarOwnerId(context));
         // Returns null when nothing is stored; otherwise the entries are copied into new arrays.
-        return stored is null ? null : new(context.Slot, context.Owner.Id, stored.Entries.Select(static entry => new ToolbarEntryOverride(entry.EntryId, entry.X, entry.Y, entry.Width, entry.Height, entry.Locked, entry.Enabled, entry.Icon)).ToArray(), stored.EnabledContributions.ToArray()) { DisabledContributions = stored.DisabledContributions.ToArray() };
+        return stored is null ? null : new(context.Slot, context.Owner.Id, stored.Entries.Select(static entry => new ToolbarEntryOverride(entry.Id, entry.Hidden, entry.Order, entry.Placement)).ToArray(), stored.EnabledContributions.ToArray()) { DisabledContributions = stored.DisabledContributions.ToArray() };
     }
-    RegisteredToolbar[] GetRegisteredToolbars() => extensionSnapshot.Live.Where(static live => live.IsRunning).SelectMany(static live => live.Toolbars).ToArray();
+    RegisteredToolbar[] GetRegisteredToolbars() => extensionSnapshot.Live.Where(static live => live.State == "ready").SelectMany(static live => (live.Package.Manifest.Contributes.Toolbars ?? []).Select(toolbar => new RegisteredToolbar(live.Package.Manifest.Id, toolbar))).ToArray();
     ToolbarEntry CreateToolbarEntry(ToolbarItem hint, string resource, ToolbarContext context = null)
     {
         context ??= CreateToolbarContext(Slot.Dashboard);

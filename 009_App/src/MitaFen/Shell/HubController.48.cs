@@ -36,10 +36,10 @@ for(int index=0;index<content.Length;index++)
 Rect slot=new(bounds.X+index%columns*38,bounds.Y+index/columns*38-widget.Scroll,32,32);
 // Slots entirely outside the viewport are neither drawn nor hit-tested.
 if(!slot.IntersectsWith(bounds))continue;
-// PushClip only clips drawing. Hit rects that PressAction adds from here on are cut to the
+// PushClip only clips drawing. Hit rects that DrawToolbarAction adds from here on are cut to the
 // viewport, so a half-scrolled button can't be pressed outside it.
 int clipped=list.Hits.Count;
-PressAction(list,content[index],slot,false);
+DrawToolbarAction(list,content[index],slot,false);
 for(int hitIndex=clipped;hitIndex<list.Hits.Count;hitIndex++)
 list.Hits[hitIndex]=list.Hits[hitIndex] with{Bounds=Rect.Intersect(list.Hits[hitIndex].Bounds,bounds)};
 }
@@ -51,7 +51,7 @@ list.DrawMeter(GetTrackRect(widget),widget.Scroll,widget.ContentHeight,bounds.He
 /// revision or the target list yields a different string.
 /// </summary>
 string ToolbarSettingsEditorState=>$"{toolbarSettingsOwner}\0{toolbarSettingsSlot}\0{toolbarSettingsPanel}\0{toolbarSettingsDelete}\0{toolbarSettingsAdding}\0{toolbarSettingsUiRevision}\0{toolbarConfigurationRevision}\0"+string.Join(';',BuildSettingsTargets().Select(BuildDefinitionKey));
-KeyLabel[]BuildSettingsTargets(){List<KeyLabel>sources=[new(UiStrings.cG(),LocalizationManager.Translate(UiStrings.Eq()))];foreach(string key in BuiltinWindowKeys.Where(CanOpenPanel))sources.Add(new(key,LocalizationManager.Lookup(UiStrings.aQa()+key)));sources.AddRange(contentWindows.Where(item=>item.Value.OpenDesktopVRClosed||item.Value.State==PanelState.Closed).Select(item=>new KeyLabel(item.Key,item.Value.Title)));sources.AddRange(widgetViews.Where(item=>item.Value.State!=PanelState.Closed).Select(item=>new KeyLabel(item.Key,item.Value.Title)));return[..sources];}
+KeyLabel[]BuildSettingsTargets(){List<KeyLabel>sources=[new(UiStrings.cG(),LocalizationManager.Translate(UiStrings.Eq()))];foreach(string key in BuiltinWindowKeys.Where(CanOpenPanel))sources.Add(new(key,LocalizationManager.Lookup(UiStrings.aQa()+key)));sources.AddRange(contentWindows.Where(item=>CanOpenPanel(item.Key,item.Value)).Select(item=>new KeyLabel(item.Key,item.Value.Content?.Name??item.Key)));sources.AddRange(widgetViews.Where(item=>CanOpenPanel(item.Key,item.Value)).Select(item=>new KeyLabel(item.Key,item.Value.Definition.Name)));return[..sources];}
 void ResetUiRevision(){toolbarSettingsUiRevision++;ClearLayoutCaches();nextUi=0;}
 /// <summary>
 /// Captures the workspace, owner, slot and all three revisions when the button is built. When it is
@@ -60,7 +60,7 @@ void ResetUiRevision(){toolbarSettingsUiRevision++;ClearLayoutCaches();nextUi=0;
 /// </summary>
 Action CreateRevisionGuardedAction(Action action,bool preserveDelete=false)
 {var workspace=Active.Id; string? owner=toolbarSettingsOwner; string? slot=toolbarSettingsSlot; long revision=toolbarSettingsUiRevision;long configurationRevision=toolbarConfigurationRevision;var structureRevision=extensionSnapshot.StructureRevision;return()=>{if(toolbarSettingsUiRevision!=revision||toolbarConfigurationRevision!=configurationRevision||extensionSnapshot.StructureRevision!=structureRevision||Active.Id!=workspace||toolbarSettingsOwner!=owner||toolbarSettingsSlot!=slot)return;if(!preserveDelete)toolbarSettingsDelete=null;action();};}
-static RegisteredToolbar[]ToolbarContributionsForEditing(ToolbarSnapshot snapshot)=>snapshot.Contributions.Where(contribution=>contribution.ExtensionId!="opendesktopvr.runtime"||contribution.Definition.Id!=c.ro).ToArray();
+static RegisteredToolbar[]ToolbarContributionsForEditing(ToolbarSnapshot snapshot)=>snapshot.Contributions.Where(contribution=>contribution.ExtensionId!="opendesktopvr.runtime"||contribution.Definition.Id!=UiStrings.ro()).ToArray();
 /// <summary>
 /// Without a saved configuration, edits start from an empty one for the snapshot's slot and owner.
 /// </summary>
@@ -163,11 +163,11 @@ body.AddChild(new Heading(LocalizationManager.Lookup(UiStrings.aQv()),true));bod
 RegisteredToolbar[] extensionToolbars=ToolbarContributionsForEditing(snapshot);if(extensionToolbars.Length == 0)body.AddChild(new TextBlock2(LocalizationManager.Lookup(UiStrings.aQw()),13,true,true));
 // The "extension/definition" id is the key SetContributionEnabled stores. The toggle flips the
 // state read at build time. First throws if the contributing extension isn't live.
-foreach(RegisteredToolbar contribution in extensionToolbars){string id=contribution.ExtensionId+"/"+contribution.Definition.Id;bool enabled=ToolbarComposition.IsEnabled(snapshot.Context,contribution,configuration);ExtensionLive extension=extensionSnapshot.Live.First(item=>item.Package.Manifest.Id==contribution.ExtensionId);string title=extension.Package.Text(extension.Package.Manifest.NameKey,ExtensionLanguage)+"  "+string.Join("  ",contribution.Definition.Entries.Select(entry=>entry.Title).Distinct());body.AddChild(new LabeledField(title,list.CreateToggle(enabled,CreateRevisionGuardedAction(()=>SetContributionEnabled(id,!enabled)),LocalizationManager.Lookup(UiStrings.aQX())+"  "+title),true,440,.45,true,null));}
+foreach(RegisteredToolbar contribution in extensionToolbars){string id=contribution.ExtensionId+"/"+contribution.Definition.Id;bool enabled=ToolbarComposition.IsEnabled(snapshot.Context,contribution,configuration);ExtensionLive extension=extensionSnapshot.Live.First(item=>item.Package.Manifest.Id==contribution.ExtensionId);string title=extension.Package.Text(extension.Package.Manifest.NameKey,ExtensionLanguage)+"  "+string.Join("  ",contribution.Definition.Entries.Select(entry=>GetEntryDisplayName(new ResolvedToolbarEntry(entry.Id,entry.ActionId,entry.Target??snapshot.Context.Owner,entry.Arguments??ExtensionJson.Empty,entry.Icon,entry.Placement,entry.ExposeWhenChecked,contribution.ExtensionId))).Distinct());body.AddChild(new LabeledField(title,list.CreateToggle(enabled,CreateRevisionGuardedAction(()=>SetContributionEnabled(id,!enabled)),LocalizationManager.Lookup(UiStrings.aQX())+"  "+title),true,440,.45,true,null));}
 return body;
 ActionItem CreateButton(string icon,Action action,bool primary,bool enabled)=>new(icon,CreateRevisionGuardedAction(action),primary,enabled,false,null);
 void AddTextRow(string title,string kind,string value,bool disabled){body.AddChild(new TextBlock2(title,13,true,true));AddActions(body,[CreateButton(value,()=>BuildActionMenu(kind),false,!disabled)]);}
 // An entry counts as visible unless its override has Hidden set to true.
-HudPainter.ListRow BuildEntryElement(ResolvedToolbarEntry entry){bool visible=configuration.Entries.FirstOrDefault(item=>item.Id==entry.Id)?.Hidden!=true;return new(GetEntryDisplayName(entry),entry.Id,visible,CreateRevisionGuardedAction(()=>SetEntryVisibility(entry.Id,!visible)),CreateRevisionGuardedAction(()=>MoveEntryByOffset(entry.Id,-1)),CreateRevisionGuardedAction(()=>MoveEntryByOffset(entry.Id,1)),entry.Id!=UiStrings.aQc(),null,false,false,false);}
+HudPainter.ListRow BuildEntryElement(ResolvedToolbarEntry entry){bool visible=configuration.Entries.FirstOrDefault(item=>item.Id==entry.Id)?.Hidden!=true;return new(GetEntryDisplayName(entry),entry.Id,visible,shown=>CreateRevisionGuardedAction(()=>SetEntryVisibility(entry.Id,shown))(),index=>CreateRevisionGuardedAction(()=>MoveEntryToIndex(entry.Id,index))(),null,false,string.Empty,entry.Id!=UiStrings.aQc(),true,false);}
 }
 }

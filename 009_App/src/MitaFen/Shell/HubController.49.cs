@@ -7,26 +7,28 @@ internal sealed partial class HubController
  private void PopulateToolbar(global::Widgets.StackPanel2 page, System.Func<string,System.Action,bool,bool,global::App.Controls.ActionItem> button, System.Action<global::Widgets.StackPanel2,global::App.Controls.ActionItem[]>addActions, global::App.Host.ToolbarSnapshot snapshot)
  {
   var customContent=toolbarSettingsSlot==global::Localization.UiStrings.aph();
-  var panels=ExportPanels().Where(panel=>IsPanelListed(panel,customContent)).ToArray();
+  var filter=new PanelVisibilityFilter{button=button,customContent=customContent,Settings7=this,snapshot=snapshot};
+  var panels=ExportPanels().Where(filter.IsPanelVisible).ToArray();
   page.AddChild(new global::Widgets.Heading(global::Launcher.LocalizationManager.Lookup(global::Localization.UiStrings.aQx()),true));
   // Panels are capped at 32, so the add buttons disable at the limit.
-  var actions=new System.Collections.Generic.List<global::App.Controls.ActionItem>{button(global::Localization.UiStrings.aQY(),ShowAddPanel,false,ExportPanels().Length<32)};
-  if(!customContent)actions.Add(button(global::Localization.UiStrings.aQy(),HideAddPanel,false,ExportPanels().Length<32));
+  var actions=new System.Collections.Generic.List<global::App.Controls.ActionItem>{button(global::Localization.UiStrings.aQY(),filter.ShowAddPanel,false,ExportPanels().Length<32)};
+  if(!customContent)actions.Add(button(global::Localization.UiStrings.aQy(),filter.HideAddPanel,false,ExportPanels().Length<32));
   addActions(page,actions.ToArray());
   foreach(var panel in panels)
   {
-   addActions(page,new[]{new global::App.Controls.ActionItem(panel.Name,CreateRevisionGuardedAction(()=>TogglePanelSelection(panel),false),toolbarSettingsPanel==panel.Id,true,true,global::Localization.UiStrings.Bx())});
+   var panelActions=new PanelActions{panel=panel,Owner=filter};
+   addActions(page,new[]{new global::App.Controls.ActionItem(panel.Name,CreateRevisionGuardedAction(panelActions.TogglePanelSelection,false),toolbarSettingsPanel==panel.Id,true,true,global::Localization.UiStrings.Bx())});
    if(panel.AttachedTo==null)addActions(page,new[]{button(global::Localization.UiStrings.aQZ(),()=>RemovePanel(panel.Id),false,true)});
    if(toolbarSettingsPanel!=panel.Id)continue;
    // Entries are stored as JSON. A missing target falls back to the snapshot owner, and missing
    // arguments to an empty object.
    foreach(var entry in panel.Entries.Select(MitaFen.ExtensionContracts.ExtensionJson.Read<MitaFen.ExtensionContracts.ToolbarEntry>))
-   {var resolved=new MitaFen.ExtensionContracts.ResolvedToolbarEntry(entry.Id,entry.ActionId,entry.Target??snapshot.Context.Owner,entry.Arguments??MitaFen.ExtensionContracts.ExtensionJson.Empty,entry.Icon,entry.Placement,entry.ExposeWhenChecked,null);page.AddChild(new global::Panels.LabeledField(GetEntryDisplayName(resolved),new global::Widgets.ActionGrid(new global::App.SingleItemList<global::App.Controls.ActionItem>(button(global::Localization.UiStrings.aQz(),()=>RemoveEntry(panel,entry),false,true)),int.MaxValue,true),true,440d,.45,true,null));}
-   addActions(page,new[]{button(global::Localization.UiStrings.aqA(),ToggleAdding,toolbarSettingsAdding,panel.Entries.Length<32),button(toolbarSettingsDelete==panel.Id?global::Localization.UiStrings.aqB():global::Localization.UiStrings.aqa(),()=>ToggleDeleteConfirm(panel),toolbarSettingsDelete==panel.Id,true)});
+   {var resolved=new MitaFen.ExtensionContracts.ResolvedToolbarEntry(entry.Id,entry.ActionId,entry.Target??snapshot.Context.Owner,entry.Arguments??MitaFen.ExtensionContracts.ExtensionJson.Empty,entry.Icon,entry.Placement,entry.ExposeWhenChecked,null);page.AddChild(new global::Panels.LabeledField(GetEntryDisplayName(resolved),new global::Widgets.ActionGrid(new global::App.SingleItemList<global::App.Controls.ActionItem>(button(global::Localization.UiStrings.aQz(),new EntryRemovalAction{entry=entry,Owner=panelActions}.RemoveEntry,false,true)),int.MaxValue,true),true,440d,.45,true,null));}
+   addActions(page,new[]{button(global::Localization.UiStrings.aqA(),filter.ToggleAdding,toolbarSettingsAdding,panel.Entries.Length<32),button(toolbarSettingsDelete==panel.Id?global::Localization.UiStrings.aqB():global::Localization.UiStrings.aqa(),panelActions.ToggleDeleteConfirm,toolbarSettingsDelete==panel.Id,true)});
    // Entry choices appear only while adding, and never once a panel holds 32 entries.
    if(!toolbarSettingsAdding||panel.Entries.Length>=32)continue;
    page.AddChild(new global::Widgets.TextBlock2(global::Launcher.LocalizationManager.Lookup(global::Localization.UiStrings.aqb()),13,true,true));
-   var choices=ResolveToolbarEntries(snapshot.Context.Owner).Select(choice=>CreateChoiceButton(choice,panel,button)).ToArray();
+   var choices=ResolveToolbarEntries(snapshot.Context.Owner).Select(panelActions.CreateChoiceButton).ToArray();
    page.AddChild(new global::Widgets.ActionGrid(choices,int.MaxValue,true));
   }
  }
@@ -67,7 +69,7 @@ internal sealed partial class HubController
  //Keeps one authored flag dormant while the action bar always resolves to an exclusive edge.
  private bool ToolbarSnapped=>true;
  //Bar length when vertical, fixed thickness when horizontal.
- private int ActionBarHeight=>ToolbarVertical?ToolbarSize(BuildActionFrame(false),false,true):HandWristToolbarHeight;
+ private int ActionBarHeight=>ToolbarVertical?MeasureFrameWidth(BuildActionFrame(false),false,true):HandWristToolbarHeight;
  //Fixed thickness when vertical, horizontal bar length otherwise.
  private int ActionBarWidth=>ToolbarVertical?HandWristToolbarHeight:HorizontalActionBarWidth;
  //Resolves a 0..1 snapped position to a point just outside the selected edge rectangle.
@@ -77,8 +79,8 @@ internal sealed partial class HubController
   var vertical=edge>=2;
   // Sizes are in 800-per-unit pixels. For a horizontal bar, `cross` is its length along the edge
   // and `length` is its thickness.
-  var cross=(vertical?HandWristToolbarHeight:ToolbarSize(BuildActionFrame(false),true,false))/800d*WorkspaceUnits;
-  var length=(vertical?ToolbarSize(BuildActionFrame(false),true,true):HandWristToolbarHeight)/800d*WorkspaceUnits;
+  var cross=(vertical?HandWristToolbarHeight:MeasureFrameWidth(BuildActionFrame(false),true,false))/800d*WorkspaceUnits;
+  var length=(vertical?MeasureFrameWidth(BuildActionFrame(false),true,true):HandWristToolbarHeight)/800d*WorkspaceUnits;
   var x=bounds.X+bounds.Width/2d;
   var y=bounds.Y+bounds.Height/2d;
   double gap=0.012f*WorkspaceUnits;
@@ -104,12 +106,12 @@ internal sealed partial class HubController
  private global::System.Numerics.Vector2 GetPreviewOffset(bool vertical)
  {
   // Half the size difference: (480-400)/1600 gives a shift of 0.05 units.
-  var s=BuildActionFrame(false);var travel=(ToolbarSize(s,true,vertical)-ToolbarSize(s,false,vertical))/1600f;return vertical?new global::System.Numerics.Vector2(0,-travel):new global::System.Numerics.Vector2(travel,0);
+  var s=BuildActionFrame(false);var travel=(MeasureFrameWidth(s,true,vertical)-MeasureFrameWidth(s,false,vertical))/1600f;return vertical?new global::System.Numerics.Vector2(0,-travel):new global::System.Numerics.Vector2(travel,0);
  }
  //Returns the grabbed point relative to the bar origin.
  private global::System.Numerics.Vector2 GetGrabOffset(bool vertical)
  {
-  var execute=ToolbarSize(BuildActionFrame(false),false,vertical)/800f;
+  var execute=MeasureFrameWidth(BuildActionFrame(false),false,vertical)/800f;
   // Thickness is taken as 44 px. On vertical edges the grab axes are swapped and mirrored,
   // matching how BeginToolbarDrag stored them.
   var panel=vertical?new global::System.Numerics.Vector2(toolbarGrabPoint.Y*44/800f,(.5f-toolbarGrabPoint.X)*execute):new global::System.Numerics.Vector2((toolbarGrabPoint.X-.5f)*execute,toolbarGrabPoint.Y*44/800f);
@@ -215,7 +217,7 @@ internal sealed partial class HubController
   if(Active.StageMode&&!GetWindowsBounds().IsEmpty)
   {
    var b=GetStageBounds();
-   nodes[global::Localization.UiStrings.afd()]=new MitaFen.Core.DockPanelState(GetStageTransform(b,0),(float)b.Width/WorkspaceUnits,(float)b.Height/WorkspaceUnits,gesture.Phase==MitaFen.Core.WorkspacePhase.Execute&&projection.Ready&&!idle.Hidden||HandWorkspaceVisible,1f,true);
+   nodes[global::Localization.UiStrings.afd()]=new MitaFen.Core.DockPanelState(GetStageTransform(b,0),(float)b.Width/WorkspaceUnits,(float)b.Height/WorkspaceUnits,gesture.Phase==MitaFen.Core.WorkspacePhase.Visible&&projection.Ready&&!idle.Hidden||HandWorkspaceVisible,1f,true);
   }
   var host=HandWristTarget;
   if(host is not null&&host.Length>0&&IsTargetShown(host))
@@ -245,7 +247,7 @@ internal sealed partial class HubController
    unchecked{toolbarLayoutRevision++;}
   }
   toolbarPlacementNodes=nodes;
-  var shelfControlsVisible=gesture.Phase==MitaFen.Core.WorkspacePhase.Execute&&projection.Ready&&!idle.Hidden&&!HandWorkspaceMoving;
+  var shelfControlsVisible=gesture.Phase==MitaFen.Core.WorkspacePhase.Visible&&projection.Ready&&!idle.Hidden&&!HandWorkspaceMoving;
   // The shelf controls toggling visibility also forces a re-solve.
   if(shelfControlsVisible!=toolbarShelfControlsVisible)
   {

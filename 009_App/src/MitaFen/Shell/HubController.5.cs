@@ -50,9 +50,9 @@ view)
 desired.Add(new(
 instance
 .Id,
-nameof(
+
 global::MitaFen
-.ExtensionContracts.ViewKind.Widget),
+.ExtensionContracts.ViewKind.Widget,
 view.Definition
 .ExtensionViewId
 ?? instance.TypeId,
@@ -102,7 +102,7 @@ continue;
 // interactive whenever the wrist is shown.
 desired.Add(new(
 instance,
-nameof(ViewKind.WristPage),
+ViewKind.WristPage,
 page.Id,
 Active.Id,
 WristInformationWidth,
@@ -120,20 +120,20 @@ BuildWristViewContext(
 viewKey, false),
 HostState =
 new ViewHostState(
-Visible:
+Open:
 true,
-RetainLayout:
+Pinned:
 false,
-RetainContent:
+AutoHide:
 false,
-RetainActivation:
+Collapsed:
 false,
 Opacity: 1,
-UiScale: 1,
-Editor:
+Scale: 1,
+Focused:
 extensionText?.Key
 == viewKey,
-ContentState:
+InteractionBlock:
 ExtensionContentReady
 ? nameof(
 global::MitaFen
@@ -144,7 +144,7 @@ global::MitaFen
 {
 Presentation =
 new HostViewPresentation(
-nameof(ViewKind.WristPage),
+ViewKind.WristPage,
 HostPresentationPolicy.Authored,
 false)
 },
@@ -155,8 +155,8 @@ ThemeVersion = BuildFontTheme().Id
 if (page.SummaryView is not null)
 desired.Add(new(
 instance,
-nameof(
-ViewKind.Inactivity),
+
+ViewKind.Inactivity,
 page.Id,
 Active.Id,
 WristInformationWidth,
@@ -172,25 +172,25 @@ BuildWristViewContext(
 viewKey, true),
 HostState =
 new ViewHostState(
-Visible:
+Open:
 true,
-RetainLayout:
+Pinned:
 false,
-RetainContent:
+AutoHide:
 false,
-RetainActivation:
+Collapsed:
 false,
 Opacity: 1,
-UiScale: 1,
-Editor: false,
-ContentState:
+Scale: 1,
+Focused: false,
+InteractionBlock:
 nameof(
 global::MitaFen
 .ExtensionContracts.ViewContentState.Loading))
 {
 Presentation =
 new HostViewPresentation(
-nameof(ViewKind.WristPage),
+ViewKind.WristPage,
 HostPresentationPolicy.Authored,
 false)
 },
@@ -208,24 +208,24 @@ WidgetsWorkspaceReady
 .Where(
 pin => latest.Live.Any(
 candidate => candidate.Package.Manifest.Id
-== pin.PackageId))
+== pin.ExtensionId))
 .Select(
 static pin
-=> pin.PackageId)
+=> pin.ExtensionId)
 .Concat(
 Active.ControllerBindings.Where(
 binding => latest.Live.Any(
 candidate => candidate.Package.Manifest.Id
-== binding.PackageId))
+== binding.ExtensionId))
 .Select(
 static binding
 => binding
-.PackageId))
+.ExtensionId))
 .Concat(
 Active.ToolbarConfigurations
 .SelectMany(
 static configuration
-=> configuration.Slots)
+=> configuration.EnabledContributions)
 .Select(
 static entry => entry.Split('/')[0])
 .Where(
@@ -245,13 +245,13 @@ ViewContext context)
 => context.Visible
 && (context.Window?.CanInteract
 ?? true)
-&& (context.Kind != nameof(ViewKind.WristPage)
+&& (context.Kind != ViewKind.WristPage
 ? widgetViews.Values.Any(
 view
 => view.Open
 && (view.Definition.ExtensionInstanceId
 ?? view.Definition.Id)
-== context.ResourceId
+== context.InstanceId
 && view.Definition
 .ExtensionViewId
 == context.ContributionId)
@@ -275,7 +275,7 @@ ExtensionLive? packageLive =
 extensionSnapshot.Live.FirstOrDefault(
 value => record is not null
 && value.Package.Manifest.Id
-== record.PackageId);
+== record.ExtensionId);
 ViewContext? context =
 packageLive?.Contexts.FirstOrDefault(
 candidate => candidate.WorkspaceId
@@ -285,8 +285,8 @@ candidate => candidate.WorkspaceId
 == contribution);
 ViewSnapshot? snapshot =
 packageLive?.Views.FirstOrDefault(
-candidate => candidate.ContextId
-== context?.Id);
+candidate => candidate.ViewId
+== context?.ViewId);
 return (packageLive, context, snapshot);
 }
 /// <summary>
@@ -313,16 +313,16 @@ if (contribution is null
 ExtensionActionHosts.Dashboard,
 action)
 || extensionCalls.Any(
-call => call.PackageId ==
+call => call.Key ==
 live.Package.Manifest.Id
-&& call.InstanceId
+&& call.Window
 == (instance ?? Guid.Empty)))
 return false;
 return contribution.Handler
 == nameof(
 ActionHandler.Host)
 || live.Actions.Actions.Any(
-candidate => candidate.Id
+candidate => candidate.ActionId
 == action);
 }
 private void InvokeExtension(
@@ -362,7 +362,7 @@ if (definition.Target == nameof(ActionTarget.Package))
 instance = null;
 if (source is not null
 && (live.Contexts.FirstOrDefault(
-context => context.Id == source.Id)
+context => context.ViewId == source.ViewId)
 != source
 || source.WorkspaceId != workspace
 || !IsContextInteractive(source)))
@@ -374,13 +374,13 @@ ViewContext? associatedContext;
 if (view is not null
 && ((associatedContext =
 live.Contexts.FirstOrDefault(
-context => context.Id
-== view.ContextId))
+context => context.ViewId
+== view.ViewId))
 is null
 || associatedContext.ContextRevision
 != view.ContextRevision
 || associatedContext.WorkspaceId != workspace
-|| (kind == nameof(ViewKind.WristPage)
+|| (kind == ViewKind.WristPage
 && !IsPageDetailOpen(
 $"{live.Package.Manifest.Id}/{associatedContext.ContributionId}"))
 || !IsContextInteractive(associatedContext)))
@@ -424,7 +424,7 @@ Source = !live.Package.Manifest.RequiredFeatures.Contains(nameof(ExtensionFeatur
 ?? live.Contexts.FirstOrDefault(
 match => match.Kind == kind
 && (instance is null
-|| match.ResourceId == instance))) is not { } origin
+|| match.InstanceId == instance))) is not { } origin
 ? new ActionOriginContext(kind, null, null, 0)
 : new ActionOriginContext(
 kind,
@@ -441,7 +441,7 @@ extensionCalls.Add((live.Package.Manifest.Id,
 instance ?? Guid.Empty,
 Active.Id,
 Task.Run(
-() => service.InvokeActionAsync(request))));
+() => service.InvokeAsync(live.Package.Manifest.Id, request))));
 nextUi = nextAccessories = 0;
 }
 /// <summary>
@@ -465,7 +465,7 @@ view.Definition.ExtensionInstanceId
 ?? view.Definition.Id;
 var runtime = ResolveRuntime(
 instance,
-nameof(ViewKind.Widget),
+ViewKind.Widget,
 view.Definition.ExtensionViewId);
 ExtensionLive? drawn
 = runtime.Live;
@@ -514,9 +514,9 @@ rect,
 content.Document,
 drawn,
 host,
-nameof(
+
 ViewKind
-.Widget),
+.Widget,
 view.Scroll);
 // Clamp after the height is recomputed, since the content may have shrunk below the old scroll.
 view.Scroll
@@ -563,7 +563,7 @@ is { } resolved)
 instance = resolved;
 else
 return false;
-var runtime = ResolveRuntime(instance, nameof(ViewKind.Inactivity), key[(key.IndexOf('/') + 1)..]);
+var runtime = ResolveRuntime(instance, ViewKind.Inactivity, key[(key.IndexOf('/') + 1)..]);
 ExtensionLive? live = runtime.Live;
 ViewContext?
 host = runtime.Context;
@@ -603,9 +603,9 @@ live,
 id,
 null,
 parameters,
-nameof(
+
 ViewKind.
-InformationLens),
+InformationLens,
 workspace),
 InformationLensOpen,
 0,
@@ -660,7 +660,7 @@ ui.Hits.Count - hitsBefore);
 ui.Hits.Add(new(
 rect,
 _ => InformationLensToggle(),
-AllowDragThrough: false,
+Continuous: false,
 title,
 null,
 false,
@@ -712,7 +712,7 @@ if (unselectedSingletonWristPages.Contains(
 return null;
 InstanceTypeContribution? type =
 live.Package.InstanceTypes.FirstOrDefault(
-type => type.Id == page.InstanceType);
+type => type.Id == page.InstanceTypeId);
 if (type is not null
 && !type.SupportsMultipleInstances)
 {
@@ -747,17 +747,17 @@ else
 return [];
 var runtime
 = ResolveRuntime(instance,
-nameof(
+
 ViewKind
-.WristPage),
+.WristPage,
 key[(key.IndexOf('/') + 1)..]);
 ViewContext? context
 = runtime.Context;
 Subpage[]? declared
 = runtime.Live?.Views
 .FirstOrDefault(
-view => view.ContextId
-== context?.Id)
+view => view.ViewId
+== context?.ViewId)
 ?.Subpages;
 return declared ?? [];
 }
@@ -778,9 +778,9 @@ if (ids.Length == 0)
 {
 if (WristSnapshot(
 key,
-nameof(
+
 ViewKind.
-WristPage))
+WristPage)
 is not null)
 extensionSubpages
 .Remove(

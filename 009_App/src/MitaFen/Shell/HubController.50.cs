@@ -50,16 +50,16 @@ namespace MitaFen.Shell {
       (Matrix4x4, float, float) p = GetPanelMetrics(Localization.UiStrings.HandWorkspaceTarget(), surface);
       int edge = DefaultToolbarEdge;
       bool vertical = edge >= 2;
-      float anchor = MeasureToolbarLength(frame, true, vertical) / 800;
-      float far = MeasureToolbarLength(frame, false, vertical) / 800;
+      float anchor = MeasureFrameWidth(frame, true, vertical) / 800f;
+      float far = MeasureFrameWidth(frame, false, vertical) / 800f;
       Vector3 placement = Active.ToolbarFree ? new Vector3((float)Active.ToolbarX, (float)Active.ToolbarY, (float)Active.ToolbarZ) : GetEdgePosition(edge, Active.ToolbarAlignment >= 0 ? Active.ToolbarAlignment / 2.0 : Active.ToolbarAlong);
       Rect bounds = GetWindowsBounds();
       float centerX = bounds.IsEmpty ? 0f : (float)(bounds.X + bounds.Width / 2) / WorkspaceUnits;
       float centerY = bounds.IsEmpty ? 0f : (float)(-(bounds.Y + bounds.Height / 2)) / WorkspaceUnits;
       Vector2 size = vertical ? new Vector2(.055f, anchor) : new Vector2(anchor, .055f);
       Vector2 envelope = vertical ? new Vector2(.055f, far) : new Vector2(far, .055f);
-      float crossAnchor = MeasureToolbarLength(frame, true, !vertical) / 800;
-      float crossFar = MeasureToolbarLength(frame, false, !vertical) / 800;
+      float crossAnchor = MeasureFrameWidth(frame, true, !vertical) / 800f;
+      float crossFar = MeasureFrameWidth(frame, false, !vertical) / 800f;
       // The placement is made relative to the centre of the window bounds, matching the pose from
       // GetPanelMetrics. Screen Y grows downward, so it is negated there.
       return new DockLayout(p.Item2, p.Item3, size, envelope, new Vector3(placement.X - centerX, placement.Y - centerY, placement.Z), edge, .012f, .006f)
@@ -205,7 +205,7 @@ namespace MitaFen.Shell {
           if (solution != null) { DockSlot commit = solution; float error = Vector3.DistanceSquared(desiredBase, commit.ComputeOffset(layout, edge.EnvelopeSize)); if (error < bestError) { bestError = error; best = commit; } }
         } if (best != null) return best; }
       return new DockSlot(layout.Edge, initial, true, false, false, 0); }
-    private static ToolbarItem WithSetting(string settingId, ToolbarItem item, bool exposeWhenSelected = true) { ToolbarItem tool = item.Clone(); tool.SettingId = settingId; tool.ExposeWhenSelected = exposeWhenSelected; return tool; }
+    private static ToolbarItem WithSetting(string settingId, ToolbarItem item, bool exposeWhenSelected = true) { ToolbarItem tool = item with { SettingId = settingId, ExposeWhenSelected = exposeWhenSelected }; return tool; }
     private static void DrawHandHighlight(global::App.HudPainter painter, ActionFrame frame, IReadOnlyList<Rect> rectangles) { if (frame.FrameFirst < 0) return;
       // The highlight spans the first through the last framed action, inflated by 3.
       Rect r = rectangles[frame.FrameFirst]; r.Union(rectangles[frame.FrameLast]); r.Inflate(3, 3);
@@ -231,7 +231,7 @@ namespace MitaFen.Shell {
     }
     private void ApplyPanelState(string key, PanelState panel, bool force = false) {
       // A frozen panel never saves. A panel being resized or dragged saves only when forced.
-      if (IsPanelFrozen(key)) return; if (!force && (windowResize?.Key == key || dragHand >= 0 && HandDragTarget == key)) return;
+      if (Learning(key)) return; if (!force && (windowResize?.Key == key || dragHand >= 0 && HandDragTarget == key)) return;
       if (IsSpecialTarget(key)) SaveLayoutState(key, panel);
       else if (panel is WidgetView widget) ApplyPlacement(widget, force);
       else if (panel is ContentWindowState content && Active.ContentWindows.TryGetValue(content.Content.Id, out MitaFen.Core.ContentWindowPlacement placement)) { placement.Pose = ToPlacementPose(panel.Pose); placement.Width = content.Width; placement.Open = panel.Open;

@@ -32,7 +32,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 var resolved = GetPanelMetrics(parent, parentPanel);
                 (invertedFrame, parentScale) = (resolved.Item1, resolved.Item2);
             }
-            else if(parent != MitaFen.Core.WindowTarget.HandWorkspace && !parent.StartsWith(MitaFen.Core.WindowTarget.ContentPrefix, StringComparison.Ordinal))
+            else if(parent != Localization.UiStrings.HandWorkspaceTarget() && !parent.StartsWith(Localization.UiStrings.WindowKeyPrefix(), StringComparison.Ordinal))
             {
                 // A parent that is not moving and is neither the hand workspace nor a content key
                 // adds no transform. The walk carries on from that parent toward its own parent.
@@ -71,14 +71,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// Panels docked to the hand workspace do not count as part of the widget workspace while that
     /// workspace is compact or moving.
     /// </summary>
-    private bool IsInWidgetWorkspace(string key) => WidgetWorkspaceActive || ((HandWorkspaceCompact || HandWorkspaceMoving) && !IsPanelDockedTo(key, MitaFen.Core.WindowTarget.HandWorkspace));
+    private bool IsInWidgetWorkspace(string key) => WidgetWorkspaceActive || ((HandWorkspaceCompact || HandWorkspaceMoving) && !IsPanelDockedTo(key, Localization.UiStrings.HandWorkspaceTarget()));
     private bool IsFixedContent(string key) => contentWindows.TryGetValue(key, out var panel) && panel.FixedInWorld;
 
     private bool IsPanelInteractive(string key)
     {
         // While the hand workspace is being dragged, the panel shown on the wrist target cannot be
         // used.
-        if(dragHand >= 0 && dragKind == MitaFen.Core.WindowTarget.HandWorkspace && HandWristTarget.Length > 0 && ResolveVisibleTarget(key) == HandWristTarget) return false;
+        if(dragHand >= 0 && dragKind == Localization.UiStrings.HandWorkspaceTarget() && HandWristTarget.Length > 0 && ResolveVisibleTarget(key) == HandWristTarget) return false;
         if(!IsPanelVisible(key) || ResolvePanel(key)?.Surface?.PlacementMoving == true) return false;
         // Docked panels are judged only by their dock visibility and activity, ahead of the
         // hand-attachment check.
@@ -120,7 +120,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         // The hand workspace is collapsed, not closed, and returns here. Other hand panels are
         // un-collapsed and continue closing.
-        if(FindHandPanel(key) is { } persisted) { CloseKeyboard(true); persisted.Collapsed = key == MitaFen.Core.WindowTarget.HandWorkspace; SaveHandPanel(key); if(key == MitaFen.Core.WindowTarget.HandWorkspace) { HideToolbar(residentHand); waitForRelease[0] = waitForRelease[1] = true; return; } }
+        if(FindHandPanel(key) is { } persisted) { CloseKeyboard(true); persisted.Collapsed = key == Localization.UiStrings.HandWorkspaceTarget(); SaveLayoutState(key, residentHand); if(key == Localization.UiStrings.HandWorkspaceTarget()) { HideToolbar(residentHand); waitForRelease[0] = waitForRelease[1] = true; return; } }
         if(IsSpecialTarget(key)) { ToggleWindow(key); return; }
         if(residentHand is WidgetView)
         {
@@ -134,12 +134,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private void ApplyWorkspace(MitaFen.Core.Workspace prepared)
     {
-        UpdateGrabFocus(null); ResetWorkspace();
+        ClearOpacityTarget(null); ResetWorkspace();
         // The offset pose is captured before Active is replaced, and it is restored at the end for
         // stage mode.
         var frame = GetWorkspaceOffsetPose();
         if(Active.StageMode) SnapshotStageMotion();
-        foreach(var mount in Active.HandPanels.Values.Where(value => value.Handle != IntPtr.Zero)) UnmountHandPanel(mount);
+        foreach(var mount in Active.HandPanels.Values.Where(value => handPanels.Any(panel => ReferenceEquals(panel.Binding, value)))) ReleaseHandPanel(mount);
         foreach(var id in Active.ContentWindows.Keys.Union(prepared.ContentWindows.Keys).ToArray())
         {
             // Only ids whose content-window membership differs between the old and new workspace
@@ -156,8 +156,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             panelDocks.Links.Remove(MitaFen.Core.WindowTarget.Content(id));
             // Children docked to the window's old key are re-pointed to its new key, so their
             // docks follow the window when it enters or leaves the content-window set.
-            var from = prepared.ContentWindows.ContainsKey(id) ? MitaFen.Core.WindowTarget.ContentPrefix + id : MitaFen.Core.WindowTarget.Content(id);
-            var to = prepared.ContentWindows.ContainsKey(id) ? MitaFen.Core.WindowTarget.Content(id) : MitaFen.Core.WindowTarget.ContentPrefix + id;
+            var from = prepared.ContentWindows.ContainsKey(id) ? Localization.UiStrings.WindowKeyPrefix() + id : MitaFen.Core.WindowTarget.Content(id);
+            var to = prepared.ContentWindows.ContainsKey(id) ? MitaFen.Core.WindowTarget.Content(id) : Localization.UiStrings.WindowKeyPrefix() + id;
             // The keys are copied into an array first because Attach changes Links during the
             // loop.
             foreach(var child in panelDocks.Links.Where(link => link.Value.Parent == from).Select(link => link.Key).ToArray())
@@ -187,7 +187,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         Workspace resident;
         if(!new ContentWindowTransaction(Active, k).TryReturn(Active, out resident)) { ShowNotice(w.UX); return false; }
         ApplyWorkspace(resident);
-        if(gesture.Phase != WorkspacePhase.Live) ActivateWorkspace(); else idle.Reset(); return true;
+        if(gesture.Phase != WorkspacePhase.Visible) ActivateWorkspace(); else idle.Reset(); return true;
     }
 
     private IEnumerable<HudPainter.MenuItem> GetContentWindowModels()
@@ -200,14 +200,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// A content window uses its panel's visibility and idle state. Other windows need the live
     /// phase without idle hiding, or a visible hand workspace.
     /// </summary>
-    private bool IsWindowVisible(MitaFen.Core.HubWindow window) => Active.ContentWindows.TryGetValue(window.Id, out _) ? contentWindows.TryGetValue(MitaFen.Core.WindowTarget.Content(window.Id), out var panel) && IsPanelVisible(MitaFen.Core.WindowTarget.Content(window.Id), panel) && !panel.Idle.Hidden : window.Visible && ((gesture.Phase == WorkspacePhase.Live && !idle.Hidden) || HandWorkspaceVisible);
+    private bool IsWindowVisible(MitaFen.Core.HubWindow window) => Active.ContentWindows.TryGetValue(window.Id, out _) ? contentWindows.TryGetValue(MitaFen.Core.WindowTarget.Content(window.Id), out var panel) && IsPanelVisible(MitaFen.Core.WindowTarget.Content(window.Id), panel) && !panel.Idle.Hidden : window.Visible && ((gesture.Phase == WorkspacePhase.Visible && !idle.Hidden) || HandWorkspaceVisible);
 
     private bool IsWindowIdVisible(Guid? key)
     {
         if(!key.HasValue || Active.Windows.FirstOrDefault(window => window.Id == key.Value) is null) return false;
         if(Active.ContentWindows.ContainsKey(key.Value))
             return contentWindows.TryGetValue(MitaFen.Core.WindowTarget.Content(key.Value), out var panel) && IsPanelVisible(MitaFen.Core.WindowTarget.Content(key.Value), panel) && IsPanelInteractive(MitaFen.Core.WindowTarget.Content(key.Value)) && !panel.Idle.Hidden;
-        return IsPanelVisible(MitaFen.Core.WindowTarget.HandWorkspace) && ((gesture.Phase == WorkspacePhase.Live && !idle.Hidden) || HandWorkspaceVisible);
+        return IsPanelVisible(Localization.UiStrings.HandWorkspaceTarget()) && ((gesture.Phase == WorkspacePhase.Visible && !idle.Hidden) || HandWorkspaceVisible);
     }
 
     private void SyncContentWindow(MitaFen.Core.HubWindow window, OverlaySurface surface)
@@ -225,7 +225,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private void AdvanceContentAnimations(double time)
     {
         foreach(var panel in contentWindows) { UpdateIdleState(panel.Key, panel.Value, time); UpdateToolbar(panel.Key, panel.Value, time); }
-        if(HandWorkspaceCompact) { UpdateIdleState(MitaFen.Core.WindowTarget.HandWorkspace, handWorkspaceView, time); UpdateToolbar(MitaFen.Core.WindowTarget.HandWorkspace, handWorkspaceView, time); }
+        if(HandWorkspaceCompact) { UpdateIdleState(Localization.UiStrings.HandWorkspaceTarget(), handWorkspaceView, time); UpdateToolbar(Localization.UiStrings.HandWorkspaceTarget(), handWorkspaceView, time); }
         else HideToolbar(handWorkspaceView);
     }
 
@@ -234,7 +234,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         hand = ResolvePanel(target)!; error = "";
         // The hand workspace can never be changed through these requests. The null-forgiving
         // operator above is covered by this check.
-        if(hand is null || target == MitaFen.Core.WindowTarget.HandWorkspace) { error = w.UB; return false; }
+        if(hand is null || target == Localization.UiStrings.HandWorkspaceTarget()) { error = w.UB; return false; }
         // Every change is refused while a drag, a layout drag, a resize, a busy pointer or a
         // preview is in progress.
         if(dragHand >= 0 || layoutDragHand >= 0 || windowResize is not null || pointer.Busy || gesture.Phase == WorkspacePhase.Preview) { error = w.TD; return false; }
@@ -276,12 +276,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if(Vector2.DistanceSquared(BuildResizeConstraints(key, hand, frame.Item1, currentWidth, currentHeight, false, out var resolveDock, size => size.X / before.X).Limit(before, desired, true), desired) > 1e-10f) { ClearResizeFeedback(); error = w.V0; return false; }
         SaveLayoutState(key, hand);
         RememberWidgetScope();
-        UpdateGrabFocus(key);
+        ClearOpacityTarget(key);
         hand.LayoutWidth = nextWidth; hand.LayoutHeight = nextHeight; hand.Scale = nextScale; hand.ResizeFromTopLeft = false;
         // A docked panel stores its scale relative to its parent. For example, a target of 1.2
         // under a parent at 0.8 stores 1.5.
         if(attached) panelDocks.Attach(key, panelDocks.Links[key] with { ScaleRatio = (float)(targetRatio / GetPanelScale(parent!, 0)) });
-        ApplyPanelPose(key, hand, resolveDock(desired).Pose); SyncDockedPanels(key); ClearResizeFeedback(); SaveLayoutState(key, hand); ApplyPanelState(key, hand, false); SavePanelDocks(false); MarkViewDirty(key, hand); hand.Generation++; hand.Toolbar.Painted = "";
+        SetHandWindowPose(key, hand, resolveDock(desired).Pose); SyncDockedPanels(key); ClearResizeFeedback(); SaveLayoutState(key, hand); ApplyPanelState(key, hand, false); SavePanelDocks(false); MarkViewDirty(key, hand); hand.Generation++; hand.Toolbar.Painted = "";
         waitForRelease[0] = waitForRelease[1] = true; return true;
     }
 
@@ -296,7 +296,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if(panel is not null && docked is bool documentDocked && alwaysVisible is bool documentPinned && documentDocked == documentPinned) { error = w.R6; return false; }
         if((pinned is null || pinned == (panel?.Pinned ?? hand.Pinned)) && (docked is null || docked == (panel?.AutoHide ?? hand.AutoHide)) && (alwaysVisible is null || alwaysVisible == panel?.AlwaysVisible) && (revealInView is null || revealInView == panel?.RevealInView))
             return true;
-        UpdateGrabFocus(null);
+        ClearOpacityTarget(null);
         if(panel is not null)
         {
             if(pinned is { } persistentDock) panel.Pinned = persistentDock;
@@ -320,13 +320,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if(open)
         {
             // The source picker cannot open while sourcePicker is empty.
-            if(key == MitaFen.Core.WindowTarget.SourcePickerPanel && sourcePicker == "") { error = w.Py; return false; }
+            if(key == Localization.UiStrings.vP() && sourcePicker == "") { error = w.Py; return false; }
             if(FindHandPanel(key) is { } visiblePanel) visiblePanel.Collapsed = false;
             if(IsSpecialTarget(key))
             {
-                if(key == MitaFen.Core.WindowTarget.HubSettings) settingsOpen = true;
-                else if(key == MitaFen.Core.WindowTarget.Keyboard) keyboardOpen = true;
-                else if(key == MitaFen.Core.WindowTarget.WidgetPanelId) widgetMenuOpen = true;
+                if(key == Localization.UiStrings.cH()) settingsOpen = true;
+                else if(key == Localization.UiStrings.ks()) keyboardOpen = true;
+                else if(key == Localization.UiStrings.WI()) widgetMenuOpen = true;
                 else if(sourcePicker == "") { error = w.Py; return false; }
             }
             else
@@ -353,7 +353,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if(GetDockParent(key) is not null) { error = w.DJ; return false; }
         if(!double.IsFinite(opacity) || opacity < .1 || opacity > 1) { error = w.UZ; return false; }
         if(System.Math.Abs((FindHandPanel(key)?.Opacity ?? hand.Opacity) - opacity) < .000000001) return true;
-        UpdateGrabFocus(key);
+        ClearOpacityTarget(key);
         if(FindHandPanel(key) is { } panel) panel.Opacity = opacity; else hand.Opacity = opacity;
         ApplyPanelState(key, hand, false); hand.Toolbar.Painted = ""; nextUi = 0; return true;
     }
@@ -370,13 +370,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if(!CanMutatePanel(key, out _, out error)) return false;
         if(palette is null)
         {
-            if(ShowWindowToolbar(key, default(Matrix4x4?))) return true;
-            error = w.CW();
+            if(CloseOrDocumentHandPanel(key, default(Matrix4x4?))) return true;
+            error = w.CW;
             return false;
         }
         // Only 0 and 1 are accepted as palette values. A null palette shows the toolbar instead.
         if(palette is < 0 or > 1) { error = w.UW; return false; }
-        if(!AttachPanelToHand(key, palette.Value)) { error = w.UV; return false; }
+        if(!OpenOrMoveHandPanel(key, palette.Value)) { error = w.UV; return false; }
         return true;
     }
     internal static int ToWidgetUnits(int width) => GridMetrics.ColumnCount(SettingsLayout.Measure(width, 390d, MitaFen.Core.ThemeDefinition.Default.Metrics).Content.Width);

@@ -22,16 +22,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var generation = view.Generation;
         var identity = (view as WidgetView)?.Definition;
         var instance = extensionSnapshot.Management.Instances
-            .FirstOrDefault(instance => instance.Identity.Kind == key &&
-                instance.Origin is ExtensionOrigin.Installed installed &&
-                installed.WorkspaceId == workspace &&
-                installed.ViewGeneration == generation &&
-                Equals(installed.WidgetIdentity ?? null, identity ?? null));
+            .FirstOrDefault(instance => identity != null && instance.Id == identity.ExtensionInstanceId);
         var activity = extensionSnapshot.Live.FirstOrDefault(activity =>
-            activity.Visible && activity.Identity.Kind == key &&
-            activity.WorkspaceId == workspace && activity.ViewGeneration == generation &&
-            Equals(activity.WidgetIdentity ?? null, identity ?? null) &&
-            Equals(activity.Placement ?? null, binding ?? null))?.Activation;
+            instance != null && activity.Package.Manifest.Id == instance.ExtensionId &&
+            activity.Contexts.Any(context => context.Visible && context.WorkspaceId == workspace && context.InstanceId == instance.Id))?.Activation;
         // The scope captures everything the layout depends on. The callback below only marks the
         // widget dirty if the settings are still in this same scope.
         var scope = (workspace, generation, identity, binding, binding?.Target, activity);
@@ -107,7 +101,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             double offset = 8 + index * 38;
             var item = vertical ? new Rect(6, offset, 32, 32) : new Rect(offset, 6, 32, 32);
             rectangles.Add(item);
-            DrawHandButton(renderer, layout.Actions[index], item, vertical);
+            DrawToolbarAction(renderer, layout.Actions[index], item, vertical);
         }
         DrawHandHighlight(renderer, layout, rectangles);
         view.Toolbar.Hits = renderer.Hits;
@@ -254,16 +248,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         toolbar.Surface ??= new OverlaySurface(surfaceKey, PanelOrderFor(key));
         UpdateLayoutStamp(toolbar, toolbar.Surface, layout);
         Rect? hoverBounds = hoverKind == surfaceKey ? toolbar.Hits.Find(IsHoverInsideToolbar)?.Bounds : null;
-        var stamp = string.Join(",", actions.Select(action => action.Id));
+        var stamp = string.Join(",", actions.Select(action => action.EntryId));
         var activeBinding = FindHandPanel(key);
         var advancedActivity = key != Hits.Workspaces && IsWindowAtDefaultSize(key, view);
         var definition = (view as WidgetView)?.Definition;
-        var extension = extensionSnapshot.Management.Instances.FirstOrDefault(instance => instance.Identity.Kind == key &&
-            instance.Origin is ExtensionOrigin.Installed installed && installed.WorkspaceId == Active.Id &&
-            installed.ViewGeneration == view.Generation && Equals(installed.WidgetIdentity ?? null, definition ?? null));
-        var activation = extensionSnapshot.Live.FirstOrDefault(activity => activity.Identity.Kind == key &&
-            activity.WorkspaceId == Active.Id && activity.ViewGeneration == view.Generation &&
-            Equals(activity.WidgetIdentity ?? null, definition ?? null) && Equals(activity.Placement ?? null, activeBinding ?? null))?.Activation;
+        var extension = extensionSnapshot.Management.Instances.FirstOrDefault(instance => definition != null && instance.Id == definition.ExtensionInstanceId);
+        var activation = extensionSnapshot.Live.FirstOrDefault(activity => extension != null && activity.Package.Manifest.Id == extension.ExtensionId &&
+            activity.Contexts.Any(context => context.Visible && context.WorkspaceId == Active.Id && context.InstanceId == extension.Id))?.Activation;
         var state = $"{GetPanelEdge(key, 1)}:{size.Width}:{size.Height}:{Active.Id}:{view.Generation}:{view.Pinned}:{view.AutoHide}:" +
             $"{activeBinding?.AlwaysVisible}:{activeBinding?.AutoHide}:{activeBinding?.RevealInView}:{activeBinding?.Target}:" +
             $"{activeBinding?.DesktopTouchMode}:{advancedActivity}:" +
@@ -293,7 +284,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     }
     private static void UpdateLayoutStamp(ToolbarState toolbar, OverlaySurface surface, ActionFrame layout)
     {
-        var layoutStamp = string.Join(",", layout.Actions.Select(action => action.Id));
+        var layoutStamp = string.Join(",", layout.Actions.Select(action => action.EntryId));
         // A changed action list resets the surface so the old bitmap is not shown at the new size.
         // The first layout, with an empty stamp, does not reset.
         if (toolbar.LayoutStamp.Length > 0 && toolbar.LayoutStamp != layoutStamp) surface.HideAndReset();
@@ -345,7 +336,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         pose = keyboardPose;
         center = 0;
         var group = GetStageFocusRect();
-        if (gesture.Phase != WorkspacePhase.Run || group.IsEmpty || !projection.Ready ||
+        if (gesture.Phase != WorkspacePhase.Visible || group.IsEmpty || !projection.Ready ||
             !Matrix4x4.Invert(groupPose, out var inverse)) return false;
         var local = Vector3.Transform(keyboardPose.Translation, inverse);
         var groupCenter = (group.X + group.Width / 2) / WorkspaceUnits;
@@ -354,7 +345,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var stops = Active.Windows.Where(IsWindowVisibleInHub).Select(window =>
             (stop: (GetWindowDisplayRect(window).X + GetWindowDisplayRect(window).Width / 2 - group.X - group.Width / 2) /
                 (group.Width / 2), (Guid?)window.Id))
-            .Prepend((0d, (Guid?)null)).ToArray();
+            .Prepend((stop: 0d, (Guid?)null)).ToArray();
         var proposed = center;
         // OrderBy is stable, so on a tie the prepended workspace stop wins over a window.
         var target = stops.OrderBy(stop => Math.Abs(stop.stop - proposed)).First();
@@ -403,7 +394,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         var active = false;
         var pose = keyboardPose;
-        if (keyboardOpen && keyboardDocked && gesture.Phase == WorkspacePhase.Run &&
+        if (keyboardOpen && keyboardDocked && gesture.Phase == WorkspacePhase.Visible &&
             !idle.Hidden && frameTime < keyboardSnapUntil)
         {
             active = true;

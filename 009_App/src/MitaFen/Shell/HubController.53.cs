@@ -35,8 +35,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // windows shown, a chooser open, the bar as opacity target, a hand holding a chooser,
             // or a drag of kind Xd or Oi.
             bool holdOpen = !Active.AutoHideToolbar || barRequested || presetChooser.Open || addChooser.Open || opacityTarget == UiStrings.cG() || presetHoldHand >= 0 || addHoldHand >= 0 || (dragHand >= 0 && (dragKind == UiStrings.Xd() || dragKind == UiStrings.Oi()));
-            if (holdOpen) bottomBar.Update(now);
-            bottomBar.Apply(now, true, aimed, barRequested || edit || dragHand >= 0 || pointer.Busy);
+            if (holdOpen) bottomBar.Expand(now);
+            bottomBar.Update(now, true, aimed, barRequested || edit || dragHand >= 0 || pointer.Busy);
             // When collapsed, settings, the opacity target and action groups are cleared before
             // the placement frame below is built.
             if (bottomBar.Expanded) BuildActionFrame(true);
@@ -44,7 +44,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 workspaceToolbar.Settings.Hide();
                 ClearOpacityTarget(UiStrings.cG());
-                ResetActionGroups();
+                workspaceToolbar.Settings.ClearScope();
             }
             var toolbarPlacement = BuildActionFrame(false);
             var toolbarDock = GetPanelMetrics(UiStrings.cG(), handWorkspaceView);
@@ -67,7 +67,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             if (nextAccessories == 0 || state != lastBarState || stamp != lastBarPaint || ControlsMoving || barWasMoving)
             {
                 lastBarPaint = stamp;
-                workspaceActions.UploadBitmap(BarPanel(toolbarPlacement));
+                workspaceActions.UploadBitmap(RenderActionFrame(toolbarPlacement));
                 nextAccessories = now + (UiMoving ? 0 : 100);
                 lastBarState = state;
             }
@@ -92,7 +92,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // the 10 by 160 bitmap. Each orientation keeps the strip's 1:16 shape.
             keyboardLauncher.SetPlacement(aim.pose, ToolbarVertical ? .0125f : .2f, .22f);
         }
-        else bottomBar.Apply(now, false, false, false);
+        else bottomBar.Update(now, false, false, false);
         // The bar and the launcher fade on opposite conditions, so only one of them is shown at a
         // time.
         workspaceActions.UpdateFade(barVisible && bottomBar.Expanded, now, ReducedMotion, false);
@@ -100,7 +100,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         keyboardLauncher?.UpdateFade(barVisible && !bottomBar.Expanded, now, ReducedMotion, true);
         if (keyboardLauncher != null)
             keyboardLauncher.Interactive &= barVisible && !bottomBar.Expanded && dragHand < 0 && !HasMotion(UiStrings.cG());
-        UpdateAccessories(now);
+        UpdateChoosers(now);
     }
 
     bool WorkspaceBarVisible
@@ -109,7 +109,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // The bar shows only in the Ready phase when not idle-hidden. It also needs either a
             // ready projection or no windows at all.
-            if (gesture.Phase == WorkspacePhase.Ready && !idle.Hidden)
+            if (gesture.Phase == WorkspacePhase.Visible && !idle.Hidden)
                 return projection.Ready || GetWindowsBounds().IsEmpty;
             return false;
         }
@@ -204,7 +204,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // Toolbar hints stay hidden while an opacity target or either chooser is open, so they do
         // not cover those controls.
         bool show = report.Length > 0 && (immediate || now - barTooltipSince >= HintHoverDelay) && input?.HeadValid == true && surface is { Visible: true, Interactive: true } && (!fromToolbar || (opacityTarget.Length == 0 && !presetChooser.Open && !addChooser.Open));
-        if (!show) tooltipPoseFollower.Exit();
+        if (!show) tooltipPoseFollower.Reset();
         if (show && surface != null && tip.hit != null)
         {
             barTooltip ??= new OverlaySurface(UiStrings.wS(), ActiveHintSortOrder) { Interactive = false };
@@ -282,7 +282,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var bottom = new ToolbarItem[]
         {
             WithSetting(UiStrings.kR(), new ToolbarItem(UiStrings.NT(), UiStrings.aLz(), Active.StageMode ? UiStrings.aRe() : UiStrings.aRE(), toggles.ToggleStageMode, Active.StageMode, true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), false),
-            WithSetting(UiStrings.eT(), new ToolbarItem(UiStrings.nA(), AutoHideEnabled ? UiStrings.ait() : UiStrings.ait(), AutoHideEnabled ? UiStrings.aRf() : UiStrings.aRF(), ToggleAutoHideToolbar, AutoHideEnabled, true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), true),
+            WithSetting(UiStrings.eT(), new ToolbarItem(UiStrings.nA(), AutoHideEnabled ? UiStrings.ait() : UiStrings.ait(), AutoHideEnabled ? UiStrings.aRf() : UiStrings.aRF(), ToggleAutoHide, AutoHideEnabled, true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), true),
             WithSetting(UiStrings.Kf(), new ToolbarItem(Project.DesktopInputEnabled ? UiStrings.nG() : UiStrings.Kf(), Project.DesktopInputEnabled ? UiStrings.aQp() : UiStrings.aRG(), Project.DesktopInputEnabled ? UiStrings.aRH() : UiStrings.aRg(), toggles.ToggleDesktopInput, !Project.DesktopInputEnabled, true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), true),
             WithSetting(UiStrings.agc(), CreateDockButton(null, null), true),
             WithSetting(UiStrings.nB(), new ToolbarItem(UiStrings.nB(), UiStrings.aiu(), UiStrings.aRh(), toggles.ApplyCurrentWorkspace, opacityTarget == UiStrings.cG(), true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), false)
@@ -294,14 +294,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // The pin button is appended only when a hand panel exists for the bar.
             bottom = [.. bottom, CreateToolbarItem(pin.context3.handBinding.Pinned, pin.TogglePinnedHandPanel)];
         }
-        var bar = new ToolbarItem[]
-        {
+        ToolbarItem[] bar =
+        [
             .. ShowWorkspaceTitle ? new[] { new ToolbarItem(UiStrings.Bx(), UiStrings.aqz(), UiStrings.aRI(), SwitchToNextWorkspace, false, Project.Workspaces.Count > 1, null, UiStrings.Bx(), false, true, false, UiStrings.apl(), UiStrings.Bx(), UiStrings.Bx()) } : Array.Empty<ToolbarItem>(),
             new ToolbarItem(UiStrings.ks(), UiStrings.ks(), UiStrings.aRi(), ToggleKeyboard, keyboardOpen, true, null, UiStrings.Bx(), false, false, false, UiStrings.ks(), UiStrings.Bx(), UiStrings.Bx()),
             .. Active.StageMode ? new[] { BuildToolbarState() } : Array.Empty<ToolbarItem>(),
-            new ToolbarItem(UiStrings.Np(), UiStrings.aQe(), UiStrings.aRJ(), Add, addChooser.Open || widgetMenuOpen || sourcePicker != UiStrings.Bx(), true, null, UiStrings.Bx(), false, false, false, UiStrings.Np(), UiStrings.Bx(), UiStrings.Bx()),
+            new ToolbarItem(UiStrings.Np(), UiStrings.aQe(), UiStrings.aRJ(), ToggleAddChooser, addChooser.Open || widgetMenuOpen || sourcePicker != UiStrings.Bx(), true, null, UiStrings.Bx(), false, false, false, UiStrings.Np(), UiStrings.Bx(), UiStrings.Bx()),
             new ToolbarItem(UiStrings.nF(), UiStrings.yH(), UiStrings.Fk(), DeactivateWorkspace, false, true, null, UiStrings.Bx(), false, false, false, UiStrings.nF(), UiStrings.Bx(), UiStrings.Bx())
-        };
+        ];
         // Groups are built only on request. Otherwise the raw arrays are returned.
         return requestWorkspaceBar ? BuildToolbarGroups(UiStrings.cG(), top.ToArray(), bottom, bar, null) : (top.ToArray(), bottom, bar);
     }

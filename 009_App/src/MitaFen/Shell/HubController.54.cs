@@ -235,7 +235,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             surface.SetVisible(true); addChooser.Visible = true;
         }
         // Help shows only in the Hand phase with no windows and no source picker.
-        var empty = gesture.Phase == WorkspacePhase.Hand && Active.Windows.Count == 0 && sourcePicker == UiStrings.Bx();
+        var empty = gesture.Phase == WorkspacePhase.Visible && Active.Windows.Count == 0 && sourcePicker == UiStrings.Bx();
         if (empty)
         {
             emptyWorkspace ??= new OverlaySurface(UiStrings.aOE(), FloatingPanelOrder);
@@ -261,7 +261,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var previousPhase = gesture.Phase;
         var inputHands = controllerBindingRawHands ?? hands;
         var cancel = false;
-        if (active && previousPhase == WorkspacePhase.Place)
+        if (active && previousPhase == WorkspacePhase.Preview)
         {
             var cancelHand = PlacementCancelHand;
             // Only a rising right-click edge cancels.
@@ -297,10 +297,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         // When the phase changes, placement and toolbars reset, and entering Place expands the
         // collapsed toolbar panel.
-        if (previousPhase != gesture.Phase) { ResetPlacementState(); HideWindowToolbar(); workspaceToolbar.Settings.Hide(); if (gesture.Phase == WorkspacePhase.Place) { var barB = FindHandPanel(UiStrings.cG()); if (barB is not null) barB.Collapsed = false; } }
+        if (previousPhase != gesture.Phase) { ResetPlacementState(); HideWindowToolbar(); workspaceToolbar.Settings.Hide(); if (gesture.Phase == WorkspacePhase.Preview) { var barB = FindHandPanel(UiStrings.cG()); if (barB is not null) barB.Collapsed = false; } }
         if (!active || previousPhase != gesture.Phase) CancelLayoutDrag();
         // Back in Idle the keyboard hides fully only when no visible target still uses it.
-        if (previousPhase != gesture.Phase && gesture.Phase == WorkspacePhase.Idle) { SetWristExpanded(false); FinishDrag(); CloseKeyboard(true); if (ResolveVisibleTarget(UiStrings.ks()).Length == 0) HideKeyboard(); edit = false; }
+        if (previousPhase != gesture.Phase && gesture.Phase == WorkspacePhase.Hidden) { SetWristExpanded(false); FinishDrag(); CloseKeyboard(true); if (ResolveVisibleTarget(UiStrings.ks()).Length == 0) HideKeyboard(); edit = false; }
     }
     private bool KeyboardFocused => keyboardOpen && hands.Any(HasMatchingAimKind);
     /// <summary>

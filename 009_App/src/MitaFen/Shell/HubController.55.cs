@@ -45,9 +45,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // A hand aimed at the keyboard, toolbar, hover map, extension host, an active source
             // or an active widget's extension marks the toolbar as in use.
             if (placing || kind == BuiltinSource.Keyboard || kind == BuiltinSource.KeyboardDictation || kind == BuiltinSource.MouseHovermap || kind == BuiltinSource.Toolbar || kind == BuiltinSource.ExtensionHost
-                || kind == BuiltinSource.Browser && (opacityTarget == BuiltinSource.Youtube || IsSourceActive(opacityTarget))
-                || IsSourceActive(kind)
-                || FindWidgetByKey(kind ?? BuiltinSource.None) is { } widget && IsSourceActive(BuiltinSource.ExtensionPrefix + widget.Definition.Id.ToString())) full = true;
+                || kind == BuiltinSource.Browser && (opacityTarget == BuiltinSource.Youtube || IsTargetActive(opacityTarget))
+                || IsTargetActive(kind)
+                || FindWidgetByKey(kind ?? BuiltinSource.None) is { } widget && IsTargetActive(BuiltinSource.ExtensionPrefix + widget.Definition.Id.ToString())) full = true;
             // Placing a group over empty space or the keyboard keeps the toolbar held rather than
             // merely in use.
             if (placing && (source is null || kind == BuiltinSource.Keyboard || kind == BuiltinSource.KeyboardDictation))
@@ -56,7 +56,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The hide delay is 0 when auto-hide is off or this workspace is pinned visible. The long
         // condition lists every state that must keep the toolbar up: open menus, drags, focus,
         // editing, or an unready projection.
-        var hidden = idle.Hidden; idle.Update(now, !Active.AutoHide || keepVisible.Contains(Active.Id) ? 0 : PresetHideSeconds, settingsOpen || presetChooser.Open || addChooser.Open || presetHoldHand >= 0 || addHoldHand >= 0 || Active.Windows.Count == 0 || layoutDragHand >= 0 || KeyboardFocused || dragHand >= 0 || pointer.Busy || keyboardDocked && keyboardOpen && hands.Any(h => h.Triggered) || edit || gesture.LayoutHeld || !projection.Ready, keepheld, full);
+        var hidden = idle.Hidden; idle.Update(now, !Active.AutoHide || keepVisible.Contains(Active.Id) ? 0 : PresetHideSeconds, settingsOpen || presetChooser.Open || addChooser.Open || presetHoldHand >= 0 || addHoldHand >= 0 || Active.Windows.Count == 0 || layoutDragHand >= 0 || KeyboardFocused || dragHand >= 0 || pointer.Busy || keyboardDocked && keyboardOpen && hands.Any(h => h.Trigger) || edit || gesture.LayoutHeld || !projection.Ready, keepheld, full);
         if (hidden != idle.Hidden)
         {
             log($"toolbar idle hidden={idle.Hidden} held={keepheld} playing={full} reveal={projection.Progress} drag={dragHand}");
@@ -65,7 +65,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             if (idle.Hidden)
             {
                 CloseKeyboard(true);
-                if (keyboardOpen && IsSourceActive(BuiltinSource.MouseHovermap)) ResetModifierState();
+                if (keyboardOpen && IsTargetActive(BuiltinSource.MouseHovermap)) ResetModifierState();
                 return;
             }
             // On reveal, both hands must release their trigger first, so the press that woke the
@@ -220,9 +220,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         _ = SharedOptions;
         RememberWidgetScope(); EndPresetRename();
-        OpeningReady();
+        ResetWorkspacePickers();
         // Read before deactivation, which may end the animation.
-        var closing = gesture.Phase == WorkspacePhase.Animating;
+        var closing = gesture.Phase == WorkspacePhase.Hidden;
         var placement = GetWorkspaceOffsetPose();
         var removed = Active;
         DeactivateWorkspace();
@@ -288,7 +288,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 else
                     bounds = new Rect(layoutPosition.X, layoutPosition.Y, layoutWidth, layoutHeight);
             }
-            if (dock is not null) foreach (var box in dock.Boxes.Values) bounds.Union(new(box.X, box.Y, box.Width, box.Height));
+            if (dock is not null) foreach (var box in dock.Boxes.Values) bounds.Union(new Rect(box.X, box.Y, box.Width, box.Height));
             (var pixelWidth,var pixelHeight) = OutlineSize(bounds);
             // The key encodes every input that affects the pixels, including window labels and
             // dock boxes.
@@ -347,14 +347,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             idleFrameUploaded = idle.Hidden;
             // Placed at the bounds centre. The idle candidate sits slightly in front (.006) and
             // dimmer; otherwise it sits behind (-.003).
-            frame.Build(MatrixMath.Translate(groupPose, (float)(bounds.X + bounds.Width / 2) / WorkspaceUnits,
+            frame.SetPlacement(MatrixMath.Translate(groupPose, (float)(bounds.X + bounds.Width / 2) / WorkspaceUnits,
                 (float)-(bounds.Y + bounds.Height / 2) / WorkspaceUnits, showCandidate && idle.Hidden ? .006f : -.003f),
                 (float)(bounds.Width + 12) / WorkspaceUnits, showCandidate && idle.Hidden ? .65f : 1f);
         }
         if (showDrag && !candidateBounds.IsEmpty)
         {
             var transform = ProjectionPose(candidateBounds, out var scale);
-            frame.Build(transform, (float)(candidateBounds.Width + 12) / WorkspaceUnits * scale, showDisplacement ? 1f : 1 - projection.Reveal);
+            frame.SetPlacement(transform, (float)(candidateBounds.Width + 12) / WorkspaceUnits * scale, showDisplacement ? 1f : 1 - projection.Reveal);
             frame.Interactive = false;
         }
         frame.SetVisible(shown && !resetOnly);
@@ -372,9 +372,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var converted = System.Windows.Media.Imaging.BitmapSource.Create(800, 1600, 96, 96,
             System.Windows.Media.PixelFormats.Bgra32, null, bgra, 800 * 4);
         converted.Freeze();
-        frame.Build(converted, bgra);
+        frame.UploadPreparedBitmap(converted, bgra);
         // Only the used region is sampled; a 400×800 image clips to 0.5 × 0.5.
-        frame.SetRemoteClip(0, image.PixelWidth / 800f, 0, image.PixelHeight / 1600f);
+        frame.SetCropBounds(0, image.PixelWidth / 800f, 0, image.PixelHeight / 1600f);
         if (traceOpening) openingOutlineUploadMs += Stopwatch.GetElapsedTime(traceBuild).TotalMilliseconds;
     }
     private static (int Width,int Height) OutlineSize(Rect bounds)
@@ -413,7 +413,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             spaceIndex = Math.Max(0, Project.Workspaces.FindIndex(MatchesActiveWorkspace));
         }
         nextUi = nextAccessories = 0;
-        return BuildWorkspaceSummary();
+        return SerializeProject();
     }
     private Matrix4x4 ProjectionPose(Rect bounds, out float scale)
     {

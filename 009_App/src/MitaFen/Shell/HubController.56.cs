@@ -44,7 +44,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         else if (kind == UiStrings.aOr())
             foreach (var item in Active.Windows) choices.Add(((item.Visible ? UiStrings.Bx() : LocalizationManager.Translate(UiStrings.aRR())) + WindowLabel(item), item == selected, () => SelectWindow(item)));
         else if (kind == UiStrings.agc()) { choices.Add((UiStrings.aLZ(), !Active.StageMode, () => PatchActive(w => w.StageMode = false))); choices.Add((UiStrings.aLz(), Active.StageMode, () => PatchActive(w => w.StageMode = true))); }
-        else if (kind == UiStrings.We()) { for (var edge = 0; edge < 4; edge++) { var value = edge; choices.Add((GetStageEdgeName(value), StageEdge == value, () => PatchActive(w => w.StageEdge = value))); } }
+        else if (kind == UiStrings.We()) { for (var edge = 0; edge < 4; edge++) { var value = edge; choices.Add((GetStageEdgeName(value), StageEdge == value, () => PatchActive(w => w.StageListEdge = value))); } }
         else if (kind == UiStrings.aRr()) { for (var edge = 0; edge < 4; edge++) { var value = edge; choices.Add((GetStageEdgeName(value), Active.ToolbarEdge == value, () => PatchActive(w => w.ToolbarEdge = value))); } }
         else if (kind == UiStrings.aRS())
         {
@@ -60,7 +60,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         else if (kind == UiStrings.aRv())
         {
-            for (var count = 1; count <= 3; count++) { var value = count; choices.Add((value.ToString(), WristPanelCount == value, () => PatchActive(w => Project.SetWristPanelCount(panelUiDepth, MitaFen.Core.WristPanelCompatibility.SidesSchema, value)))); }
+            for (var count = 1; count <= 3; count++) { var value = count; choices.Add((value.ToString(), WristPanelCount == value, () => PatchActive(w => SetWristPanelCount(value)))); }
         }
         else if (kind.StartsWith(UiStrings.aRW(), StringComparison.Ordinal) && int.TryParse(kind[13..], out var slot) && slot is >= 0 and < 3)
         {
@@ -182,7 +182,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             if (Project.WidgetLayouts.TryGetValue(widget.Definition.Id, out var layout))
             { widget.LayoutWidth = layout.Width; widget.LayoutHeight = layout.Height; }
-            if (FindHandPanel(pair.Key) is {} hand) ApplyHand(hand);
+            if (FindHandPanel(pair.Key) is {} hand) RefreshHandPanel(hand);
             widget.ResizeFromTopLeft = false;
             widget.Dirty = true;
             // Dirty, a new Generation and an emptied Painted force each widget and its toolbar to
@@ -190,7 +190,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             widget.Generation++;
             widget.Toolbar.Painted = UiStrings.Bx();
         }
-        foreach (var hand in Active.HandPanels.Values) ApplyHand(hand);
+        foreach (var hand in Active.HandPanels.Values) RefreshHandPanel(hand);
         var open = settingsOpen;
         var keyboard = keyboardOpen;
         ApplyPanelDockState(ref open, ref keyboard);
@@ -315,7 +315,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (wristDetailSizes is null || !root.Equals(wristDetailSizesSource))
         {
             wristDetailSizesSource = root;
-            wristDetailSizes = ConfigurationSections.Read(Project.AdditionalData, UiStrings.aRY(), 1, HasValidDetailSizes);
+            wristDetailSizes = ConfigurationSections.Read<Dictionary<string, double>>(Project.AdditionalData, UiStrings.aRY(), 1, HasValidDetailSizes);
         }
         return wristDetailSizes;
     }
@@ -343,7 +343,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var current = ReadDetailSizesSection();
         // An unreadable or newer-version section is never rewritten, so its data is kept.
         // Non-finite ratios are ignored.
-        if (current.Status is ConfigurationSectionStatus.Invalid or ConfigurationSectionStatus.NewerVersion ||
+        if (current.Status is ConfigurationSectionStatus.Invalid or ConfigurationSectionStatus.UnsupportedVersion ||
             ratio is { } value && !double.IsFinite(value)) return;
         var values = new Dictionary<string, double>(current.Value ?? [], StringComparer.Ordinal);
         // Stored clamped to 1–3 and rounded to two places, so 1.234 becomes 1.23. A null ratio
@@ -369,10 +369,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         ids.Distinct(StringComparer.Ordinal).Count() == ids.Length;
 
     private ConfigurationSectionRead<string[]> ReadWidgetOrderSection() =>
-        ConfigurationSections.Read(Project.AdditionalData, UiStrings.aRy(), 1, HasValidIdList);
+        ConfigurationSections.Read<string[]>(Project.AdditionalData, UiStrings.aRy(), 1, HasValidIdList);
 
     private ConfigurationSectionRead<string[]> ReadHiddenWidgetsSection() =>
-        ConfigurationSections.Read(Project.AdditionalData, UiStrings.aRZ(), 1, HasValidIdList);
+        ConfigurationSections.Read<string[]>(Project.AdditionalData, UiStrings.aRZ(), 1, HasValidIdList);
 
     /// <summary>
     /// A missing or unreadable section counts as nothing hidden.

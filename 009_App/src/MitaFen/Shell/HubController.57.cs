@@ -23,7 +23,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // OrderBy is stable, so they keep their built-in order.
         var pages2 = pages.OrderBy(p => Array.IndexOf(order, p.Id)).ToArray();
         var duplicateTitles = pages2.GroupBy(p => p.Title, StringComparer.Ordinal).Where(g => g.Key.Length > 0 && g.Skip(1).Any()).Select(g => g.Key).ToHashSet(StringComparer.Ordinal);
-        pages2 = [.. pages2.Select(p => duplicateTitles.Contains(p.Title) ? p with{ Title = string.Format(Project.CultureInfo, Localization.UiStrings.aRz(), p.Title, p.SectionId) } : p)];
+        pages2 = [.. pages2.Select(p => duplicateTitles.Contains(p.Title) ? p with{ Title = string.Format(LocalizationManager.Current.Culture, Localization.UiStrings.aRz(), p.Title, p.SectionId) } : p)];
         var byId = pages2.ToDictionary(p => p.Id, StringComparer.Ordinal);
         var suppressed = new HashSet<string>(StringComparer.Ordinal);
         var positionOverride = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -49,7 +49,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     void WristSetVisible(string id,bool visible)
     {
         // A corrupt or newer-version section is left untouched instead of being overwritten.
-        var section=ReadHiddenWidgetsSection();if(section.Status is ConfigurationSectionStatus.Corrupt or ConfigurationSectionStatus.NewerVersion)return;
+        var section=ReadHiddenWidgetsSection();if(section.Status is ConfigurationSectionStatus.Invalid or ConfigurationSectionStatus.UnsupportedVersion)return;
         // Hidden ids that no longer match a page are dropped on save.
         var all=AllWristPages;var hidden=(section.Value??[]).Where(hiddenId=>all.Any(p=>p.Id==hiddenId)).ToHashSet(StringComparer.Ordinal);
         if(visible) hidden.Remove(id);
@@ -60,7 +60,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         // delta is the target slot index, not an offset; out-of-range or unchanged slots are
         // ignored.
-        var section=ReadWidgetOrderSection();if(section.Status is ConfigurationSectionStatus.Corrupt or ConfigurationSectionStatus.NewerVersion)return;var pages=AllWristPages;var index=Array.FindIndex(pages,p=>p.Id==id);if(index<0||delta<0||delta>=pages.Length||index==delta)return;
+        var section=ReadWidgetOrderSection();if(section.Status is ConfigurationSectionStatus.Invalid or ConfigurationSectionStatus.UnsupportedVersion)return;var pages=AllWristPages;var index=Array.FindIndex(pages,p=>p.Id==id);if(index<0||delta<0||delta>=pages.Length||index==delta)return;
         // Saved ids that are not current pages are appended so their order is kept.
         var list=pages.Select(p=>p.Id).ToList();list.RemoveAt(index);list.Insert(delta,id);var final=list.Concat((section.Value??[]).Where(orderId=>!list.Contains(orderId))).ToArray();Project.AdditionalData??= [];ConfigurationSections.Write(Project.AdditionalData,Localization.UiStrings.aRy(),1,final,HasValidIdList,null);
         wristPages=null;wristPageIndex=0;ResetPanelState();ClearLayoutCaches();wristHits.Clear();wristPainted=false;nextUi=0;
@@ -71,13 +71,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var result=new StackPanel2();
         result.AddChild(new TextBlock2(Localization.UiStrings.aRz(),13,false,true));
         // Falls back to the first page when the selection no longer exists.
-        var pages=AllWristPages;var editable=ReadWidgetOrderSection().Status is ConfigurationSectionStatus.Missing or ConfigurationSectionStatus.Valid;var hiddenEditable=ReadHiddenWidgetsSection().Status is ConfigurationSectionStatus.Missing or ConfigurationSectionStatus.Valid;if(!pages.Any(p=>p.Id==wristRegistrySelection))wristRegistrySelection=pages[0].Id;
+        var pages=AllWristPages;var editable=ReadWidgetOrderSection().Status is ConfigurationSectionStatus.Missing or ConfigurationSectionStatus.Available;var hiddenEditable=ReadHiddenWidgetsSection().Status is ConfigurationSectionStatus.Missing or ConfigurationSectionStatus.Available;if(!pages.Any(p=>p.Id==wristRegistrySelection))wristRegistrySelection=pages[0].Id;
         var index=Array.FindIndex(pages,p=>p.Id==wristRegistrySelection);var id=pages[index].Id;
         var enabledCount=pages.Count(p=>ReadHiddenWidgetsSection().Value?.Contains(p.Id,StringComparer.Ordinal)!=true);
-        result.AddChild(new DraggableList(Localization.UiStrings.arA(),[.. pages.Select(p=>{var hidden=ReadHiddenWidgetsSection().Value?.Contains(p.Id,StringComparer.Ordinal)==true;return new HudPainter.ListRow(p.Title,p.Id,p.Id==wristRegistrySelection,()=>{wristRegistrySelection=p.Id;nextUi=0;},shown=>WristSetVisible(p.Id,shown),slot=>WristMovePage(p.Id,slot),!hidden,null,editable,hiddenEditable&&(hidden||enabledCount>1),false);})],settingsReorderHand>=0?settingsReorderItemId:null,46));
+        result.AddChild(new DraggableList(Localization.UiStrings.arA(),[.. pages.Select(p=>{var hidden=ReadHiddenWidgetsSection().Value?.Contains(p.Id,StringComparer.Ordinal)==true;return new HudPainter.ListRow(Id:p.Id,Title:p.Title,Selected:p.Id==wristRegistrySelection,Select:()=>{wristRegistrySelection=p.Id;nextUi=0;},Toggle:shown=>WristSetVisible(p.Id,shown),MoveTo:slot=>WristMovePage(p.Id,slot),Enabled:!hidden,Status:null,CanMove:editable,ToggleEnabled:hiddenEditable&&(hidden||enabledCount>1),Raw:false);})],settingsReorderHand>=0?settingsReorderItemId:null,46));
         if(!pages[index].SupportsDetails)return result;
         var details=CreateSliderRow(painter,LocalizationManager.Lookup(Localization.UiStrings.ara()),GetDetailHeightRatio(id),v=>SetDetailHeightRatio(id,v),GetDefaultDetailRatio(id),0.1,Localization.UiStrings.FO());
-        var detailsEditable=ReadDetailSizesSection().Status is ConfigurationSectionStatus.Missing or ConfigurationSectionStatus.Valid;
+        var detailsEditable=ReadDetailSizesSection().Status is ConfigurationSectionStatus.Missing or ConfigurationSectionStatus.Available;
         result.AddChild(new LabeledField(LocalizationManager.Lookup(Localization.UiStrings.ara()),detailsEditable?details:new TextBlock2(GetDetailHeightRatio(id).ToString(Localization.UiStrings.iu())+Localization.UiStrings.FO(),14,true,true),false,440,.45,true,LocalizationManager.Lookup(Localization.UiStrings.arB())));
         result.AddChild(new ActionGrid([new ActionItem(LocalizationManager.Lookup(Localization.UiStrings.arb()),()=>SetDetailHeightRatio(id,null),false,detailsEditable&&ReadDetailSizesSection().Value?.ContainsKey(id)==true,true,Localization.UiStrings.Bx())],int.MaxValue,true));
         result.AddChild(new Divider());
@@ -87,7 +87,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         new WristPage(Localization.UiStrings.arC(),Localization.UiStrings.arc(),_=>{},GetBatteryPageCount,GetWristBatteryPage,WristBattery){DefaultDetailHeightRatio=3},
         new WristPage(Localization.UiStrings.arD(),Localization.UiStrings.ard(),_=>{},()=>1,()=>0,_=>{}){DefaultDetailHeightRatio=3},
         new WristPage(Localization.UiStrings.arE(),Localization.UiStrings.are(),_=>{},()=>1,()=>0,_=>{}){DefaultDetailHeightRatio=1.1578947368421053,SupportsDetails=false},
-    }, ..EnumerateWristPages()];
+    }, ..EnumerateExtensionWristPages()];
     WristPage[] AllWristPages=>BuildWristPages(RawWristPages, true);
     /// <summary>
     /// Cached until a setting change clears wristPages. AllWristPages is rebuilt on every access.
@@ -244,7 +244,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         return true;
     }
-    ConfigurationSectionRead<int> WristPanelCountSection=>ConfigurationSections.Read(Project.AdditionalData!,Localization.UiStrings.arF(),1,value=>value is >= 1 and <= 3,null);
+    ConfigurationSectionRead<int> WristPanelCountSection=>ConfigurationSections.Read<int>(Project.AdditionalData!,Localization.UiStrings.arF(),1,value=>value is >= 1 and <= 3,null);
     int WristPanelCount
     {
         get
@@ -252,13 +252,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             JsonElement element=default;
             // Re-reads the section only when the raw JSON element changes. Missing or invalid
             // values fall back to one panel.
-            Project.AdditionalData?.TryGetValue(Localization.UiStrings.arF(), out element);if(!element.Equals(wristPanelCountSource)){wristPanelCountSource=element;var section=WristPanelCountSection;wristPanelCountValue=section?.Status==ConfigurationSectionStatus.Valid?section.Value:1;}
+            Project.AdditionalData?.TryGetValue(Localization.UiStrings.arF(), out element);if(!element.Equals(wristPanelCountSource)){wristPanelCountSource=element;var section=WristPanelCountSection;wristPanelCountValue=section?.Status==ConfigurationSectionStatus.Available?section.Value:1;}
             return wristPanelCountValue;
         }
     }
     void SetWristPanelCount(int count)
     {
-        if(WristPanelCountSection.Status is ConfigurationSectionStatus.Corrupt or ConfigurationSectionStatus.NewerVersion)return;
+        if(WristPanelCountSection.Status is ConfigurationSectionStatus.Invalid or ConfigurationSectionStatus.UnsupportedVersion)return;
         count=Math.Clamp(count,1,3);
         if(count==WristPanelCount)return;
         Project.AdditionalData??= [];ConfigurationSections.Write(Project.AdditionalData,Localization.UiStrings.arF(),1,count,value=>value is >= 1 and <= 3,null);

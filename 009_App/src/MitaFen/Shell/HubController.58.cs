@@ -33,8 +33,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // unloaded or invalid, or an instance with no view yet. This keeps widgets that have not
         // registered yet from losing their saved state. With no extensions object this widening
         // never happens.
-        if (extensions is not null && (extensionSnapshot.Revision == 0 || extensionSnapshot.Management.Packages.Any(static p => p.Running || !p.Loaded || !p.Valid) ||
-            extensionSnapshot.Management.Instances.Any(item => !widgetViews.ContainsKey(string.Concat(Localization.UiStrings.wD(), item.Instance.InstanceId)))))
+        if (extensions is not null && (extensionSnapshot.Revision == 0 || extensionSnapshot.Management.Packages.Any(static p => p.State is "starting" or "missing" or "invalid") ||
+            extensionSnapshot.Management.Instances.Any(item => FindWidgetViewKey(item.Id) is null)))
         {
             RetainIds(Project.WidgetPlacements.Keys);
             RetainIds(Project.WidgetLayouts.Keys);
@@ -72,7 +72,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         // A dock link is dropped when either its own key or its root is an unretained widget.
         // Distinct is needed because one root can head many links and can also be a key.
-        string[] roots = [.. panelDocks.Links.Keys.Concat(panelDocks.Links.Values.Select(dock => dock.Root)).Where(item => IsWidgetKey(item) && !retained.Contains(item)).Distinct()];
+        string[] roots = [.. panelDocks.Links.Keys.Concat(panelDocks.Links.Values.Select(dock => dock.Parent)).Where(item => IsWidgetKey(item) && !retained.Contains(item)).Distinct()];
         foreach (string remove in roots) { panelDocks.Remove(remove); restart = true; }
         // ToArray materialises the keys before removal, so the dictionary is not changed while it
         // is enumerated.
@@ -148,7 +148,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             HandPanelBinding? bind = FindHandPanel(runtimeId);
             if (bind is not null)
-                ApplyHandPanel(bind);
+                RefreshHandPanel(bind);
             // Every synced widget repaints.
             view.Dirty = true;
         }
@@ -163,7 +163,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             foreach (KeyValuePair<string, PanelDock> dock in docks)
             {
                 if (IsWidgetKey(dock.Key)) retained.Add(dock.Key);
-                if (IsWidgetKey(dock.Value.Root)) retained.Add(dock.Value.Root);
+                if (IsWidgetKey(dock.Value.Parent)) retained.Add(dock.Value.Parent);
             }
         }
     }
@@ -351,7 +351,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         else if (view.Definition.Kind == Localization.UiStrings.eq())
             PaintNotes(painter, view);
         else if (view.Definition.Kind == Localization.UiStrings.jQ())
-            RenderExtensionWidget(painter, view);
+            PaintExtensionWidget(painter, view);
         else
         {
             Rect bounds = GetContentRect(view); ClipboardEntry[] history = widgetClipboard?.Items ?? Array.Empty<ClipboardEntry>();

@@ -210,7 +210,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         state.Owner.FinishDrag();
         state.Owner.CloseKeyboard(true);
         state.Owner.gesture.Hide();
-        state.Owner.gesture.DoubleGrab(FollowTarget.None);
+        state.Owner.gesture.DoubleGrab(FollowTarget.Head);
         state.Owner.gesture.CommitPreview();
         state.Owner.hands[0] = state.neutral;
         state.Owner.hands[1] = state.neutral with { Device = 2u };
@@ -245,7 +245,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         state.Owner.hands[0] = state.neutral with { Grip = grip, Trigger = true };
         state.Owner.hands[1] = state.neutral with { Device = 2u, Grip = grip };
-        state.Owner.UpdateControllerInput(time, true);
+        state.Owner.UpdateGesture(time, true);
     }
 
     /// <summary>
@@ -387,7 +387,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     internal static void FinishGestureProjection(HubController controller)
     {
-        controller.gesture.DoubleGrab(FollowTarget.World);
+        controller.gesture.DoubleGrab(FollowTarget.Head);
         controller.gesture.CommitPreview();
         controller.projection.Complete();
     }
@@ -671,7 +671,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// </summary>
     private bool CanScrollHand(int index)
     {
-        if (gesture.Phase != WorkspacePhase.Placing || UpdatePlacementHand(index))
+        if (gesture.Phase != WorkspacePhase.Preview || UpdatePlacementHand(index))
         {
             if (hands[index].Valid && hands[index].Bound && hands[index].StickBound)
             {

@@ -19,13 +19,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         SubpageKeyMatcher matcher = new() { Host = this, key = key };
         // FindIndex returns -1 when nothing matches, and that is clamped to 0 so the first subpage
         // is used.
-        return Math.Max(0, Array.FindIndex(this.GetSubpages(matcher.key), matcher.MatchesKeySubpage));
+        return Math.Max(0, Array.FindIndex(this.WristSubpages(matcher.key), matcher.MatchesKeySubpage));
     }
     private void SelectSubpage(string key, int index)
     {
-        Subpage subpage = this.GetSubpages(key).ElementAtOrDefault(index);
+        Subpage subpage = this.WristSubpages(key).ElementAtOrDefault(index);
         // An index out of range leaves the stored selection unchanged.
-        if (subpage != null) extensionSubpages[this.GetSubpageKey(key)] = subpage.Id;
+        if (subpage != null) extensionSubpages[this.SubpageKey(key)] = subpage.Id;
         nextUi = 0d;
     }
     private ToolbarItem[] BuildToolbarPins(string group, bool overflow = false)
@@ -51,7 +51,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 string title = live.Package.Text(wrist.TitleKey, ExtensionLanguage);
                 // The name is not repeated when the title equals the instance name.
                 string label = string.Equals(match.instance.Name, title, StringComparison.Ordinal) ? match.instance.Name : match.instance.Name + Localization.UiStrings.ib() + title;
-                options.Add(new(Localization.UiStrings.jP(), match.instance.ExtensionId, wrist.Id, match.instance.Id, label, this.GetWristBinding(match.instance.ExtensionId + Localization.UiStrings.jr() + wrist.Id, null) == match.instance.Id));
+                options.Add(new(Localization.UiStrings.jP(), match.instance.ExtensionId, wrist.Id, match.instance.Id, label, this.ResolveWristInstance(match.instance.ExtensionId + Localization.UiStrings.jr() + wrist.Id, null) == match.instance.Id));
             }
             foreach (ActionContribution action in live.Package.Manifest.Contributes.Actions.Where(match.MatchesActionContribution))
             {

@@ -737,7 +737,7 @@ if (!owner9.IsPanelVisible(target))
 {
 return;
 }
-HelpView help = owner9.FindHelpView(kind);
+HelpView help = owner9.surfaces(kind);
 bool helpOpen = help != null && help.Open;
 // `|` binds tighter than `&&`, so this reads as non-null and visible and (interactive or held or
 // help open) and ray hit. A held panel or an open help view stays hittable even when its surface
@@ -986,7 +986,7 @@ parent.AddChild(new LabeledField(LocalizationManager.Lookup(UiStrings.ResetRowKe
 
 internal void ResetSettings()
 {
-Owner.ResetSettingsToDefaults(null, false);
+Owner.ResetDefaults();
 }
 
 internal void AddGrabSticksRow(StackPanel2 parent)

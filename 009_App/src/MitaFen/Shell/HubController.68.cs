@@ -171,7 +171,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             state.Toggle(host.BuildToolbarButtons(true).Item2);
             host.ClearOpacityTarget(UiStrings.cG());
-            host.bottomBar.Refresh(host.FrameTime);
+            host.bottomBar.Expand(host.FrameTime);
             host.nextAccessories = 0d;
         }
     }
@@ -200,7 +200,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void OpenLabel()
         {
-            host.OpenLabeledItem(labels.Item1);
+            host.RunAddChoice(labels.Item1);
         }
     }
 
@@ -211,7 +211,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void SelectWorkspace()
         {
-            host.SwitchWorkspace(workspace5.Id);
+            host.SelectWorkspaceFromChooser(workspace5.Id);
         }
     }
 
@@ -542,7 +542,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void SetCount()
         {
-            host.host.SetItemCount(count);
+            host.host.SetWristPanelCount(count);
         }
     }
 
@@ -766,12 +766,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void SetPageEnabled(bool enabled)
         {
-            host.host.SetWristPageEnabled(page2.Id, enabled);
+            host.host.WristSetVisible(page2.Id, enabled);
         }
 
         internal void SetPageSlot(int slot)
         {
-            host.host.SetWristPageSlot(page2.Id, slot);
+            host.host.WristMovePage(page2.Id, slot);
         }
 
         internal void SelectPage()
@@ -792,7 +792,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void DispatchHandInput()
         {
-            handled = host.DispatchHandInput(hand, state, hit, now);
+            handled = host.UpdateContact(hand, state, hit, now);
         }
     }
 
@@ -941,7 +941,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void NavigateNext(float value)
         {
-            parent9.host.DispatchSystemEvent(new SystemEvent(UiStrings.uZ(), next, 0d));
+            parent9.host.WristSystem(new SystemEvent(UiStrings.uZ(), next, 0d));
         }
     }
 
@@ -952,7 +952,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void SendMediaCommand()
         {
-            parent10.host.DispatchSystemEvent(new SystemEvent(command, parent10.media.Id, 0d));
+            parent10.host.WristSystem(new SystemEvent(command, parent10.media.Id, 0d));
         }
     }
 

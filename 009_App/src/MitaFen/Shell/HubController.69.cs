@@ -468,7 +468,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     // For example, codes [a, b, c] send c with [a, b], and a one-code chord sends
                     // that code with an empty array. An empty parse result throws on fa[^1] and
                     // lands in the catch.
-                    this.Renderer.Host.desktopInput.A(fa[^1], System.Linq.Enumerable.ToArray<ushort>(System.Linq.Enumerable.Take<ushort>((System.Collections.Generic.IEnumerable<ushort>)fa, fa.Length - 1)));
+                    this.Renderer.Host.desktopInput.PressChord(fa[^1], System.Linq.Enumerable.ToArray<ushort>(System.Linq.Enumerable.Take<ushort>((System.Collections.Generic.IEnumerable<ushort>)fa, fa.Length - 1)));
                     this.Renderer.view.Feedback = Localization.UiStrings.Bx();
                 }
                 catch (System.Exception)
@@ -495,7 +495,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         internal void Copy()
         {
             // Nothing is sent when widgetClipboard is null, but the view is still marked dirty.
-            this.Renderer.Host.widgetClipboard?.A(this.item.Id);
+            this.Renderer.Host.widgetClipboard?.RemoveItem(this.item.Id);
             this.Renderer.MarkDirty();
         }
     }
@@ -933,7 +933,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         internal bool IsContentReady(string fa)
         {
             return this.Host.ExtensionContentReady
-                && this.Host.A(this.live, fa, new System.Nullable<System.Guid>(this.instance));
+                && this.Host.CanInvokeAction(this.live, fa, new System.Nullable<System.Guid>(this.instance));
         }
 
         internal void ToggleWrist()
@@ -966,7 +966,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             fc.Owner = this;
             fc.actionId = fa;
             MitaFen.ExtensionContracts.ActionState fd = System.Linq.Enumerable.FirstOrDefault<MitaFen.ExtensionContracts.ActionState>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionState>)this.ext.live.Actions.Actions, new System.Func<MitaFen.ExtensionContracts.ActionState, bool>(fc.MatchesInstanceAction));
-            this.ext.Host.A(this.ext.live, fc.actionId, new System.Nullable<System.Guid>(this.ext.instance), MitaFen.ExtensionContracts.ExtensionJson.Value<global::JsonValue<bool>>(new global::JsonValue<bool>(fd?.Checked != true)), Localization.UiStrings.jp(), this.workspace, (MitaFen.ExtensionContracts.ViewSnapshot)null, (MitaFen.ExtensionContracts.ViewContext)null);
+            this.ext.Host.InvokeExtension(this.ext.live, fc.actionId, new System.Nullable<System.Guid>(this.ext.instance), MitaFen.ExtensionContracts.ExtensionJson.Value<global::JsonValue<bool>>(new global::JsonValue<bool>(fd?.Checked != true)), Localization.UiStrings.jp(), this.workspace, (MitaFen.ExtensionContracts.ViewSnapshot)null, (MitaFen.ExtensionContracts.ViewContext)null);
         }
     }
 
@@ -1040,8 +1040,8 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         internal bool MatchesKeySubpage(MitaFen.ExtensionContracts.Subpage fa)
         {
-            // G(key) is evaluated again for every subpage tested.
-            return fa.Id == this.Host.G(this.key);
+            // SelectedSubpage(key) is evaluated again for every subpage tested.
+            return fa.Id == this.Host.SelectedSubpage(this.key);
         }
     }
 

@@ -201,8 +201,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     StaRenderer.Execute(hintRasters[expired]);
                     hintRasters.Remove(expired);
                 }
-                hintRasters.Add(hintRasterPending, job.Result);
-                hintRasterOrder.Enqueue(hintRasterPending);
+                hintRasters.Add(hintRasterPending.Value, job.Result);
+                hintRasterOrder.Enqueue(hintRasterPending.Value);
             }
             else if (job.IsFaulted)
             {
@@ -475,7 +475,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             var pageId = WristPages[WristPageAt(panel)].Id;
             hash.Add(pageId);
-            var live = LiveView(pageId, "time"); var ready = LiveView(pageId, UiStrings.we());
+            var live = WristSnapshot(pageId, "time"); var ready = WristSnapshot(pageId, UiStrings.we());
             if (live != null) { hash.Add(live.ActivationId); hash.Add(live.ContextRevision); hash.Add(live.Revision); }
             if (ready != null) { hash.Add(ready.ActivationId); hash.Add(ready.ContextRevision); hash.Add(ready.Revision); }
         }

@@ -33,7 +33,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 return;
             }
 
-            (ExtensionLive live, ViewContext context, ViewSnapshot snapshot) = host.FindWristView(instanceId.Value, UiStrings.jP(), page.Id);
+            (ExtensionLive live, ViewContext context, ViewSnapshot snapshot) = host.ResolveRuntime(instanceId.Value, UiStrings.jP(), page.Id);
             Rect viewport = new Rect(0d, 0d, host.WristInformationWidth, host.WristDetailViewportHeight);
             // A live surface frame takes precedence. When it draws, the document render and the
             // slider are both skipped for this frame.
@@ -69,7 +69,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         internal int ContentLineCount()
         {
             // A key with no subpages still counts as one line.
-            return Math.Max(1, Filter.Host.GetSubpages(key).Length);
+            return Math.Max(1, Filter.Host.WristSubpages(key).Length);
         }
 
         internal int GetOffset()
@@ -120,7 +120,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
             // Being enabled is checked separately from visibility, so a pin can show as disabled
             // rather than vanish.
-            bool enabled = Host.IsActionEnabled(matcher.live, matcher.action.Id, matcher.pin.InstanceId);
+            bool enabled = Host.CanInvokeAction(matcher.live, matcher.action.Id, matcher.pin.InstanceId);
             // The state lookup depends on matcher.action, so it must come after the action is
             // resolved.
             matcher.state = matcher.live.Actions.Actions.FirstOrDefault(matcher.MatchesActionState);
@@ -179,7 +179,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // Toggle-kind actions send the negation of the current Checked value, so a pin with no
             // state sends true. Other kinds send an empty value.
-            Owner.Host.InvokeExtensionAction(live, action.Id, pin.InstanceId,
+            Owner.Host.InvokeExtension(live, action.Id, pin.InstanceId,
                 action.Kind == UiStrings.KW() ? ExtensionJson.Value(new JsonValue<bool>(state?.Checked != true)) : ExtensionJson.Empty,
                 UiStrings.jp(), Owner.workspace, null, null);
         }

@@ -713,7 +713,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         internal bool IsReadyView()
         {
             this.Harness.SyncExtensions();
-            (ExtensionLive? live, ViewContext? context, ViewSnapshot? snapshot) = this.Harness.ResolveExtensionView(instance, UiStrings.sk(), null);
+            (ExtensionLive? live, ViewContext? context, ViewSnapshot? snapshot) = this.Harness.ResolveRuntime(instance, UiStrings.sk(), null);
             // When context is null the first comparison is false and short-circuits, so
             // context.Height is never read on null.
             return context?.Width == this.view.LayoutWidth && context.Height == GetWidgetHeight(this.view) && snapshot is not null;

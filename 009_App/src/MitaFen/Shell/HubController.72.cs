@@ -99,7 +99,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 this.runtime.Project.WidgetPlacements,
                 this.runtime.Project.WidgetLayouts,
                 this.runtime.Project.PanelDocks,
-                Workspaces = this.runtime.Project.Workspaces.Select(workspace => new WorkspaceWidgets(workspace.Id, workspace.Widgets)),
+                Workspaces = this.runtime.Project.Workspaces.Select(workspace => new { workspace.Id, workspace.Widgets }),
                 this.runtime.Active.ExtensionWristBindings,
                 this.runtime.Active.ExtensionToolbar
             });
@@ -304,7 +304,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // update below see the new grip.
             this.owner.UpdateControllerHands(time, false, true);
             this.owner.CopyStateTo(this.Host);
-            this.Host.RepaintWrist(time, true);
+            this.Host.RepaintWrist(time);
             this.Host.ApplyPracticeState();
         }
         internal BitmapSource CaptureActiveWindow()

@@ -60,7 +60,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         public void ShowPanel()
         {
-            Owner.I(true);
+            Owner.HideAllPanels();
         }
     }
     private sealed class SourceWindowMatcher
@@ -102,7 +102,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             double left = target.X + 12, top = target.Y + 10, labelW = Math.Max(1, target.Width - 24), actionW = Math.Min(136, Math.Max(96, labelW * .32)), titleW = Math.Max(1, labelW - actionW - 10);
             double titleH = Math.Max(34, bitmap.MeasureTextHeight(GetHintTitle(), titleW, 15, true));
             bitmap.DrawAttentionRow(GetHintTitle(), new Rect(left, top + 4, titleW, titleH - 4), true);
-            bitmap.DrawButton(welcomeBtnLabel, new Rect(left + labelW - actionW, top, actionW, 32), Owner.Bi, false, true, false, true, 12, true, true, false, false, null);
+            bitmap.DrawButton(welcomeBtnLabel, new Rect(left + labelW - actionW, top, actionW, 32), Owner.OpenSettingsRoot, false, true, false, true, 12, true, true, false, false, null);
             top += titleH + 8;
             if (target.Width >= 420)
             {
@@ -170,11 +170,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         public void SelectFirstOption()
         {
-            Owner.ApplyToOwners(static obj => obj.BB());
+            Owner.ApplyToOwners(DelegateCache.Instance.EnableReduceMotion);
         }
         public void SelectSecondOption()
         {
-            Owner.ApplyToOwners(static obj => obj.BC());
+            Owner.ApplyToOwners(DelegateCache.Instance.DisableReduceMotion);
         }
         public ActionItem CreateFontItem(int value, int index)
         {
@@ -185,11 +185,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         public void SelectThirdOption()
         {
-            Owner.ApplyToOwners(static obj => obj.BD());
+            Owner.ApplyToOwners(DelegateCache.Instance.SetWristHandOff);
         }
         public void SelectFourthOption()
         {
-            Owner.ApplyToOwners(static obj => obj.BE());
+            Owner.ApplyToOwners(DelegateCache.Instance.SetWristHandOn);
         }
         public ActionItem CreateFollowItem(string text, int index)
         {
@@ -200,19 +200,19 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         public void SelectFifthOption()
         {
-            Owner.ApplyToOwners(static obj => obj.ToggleWristExpanded());
+            Owner.ApplyToOwners(DelegateCache.Instance.ShowTouchModeHint);
         }
         public void SelectSixthOption()
         {
-            Owner.ApplyToOwners(static obj => obj.BG());
+            Owner.ApplyToOwners(DelegateCache.Instance.HideTouchModeHint);
         }
         public void SelectSeventhOption()
         {
-            Owner.ApplyToOwners(static obj => obj.BH());
+            Owner.ApplyToOwners(DelegateCache.Instance.DisableSingleHandMode);
         }
         public void SelectEighthOption()
         {
-            Owner.ApplyToOwners(static obj => obj.BI());
+            Owner.ApplyToOwners(DelegateCache.Instance.EnableSingleHandMode);
         }
     }
     private sealed class ApplyCodeAction
@@ -257,7 +257,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         public void ApplyFollowTarget(HubController controller)
         {
             controller.SharedOptions.Follow = (FollowTarget)idx;
-            controller.Bx();
+            controller.ApplyPlacementChange();
         }
     }
     private sealed class HelpBuildContext
@@ -267,11 +267,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         public Func<HelpTopic, HudPainter.MenuItem> ItemFactory;
         public void GoToHome()
         {
-            Owner.Z(Localization.UiStrings.Wi());
+            Owner.CloseWindow(Localization.UiStrings.Wi());
         }
         public void ReturnToHome()
         {
-            Owner.Z(Localization.UiStrings.Wi());
+            Owner.CloseWindow(Localization.UiStrings.Wi());
         }
         public bool IsCurrentTopic(HelpTopic candidate)
         {
@@ -280,12 +280,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         public void SelectPrevious()
         {
             // Valid only when selectedIndex is at least 1. Otherwise the index is out of range.
-            Owner.y(HelpTopics[selectedIndex - 1].Id);
+            Owner.OpenHelpTopic(HelpTopics[selectedIndex - 1].Id);
         }
         public void SelectNext()
         {
             // Valid only when a topic exists after selectedIndex.
-            Owner.y(HelpTopics[selectedIndex + 1].Id);
+            Owner.OpenHelpTopic(HelpTopics[selectedIndex + 1].Id);
         }
         public HudPainter.MenuItem CreateTopicItem(HelpTopic topic)
         {
@@ -348,7 +348,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         public HelpBuildContext Owner;
         public void SelectTopic()
         {
-            Owner.Owner.y(topic.Id);
+            Owner.Owner.OpenHelpTopic(topic.Id);
         }
     }
     private sealed class IllustrationPainter
@@ -546,7 +546,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // Awaiting the previous backup first keeps writes in submission order. A failure in the
         // earlier task also lands in the catch and shows the failure notice. Nothing touches the
         // UI after dispose.
-        try { await previous; await configurationStorage.A(config, snapshot); if (!disposed) { BeginConfigurationRead(); ShowNotice(Localization.UiStrings.aTc()); } }
+        try { await previous; await configurationStorage.BackupSnapshotAsync(config, snapshot); if (!disposed) { BeginConfigurationRead(); ShowNotice(Localization.UiStrings.aTc()); } }
         catch (Exception exception) { log(exception.ToString()); if (!disposed) ShowNotice(Localization.UiStrings.BAi()); }
     }
     private async void RequestNotificationPermission()
@@ -562,7 +562,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private IEnumerable<WristPage> EnumerateExtensionWristPages()
     {
         // Only extensions in the Available state contribute wrist pages.
-        foreach (ExtensionLive live in extensionSnapshot.Live.Where(static item => item.Status.State == ExtensionRuntimeState.Available))
+        foreach (ExtensionLive live in extensionSnapshot.Live.Where(static item => item.State == ExtensionRuntimeState.Available))
         {
             WristContext context = new WristContext { Host = this, live = live };
             // The page filter is created once per extension and reused across its pages.

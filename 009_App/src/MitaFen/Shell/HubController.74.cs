@@ -100,7 +100,7 @@ namespace MitaFen.Shell
                 {
                     try
                     {
-                        await persistence.CreateBackupAsync(persistence.CurrentRevision);
+                        await persistence.WaitForRevision(persistence.CurrentRevision);
                     }
                     catch (IOException ex)
                     {
@@ -111,7 +111,7 @@ namespace MitaFen.Shell
                 // This token is taken before the load. If the project changed while the load was
                 // awaited, the restore is aborted rather than overwriting those edits.
                 string expectedToken = SerializeProject();
-                HubProject result = await configurationStorage.LoadAsync(config, revision, expectedToken);
+                HubProject result = await configurationStorage.RestoreProjectAsync(config, revision, expectedToken);
                 if (disposed)
                 {
                     return;
@@ -130,7 +130,7 @@ namespace MitaFen.Shell
                 if (persistence != null)
                 {
                     // A failure here comes after the save, so it triggers the rollback below.
-                    await persistence.CreateBackupAsync(persistence.CurrentRevision);
+                    await persistence.WaitForRevision(persistence.CurrentRevision);
                 }
 
                 if (!disposed)
@@ -255,7 +255,7 @@ namespace MitaFen.Shell
                     // actions yield one entry per matching instance.
                     if (action.Target == Localization.UiStrings.jQ())
                     {
-                        if (IsActionAvailable(live, action.Id, null))
+                        if (CanInvokeAction(live, action.Id, null))
                         {
                             HostTarget menuTarget = new HostTarget(Localization.UiStrings.jQ(), live.Package.Manifest.Id, null);
                             yield return new EntryChoice(extensionLabel, new ToolbarEntry(Localization.UiStrings.BAL(), commandTarget, Localization.UiStrings.LM(), menuTarget, null, null, null, false));
@@ -266,7 +266,7 @@ namespace MitaFen.Shell
 
                     foreach (ExtensionInstance instance in extensionSnapshot.Management.Instances.Where(actionContext.MatchesActionInstance))
                     {
-                        if (!IsActionAvailable(live, action.Id, instance.Id))
+                        if (!CanInvokeAction(live, action.Id, instance.Id))
                         {
                             continue;
                         }

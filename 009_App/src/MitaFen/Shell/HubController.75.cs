@@ -1,5 +1,11 @@
 namespace MitaFen.Shell;
 
+using System.Linq;
+using System.Threading.Tasks;
+using Launcher;
+using MitaFen.Core;
+using App.Controls;
+
 internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposable
 {
   /// <summary>
@@ -9,5 +15,152 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
   {
     Once = 0,
     Locked = 1
+  }
+
+  /// <summary>
+  /// The kind the keyboard panel's hits, hover and docks are recorded under.
+  /// </summary>
+  static string LocalDesktopKind => Localization.UiStrings.ks();
+
+  /// <summary>
+  /// Looks the key up in the current language; a key the language lacks gives the fallback when
+  /// one is passed, else the key itself.
+  /// </summary>
+  static string Tr(string key, string? fallback = null)
+  {
+    var text = LocalizationManager.Lookup(key);
+    return fallback is not null && text == key ? fallback : text;
+  }
+
+  /// <summary>
+  /// Left and right Shift (160, 161), Ctrl (162, 163) and Alt (164, 165) map to 16, 17 and 18;
+  /// any other key is returned as it is.
+  /// </summary>
+  static ushort ModifierSideIndependent(ushort key) => key is >= 160 and <= 165 ? (ushort)(16 + (key - 160) / 2) : key;
+
+  /// <summary>
+  /// A locked modifier is released; otherwise the modifier is locked until toggled again.
+  /// </summary>
+  void ToggleModifierLock(ushort key)
+  {
+    if (!KeyboardInputEnabled) return;
+    if (IsModifierLatched(key)) keyboardModifierLatches.Remove(key);
+    else keyboardModifierLatches[key] = ModifierLatch.Locked;
+    lastModifierTap = null;
+    SyncKeyboardModifiers();
+  }
+
+  /// <summary>
+  /// A value set here for a provider slot replaces the provider's: a provider selected for the
+  /// slot is deselected, so the slot falls back to the configured value.
+  /// </summary>
+  void NotifyProviderSlotChanged(string slot)
+  {
+    if (extensions is null || !extensionSnapshot.Providers.Any(provider => provider.Slot == slot && provider.Selected)) return;
+    extensions.SelectProviderAsync(slot, null).ContinueWith(failed => log(failed.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
+    nextUi = 0;
+  }
+
+  /// <summary>
+  /// RenderToBitmap draws at scale 1, one pixel per device-independent unit.
+  /// </summary>
+  const double VisualPixelsPerDip = 1;
+
+  /// <summary>
+  /// A preview travels toward the split and stops there; otherwise the projection opens toward a
+  /// renderable workspace and closes from one that is not. Reduced motion jumps to the end.
+  /// </summary>
+  void UpdateProjection(double now, bool renderable, bool preview)
+  {
+    if (preview)
+    {
+      projection.AdvancePreview(now);
+      if (ReducedMotion) projection.BeginReveal();
+    }
+    else if (ReducedMotion)
+    {
+      if (renderable) projection.Complete();
+      else projection.Reset();
+    }
+    else projection.Advance(now, renderable);
+    // A change of target or preview state repaints the UI on this frame.
+    if (renderable != projectionTarget || preview != projectionPreview) nextUi = 0;
+    projectionTarget = renderable;
+    projectionPreview = preview;
+  }
+
+  /// <summary>
+  /// A panel's size, visibility, dock and hand mount as compared between frames.
+  /// </summary>
+  private sealed partial record PanelLayoutShape(string Key, float Width, float Height, bool Visible, PanelDock? Dock, object? Mount)
+  {
+    private readonly object? mount = Mount;
+  }
+
+  private sealed partial class DelegateCache
+  {
+    public static Func<MitaFen.ExtensionContracts.KeyboardKeyDefinition, double>? UnitWidthSelector;
+
+    internal double HitHeight(HitRegion region) => region.Bounds.Height;
+
+    internal double HitWidth(HitRegion region) => region.Bounds.Width;
+
+    internal bool IsNotWaiting(bool waiting) => !waiting;
+
+    internal bool IsOverflowHit(HitRegion region) => region.Label.StartsWith(Localization.UiStrings.aya(), StringComparison.Ordinal);
+
+    internal bool IsFailure(string check) => check.StartsWith(Localization.UiStrings.GC(), StringComparison.Ordinal);
+  }
+
+  /// <summary>
+  /// A docked panel shows only while its chain ends at a root: a cycle never does, and a window
+  /// root needs that window in the active workspace.
+  /// </summary>
+  bool IsPanelShown(string key)
+  {
+    if (GetDockParent(key) is null) return false;
+    var root = GetDockRoot(key);
+    if (GetDockParent(root) is not null) return false;
+    return !root.StartsWith(Localization.UiStrings.WindowKeyPrefix(), StringComparison.Ordinal) ||
+      Active.Windows.Any(window => Localization.UiStrings.WindowKeyPrefix() + window.Id == root);
+  }
+
+  sealed partial class RenderContext
+  {
+    /// <summary>
+    /// A node with an action is enabled while that action may be invoked for the node's own
+    /// instance, or else the context's.
+    /// </summary>
+    internal bool MatchesNodeAction(MitaFen.ExtensionContracts.UiNode node) =>
+      node.ActionId is null || Settings8.CanInvokeAction(live, node.ActionId, node.InstanceId ?? context.InstanceId);
+  }
+
+  /// <summary>
+  /// An extension that is not ready is described by its error when it has one, else by its state.
+  /// </summary>
+  static string DescribeExtensionState(MitaFen.Extensions.ExtensionLive live) =>
+    string.IsNullOrEmpty(live.Error) ? live.State : live.Error;
+
+  /// <summary>
+  /// Drops the source list's scroll capture: the pressed row, the pan and the thumb drag.
+  /// </summary>
+  void ResetScrollCapture()
+  {
+    sourceScrollButton = null;
+    sourcePanning = false;
+    sourceScrollThumb = false;
+  }
+
+  /// <summary>
+  /// The hand tools follow the panel that carries the wrist target; with none, the wrist stays
+  /// collapsed and the hand toolbar fades out. True only while the wrist panel is shown expanded.
+  /// </summary>
+  bool UpdateHandToolPlacement(double now, bool preview)
+  {
+    var key = HandWristTarget;
+    if (key.Length > 0) return UpdateWristOverlay(now, preview, key);
+    SetWristExpanded(false);
+    handWristToolbar?.UpdateFade(false, now, ReducedMotion, false);
+    return false;
   }
 }

@@ -338,7 +338,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // content window, has a keyboard pose and is not in touch mode.
             var window = lastDesktopClick?.Window;
             return window != null && Active.ContentWindows.ContainsKey(window.Id) &&
-                GetKeyboardPose(window.Id) && !IsWindowTouchMode(window)
+                IsWindowIdVisible(window.Id) && !IsWindowTouchMode(window)
                 ? WindowTarget.Content(window.Id)
                 : null;
         }
@@ -349,7 +349,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // switched off. Neither auto-show nor auto-hide runs.
         if (ResolveVisibleTarget(UiKind.Keyboard).Length > 0)
         {
-            keyboardIdle.Defer(now);
+            keyboardIdle.MarkActivity(now);
             if (focusMonitor != null) focusMonitor.Enabled = false;
             return;
         }
@@ -357,7 +357,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         string? autoTarget = AutoKeyboardContent;
         bool preferredDesktop = Project.KeyboardAutoPopup && !desktopInput.TouchMode &&
             Project.DesktopInputEnabled &&
-            ((gesture.Phase == WorkspacePhase.Active && !idle.Hidden) || autoTarget != null) &&
+            ((gesture.Phase == WorkspacePhase.Visible && !idle.Hidden) || autoTarget != null) &&
             !edit;
         // The focus monitor is created lazily, only once auto popup is both wanted and allowed.
         if ((persist || AutoKeyboardProbe) && preferredDesktop && focusMonitor == null)
@@ -366,7 +366,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             heldKey != null || (hoverKind == UiKind.Keyboard && (hands[0].Trigger || hands[1].Trigger));
         // When the idle timer fires, the keyboard hides and the focus-driven logic below is
         // skipped for this frame.
-        if (keyboardIdle.Advance(now,
+        if (keyboardIdle.HasIdled(now,
             Project.KeyboardAutoHideEnabled && !desktopInput.TouchMode, keyboardOpen, keepOpen,
             Project.KeyboardHideSeconds))
         {
@@ -547,7 +547,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             string.Empty,
             0,
             theme);
-        image.DrawRoundedFrame(DialogSurface, theme.Palette.StrongBorder, null);
+        image.DrawRoundedFrame(HintBackground, theme.Palette.StrongBorder, null);
         image.DrawLabel(inputNoticeUac ? "当前用户需要管理员权限" : "手套 UI 暂时无响应", 20, 16, 22, null, 0, false, true);
         // Each line after splitting on '\n' is drawn 27 units below the previous one.
         var lines = (inputNoticeUac
@@ -591,7 +591,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             inputNoticeLanguage = LocalizationManager.Current.Revision;
         }
         inputAvailabilityNotice.SetPlacement(
-            inputNoticeFollower.Update(input.Head, FrameTime,
+            inputNoticeFollower.Follow(input.Head, FrameTime,
             -.18f, .65f), .68f, 1f);
         inputAvailabilityNotice.SetVisible(true);
     }
@@ -609,7 +609,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (layoutDragHand == handIndex || customDragHand == handIndex ||
             dragHand == handIndex || anchorHand == handIndex || (pointer.Busy && pointer.Hand == handIndex))
             return true;
-        if (gesture.Phase == WorkspacePhase.Arming) return UpdatePlacementHand(handIndex);
+        if (gesture.Phase == WorkspacePhase.Preview) return UpdatePlacementHand(handIndex);
         if (customPlacement)
             return captureHand?.Kind == UiKind.WidgetPlacement;
         if (layoutDragHand >= 0)
@@ -674,11 +674,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             bool pressed = HandEngaged(i);
             // Advance returns true only when the held state for this hand changes. Capture and the
             // release handling below run only on that change.
-            if (captureLatch.Advance(i, pressed, (controllerBindingRawHands ?? hands)[i],
+            if (captureLatch.UpdateHeld(i, pressed, (controllerBindingRawHands ?? hands)[i],
                 input.OverrideAvailable))
             {
                 inputChanged = true;
-                input.SetCapture(i, captureLatch.Held[i]);
+                input.SetCaptured(i, captureLatch.Held[i]);
                 waitForRelease[i] = true;
                 // When a hand is released, its keyboard and drag are ended so neither stays bound
                 // to a hand the hub no longer owns.
@@ -713,7 +713,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // Only tapped latches are dropped, and locked ones stay. ToArray lets entries be removed
         // while iterating.
         foreach (ushort modifier in keyboardModifierLatches
-            .Where(item => item.Value == ModifierLatch.Tapped)
+            .Where(item => item.Value == ModifierLatch.Once)
             .Select(item => item.Key).ToArray())
             keyboardModifierLatches.Remove(modifier);
     }
@@ -727,7 +727,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             try
             {
-                desktopInput.Tap(modifier, true);
+                desktopInput.SendKey(modifier, true);
                 nativeModifiers.Remove(modifier);
             }
             catch (PauseRequestException failure)
@@ -752,7 +752,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         foreach (ushort modifier in nativeModifiers.ToArray().Reverse())
             if (!keyboardModifiers.Contains(modifier))
             {
-                desktopInput.Tap(modifier, true);
+                desktopInput.SendKey(modifier, true);
                 nativeModifiers.Remove(modifier);
             }
         // New native presses are skipped while desktop input is off or text is being edited
@@ -762,7 +762,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             if (nativeModifiers.Contains(modifier)) continue;
             nativeModifiers.Add(modifier);
-            desktopInput.Tap(modifier, false);
+            desktopInput.SendKey(modifier, false);
         }
         nextUi = 0;
     }

@@ -58,7 +58,7 @@ internal sealed partial class HubController
             if (LocalTextEditing && direct?.Kind == Localization.UiStrings.XE()) direct = null;
             // A held view that is not selected absorbs the hand unless it is gripping or resizing
             // that same view.
-            if (direct is not null && HoldFor(direct.Kind) is { } held && !Selected(direct.Kind, held) && !hand.Grip &&
+            if (direct is not null && surfaces(direct.Kind) is { } held && !PublicationCurrent(direct.Kind, held) && !hand.Grip &&
                 windowResize?.Key != direct.Kind)
             {
                 hoveredDesktop = true;
@@ -76,28 +76,28 @@ internal sealed partial class HubController
                 ReconcileOpacityTarget(direct);
                 HandleToolbarPress(direct);
             }
-            if (!syntheticTestInput && input is not null && !input.Allowed(i)) continue;
+            if (!syntheticTestInput && input is not null && !input.IsCaptured(i)) continue;
             // Order matters from here: the first handler that returns true claims the hand for
             // this frame.
-            if (UpdateHold(i, hand, direct, now)) { hoveredDesktop = true; continue; }
-            if (UpdateTextDrag(i, hand, direct, now)) { hoveredDesktop = true; continue; }
+            if (HandlePresetChooserInput(i, hand, direct, now)) { hoveredDesktop = true; continue; }
+            if (HostInteract(i, hand, direct, now)) { hoveredDesktop = true; continue; }
             if (TryHandleResizeGesture(i, hand, direct, now)) { hoveredDesktop = true; continue; }
             if (UpdateContact(i, hand, direct, now)) { hoveredDesktop = true; continue; }
             if (HandleWidgetPointer(i, hand, direct, now)) { hoveredDesktop = true; continue; }
-            if (UpdateHeldPanel(i, hand, direct, now)) { hoveredDesktop = true; continue; }
+            if (HandleAddChooserInput(i, hand, direct, now)) { hoveredDesktop = true; continue; }
             if (HandleKeyboardTrigger(i, hand, direct, now)) { hoveredDesktop = true; continue; }
             if (sourcePicker != Localization.UiStrings.Bx() && direct is not null && direct.Kind != Localization.UiStrings.vP() && hand.Trigger && !previousTrigger[i]) EndSourcePicker();
             // These handlers continue without setting hoveredDesktop, so the hover update at the
             // end still runs.
             if (HandleSourceInput(i, hand, direct, now)) continue;
-            if (UpdateHandMenu(i, hand, direct)) continue;
+            if (HandleReorderInput(i, hand, direct)) continue;
             if (HandlePanInput(i, hand, direct)) continue;
             if (TryStickStageScroll(direct, hand, now)) continue;
             if (TryHandleComponentScroll(i, direct, hand, now)) continue;
             // Returning ends the frame for both hands; waitForRelease stops the same press from
             // being handled again.
             if (direct?.Kind == Localization.UiStrings.cH() && workspaceSelect != Localization.UiStrings.Bx() && !hand.Grip && hand.Trigger && !previousTrigger[i] &&
-                HandleSelectModeHit(direct)) { waitForRelease[i] = true; return; }
+                CloseWorkspaceSelect(direct)) { waitForRelease[i] = true; return; }
             if (!pointer.Busy || pointer.Hand == i)
             {
                 if (dragHand < 0 && !hand.Grip && hand.Trigger && !previousTrigger[i])
@@ -128,7 +128,7 @@ internal sealed partial class HubController
                 else if (HandWorkspaceVisible && direct?.Window is not null) BeginDrag(i, Localization.UiStrings.Xh(), null);
                 else if (direct is not null && IsManagedTarget(direct.Kind))
                     BeginDrag(i, direct.Kind, null);
-                else if (direct?.Kind == Localization.UiStrings.XE() && gesture.Phase == WorkspacePhase.Committed &&
+                else if (direct?.Kind == Localization.UiStrings.XE() && gesture.Phase == WorkspacePhase.Visible &&
                          direct.Window is { } movedWindow &&
                          (edit || gesture.LayoutHeld))
                 {
@@ -143,12 +143,12 @@ internal sealed partial class HubController
                 }
             }
             // Any active drag, or the setup phase, suppresses pointer actions for this hand.
-            if (dragHand >= 0 || gesture.Phase == WorkspacePhase.Setup) { CloseKeyboard(true); continue; }
+            if (dragHand >= 0 || gesture.Phase == WorkspacePhase.Preview) { CloseKeyboard(true); continue; }
             // A grip that started no drag still consumes the hand.
             if (hand.Grip) { if (pointer.Hand == i) CloseKeyboard(true); continue; }
             // Another hand owns the pointer.
             if (pointer.Busy && pointer.Hand != i) continue;
-            if (ContinueLayoutDrag(i, hand, direct, now)) continue;
+            if (HandleWristTouchpad(i, hand, direct, now)) continue;
             if (stagePressWindow is not null && pointer.Hand == i) { UpdateStagePress(i, hand); continue; }
             if (sliderCapture is { } slider && pointer.Hand == i)
             {
@@ -212,11 +212,11 @@ internal sealed partial class HubController
             if (isPractice && HandleWindowClick(i, hand, direct, now)) { hoveredDesktop = true; continue; }
             if (hand.Trigger && !previousTrigger[i])
             {
-                // HoldFor is checked first, so a held view overrides every other kind; unmatched
+                // surfaces is checked first, so a held view overrides every other kind; unmatched
                 // kinds fall back to GetHitsForKey.
                 List<HitRegion>? actions = direct?.Kind switch
                 {
-                    string kind when HoldFor(kind) is { } heldView => heldView.Hits,
+                    string kind when surfaces(kind) is { } heldView => heldView.Hits,
                     string kind when kind == Localization.UiStrings.XI() => direct!.Window?.Id is { } windowId && missingSourceHits.TryGetValue(windowId, out List<HitRegion>? missing) ? missing : null,
                     string kind when kind == Localization.UiStrings.Xi() => practiceActionHits,
                     string kind when kind == Localization.UiStrings.Xe() => stageListHits,
@@ -249,13 +249,13 @@ internal sealed partial class HubController
                             break;
                         }
                         // Slider capture starts only if this hand acquires the pointer.
-                        if (triggered.Continuous && pointer.Begin(i, null))
+                        if (triggered.Continuous && pointer.TryAcquire(i, null))
                         {
                             if (!KeepsFocus(direct.Kind)) FocusPanel(null);
                             sliderCapture = triggered;
                             sliderSurface = direct.Surface;
                         }
-                        if (direct.Kind == Localization.UiStrings.ks()) keyboardIdle.Reset(now);
+                        if (direct.Kind == Localization.UiStrings.ks()) keyboardIdle.MarkActivity(now);
                         if (direct.Kind == Localization.UiStrings.ks()) RepeatHeldKey(i, triggered, now);
                         PulseHaptic(i);
                         // Activation value is the clamped fraction of the hit across the region.
@@ -277,12 +277,12 @@ internal sealed partial class HubController
                     // frame, no recorded capture failure, and pointer ownership.
                     if (!edit && !gesture.LayoutHeld && desktopInput.Enabled &&
                         FindSourceWithFrame(selectedWindow) is { } selectTarget &&
-                        !captureFailures.ContainsKey(selectedWindow.SourceId) && pointer.Begin(i, selectedWindow.Id))
+                        !captureFailures.ContainsKey(selectedWindow.SourceId) && pointer.TryAcquire(i, selectedWindow.Id))
                     {
                         // Touch mode is synced before Interact, so the press uses the target
                         // window's mode.
                         SyncTouchMode(direct);
-                        desktopInput.Interact(selectTarget, direct.Uv.X, direct.Uv.Y,
+                        desktopInput.MoveTo(selectTarget, direct.Uv.X, direct.Uv.Y,
                             (GetMouseButtons(hand) & 40u) != 0u, true, false);
                         BeginMousePress(direct, now);
                         mouseButton = 2u;
@@ -303,10 +303,10 @@ internal sealed partial class HubController
                 bool pressed = (hand.RightClick && !previousRightClick[i]) || (hand.Middle && !previousMiddle[i]) ||
                                hand.Secondary && !previousSecondary[i];
                 if (pressed && desktopInput.Enabled &&
-                    pointer.Begin(i, wheelWindow.Id))
+                    pointer.TryAcquire(i, wheelWindow.Id))
                 {
                     SyncTouchMode(direct);
-                    desktopInput.Interact(wheelTarget, direct.Uv.X, direct.Uv.Y, true, true, false);
+                    desktopInput.MoveTo(wheelTarget, direct.Uv.X, direct.Uv.Y, true, true, false);
                     // Middle and secondary share one button value; only RightClick selects the
                     // other.
                     mouseButton = (uint)(hand.RightClick ? 8 : 32);
@@ -323,7 +323,7 @@ internal sealed partial class HubController
                     (Math.Abs(hand.Scroll) > 0.3f || Math.Abs(hand.ScrollX) > 0.3f))
                 {
                     SyncTouchMode(direct);
-                    desktopInput.Interact(wheelTarget, direct.Uv.X, direct.Uv.Y, true, true, false);
+                    desktopInput.MoveTo(wheelTarget, direct.Uv.X, direct.Uv.Y, true, true, false);
                     desktopHoverHand = i;
                     hoverPosition = null;
                     ApplyScroll(hand, now);
@@ -331,7 +331,7 @@ internal sealed partial class HubController
                 }
             }
             }
-            catch (PauseRequestException exception) { FailInput(exception, i); }
+            catch (PauseRequestException exception) { HandleInputDenied(exception, i); }
         }
         // The hover update runs only when no hand interacted this frame.
         if (hoveredDesktop) { desktopHoverHand = -1; hoverPosition = null; }
@@ -344,7 +344,7 @@ internal sealed partial class HubController
         {
             ControllerState hand = hands[i];
             bool interactive = hand.Valid && hand.AimAvailable && !hand.Grip &&
-                               dragHand < 0 && gesture.Phase != WorkspacePhase.Setup;
+                               dragHand < 0 && gesture.Phase != WorkspacePhase.Preview;
             // Parsed as (slider capture on this hand) || pan || source scroll. Resetting every
             // frame during these keeps the stabilizer from carrying history through the drag.
             if (pointer.Hand == i && sliderCapture is not null || settingsPanHand == i || sourceScrollHand == i)
@@ -352,7 +352,7 @@ internal sealed partial class HubController
             // Only InteractionAim is replaced; the rest of the record is kept.
             hands[i] = hand with
             {
-                InteractionAim = pointerStabilizers[i].Update(hand.RayPose, hand.Device, now,
+                InteractionAim = pointerStabilizers[i].Filter(hand.RayPose, hand.Device, now,
                     hand.Trigger || hand.RightClick || hand.Middle, interactive,
                     Project.ClickProtectionMs)
             };
@@ -616,7 +616,7 @@ internal sealed partial class HubController
         {
             if (uacDesktop?.Blocked ?? false) return null;
             HostProviderState? provider = extensionSnapshot.Providers
-                .FirstOrDefault(state => state.Contract is ExtensionContracts.KeyboardLayoutContract);
+                .FirstOrDefault(state => state.Slot is ExtensionContracts.KeyboardLayoutContract);
             if (provider is null) return null;
             // The layout is parsed only when the provider value changes, and the parse is cached
             // under that value. The first provider with the keyboard layout contract wins.

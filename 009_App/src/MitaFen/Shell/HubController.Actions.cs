@@ -31,7 +31,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private bool MatchesActiveWorkspace(Workspace workspace) => workspace.Id == Project.ActiveWorkspaceId;
     private int GetBatteryPageCount() => BatteryPageCount;
     private int GetWristBatteryPage() => wristBatteryPage;
-    private void ShowWristPanel() => Battery(true);
+    private void ShowWristPanel() => SetWristExpanded(true);
     private void SetWindowVisibility() => SetDetailOpen(false);
 
     private void SetScaleSmall() => FitSelectedWindow(0.9);
@@ -69,7 +69,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private void ResetScrollState()
     {
-        ResetScroll();
+        Duplicate();
         presetScrollPixels = double.MaxValue;
         nextUi = 0d;
     }
@@ -149,7 +149,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private bool IsMissingWindowTarget(string target)
     {
         Guid id = default;
-        return !WindowTarget.TryId(target, aKo(), ref id) || !Active.ContentWindows.ContainsKey(id);
+        return !WindowTarget.TryId(target, aKo(), out id) || !Active.ContentWindows.ContainsKey(id);
     }
 
     /// <summary>

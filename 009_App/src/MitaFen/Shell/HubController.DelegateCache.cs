@@ -22,6 +22,10 @@ internal sealed partial class HubController
 {
     private sealed partial class DelegateCache
     {
+        public static Func<int, string>? IndexLabelSelector;
+        public static Action? DefaultAction;
+        public static Func<object, object?, bool>? ShouldSerializeFilter;
+
         internal bool IsCurrentLabel(HitRegion region)
         {
             return region.Label == UiStrings.xm();
@@ -456,7 +460,7 @@ internal sealed partial class HubController
         }
 
         /// <summary>
-        /// Item1 picks between two lookup keys. Item2 picks one key for Scroll and the other for
+        /// Item1 picks between two lookup keys. Item2 picks one key for Scale and the other for
         /// every other action.
         /// </summary>
         internal CancelCue CreateGrabStickCue((bool, GrabStickAction) slot)
@@ -464,7 +468,7 @@ internal sealed partial class HubController
             return new CancelCue(
                 UiStrings.KI(),
                 LocalizationManager.Lookup(slot.Item1 ? UiStrings.ayc() : UiStrings.ayC()),
-                LocalizationManager.Lookup(slot.Item2 == GrabStickAction.Scroll ? UiStrings.aKX() : UiStrings.aKx()));
+                LocalizationManager.Lookup(slot.Item2 == GrabStickAction.Scale ? UiStrings.aKX() : UiStrings.aKx()));
         }
 
         internal string DescribeCue(CancelCue cue)
@@ -653,7 +657,7 @@ internal sealed partial class HubController
 
         internal bool IsOrdinaryDockKey(KeyValuePair<string, DockPanelState> pair)
         {
-            return !HubController.x(pair.Key);
+            return !HubController.Learning(pair.Key);
         }
 
         internal string GetDockKey(KeyValuePair<string, DockPanelState> pair)

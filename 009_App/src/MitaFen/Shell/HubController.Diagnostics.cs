@@ -22,7 +22,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var recorder = new EventRecorder();
         using (var workspace = new HubController(DelegateCache.Instance.OnSearch, false, null, DelegateCache.Instance.OnLimit, null, null, null, false))
         {
-            workspace.gesture.DoubleGrab(FollowTarget.WorkspaceGroup);
+            workspace.gesture.DoubleGrab(FollowTarget.Head);
             workspace.gesture.CommitPreview();
             // The window list is reduced to a single 320x180 window, so only that window can be
             // under the hand.
@@ -43,7 +43,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             workspace.pointer.TryAcquire(0, null);
             workspace.mouseHand = 0;
             workspace.desktopInput.PressButton(2u);
-            workspace.BuildHintPanel(new PauseRequestException(Localization.UiStrings.aEq(), false), -1);
+            workspace.HandleInputDenied(new PauseRequestException(Localization.UiStrings.aEq(), false), -1);
             check(workspace.Project.DesktopInputEnabled && workspace.desktopInput.Enabled && !workspace.pointer.Busy
                 && workspace.mouseHand < 0,
                 "메뉴 옵션으로 변경된 값은 입력 대상이 아직 이동 모드여도 이후 마우스 조작에 유지되어야 합니다.");
@@ -57,7 +57,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // A refused press surfaces as PauseRequestException, which goes to BuildHintPanel the
             // same way the earlier scenario reports a pause.
             try { workspace.desktopInput.PressButton(2u); }
-            catch (PauseRequestException ex) { workspace.BuildHintPanel(ex, -1); }
+            catch (PauseRequestException ex) { workspace.HandleInputDenied(ex, -1); }
             check(workspace.Project.DesktopInputEnabled && workspace.desktopInput.Enabled && !recorder.scopedEvents.Contains(4u),
                 "Alt 탭으로 마우스 모드가 해제되는 순간 클릭된 이전 창에 Windows 우클릭 메뉴가 표시되지 않아야 합니다.");
             recorder.denyDown = false;
@@ -84,7 +84,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             workspace.AddWindowFromSource(source); workspace.AddWindowFromSource(source);
             windows.front = workspace.Active.Windows[0]; windows.thumbnail = workspace.Active.Windows[1];
             workspace.Active.StageMode = true; workspace.Active.StageWindowId = windows.front.Id;
-            workspace.gesture.DoubleGrab(FollowTarget.WorkspaceGroup); workspace.gesture.CommitPreview(); workspace.projection.Complete();
+            workspace.gesture.DoubleGrab(FollowTarget.Head); workspace.gesture.CommitPreview(); workspace.projection.Complete();
             workspace.hands[0] = new ControllerState(1, true, Matrix4x4.Identity, false, false, 0, true, false, 0, false,
                 false, null, true, null, null, false, false, false);
             workspace.hands[1] = new ControllerState(2, true, Matrix4x4.Identity, false, false, 0, true, false, 0, false,
@@ -116,7 +116,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             workspace.Sources = new() { source }; workspace.AddWindowFromSource(source); workspace.AddWindowFromSource(source); workspace.AddWindowFromSource(source);
             workspace.Active.StageMode = true; var front = workspace.Active.Windows[0];
             var middle = workspace.Active.Windows[1]; var top = workspace.Active.Windows[2];
-            workspace.gesture.DoubleGrab(FollowTarget.WorkspaceGroup); workspace.gesture.CommitPreview();
+            workspace.gesture.DoubleGrab(FollowTarget.Head); workspace.gesture.CommitPreview();
             workspace.projection.Complete();
             var hand = new ControllerState(1, true, Matrix4x4.Identity, false, true, 0, true, false, 0, false,
                 false, null, true, null, null, false, false, false);

@@ -114,7 +114,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		internal bool HasOwnedPanel()
 		{
 			Harness.SyncExtensions();
-			return Harness.FindExtensionView(instance, UiStrings.WristViewKind(), UiStrings.WristViewSlot()).Item3 is not null;
+			return Harness.ResolveRuntime(instance, UiStrings.WristViewKind(), UiStrings.WristViewSlot()).Item3 is not null;
 		}
 
 		internal bool IsAtSurfacePose()
@@ -401,8 +401,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		internal bool IsFirstInstanceReady()
 		{
 			runtime.SyncExtensions();
-			return runtime.FindExtensionView(first, UiStrings.WidgetViewKind(), null).Item3 is not null &&
-				runtime.FindExtensionView(first, UiStrings.WristViewKind(), UiStrings.WristViewSlot()).Item3 is not null;
+			return runtime.ResolveRuntime(first, UiStrings.WidgetViewKind(), null).Item3 is not null &&
+				runtime.ResolveRuntime(first, UiStrings.WristViewKind(), UiStrings.WristViewSlot()).Item3 is not null;
 		}
 
 		internal bool IsInsideWidgetBounds(HitRegion region)
@@ -472,8 +472,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		internal bool IsFirstWidgetSized()
 		{
 			runtime.SyncExtensions();
-			return runtime.FindExtensionView(first, UiStrings.WidgetViewKind(), null).Item2?.Width == StartupSplashCanvasWidth &&
-				runtime.FindExtensionView(first, UiStrings.WidgetViewKind(), null).Item3 is not null;
+			return runtime.ResolveRuntime(first, UiStrings.WidgetViewKind(), null).Item2?.Width == StartupSplashCanvasWidth &&
+				runtime.ResolveRuntime(first, UiStrings.WidgetViewKind(), null).Item3 is not null;
 		}
 
 		internal bool IsWidgetVisibleLabel(HitRegion region)

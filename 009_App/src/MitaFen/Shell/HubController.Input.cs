@@ -76,7 +76,7 @@ internal sealed partial class HubController
     private int ProcessKeyboardHands(double now, Func<ControllerState, PointerHit?>? hitTest, bool allow)
     {
         var mask = 0;
-        if (!keyboardOpen || !KeyboardInputEnabled || !IsPanelVisible(Surface) || dragHand >= 0 ||
+        if (!keyboardOpen || !KeyboardInputEnabled || !IsPanelVisible(KindKeyboard) || dragHand >= 0 ||
             keyboardForDesktop)
         {
             // When the keyboard cannot take input, all modifier state is dropped so no latch
@@ -112,7 +112,7 @@ internal sealed partial class HubController
                 !hand.AimAvailable || hand.Grip || !hand.Trigger || previousTrigger[modifierHand] || pointer.Busy ||
                 !allow && input?.IsCaptured(modifierHand) != true) continue;
             var hit = hitTest is null ? FindHitTarget(hand, null) : hitTest(hand);
-            if (hit?.Kind != Surface) continue;
+            if (hit?.Kind != KindKeyboard) continue;
             var key = HudPainter.FindHitAt(keyboardHits, hit.Uv.X, hit.Uv.Y, KeyboardWidth, KeyboardHeight)?.ModifierKey;
             if (key is null) continue;
             PressModifier(modifierHand, key.Value, now);
@@ -129,7 +129,7 @@ internal sealed partial class HubController
         Project.KeyboardPlacementDocked = keyboardDocked;
         // Placement is stored relative to the group only while a group with windows is moving and
         // its pose can be inverted.
-        Project.KeyboardPlacementRelative = gesture.Phase == WorkspacePhase.MovingGroup && !GetWindowsBounds().IsEmpty &&
+        Project.KeyboardPlacementRelative = gesture.Phase == WorkspacePhase.Visible && !GetWindowsBounds().IsEmpty &&
                                             Matrix4x4.Invert(groupPose, out _);
         if (Project.KeyboardPlacementRelative && Matrix4x4.Invert(groupPose, out var inverse))
             keyboard *= inverse;
@@ -138,7 +138,7 @@ internal sealed partial class HubController
 
     private void PlaceKeyboard(Matrix4x4 head)
     {
-        var grouped = gesture.Phase == WorkspacePhase.MovingGroup && !GetWindowsBounds().IsEmpty;
+        var grouped = gesture.Phase == WorkspacePhase.Visible && !GetWindowsBounds().IsEmpty;
         var placement = Project.KeyboardPlacement;
         // A group-relative placement is ignored outside a group move, falling back to the default
         // pose.
@@ -153,7 +153,7 @@ internal sealed partial class HubController
         // The default pose floats in front of the head, 0.28 below eye level, at
         // FloatingPanelDistance.
         keyboardPose = grouped ? GetKeyboardPose(null) : PlaceInFront(head, 0, -0.28f, FloatingPanelDistance);
-        if (!grouped) keyboardPose = PlaceDockedPanels(Surface, keyboardPose, KeyboardMeters,
+        if (!grouped) keyboardPose = PlaceDockedPanels(KindKeyboard, keyboardPose, KeyboardMeters,
             KeyboardMeters * KeyboardHeight / KeyboardWidth, true);
     }
 
@@ -178,7 +178,7 @@ internal sealed partial class HubController
         var point = hit is null ? new Point(-1, -1) : new Point(hit.Uv.X * KeyboardWidth, hit.Uv.Y * KeyboardHeight);
         // Leaving the key bounds, releasing the trigger or losing the keyboard ends the repeat;
         // with no hit, (-1, -1) lies outside every key.
-        if (!current.Trigger || !keyboardOpen || !KeyboardInputEnabled || hit?.Kind != Surface || !held.Bounds.Contains(point))
+        if (!current.Trigger || !keyboardOpen || !KeyboardInputEnabled || hit?.Kind != KindKeyboard || !held.Bounds.Contains(point))
         {
             CloseKeyboard(true);
             // A still-held trigger must be released before this hand can press anything else.
@@ -268,8 +268,7 @@ internal sealed partial class HubController
             // weight 0.5; at 17.5 ms amount 0.25 gives 0.15625.
             var amount = (float)Math.Clamp((now - mouseDragUnlockedAt) / 70d, 0, 1);
             // The hit is cloned so the shared hit keeps its own UV.
-            var clone = hit.Clone();
-            clone.Uv = Vector2.Lerp(pressed.Uv, hit.Uv, amount * amount * (3 - 2 * amount));
+            var clone = hit with { Uv = Vector2.Lerp(pressed.Uv, hit.Uv, amount * amount * (3 - 2 * amount)) };
             hit = clone;
         }
         return mouseLastDragHit = hit;
@@ -319,7 +318,7 @@ internal sealed partial class HubController
         }
         catch (PauseRequestException ex)
         {
-            Background(ex, -1);
+            HandleInputDenied(ex, -1);
         }
         finally { ResetInteractionState(); }
     }
@@ -351,7 +350,7 @@ internal sealed partial class HubController
         if (dragHand >= 0)
         {
             hoveredSurface = null;
-            hoverKind = dragKind == DragChooser ? DragSettings : dragKind;
+            hoverKind = dragKind == Localization.UiStrings.WorkspaceDrag() ? Localization.UiStrings.FrameWindow() : dragKind;
             hoverUv = new Vector2(-1, -1);
             hoverPressed = false;
             return;

@@ -46,11 +46,11 @@ internal sealed partial class HubController
                     CloseKeyboard(false);
                     return true;
                 }
-                PushSnapshot(active.Snapshot);
+                Remember(active.Snapshot);
                 SaveLayoutState(active.Key, activeView);
                 ClearResizeFeedback();
                 windowResize = null;
-                if (active.HandMount != null) SetMount(active.Key, activeView, windowResizeDisplayPose);
+                if (active.HandMount != null) SetHandWindowPose(active.Key, activeView, windowResizeDisplayPose);
                 if (active.Dock != null && panelDocks.Links.ContainsKey(active.Key)) SyncDockedPanels(active.Key);
                 // waitForRelease stops the still-held trigger from starting another action.
                 SavePanelDocks(false); ApplyPanelState(active.Key, activeView, false); MarkViewDirty(active.Key, activeView); CloseKeyboard(false); waitForRelease[hand] = true;
@@ -96,7 +96,7 @@ internal sealed partial class HubController
                 {
                     activeView.LayoutWidth = w; activeView.LayoutHeight = h;
                     if (active.HandMount != null || !panelDocks.Links.ContainsKey(active.Key))
-                        SetMount(active.Key, activeView, MatrixMath.Translate(resizeReference, (w - active.Width) / unitsPerMeter / 2, -(h - active.Height) / unitsPerMeter / 2, 0));
+                        SetHandWindowPose(active.Key, activeView, MatrixMath.Translate(resizeReference, (w - active.Width) / unitsPerMeter / 2, -(h - active.Height) / unitsPerMeter / 2, 0));
                     SyncDockedPanels(active.Key);
                     MarkViewDirty(active.Key, activeView);
                     windowResizePaint = now + 16;
@@ -126,7 +126,7 @@ internal sealed partial class HubController
             mountRelativeToGeometry.HasValue ? null : panelDocks.Links.GetValueOrDefault(grabbed.Kind),
             mountRelativeToGeometry,
             mountRelativeToGeometry.HasValue ? FindHandPanel(grabbed.Kind)?.Mounts.GetValueOrDefault((FollowTarget)index) : null,
-            BeginWindowTransaction(grabbed.Kind));
+            State(grabbed.Kind));
         keyboardReturnHintUntil = 0;
         ClearResizeFeedback();
         windowResizeInputOffset = Vector2.Zero;
@@ -241,7 +241,7 @@ internal sealed partial class HubController
         double targetWidth = stage.Height * matcher.window5.Width / matcher.window5.Height;
         if (targetWidth < 60 || targetWidth > 1600 || stage.Height < 20)
             return;
-        ToggleWindowLock((string?)null);
+        StepLayout((string?)null);
         ResizeDragWindow(matcher.window5, targetWidth, stage.Height);
     }
 
@@ -318,7 +318,7 @@ internal sealed partial class HubController
         activeWindowToolbar = string.Empty; windowToolbarUntil = 0; ClearOpacityTarget(null); toolbarPlacements.Clear();
     }
 
-    bool WidgetWorkspaceActive => gesture.Phase == WorkspacePhase.Created && projection.Ready && !idle.Hidden;
+    bool WidgetWorkspaceActive => gesture.Phase == WorkspacePhase.Visible && projection.Ready && !idle.Hidden;
 
     private bool IsWidgetTargeted(WidgetView widget) => IsPanelVisible(WindowTarget.Widget(widget.Definition.Id), widget);
 

@@ -24,7 +24,7 @@ internal sealed partial class HubController {
             // that field must be set before the first ref use.
             SummaryHolder holder;
             var content = new StackPanel2();
-            content.AddChild(new CustomElement(new Func<HudPainter, double, double>(DelegateCache.Instance.E), Owner.ShowPresetNameEditor));
+            content.AddChild(new CustomElement(new Func<HudPainter, double, double>(DelegateCache.Instance.GetControlHeightB), Owner.ShowPresetNameEditor));
             holder.summary = new StackPanel2 { Gap = 10d };
             holder.summary.AddChild(new Heading(UiStrings.aym(), false));
             HubController.AddRectangleItem(UiStrings.aoS(), Owner.Active.StageMode ? UiStrings.aLz() : UiStrings.aLZ(), true, ref holder);
@@ -44,7 +44,7 @@ internal sealed partial class HubController {
             content.AddChild(new PaddedBox(holder.summary));
             // ??= keeps one delegate in OnLayout, so every rebuild hands the preview the same
             // instance.
-            var preview = new CustomElement(new Func<HudPainter, double, double>(DelegateCache.Instance.F), OnLayout ??= PositionPanel);
+            var preview = new CustomElement(new Func<HudPainter, double, double>(DelegateCache.Instance.GetPanelBodyHeight), OnLayout ??= PositionPanel);
             panel.AddChild(new SplitPane(preview, content, 0.42, 560d));
         }
 
@@ -55,7 +55,7 @@ internal sealed partial class HubController {
         }
 
         internal void BuildAutoHideSection(StackPanel2 panel) {
-            AddToggleRow(panel, UiStrings.alO(), Owner.AutoHideEnabled, Owner.ch, null, true);
+            AddToggleRow(panel, UiStrings.alO(), Owner.AutoHideEnabled, Owner.ToggleAutoHide, null, true);
             // When recommended is set, only the main toggle is shown and the detail rows below are
             // left out.
             if (!recommended) {
@@ -134,13 +134,13 @@ internal sealed partial class HubController {
             // The index is cast to the enum without a range check. It is trusted to come from the
             // three-entry list above.
             Owner.SharedOptions.Follow = (FollowTarget)index;
-            Owner.Bx();
+            Owner.ApplyPlacementChange();
             Owner.nextUi = 0d;
         }
 
         /// <summary>
         /// Every placement slider uses a step of 5. The setter is wrapped so that each change also
-        /// calls Owner.Bx().
+        /// calls Owner.ApplyPlacementChange().
         /// </summary>
         internal void AddPlacementSlider(string label, double value, Action<double> set, double min, double max, double defaultValue, string unit, ref BodyHolder holder) {
             var saver = new SliderValueSaver();
@@ -270,7 +270,7 @@ internal sealed partial class HubController {
             // Writes an explicit value into KeyboardAutoHide, inverting the effective
             // KeyboardAutoHideEnabled.
             Owner.Project.KeyboardAutoHide = !Owner.Project.KeyboardAutoHideEnabled;
-            Owner.keyboardIdle.A(Owner.FrameTime);
+            Owner.keyboardIdle.MarkActivity(Owner.FrameTime);
             Owner.nextUi = 0d;
         }
 
@@ -278,7 +278,7 @@ internal sealed partial class HubController {
             // The cast truncates, so 12.7 would become 12. The slider's step of 5 keeps values
             // whole.
             Owner.Project.KeyboardHideSeconds = (int)seconds;
-            Owner.keyboardIdle.A(Owner.FrameTime);
+            Owner.keyboardIdle.MarkActivity(Owner.FrameTime);
         }
 
         internal void ToggleWristFollowView() {
@@ -303,7 +303,7 @@ internal sealed partial class HubController {
 
         internal void BuildWristSection(StackPanel2 panel) {
             AddChoiceRow(panel, LocalizationManager.Lookup(UiStrings.ayV()), UiStrings.aRv(), Owner.WristPanelCount.ToString(), LocalizationManager.Lookup(UiStrings.ayv()), true);
-            panel.AddChild(Owner.F(HostContext));
+            panel.AddChild(Owner.WristPageContent(HostContext));
             AddToggleRow(panel, UiStrings.alL(), Owner.Project.WristMediaEnabled, WristMediaAction ??= ToggleWristMedia, UiStrings.ayW(), true);
         }
 
@@ -368,14 +368,14 @@ internal sealed partial class HubController {
         }
 
         internal void ToggleSystemNotifications() {
-            // Only disabling writes the flag here. Enabling is handed to Owner.cs(), and this
-            // method does not set the flag itself.
+            // Only disabling writes the flag here. Enabling is handed to
+            // Owner.RequestNotificationPermission(), and this method does not set the flag itself.
             if (Owner.Project.SystemNotificationsEnabled) {
                 Owner.Project.SystemNotificationsEnabled = false;
                 Owner.nextUi = 0d;
                 return;
             }
-            Owner.cs();
+            Owner.RequestNotificationPermission();
         }
 
         internal void SetNotificationDuration(double seconds) {
@@ -416,9 +416,9 @@ internal sealed partial class HubController {
             // Unlike the other hint setters, this one does not clear the hint cache. It notifies
             // the three pose followers.
             Owner.Project.HintVerticalDegrees = degrees;
-            Owner.hintPoseFollower.A();
-            Owner.tooltipPoseFollower.A();
-            Owner.noticeFollower.A();
+            Owner.hintPoseFollower.Reset();
+            Owner.tooltipPoseFollower.Reset();
+            Owner.noticeFollower.Reset();
         }
 
         internal void BuildElementSection(StackPanel2 panel) {
@@ -501,11 +501,11 @@ internal sealed partial class HubController {
             extension.currentModeName = extension.isCompat ? UiStrings.EC() : UiStrings.Eb();
             string description = extension.isCompat ? UiStrings.aZD() : UiStrings.aZc();
             panel.AddChild(new LabeledField(UiStrings.aZd(),
-                new CustomElement(new Func<HudPainter, double, double>(DelegateCache.Instance.f), extension.DrawModeLabel),
+                new CustomElement(new Func<HudPainter, double, double>(DelegateCache.Instance.GetControlHeightC), extension.DrawModeLabel),
                 true, 440d, 0.45, false, description));
             HubController.AddActionItem(panel, UiStrings.aZE(), SteamVrAction ??= ApplyVrTargetCompatibility, true, true);
             extension.steamvrPackage = Owner.extensionSnapshot.Management.Packages
-                .FirstOrDefault(new Func<ExtensionStatus, bool>(DelegateCache.Instance.B));
+                .FirstOrDefault(new Func<ExtensionStatus, bool>(DelegateCache.Instance.HasStatusIdB));
             var packageActive = false;
             if (extension.steamvrPackage is not null) {
                 var state = extension.steamvrPackage.State;
@@ -592,7 +592,8 @@ internal sealed partial class HubController {
     }
 
     /// <summary>
-    /// Runs the wrapped setter first, then calls Owner.Bx(), so Bx always sees the new value.
+    /// Runs the wrapped setter first, then calls Owner.ApplyPlacementChange(), so it always sees the
+    /// new value.
     /// </summary>
     private sealed class SliderValueSaver {
         public Action<double> set;
@@ -600,7 +601,7 @@ internal sealed partial class HubController {
 
         internal void InvokeAndRefresh(double value) {
             set(value);
-            Builder.Owner.Bx();
+            Builder.Owner.ApplyPlacementChange();
         }
     }
 

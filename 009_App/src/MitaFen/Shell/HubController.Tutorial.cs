@@ -55,7 +55,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                             persistenceOwner.input = new(pose, true, true);
                             // Each pose gets its own practice runtime, disposed at the end of the
                             // iteration.
-                            using var rendered = persistenceOwner.CreatePracticeRuntime(WindowTarget.Tutorial, false);
+                            using var rendered = persistenceOwner.CreatePracticeRuntime(TutorialTopicId, false);
                             // The pose is a rotation times a translation and is always invertible,
                             // so the returned bool is ignored. With System.Numerics row-vector
                             // order, world * inverse(parent) gives the help pose in head space.
@@ -69,7 +69,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                             // so it only fixes the direction. Distance is bounded separately at
                             // 1.2. A dot above 0.99999 allows roughly 0.26 degrees of deviation.
                             AddCheckResult(local.Translation.Length() <= 1.20001f && Vector3.Dot(Vector3.Normalize(local.Translation), Vector3.Normalize(new(-0.72f, -0.08f, -1.15f))) > 0.99999f, "tutorial hand prompt exact pose and interpolated far-panel clamp independence, " + context, ref state);
-                            var size = rendered.GetPanelMetrics(WindowTarget.HelpPanel, rendered.helpView);
+                            var size = rendered.GetPanelMetrics(LeftKey, rendered.helpView);
                             // Item2 and Item3 are treated as full width and height, so halving
                             // them gives the four corners.
                             foreach (var x in (float[])[-size.Item2 / 2, size.Item2 / 2]) foreach (var y in (float[])[-size.Item3 / 2, size.Item3 / 2])
@@ -96,7 +96,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 var tutorialStart = File.ReadAllText(projectPath);
                 var tutorialProjectSnapshot = JsonSerializer.Serialize(persistenceOwner.Project);
                 var sharedProject = persistenceOwner.Project;
-                persistenceOwner.StartPractice(WindowTarget.Free, false);
+                persistenceOwner.StartPractice(UiStrings.Hr(), false);
                 // The same runtime is also handed to the sink as Host.
                 var p = sink.Host = persistenceOwner.practiceRuntime;
                 AddCheckResult(p != null && !ReferenceEquals(p, persistenceOwner) && !ReferenceEquals(p.Project, persistenceOwner.Project), "real tutorial uses isolated runtime and project objects", ref state);
@@ -106,10 +106,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 AddCheckResult(p!.isPractice && !p.persist && p.persistence == null && p.gpuCapture == null && p.extensions == null && p.Sources.Count == 0 && p.desktopInput.HasTestSink, "private real tutorial owner has no persistence or capture authority", ref state);
                 AddCheckResult(p.Active.Windows.Count == 2 && p.helpView.Open, "real tutorial starts with its two isolated practice projections", ref state);
                 // The repeated-start loop below depends on exactly 11 topics.
-                AddCheckResult(HelpTopics.GroupBy(t => t.Group).Count() == 2 && HelpTopics.Length == 11 && HelpTopics[0].Id == WindowTarget.Tutorial, "manual/getting-started topic graph contains separate sections", ref state);
+                AddCheckResult(HelpTopics.GroupBy(t => t.Chapter).Count() == 2 && HelpTopics.Length == 11 && HelpTopics[0].Id == TutorialTopicId, "manual/getting-started topic graph contains separate sections", ref state);
                 var beforeManual = JsonSerializer.Serialize(p.Project);
                 // Visiting every topic in reverse must leave the project JSON identical.
-                foreach (var topic in HelpTopics.Reverse()) p.SelectHelpTopic(topic.Id);
+                foreach (var topic in HelpTopics.Reverse()) p.OpenHelpTopic(topic.Id);
                 AddCheckResult(JsonSerializer.Serialize(p.Project) == beforeManual, "ordered/reverse two-pass help visitation preserves shared layout geometry", ref state);
                 var normalWindow = p.Active.Windows[0];
                 var widgetTarget = new PointerHit("Widget", null, new(0.1f, 0.28f), 1f, normalWindow);
@@ -120,10 +120,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // Any key press from the practice runtime must be absorbed by its test sink.
                 p.SendKeyPress(0x41, false, Array.Empty<ushort>());
                 AddCheckResult(sink.nativeInput == 0, "private simulated key authority never reaches native OS input", ref state);
-                p.SelectHelpTopic(UiStrings.kv());
+                p.OpenHelpTopic(UiStrings.kv());
                 p.hands[0] = sink.hand with { Grip = true };
                 p.hands[1] = persistenceOwner.hands[1] with { Grip = true };
-                p.BeginDrag(0, WindowTarget.Overview, null);
+                p.BeginDrag(0, UiStrings.Xd(), null);
                 // Backdating the start by 500 FrameTime units makes the drag appear already held
                 // before the hint is resolved.
                 p.dragStartedAt = p.FrameTime - 500;
@@ -132,14 +132,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // When the other hand begins a drag, hand 0 must stay the anchor and hand 1 must
                 // become the dragging hand.
                 AddCheckResult(p.TryBeginDragTarget(1, widgetTarget) && p.anchorHand == 0 && p.dragHand == 1, "isolated real tutorial other-hand selection preserves the moving hand contract", ref state);
-                p.SelectHelpTopic(UiStrings.kv());
+                p.OpenHelpTopic(UiStrings.kv());
                 p.FinishDrag();
                 var change = new ContentWindowTransaction(p.Active, normalWindow.Id);
                 AddCheckResult(change.TryExtract(p.Active, new ContentWindowPlacement { Width = .6, Pose = ToPlacementPose(Matrix4x4.CreateTranslation(0, 0, -1)) }, out var detached), "isolated tutorial separates its sample without normal owner access", ref state);
                 p.ApplyWorkspace(detached);
                 var movedTarget = WindowTarget.Content(normalWindow.Id);
-                AddCheckResult(p.Active.ContentWindows.ContainsKey(normalWindow.Id) && p.SelectContentTarget(movedTarget, 0), "isolated real tutorial selects its separated sample", ref state);
-                p.GrabTarget(movedTarget);
+                AddCheckResult(p.Active.ContentWindows.ContainsKey(normalWindow.Id) && p.OpenOrMoveHandPanel(movedTarget, 0), "isolated real tutorial selects its separated sample", ref state);
+                p.SwitchHand(movedTarget);
                 AddCheckResult(p.GetFollowTargetIndex(movedTarget) == 1, "isolated real tutorial grabs its separated sample", ref state);
                 p.ShowWindowToolbar(movedTarget, null);
                 AddCheckResult(p.FindHandPanel(movedTarget) == null && p.Active.ContentWindows.ContainsKey(normalWindow.Id), "tutorial-local move keeps its own selection and same content", ref state);
@@ -155,13 +155,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // the owner's project unchanged.
                 AddCheckResult(File.ReadAllText(projectPath) == tutorialStart && ReferenceEquals(persistenceOwner.Project, sharedProject) && JsonSerializer.Serialize(persistenceOwner.Project) == tutorialProjectSnapshot, "real tutorial workspace details never enter or save the official project", ref state);
                 AddCheckResult(!p.Project.GuidedTutorialCompleted && p.Project.GuidedTutorialCheckpoint == 0, "checkpoint 0 exists before every ordinary workspace movement and shared-layout change", ref state);
-                p.SelectHelpTopic(WindowTarget.Tutorial);
+                p.OpenHelpTopic(TutorialTopicId);
                 p.RenderHelp();
-                AddCheckResult(p.helpView.Hits.All(n => n.Target != WindowTarget.HelpPanel), "manual-only tutorial has no help-panel detail action", ref state);
+                AddCheckResult(p.helpView.Hits.All(n => n.Label != LeftKey), "manual-only tutorial has no help-panel detail action", ref state);
                 // These steps must already be marked by the actions above. Steps 0 and 1 come from
                 // the grip sequence below.
                 AddCheckResult(p.practiceStepDone[2] && p.practiceStepDone[3] && p.practiceStepDone[4], "real workspace tutorial requires every ordinary gesture", ref state);
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "manual-only workspace tutorial state renders", ref state);
+                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "manual-only workspace tutorial state renders", ref state);
 
                 sink.rightHand = persistenceOwner.hands[1] with { Grip = false, Trigger = false };
                 p.hands[0] = sink.hand with { Grip = false, Trigger = false };
@@ -180,7 +180,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 sink.SetGripAndSettle(false, 470);
                 sink.SetGripAndSettle(true, 540);
                 sink.SetGripAndSettle(false, 620);
-                AddCheckResult(p.gesture.Phase == WorkspacePhase.Available, UiStrings.abm(), ref state);
+                AddCheckResult(p.gesture.Phase == WorkspacePhase.Visible, UiStrings.abm(), ref state);
                 p.CompletePracticeStep(0);
                 p.CompletePracticeStep(1);
                 p.CompletePracticeStep(2);
@@ -189,17 +189,17 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // Steps 0, 2, 3 and 4 were already marked before these calls. A count of exactly 5
                 // therefore requires that completing a finished step again does not count twice.
                 AddCheckResult(p.PracticeCompletedStepCount == 5, "real workspace tutorial records completion for all five gesture points", ref state);
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "workspace tutorial detail renders only after real practice", ref state);
+                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "workspace tutorial detail renders only after real practice", ref state);
 
-                p.CloseHelpDetail();
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "cancel leaves a valid tutorial-control page", ref state);
-                AddCheckResult(p.welcomePanelOpen && p.helpView.Hits.Any(n => n.Target == HelpPanelManual) && p.helpView.Hits.Any(n => n.Target == HelpPanelExit), "cancel clears detail overlay and shows restart controls", ref state);
-                p.ScrollHelpRegion(p.helpView, 0, p.helpView.Regions[0].Max);
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "fifth practice guidance target renders in the separate side detail panel without changing the manual pose", ref state);
+                p.ShowWelcome();
+                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "cancel leaves a valid tutorial-control page", ref state);
+                AddCheckResult(p.welcomePanelOpen && p.helpView.Hits.Any(n => n.Label == HelpPanelManual) && p.helpView.Hits.Any(n => n.Label == HelpPanelExit), "cancel clears detail overlay and shows restart controls", ref state);
+                p.SetScrollOffset(p.helpView, 0, p.helpView.Regions[0].Max);
+                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "fifth practice guidance target renders in the separate side detail panel without changing the manual pose", ref state);
 
                 p.ShowDefaultHelp();
-                AddCheckResult(!p.welcomePanelOpen && p.helpTopic == WindowTarget.Tutorial, "Restart With Caller without Exit closes only the panel, regenerates all first-time practice projections, and keeps the re-shown layout editable", ref state);
-                AddCheckResult(p.RenderActionsImage(), UiStrings.abQ(), ref state);
+                AddCheckResult(!p.welcomePanelOpen && p.helpTopic == TutorialTopicId, "Restart With Caller without Exit closes only the panel, regenerates all first-time practice projections, and keeps the re-shown layout editable", ref state);
+                AddCheckResult(p.RenderActionsImage() is not null, UiStrings.abQ(), ref state);
                 AddCheckResult(p.practiceActionsPose.Translation.Y < -0.5f && p.practiceActionHits.Count == 2, "restart-available hands generate separate below-panel Restart/Exit controls", ref state);
                 // Hit 0 is Restart and hit 1 is Exit. Exit must set both the request and the
                 // confirmation.
@@ -209,14 +209,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 p.practiceRestart = false;
                 p.practiceActionHits[1].Activate(0); AddCheckResult(p.practiceExit && p.practiceExitConfirmed, "Exit Tutorial requests Reset & Exit persistence", ref state);
                 p.practiceExit = p.practiceExitConfirmed = false;
-                p.SelectHelpTopic(UiStrings.kS());
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "resize acceptance returns to tutorial-control boundaries", ref state);
+                p.OpenHelpTopic(UiStrings.kS());
+                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "resize acceptance returns to tutorial-control boundaries", ref state);
                 // This size is deliberately undersized to force the fallback layout.
                 p.helpView.LayoutWidth = 480; p.helpView.LayoutHeight = 384;
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "too-small tutorial resize falls back to valid fixed panel text", ref state);
-                AddCheckResult(CaptureWithDeferredRaster(sink.CaptureActiveWindow, p.helpView), UiStrings.abT(), ref state);
-                AddCheckResult(p.RenderWindowThumbnail(p.Active.Windows[1]), UiStrings.abt(), ref state);
-                AddCheckResult(CaptureWithDeferredRaster(sink.CaptureDesktop, p.helpView), UiStrings.abU(), ref state);
+                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "too-small tutorial resize falls back to valid fixed panel text", ref state);
+                AddCheckResult(CaptureWithDeferredRaster(sink.CaptureActiveWindow, p.helpView) is not null, UiStrings.abT(), ref state);
+                AddCheckResult(p.RenderWindowThumbnail(p.Active.Windows[1]) is not null, UiStrings.abt(), ref state);
+                AddCheckResult(CaptureWithDeferredRaster(sink.CaptureDesktop, p.helpView) is not null, UiStrings.abU(), ref state);
 
                 persistenceOwner.EndPractice(false);
                 // Ending practice must dispose the runtime and mark both hands as waiting for
@@ -235,7 +235,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // After all runs, the native counter, project snapshot and file must still equal
                 // the baseline.
                 AddCheckResult(sink.nativeInput == 0 && JsonSerializer.Serialize(persistenceOwner.Project) == tutorialProjectSnapshot && File.ReadAllText(projectPath) == tutorialStart, UiStrings.abW(), ref state);
-                AddCheckResult(new OverlayGroup(false).PrefixName(WindowTarget.Exit) == WindowTarget.Exit && new OverlayGroup(true).PrefixName(WindowTarget.Exit) != WindowTarget.Exit, "tutorial child follows its explicitly requested settings host without replacing it", ref state);
+                AddCheckResult(new OverlayGroup(false).PrefixName(PracticeKey(UiStrings.Cx())) == PracticeKey(UiStrings.Cx()) && new OverlayGroup(true).PrefixName(PracticeKey(UiStrings.Cx())) != PracticeKey(UiStrings.Cx()), "tutorial child follows its explicitly requested settings host without replacing it", ref state);
 
                 // A separate file keeps the completion checks independent of the practice
                 // baseline.
@@ -246,32 +246,32 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     // started tutorial must not write completion.
                     owner.persist = true;
                     owner.TrySaveProject();
-                    owner.StartPractice(WindowTarget.Tutorial, false);
+                    owner.StartPractice(TutorialTopicId, false);
                     owner.TrySaveProject();
                     AddCheckResult(!owner.Project.GuidedTutorialSeen && !ProjectStore.Load(completionPath).GuidedTutorialCompleted, "same-process normal project with incomplete tutorial shows first-time tutorial without persistence", ref state);
                     owner.EndPractice(false);
 
                     // This free practice is left running and ends with the owner's disposal.
-                    owner.StartPractice(WindowTarget.Free, false);
+                    owner.StartPractice(UiStrings.Hr(), false);
                     AddCheckResult(!ProjectStore.Load(completionPath).GuidedTutorialCompleted, "closing tutorial without official exit leaves every project byte untouched", ref state);
                 }
                 // Reopening the same path loads whatever the previous owner wrote.
                 using (var owner = new HubController(static _ => { }, true, completionPath, sink.CountNativeMoveEvent, null, null, null, false))
                 {
                     AddCheckResult(!owner.Project.GuidedTutorialCompleted, "official close does not survive a cancel and restart caller", ref state);
-                    owner.StartPractice(WindowTarget.Tutorial, false);
+                    owner.StartPractice(TutorialTopicId, false);
                     var restarted = owner.practiceRuntime;
-                    restarted.DismissPanel(WindowTarget.HelpPanel);
+                    restarted.CloseWindow(LeftKey);
                     // The flag is passed as the runtime left it after only dismissing the panel.
                     // Completion must stay unwritten.
                     owner.EndPractice(restarted.practiceExitConfirmed);
                     AddCheckResult(!ProjectStore.Load(completionPath).GuidedTutorialCompleted, UiStrings.abZ(), ref state);
-                    owner.StartPractice(WindowTarget.Tutorial, false);
+                    owner.StartPractice(TutorialTopicId, false);
                     restarted = owner.practiceRuntime;
                     // Rendering populates practiceActionHits. Single throws unless exactly one
                     // Exit hit exists.
                     restarted.RenderActionsImage();
-                    restarted.practiceActionHits.Single(n => n.Target == WindowTarget.Exit).Activate(0);
+                    restarted.practiceActionHits.Single(n => n.Label == PracticeKey(UiStrings.Cx())).Activate(0);
                     // The exit request is acted on during the frame update. Only then must the
                     // runtime be gone and both flags be persisted.
                     owner.UpdatePracticeFrame(0);
@@ -286,8 +286,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     owner.hands[0] = sink.hand;
                     owner.hands[1] = sink.hand with { Device = 2u };
                     // The same hand is reused as hand 1 with only its device changed.
-                    owner.UpdateTutorialPrompt(0);
-                    owner.UpdateTutorialPrompt(1000);
+                    owner.PromptFirstRunHelp(0);
+                    owner.PromptFirstRunHelp(1000);
                     AddCheckResult(!owner.helpView.Open && owner.practiceRuntime == null, UiStrings.aCA(), ref state);
                 }
 
@@ -314,32 +314,32 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                         liveRun.baseRight = new ControllerState(2u, true, rightPose, false, false, 0f, true, false, 0f, false, true, rightPose, true, null, null, false, false, false);
                         liveRun.liveOwner.hands[0] = liveRun.baseLeft;
                         liveRun.liveOwner.hands[1] = liveRun.baseRight;
-                        liveRun.liveOwner.StartPractice(WindowTarget.Tutorial, false);
+                        liveRun.liveOwner.StartPractice(TutorialTopicId, false);
                         var livePractice = liveRun.live = liveRun.liveOwner.practiceRuntime;
                         liveRun.PulseGrip(false, 10, 20);
                         var liveWindow = livePractice.windows[livePractice.Active.Windows[0].Id];
-                        AddCheckResult(livePractice.gesture.Phase == WorkspacePhase.Available && OpenVR.Overlay.IsOverlayVisible(liveWindow.Handle) && OpenVR.Overlay.IsOverlayVisible(livePractice.helpView.Surface.Handle), "two-pointer adaptive normal projection and manual direction overlay both appear", ref state);
-                        AddCheckResult(livePractice.workspaceActions != null && OpenVR.Overlay.IsOverlayVisible(livePractice.workspaceActions.Handle) && livePractice.workspaceActionHits.Any(n => n.Target == WindowTarget.Renew), "normal completion regression shows the private explicit Renew action panel near the projection", ref state);
+                        AddCheckResult(livePractice.gesture.Phase == WorkspacePhase.Visible && OpenVR.Overlay.IsOverlayVisible(liveWindow.Handle) && OpenVR.Overlay.IsOverlayVisible(livePractice.helpView.Surface.Handle), "two-pointer adaptive normal projection and manual direction overlay both appear", ref state);
+                        AddCheckResult(livePractice.workspaceActions != null && OpenVR.Overlay.IsOverlayVisible(livePractice.workspaceActions.Handle) && livePractice.workspaceActionHits.Any(n => n.Label == PracticeKey(UiStrings.aKu())), "normal completion regression shows the private explicit Renew action panel near the projection", ref state);
                         SaveSurfacePixels(livePractice.helpView.Surface, "initial tutorial prompt replaces the grip hint instead of reopening landing", ref state);
                         SaveSurfacePixels(livePractice.workspaceActions, "initial tutorial regression uses the same explicit-action panel configuration as production", ref state);
                         SaveSurfacePixels(liveWindow, "ordinary projection renderer exists", ref state);
-                        livePractice.workspaceActionHits.Single(n => n.Target == WindowTarget.Renew).Activate(0);
+                        livePractice.workspaceActionHits.Single(n => n.Label == PracticeKey(UiStrings.aKu())).Activate(0);
                         liveRun.PulseGrip(false, 6, 20);
                         AddCheckResult(livePractice.gesture.Phase == WorkspacePhase.Hidden && livePractice.practiceStepDone[0] && !OpenVR.Overlay.IsOverlayVisible(liveWindow.Handle), "real two-handed availability/pre-available-hand guidance and off completes step 0 while control panel remains independent", ref state);
                         SaveSurfacePixels(livePractice.helpView.Surface, "normal gesture guidance opens isolated tutorial detail surface", ref state);
                         liveRun.PulseGrip(true, 2, 20); liveRun.PulseGrip(false, 2, 20); liveRun.PulseGrip(true, 2, 20); liveRun.PulseGrip(false, 6, 20);
-                        AddCheckResult(livePractice.gesture.Phase == WorkspacePhase.Available && OpenVR.Overlay.IsOverlayVisible(liveWindow.Handle), "pinch+palms advances to scale/resize step without deadlocking", ref state);
+                        AddCheckResult(livePractice.gesture.Phase == WorkspacePhase.Visible && OpenVR.Overlay.IsOverlayVisible(liveWindow.Handle), "pinch+palms advances to scale/resize step without deadlocking", ref state);
                         liveRun.PulseGrip(true, 2, 20); liveRun.PulseGrip(false, 2, 20); liveRun.PulseGrip(true, 2, 20); liveRun.PulseGrip(false, 6, 20);
                         AddCheckResult(livePractice.gesture.Phase == WorkspacePhase.Hidden && !OpenVR.Overlay.IsOverlayVisible(liveWindow.Handle), "two-handed idle advances to move/close step without deadlocking", ref state);
                         liveRun.PulseGrip(true, 2, 20); liveRun.PulseGrip(false, 2, 20); liveRun.PulseGrip(true, 2, 20); liveRun.PulseGrip(false, 6, 20);
-                        AddCheckResult(livePractice.gesture.Phase == WorkspacePhase.Available && OpenVR.Overlay.IsOverlayVisible(liveWindow.Handle), "wall-facing moving gesture advances to drag/follow step without deadlocking", ref state);
+                        AddCheckResult(livePractice.gesture.Phase == WorkspacePhase.Visible && OpenVR.Overlay.IsOverlayVisible(liveWindow.Handle), "wall-facing moving gesture advances to drag/follow step without deadlocking", ref state);
                         livePractice.HideAllPanels();
                         // First throws if no widget matches, which ends the live pass as a FAIL.
                         var widgetId = livePractice.widgetViews.Keys.First(liveRun.IsKindOf);
                         livePractice.ToggleWidget(widgetId);
                         liveRun.PulseGrip(false, 12, 20);
                         var liveSettings = livePractice.settings;
-                        AddCheckResult(liveSettings is { Frames: > 0 } && OpenVR.Overlay.IsOverlayVisible(livePractice.settings.Handle) && livePractice.settingsHits.Any(n => n.Target == WindowTarget.Help), "hidden widget manual hand prompt + help detail picker open in front of settings", ref state);
+                        AddCheckResult(liveSettings is { Frames: > 0 } && OpenVR.Overlay.IsOverlayVisible(livePractice.settings.Handle) && livePractice.settingsHits.Any(n => n.Label == LocalizationManager.Lookup(global::App.L.HelpTitle)), "hidden widget manual hand prompt + help detail picker open in front of settings", ref state);
                         var liveWidget = livePractice.widgetViews[widgetId].Surface;
                         AddCheckResult(liveWidget is { Frames: > 0 } && OpenVR.Overlay.IsOverlayVisible(liveWidget.Handle), "tutorial selects/presents an actual widget preview after real picker open", ref state);
                         SaveSurfacePixels(livePractice.settings, "widget tutorial regression has the actual settings overlay", ref state);
@@ -404,7 +404,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         session.hands[1] = new ControllerState(2u, true, Matrix4x4.CreateTranslation(0.2f, 0f, -0.6f), false, false, 0f, true, false, 0f, false, false, null, true, null, null, false, false, false);
         // A committed double grab and a completed projection put the gesture into a settled state
         // before use.
-        session.gesture.DoubleGrab(FollowTarget.Primary);
+        session.gesture.DoubleGrab(FollowTarget.Head);
         session.gesture.CommitPreview();
         session.projection.Complete();
         // The normal group starts 2 in front of the origin.

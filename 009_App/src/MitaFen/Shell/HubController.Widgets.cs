@@ -46,11 +46,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         if (isPractice)
         {
-            var definition = new WidgetDefinition { Id = Guid.NewGuid(), Kind = option.Kind, Name = option.Title };
-            SyncWidgetViews([.. widgetViews.Values.Select(v => v.Definition), definition]);
+            var created = new WidgetDefinition { Id = Guid.NewGuid(), Kind = option.Kind, Name = option.Title };
+            SyncWidgetViews([.. widgetViews.Values.Select(v => v.Definition), created]);
             widgetCreating = false;
             widgetMenuDirty = true;
-            ToggleWidget(WidgetViewKeys.Definition(definition.Id));
+            ToggleWidget(WidgetViewKeys.Definition(created.Id));
             return;
         }
         // While a built-in widget is still being created, further requests are ignored.
@@ -258,7 +258,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         };
         try
         {
-            if (key == widgetMenuView.Key)
+            if (key == KindWidgetMenu)
             {
                 RenderWidgetMenu();
             }
@@ -276,7 +276,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             HudPainter.DeferScene = factory;
             view.Hits = hits;
             view.Painted = painted;
-            if (key == widgetMenuView.Key)
+            if (key == KindWidgetMenu)
             {
                 widgetMenuHits = hits;
             }
@@ -306,7 +306,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // The result is thrown away if, while it rendered, the view was replaced, closed,
             // hidden or made unavailable, or its definition or generation changed. The view is
             // marked dirty so it is painted again.
-            if (!ReferenceEquals(view, job.View) || view is not { Open: true } || view.Surface is not { } surface || !(job.Key == widgetMenuView.Key ? view.Visible && WidgetsWorkspaceReady : IsWidgetTargeted(view) && !view.Idle.Hidden) || !IsWidgetAvailable(view.Definition) || !ReferenceEquals(job.Definition, view.Definition) || job.Generation != view.Generation)
+            if (!ReferenceEquals(view, job.View) || view is not { Open: true } || view.Surface is not { } surface || !(job.Key == KindWidgetMenu ? view.Visible && WidgetsWorkspaceReady : IsWidgetTargeted(view) && !view.Idle.Hidden) || !IsWidgetAvailable(view.Definition) || !ReferenceEquals(job.Definition, view.Definition) || job.Generation != view.Generation)
             {
                 job.View.Dirty = true;
                 return;
@@ -319,7 +319,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             view.Hits = job.Hits;
             view.Painted = job.Painted;
-            if (job.Key == widgetMenuView.Key)
+            if (job.Key == KindWidgetMenu)
             {
                 widgetMenuHits = job.Hits;
             }
@@ -360,13 +360,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         set => widgetMenuView.Pose = value;
     }
 
-    private int WidgetMenuHeight => GetLayoutHeight(widgetMenuView.Key, GetViewForKey(widgetMenuView.Key));
+    private int WidgetMenuHeight => GetLayoutHeight(KindWidgetMenu, GetViewForKey(KindWidgetMenu));
 
     /// <summary>
     /// The workspace is not ready while it is being dragged. During projection it is ready only
     /// once the projection is.
     /// </summary>
-    private bool WidgetsWorkspaceReady => gesture.Phase != WorkspacePhase.Dragging && (gesture.Phase != WorkspacePhase.Projecting || projection.Ready);
+    private bool WidgetsWorkspaceReady => gesture.Phase != WorkspacePhase.Preview && (gesture.Phase != WorkspacePhase.Visible || projection.Ready);
 
     private static int GetLayoutWidth(WidgetView view) => view.LayoutWidth;
 
@@ -401,7 +401,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 // An explicit resize wins. Otherwise the key is the one being dragged by a hand,
                 // if it is a widget or the menu.
-                if (dragHand < 0 || !IsWidgetKey(dragKind) && dragKind != widgetMenuView.Key)
+                if (dragHand < 0 || !IsWidgetKey(dragKind) && dragKind != KindWidgetMenu)
                 {
                     return string.Empty;
                 }

@@ -39,7 +39,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         for (var index = 0; index < WristPanelCount; index++)
         {
-            if (WristPages[nonSplitPanel(index)].Id == id) return true;
+            if (WristPages[WristPageAt(index)].Id == id) return true;
         }
 
         return false;
@@ -49,7 +49,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         for (var index = 0; index < WristPanelCount; index++)
         {
-            if (wristPanels[index].DetailOpen && WristPages[nonSplitPanel(index)].Id == id)
+            if (wristPanels[index].DetailOpen && WristPages[WristPageAt(index)].Id == id)
                 return true;
         }
 
@@ -122,11 +122,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         set => wristPanels[wristPanel].DetailOffset = value;
     }
 
-    private double WristDetailsTop => panelDetailsTop(wristPanel);
+    private double WristDetailsTop => WristDetailOffset(wristPanel);
 
     private bool WristPerformanceExpanded => IsPageDetailOpen(UiStrings.PerformancePageId());
 
-    private int WristDetailHeight => panelDetailHeight(wristPanel);
+    private int WristDetailHeight => WristDetailHeightFor(wristPanel);
 
     private void SetDetailOpen(bool open)
     {
@@ -226,14 +226,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 // Extension pages draw their own strip and add no toggle hit. The region is still
                 // closed before the detail is drawn.
-                if (TryDrawExtensionPage(painter, current.Id, new Rect(8 - bounds.X, 0, WristInformationWidth, WristStripHeight)))
+                if (PaintWristSummary(painter, current.Id, new Rect(8 - bounds.X, 0, WristInformationWidth, WristStripHeight)))
                 {
                     painter.EndRegion(bounds.X, bounds.Y);
                     if (wristDetailOpen) DrawDetail(painter);
                     return;
                 }
-                var temporaryContent = TemporaryPage(current.Id, UiStrings.NotificationDetailsId())?.Document.Root.Content;
-                var live = extensionSnapshot.Live.FirstOrDefault(item => item.Registration.Id == current.Extension);
+                var temporaryContent = WristSnapshot(current.Id, UiStrings.NotificationDetailsId())?.Document.Root.Content;
+                var live = extensionSnapshot.Live.FirstOrDefault(item => item.Package.Manifest.Id == current.Extension);
                 if (temporaryContent is not null && live is not null)
                 {
                     var lines = live.Package
@@ -297,7 +297,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 if (row.Bottom <= 0 || row.Top >= wristDetailBox.Height) continue;
                 painter.DrawIconWithShadow(UiStrings.PerformanceIcon(), new Rect(row.X, row.Y + 9, 18, 18));
                 painter.DrawTextInRect(MetricLabel(metric), new Rect(row.X + 28, row.Y, row.Width - 132, row.Height), 15, null, TextAlignment.Left, false, false);
-                if (metric is WristMetric.Cpu or WristMetric.Gpu or WristMetric.Memory or WristMetric.GpuMemory)
+                if (metric is WristMetric.Cpu or WristMetric.Gpu or WristMetric.Memory or WristMetric.VideoMemory)
                 {
                     var sample = wristPerformance;
                     // A sample older than 15 s draws an empty bar instead of stale data.
@@ -356,6 +356,19 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         AddMediaControl(painter, box, controlWidth, 0, UiStrings.PreviousIcon(), media.CanPrevious, UiStrings.PreviousLabel(), UiStrings.PreviousHint());
         AddMediaControl(painter, box, controlWidth, 1, media.Playing ? UiStrings.PauseIcon() : UiStrings.PlayIcon(), media.Playing ? media.CanPause : media.CanPlay, media.Playing ? UiStrings.PauseLabel() : UiStrings.PlayLabel(), UiStrings.PlaybackHint());
         AddMediaControl(painter, box, controlWidth, 2, UiStrings.NextIcon(), media.CanNext, UiStrings.NextLabel(), UiStrings.NextHint());
+
+        void mediaCommand(string app) => WristSystem(new SystemEvent(UiStrings.uZ(), app, 0d));
+
+        // Three equal slots at the right edge of the box, each 2 less wide and 36 high, centred
+        // vertically. A disabled button is drawn at 0.25 opacity and its hit is removed.
+        void AddMediaControl(HudPainter menu, Rect area, double width, int index, string icon, bool enabled, string label, string command)
+        {
+            var bounds = new Rect(area.Right - width + index * width / 3d, (area.Height - 36d) / 2d, width / 3d - 2d, 36d);
+            menu.PushOpacity(enabled ? 1d : 0.25);
+            menu.DrawIconButton(icon, bounds, () => WristSystem(new SystemEvent(command, media.Id, 0d)), false, null, label, true);
+            menu.PopLayer();
+            if (!enabled) menu.Hits.RemoveAt(menu.Hits.Count - 1);
+        }
     }
 
     private void UpdateTelemetry(double now)
@@ -379,7 +392,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             // Frame rate is sampled once a second, and only while it is visible: either the
             // performance detail is open or a slot shows it.
-            if (now >= nextWristFps && (WristPerformanceExpanded || Project.WristMetrics.Contains(WristMetric.Fps)))
+            if (now >= nextWristFps && (WristPerformanceExpanded || Project.WristMetrics.Contains(WristMetric.SteamVrFps)))
             {
                 var fpsStart = Stopwatch.GetTimestamp();
                 nextWristFps = now + 1000;
@@ -439,24 +452,24 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // the number after their last "Tracker", so "Tracker 12" sorts as 12. Names without a
         // number sort after numbered ones, by ordinal name.
         var sorted = readings
-            .OrderBy(battery => battery.Type == "HMD" ? 0 : battery.Type is "Controller" or "Watchman" ? 1 : 2)
+            .OrderBy(battery => battery.Kind == "HMD" ? 0 : battery.Kind is "Controller" or "Watchman" ? 1 : 2)
             .ThenBy(
-                battery => battery.Type == "Tracker"
+                battery => battery.Kind == "Tracker"
                     ? int.TryParse(
-                        battery.Name.AsSpan(battery.Name.LastIndexOf("Tracker", StringComparison.Ordinal) + 7),
+                        battery.Id.AsSpan(battery.Id.LastIndexOf("Tracker", StringComparison.Ordinal) + 7),
                         out var number
                     )
                         ? number
                         : int.MaxValue
                     : int.MaxValue
             )
-            .ThenBy(battery => battery.Name, StringComparer.Ordinal)
+            .ThenBy(battery => battery.Id, StringComparer.Ordinal)
             .ToArray();
         var tracker = 0;
         var other = 0;
         // Trackers and controllers are renumbered in sorted order, which replaces their serial
         // names. The counters advance once per item because ToArray enumerates only once.
-        return sorted.Select(battery => battery.Type == "Tracker" ? battery with{Name=$"Tracker {++tracker}"} : battery.Type=="Controller"?battery with{Name=$"Controller {++other}"}:battery).ToArray();
+        return sorted.Select(battery => battery.Kind == "Tracker" ? battery with{Id=$"Tracker {++tracker}"} : battery.Kind=="Controller"?battery with{Id=$"Controller {++other}"}:battery).ToArray();
     }
 
     private static BatteryReading[] ReadBatteries()
@@ -518,8 +531,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         WristMetric.Cpu => UiStrings.CpuLabel(),
         WristMetric.Gpu => UiStrings.GpuLabel(),
         WristMetric.Memory => UiStrings.MemoryLabel(),
-        WristMetric.GpuMemory => UiStrings.GpuMemoryLabel(),
-        WristMetric.Fps => UiStrings.FpsLabel(),
+        WristMetric.VideoMemory => UiStrings.GpuMemoryLabel(),
+        WristMetric.SteamVrFps => UiStrings.FpsLabel(),
         WristMetric.CpuFrameTime => UiStrings.CpuFrameTimeLabel(),
         WristMetric.GpuFrameTime => UiStrings.GpuFrameTimeLabel(),
         _ => UiStrings.UnknownMetric(),
@@ -527,7 +540,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private static string MetricTitle(WristMetric metric)
     {
-        return metric != WristMetric.Fps ? MetricLabel(metric) : LocalizationManager.Lookup(UiStrings.FpsTitle());
+        return metric != WristMetric.SteamVrFps ? MetricLabel(metric) : LocalizationManager.Lookup(UiStrings.FpsTitle());
     }
 
     private void AssignMetric(int slot, WristMetric metric)
@@ -550,21 +563,21 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var available = wristPerformance is { } sample && (DateTime.UtcNow - sample.SampledAt).TotalSeconds <= 15;
         // Frame rate counts only if sampled within 2.5 s of FrameTime; other metrics need a sample
         // no older than 15 s.
-        double? value = metric != WristMetric.Fps
+        double? value = metric != WristMetric.SteamVrFps
             ? available ? wristPerformance!.ValueOf(metric) : null
             : FrameTime - wristFpsTime <= 2500 ? wristFps : null;
-        var text = metric == WristMetric.Fps ? UiStrings.FpsDetail()
+        var text = metric == WristMetric.SteamVrFps ? UiStrings.FpsDetail()
             : metric is WristMetric.CpuFrameTime or WristMetric.GpuFrameTime ? UiStrings.FrameTimeDetail() : UiStrings.LoadDetail();
-        if (value is null) text += metric == WristMetric.Fps ? UiStrings.FpsUnavailable() : !available ? UiStrings.SampleLoading() : wristPerformance!.UnavailableReason(metric);
-        if ((metric is WristMetric.Gpu or WristMetric.GpuMemory or WristMetric.GpuFrameTime) && wristPerformance is { GpuName.Length: > 0 } gpuSample)
+        if (value is null) text += metric == WristMetric.SteamVrFps ? UiStrings.FpsUnavailable() : !available ? UiStrings.SampleLoading() : wristPerformance!.UnavailableReason(metric);
+        if ((metric is WristMetric.Gpu or WristMetric.VideoMemory or WristMetric.GpuFrameTime) && wristPerformance is { GpuName.Length: > 0 } gpuSample)
             text = text + UiStrings.GpuNameSeparator() + gpuSample.GpuName;
         // For frame rate, "unavailable" means it was never sampled. For other metrics it means
         // there is no recent sample. Otherwise a missing value reads as loading.
-        var limited = metric == WristMetric.Fps ? double.IsNegativeInfinity(wristFpsTime) : !available;
+        var limited = metric == WristMetric.SteamVrFps ? double.IsNegativeInfinity(wristFpsTime) : !available;
         string readout;
         if (value is not { } number)
             readout = limited ? UiStrings.ValueUnavailable() : LocalizationManager.Lookup(UiStrings.ValueLoading());
-        else if (metric == WristMetric.Fps)
+        else if (metric == WristMetric.SteamVrFps)
             readout = number.ToString(UiStrings.NumberFormat());
         else if (metric is WristMetric.CpuFrameTime or WristMetric.GpuFrameTime)
             readout = number.ToString(UiStrings.NumberFormat()) + UiStrings.MillisecondSuffix();

@@ -256,8 +256,7 @@ internal sealed partial class HubController
         {
             var bounds = s.Hits[i].Bounds;
             bounds.Offset(0, -paintedOffset);
-            var moved = s.Hits[i].Clone();
-            moved.Bounds = bounds;
+            var moved = s.Hits[i] with { Bounds = bounds };
             s.Hits[i] = moved;
         }
         s.DrawMeter(catalogTrack, paintedOffset, sources.Length * ChooserRowHeight + 8, catalogArea.Height, false);
@@ -531,7 +530,7 @@ internal sealed partial class HubController
         matcher.Window9 = window;
         matcher.title = string.IsNullOrEmpty(window.SourceWindowTitle) ? window.Name : window.SourceWindowTitle;
         // Only windows with this stable id prefix or of window kind are matched again.
-        if (!window.SourceStableId.StartsWith(UiStrings.Sp(), StringComparison.OrdinalIgnoreCase) && window.SourceKind != CaptureKind.Window) return null;
+        if (!window.SourceStableId.StartsWith(UiStrings.Sp(), StringComparison.OrdinalIgnoreCase) && window.SourceKind != CaptureKind.Application) return null;
         var processMatches = sources.Where(matcher.MatchesWindowSource).ToArray();
         var titleMatches = processMatches.Where(matcher.MatchesName).ToArray();
         if (titleMatches.Length == 1) return titleMatches[0];

@@ -69,8 +69,8 @@ internal sealed partial class HubController
         {
             var wrist = new LayoutChangeChecker { Builder = state, handLayout = CurrentHandWristLayout, ordinaryWrist = Project.Wrist };
             state.AddSection(UiStrings.aOv(), UiStrings.aOW(), wrist.BuildWristSettings);
-            // The clock section is offered only while a live extension passes IsPointerExtension.
-            if (extensionSnapshot.Live.Any(DelegateCache.Instance.IsPointerExtension)) state.AddSection(UiStrings.aOw(), LocalizationManager.Lookup(UiStrings.aOX()), state.BuildClockSection);
+            // The clock section is offered only while a live extension has loaded wrist pages.
+            if (extensionSnapshot.Live.Any(DelegateCache.Instance.HasLoadedWristPages)) state.AddSection(UiStrings.aOw(), LocalizationManager.Lookup(UiStrings.aOX()), state.BuildClockSection);
             state.AddSection(UiStrings.aOx(), UiStrings.aOY(), state.BuildWristSection);
             state.AddSection(UiStrings.aOy(), UiStrings.aOZ(), state.BuildWristMetricsSection);
             state.AddSection(UiStrings.kq(), UiStrings.aOR(), state.BuildWristVisibilitySection);
@@ -227,8 +227,8 @@ internal sealed partial class HubController
         hub.SetKeyboardLayout(1);
         foreach (var topic in HelpTopics)
         {
-            hub.ShowHelpTopic(topic.Id);
-            var topicBitmap = hub.RenderHelpBitmap();
+            hub.OpenHelpTopic(topic.Id);
+            var topicBitmap = hub.RenderHelp();
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(topicBitmap));
             var topicFile = (++scan.Depth2).ToString(UiStrings.fn()) + UiStrings.aom() + topic.Id + UiStrings.IZ();
@@ -350,7 +350,7 @@ internal sealed partial class HubController
         if (Active.StageMode || !settingsOpen || page is not (0 or 1) || workspaceMenu != UiStrings.Bx() || sourcePicker != UiStrings.Bx()
             || Active.Id != layoutDragWorkspace
             || !controller.Valid || !controller.Bound || !controller.AimAvailable
-            || input is { } interactionInput && !interactionInput.AllowsHand(hand) || controller.Secondary)
+            || input is { } interactionInput && !interactionInput.IsCaptured(hand) || controller.Secondary)
         {
             CancelLayoutDrag();
             waitForRelease[hand] = true;
@@ -363,7 +363,7 @@ internal sealed partial class HubController
         {
             var other = hands[candidate];
             if (!other.Valid || !other.Bound || !other.AimAvailable || !other.Grip || previousGrip[candidate] || waitForRelease[candidate]
-                || !(stage || input?.AllowsHand(candidate) != false)) continue;
+                || !(stage || input?.IsCaptured(candidate) != false)) continue;
             var action = hitTest == null ? FindHitTarget(other, null) : hitTest(other);
             if (candidate != hand && action?.Kind != UiStrings.cH()) continue;
             CancelLayoutDrag();
@@ -411,14 +411,14 @@ internal sealed partial class HubController
         var menu = ConfigurationLayout.Compute(area, ui.Metrics, true, height > area.Height - 64);
         presetScrollPixels = Math.Clamp(presetScrollPixels, 0, Math.Max(0, height - menu.Rows.Height));
         ui.DrawPanel(area);
-        ui.DrawItemList(menu.Rows, Project.Workspaces.Select(CreateWorkspaceMenuItem).ToArray(), presetScrollPixels, 44, false, UiStrings.Bx(), false, false);
+        ui.DrawItemList(menu.Rows, Project.Workspaces.Select(CreateWorkspaceItem).ToArray(), presetScrollPixels, 44, false, UiStrings.Bx(), false, false);
         ui.DrawMeter(menu.Track, presetScrollPixels, height, menu.Rows.Height, false);
         // While removal of the active workspace is pending, its button label switches. Removal is
         // offered only while more than one workspace exists.
         bool removing = removeWorkspacePending == Active.Id;
         ui.DrawActionStrip(menu.Actions, [
-            new(UiStrings.Np(), UiStrings.alC(), ResetLayout, true, false), new(UiStrings.KA(), UiStrings.aMd(), ResetScrollState, true, false),
-            new(UiStrings.ia(), removing ? UiStrings.Uh() : UiStrings.ih(), RemoveActiveWorkspace, Project.Workspaces.Count > 1, removing)]);
+            new HudPainter.ActionButton2(UiStrings.Np(), UiStrings.alC(), ResetLayout, true, false), new(UiStrings.KA(), UiStrings.aMd(), ResetScrollState, true, false),
+            new(UiStrings.ia(), removing ? UiStrings.Uh() : UiStrings.ih(), Remove, Project.Workspaces.Count > 1, removing)]);
         // The region keeps this frame's geometry and scroll position for later scroll input.
         settingsPresetRegion = new ScrollRegion(menu.Rows, menu.Track, height, presetScrollPixels);
         presetListViewport = menu.Rows;
@@ -428,7 +428,7 @@ internal sealed partial class HubController
     {
         var card = new CardActionsState { Owner = this };
         var settings = new StackPanel2();
-        settings.AddChild(new LabeledField(UiStrings.aoS(), new CustomElement(DelegateCache.Instance.MeasureStagePreview, card.DrawHeader), true, 440, 0.45, false, null));
+        settings.AddChild(new LabeledField(UiStrings.aoS(), new CustomElement(DelegateCache.Instance.GetControlHeightD, card.DrawHeader), true, 440, 0.45, false, null));
         settings.AddChild(new CustomElement(card.MeasureToolbar, card.DrawLayoutSurface));
         StackPanel2 selection = new();
         card.current = selected;

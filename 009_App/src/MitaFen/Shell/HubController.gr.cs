@@ -33,12 +33,12 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
                     Palm = withPalm ? MatrixMath.Translate(handPose, FloatingPanelGap, 0.01f, -0.02f) : null,
                 };
                 Vector3 gripPoint = Vector3.Transform(new Vector3(0, 0.1f, -0.02f), handPose);
-                Vector3 anchorPoint = (session.GetHandOffsetPose(hand) * session.GetPalmOrRayPose(hand)).Translation;
+                Vector3 anchorPoint = (session.GetDefaultHandMount(hand) * session.GetPalmOrRayPose(hand)).Translation;
                 // The blend point must be the exact midpoint of the grip point and the hand-offset
                 // palm-or-ray anchor, within 1e-6.
                 check(Vector3.Distance(session.GetHandBlendPosition(hand), (gripPoint + anchorPoint) / 2) < 1e-6f, UiStrings.HandAnchorCheck() + hand + UiStrings.PalmSuffix() + withPalm);
                 string widget = CreateWidget(session, UiStrings.HandWidgetName()).Item1;
-                session.MountPanelOnHand(widget, hand);
+                session.OpenOrMoveHandPanel(widget, hand);
                 Matrix4x4 panelPose = session.GetHandPanelPose(widget);
                 Matrix4x4 facing = MatrixMath.LookAt(session.GetHandBlendPosition(hand), session.input.Head.Translation);
                 facing.Translation = anchorPoint;
@@ -87,8 +87,8 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             session.sourcePicker = UiStrings.SourcePickerMode();
             PanelState state = session.ResolvePanel(targetId);
             WidgetLayoutSize layoutSize = new(session.GetLayoutWidth(targetId, state), session.GetLayoutHeight(targetId, state));
-            check(session.MountPanelOnHand(targetId, 0), UiStrings.MountCheck() + kind);
-            session.AdvanceFrame(1000, false);
+            check(session.OpenOrMoveHandPanel(targetId, 0), UiStrings.MountCheck() + kind);
+            session.UpdateHandPanels(1000, false);
             (Matrix4x4 panelPose, float panelWidth, float panelHeight) = session.GetPanelMetrics(targetId, state);
             // Upper limits are 0.24 wide by 0.18 high, with a 1e-5 allowance. For the 180×600
             // window the height is the side that binds.
@@ -141,15 +141,15 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             }
             actions.Single(DelegateCache.Instance.IsRemoveLabel).Invoke();
             session.hands[1] = session.hands[1] with { Pose = MatrixMath.Translate(panelPose, 0, 0, 0.3f) };
-            session.AdvanceFrame(1020, false);
+            session.UpdateHandPanels(1020, false);
             actions = session.ActionsFor(targetId, state, Array.Empty<ToolbarItem>());
             check(searchIndex >= 0 && Array.FindIndex(actions, DelegateCache.Instance.IsRenameLabel) == searchIndex && actions[searchIndex].Enabled && session.ViewToolbarSize(state, Array.Empty<ToolbarItem>()).Width == expandedSize.Width, UiStrings.CollapsedRowCheck() + kind);
             actions.Single(DelegateCache.Instance.IsCopyLabel).Invoke();
             check(!binding.RevealInView && !JsonSerializer.Deserialize<HandPanelBinding>(JsonSerializer.Serialize(binding)).RevealInView, UiStrings.RevealUncheckCheck() + kind);
             session.hands[1] = session.hands[1] with { Valid = false };
-            session.AdvanceFrame(1100, false);
+            session.UpdateHandPanels(1100, false);
             session.HidePanel(targetId, state);
-            session.AdvanceFrame(1200, false);
+            session.UpdateHandPanels(1200, false);
             check(!session.IsTargetShown(targetId), UiStrings.HideCheck() + kind);
             session.hands[1] = session.hands[1] with { Valid = true, Pose = MatrixMath.Translate(panelPose, 0, 0, 0.3f), Aim = null };
             if (kind == UiStrings.WidgetTargetKind())
@@ -158,12 +158,12 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
                 // state is reset afterwards so the later steps are not blocked.
                 session.dragHand = 1;
                 session.dragKind = UiStrings.ResizeDragKind();
-                session.AdvanceFrame(1250, false);
+                session.UpdateHandPanels(1250, false);
                 check(!session.TrySetPanelOpen(targetId, true, out string reason) && reason == UiStrings.DragRejectReason() && !state.Open, UiStrings.DragCheck());
                 session.dragHand = -1;
                 session.dragKind = UiStrings.DefaultDragKind();
             }
-            session.AdvanceFrame(1300, false);
+            session.UpdateHandPanels(1300, false);
             // Hiding and restoring must leave the pose and the size to return to as they were
             // before the panel was mounted.
             check(!session.IsTargetShown(targetId) && state.Pose == startPose && binding.ReturnBodySize == returnSize, UiStrings.RestoreCheck() + kind);
@@ -182,24 +182,24 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             {
                 check(session.TrySetPanelOpen(targetId, true, out string _), UiStrings.AcceptCheck() + kind);
             }
-            session.AdvanceFrame(1400, false);
+            session.UpdateHandPanels(1400, false);
             check(!binding.Collapsed && session.IsTargetShown(targetId), UiStrings.ReenterCheck() + kind);
             session.hands[1] = session.hands[1] with { Valid = false };
-            session.AdvanceFrame(1500, false);
+            session.UpdateHandPanels(1500, false);
             session.hands[1] = session.hands[1] with { Valid = true };
-            session.AdvanceFrame(1600, false);
+            session.UpdateHandPanels(1600, false);
             binding.AutoHide = true;
-            session.AdvanceFrame(1700, false);
+            session.UpdateHandPanels(1700, false);
             session.hands[1] = session.hands[1] with { Valid = false };
-            session.AdvanceFrame(1800, false);
+            session.UpdateHandPanels(1800, false);
             check(session.IsTargetShown(targetId), UiStrings.AutoHideDragCheck() + kind);
             // 4801 is 3001 after the hand went invalid at 1800. The other auto-hide waits use the
             // same gap (1001→4002, 4231→7232), one step past 3000, so the panel is still up at
             // 1800 and gone at 4801.
-            session.AdvanceFrame(4801, false);
+            session.UpdateHandPanels(4801, false);
             check(!session.IsTargetShown(targetId), UiStrings.AutoHideCheck() + kind);
             session.hands[1] = session.hands[1] with { Valid = true };
-            session.AdvanceFrame(4900, false);
+            session.UpdateHandPanels(4900, false);
             check(session.IsTargetShown(targetId), UiStrings.RecoverCheck() + kind);
         }
         foreach (int hand in new[] { 0, 1 })
@@ -207,8 +207,8 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             using HubController session = CreatePracticeSession();
             (string widget, WidgetView view) = CreateWidget(session, UiStrings.ResizeWidgetName());
             session.panelDocks.Attach(widget, new PanelDock(UiStrings.WorkspaceTarget(), DockSide.Right, 0));
-            session.MountPanelOnHand(widget, hand);
-            session.AdvanceFrame(1000, false);
+            session.OpenOrMoveHandPanel(widget, hand);
+            session.UpdateHandPanels(1000, false);
             HandPanelBinding binding = session.FindHandPanel(widget);
             WidgetLayoutSize returnSize = binding.ReturnBodySize;
             int width = view.LayoutWidth, height = view.LayoutHeight;
@@ -224,10 +224,10 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             // both passes expect height + 64.
             float direction = hand == (session.Project.Wrist.RightHand ? 1 : 0) ? 1 : -1;
             session.TryHandleResizeGesture(1 - hand, controller with { Pose = MatrixMath.Translate(grabPose, 0, direction * 64f * scale, 0) }, null, 1200);
-            session.AdvanceFrame(1200, false);
+            session.UpdateHandPanels(1200, false);
             check(view.LayoutWidth == width && view.LayoutHeight == height + 64, UiStrings.ResizeTopCheck() + hand);
             session.TryHandleResizeGesture(1 - hand, controller with { Trigger = false }, null, 1300);
-            session.AdvanceFrame(1300, false);
+            session.UpdateHandPanels(1300, false);
             // A grip resize changes BodySize only. ReturnBodySize must keep the size captured
             // before the drag.
             check(binding.BodySize == new WidgetLayoutSize(width, height + 64) && binding.ReturnBodySize == returnSize && view.LayoutHeight == height + 64, UiStrings.ResizeBelowCheck() + hand);
@@ -243,7 +243,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             session.TryHandleResizeGesture(1 - hand, controller, hit, 1400);
             session.TryHandleResizeGesture(1 - hand, controller with { Pose = MatrixMath.Translate(grabPose, 0, -direction * 64f * scale, 0) }, null, 1500);
             session.TryHandleResizeGesture(1 - hand, controller with { Trigger = false }, null, 1600);
-            session.AdvanceFrame(1600, false);
+            session.UpdateHandPanels(1600, false);
             // Dragging back by the same 64 px must land exactly on the size to return to.
             check(view.LayoutWidth == width && view.LayoutHeight == height && binding.BodySize == returnSize, UiStrings.ResizeRestoreCheck() + hand);
         }
@@ -264,13 +264,13 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             docked.View.Pinned = shared.View.Pinned = true;
             string parent = stageMode ? UiStrings.WorkspaceTarget() : UiStrings.WindowTargetPrefix() + stageWindow.Id;
             session.panelDocks.Attach(docked.Id, new PanelDock(parent, DockSide.Top, 0));
-            session.panelDocks.Attach(shared.Id, new PanelDock(docked.Id, DockSide.Share, 0));
+            session.panelDocks.Attach(shared.Id, new PanelDock(docked.Id, DockSide.Top, 0));
             session.panelDocks.Attach(attached.Id, new PanelDock(docked.Id, DockSide.Left, 0));
             (int Docked, int Shared) widths = (docked.View.LayoutWidth, shared.View.LayoutWidth);
             Matrix4x4 dockedPose = docked.View.Pose;
-            session.MountPanelOnHand(attached.Id, 1);
-            session.MountPanelOnHand(UiStrings.WorkspaceTarget(), 0);
-            session.AdvanceFrame(2000, false);
+            session.OpenOrMoveHandPanel(attached.Id, 1);
+            session.OpenOrMoveHandPanel(UiStrings.WorkspaceTarget(), 0);
+            session.UpdateHandPanels(2000, false);
             // Mounting the workspace takes its dock chain with it. The docked and shared widgets
             // go to the hand, where they are shown only as previews that cannot be used.
             check(session.IsPanelAttachedToHand(docked.Id) && session.IsPanelAttachedToHand(shared.Id) && !session.IsPanelVisible(docked.Id, docked.View) && !session.IsPanelInteractive(shared.Id), UiStrings.PosePreservedCheck() + stageMode);
@@ -295,7 +295,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
         {
             session.Active.Add(new HubWindow { Width = SettingsSwitchDuration, Height = 180 });
             session.UpdateHandPresentation(0);
-            session.MountPanelOnHand(UiStrings.WorkspaceTarget(), 0);
+            session.OpenOrMoveHandPanel(UiStrings.WorkspaceTarget(), 0);
             session.UpdateHandPresentation(10);
             session.UpdateHandPresentation(100);
             float blend = session.HandWorkspaceBlend;
@@ -323,48 +323,48 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
         using (HubController session = CreatePracticeSession())
         {
             (string widget, WidgetView view) = CreateWidget(session, UiStrings.AutoHideWidgetName());
-            session.MountPanelOnHand(widget, 0);
+            session.OpenOrMoveHandPanel(widget, 0);
             HandPanelBinding binding = session.FindHandPanel(widget);
             binding.AutoHide = true;
             (Matrix4x4 panelPose, float _, float _) = session.GetPanelMetrics(widget, view);
             session.hands[1] = session.hands[1] with { Pose = MatrixMath.Translate(panelPose, 0, 0, 0.3f) };
-            session.AdvanceFrame(1000, false);
+            session.UpdateHandPanels(1000, false);
             check(session.IsTargetShown(widget), UiStrings.LiftCheck());
             session.hands[1] = session.hands[1] with { Valid = false };
-            session.AdvanceFrame(1001, false);
+            session.UpdateHandPanels(1001, false);
             // Losing the hand must not hide the panel at once or turn auto-hide off.
             check(session.IsTargetShown(widget) && binding.AutoHide, UiStrings.LatchCheck());
-            session.AdvanceFrame(1100, false);
-            session.AdvanceFrame(1300, false);
-            session.AdvanceFrame(4002, false);
+            session.UpdateHandPanels(1100, false);
+            session.UpdateHandPanels(1300, false);
+            session.UpdateHandPanels(4002, false);
             check(!session.IsTargetShown(widget), UiStrings.PriorityCheck());
             // Resetting the world mount, the visibility timer and the view-exit latch gives a
             // fresh panel. It must reappear 121 after 4100, the same gap used at 10400→10521.
-            binding.Mounts[FollowTarget.World] = ToPlacementPose(Matrix4x4.Identity);
+            binding.Mounts[FollowTarget.LeftHand] = ToPlacementPose(Matrix4x4.Identity);
             session.handPanels[0].Visibility.Reset();
             session.handPanels[0].HiddenUntilViewExit = false;
-            session.AdvanceFrame(4100, false);
-            session.AdvanceFrame(4221, false);
+            session.UpdateHandPanels(4100, false);
+            session.UpdateHandPanels(4221, false);
             check(session.IsTargetShown(widget), UiStrings.PristineCheck());
             (panelPose, _, _) = session.GetPanelMetrics(widget, view);
             session.hands[1] = session.hands[1] with { Valid = true, Pose = MatrixMath.Translate(panelPose, 0, 0, 0.3f) };
-            session.AdvanceFrame(4230, false);
+            session.UpdateHandPanels(4230, false);
             session.hands[1] = session.hands[1] with { Valid = false };
-            session.AdvanceFrame(4231, false);
-            session.AdvanceFrame(7232, false);
+            session.UpdateHandPanels(4231, false);
+            session.UpdateHandPanels(7232, false);
             check(!session.IsTargetShown(widget), UiStrings.GestureResetCheck());
             Matrix4x4 heldPose = session.hands[0].Pose;
             // The hand is moved far below view for 3001 and then brought back. The panel must come
             // back once the hand returns.
             session.hands[0] = session.hands[0] with { Pose = Matrix4x4.CreateTranslation(-0.2f, -2f, -0.6f) };
-            session.AdvanceFrame(7300, false);
-            session.AdvanceFrame(10301, false);
+            session.UpdateHandPanels(7300, false);
+            session.UpdateHandPanels(10301, false);
             session.hands[0] = session.hands[0] with { Pose = heldPose };
-            session.AdvanceFrame(10400, false);
-            session.AdvanceFrame(10521, false);
+            session.UpdateHandPanels(10400, false);
+            session.UpdateHandPanels(10521, false);
             check(session.IsTargetShown(widget), UiStrings.LookAwayCheck());
             binding.AutoHide = false;
-            session.AdvanceFrame(10522, false);
+            session.UpdateHandPanels(10522, false);
             // Turning auto-hide off leaves the panel pinned visible, and pinning it again is
             // refused.
             check(session.IsTargetShown(widget) && binding.AlwaysVisible, UiStrings.AlwaysVisibleCheck());
@@ -386,7 +386,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             // head's −Z axis, and loses its dock to the workspace.
             check(session.FindHandPanel(widget) == null && Math.Abs(local.X) < 1e-5 && Math.Abs(local.Y) < 1e-5 && local.Z < 0 && !session.panelDocks.Links.ContainsKey(widget), UiStrings.DivergeCheck());
             session.projection.Complete();
-            check(session.gesture.Phase == WorkspacePhase.Parked && session.CanOpenPanel(widget, view) && session.IsPanelInteractive(widget), UiStrings.StayCheck());
+            check(session.gesture.Phase == WorkspacePhase.Hidden && session.CanOpenPanel(widget, view) && session.IsPanelInteractive(widget), UiStrings.StayCheck());
         }
         foreach (string target in new[] { UiStrings.KeyboardTarget(), UiStrings.SourcePickerTarget() })
         {
@@ -394,7 +394,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             session.keyboardOpen = true;
             session.sourcePicker = UiStrings.SourcePickerMode();
             session.sourceWorkspace = session.Active.Id;
-            session.MountPanelOnHand(target, 0);
+            session.OpenOrMoveHandPanel(target, 0);
             session.DeactivateWorkspace();
             session.UpdateAutoKeyboard(5000);
             // The keyboard and the source picker must stay open and on the hand after the
@@ -411,11 +411,11 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             // The gripping hand is moved onto hand 0, whose aim is unavailable. The transfer must
             // pick hand 0 as the destination.
             session.hands[1] = session.hands[1] with { Pose = session.hands[0].Pose };
-            session.ProcessGrabs(false);
+            session.UpdatePanelGrabs(false);
             SpatialTransfer transfer = session.spatialTransfer;
             check(transfer != null && transfer.Destination == 0, UiStrings.FollowHolderCheck());
             session.hands[1] = session.hands[1] with { Grip = false };
-            session.ProcessGrabs(false);
+            session.UpdatePanelGrabs(false);
             // Releasing the grip completes the transfer. The widget follows hand 0 and stays open.
             check(session.GetFollowTargetIndex(widget) == 0 && view.Open, UiStrings.GestureReleasedCheck());
         }
@@ -441,11 +441,11 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             session.Active.StageListEdge = edge;
             session.Active.Add(new HubWindow { Width = SettingsSwitchDuration, Height = 180 });
             session.Active.Add(new HubWindow { Width = 240, Height = StartupSplashReadyDelayMs });
-            session.MountPanelOnHand(UiStrings.WorkspaceTarget(), 0);
+            session.OpenOrMoveHandPanel(UiStrings.WorkspaceTarget(), 0);
             session.FindHandPanel(UiStrings.WorkspaceTarget()).AutoHide = true;
             System.Windows.Rect bounds = session.GetStageBounds();
             session.hands[1] = session.hands[1] with { Pose = MatrixMath.Translate(session.GetStageTransform(bounds, 0f), 0, 0, 0.3f) };
-            session.AdvanceFrame(1000, false);
+            session.UpdateHandPanels(1000, false);
             // For every list edge, a hand 0.3 in front of the stage keeps the auto-hiding
             // workspace panel visible.
             check(session.HandWorkspaceVisible, UiStrings.StageVisibleCheck() + edge);

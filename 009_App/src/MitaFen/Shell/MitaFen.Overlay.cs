@@ -300,7 +300,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (!keyboardOpen) ShowKeyboard(false);
         CloseKeyboard(true);
         ResetModifierState();
-        bool detached = gesture.Phase == WorkspacePhase.Open && !GetWindowsBounds().IsEmpty;
+        bool detached = gesture.Phase == WorkspacePhase.Visible && !GetWindowsBounds().IsEmpty;
         SyncPanelDocks();
         panelDocks.Links.Remove(UiStrings.Keyboard());
         SavePanelDocks(false);
@@ -347,7 +347,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             Active.StageWindowId,
             StageState = SerializeStageState()
         });
-        if (dragHand >= 0 || gesture.Phase == WorkspacePhase.Rearranging)
+        if (dragHand >= 0 || gesture.Phase == WorkspacePhase.Preview)
         {
             // Clearing the key makes the basis be recomputed once the drag or rearrange ends.
             positionPreviewKey = null;

@@ -19,6 +19,9 @@ namespace MitaFen.Shell
     {
         sealed partial class ActionBinding
         {
+            public Guid? ExpectedInstanceId;
+            public ExtensionLive live;
+            public ActionContribution action;
             /// <summary>
             /// All three must agree: the instance id, the owning extension and the instance type.
             /// </summary>
@@ -357,7 +360,7 @@ namespace MitaFen.Shell
             internal void ArrangeText(HudPainter painter, Rect bounds)
             {
                 double width = MeasureButtonWidth(painter, bounds.Width, value);
-                Owner.Settings6.A(painter, kind, value, new Rect(bounds.Right - width, bounds.Y, width, bounds.Height), true);
+                Owner.Settings6.Button(painter, kind, value, new Rect(bounds.Right - width, bounds.Y, width, bounds.Height), true);
             }
         }
         sealed class ConflictEntryFinder
@@ -552,7 +555,7 @@ namespace MitaFen.Shell
             public string origin;
             public Predicate<ViewSnapshot> SnapshotPredicate;
             internal bool MatchesSnapshotView(ViewSnapshot snapshot) => snapshot.ViewId == context.ViewId;
-            internal bool MatchesInstanceOf(string action) => Settings8.A(live, action, context.InstanceId);
+            internal bool MatchesInstanceOf(string action) => Settings8.CanInvokeAction(live, action, context.InstanceId);
             internal void SubmitField(UiNode node) => Settings8.BeginExtensionText(key, node.Id, form, context, null);
             internal TextEditBuffer GetTextBuffer(string field)
             {
@@ -577,7 +580,7 @@ namespace MitaFen.Shell
                 // The node's own instance id takes precedence over the context's. The view lookup
                 // is skipped when the extension has no views, and Array.Find yields null when none
                 // matches the context's view id.
-                Settings8.A(live, node.ActionId, node.InstanceId ?? context.InstanceId, value, origin, context.WorkspaceId, live.Views.Length == 0 ? null : Array.Find(live.Views, SnapshotPredicate ??= new Predicate<ViewSnapshot>(IsSameView)), null);
+                Settings8.InvokeExtension(live, node.ActionId, node.InstanceId ?? context.InstanceId, value, origin, context.WorkspaceId, live.Views.Length == 0 ? null : Array.Find(live.Views, SnapshotPredicate ??= new Predicate<ViewSnapshot>(IsSameView)), null);
                 if (Settings8.extensionCalls.Count > count)
                     Settings8.extensionAcknowledgements[Settings8.extensionCalls[^1].Item4] = submission.Acknowledge;
             }

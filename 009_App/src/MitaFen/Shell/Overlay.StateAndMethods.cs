@@ -27,8 +27,8 @@ internal sealed partial class HubController
         ControllerBinding fb = fa;
         if (fb.ExtensionId != null)
         {
-            ExtensionLive? fc = extensionSnapshot.Live.FirstOrDefault(fe => string.Equals(fe.Instance.ExtensionId, fb.ExtensionId, StringComparison.Ordinal));
-            ActionContribution? fd = fc?.Package.Manifest.Contributes.Actions.FirstOrDefault(ff => string.Equals(ff.ActionId, fb.ActionId, StringComparison.Ordinal));
+            ExtensionLive? fc = extensionSnapshot.Live.FirstOrDefault(fe => string.Equals(fe.Package.Manifest.Id, fb.ExtensionId, StringComparison.Ordinal));
+            ActionContribution? fd = fc?.Package.Manifest.Contributes.Actions.FirstOrDefault(ff => string.Equals(ff.Id, fb.ActionId, StringComparison.Ordinal));
             // Any failed lookup or permission check drops the input silently.
             if (fc == null || fd == null || !CanInvokeAction(fc, fb.ActionId, fb.InstanceId))
             {
@@ -45,7 +45,7 @@ internal sealed partial class HubController
                 return;
             }
 
-            InvokeAction(fc, fb.ActionId, fb.InstanceId, ExtensionJson.Empty, ExtensionInvocationSource.Input, Active.Id, null, null);
+            InvokeExtension(fc, fb.ActionId, fb.InstanceId, ExtensionJson.Empty, ExtensionInvocationSource.Input, Active.Id, null, null);
         }
     }
 
@@ -110,8 +110,8 @@ internal sealed partial class HubController
         if (fa.ExtensionId != null)
         {
             // Single throws when the extension is not live or matches more than once.
-            ExtensionLive fg = extensionSnapshot.Live.Single(fh => string.Equals(fh.Instance.ExtensionId, fa.ExtensionId, StringComparison.Ordinal));
-            if (!fg.Package.Manifest.Contributes.Actions.Any(fh => string.Equals(fh.ActionId, fa.ActionId, StringComparison.Ordinal)))
+            ExtensionLive fg = extensionSnapshot.Live.Single(fh => string.Equals(fh.Package.Manifest.Id, fa.ExtensionId, StringComparison.Ordinal));
+            if (!fg.Package.Manifest.Contributes.Actions.Any(fh => string.Equals(fh.Id, fa.ActionId, StringComparison.Ordinal)))
             {
                 // Unknown actions return silently without saving.
                 return;
@@ -135,8 +135,8 @@ internal sealed partial class HubController
         SyncSummonProjectState();
         if (fa == UiStrings.ajh())
         {
-            options.Add((LocalizationManager.Lookup(UiStrings.ajI()), !twoHandSummonEnabled, ApplyToOwners(new Action(() => SolicitSummonAction(false)))));
-            options.Add((SummonBindingLabel, twoHandSummonEnabled, ApplyToOwners(new Action(() => SolicitSummonAction(true)))));
+            options.Add((LocalizationManager.Lookup(UiStrings.ajI()), !twoHandSummonEnabled, ApplyToOwners(new Action(() => SetTwoHandSummonEnabled(false)))));
+            options.Add((SummonBindingLabel, twoHandSummonEnabled, ApplyToOwners(new Action(() => SetTwoHandSummonEnabled(true)))));
             return;
         }
         if (fa.StartsWith(UiStrings.ajg(), StringComparison.Ordinal))
@@ -161,13 +161,13 @@ internal sealed partial class HubController
         }
 
         ControllerBinding fg = GetControllerBinding(fb, (ControllerButton)fd, (ControllerGesture)fe);
-        bool fh2 = fd == (int)ControllerButton.Grip && fe == (int)ControllerGesture.Double;
+        bool fh2 = fd == (int)ControllerButton.Grip && fe == (int)ControllerGesture.DoublePress;
         // Summon shows as current only in mode 2 and only while the slot holds no action.
         bool fi = fh2 && GetHandSummonMode(fb) == 2 && fg.ActionId.Length == 0;
         options.Add((LocalizationManager.Lookup(UiStrings.ajI()), fg.ActionId.Length == 0 && !fi, ApplyToOwners(new Action(() => SolicitActionAssignment(fb, (ControllerButton)fd, (ControllerGesture)fe, null)))));
         if (fh2)
         {
-            options.Add((SummonBindingLabel, fi, ApplyToOwners(new Action(() => SolicitSummonBinding(fb)))));
+            options.Add((SummonBindingLabel, fi, ApplyToOwners(new Action(() => SetHandSummonMode(fb, 2)))));
         }
 
         foreach (ControllerInputMapping fj in GetInputActionRegistry())
@@ -208,16 +208,16 @@ internal sealed partial class HubController
         {
             foreach (ControllerGesture fk in Enum.GetValues<ControllerGesture>())
             {
-                if (fk == ControllerGesture.None)
+                if (!Enum.IsDefined(fk))
                 {
                     continue;
                 }
 
                 ControllerBinding fl = GetControllerBinding(fb, fh, fk);
                 ControllerInputMapping? fm = fc.FirstOrDefault(fn => fn.Binding == fl);
-                bool fn = fh == ControllerButton.Grip && fk == ControllerGesture.Double && GetHandSummonMode(fb) == 2 && fl.ActionId.Length == 0;
+                bool fn = fh == ControllerButton.Grip && fk == ControllerGesture.DoublePress && GetHandSummonMode(fb) == 2 && fl.ActionId.Length == 0;
                 // Summon mode 2 on a slot that already holds an action shows the conflict hint.
-                bool fv = fh == ControllerButton.Grip && fk == ControllerGesture.Double && GetHandSummonMode(fb) == 2 && fl.ActionId.Length > 0;
+                bool fv = fh == ControllerButton.Grip && fk == ControllerGesture.DoublePress && GetHandSummonMode(fb) == 2 && fl.ActionId.Length > 0;
                 ControllerInputMapping[] fo = ExtensionBindingBuilder.FilterBySlot(fc, fb, fh, fk);
                 // More than one mapping for a slot lists every label in the hint.
                 string? fp = fv ? UiStrings.ajj() : fo.Length > 1 ? UiStrings.ajJ() + string.Join(UiStrings.vq(), fo.Select(fr => fr.Label)) : null;
@@ -324,7 +324,7 @@ internal sealed partial class HubController
     private double GetCaptureRate(CaptureSource fa)
     {
         bool fb = Active.Windows.Any(fc => FindSourceWithFrame(fc)?.Id == fa.Id);
-        return CustomizationPolicy.CaptureRate(ReadSetting<int>(UiStrings.jV(), Project.CapturePerformance), fb, HeadsetHz);
+        return CustomizationPolicy.CaptureRate(ResolveProviderSlot<int>(UiStrings.jV(), Project.CapturePerformance), fb, HeadsetHz);
     }
 
     // Returns interface presentation preferences to their default values.
@@ -431,7 +431,7 @@ internal sealed partial class HubController
     // Reusable local action dialog.
     private void ShowDialog(Func<MessageRecord> fa)
     {
-        HidePanelSurface(UiStrings.aJY());
+        CloseWindow(UiStrings.aJY());
         // The content is a factory, called again at each measure and render, so text follows the
         // current language.
         dialogContent = fa;
@@ -441,7 +441,7 @@ internal sealed partial class HubController
         dialogView.Scale = 1;
         dialogView.Opacity = 1;
         MeasureDialog();
-        PresentView(UiStrings.aJY(), dialogView, 0f);
+        ShowWindow(UiStrings.aJY(), dialogView, 0f);
     }
 
     private StackPanel2 BuildDialogContent()
@@ -567,8 +567,7 @@ internal sealed partial class HubController
 
         // The second click is snapped to the first click's UV on a copy of the hit, so both clicks
         // reach the same pixel and the incoming hit is left unchanged.
-        PointerHit ff = fa.Clone();
-        ff.Uv = fd.Uv;
+        PointerHit ff = fa with { Uv = fd.Uv };
         return ff;
     }
 

@@ -61,7 +61,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private List<HitRegion>? ResolveHits(string surface)
     {
-        var view = Y(surface);
+        var view = FindWidgetByKey(surface);
         // A view registered under this key takes precedence. If it is not paintable the result is
         // null rather than one of the fixed lists.
         if (view != null)
@@ -89,7 +89,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private void SetButtonPress(int hand, PointerHit press, HitRegion control)
     {
-        if (!pointer.A(hand))
+        if (!pointer.TryAcquire(hand, null))
             return;
         buttonPress = press;
         buttonControl = control;
@@ -461,7 +461,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                         // When bindings repeat for one hand, button and gesture, the first match
                         // wins.
                         var binding = Active.ControllerBindings.FirstOrDefault(b => b.Hand == handIndex
-                            && b.Control == controlIndex && b.Gesture == gestureIndex);
+                            && b.Button == controlIndex && b.Gesture == gestureIndex);
                         // Unbound Press gestures get the button's default action; other unbound
                         // gestures get the UiStrings.Bx() action.
                         effectiveControllerBindings[handIndex, (int)controlIndex, (int)gestureIndex] = binding ?? new ControllerBinding(handIndex,
@@ -479,8 +479,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         ControllerButton.Trigger => state.Trigger,
         ControllerButton.Grip => state.Grip,
         ControllerButton.Secondary => state.Secondary,
-        ControllerButton.RightClick => state.RightClick,
-        ControllerButton.Middle => state.Middle,
+        ControllerButton.Primary => state.RightClick,
+        ControllerButton.Stick => state.Middle,
         ControllerButton.Menu => state.Menu,
         ControllerButton.Pad => state.Pad,
         _ => false
@@ -500,7 +500,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             bindingAwaitNeutral = true;
         if (bindingAwaitNeutral && hands.All(hand => !hand.Valid || !(IsButtonPressed(hand, ControllerButton.Trigger) ||
             IsButtonPressed(hand, ControllerButton.Grip) || IsButtonPressed(hand, ControllerButton.Secondary) ||
-            IsButtonPressed(hand, ControllerButton.RightClick) || IsButtonPressed(hand, ControllerButton.Middle) ||
+            IsButtonPressed(hand, ControllerButton.Primary) || IsButtonPressed(hand, ControllerButton.Stick) ||
             IsButtonPressed(hand, ControllerButton.Menu) || IsButtonPressed(hand, ControllerButton.Pad))))
             bindingAwaitNeutral = false;
         var rebuild = bindingWorkspace != Active.Id || bindingSeenRevision != controllerBindingRevision
@@ -540,7 +540,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     else if (action == UiStrings.aje()) middle = true;
                 }
                 var doubleBinding = GetControllerBinding(hand, control, ControllerGesture.DoublePress);
-                var holdBinding = GetControllerBinding(hand, control, ControllerGesture.Hold);
+                var holdBinding = GetControllerBinding(hand, control, ControllerGesture.LongPress);
                 // Without execute the pointer flags are still remapped, but recognizers are not
                 // advanced.
                 if (!execute)

@@ -34,7 +34,7 @@ namespace MitaFen.Shell
                         scene.Host.interfaceMotion.Reduced = true;
                         scene.Host.Active.Windows.Clear();
                         scene.Host.panelDocksLoaded = true;
-                        scene.Host.gesture.DoubleGrab(FollowTarget.Workspace);
+                        scene.Host.gesture.DoubleGrab(FollowTarget.Head);
                         scene.Host.gesture.CommitPreview();
                         scene.Host.projection.Complete();
                         scene.origin = Matrix4x4.CreateRotationZ(0.12f) * Matrix4x4.CreateTranslation(0, -100, -1);
@@ -130,7 +130,7 @@ namespace MitaFen.Shell
                     link.Host.interfaceMotion.Reduced = true;
                     link.Host.Active.Windows.Clear();
                     link.Host.panelDocksLoaded = true;
-                    link.Host.gesture.DoubleGrab(FollowTarget.Workspace);
+                    link.Host.gesture.DoubleGrab(FollowTarget.Head);
                     link.Host.gesture.CommitPreview();
                     link.Host.projection.Complete();
                     hold.pose = Matrix4x4.CreateTranslation(0, -100, -1);
@@ -228,7 +228,7 @@ namespace MitaFen.Shell
                     link.Host.Active.AutoHide = true;
                     link.Host.PresetHideSeconds = 1;
                     link.Host.panelDocksLoaded = true;
-                    link.Host.gesture.DoubleGrab(FollowTarget.Workspace);
+                    link.Host.gesture.DoubleGrab(FollowTarget.Head);
                     link.Host.gesture.CommitPreview();
                     link.Host.projection.Complete();
                     link.Host.SetNormalGroupPose(Matrix4x4.CreateTranslation(0, -100, -2));
@@ -250,18 +250,18 @@ namespace MitaFen.Shell
                         // The aim is confirmed first, so a hide check cannot pass or fail because
                         // the pointer missed.
                         check(link.Host.FindHitTarget(link.Host.hands[0], null)?.Kind == id, $"{Localization.UiStrings.ahn()}{stage}{Localization.UiStrings.fN()}{id}");
-                        link.Host.UpdateIdle(shownAt, true, false);
+                        link.Host.CaptureSchedule(shownAt, true, false);
                         // Five seconds is well past the one-second hide delay. Pointing at a
                         // docked panel must count as activity.
                         shownAt += 5_000;
-                        link.Host.UpdateIdle(shownAt, true, false);
+                        link.Host.CaptureSchedule(shownAt, true, false);
                         check(!link.Host.idle.Hidden, $"{Localization.UiStrings.ahO()}{stage}{Localization.UiStrings.fN()}{id}");
                     }
                     link.Host.hands[0] = link.Host.hands[0] with { Pose = Matrix4x4.CreateTranslation(30, -100, -1) };
                     // The two idle updates are 1101 ms apart, just over the one-second
                     // PresetHideSeconds, with the hand pointed away from every panel.
-                    link.Host.UpdateIdle(shownAt + 1, true, false);
-                    link.Host.UpdateIdle(shownAt + 1_102, true, false);
+                    link.Host.CaptureSchedule(shownAt + 1, true, false);
+                    link.Host.CaptureSchedule(shownAt + 1_102, true, false);
                     link.Host.ApplyPanelDockState(ref keyboardWasOpen, ref pointerHovering);
                     link.Host.PaintWidgets(shownAt + 1_200);
                     check(link.Host.idle.Hidden && link.Host.widgetViews.Values.All(o => o.Activity == VisualActivity.Settled), $"{Localization.UiStrings.aho()}{stage}");
@@ -272,10 +272,10 @@ namespace MitaFen.Shell
                     link.Host.ApplyPanelDockState(ref keyboardWasOpen, ref pointerHovering);
                     WaitForRaster(link.Host, shownAt + 1300);
                     link.Host.hands[0] = new ControllerState(1, true, MatrixMath.Translate(link.Host.widgetViews[infoPanel].Surface.Pose, 0, 0, 1), false, false, 0, true, false, 0f, false, false, null, true, null, null, false, false, false);
-                    link.Host.UpdateIdle(shownAt + 1400, true, false);
+                    link.Host.CaptureSchedule(shownAt + 1400, true, false);
                     // Again 1101 ms apart. Once undocked and moved off, pointing at the info panel
                     // must not keep the hub from hiding.
-                    link.Host.UpdateIdle(shownAt + 2501, true, false);
+                    link.Host.CaptureSchedule(shownAt + 2501, true, false);
                     check(link.Host.idle.Hidden, $"{Localization.UiStrings.ahP()}{stage}");
                 }
                 finally

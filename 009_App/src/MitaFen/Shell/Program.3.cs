@@ -553,7 +553,7 @@ internal sealed partial class HubController
     private HudPainter.MenuItem CreateRevisionRow(ConfigurationRevision revision)
     {
         var restorer = new RevisionRestorer();
-        restorer.env = this;
+        restorer.owner = this;
         restorer.point = revision;
         return new HudPainter.MenuItem(FormatRevisionLabel(restorer.point), restorer.RestoreRevision, restorer.point.Id == configurationSelected,
             UiStrings.Bx(), restorer.point.Available, false, null);
@@ -601,7 +601,7 @@ internal sealed partial class HubController
         int followIndex = follow.Length > 0 ? GetFollowTargetIndex(follow) : -1;
         // In stage mode, only content windows and the current stage window count as presented.
         bool presented = IsWindowVisible(window) && (!Active.StageMode || isContent || GetStageWindow()?.Id == window.Id);
-        bool interactive = presented && GetKeyboardPose(window.Id) && ExtensionContentReady && !dashboardVisible
+        bool interactive = presented && IsWindowIdVisible(window.Id) && ExtensionContentReady && !dashboardVisible
             && Project.DesktopInputEnabled && (input == null || input.HeadValid);
         bool touch = IsWindowTouchMode(window);
         // The indexer is reached only when isContent is true, so the key is present.

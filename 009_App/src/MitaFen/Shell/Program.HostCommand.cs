@@ -39,7 +39,7 @@ internal sealed partial class HubController
             : ValidateTarget(target, extension);
         if (reason is not null)
             return new(actionId, target, false, false, false, false, reason);
-        var busy = IsHostBusy(extensionBusy) || StageMoving;
+        var busy = IsHostInteractionBusy(extensionBusy) || StageMoving;
         // SystemVisible outranks Busy as the reason, but busy is still reported separately in the
         // result.
         if (uacDesktop?.Blocked == true) reason = HostActionErrors.SystemVisible;
@@ -51,7 +51,7 @@ internal sealed partial class HubController
         var parameterized = actionId == Commands.ShowKeyboard && !keyboardOpen ||
             actionId == Commands.ShowSettings && !settingsOpen ||
             actionId is Commands.OpenWorkspace or Commands.EnableStageOverlay or Commands.ReturnSource &&
-                gesture.Phase != WorkspacePhase.Expanded ||
+                gesture.Phase != WorkspacePhase.Visible ||
             actionId is Commands.ShowPanel or Commands.FocusPanel &&
                 target.Id is Panels.Keyboard or Panels.Settings or Panels.WidgetMenu or Panels.SourcePicker or Panels.Help &&
                 !IsWindowOpen(target.Id);
@@ -111,9 +111,9 @@ internal sealed partial class HubController
             Commands.ShowSettings => settingsOpen,
             Commands.HideSettings => !settingsOpen,
             Commands.OpenWorkspace or Commands.EnableStageOverlay =>
-                gesture.Phase == WorkspacePhase.Expanded,
+                gesture.Phase == WorkspacePhase.Visible,
             Commands.CloseWorkspace or Commands.DisableStageOverlay =>
-                gesture.Phase == WorkspacePhase.Closed,
+                gesture.Phase == WorkspacePhase.Hidden,
             Commands.SwitchWorkspace => target.WorkspaceId == Active.Id,
             Commands.ShowPanel or Commands.FocusPanel => IsSpecialTarget(target.Id)
                 ? IsWindowOpen(target.Id)
@@ -153,7 +153,7 @@ internal sealed partial class HubController
             // The caller must own that widget instance.
             if (extension != null && widget.Definition.Kind == WidgetKinds.Extension &&
                 !extensionSnapshot.Management.Instances.Any(instance =>
-                    instance.Definition.Id == extension && instance.InstanceId == id))
+                    instance.ExtensionId == extension && instance.Id == widget.Definition.ExtensionInstanceId))
             {
                 return HostActionErrors.Unauthorized;
             }
@@ -264,17 +264,17 @@ internal sealed partial class HubController
                     break;
                 case Commands.OpenWorkspace:
                     // When already expanded, only the idle timer is reset.
-                    if (gesture.Phase != WorkspacePhase.Expanded) ActivateWorkspace();
+                    if (gesture.Phase != WorkspacePhase.Visible) ActivateWorkspace();
                     else idle.Reset();
-                    accepted = gesture.Phase == WorkspacePhase.Expanded;
+                    accepted = gesture.Phase == WorkspacePhase.Visible;
                     break;
                 case Commands.CloseWorkspace:
                     DeactivateWorkspace();
                     break;
                 case Commands.EnableStageOverlay:
-                    if (gesture.Phase != WorkspacePhase.Expanded) ActivateWorkspace();
+                    if (gesture.Phase != WorkspacePhase.Visible) ActivateWorkspace();
                     else idle.Reset();
-                    accepted = gesture.Phase == WorkspacePhase.Expanded;
+                    accepted = gesture.Phase == WorkspacePhase.Visible;
                     break;
                 case Commands.DisableStageOverlay:
                     DeactivateWorkspace();
@@ -410,7 +410,7 @@ internal sealed partial class HubController
         }
         if (id == Panels.Help)
         {
-            if (!helpView.Open) ShowHelpView(Panels.Help, helpView, 0f);
+            if (!helpView.Open) ShowWindow(LeftKey, helpView, 0f);
             return helpView.Open;
         }
         if (id == Panels.WidgetMenu)

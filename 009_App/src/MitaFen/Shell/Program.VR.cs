@@ -25,7 +25,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (entry.ExtensionId is null) return request;
         var live = extensionSnapshot.Live.FirstOrDefault(instance => instance.Package.Manifest.Id == entry.ExtensionId);
         var descriptor = HostCatalog.FindAction(entry.ActionId);
-        var status = extensionSnapshot.Management.Packages.FirstOrDefault(status => status.ManifestId == entry.ExtensionId);
+        var status = extensionSnapshot.Management.Packages.FirstOrDefault(status => status.Id == entry.ExtensionId);
         return live is not null && descriptor is not null && status?.GrantedCapabilities.Contains(descriptor.Permission) == true &&
             live.Package.Manifest.Capabilities.Required.Concat(live.Package.Manifest.Capabilities.Optional).Contains(descriptor.Permission)
             ? request
@@ -42,7 +42,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             ? parsedComponentId : (Guid?)null;
         var id = directId ?? componentId;
         return id is { } componentIdValue && extensionSnapshot.Management.Instances.Any(instance =>
-            instance.Manifest.Equals(live!.Package.Manifest) && instance.Id == componentIdValue)
+            instance.ExtensionId == live!.Package.Manifest.Id && instance.Id == componentIdValue)
             ? componentIdValue : null;
     }
     /// <summary>
@@ -75,20 +75,22 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         var query = QueryToolbar(owner, configuration.Slot);
         if (configuration.OwnerId != query.Context.Owner.Id) throw new InvalidDataException(S._("Toolbar configuration owner no longer matches the surface."));
-        // Because && binds tighter than ||, a contribution counts as available when it is enabled
-        // and not exclusive, or when no other enabled contribution claims its presentation slot.
-        var available = query.Contributions.Where(toolbar => toolbar.Enabled && toolbar.Element.Presentation is not { Exclusive: true }
-            || !query.Contributions.Any(other => other.Enabled && other.Key != toolbar.Key && other.Element.Presentation?.Slot == toolbar.Element.Presentation.Slot)).ToArray();
+        // A contribution counts as available when it is enabled, or when no other enabled
+        // contribution claims its slot.
+        bool Enabled(RegisteredToolbar toolbar) => MitaFen.Extensions.ToolbarComposition.IsEnabled(query.Context, toolbar, query.Configured);
+        static string Key(RegisteredToolbar toolbar) => toolbar.ExtensionId + "/" + toolbar.Definition.Id;
+        var available = query.Contributions.Where(toolbar => Enabled(toolbar)
+            || !query.Contributions.Any(other => Enabled(other) && Key(other) != Key(toolbar) && other.Definition.Slot == toolbar.Definition.Slot)).ToArray();
         // Ids from the stored configuration stay valid, so overrides that name contributions which
         // have since gone can be saved again.
-        var knownEntries = query.Defaults.Select(static entry => entry.Id).Concat(available.SelectMany(static toolbar => toolbar.Element.Entries.Select(static entry => entry.Id)))
-            .Concat(query.Configured?.Entries.Select(static entry => entry.EntryId) ?? []).ToHashSet(StringComparer.Ordinal);
-        var knownContributions = available.Select(static toolbar => toolbar.Key).Concat(query.Configured?.EnabledContributions ?? [])
+        var knownEntries = query.Defaults.Select(static entry => entry.Id).Concat(available.SelectMany(static toolbar => toolbar.Definition.Entries.Select(static entry => entry.Id)))
+            .Concat(query.Configured?.Entries.Select(static entry => entry.Id) ?? []).ToHashSet(StringComparer.Ordinal);
+        var knownContributions = available.Select(Key).Concat(query.Configured?.EnabledContributions ?? [])
             .Concat(query.Configured?.DisabledContributions ?? []).ToHashSet(StringComparer.Ordinal);
         // The limits are 512 entry overrides and 256 contribution keys in total. Any unknown id
         // rejects the whole configuration.
         if (configuration.Entries.Length > 512 || configuration.EnabledContributions.Length + configuration.DisabledContributions.Length > 256
-            || configuration.Entries.Any(value => !knownEntries.Contains(value.EntryId)) || configuration.EnabledContributions.Any(value => !knownContributions.Contains(value))
+            || configuration.Entries.Any(value => !knownEntries.Contains(value.Id)) || configuration.EnabledContributions.Any(value => !knownContributions.Contains(value))
             || configuration.DisabledContributions.Any(value => !knownContributions.Contains(value))) throw new InvalidDataException(S._("Toolbar customization references an unregistered contribution or entry."));
         // This is a dry run whose result is discarded. Composition errors throw here, before the
         // stored configuration is touched.
@@ -100,7 +102,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         Active.ToolbarConfigurations.Add(new()
         {
             Slot = configuration.Slot, OwnerId = ownerId,
-            Entries = configuration.Entries.Select(static value => new WorkspaceToolbarEntryOverride { EntryId = value.EntryId, Present = value.Present, Placement = value.Placement }).ToList(),
+            Entries = configuration.Entries.Select(static value => new WorkspaceToolbarEntryOverride(value.Id, value.Hidden, value.Order, value.Placement)).ToList(),
             EnabledContributions = configuration.EnabledContributions.ToList(), DisabledContributions = configuration.DisabledContributions.ToList()
         });
         RefreshToolbarPaint();
@@ -186,7 +188,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // already stores the same action id. Existing buttons survive an unloaded extension,
             // but new unknown actions are rejected.
             if (!entry.ActionId.StartsWith(ExtensionHostActionCatalog.BuiltInPrefix, StringComparison.Ordinal)
-                && !extensionSnapshot.Live.Any(instance => instance.Package.Manifest.Id == entry.Action.ExtensionId))
+                && !extensionSnapshot.Live.Any(instance => entry.ActionId.StartsWith(instance.Package.Manifest.Id + Localization.UiStrings.Bv(), StringComparison.Ordinal)))
             {
                 if (!Active.ToolbarPanels.Where(panel => panel.Id != value.Id).SelectMany(panel => panel.Entries.Select(ExtensionJson.Read<ToolbarEntry>)).Any(stored => stored.ActionId == entry.ActionId))
                     throw new InvalidDataException(S._("A floating toolbar button uses an unknown action."));
@@ -218,7 +220,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             workspace.Placements.Remove(id); workspace.Layouts.Remove(id);
             // Each dock that holds the window is removed whole. The keys are copied first, because
             // removing from the dictionary while enumerating it would throw.
-            foreach (var dock in workspace.Docks.Where(pair => pair.Value.Windows.Contains(key)).Select(static pair => pair.Key).ToArray()) workspace.Docks.Remove(dock);
+            foreach (var dock in workspace.Docks.Where(pair => pair.Key == key || pair.Value.Parent == key).Select(static pair => pair.Key).ToArray()) workspace.Docks.Remove(dock);
         }
         SyncWidgetViews([.. widgetViews.Values.Select(static view => view.Definition)]);
         SavePanelDocks(false); RefreshToolbarPaint(); TrySaveProject();

@@ -30,7 +30,7 @@ return current;
 }
 ThemeDefinition created = baseTheme with {Id = themeId, FontScale = Project.InterfaceFontScale};
 // The palette is replaced with a copy, so the base theme's palette is left unchanged.
-created.Palette = baseTheme.Palette with {Accent = accent, Attention = accent, SelectedBorder = accent};
+created = created with {Palette = baseTheme.Palette with {Accent = accent, Attention = accent, SelectedBorder = accent}};
 fontTheme = created;
 return created;
 }
@@ -167,7 +167,7 @@ if (context is not null)
 // A context target stays valid only while its revision matches, it is in the active workspace and
 // it is visible. Otherwise it falls back to a shown VR settings page with the same view and
 // activation.
-return context.ContextRevision == filter.target.Context && context.WorkspaceId == Active.Id && IsContextVisible(context);
+return context.ContextRevision == filter.target.Context && context.WorkspaceId == Active.Id && IsContextInteractive(context);
 }
 if (VrSettingsVisible)
 {
@@ -243,7 +243,7 @@ return new Vector2((float)((hit.Uv.X * hit.Surface.LogicalWidth - bounds.X) / bo
 private bool UpdateContact(int hand, ControllerState controller, PointerHit hit, double now)
 {
 // Grip or a workspace drag takes over the hand, so any surface contact is cancelled.
-if (controller.Grip || dragHand >= 0 || gesture.Phase == WorkspacePhase.Dragging)
+if (controller.Grip || dragHand >= 0 || gesture.Phase == WorkspacePhase.Preview)
 {
 ReleaseContact(hand, true);
 return false;
@@ -377,7 +377,7 @@ if (surfaceInputQueue is null)
 return;
 }
 (SurfaceInputEvent Input, SurfaceInputResult Result) queued = default;
-while (surfaceInputQueue.TryTakeResult(ref queued))
+while (surfaceInputQueue.TryTakeResult(out queued))
 {
 SurfaceInputEvent input = queued.Input;
 SurfaceInputResult result = queued.Result;
@@ -584,7 +584,7 @@ return;
 state.context = current.Context;
 ExtensionInstance instance = extensionSnapshot.Management.Instances.FirstOrDefault(state.MatchesViewInstance);
 bool visible = false;
-if (state.context.WorkspaceId == Active.Id && ResolveContributionView(state.context.InstanceId, state.context.Kind, state.context.ContributionId).Item2?.ViewId == state.context.ViewId)
+if (state.context.WorkspaceId == Active.Id && ResolveRuntime(state.context.InstanceId, state.context.Kind, state.context.ContributionId).Item2?.ViewId == state.context.ViewId)
 {
 if (state.context.Kind != UiStrings.WidgetKind())
 {
@@ -656,7 +656,7 @@ ExtensionLive live = extensionSnapshot.Live.FirstOrDefault(dispatch.HasMatchingC
 ViewSnapshot view = live is not null ? live.Views.FirstOrDefault(dispatch.MatchesSnapshotViewId) : null;
 if (live is not null && view is not null)
 {
-InvokeExtensionAction(live, actionId, node.InstanceId ?? dispatch.context.InstanceId, filter.current.Form.Parameters(node), dispatch.context.Kind, dispatch.context.WorkspaceId, view, null);
+InvokeExtension(live, actionId, node.InstanceId ?? dispatch.context.InstanceId, filter.current.Form.Parameters(node), dispatch.context.Kind, dispatch.context.WorkspaceId, view, null);
 }
 }
 if (!filter.current.KeyboardWasOpen)

@@ -192,14 +192,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         resolver.scopeRevision = $"{panel?.Generation}{UiStrings.jr()}{(definition is null ? 0 : RuntimeHelpers.GetHashCode(definition))}{UiStrings.jr()}{(binding is null ? 0 : RuntimeHelpers.GetHashCode(binding))}";
         (ResolvedToolbarEntry, ToolbarItem)[] resolved = ToolbarComposition.Resolve(resolver.context, entries, GetRegisteredToolbars(), FindUserToolbarConfiguration(resolver.context))
             .Select(resolver.ResolvePair)
-            .Where(DelegateCache.Instance.GetKeyWidth)
+            .Where(DelegateCache.Instance.HasToolbarItem)
             .ToArray();
         // One resolved list feeds all three groups. The filters decide membership, and the order
         // inside each group follows the resolved order.
         return (
-            resolved.Where(DelegateCache.Instance.GetTupleItem).Select(DelegateCache.Instance.IsFirstItemC).ToArray(),
-            resolved.Where(DelegateCache.Instance.IsFirstItemD).Select(DelegateCache.Instance.SecondGroupItem).ToArray(),
-            resolved.Where(DelegateCache.Instance.IsThirdGroupEntry).Select(DelegateCache.Instance.ThirdGroupItem).ToArray());
+            resolved.Where(DelegateCache.Instance.IsAAgPlacement).Select(DelegateCache.Instance.GetToolbarItem).ToArray(),
+            resolved.Where(DelegateCache.Instance.IsCHPlacement).Select(DelegateCache.Instance.GetToolbarItemB).ToArray(),
+            resolved.Where(DelegateCache.Instance.IsLMOrApKPlacement).Select(DelegateCache.Instance.GetToolbarItemC).ToArray());
     }
 
     private void ApplySettingsAction(ResolvedToolbarEntry entry)
@@ -226,7 +226,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         // On a successful sZ write, the active workspace's keep-visible override is dropped and
         // the idle timer restarts, so the new setting takes effect from now.
-        if (WriteSettings(new HostSettingsWrite(entry.Target, snapshot.Revision, changes.ToArray()), null).Available && settingKey == UiStrings.sZ())
+        if (WriteSettings(new HostSettingsWrite(entry.Target, snapshot.Revision, changes.ToArray())).Available && settingKey == UiStrings.sZ())
         {
             keepVisible.Remove(Active.Id);
             idle.Reset();
@@ -277,7 +277,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 return null;
             }
             action.state = action.Owner.live.Actions.Actions.FirstOrDefault(action.MatchesState);
-            bool enabled = IsActionEnabled(action.Owner.live, action.Owner.contributionAction.Id, action.instance);
+            bool enabled = CanInvokeAction(action.Owner.live, action.Owner.contributionAction.Id, action.instance);
             action.sourceInstance = CollectionExtensions.GetValueOrDefault<string, string>(action.Owner.context.Properties, UiStrings.apJ());
             // The origin check applies only when the context names this same extension and carries
             // a Guid source instance.

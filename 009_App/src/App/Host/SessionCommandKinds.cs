@@ -1,0 +1,17 @@
+using Localization;
+
+namespace App.Host;
+
+/// <summary>
+/// Kinds of the system events the wrist UI sends to the activity monitor. Choosing the next media
+/// app sends the select kind with the app's id.
+/// </summary>
+internal static class SessionCommandKinds
+{
+    internal static string SelectApp => UiStrings.uZ();
+    internal const string Play = "play";
+    internal const string Previous = "previous";
+    internal const string Next = "next";
+    internal const string Seek = "seek";
+    internal const string NotificationDismiss = "notification-dismiss";
+}
