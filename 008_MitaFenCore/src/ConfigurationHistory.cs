@@ -11,7 +11,14 @@ public sealed record ConfigurationRevision(
     bool Available,
     string Error,
     string WorkspaceName,
-    int WindowCount);
+    int WindowCount)
+{
+    /// <summary>
+    /// True for a snapshot the history keeps in its own folder (DirectoryFor), false for a backup
+    /// file lying beside the configuration, such as ".bak" or ".recovery".
+    /// </summary>
+    public bool Owns => string.Equals(System.IO.Path.GetExtension(System.IO.Path.GetDirectoryName(Path)), ".history", StringComparison.Ordinal);
+}
 
 public static class ConfigurationHistory
 {

@@ -146,6 +146,23 @@ internal sealed class FrameStreamHub : IDisposable
         /// </summary>
         internal void Reset() { ReleaseImports(); exchange = null; consumedVersion = -1; Available = false; FullReady = false; Error = null; }
         public void Dispose() { ReleaseImports(); Texture?.Dispose(); Texture = null; }
+        /// <summary>
+        /// GPU memory of the consumed texture: width times height times the format's bytes per
+        /// pixel, 0 before the first frame.
+        /// </summary>
+        public long Bytes => Texture is { } texture ? (long)texture.Description.Width * texture.Description.Height * texture.Description.Format.GetBitsPerPixel() / 8 : 0;
+        public int CaptureWidth => (int)(Texture?.Description.Width ?? 0);
+        public int CaptureHeight => (int)(Texture?.Description.Height ?? 0);
+        /// <summary>
+        /// "none" before the first frame, "native" while the frame has the source's pixel size and
+        /// "scaled" when it differs, for example a preview or a narrowed output width.
+        /// </summary>
+        public string CaptureGeometryStatus => Texture is null ? "none" : CaptureWidth == Source.Bounds.Width && CaptureHeight == Source.Bounds.Height ? "native" : "scaled";
+        /// <summary>
+        /// Desktop presentations that were never acquired, as duplication coalesces frames. Window
+        /// captures count no presentations, so they report 0.
+        /// </summary>
+        public long DroppedFrames => Math.Max(0, DesktopPresentations - AcquiredFrames);
     }
 
     internal FrameStreamHub(GraphicsDevice? ownedConsumer = null, FrameSyncService? uac = null)

@@ -224,7 +224,7 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
         var cooldown = new global::Launcher.IntervalGate();
         // Each button owns its own gate, so clicks are throttled per button. A click the gate
         // refuses is dropped, not queued.
-        button.Click += (sender, e) => { if (cooldown.TryAcquire(0.35)) { ap(); } };
+        button.Click += (sender, e) => { if (cooldown.TryAcquire(connectionClock.Elapsed.TotalMilliseconds)) { ap(); } };
         return button;
     }
 

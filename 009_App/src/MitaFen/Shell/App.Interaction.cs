@@ -40,7 +40,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         cursor.UploadBitmap(cursorPainter.RenderBitmap());
         keyboard.UploadBitmap(RenderKeyboard());
         RefreshWristClock();
-        UpdatePractice();
+        CaptureProjection();
         EnsureHintSurfaces();
     }
     public void ActivateWorkspace()
@@ -276,7 +276,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             UpdatePreviewDistance(now); UpdateGroupPlacement(GetPlacementMatrix());
         }
-        if (!isPractice && input.OverrideAvailable) UpdateFloatingLayoutEdit(now);
+        if (!isPractice && input.OverrideAvailable) UpdateGrabDistance(now);
         // The calls above can start practice mode, which owns the rest of the frame.
         if (practiceRuntime != null) return;
         UpdatePanelGrabs(false);
@@ -302,7 +302,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (mouseHand >= 0)
             hit = ResolveMouseHit(mouseHand, hit);
         if (hit != null) UpdateCursor(hit); else cursor.SetVisible(false);
-        UpdateHandWristLayout();
+        UpdateHandVisualization();
         diagnosticStage = UiStrings.PointerActions();
         if (isPractice) { UpdatePracticeActions(); TickPractice(); } else RefreshHints();
         UpdateTooltip(now); if (!isPractice) { UpdateStartupSplash(now, false); UpdateInputAvailabilityNotice(); UpdateNotices(now); }
@@ -387,7 +387,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         worldLevelSnapped = false;
         keyboardReturnHintUntil = 0;
         // A hand-off to an ongoing drag returns before any drag state is reset.
-        if (TryHandOffDrag(hand, kind)) return;
+        if (BeginHandMove(hand, kind)) return;
         ClearOpacityTarget(null);
         CloseKeyboard(true);
         BeginPanelDrag(kind);
@@ -489,7 +489,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         ResetSpatialTransfer();
         // A drag that is being transferred between hands is left untouched.
-        if (IsDragTransferring()) return;
+        if (CancelHandMove()) return;
         ClearOpacityTarget(null);
         CancelPanelDrag();
         if (dragKind == UiStrings.StageDrag() && dragHand >= 0) EndStageGrab();

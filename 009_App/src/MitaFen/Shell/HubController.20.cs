@@ -104,7 +104,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             check(state.Owner.waitForRelease.All(DelegateCache.Instance.ReturnValue), UiStrings.ReleaseWaitClearedCheck());
 
             RunSettingsOpenSequence(ref state);
-            state.Owner.UpdateSettingsPanel(100d, false);
+            state.Owner.UpdateGesture(100d, false);
             check(state.Owner.layoutDragHand < 0, UiStrings.SettingsCloseEndsDragCheck());
 
             RunSettingsOpenSequence(ref state);

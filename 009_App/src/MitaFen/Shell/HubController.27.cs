@@ -197,7 +197,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 fallback.Project = JsonSerializer.Deserialize<HubProject>(WidgetProbe.af())!;
                 fallback.SyncWidgetViews(definitions);
-                WriteCheckReport(fallback.widgetViews.Values.All(view => view.LayoutWidget is null && view.FontScale == 1), WidgetProbe.ag(), ref context);
+                WriteCheckReport(fallback.widgetViews.Values.All(view => !fallback.Project.WidgetLayouts.ContainsKey(view.Definition.Id) && view.Scale == 1), WidgetProbe.ag(), ref context);
             }
             using (HubController fallbackSource = new(_ => { }, false, null, _ => { }, null, null, null, false))
             {

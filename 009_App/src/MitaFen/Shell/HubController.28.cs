@@ -91,7 +91,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         capture.ApplyZoom(1000, true);
         check(!shown.Interactive && WaitForSurface(shown, false) && spy.widgetMenuOpen, L.aia());
         capture.SaveSnapshot(spy.widgetMenu, L.aiB());
-        check(spy.widgetMenuHits.All(hit => hit.VisibleSurface), L.aib());
+        check(spy.widgetMenuHits.All(hit => new System.Windows.Rect(0, 0, spy.widgetMenu!.LogicalWidth, spy.widgetMenu.LogicalHeight).Contains(hit.Bounds)), L.aib());
         spy.ToggleWidget(key);
         capture.ApplyZoom(1300, true);
         check(open.Open && spy.widgetMenuOpen, L.aiC());
@@ -140,7 +140,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         scope.manifest = live.Package.Manifest;
         var actions = scope.manifest.Contributes.Actions.Select(action => action with { Kind = ExtensionActionKinds.HostCommand }).ToArray();
-        var viewWidget = scope.manifest.Contributes.Widgets.Single(widget => widget.Kind == ExtensionJson.View);
+        var viewWidget = scope.manifest.Contributes.Widgets.Single(widget => widget.Id == L.zz());
         // This is a second copy of the view widget under a new id. Selecting it later must show
         // none of the manifest toolbar entries.
         var copiedWidget = viewWidget with { Id = L.ka(), InstanceTypeId = live.Package.BusinessType(viewWidget) };
@@ -212,7 +212,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         test(legacyRejected, L.aiN());
         // The API range is restored so that only the toolbar delivery change can cause this
         // rejection.
-        scope.manifest = scope.manifest with { Api = new ApiRange(L.hu(), L.hV()), Contributes = scope.manifest.Contributes with { Toolbars = toolbars.Select(toolbar => toolbar with { Delivery = ToolbarDelivery.OverlayOrP() }).ToArray() } };
+        scope.manifest = scope.manifest with { Api = new ApiRange(L.hu(), L.hV()), Contributes = scope.manifest.Contributes with { Toolbars = toolbars.Select(toolbar => toolbar with { Slot = ToolbarDelivery.OverlayOrP() }).ToArray() } };
         scope.WriteManifest();
         var availabilityRejected = false;
         try { ExtensionPackage.Load(scope.root); }

@@ -336,7 +336,7 @@ internal sealed partial class HubController
         clockMotion.Update(DateTime.Now, now, shown && !wasWristShown,
             Project.Clock12Hour, ReducedMotion);
         wasWristShown = shown;
-        SetWristInputCapture(shown && handWristExpanded);
+        WristMedia(shown && handWristExpanded);
         wristRing?.SetVisible(false);
         wristRingLower?.SetVisible(false); wristTime?.SetVisible(false); wristDate?.SetVisible(false);
         handWristToolbar ??= new OverlaySurface(UiStrings.Xg(), PanelOrderFor(key));

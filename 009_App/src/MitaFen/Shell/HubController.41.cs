@@ -184,7 +184,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   liveTrace?.AddStageElapsed(LiveTracePhases.PresentationComposite,frameLimitPaint);
   PaintWidgets(i);
   AdvanceContentAnimations(i);
-  FinishFrame(i);
+  UpdateClockTexture(i);
   foreach(var key in BuiltinWindowKeys)UpdateToolbar(key,GetViewForKey(key),null);
   UpdateOpacityBubble();
  }
@@ -250,7 +250,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   stageDeleteWorkspace=null;HideStageTitles();
   positionOutline?.SetVisible(false);stageListSurface?.SetVisible(false);stageDragTarget=null;stageDragHighlight?.SetVisible(false);
   barTooltip?.SetVisible(false);barTooltipText=UiStrings.Bx();bottomBar.Update(0,false,false,false);
-  keyboardSnapBorder?.SetVisible(false);grabFocus?.SetVisible(false);editModeHint?.SetVisible(false);workspaceActions?.SetVisible(false);keyboardLauncher?.SetVisible(false);HideKeyboardExtras();ResetModifierState();
+  keyboardSnapBorder?.SetVisible(false);grabFocus?.SetVisible(false);editModeHint?.SetVisible(false);workspaceActions?.SetVisible(false);keyboardLauncher?.SetVisible(false);HideHandVisualization();ResetModifierState();
   keyboard?.SetVisible(false);projection.Reset();projectionTarget=projectionPreview=false;
   foreach(var surface in windows.Values)surface.SetVisible(false);
   handWristToolbar?.SetVisible(false);wrist?.SetVisible(false);wristRing?.SetVisible(false);wristRingLower?.SetVisible(false);wristTime?.SetVisible(false);wristDate?.SetVisible(false);wristFade.Reset();wristVisibility.Reset();
@@ -270,10 +270,10 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   CloseAddChooser();
   addChooser.Surface?.Dispose();addChooser.Surface=null;
   emptyWorkspace?.Dispose();emptyWorkspace=null;
-  FinishDrag();ReleaseWindowResize();ApplyAllPlacements();DetachExtensionSurfaces();
+  FinishDrag();ReleaseWindowResize();ApplyAllPlacements();DisposeHandPanelState();
   practiceHint?.Dispose();practiceSecondaryHint?.Dispose();practiceActions?.Dispose();
   ClearSettingsState(true);
-  extensions?.SetDesiredViews([]);extensions?.SetActivePackages([]);ClearExtensionViews();
+  extensions?.SetDesiredViews([]);extensions?.SetActivePackages([]);DeactivateSurfaces();
   DisposeSurfaces();DisposeClockTexture();ReleaseSampling();
   DisposeSourceRaster();DisposeRecovery();
   DisposeHintRasters();sourceWindow?.Dispose();ReleaseRasterJob();
@@ -289,7 +289,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   finally{
   if(connected&&input!=null)try{input.UpdateActionSets();}catch(Exception ex){log.Invoke(UiStrings.aOK()+ex.Message);}
   foreach(var surface in windows.Values)surface.Dispose();windows.Clear();gpuCapture?.Dispose();gpuCapture=null;
-  ClearNotices();DisposeStageTitles();positionOutline?.Dispose();stageListSurface?.Dispose();stageDragHighlight?.Dispose();customPlacementSurface?.Dispose();barTooltip?.Dispose();keyboardSnapBorder?.Dispose();grabFocus?.Dispose();editModeHint?.Dispose();workspaceActions?.Dispose();keyboardLauncher?.Dispose();DisposeKeyboardExtras();keyboard?.Dispose();
+  ClearNotices();DisposeStageTitles();positionOutline?.Dispose();stageListSurface?.Dispose();stageDragHighlight?.Dispose();customPlacementSurface?.Dispose();barTooltip?.Dispose();keyboardSnapBorder?.Dispose();grabFocus?.Dispose();editModeHint?.Dispose();workspaceActions?.Dispose();keyboardLauncher?.Dispose();DisposeHandVisualization();keyboard?.Dispose();
   wristRing?.Dispose();wristRingLower?.Dispose();wristTime?.Dispose();wristDate?.Dispose();tools?.Dispose();cursor?.Dispose();frame?.Dispose();handWristToolbar?.Dispose();wrist?.Dispose();settings?.Dispose();
   // OpenVR shuts down only after every surface is disposed, even if the dimmer disposal throws.
   try{screenDimmer.Dispose();}finally{
@@ -312,7 +312,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  CaptureSource GetDragCoordinateSource(CaptureSource source){var i=string.IsNullOrEmpty(source.StableId)?source.Id:source.StableId;if(!dragCoordinateSources.TryGetValue(i,out var captured))dragCoordinateSources[i]=captured=source;return captured;}
  void SendPointerToDesktop(CaptureSource source,Vector2 point){try{desktopInput.MoveTo(GetDragCoordinateSource(source),point.X,point.Y,(mouseButtons&40u)!=0,false,true);}
   catch(PauseRequestException exception)when(!exception.PauseAll){
-  desktopInput.ResetDenial();}}
+  desktopInput.ReleaseOrdinary();}}
  /// <summary>
  /// A per-target denial only releases the hand and keyboard. The same message is not shown again
  /// within HandRevealMilliseconds. A full pause disables desktop input and persists that choice.

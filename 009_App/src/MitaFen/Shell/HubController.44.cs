@@ -864,7 +864,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // Hand width is 0.18 × aspect, capped at 0.24. Example: 16:9 gives 0.32, so 0.24;
                 // square gives 0.18.
                 var preferredWidth = Math.Min(0.24f, 0.18f * content.Width / content.Height);
-                if (!RetargetExtractedWindow(extracted, transfer.Target, transfer.Destination, preferredWidth))
+                if (!SpawnWindow(extracted, transfer.Target, transfer.Destination, preferredWidth))
                 {
                     FinishDrag();
                     return true;

@@ -122,7 +122,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (wordmarkAlpha > .01)
         {
             var pill = new PillRenderer();
-            var full = LocalizationManager.Translate(String.Dashboard);
+            var full = LocalizationManager.Translate(ShellTexts.Dashboard);
             var width = Math.Clamp(page.MeasureTextWidth(full, 15, true) + 48, 180d, 336d);
             // The wordmark pill slides up 6 px as it fades in; width is held to 180–336 and
             // centred on x 180.
@@ -527,9 +527,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         context ??= CreateToolbarContext(Slot.Dashboard);
         var id = hint.EntryId.Length > 0 ? hint.EntryId : hint.SettingId;
         // Falls back to the setting id; an entry with neither cannot be addressed.
-        if (string.IsNullOrEmpty(id)) throw new InvalidDataException(String.ToolbarEntryIdMissing);
+        if (string.IsNullOrEmpty(id)) throw new InvalidDataException(ShellTexts.ToolbarEntryIdMissing);
         // The time entry is shown with the activity icon instead of the generic icon resource.
-        if (id == ToolbarEntryIds.Time && resource == Strings.IconResource) resource = MitaFen.ExtensionContracts.Icons.Activity;
+        if (id == ToolbarEntryIds.Time && resource == ShellTexts.IconResource) resource = MitaFen.ExtensionContracts.Icons.Activity;
         var (command, target, argument) = BuildHostCommand(context, hint, id);
         return new ToolbarEntry(id, command, resource, target, argument, hint.Icon.Length > 0 ? new IconReference(MitaFen.ExtensionContracts.ResourceTypes.Symbol, hint.Icon) : null, null, hint.ExposeWhenSelected);
     }

@@ -71,5 +71,10 @@ internal sealed partial class HubController
         /// Starts at (-1, -1) rather than zero, so it differs from a hover at the origin.
         /// </summary>
         public Vector2 PaintedHover = new Vector2(-1f, -1f);
+        /// <summary>
+        /// Fading while the idle fade is between shown and hidden, settled once it has reached
+        /// either end.
+        /// </summary>
+        public VisualActivity Activity => Idle.Opacity is > 0f and < 1f ? VisualActivity.Fading : VisualActivity.Settled;
     }
 }

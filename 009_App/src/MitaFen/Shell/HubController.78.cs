@@ -49,8 +49,9 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
 
     /// <summary>
     /// Per-frame panel drag. A hand-mounted window moves through BeginHandMove. For other panels a
-    /// lost hand or a cancel request cancels the drag, releasing the grip commits it, and
-    /// otherwise the panel follows the hand's motion since the grab.
+    /// lost hand or a cancel request cancels the drag, a spatial transfer that takes the frame
+    /// (a pulled-out window, or a hand-off completed on release) ends it, releasing the grip
+    /// commits it, and otherwise the panel follows the hand's motion since the grab.
     /// </summary>
     private void UpdatePanelGrabs(bool cancel)
     {
@@ -62,6 +63,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             FinishDrag();
             return;
         }
+        if (UpdateSpatialTransfer(hand)) return;
         if (!hand.Grip)
         {
             EndDrag();

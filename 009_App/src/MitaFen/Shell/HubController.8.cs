@@ -415,7 +415,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 GpuStream = gpuStreams,
                 GpuBytes = gpuBytes,
                 Workspace = Project.Workspaces.Count,
-                Desktop = Project.Workspaces.Sum(item => item.Desktops.Count),
+                Desktop = Project.Workspaces.Sum(item => item.Windows.Count),
                 settingsOpen = settingsOpen,
                 keyboardOpen = keyboardOpen,
                 gesture = gesture.Phase.ToString()
@@ -472,11 +472,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         handPanels = Active.HandPanels.Select(item => new
         {
             target = item.Key.ToString(),
-            workspace = item.Value.WorkspaceId.ToString(),
-            item.Value.PetSkin,
-            position = Math.Round(item.Value.Position, 3),
-            trigger = item.Value.Trigger,
-            independent = item.Value.Independent
+            workspace = item.Value.Target,
+            item.Value.Collapsed,
+            position = Math.Round(item.Value.WristGap, 3),
+            trigger = item.Value.RevealInView,
+            independent = item.Value.Mounts.ContainsKey(item.Key)
         }).ToArray(),
         practice = new
         {
@@ -514,18 +514,18 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             notes = widgetViews.Where(item => item.Value.NoteText != null)
                 .Select(item => item.Value.NoteText!).ToArray(),
-            positions = widgetViews.Where(item => item.Value.Desktop != null)
-                .ToDictionary(item => item.Key, item => item.Value.Desktop!.Position.ToString())
+            positions = widgetViews.Where(item => item.Value.Surface != null)
+                .ToDictionary(item => item.Key, item => item.Value.Surface!.Pose.Translation.ToString())
         },
         captures = gpuCapture?.Streams.Select(item => new
         {
-            title = DiagnosticsLogger.Sanitize(item.Title ?? string.Empty),
-            sourceWindow = DiagnosticsLogger.Sanitize(item.SourceWindow ?? string.Empty),
-            attached = item.AttachedToSource,
-            fps = Math.Round(item.CaptureFramesPerSecond, 1),
-            objectsPerSecond = Math.Round(item.FramesPerSecond, 1),
+            title = DiagnosticsLogger.Sanitize(item.Source.Name ?? string.Empty),
+            sourceWindow = DiagnosticsLogger.Sanitize(item.Source.ApplicationPath ?? string.Empty),
+            attached = item.Available,
+            fps = Math.Round(item.TargetHz, 1),
+            objectsPerSecond = Math.Round(item.DisplayHz, 1),
             item.DroppedFrames,
-            item.BlackFrames,
+            item.Timeouts,
             geometry = item.CaptureGeometryStatus,
             item.CaptureWidth,
             item.CaptureHeight

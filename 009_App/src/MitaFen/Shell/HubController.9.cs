@@ -616,7 +616,7 @@ internal sealed partial class HubController
         {
             if (uacDesktop?.Blocked ?? false) return null;
             HostProviderState? provider = extensionSnapshot.Providers
-                .FirstOrDefault(state => state.Slot is ExtensionContracts.KeyboardLayoutContract);
+                .FirstOrDefault(state => state.Slot is KnownExtensions.KeyboardType);
             if (provider is null) return null;
             // The layout is parsed only when the provider value changes, and the parse is cached
             // under that value. The first provider with the keyboard layout contract wins.

@@ -220,9 +220,9 @@ internal sealed partial class HubController
         hub.foldedSettings.Clear();
         hub.componentScroll[1] = 0;
         hub.GetSettingsBitmap();
-        // First throws if no hit passes IsSettingsLayoutHit. This depends on page 1 having just
+        // First throws if no hit passes HasXULabel. This depends on page 1 having just
         // been rendered above.
-        hub.settingsHits.First(DelegateCache.Instance.IsSettingsLayoutHit).Activate(0);
+        hub.settingsHits.First(DelegateCache.Instance.HasXULabel).Activate(0);
         CaptureScreenshot(UiStrings.aoM(), ref scan);
         hub.SetKeyboardLayout(1);
         foreach (var topic in HelpTopics)

@@ -797,7 +797,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         gpuCapture.ApplyPublished();
         CapturedFrames = gpuCapture.AcquiredFrames;
         // Layout-only windows never receive captured frames.
-        foreach (HubWindow window in Active.Windows.Where(window => !window.LayoutOnly))
+        foreach (HubWindow window in Active.Windows.Where(window => !IsLayoutOnly(window)))
         {
             // A window is skipped for this call when it has no surface, its surface is hidden, it
             // fails IsWindowHidden, or no source frame is found for it.

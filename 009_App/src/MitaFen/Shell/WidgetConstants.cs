@@ -102,4 +102,5 @@ internal static class SurfaceHitSource
 internal enum VisualActivity
 {
     Settled,
+    Fading,
 }
