@@ -44,7 +44,7 @@ var opacityBounds=m.view.Toolbar.Hits.Single(DelegateCache.Instance.IsOpacityHit
 fc(Math.Abs(l.X-e)<.00001&&Math.Abs(l.Y+m.bar.Height/2+opacityBubble.Height/2+.0075f)<.00001,Localization.UiStrings.aJP());
 
 ClearOpacityTarget(null);
-m.view.Toolbar.Expanded=false;m.view.Toolbar.Painted=Localization.UiStrings.Bx();m.ApplyScaleAndRefresh(2180);var o=m.view.Toolbar.Hits.Single(DelegateCache.Instance.IsOpacityToggleHit);
+m.view.Toolbar.Expanded=false;m.view.Toolbar.Painted=Localization.UiStrings.Bx();m.ApplyScaleAndRefresh(2180);var o=m.view.Toolbar.Hits.Single(DelegateCache.Instance.IsOpacityHit);
 hands[0]=CreateCenteredPointer(m.bar,o.Bounds.X+16,o.Bounds.Y+16);m.ApplyScaleAndRefresh(2200);
 fc(FindHitTarget(hands[0],null)?.Kind==MapToLinkedKey(m.key),Localization.UiStrings.aJp());ToggleOpacityTarget(m.key);
 m.ApplyScaleAndRefresh(2300);var x=(float)((o.Bounds.X+o.Bounds.Width/2)/m.bar.LogicalWidth-.5)*m.bar.Width;

@@ -690,9 +690,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         internal bool HasMatchingView(ViewContext context)
         {
-            ViewContextMatcher matcher = new ViewContextMatcher();
-            matcher.expected2 = context;
-            return this.GetLiveExtension().Views.Any(new Func<ViewSnapshot, bool>(matcher.MatchesViewRevision));
+            ContextFilter matcher = new ContextFilter();
+            matcher.context = context;
+            return this.GetLiveExtension().Views.Any(new Func<ViewSnapshot, bool>(matcher.MatchesContext));
         }
         internal bool IsViewOfContext(ViewSnapshot view)
         {

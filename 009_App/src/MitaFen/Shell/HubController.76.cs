@@ -189,8 +189,6 @@ internal sealed partial class HubController
 
         internal bool IsOpacityHit(HitRegion region) => region.Icon == Localization.UiStrings.nB();
 
-        internal bool IsOpacityToggleHit(HitRegion region) => region.Icon == Localization.UiStrings.nB();
-
         internal bool IsCloseHit(HitRegion region) => region.Icon == Localization.UiStrings.nF();
     }
 

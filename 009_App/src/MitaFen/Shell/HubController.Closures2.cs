@@ -370,15 +370,6 @@ internal sealed partial class HubController
         internal bool MatchesContext(ViewSnapshot view) => view.ViewId == context.ViewId && view.ContextRevision == context.ContextRevision;
     }
 
-    private sealed class ExtensionTargetMatcher
-    {
-        public ExtensionViewTarget target;
-
-        internal bool MatchesExtension(ExtensionLive live) => live.Package.Manifest.Id == target.Extension && live.Activation == target.Activation;
-
-        internal bool MatchesView(ViewContext context) => context.ViewId == target.View && context.ActivationId == target.Activation;
-    }
-
     /// <summary>
     /// One toolbar entry and the state it was built in. Its command runs only while the workspace
     /// and the toolbar configuration are still the ones it was built for.

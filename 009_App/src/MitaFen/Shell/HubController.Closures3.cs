@@ -554,11 +554,4 @@ internal sealed partial class HubController
 
         internal bool MatchesView(ViewSnapshot snapshot) => view is not null && snapshot.ViewId == view.ViewId;
     }
-
-    private sealed class ViewContextMatcher
-    {
-        public ViewContext expected2;
-
-        internal bool MatchesViewRevision(ViewSnapshot snapshot) => snapshot.ViewId == expected2.ViewId && snapshot.ContextRevision == expected2.ContextRevision;
-    }
 }

@@ -426,9 +426,9 @@ OpenSurfaceText(focusTarget with {Frame = input.FrameId}, hand, textFocus);
 }
 private void OpenSurfaceText(ExtensionViewTarget target, int hand, SurfaceTextFocus focus)
 {
-ExtensionTargetMatcher matcher = new ExtensionTargetMatcher();
+TargetFilter matcher = new TargetFilter();
 matcher.target = target;
-ViewContext context = extensionSnapshot.Live.First(matcher.MatchesExtension).Contexts.FirstOrDefault(matcher.MatchesView);
+ViewContext context = extensionSnapshot.Live.First(matcher.MatchesLiveExtension).Contexts.FirstOrDefault(matcher.MatchesView);
 ManagementViewContext management = vrSettingsSnapshot?.Context.ViewId == matcher.target.View ? vrSettingsSnapshot.Context : null;
 ExtensionFormState form = new ExtensionFormState();
 // A one-field document lets the shared text editor edit the extension's text with its length limit
