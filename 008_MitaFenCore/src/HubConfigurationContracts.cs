@@ -34,9 +34,7 @@ public enum GrabStickAction
 {
     None,
     Scale,
-    Distance,
-    OpenHandLayout,
-    Follow
+    Distance
 }
 
 /// <summary>

@@ -29,8 +29,8 @@ public sealed class HubProject
     public int TutorialVersion { get; set; } = 4;
     public int TutorialStep { get; set; }
     public bool TutorialCompleted { get; set; }
-    public GrabStickAction PrimaryGrabStick { get; set; } = GrabStickAction.OpenHandLayout;
-    public GrabStickAction SecondaryGrabStick { get; set; } = GrabStickAction.Follow;
+    public GrabStickAction PrimaryGrabStick { get; set; } = GrabStickAction.Scale;
+    public GrabStickAction SecondaryGrabStick { get; set; } = GrabStickAction.Distance;
     public bool SingleHandMode { get; set; }
     public bool SingleHandGripOnly { get; set; }
     public bool SingleHandModeConfirmed { get; set; }
