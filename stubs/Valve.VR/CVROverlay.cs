@@ -42,6 +42,14 @@ public sealed class CVROverlay
         }
     }
 
+    private EVROverlayError Read(ulong handle, Func<OverlayState, float> read, ref float result)
+    {
+        float value = 0;
+        var error = With(handle, o => value = read(o));
+        if (error == EVROverlayError.None) result = value;
+        return error;
+    }
+
     public EVROverlayError CreateOverlay(string pchOverlayKey, string pchOverlayName, ref ulong pOverlayHandle)
     {
         lock (gate)
@@ -67,31 +75,13 @@ public sealed class CVROverlay
     public EVROverlayError HideOverlay(ulong ulOverlayHandle) => With(ulOverlayHandle, o => o.Visible = false);
 
     public EVROverlayError SetOverlayAlpha(ulong ulOverlayHandle, float fAlpha) => With(ulOverlayHandle, o => o.Alpha = fAlpha);
-    public EVROverlayError GetOverlayAlpha(ulong ulOverlayHandle, ref float pfAlpha)
-    {
-        float value = 0;
-        var error = With(ulOverlayHandle, o => value = o.Alpha);
-        if (error == EVROverlayError.None) pfAlpha = value;
-        return error;
-    }
+    public EVROverlayError GetOverlayAlpha(ulong ulOverlayHandle, ref float pfAlpha) => Read(ulOverlayHandle, o => o.Alpha, ref pfAlpha);
 
     public EVROverlayError SetOverlayTexelAspect(ulong ulOverlayHandle, float fTexelAspect) => With(ulOverlayHandle, o => o.TexelAspect = fTexelAspect);
-    public EVROverlayError GetOverlayTexelAspect(ulong ulOverlayHandle, ref float pfTexelAspect)
-    {
-        float value = 0;
-        var error = With(ulOverlayHandle, o => value = o.TexelAspect);
-        if (error == EVROverlayError.None) pfTexelAspect = value;
-        return error;
-    }
+    public EVROverlayError GetOverlayTexelAspect(ulong ulOverlayHandle, ref float pfTexelAspect) => Read(ulOverlayHandle, o => o.TexelAspect, ref pfTexelAspect);
 
     public EVROverlayError SetOverlayWidthInMeters(ulong ulOverlayHandle, float fWidthInMeters) => With(ulOverlayHandle, o => o.Width = fWidthInMeters);
-    public EVROverlayError GetOverlayWidthInMeters(ulong ulOverlayHandle, ref float pfWidthInMeters)
-    {
-        float value = 0;
-        var error = With(ulOverlayHandle, o => value = o.Width);
-        if (error == EVROverlayError.None) pfWidthInMeters = value;
-        return error;
-    }
+    public EVROverlayError GetOverlayWidthInMeters(ulong ulOverlayHandle, ref float pfWidthInMeters) => Read(ulOverlayHandle, o => o.Width, ref pfWidthInMeters);
 
     public EVROverlayError SetOverlaySortOrder(ulong ulOverlayHandle, uint unSortOrder) => With(ulOverlayHandle, o => o.SortOrder = unSortOrder);
     public EVROverlayError SetOverlayFlag(ulong ulOverlayHandle, VROverlayFlags eOverlayFlag, bool bEnabled) =>
