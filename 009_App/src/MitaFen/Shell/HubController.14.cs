@@ -20,7 +20,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
         checks.output=outputDirectory;
         Directory.CreateDirectory(checks.output);
         checks.results=new List<string>();
-        checks.service=new Extensions.ExtensionService(Path.Combine(checks.output,UiStrings.ExtensionsDataFolder()),Path.Combine(AppContext.BaseDirectory,"3.0.1"),false,null);
+        checks.service=new Extensions.ExtensionService(Path.Combine(checks.output,UiStrings.ExtensionsDataFolder()),AppContext.BaseDirectory,false,null);
         try
         {
             var bridge=new ExtensionBridge();
@@ -213,7 +213,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                 var patchedRegistry=new Extensions.ExtensionRepository(Path.Combine(checks.output,"registry-patch"));
                 patchedRegistry.CommitAsync(bridge.GetRegistry).GetAwaiter().GetResult();
                 bridge.missing=new Extensions.ExtensionService(patchedRegistry.Root,
-                    Path.Combine(AppContext.BaseDirectory,"3.0.1"),false,null);
+                    AppContext.BaseDirectory,false,null);
                 try
                 {
                     ShowDialog(bridge.HasRevision);
