@@ -161,7 +161,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // These steps must already be marked by the actions above. Steps 0 and 1 come from
                 // the grip sequence below.
                 AddCheckResult(p.practiceStepDone[2] && p.practiceStepDone[3] && p.practiceStepDone[4], "real workspace tutorial requires every ordinary gesture", ref state);
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "manual-only workspace tutorial state renders", ref state);
+                SaveRasterPng(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "manual-only workspace tutorial state renders", ref state);
 
                 sink.rightHand = persistenceOwner.hands[1] with { Grip = false, Trigger = false };
                 p.hands[0] = sink.hand with { Grip = false, Trigger = false };
@@ -189,17 +189,17 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // Steps 0, 2, 3 and 4 were already marked before these calls. A count of exactly 5
                 // therefore requires that completing a finished step again does not count twice.
                 AddCheckResult(p.PracticeCompletedStepCount == 5, "real workspace tutorial records completion for all five gesture points", ref state);
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "workspace tutorial detail renders only after real practice", ref state);
+                SaveRasterPng(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "workspace tutorial detail renders only after real practice", ref state);
 
                 p.ShowWelcome();
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "cancel leaves a valid tutorial-control page", ref state);
+                SaveRasterPng(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "cancel leaves a valid tutorial-control page", ref state);
                 AddCheckResult(p.welcomePanelOpen && p.helpView.Hits.Any(n => n.Label == HelpPanelManual) && p.helpView.Hits.Any(n => n.Label == HelpPanelExit), "cancel clears detail overlay and shows restart controls", ref state);
                 p.SetScrollOffset(p.helpView, 0, p.helpView.Regions[0].Max);
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "fifth practice guidance target renders in the separate side detail panel without changing the manual pose", ref state);
+                SaveRasterPng(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "fifth practice guidance target renders in the separate side detail panel without changing the manual pose", ref state);
 
                 p.ShowDefaultHelp();
                 AddCheckResult(!p.welcomePanelOpen && p.helpTopic == TutorialTopicId, "Restart With Caller without Exit closes only the panel, regenerates all first-time practice projections, and keeps the re-shown layout editable", ref state);
-                AddCheckResult(p.RenderActionsImage() is not null, UiStrings.abQ(), ref state);
+                SaveRasterPng(p.RenderActionsImage(), UiStrings.abQ(), ref state);
                 AddCheckResult(p.practiceActionsPose.Translation.Y < -0.5f && p.practiceActionHits.Count == 2, "restart-available hands generate separate below-panel Restart/Exit controls", ref state);
                 // Hit 0 is Restart and hit 1 is Exit. Exit must set both the request and the
                 // confirmation.
@@ -210,13 +210,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 p.practiceActionHits[1].Activate(0); AddCheckResult(p.practiceExit && p.practiceExitConfirmed, "Exit Tutorial requests Reset & Exit persistence", ref state);
                 p.practiceExit = p.practiceExitConfirmed = false;
                 p.OpenHelpTopic(UiStrings.kS());
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "resize acceptance returns to tutorial-control boundaries", ref state);
+                SaveRasterPng(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "resize acceptance returns to tutorial-control boundaries", ref state);
                 // This size is deliberately undersized to force the fallback layout.
                 p.helpView.LayoutWidth = 480; p.helpView.LayoutHeight = 384;
-                AddCheckResult(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView) is not null, "too-small tutorial resize falls back to valid fixed panel text", ref state);
-                AddCheckResult(CaptureWithDeferredRaster(sink.CaptureActiveWindow, p.helpView) is not null, UiStrings.abT(), ref state);
-                AddCheckResult(p.RenderWindowThumbnail(p.Active.Windows[1]) is not null, UiStrings.abt(), ref state);
-                AddCheckResult(CaptureWithDeferredRaster(sink.CaptureDesktop, p.helpView) is not null, UiStrings.abU(), ref state);
+                SaveRasterPng(CaptureWithDeferredRaster(() => p.RenderHelp(), p.helpView), "too-small tutorial resize falls back to valid fixed panel text", ref state);
+                SaveRasterPng(CaptureWithDeferredRaster(sink.CaptureActiveWindow, p.helpView), UiStrings.abT(), ref state);
+                SaveRasterPng(p.RenderWindowThumbnail(p.Active.Windows[1]), UiStrings.abt(), ref state);
+                SaveRasterPng(CaptureWithDeferredRaster(sink.CaptureDesktop, p.helpView), UiStrings.abU(), ref state);
 
                 persistenceOwner.EndPractice(false);
                 // Ending practice must dispose the runtime and mark both hands as waiting for
