@@ -72,7 +72,7 @@ internal static class AppBootstrap
         // protocol and can replay or alter a message.
         async Task<OperationResult> SendCommand(SessionMessage request)
         {
-            using var pipe = new NamedPipeClientStream(UiStrings.PipeServer(), PipeProtocol.BuildChannelName(host.Id, session), PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+            using var pipe = new NamedPipeClientStream(UiStrings.PipeServer(), PipeProtocol.BuildChannelName(host.Id, session) + UiStrings.SharedPipeSuffix(), PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
             using var timeout = new CancellationTokenSource(5000);
             await pipe.ConnectAsync(timeout.Token);
             await PipeProtocol.WriteFrameAsync(pipe, request, timeout.Token);
@@ -150,7 +150,7 @@ internal static class AppBootstrap
                 await WaitUntil(() => File.Exists(Path.Combine(directory, UiStrings.ReadyFile())));
                 using (var initialHost = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, UiStrings.ReadyFile()))))
                 {
-                    session = initialHost.RootElement.GetProperty("session").GetString();
+                    session = initialHost.RootElement.GetProperty("Session").GetString();
                 }
 
                 // While the lock file exists, the hub must accept stop yet launch no desktop
@@ -402,6 +402,11 @@ internal static class AppBootstrap
         window.Left = -10000;
         window.Top = -10000;
         window.ShowInTaskbar = false;
+        WatchWindow(window, directory);
+    }
+
+    internal static void WatchWindow(MainWindow window, string directory)
+    {
         // Named with this process id so the test can open it by the desktop's process id.
         var freeze = new EventWaitHandle(false, EventResetMode.AutoReset, UiStrings.FreezeEventPrefix() + Environment.ProcessId);
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };

@@ -1,14 +1,12 @@
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using App;
-using Localization;
 
 namespace Launcher;
 
 /// <summary>
 /// The visible counterpart of AppBootstrap.PrepareHiddenWindow: the tray-started window is shown
-/// on screen, and the process file is written so the bootstrap run still finds this process.
+/// on screen, and it gets the same process file, freeze event and screenshot as the hidden one.
 /// </summary>
 internal static class WindowPresenter
 {
@@ -19,11 +17,6 @@ internal static class WindowPresenter
         window.ShowInTaskbar = true;
         window.Show();
         window.Activate();
-        File.WriteAllText(Path.Combine(directory, UiStrings.ProcessFile()), JsonSerializer.Serialize(new
-        {
-            process = Environment.ProcessId,
-            path = Environment.ProcessPath,
-            compatibility = MitaFen.UpdateCore.ProcessLaunchMode.Compatibility
-        }));
+        AppBootstrap.WatchWindow(window, directory);
     }
 }
