@@ -13,7 +13,7 @@ internal static class DiagnosticsRunner
 {
     internal const string ReportFileName = "diagnostics.txt";
 
-    private static readonly (string Name, Action<Action<bool, string>> Run)[] Suites =
+    private static (string Name, Action<Action<bool, string>> Run)[] Suites(string directory) =>
     [
         (nameof(RefreshRateTests), RefreshRateTests.RunChecks),
         (nameof(StoreTests), StoreTests.RunStoreScenario),
@@ -24,6 +24,8 @@ internal static class DiagnosticsRunner
         (nameof(ShellHubController.CheckSourceCapture), ShellHubController.CheckSourceCapture),
         (nameof(ShellHubController.CheckStageScroll), ShellHubController.CheckStageScroll),
         (nameof(ShellHubController.RunLayoutChecks), ShellHubController.RunLayoutChecks),
+        (nameof(ShellHubController.RunDockChecks), check => check(ShellHubController.RunDockChecks(Path.Combine(directory, "dock"), false) == 0, "dock report")),
+        (nameof(ShellHubController.ExportScreenshots), check => check(ShellHubController.ExportScreenshots(Path.Combine(directory, "screenshots")) == 0, "screenshot index")),
     ];
 
     internal static int Run(string directory)
@@ -31,7 +33,7 @@ internal static class DiagnosticsRunner
         Directory.CreateDirectory(directory);
         var lines = new List<string>();
         var failed = false;
-        foreach (var (name, run) in Suites)
+        foreach (var (name, run) in Suites(directory))
         {
             void Check(bool ok, string check)
             {

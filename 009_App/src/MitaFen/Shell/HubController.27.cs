@@ -95,6 +95,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         bool overlayStarted = false;
         try
         {
+            RunNotePageChecks((passed, message) => WriteCheckReport(passed, message, ref context), (image, name) => SaveRasterPng(image, name, ref context));
             WidgetDefinition root = new() { Name = WidgetCatalog.Names[8], Kind = WidgetCatalogState.NoteKind };
             WidgetDefinition samplePanel = new() { Name = WidgetCatalog.Names[0], Kind = WidgetCatalog.Kinds[0] };
             WidgetDefinition dragPanel = new() { Id = Guid.Empty, Name = WidgetCatalog.Names[1], Kind = WidgetCatalogState.WidgetKind };
