@@ -12,7 +12,7 @@ namespace MitaFen.UpdateCore;
 public static class ProcessLaunchMode
 {
     private const string Marker = ".compat";
-    private const string Variable = "VRDH_COMPATIBILITY";
+    internal const string Variable = "VRDH_COMPATIBILITY";
 
     static ProcessLaunchMode()
     {
@@ -30,7 +30,7 @@ public static class ProcessLaunchMode
     public static bool IsCompatibilityImage(string? path) =>
         !string.IsNullOrEmpty(path) && Path.GetFileNameWithoutExtension(path).EndsWith(Marker, StringComparison.OrdinalIgnoreCase);
 
-    private static string CompatibilityImage(string path) => Path.Combine(Path.GetDirectoryName(path) ?? "",
+    internal static string CompatibilityImage(string path) => Path.Combine(Path.GetDirectoryName(path) ?? "",
         Path.GetFileNameWithoutExtension(path) + Marker + Path.GetExtension(path));
 
     /// <summary>

@@ -274,6 +274,12 @@ internal static class CommandDispatcher
                 return 0;
             }
 
+            if (args.Length == 1 && args[0] == AdminBrokerClient.BrokerArgument && ElevationHelper.IsAdministrator)
+            {
+                AdminBrokerServer.RunAsync(AppContext.BaseDirectory, OverlayCli.ElevationCommand, OverlayCli.Minimized).GetAwaiter().GetResult();
+                return 0;
+            }
+
             // Any other first argument exits with 2, with no log or message.
             if (args.Length != 0 &&
                 args[0] != UiStrings.NormalStartArgument() &&

@@ -156,6 +156,17 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
+    public async Task AdminBrokerAnswersPingAndStops()
+    {
+        var installation = fixture.Dir("install");
+        var broker = AdminBrokerServer.RunAsync(installation, "elevate", "minimized");
+
+        Assert.Equal(0, await AdminBrokerClient.RequestAsync(installation, AdminBrokerCommand.Ping, null, true));
+        Assert.Equal(0, await AdminBrokerClient.RequestAsync(installation, AdminBrokerCommand.Stop, null, true));
+        await broker.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
     public void PackageRefusesTamperingWrongKeysOldBuildsAndLocalDeltas()
     {
         var installation = fixture.Dir("install");

@@ -24,8 +24,8 @@ internal static class TaskConstants
     internal const string OverlayExecutableName = UpdatePaths.MainExe;
     internal const string LegacyDesktopManagerExecutableName = "MitaFen.exe";
     internal const string LegacyAutostartArguments = "";
-    /// <summary>A logon start runs in the background.</summary>
-    internal static string OverlayAutostartArguments => UiStrings.BackgroundStartArgument();
+    /// <summary>A logon start runs the admin broker.</summary>
+    internal static string OverlayAutostartArguments => AdminBrokerClient.BrokerArgument;
     /// <summary>The elevated helper's arguments: this command, the action, then the SID.</summary>
     internal static string ApplyCommand => UiStrings.AutostartTaskCommand() + " ";
     internal static string EnableAction => UiStrings.EnableOption();
