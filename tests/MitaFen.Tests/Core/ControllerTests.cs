@@ -68,4 +68,18 @@ public sealed class ControllerTests
     [Fact]
     public void ExtensionActionMayUseAnyGesture() =>
         ControllerBindingDefaults.Validate([new(1, ControllerButton.Grip, ControllerGesture.LongPress, "builtin.unknown", "com.example")]);
+
+    [Fact]
+    public void TwoGripDoubleTapShowsTheWorkspaceAndLostTrackingCancelsAPreview()
+    {
+        var gesture = new WorkspaceGesture();
+        foreach (var (now, grip) in new[] { (0d, false), (10d, true), (90d, false), (170d, true) })
+            gesture.Update(now, grip, grip, FollowTarget.Head);
+        Assert.Equal(WorkspacePhase.Preview, gesture.Phase);
+        Assert.Equal(WorkspacePhase.Visible, gesture.Update(250, false, false, FollowTarget.Head));
+
+        var lost = new WorkspaceGesture();
+        lost.DoubleGrab(FollowTarget.Head);
+        Assert.Equal(WorkspacePhase.Hidden, lost.Update(10, true, true, FollowTarget.Head, trackingValid: false));
+    }
 }

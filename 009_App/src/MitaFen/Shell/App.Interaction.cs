@@ -84,7 +84,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (ResolveVisibleTarget(UiStrings.KeyboardWindow()).Length == 0 && GetDockParent(UiStrings.KeyboardWindow()) == null)
             HideKeyboard();
     }
-    public void HideAllPanels() => HideAllSurfaces();
+    public void HideAllPanels()
+    {
+        if (settingsOpen) ToggleWindow(UiStrings.cH());
+        else { ResetWorkspace(); settingsOpen = true; nextUi = 0; }
+    }
     string IHeadsetSession.BackgroundStage => diagnosticStage;
     /// <summary>
     /// Set while the host has suspended the session: frames still run, and every surface stays
@@ -96,7 +100,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// <summary>
     /// A frame the pacing skips only keeps capture moving, so the next frame finds fresh content.
     /// </summary>
-    void IHeadsetSession.Pause() => gpuCapture?.ApplyPublished();
+    void IHeadsetSession.Pause() => CaptureFrame();
     void IHeadsetSession.Resume() => ActivateWorkspace();
     void IHeadsetSession.Flush() => DeactivateWorkspace();
     void IHeadsetSession.Reset()
@@ -256,7 +260,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             log($"{UiStrings.PhaseChanged()}{oldPhase}{UiStrings.PhaseArrow()}{gesture.Phase}{UiStrings.ProgressLabel()}{projection.Progress.ToString(UiStrings.ProgressFormat())}{UiStrings.FrameVisibleLabel()}{frame?.Visible}{UiStrings.FrameCountLabel()}{frame?.Frames}");
             FinishDrag(); CloseKeyboard(true);
-            // Entering Grabbing takes the current placement as the preview reference and resets
+            // Entering Preview takes the current placement as the preview reference and resets
             // the distance offset and pose filter, so the preview starts where the workspace is.
             if (gesture.Phase == WorkspacePhase.Preview)
             {
@@ -277,6 +281,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             UpdatePreviewDistance(now); UpdateGroupPlacement(GetPlacementMatrix());
         }
         if (!isPractice && input.OverrideAvailable) UpdateGrabDistance(now);
+        PromptFirstRunHelp(now);
         // The calls above can start practice mode, which owns the rest of the frame.
         if (practiceRuntime != null) return;
         UpdatePanelGrabs(false);
@@ -358,7 +363,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         return GetWindowsBounds().Contains(new Point(uv.X * WorkspaceUnits, -uv.Y * WorkspaceUnits));
     }
     /// <summary>
-    /// This reads as (grabbed and not idle-hidden) or the hand workspace is visible.
+    /// This reads as (visible and not idle-hidden) or the hand workspace is visible.
     /// </summary>
     private bool CanGrabWrist => gesture.Phase == WorkspacePhase.Visible && !idle.Hidden || HandWorkspaceVisible;
     /// <summary>

@@ -325,7 +325,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.hands[0] = scratchpad.hands[0] with { Grip = true };
         scratchpad.hands[1] = scratchpad.hands[1] with { Grip = true };
         scratchpad.UpdateGesture(170, true);
-        // A double grab and release twice, at 0, 10, 90 and 170, must end Idle and leave help
+        // A double grab and release twice, at 0, 10, 90 and 170, must end Hidden and leave help
         // open.
         check(scratchpad.gesture.Phase == WorkspacePhase.Hidden && scratchpad.helpView.Open, UiStrings.aDP());
         scratchpad.CloseWindow(UiStrings.Wi());

@@ -22,7 +22,6 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   AnimateStageScroll(i);
   SyncContentWindows();
   UpdateHandPresentation(i);
-  UpdateGesture(i,gesture.Phase==WorkspacePhase.Preview);
   bool renderable=gesture.Phase==WorkspacePhase.Visible||HandWorkspaceVisible;
   var preview=gesture.Phase==WorkspacePhase.Preview;
   UpdateOpeningTrace(i,preview,renderable);

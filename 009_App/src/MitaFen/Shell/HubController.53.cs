@@ -107,7 +107,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         get
         {
-            // The bar shows only in the Ready phase when not idle-hidden. It also needs either a
+            // The bar shows only in the Visible phase when not idle-hidden. It also needs either a
             // ready projection or no windows at all.
             if (gesture.Phase == WorkspacePhase.Visible && !idle.Hidden)
                 return projection.Ready || GetWindowsBounds().IsEmpty;

@@ -234,7 +234,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             surface.SetPlacement(ComputeBubblePose(addActions, hit, x, y, edge), x * addActions.Width / addActions.LogicalWidth, 1f);
             surface.SetVisible(true); addChooser.Visible = true;
         }
-        // Help shows only in the Hand phase with no windows and no source picker.
+        // Help shows only in the Visible phase with no windows and no source picker.
         var empty = gesture.Phase == WorkspacePhase.Visible && Active.Windows.Count == 0 && sourcePicker == UiStrings.Bx();
         if (empty)
         {
@@ -295,11 +295,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 gesture.Update(now, desired0 && inputHands[0].Grip, desired1 && inputHands[1].Grip, SharedOptions.Follow, active, modeSummon, trigger0, trigger1, bound0 && desired0, bound1 && desired1, !singleHandMode && modeSummon);
             }
         }
-        // When the phase changes, placement and toolbars reset, and entering Place expands the
+        // When the phase changes, placement and toolbars reset, and entering Preview expands the
         // collapsed toolbar panel.
         if (previousPhase != gesture.Phase) { ResetPlacementState(); HideWindowToolbar(); workspaceToolbar.Settings.Hide(); if (gesture.Phase == WorkspacePhase.Preview) { var barB = FindHandPanel(UiStrings.cG()); if (barB is not null) barB.Collapsed = false; } }
         if (!active || previousPhase != gesture.Phase) CancelLayoutDrag();
-        // Back in Idle the keyboard hides fully only when no visible target still uses it.
+        // Back in Hidden the keyboard hides fully only when no visible target still uses it.
         if (previousPhase != gesture.Phase && gesture.Phase == WorkspacePhase.Hidden) { SetWristExpanded(false); FinishDrag(); CloseKeyboard(true); if (ResolveVisibleTarget(UiStrings.ks()).Length == 0) HideKeyboard(); edit = false; }
     }
     private bool KeyboardFocused => keyboardOpen && hands.Any(HasMatchingAimKind);
