@@ -60,6 +60,7 @@ internal sealed partial class HubController
         transfer.Workspace = Active.Id;
         transfer.Start = dragStart;
         transfer.Preview = transfer.PopOutOrigin = transfer.Body;
+        if (FindHandPanel(transfer.Target) is not null && TryGetHeadPose(out var popOut)) transfer.PopOutPose = popOut;
         transfer.OriginalBodyWidth = transfer.BodyWidth;
         // The grab point is kept in the body's own space, so it travels with the preview.
         transfer.GrabPoint = MatrixMath.TryHitTest(hands[dragHand].RayPose, transfer.Plane, out var uv, out _) ? new Vector3(uv.X, uv.Y, 0) : Vector3.Zero;
