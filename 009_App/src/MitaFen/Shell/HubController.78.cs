@@ -48,14 +48,16 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
         context.WorkspaceId == Active.Id && (contribution is null || context.ContributionId == contribution);
 
     /// <summary>
-    /// Per-frame panel drag. A hand-mounted window moves through BeginHandMove. For other panels a
-    /// lost hand or a cancel request cancels the drag, a spatial transfer that takes the frame
-    /// (a pulled-out window, or a hand-off completed on release) ends it, releasing the grip
-    /// commits it, and otherwise the panel follows the hand's motion since the grab.
+    /// Per-frame panel drag. A two-hand drag first checks its anchor hand, and a hand-mounted
+    /// window moves through BeginHandMove. For other panels a lost hand or a cancel request cancels
+    /// the drag, a spatial transfer that takes the frame (a pulled-out window, or a hand-off
+    /// completed on release) ends it and releasing the grip commits it. Otherwise the scale stick
+    /// applies; the toolbar and layout drags follow the ray, and the workspace, wrist or panel
+    /// follows the stabilised hand's motion since the grab, pushed or pulled along the ray.
     /// </summary>
     private void UpdatePanelGrabs(bool cancel)
     {
-        if (dragHand < 0) return;
+        if (dragHand < 0 || !cancel && UpdateAnchorState()) return;
         var hand = hands[dragHand];
         if (!cancel && BeginHandMove(hand)) return;
         if (cancel || !hand.Valid)
@@ -69,7 +71,22 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
             EndDrag();
             return;
         }
-        if (Matrix4x4.Invert(dragStart, out var inverseStart)) SetPanelPose(dragKind, dragOriginal * inverseStart * hand.Pose);
+        var filtered = FilterHandState(hand);
+        AdvanceDragScale(clock.Elapsed.TotalMilliseconds);
+        if (anchorHand >= 0) return;
+        if (dragKind == UiStrings.WorkspaceActions()) UpdateToolbarDrag(filtered);
+        else if (dragKind == UiStrings.LayoutDrag())
+        {
+            if (MatrixMath.TryHitTest(filtered.RayPose, groupPose, out var uv, out _))
+                MoveLayoutPreview(uv.X * WorkspaceUnits - layoutGrabOffset.X, -uv.Y * WorkspaceUnits - layoutGrabOffset.Y);
+        }
+        else if (Matrix4x4.Invert(dragStart, out var inverseStart))
+        {
+            var pose = OffsetPoseByGrabDistance(dragOriginal * inverseStart * filtered.Pose, hand);
+            if (dragKind == UiStrings.WorkspaceDrag()) groupPose = pose;
+            else if (dragKind == UiStrings.WristWindow()) wristDragPose = pose;
+            else SetPanelPose(dragKind, pose);
+        }
         UpdateDockedPanelAngle();
     }
 
