@@ -89,6 +89,10 @@ internal sealed partial class HubController
                     }
                 }
             }
+            if (testDirectory == null)
+            {
+                Host.CreateUpdateServer();
+            }
             // State is published before ready is signalled, so waiters released by ready see it.
             Host.PublishState();
             Host.ready.Set();

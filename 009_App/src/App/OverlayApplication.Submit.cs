@@ -263,6 +263,7 @@ internal sealed partial class HubController : IDisposable
         ShutdownReply reply = await PrepareShutdown();
         command.Completion.TrySetResult(new OperationResult(
             reply.Ok, UiStrings.Empty(), reply.Error, null));
+        if (reply.Ok) PostShutdown();
     }
 
     private async Task LoadManagementAsync(

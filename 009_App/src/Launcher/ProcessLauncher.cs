@@ -51,7 +51,7 @@ internal static class ProcessLauncher
     /// </summary>
     internal static int Launch(string[] args)
     {
-        if (!int.TryParse(args[1], out var parentProcessId) || !Guid.TryParseExact(args[2], "D", out _))
+        if (!int.TryParse(args[1], out var parentProcessId) || !Guid.TryParseExact(args[2], "N", out _))
             return 2;
         using var parentProcess = Process.GetProcessById(parentProcessId);
         if (!string.Equals(parentProcess.MainModule?.FileName, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase))
