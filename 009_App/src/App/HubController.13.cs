@@ -140,7 +140,8 @@ internal sealed partial class HubController
                 // A key counts as granted when the extension holds its read permission.
                 ValidateHostSettingsQuery(settings.query, catalog, key => !settings.IsDenied(settings.FindSetting(key)));
                 var project = await LoadPresetProjectAsync();
-                return new(true, ExtensionJson.Value(HostSettingsMapper.FilterSnapshot(HostSettingsMapper.CreateSnapshot(project, settings.query.Target, extensions.Snapshot.Providers), settings.query.Keys)), null);
+                var live = service.RuntimeOwner;
+                return new(true, ExtensionJson.Value(live is not null ? live.ReadSettings(settings.query, extension) : HostSettingsMapper.FilterSnapshot(HostSettingsMapper.CreateSnapshot(project, settings.query.Target, extensions.Snapshot.Providers), settings.query.Keys)), null);
             }
             if (request.Capability == "host.settings.write")
             {
@@ -149,17 +150,30 @@ internal sealed partial class HubController
                 try
                 {
                     var project = await LoadPresetProjectAsync();
+                    var runtime = service.RuntimeOwner;
+                    var current = runtime?.ReadSettings(new(write.Target, null), extension) ?? HostSettingsMapper.CreateSnapshot(project, write.Target, extensions.Snapshot.Providers);
                     // The write must be based on the current settings, or a newer change would be
                     // overwritten.
-                    if (HostSettingsMapper.CreateSnapshot(project, write.Target, extensions.Snapshot.Providers).Revision != write.ExpectedRevision)
+                    if (current.Revision != write.ExpectedRevision)
                         return new(false, ExtensionJson.Empty, UiStrings.RevisionConflictKey());
-                    var updated = HostSettingsMapper.ApplyWriteCopy(project, write);
-                    var runtime = service.RuntimeOwner;
+                    // Catalog keys are the runtime's dimmer; the rest are saved in the project.
+                    var dimmed = write.Changes.Where(DelegateCache.KnownSettingChangeFilter ??= DelegateCache.Instance.IsKnownSetting).ToArray();
+                    var updated = dimmed.Length < write.Changes.Length ? HostSettingsMapper.ApplyWriteCopy(project, write with { Changes = write.Changes.Except(dimmed).ToArray() }) : project;
+                    if (dimmed.Length > 0)
+                    {
+                        HostCatalog.Validation.Validate(write with { Changes = dimmed }, key => true);
+                        if (dimmed.Any(change => !current.Values.Single(value => value.Key == change.Key).Writable))
+                            return new(false, ExtensionJson.Empty, "runtime_unavailable");
+                        foreach (var change in dimmed)
+                            runtime!.screenDimmer.SetDimAmount((float)change.Value.GetDouble());
+                        if (updated == project)
+                            return new(true, ExtensionJson.Value(runtime!.ReadSettings(new(write.Target, null), extension)), null);
+                    }
                     string json = runtime is not null ? runtime.LoadProject(updated) : JsonSerializer.Serialize(updated);
                     RevisionLoader saved = new RevisionLoader();
                     saved.revision = persistence.Enqueue(PresetConfigPath, json);
                     saved.owner = owner;
-                    var applied = new CapabilityResult(true, ExtensionJson.Value(HostSettingsMapper.CreateSnapshot(updated, write.Target, extensions.Snapshot.Providers)), null);
+                    var applied = new CapabilityResult(true, ExtensionJson.Value(runtime?.ReadSettings(new(write.Target, null), extension) ?? HostSettingsMapper.CreateSnapshot(updated, write.Target, extensions.Snapshot.Providers)), null);
                     return await CommitResultAsync(applied, saved.LoadAsync);
                 }
                 finally

@@ -14,16 +14,16 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 {
     internal HostSettingsSnapshot ReadSettings(HostSettingsQuery query, string? extension = null) {
         if (ValidateTarget(query.Target, extension) is { } message) throw new InvalidDataException(message);
-        if (query.Target.Kind == UiStrings.OverlayTargetKind() || query.Target.Kind == UiStrings.LaunchesTargetKind()) {
+        if (query.Target.Kind == HostSettingsTargetKinds.Overlay || query.Target.Kind == HubScope.Workspace.Code) {
             var snapshot = HostSettingsMapper.CreateSnapshot(DeserializeProject(), query.Target, extensionSnapshot.Providers, HostCommandRevision);
-            if (query.Target.Kind == UiStrings.OverlayTargetKind()) {
+            if (query.Target.Kind == HostSettingsTargetKinds.Overlay) {
                 var dynamic = SettingsCatalog.GetSettingValues(connected && !isPractice, screenDimmer);
                 // Keeps the stored values the dynamic ones don't replace and appends the dynamic ones. The
                 // revision hashes the base revision together with those values, so a change in
                 // dynamic state also changes the revision.
                 snapshot = snapshot with { Values = snapshot.Values.Where(v => dynamic.All(d => d.Key != v.Key)).Concat(dynamic).ToArray(), Revision = HostCatalog.ComputeHash(new { snapshot.Revision, dynamic }) };
             }
-            if (query.Target.Kind == UiStrings.LaunchesTargetKind())
+            if (query.Target.Kind == HubScope.Workspace.Code)
                 snapshot = snapshot with { Values = snapshot.Values.Select(ApplyAutoHideSetting).ToArray() };
             return HostSettingsMapper.FilterSnapshot(snapshot, query.Keys);
         }

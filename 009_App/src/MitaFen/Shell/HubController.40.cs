@@ -193,7 +193,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         private readonly HelpView helpView = new() { LayoutWidth = 800, LayoutHeight = 640 };
         private string helpTopic = Localization.UiStrings.KeyboardHelpTopic();
         private double helpReadySince = -1;
-        private readonly DimOverlay screenDimmer = new();
+        internal readonly DimOverlay screenDimmer = new();
         private readonly ValueAnimator interfaceMotion = new();
         private string lastSettingsView = "";
         private string lastSettingsNavigation = "";
