@@ -45,11 +45,11 @@ internal sealed partial class MainWindow : FluentWindow
     /// <summary>
     /// Writes the desktop preferences when they differ from what was saved last. The file is
     /// written beside and then moved over the old one, so it is never left half written; a
-    /// failure is logged and the preferences stay in memory.
+    /// failure is logged and the preferences stay in memory, as a diagnostic run keeps them.
     /// </summary>
     private void SavePreferences()
     {
-        if (hostPreferences is null) return;
+        if (hostPreferences is null || diagnostic) return;
         var json = JsonSerializer.Serialize(hostPreferences);
         if (json == savedHostPreferences) return;
         try
@@ -150,6 +150,11 @@ internal sealed partial class MainWindow : FluentWindow
     {
         var state = service.State;
         var session = service.Status;
+        if (service is global::Desktop.HudClient { Snapshot.Language: { Length: > 0 } language } && pendingLanguageCode is null && language != global::Launcher.LocalizationManager.Selection)
+        {
+            global::Launcher.LocalizationManager.SelectLanguage(language);
+            RefreshHostCaptions();
+        }
         var connected = state == global::App.Host.ServiceState.Connected && session.Connected;
         status.Text = global::Launcher.Localizer.Translate(session.Status.Length > 0 ? session.Status : state.ToString());
         if (workspaceText is not null) workspaceText.Text = connected ? session.Name : string.Empty;
@@ -157,6 +162,7 @@ internal sealed partial class MainWindow : FluentWindow
         foreach (var action in connectedActions) action.IsEnabled = connected;
         RefreshSummary();
         UpdateLogView();
+        extensionManager?.PollForChanges();
         AnimateStatusText();
     }
 
