@@ -58,7 +58,7 @@ internal sealed partial class HubController
             RunInBackground(item, handler.ExecuteAsync);
             return true;
         }
-        if (kind == UiStrings.Cb() || kind == UiStrings.Cc())
+        if (kind == UiStrings.Cb() || kind == UiStrings.Cc() || kind == UiStrings.SurfaceInputCommand())
         {
             SurfaceOperation operation = new SurfaceOperation();
             operation.host = this;

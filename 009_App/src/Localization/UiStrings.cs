@@ -3735,6 +3735,7 @@ internal static class UiStrings
     public static string SummonPresetKey() => nameof(SummonPresetKey);
     public static string SummonPresetSetting() => nameof(SummonPresetSetting);
     public static string SupportedRatesCheck() => nameof(SupportedRatesCheck);
+    public static string SurfaceInputCommand() => nameof(SurfaceInputCommand);
     public static string SurfaceInputDesktop() => nameof(SurfaceInputDesktop);
     public static string SurfaceInputHardwareKeyboard() => nameof(SurfaceInputHardwareKeyboard);
     public static string SurfaceInteractiveLabel() => nameof(SurfaceInteractiveLabel);
