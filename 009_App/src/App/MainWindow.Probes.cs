@@ -321,9 +321,20 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 					catch
 					{
 					}
+					// The host writes its own bundle, with its logs, for this one to carry; a failure
+					// is logged and the bundle is written without it.
+					var hostBundle = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".zip");
+					try
+					{
+						await remote.SendAsync(UiStrings.CZ(), hostBundle);
+					}
+					catch (Exception ex)
+					{
+						Window.AppendLog(ex.Message);
+					}
 					// A null hostLog adds nothing, because Concat treats null as empty.
 					var hostText = string.Concat(Window.hostDetail, Environment.NewLine, Window.hostLog?.ToString());
-					await DiagnosticsExporter.A(dialog.FileName, ReadManifestVersion(), remote.Snapshot, remoteData, hostText, Window.debugLogs.GetBufferedEvents());
+					await DiagnosticsExporter.A(dialog.FileName, ReadManifestVersion(), remote.Snapshot, remoteData, hostText, Window.debugLogs.GetBufferedEvents(), Window.debugLogs, hostBundle);
 				}
 				else
 				{

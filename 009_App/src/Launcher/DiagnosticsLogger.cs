@@ -159,14 +159,7 @@ internal sealed class DiagnosticsLogger: IDisposable
                 {
                     using(var writer=new StreamWriter(archive.CreateEntry("manifest.json").Open()))writer.Write(manifest);
                     App.Controls.DiagnosticsExporter.Append(archive);
-                    // Only logs written within the last 15 minutes are included.
-                    foreach(var file in Directory.Exists(directory)?Directory.GetFiles(directory,"*.jsonl"):[])
-                        if(File.GetLastWriteTimeUtc(file)>=DateTime.UtcNow.AddMinutes(-15))archive.CreateEntryFromFile(file,Path.GetFileName(file));
-                    foreach(var name in new[]{"crash.jsonl","error.json","oom.json","first-chance-exceptions.jsonl","watchdog.jsonl"})
-                    {
-                        var file=Path.Combine(directory,name);
-                        if(File.Exists(file))archive.CreateEntryFromFile(file,name);
-                    }
+                    AppendLogs(archive);
                 }
                 File.Move(tmp,path,true);
                 done.SetResult();
@@ -179,6 +172,17 @@ internal sealed class DiagnosticsLogger: IDisposable
         });
         await Task.Run(write);
         await done.Task;
+    }
+    internal void AppendLogs(ZipArchive archive)
+    {
+        // Only logs written within the last 15 minutes are included.
+        foreach(var file in Directory.Exists(directory)?Directory.GetFiles(directory,"*.jsonl"):[])
+            if(File.GetLastWriteTimeUtc(file)>=DateTime.UtcNow.AddMinutes(-15))archive.CreateEntryFromFile(file,Path.GetFileName(file));
+        foreach(var name in new[]{"crash.jsonl","error.json","oom.json","first-chance-exceptions.jsonl","watchdog.jsonl"})
+        {
+            var file=Path.Combine(directory,name);
+            if(File.Exists(file))archive.CreateEntryFromFile(file,name);
+        }
     }
     public void Flush()
     {
