@@ -12,13 +12,6 @@ namespace MitaFen.ExtensionContracts
 
         public const string InformationLens = "information-lens";
     }
-
-    /// <summary>Content state of a hosted view.</summary>
-    internal enum ViewContentState
-    {
-        Loading,
-        Live,
-    }
 }
 
 namespace MitaFen.Core

@@ -82,7 +82,7 @@ viewKey)
 foreach (ExtensionLive live
 in latest.Live.Where(
 static candidate => candidate.State ==
-nameof(ExtensionRuntimeState.Active))
+ExtensionRuntimeState.Active)
 )
 foreach (
 WristContribution page
@@ -135,12 +135,8 @@ extensionText?.Key
 == viewKey,
 InteractionBlock:
 ExtensionContentReady
-? nameof(
-global::MitaFen
-.ExtensionContracts.ViewContentState.Live)
-: nameof(
-global::MitaFen
-.ExtensionContracts.ViewContentState.Loading))
+? ViewPresentation.ForegroundOpen
+: ViewPresentation.ExtensionDegraded)
 {
 Presentation =
 new HostViewPresentation(
@@ -184,9 +180,7 @@ Opacity: 1,
 Scale: 1,
 Focused: false,
 InteractionBlock:
-nameof(
-global::MitaFen
-.ExtensionContracts.ViewContentState.Loading))
+ViewPresentation.ExtensionDegraded)
 {
 Presentation =
 new HostViewPresentation(
@@ -308,7 +302,7 @@ ActionTarget.Package))
 instance = null;
 if (contribution is null
 || live.State
-!= nameof(ExtensionRuntimeState.Active)
+!= ExtensionRuntimeState.Active
 || !live.Enabled(
 ExtensionActionHosts.Dashboard,
 action)
@@ -448,7 +442,7 @@ nextUi = nextAccessories = 0;
 /// Active and one other state show the same text.
 /// </summary>
 private static string UnavailableWidgetText(ExtensionLive? live) => live?.State switch {
-var state when state == nameof(ExtensionRuntimeState.Active)
+var state when state == ExtensionRuntimeState.Active
 || state == global::Localization.UiStrings.Lt()
 => global::Localization.UiStrings.wg(),
 var state when state == global::Localization.UiStrings.Hs()
@@ -490,7 +484,7 @@ return;
 }
 if (drawn is null
 || drawn.State
-!= nameof(ExtensionRuntimeState.Active)
+!= ExtensionRuntimeState.Active
 || host is null
 || content is null)
 {

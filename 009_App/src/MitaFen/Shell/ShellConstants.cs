@@ -34,17 +34,17 @@ internal static class BuiltinSource
 /// </summary>
 internal static class CapabilityNames
 {
-    internal const string ViewsList = nameof(UiStrings.Mn);
-    internal const string ViewsSet = nameof(UiStrings.kq);
-    internal const string ViewsResize = nameof(UiStrings.WW);
-    internal const string ViewsCenter = nameof(UiStrings.Wv);
-    internal const string ViewsOpacity = nameof(UiStrings.nB);
-    internal const string ViewsAlign = nameof(UiStrings.so);
-    internal const string ViewsUnalign = nameof(UiStrings.nE);
-    internal const string ViewsPin = nameof(UiStrings.Ww);
-    internal const string Left = nameof(UiStrings.No);
-    internal const string Right = nameof(UiStrings.Nq);
-    internal const string Surface = nameof(UiStrings.sk);
+    internal const string ViewsList = "focus";
+    internal const string ViewsSet = "visibility";
+    internal const string ViewsResize = "resize";
+    internal const string ViewsCenter = "reset-size";
+    internal const string ViewsOpacity = "opacity";
+    internal const string ViewsAlign = "hand";
+    internal const string ViewsUnalign = "restore";
+    internal const string ViewsPin = "display-policy";
+    internal const string Left = "left";
+    internal const string Right = "right";
+    internal const string Surface = "widget";
 }
 
 /// <summary>
@@ -65,9 +65,9 @@ internal static class KeyboardPresentation
 /// </summary>
 internal static class ExtensionStates
 {
-    internal const string Open = "open";
-    internal static string Ready => UiStrings.jm();
-    internal const string Responsive = "responsive";
+    internal const string Open = "starting";
+    internal const string Ready = "ready";
+    internal const string Responsive = "dormant";
 }
 
 /// <summary>
@@ -93,8 +93,8 @@ internal static class ContentState
 /// </summary>
 internal static class ExtensionRuntimeState
 {
-    internal static string Active => UiStrings.jm();
-    internal static string Available => UiStrings.jm();
+    internal const string Active = "ready";
+    internal const string Available = "ready";
 }
 
 internal enum ActionTarget
