@@ -161,6 +161,32 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
     if (key.Length > 0) return UpdateWristOverlay(now, preview, key);
     SetWristExpanded(false);
     handWristToolbar?.UpdateFade(false, now, ReducedMotion, false);
-    return false;
+    return UpdateWatch(now, preview);
+  }
+
+  /// <summary>
+  /// The watch worn on the wrist hand when no panel carries the wrist: shown while it faces the
+  /// viewer within the wrist view angle, as hand panels are. True while it is shown.
+  /// </summary>
+  bool UpdateWatch(double now, bool preview)
+  {
+    var pose = GetCurrentWristPose();
+    var scale = (float)WristLayoutScale;
+    var offset = (input?.Head.Translation ?? new System.Numerics.Vector3(0, 0, 1)) - pose.Translation;
+    var facing = offset.Length() > 0.1f && System.Numerics.Vector3.Dot(offset / offset.Length(), System.Numerics.Vector3.TransformNormal(System.Numerics.Vector3.UnitZ, pose)) > (wristVisibility.Visible ? 0.05f : 0.25f);
+    var inView = input == null || MatrixMath.IsInView(input.Head, pose, WristProjectionPanelWidth * scale, WristProjectionPanelWidth * scale, CustomizationPolicy.WristViewAngle(Project.WristVisibilityLevel, wristVisibility.Visible));
+    var shown = wristVisibility.Update(now, true, facing, inView, hands[Project.Wrist.RightHand ? 1 : 0].Valid && (input?.HeadValid ?? true), preview);
+    if (shown) { UpdateTelemetry(now); RepaintWrist(now); }
+    var (ring, lower, texts) = ComputeWristPanelMatrices(pose, scale, 0, WristProjectionPanelWidth * scale);
+    var width = WristProjectionPanelWidth * scale * 104f / 320f;
+    foreach (var (surface, placement) in new[] { (wristRing, ring), (wristTime, ring), (wristRingLower, lower), (wristDate, lower) })
+    {
+      surface.SetPlacement(placement, width, (float)Project.Wrist.Opacity);
+      surface.UpdateFade(shown && !FlatWristPresentation, now, ReducedMotion, false);
+    }
+    wrist.SetPlacement(FlatWristPresentation ? pose : texts, FlatWristPresentation ? width : WristProjectionPanelWidth * scale, (float)Project.Wrist.Opacity);
+    wrist.UpdateFade(shown, now, ReducedMotion, false);
+    wrist.Interactive &= shown && dragHand < 0;
+    return shown;
   }
 }

@@ -224,8 +224,16 @@ internal sealed partial class HubController
         public HubController Owner;
         public HashSet<Guid> activeViews;
 
-        /// <summary>Keeps the painted state of a view that is still shown.</summary>
-        internal void PaintSurface(Guid view, Guid activation, long revision, Guid? instance, string contribution, string kind, ref LiveExtensionHolder holder) => activeViews.Add(view);
+        /// <summary>Keeps the painted state of a view that is still shown; a view whose revisions changed repaints its widget, or the wrist and settings.</summary>
+        internal void PaintSurface(Guid view, Guid activation, long revision, Guid? instance, string contribution, string kind, ref LiveExtensionHolder holder)
+        {
+            activeViews.Add(view);
+            (Guid, long, long) painted = (activation, revision, holder.live.Views.FirstOrDefault(item => item.ViewId == view)?.Revision ?? 0L);
+            if (Owner.surfacePainted.TryGetValue(view, out var previous) && previous == painted) return;
+            Owner.surfacePainted[view] = painted;
+            if (kind == ViewKind.Widget && Owner.FindWidgetViewKey(instance ?? Guid.Empty, contribution) is { } key) Owner.widgetViews[key].Dirty = true;
+            else Owner.nextUi = Owner.nextAccessories = 0;
+        }
 
         internal bool IsViewInactive(Guid view) => !activeViews.Contains(view);
     }
