@@ -1,7 +1,6 @@
 // Stand-in for the OpenVR headset runtime: compositor, input, render models, settings and
 // application registry. No controller is connected, so every action reads inactive; settings and
 // registrations are kept for the life of the process.
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 
@@ -9,7 +8,6 @@ namespace Valve.VR;
 
 public sealed class CVRCompositor
 {
-    private readonly long started = Environment.TickCount64;
     private bool mirrorVisible;
 
     public bool IsMirrorWindowVisible() => mirrorVisible;
@@ -25,13 +23,12 @@ public sealed class CVRCompositor
 
     public void ReleaseMirrorTextureD3D11(IntPtr pD3D11ShaderResourceView) { }
 
-    /// <summary>Frames are presented at the display's rate since the session began.</summary>
+    /// <summary>No application presents frames to this runtime, so the count stays at zero.</summary>
     public void GetCumulativeStats(ref Compositor_CumulativeStats pStats, uint nStatsSizeInBytes) =>
-        pStats.m_nNumFramePresents = (uint)((Environment.TickCount64 - started) * OpenVR.DisplayFrequency / 1000);
+        pStats.m_nNumFramePresents = 0;
 
-    /// <summary>Succeeds when the caller passed the struct's size, as the runtime requires.</summary>
-    public bool GetFrameTiming(ref Compositor_FrameTiming pTiming, uint unFramesAgo) =>
-        pTiming.m_nSize == Marshal.SizeOf<Compositor_FrameTiming>();
+    /// <summary>The compositor renders no frame, so there is no timing to read.</summary>
+    public bool GetFrameTiming(ref Compositor_FrameTiming pTiming, uint unFramesAgo) => false;
 }
 
 public sealed class CVRInput

@@ -1,5 +1,7 @@
 // Stand-in for the OpenVR headset runtime (a device; not the real binding). It answers as a runtime
-// with one headset at rest and no controllers. Written from this project's calls.
+// with one headset at rest and no controllers. Written from this project's calls. Its fixed device
+// values: a 90 Hz display, a 2016 x 2240 recommended render target and graphics adapter 0; its
+// compositor reports no presented frames and no frame timing.
 using System.Numerics;
 
 namespace Valve.VR;

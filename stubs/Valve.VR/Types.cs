@@ -80,7 +80,7 @@ public struct VREvent_t
 }
 
 [StructLayout(LayoutKind.Sequential)]
-public struct Compositor_FrameTiming { public uint m_nSize; }
+public struct Compositor_FrameTiming { public uint m_nSize; public float m_flTotalRenderGpuMs, m_flCompositorRenderCpuMs; }
 
 [StructLayout(LayoutKind.Sequential)]
 public struct Compositor_CumulativeStats { public uint m_nNumFramePresents; }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using MitaFen.Core;
+using Valve.VR;
 using Vortice.DXGI;
 
 namespace MitaFen.Shell;
@@ -54,6 +55,10 @@ internal sealed class WristSampler : IDisposable
                     case WristMetric.VideoMemory:
                         value = ReadVideoMemory(adapter, ref gpuName, out reason);
                         break;
+                    case WristMetric.CpuFrameTime:
+                    case WristMetric.GpuFrameTime:
+                        value = ReadFrameTime(metric == WristMetric.GpuFrameTime, out reason);
+                        break;
                 }
                 if (value is { } number) values[metric] = Math.Clamp(number, 0, 100);
                 else reasons[metric] = reason;
@@ -98,6 +103,18 @@ internal sealed class WristSampler : IDisposable
         reason = "memory status unavailable";
         var status = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
         return GlobalMemoryStatusEx(ref status) ? status.MemoryLoad : null;
+    }
+
+    /// <summary>
+    /// The compositor's timing of its last frame, read as the frame log reads it: its render CPU
+    /// time, or the GPU time of the whole frame, in milliseconds.
+    /// </summary>
+    private static double? ReadFrameTime(bool gpu, out string reason)
+    {
+        reason = "compositor timing unavailable";
+        var timing = new Compositor_FrameTiming { m_nSize = (uint)Marshal.SizeOf<Compositor_FrameTiming>() };
+        if (OpenVR.Compositor is not CVRCompositor compositor || !compositor.GetFrameTiming(ref timing, 0)) return null;
+        return gpu ? timing.m_flTotalRenderGpuMs : timing.m_flCompositorRenderCpuMs;
     }
 
     private IDXGIAdapter1? OpenAdapter(int index, ref string name)
