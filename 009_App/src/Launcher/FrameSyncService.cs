@@ -70,7 +70,7 @@ internal sealed class FrameSyncService : IDisposable
     internal bool EnqueueInput(uint type, int dx, int dy, uint flags, uint mouseData, ushort key, ushort scan, long? epoch)
     {
         if (!active || !blocked || !ready || epoch is null || current?.Frame.Epoch != epoch || inputs.Count >= 128) return false;
-        inputs.Enqueue(new UacInput((int)type, (int)flags, key, dx, dy));
+        inputs.Enqueue(new UacInput((int)type, (int)flags, key, dx, dy, (int)mouseData, scan));
         wake.Set();
         return true;
     }

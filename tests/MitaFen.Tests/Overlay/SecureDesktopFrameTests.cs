@@ -9,8 +9,9 @@ public sealed class SecureDesktopFrameTests
     [Fact]
     public async Task InputBatchAndReadyFrameCrossTheHelperProtocol()
     {
-        // The overlay checks and writes its request; the helper reads and checks it with 002's code.
-        var request = new UacRequest("\\\\.\\DISPLAY1", [new(0, 0xC001, 0, 65535, 0), new(1, 2, 13, 0, 0)]);
+        // The overlay checks and writes its request; the helper reads and checks it with 002's code,
+        // the wheel delta and the typed character included.
+        var request = new UacRequest("\\\\.\\DISPLAY1", [new(0, 0xC001, 0, 65535, 0), new(1, 2, 13, 0, 0), new(0, 0x0800, 0, 0, 0, -120), new(1, 4, 0, 0, 0, Scan: 'é')]);
         FrameProtocol.ValidateInputBatch(request);
         Assert.Throws<InvalidDataException>(() => FrameProtocol.ValidateInputBatch(request with { Inputs = [.. Enumerable.Repeat(request.Inputs[0], 129)] }));
         using var toHelper = new MemoryStream();

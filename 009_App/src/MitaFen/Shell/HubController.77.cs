@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Numerics;
 using System.Windows;
 using System.Windows.Media;
@@ -22,11 +23,11 @@ internal sealed partial class HubController
     private static string TutorialTopicId => HelpTopics[0].Id;
 
     /// <summary>
-    /// A hand panel's mount relative to the palm or ray pose until one is stored: centred above
-    /// the hand by half the largest hand panel height plus the floating-panel gap, so it clears
-    /// the hand.
+    /// A hand panel's mount relative to the palm or ray pose until one is stored: that hand's
+    /// anchor, as the wrist's default mount, raised by half the largest hand panel height plus the
+    /// floating-panel gap, so it clears the hand.
     /// </summary>
-    private Matrix4x4 GetDefaultHandMount(int hand) => Matrix4x4.CreateTranslation(0f, HandMaxHeight / 2f + FloatingPanelGap, 0f);
+    private Matrix4x4 GetDefaultHandMount(int hand) => global::App.Controls.MatrixMath.Translate(CreateHandAnchorPose(hand, hands[hand].Palm != null), 0f, HandMaxHeight / 2f + FloatingPanelGap, 0f);
 
     private static IEnumerable<DependencyObject> EnumerateVisualDescendants(DependencyObject root)
     {
@@ -40,9 +41,9 @@ internal sealed partial class HubController
 
     /// <summary>
     /// A full-surface wrist view's actions are enabled only while the information lens (the wrist
-    /// detail) is open.
+    /// detail) is open, and only while the extension that declares the action may invoke it.
     /// </summary>
-    private bool InformationLensOpen(string actionId) => wristDetailOpen;
+    private bool InformationLensOpen(string actionId) => wristDetailOpen && extensionSnapshot.Live.Any(live => CanInvokeAction(live, actionId, null));
 
     private void InformationLensToggle() => SetDetailOpen(!wristDetailOpen);
 

@@ -118,7 +118,7 @@ internal enum ExtensionFeature
 /// </summary>
 internal static class ExtensionActionHosts
 {
-    internal static string Dashboard => UiStrings.PZ();
+    internal const string Dashboard = "action";
 }
 
 /// <summary>
