@@ -41,6 +41,18 @@ public sealed class ToolbarCompositionTests
         Assert.DoesNotContain(pinned, e => e.Id == "alpha/bar/back2");
     }
 
+    [Fact]
+    public void Resolve_TheOverlaysThreeGroupsKeepTheirOrderAndAnEditedPlacementMovesAnEntry()
+    {
+        // The overlay places its toolbar groups as prefix, primary and trailing; its editor saves a
+        // move as a placement override.
+        ToolbarEntry[] groups = [new("close", "host.close", "trailing"), new("title", "host.title", "primary"), new("back", "host.back", "prefix")];
+
+        Assert.Equal(["host/back", "host/title", "host/close"], ToolbarComposition.Resolve(Context, groups, [], null).Select(e => e.Id));
+        Assert.Equal(["host/title", "host/close", "host/back"],
+            ToolbarComposition.Resolve(Context, groups, [], Configuration(new ToolbarEntryOverride("host/back", Placement: "trailing"))).Select(e => e.Id));
+    }
+
     [Theory]
     [InlineData("bad id", "primary", null)]
     [InlineData("ok", "floating", null)]
