@@ -153,7 +153,8 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
 
   /// <summary>
   /// The hand tools follow the panel that carries the wrist target; with none, the wrist stays
-  /// collapsed and the hand toolbar fades out. True only while the wrist panel is shown expanded.
+  /// collapsed, the hand toolbar fades out and the watch is shown instead. True only while the
+  /// wrist panel is shown expanded, or the watch is shown.
   /// </summary>
   bool UpdateHandToolPlacement(double now, bool preview)
   {
@@ -184,7 +185,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
       surface.SetPlacement(placement, width, (float)Project.Wrist.Opacity);
       surface.UpdateFade(shown && !FlatWristPresentation, now, ReducedMotion, false);
     }
-    wrist.SetPlacement(FlatWristPresentation ? pose : texts, FlatWristPresentation ? width : WristProjectionPanelWidth * scale, (float)Project.Wrist.Opacity);
+    wrist.SetPlacement(FlatWristPresentation ? pose : texts, WristProjectionPanelWidth * scale, (float)Project.Wrist.Opacity);
     wrist.UpdateFade(shown, now, ReducedMotion, false);
     wrist.Interactive &= shown && dragHand < 0;
     return shown;

@@ -38,7 +38,7 @@ internal sealed partial class HubController
             creation.Extension == @extension && creation.Type == type && creation.Workspace == workspace && creation.Contribution == contribution;
 
         internal bool MatchesRunningExtension(ExtensionLive candidate) =>
-            candidate.Package.Manifest.Id == @extension && candidate.State == UiStrings.jm();
+            candidate.Package.Manifest.Id == @extension && candidate.State == ExtensionRuntimeState.Active;
 
         internal bool MatchesInstanceType(InstanceTypeContribution instanceType) => instanceType.Id == type;
 
@@ -75,7 +75,7 @@ internal sealed partial class HubController
         public Guid instance;
 
         internal bool MatchesActiveExtension(ExtensionLive live) =>
-            live.Package.Manifest.Id == @extension && live.State == UiStrings.jm();
+            live.Package.Manifest.Id == @extension && live.State == ExtensionRuntimeState.Active;
 
         internal bool MatchesToolbarEntry(ContributionOption option) =>
             option.Kind == kind && option.ExtensionId == @extension && option.ContributionId == contribution;
