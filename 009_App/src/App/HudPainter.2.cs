@@ -143,14 +143,14 @@ internal sealed partial class HudPainter
         var pen = new Pen(CreateBrush(theme.Muted), 1.7) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round };
         if (icon == UiStrings.Ky())
         {
-            draw.DrawGeometry(null, pen, Geometry.Parse(UiStrings.KZ()));
+            draw.DrawGeometry(null, pen, IconRenderer.ParseGeometry(UiStrings.KZ()));
             draw.DrawEllipse(null, pen, new Point(9, 7.2), 2.4, 2.4);
             draw.DrawEllipse(CreateBrush(theme.Muted), null, new Point(15.8, 6.2), 1.2, 1.2);
             draw.DrawEllipse(CreateBrush(theme.Muted), null, new Point(17.8, 9), 1.2, 1.2);
         }
         else if (icon == UiStrings.Kz())
         {
-            draw.DrawGeometry(null, pen, Geometry.Parse(UiStrings.kA()));
+            draw.DrawGeometry(null, pen, IconRenderer.ParseGeometry(UiStrings.kA()));
             draw.DrawLine(pen, new Point(6, 13), new Point(8.5, 13));
             draw.DrawLine(pen, new Point(15.5, 13), new Point(18, 13));
         }
@@ -161,7 +161,7 @@ internal sealed partial class HudPainter
         }
         else
         {
-            draw.DrawGeometry(null, pen, Geometry.Parse(UiStrings.kB()));
+            draw.DrawGeometry(null, pen, IconRenderer.ParseGeometry(UiStrings.kB()));
             draw.DrawEllipse(null, pen, new Point(12, 13), 3.8, 3.8);
             foreach (Point dot in new Point[] { new(12, 5.2), new(5.5, 17.8), new(18.5, 17.8) })
             {
@@ -213,7 +213,7 @@ internal sealed partial class HudPainter
         if (reading.Charging)
         {
             draw.PushTransform(new TranslateTransform(center + size / 2 + 4, bounds.Y + size / 2 - 2));
-            draw.DrawGeometry(CreateBrush(theme.Muted), null, Geometry.Parse(UiStrings.kC()));
+            draw.DrawGeometry(CreateBrush(theme.Muted), null, IconRenderer.ParseGeometry(UiStrings.kC()));
             draw.Pop();
         }
         DrawCenteredText(reading.Label, center, bounds.Y + size + 8, bounds.Width, 11, theme.Muted, false);

@@ -119,7 +119,7 @@ internal sealed partial class HudPainter
         Pen icon = new(CreateBrush(theme.Text), 1.5) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
         if (text == UiStrings.UiStatusConnected() || text == UiStrings.UiStatusConnecting() || text == UiStrings.UiStatusDisconnected())
         {
-            draw.DrawGeometry(null, icon, Geometry.Parse(UiStrings.AssetSymbolNetworkPath()));
+            draw.DrawGeometry(null, icon, IconRenderer.ParseGeometry(UiStrings.AssetSymbolNetworkPath()));
             // Connected and Disconnected get this mark, Connecting and Disconnected get the next
             // one, so Disconnected shows both.
             if (text == UiStrings.UiStatusConnected() || text == UiStrings.UiStatusDisconnected()) draw.DrawRoundedRectangle(CreateBrush(theme.Attention), null, new(1, 12, 5, 8), 2, 2);
@@ -127,7 +127,7 @@ internal sealed partial class HudPainter
         }
         else if (text == UiStrings.UiStatusContext())
         {
-            draw.DrawEllipse(null, icon, new(10,14), 6, 4); draw.DrawLine(icon, new(10,14), new(10,7)); draw.DrawEllipse(CreateBrush(theme.Attention), null, new(10,6), 3, 3); draw.DrawGeometry(null, icon, Geometry.Parse(UiStrings.AssetSymbolScreenStand()));
+            draw.DrawEllipse(null, icon, new(10,14), 6, 4); draw.DrawLine(icon, new(10,14), new(10,7)); draw.DrawEllipse(CreateBrush(theme.Attention), null, new(10,6), 3, 3); draw.DrawGeometry(null, icon, IconRenderer.ParseGeometry(UiStrings.AssetSymbolScreenStand()));
         }
         else if (text == UiStrings.UiStatusClosing())
         {
@@ -143,7 +143,7 @@ internal sealed partial class HudPainter
         }
         else
         {
-            draw.DrawGeometry(null, icon, Geometry.Parse(UiStrings.AssetSymbolAppPath()));
+            draw.DrawGeometry(null, icon, IconRenderer.ParseGeometry(UiStrings.AssetSymbolAppPath()));
         }
         draw.Pop();
     }
@@ -164,8 +164,8 @@ internal sealed partial class HudPainter
         // Mirrors about x = 100, so the picture flips in place rather than moving left of the
         // origin.
         if (mirrored) draw.PushTransform(new ScaleTransform(-1, 1, 100, 0));
-        draw.DrawGeometry(shell, outline, Geometry.Parse(UiStrings.AssetSymbolAvatarShell()));
-        draw.DrawGeometry(state == UiStrings.UiStatusConnecting() ? accent : body, outline, Geometry.Parse(UiStrings.AssetSymbolAvatarGrip()));
+        draw.DrawGeometry(shell, outline, IconRenderer.ParseGeometry(UiStrings.AssetSymbolAvatarShell()));
+        draw.DrawGeometry(state == UiStrings.UiStatusConnecting() ? accent : body, outline, IconRenderer.ParseGeometry(UiStrings.AssetSymbolAvatarGrip()));
         draw.DrawEllipse(shell, outline, new(102, 48), 47, 25);
         draw.DrawRoundedRectangle(trigger ? accent : body, null, new(78, 90, 18, 38), 7, 7);
         draw.DrawEllipse(body, outline, new(91, 49), 17, 9);
@@ -175,10 +175,10 @@ internal sealed partial class HudPainter
         draw.DrawEllipse(stick ? accent : body, outline, new(91, 33 + tilt), 14, 7);
         draw.DrawEllipse(body, null, new(126, 40), 5, 4);
         draw.DrawEllipse(body, null, new(125, 55), 5, 4);
-        if (stick) draw.DrawGeometry(null, new Pen(accent, 2), Geometry.Parse(UiStrings.AssetSymbolAvatarStickArc()));
+        if (stick) draw.DrawGeometry(null, new Pen(accent, 2), IconRenderer.ParseGeometry(UiStrings.AssetSymbolAvatarStickArc()));
         if (trigger) draw.DrawLine(new(accent, 2), new(87, 109), new(43, 109));
         if (state == UiStrings.UiStatusConnecting()) draw.DrawLine(new(accent, 2), new(143, 70), new(177, 70));
-        if (state == UiStrings.UiStatusPad()) draw.DrawGeometry(null, new Pen(accent, 2), Geometry.Parse(UiStrings.AssetSymbolAvatarPad()));
+        if (state == UiStrings.UiStatusPad()) draw.DrawGeometry(null, new Pen(accent, 2), IconRenderer.ParseGeometry(UiStrings.AssetSymbolAvatarPad()));
         if (state == UiStrings.UiStatusHold())
         {
             draw.DrawEllipse(accent, outline, new(100, 121), 18, 18);
@@ -215,7 +215,7 @@ internal sealed partial class HudPainter
     }
 
     public void DrawRoundedFrame(string text, string border, Rect? bounds = null) => draw.DrawRoundedRectangle(CreateBrush(text), new Pen(CreateBrush(border), 1), bounds ?? new Rect(1, 1, width - 2, height - 2), 12, 12);
-    public static SolidColorBrush CreateBrush(string value) => new((Color)ColorConverter.ConvertFromString(value));
+    public static SolidColorBrush CreateBrush(string value) => new(ThemeHelper.ParseColor(value));
 
     public void DrawSingleLineText(string value, Rect bounds, int font = 14, string color = null, bool accessibility = false)
     {

@@ -334,8 +334,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     FindVisualChildren<System.Windows.Controls.ListBox>(scenario.manager).Single().SelectedItem,
                     scenario.retainedRow) &&
                 ((System.Windows.Media.SolidColorBrush)FindVisualChildren<ExpanderCard>(scenario.retainedRow).Single().Title.Foreground).Color ==
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter
-                    .ConvertFromString(UiStrings.Hj()) &&
+                ThemeHelper.ParseColor(UiStrings.Hj()) &&
                 JsonSerializer.Serialize(probe.ReadInfo().Catalog.Instances) == beforePlacementHeaderColors &&
                 !scenario.duplicateWidget.IsEnabled && deleteWidget.IsEnabled,
                 UiStrings.HK());

@@ -35,11 +35,23 @@ internal static class ThemeHelper
     internal const string WarningColor = "#FFAE5C";
     internal const string SuccessColor = "#30D158";
 
+    /// <summary>A color string that can't be parsed gives transparent, a blank placeholder.</summary>
+    internal static Color ParseColor(string color)
+    {
+        try
+        {
+            return (Color)ColorConverter.ConvertFromString(color);
+        }
+        catch (FormatException)
+        {
+            return Colors.Transparent;
+        }
+    }
+
     internal static Brush CreateFrozenBrush(string color)
     {
-        // An unparsable color string makes the converter throw. Freezing makes the brush immutable
-        // and usable from any thread.
-        var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
+        // Freezing makes the brush immutable and usable from any thread.
+        var brush = new SolidColorBrush(ParseColor(color));
         brush.Freeze();
         return brush;
     }

@@ -69,7 +69,7 @@ internal sealed class ValueAnimator
     /// <summary>A color whose ARGB channels each ease to <paramref name="color"/>.</summary>
     internal SolidColorBrush AnimateColor(string key, string color, double time)
     {
-        Color value = (Color)ColorConverter.ConvertFromString(color);
+        Color value = App.ThemeHelper.ParseColor(color);
         // Each channel has its own track key, and the cast truncates the eased value toward zero.
         return new SolidColorBrush(Color.FromArgb((byte)Animate(key + "A", value.A, time), (byte)Animate(key + "R", value.R, time),
             (byte)Animate(key + "G", value.G, time), (byte)Animate(key + "B", value.B, time)));

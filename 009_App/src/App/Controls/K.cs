@@ -21,7 +21,7 @@ internal static class IconRenderer
     {
         // The outline's path data is on a 24-unit grid, so it is scaled by 20/24 to fit the icon's
         // area.
-        Geometry hand = Geometry.Parse(UiStrings.Nn()).Clone();
+        Geometry hand = ParseGeometry(UiStrings.Nn()).Clone();
 
         hand.Transform = new ScaleTransform(Size / 24, Size / 24);
 
@@ -32,6 +32,19 @@ internal static class IconRenderer
     }
 
     private static readonly Geometry SingleHandGeometry = SingleHand();
+
+    /// <summary>Path data that can't be parsed gives an empty geometry, a blank icon.</summary>
+    internal static Geometry ParseGeometry(string data)
+    {
+        try
+        {
+            return Geometry.Parse(data);
+        }
+        catch (FormatException)
+        {
+            return Geometry.Empty;
+        }
+    }
 
     /// <summary>Path data of the icons drawn as a single outline.</summary>
     private static readonly IReadOnlyDictionary<string, string> Paths = new Dictionary<string, string>
@@ -161,7 +174,7 @@ internal static class IconRenderer
             // The left edge sits at the stroke width. Its stroke therefore spans x 0.75 to 2.25,
             // and the right edge reaches 19.25.
             drawing.DrawRoundedRectangle(null, pen, new(Stroke, 2.5, 17, 11.5), 2, 2);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.Nt()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.Nt()));
         }
         else if (name == UiStrings.Cd())
         {
@@ -175,7 +188,7 @@ internal static class IconRenderer
         else if (name == UiStrings.MV() || name == UiStrings.MT())
         {
             drawing.DrawRoundedRectangle(null, pen, new(7, 1, 6, 11), 3, 3);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.NU()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.NU()));
 
             // The diagonal is drawn over the shape from the shared branch.
             if (name == UiStrings.MT())
@@ -185,28 +198,28 @@ internal static class IconRenderer
         }
         else if (name == UiStrings.MU() || name == UiStrings.Mu())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.Nu()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.Nu()));
 
             if (name == UiStrings.MU())
 
-                drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.NV()));
+                drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.NV()));
 
             else
 
-                drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.Nv()));
+                drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.Nv()));
         }
         else if (name == UiStrings.Mv())
         {
             drawing.DrawEllipse(null, pen, new(10, 10), 3.8, 3.8);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.NW()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.NW()));
         }
         else if (name == UiStrings.Cg())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.Nw()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.Nw()));
         }
         else if (name == UiStrings.NX())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.Nx()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.Nx()));
         }
         else if (name == UiStrings.NY())
         {
@@ -221,7 +234,7 @@ internal static class IconRenderer
 
                 drawing.PushTransform(new ScaleTransform(-1, 1, 10, 10));
 
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.Nz()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.Nz()));
             drawing.DrawLine(pen, new(16, 3), new(16, 17));
 
             if (name == UiStrings.Ny())
@@ -243,13 +256,13 @@ internal static class IconRenderer
         }
         else if (name == UiStrings.nA())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.na()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.na()));
             drawing.DrawEllipse(null, pen, new(10, 10), 3, 3);
         }
         else if (name == UiStrings.nB())
         {
             drawing.DrawEllipse(null, pen, new(10, 10), 8, 8);
-            drawing.DrawGeometry(brush, null!, Geometry.Parse(UiStrings.nb()));
+            drawing.DrawGeometry(brush, null!, ParseGeometry(UiStrings.nb()));
         }
         else if (name == UiStrings.nC())
         {
@@ -261,26 +274,26 @@ internal static class IconRenderer
         else if (name == UiStrings.jP())
         {
             drawing.DrawRoundedRectangle(null, pen, new(4, 5, 12, 10), 3, 3);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nc()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nc()));
         }
         else if (name == UiStrings.nD())
         {
             drawing.DrawRoundedRectangle(null, pen, new(6, 6, 8, 8), 1, 1);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nd()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nd()));
         }
         else if (name == UiStrings.nE())
         {
             drawing.DrawRoundedRectangle(null, pen, new(2, 2, 16, 16), 2, 2);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.ne()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.ne()));
         }
         else if (name == UiStrings.nF())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nf()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nf()));
         }
         else if (name == UiStrings.Kf() || name == UiStrings.nG())
         {
             drawing.DrawRoundedRectangle(null, pen, new(3, 9, 14, 10), 2, 2);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(name == UiStrings.Kf() ? UiStrings.nH() : UiStrings.ng()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(name == UiStrings.Kf() ? UiStrings.nH() : UiStrings.ng()));
             drawing.DrawLine(pen, new(10, 13), new(10, 15));
         }
         else if (name == UiStrings.nh())
@@ -291,45 +304,45 @@ internal static class IconRenderer
         }
         else if (name == UiStrings.nI())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.ni()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.ni()));
         }
         else if (name == UiStrings.nJ())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nj()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nj()));
         }
         else if (name == UiStrings.No())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nK()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nK()));
         }
         else if (name == UiStrings.Nq())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nk()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nk()));
         }
         else if (name == UiStrings.kF())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nL()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nL()));
         }
         else if (name == UiStrings.kf())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nl()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nl()));
         }
         else if (name == UiStrings.KA())
         {
             drawing.DrawRoundedRectangle(null, pen, new(7, 6.5, 10, 11.5), 2, 2);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nM()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nM()));
         }
         else if (name == UiStrings.eE())
         {
             drawing.DrawRoundedRectangle(null, pen, new(6.5, Stroke, 7, 4), 1.2, 1.2);
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nm()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nm()));
         }
         else if (name == UiStrings.Np())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nN()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nN()));
         }
         else if (name == UiStrings.ia())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nn()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nn()));
         }
         else if (name == UiStrings.nO() || name == UiStrings.no())
         {
@@ -339,7 +352,7 @@ internal static class IconRenderer
 
                 drawing.PushTransform(new ScaleTransform(-1, 1, 10, 10));
 
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nP()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nP()));
 
             if (name == UiStrings.no())
 
@@ -347,11 +360,11 @@ internal static class IconRenderer
         }
         else if (name == UiStrings.eG())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.np()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.np()));
         }
         else if (name == UiStrings.kp())
         {
-            drawing.DrawGeometry(null!, pen, Geometry.Parse(UiStrings.nQ()));
+            drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nQ()));
         }
         else
         {
@@ -359,7 +372,7 @@ internal static class IconRenderer
             // gets the placeholder below.
             if (Paths.TryGetValue(name, out string? glyph))
 
-                drawing.DrawGeometry(null!, pen, Geometry.Parse(glyph));
+                drawing.DrawGeometry(null!, pen, ParseGeometry(glyph));
 
             else
             {
