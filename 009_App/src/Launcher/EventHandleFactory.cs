@@ -45,15 +45,18 @@ internal static class EventHandleFactory
         nint descriptor = IntPtr.Zero;
         try
         {
+            // A descriptor string that can't be parsed leaves the event's default security.
             if (!ConvertStringSecurityDescriptorToSecurityDescriptor(
                     UiStrings.EventSecurityDescriptor(),
                     SddlRevision1,
                     out descriptor,
-                    out _) ||
-                !SetKernelObjectSecurity(handle.SafeWaitHandle, LabelSecurityInformation, descriptor))
+                    out _))
             {
-                // Both imports set SetLastError, so either failure reports its own Win32 error
-                // code.
+                return handle;
+            }
+
+            if (!SetKernelObjectSecurity(handle.SafeWaitHandle, LabelSecurityInformation, descriptor))
+            {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
 
