@@ -30,12 +30,17 @@ internal static class ManifestManager
         }
 
         using var document = JsonDocument.Parse(File.ReadAllText(path));
-        // Only the first entry with a matching key decides; any later duplicate is ignored.
-        foreach (var application in document.RootElement.GetProperty(Localization.UiStrings.pL()).EnumerateArray())
+        // A property that isn't there reads as absent: no list means no entry.
+        if (!document.RootElement.TryGetProperty(Localization.UiStrings.pL(), out var applications))
         {
-            if (application.GetProperty(Localization.UiStrings.pl()).GetString() == Localization.UiStrings.pM())
+            return MitaFen.UpdateCore.ProcessLaunchMode.Compatibility;
+        }
+        // Only the first entry with a matching key decides; any later duplicate is ignored.
+        foreach (var application in applications.EnumerateArray())
+        {
+            if (application.TryGetProperty(Localization.UiStrings.pl(), out var key) && key.GetString() == Localization.UiStrings.pM())
             {
-                return MitaFen.UpdateCore.ProcessLaunchMode.IsCompatibilityImage(application.GetProperty(Localization.UiStrings.pm()).GetString());
+                return MitaFen.UpdateCore.ProcessLaunchMode.IsCompatibilityImage(application.TryGetProperty(Localization.UiStrings.pm(), out var image) ? image.GetString() : null);
             }
         }
         return MitaFen.UpdateCore.ProcessLaunchMode.Compatibility;
@@ -60,7 +65,7 @@ internal static class ManifestManager
         try
         {
             using var document = JsonDocument.Parse(File.ReadAllText(manifestPath));
-            return document.RootElement.GetProperty(Localization.UiStrings.pL()) is { } applications && applications.GetArrayLength() == 1 && applications[0].GetProperty(Localization.UiStrings.pl()).GetString() == Localization.UiStrings.pM();
+            return document.RootElement.TryGetProperty(Localization.UiStrings.pL(), out var applications) && applications.GetArrayLength() == 1 && applications[0].TryGetProperty(Localization.UiStrings.pl(), out var key) && key.GetString() == Localization.UiStrings.pM();
         }
         catch (FileNotFoundException)
         {
