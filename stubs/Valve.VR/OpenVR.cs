@@ -32,6 +32,9 @@ public static class OpenVR
     public static CVRSettings? Settings => session is null ? null : SettingsStore;
     public static CVRApplications? Applications => session is null ? null : ApplicationStore;
 
+    /// <summary>The runtime counts as installed.</summary>
+    public static bool IsRuntimeInstalled() => true;
+
     /// <summary>The headset is always present, so every application type connects.</summary>
     public static bool IsHmdPresent() => true;
 

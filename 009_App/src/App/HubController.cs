@@ -81,6 +81,7 @@ internal sealed partial class HubController : IDisposable
         this.testDirectory = testDirectory;
         this.updatePending = updatePending;
         var logDirectory = testDirectory ?? Roots.Root;
+        Directory.CreateDirectory(logDirectory);
         // The log is limited to 2 × 1024 × 1024 = 2,097,152 bytes.
         logs = new DiagnosticsLogger(Path.Combine(logDirectory, "runtime.log"), 2 * 1024 * 1024);
         if (testDirectory is null)
@@ -104,10 +105,11 @@ internal sealed partial class HubController : IDisposable
         widgets = testDirectory is null ? WidgetConfigStore.Shared : new WidgetConfigStore(Path.Combine(logDirectory, "widget-layouts.json"));
         configuredWidgetRevision = widgets.Revision;
         var startup = new StartupContext { Host = this, factory = factory, testDirectory = testDirectory, launchDesktop = launchDesktop };
-        // Without a factory the headset session is the overlay's own, and VR counts as available
-        // only while the runtime process and a headset are present. Frames are paced by the
-        // dispatcher pump, timed against this controller's clock.
-        service = new RuntimeConnector(factory ?? startup.CreateService, available ?? startup.HasFactory, startup.ElapsedMilliseconds, startup.StartTimedScope, LogDiagnostic);
+        // Without a factory the headset session is the overlay's own. Unless told otherwise, VR
+        // counts as available once the runtime is installed, a headset is present and the runtime
+        // answers within 3 s. Frames are paced by the dispatcher pump, timed against this
+        // controller's clock.
+        service = new RuntimeConnector(factory ?? startup.CreateService, available ?? (() => OpenVr.Available && OpenVr.WaitForServices(3000)), startup.ElapsedMilliseconds, startup.StartTimedScope, LogDiagnostic);
         // BuildState reads service, widgets, logs and extensions, so they must exist first. State
         // must also be set before the pipe server is created, because that server serves it. The
         // tray does not exist yet, so the first snapshot reports it as unavailable.
