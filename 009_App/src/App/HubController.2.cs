@@ -400,7 +400,7 @@ internal sealed partial class HubController : IDisposable
         desktopActive = !hidden;
         desktopHidden = hidden;
         UpdateSleepState();
-        ProcessStartInfo info = ProcessLauncher.CreateStartInfo(new string[] { UiStrings.cM(), Environment.ProcessId.ToString(), session });
+        ProcessStartInfo info = ProcessLauncher.CreateStartInfo(new string[] { UiStrings.LaunchCommand(), Environment.ProcessId.ToString(), session });
         // Inherited values are removed first, so the child sees these variables only when this
         // host sets them below.
         info.Environment.Remove(UiStrings.cm());

@@ -146,7 +146,7 @@ internal static class AppBootstrap
 
                 var lockFile = Path.Combine(directory, UiStrings.LockFile());
                 File.WriteAllText(lockFile, UiStrings.LockFileContent());
-                host = Process.Start(ProcessLauncher.CreateStartInfo(new[] { UiStrings.HostArgument(), directory, native ? UiStrings.NativeArgument() : UiStrings.DriverArgument() }));
+                host = Process.Start(ProcessLauncher.CreateStartInfo(new[] { UiStrings.BootstrapCommand(), directory, native ? UiStrings.EnabledFlag() : UiStrings.DriverArgument() }));
                 await WaitUntil(() => File.Exists(Path.Combine(directory, UiStrings.ReadyFile())));
                 using (var initialHost = JsonDocument.Parse(File.ReadAllText(Path.Combine(directory, UiStrings.ReadyFile()))))
                 {

@@ -164,7 +164,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         };
         // ArgumentList quotes each argument separately. Full paths keep the child independent of
         // its working directory.
-        foreach (string argument in new[] { UiStrings.Qp(), Path.GetFullPath(projectPath), Path.GetFullPath(resultPath) })
+        foreach (string argument in new[] { UiStrings.SaveProbeResultCommand(), Path.GetFullPath(projectPath), Path.GetFullPath(resultPath) })
             startInfo.ArgumentList.Add(argument);
         using var process = Process.Start(startInfo) ?? throw new InvalidOperationException();
         // The child is killed after 30 seconds so a hung load cannot stall the whole run.
