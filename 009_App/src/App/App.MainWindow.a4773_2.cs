@@ -320,7 +320,7 @@ namespace App
             /// </summary>
             internal bool StartsWithKnownPrefix(string text)
             {
-                return text.StartsWith(UiStrings.Gb());
+                return text.StartsWith(UiStrings.FailPrefix());
             }
 
             /// <summary>
@@ -380,7 +380,7 @@ namespace App
             /// </summary>
             internal bool HasKnownPrefix(string text)
             {
-                return text.StartsWith(UiStrings.Gb());
+                return text.StartsWith(UiStrings.FailPrefix());
             }
 
             /// <summary>

@@ -550,7 +550,7 @@ private sealed class ExtensionTestDriver{
     {
         // The entry is added before the throw, so a failed check still appears in the list. The
         // first failure stops the run.
-        this.checks.Add((passed?Localization.UiStrings.Iy():Localization.UiStrings.GC())+message);
+        this.checks.Add((passed?Localization.UiStrings.PassPrefix():Localization.UiStrings.FailPrefix())+message);
         if(!passed)throw new InvalidOperationException(message);
     }
 

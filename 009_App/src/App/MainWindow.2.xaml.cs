@@ -128,8 +128,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
         /// rewrites the whole results file, so the file stays current if the run stops later.
         /// </summary>
         internal void Log(bool passed, string text) {
-            checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + text);
-            File.WriteAllLines(Path.Combine(directory, UiStrings.fK()), checks);
+            checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + text);
+            File.WriteAllLines(Path.Combine(directory, UiStrings.ResultsFileName()), checks);
         }
         /// <summary>
         /// Task.Run starts the request on a pool thread, so none of its synchronous part runs on
@@ -197,8 +197,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
         /// first failure.
         /// </summary>
         internal void Log(bool passed, string text) {
-            checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + text);
-            File.WriteAllLines(Path.Combine(directory, UiStrings.fK()), checks);
+            checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + text);
+            File.WriteAllLines(Path.Combine(directory, UiStrings.ResultsFileName()), checks);
             if (!passed) {
                 throw new InvalidOperationException(text);
             }
@@ -240,8 +240,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
         /// Never throws, so ProbeToggles records every check and keeps going after a failure.
         /// </summary>
         internal void Log(bool passed, string text) {
-            checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + text);
-            File.WriteAllLines(Path.Combine(directory, UiStrings.fK()), checks);
+            checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + text);
+            File.WriteAllLines(Path.Combine(directory, UiStrings.ResultsFileName()), checks);
         }
         internal void CaptureWindow(XamlWindow window, string name) {
             window.UpdateLayout();
@@ -322,9 +322,9 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
         public HashSet<Guid> closedViews;
         public int invoked;
         internal void Log(bool passed, string text) {
-            checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + text);
+            checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + text);
             File.WriteAllLines(
-                Path.Combine(output, UiStrings.fK()),
+                Path.Combine(output, UiStrings.ResultsFileName()),
                 checks);
             if (!passed) {
                 throw new InvalidOperationException(text);
@@ -440,8 +440,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
         public string packagePath;
         public XamlWindow creator;
         internal void Log(bool passed, string text) {
-            checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + text);
-            File.WriteAllLines(Path.Combine(directory, UiStrings.fK()), checks);
+            checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + text);
+            File.WriteAllLines(Path.Combine(directory, UiStrings.ResultsFileName()), checks);
             if (!passed) {
                 throw new InvalidOperationException(text);
             }

@@ -149,10 +149,10 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
             SynchronizationContext.SetSynchronizationContext(previousContext);
         }
 
-        var failures = report.checks.Count(f => f.StartsWith(UiStrings.Gb()));
+        var failures = report.checks.Count(f => f.StartsWith(UiStrings.FailPrefix()));
         // Appends a summary of passed and failed counts; the smoke test instead overwrites the
         // report with every entry.
-        File.AppendAllText(Path.Combine(report.directory, UiStrings.fK()), $"{report.checks.Count - failures}{UiStrings.fk()}{failures}{UiStrings.fL()}");
+        File.AppendAllText(Path.Combine(report.directory, UiStrings.ResultsFileName()), $"{report.checks.Count - failures}{UiStrings.fk()}{failures}{UiStrings.fL()}");
         return failures == 0 ? 0 : 1;
     }
 
@@ -261,8 +261,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
             File.WriteAllText(diagnostics, exception.ToString());
             // A failure line is added only when the last entry is not already a failure, so an
             // exception that follows a failed check does not add a second line.
-            if (context.checks.Count == 0 || !context.checks[context.checks.Count - 1].StartsWith(UiStrings.Gb()))
-                context.checks.Add(UiStrings.GC() + exception.Message);
+            if (context.checks.Count == 0 || !context.checks[context.checks.Count - 1].StartsWith(UiStrings.FailPrefix()))
+                context.checks.Add(UiStrings.FailPrefix() + exception.Message);
         }
         finally {
             LocalizationManager.SelectLanguage(UiStrings.fR());
@@ -271,9 +271,9 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
             host.RequestExit();
             application.Shutdown();
             // Written in finally, so the report exists even after an exception.
-            File.WriteAllLines(Path.Combine(context.directory, UiStrings.fK()), context.checks);
+            File.WriteAllLines(Path.Combine(context.directory, UiStrings.ResultsFileName()), context.checks);
         }
 
-        return context.checks.Any(f => f.StartsWith(UiStrings.Gb())) ? 1 : 0;
+        return context.checks.Any(f => f.StartsWith(UiStrings.FailPrefix())) ? 1 : 0;
     }
 }

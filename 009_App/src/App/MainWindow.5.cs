@@ -385,7 +385,7 @@ namespace App
                             && FindLogicalDescendants<ManagementPage>(page.manager).All(DelegateCache.Instance.HasNoLastError),
                     UiStrings.gn());
             }
-            catch (Exception error) { journey.checks.Add(UiStrings.GC() + error); File.WriteAllLines(Path.Combine(journey.output, UiStrings.fK()), journey.checks); }
+            catch (Exception error) { journey.checks.Add(UiStrings.FailPrefix() + error); File.WriteAllLines(Path.Combine(journey.output, UiStrings.ResultsFileName()), journey.checks); }
             finally
             {
                 window?.Close();

@@ -642,7 +642,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             probe.ClickButton(expand, false);
             // Results are written only at the end of the run. If the process itself dies before
             // this line, no results file exists.
-            File.WriteAllLines(Path.Combine(probe.directory, UiStrings.fK()), probe.checks);
+            File.WriteAllLines(Path.Combine(probe.directory, UiStrings.ResultsFileName()), probe.checks);
             return 0;
         }
         catch (Exception error)
@@ -650,8 +650,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // The exception text goes to its own file and is also added as the last line of the
             // results.
             File.WriteAllText(Path.Combine(probe.directory, UiStrings.GB()), error.ToString());
-            probe.checks.Add(UiStrings.GC() + error);
-            File.WriteAllLines(Path.Combine(probe.directory, UiStrings.fK()), probe.checks);
+            probe.checks.Add(UiStrings.FailPrefix() + error);
+            File.WriteAllLines(Path.Combine(probe.directory, UiStrings.ResultsFileName()), probe.checks);
             if (probe.window != null)
             {
                 // Screenshot errors are swallowed so that a failed capture does not replace the

@@ -233,10 +233,10 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 		install.Driver.RecordCheck(install.Driver.deleteCalls == 2 && install.Driver.GetExtensionState().Catalog.Instances.Any(install.HasFirstId), Localization.UiStrings.IA());
 		// Results are written here only when every step finished. The catch block writes them
 		// together with the exception.
-		File.WriteAllLines(Path.Combine(install.Driver.output, Localization.UiStrings.fK()), install.Driver.checks);
+		File.WriteAllLines(Path.Combine(install.Driver.output, Localization.UiStrings.ResultsFileName()), install.Driver.checks);
 		} catch (Exception checkFailure) {
-			driver.checks.Add(Localization.UiStrings.GC() + checkFailure);
-			File.WriteAllLines(Path.Combine(driver.output, Localization.UiStrings.fK()), driver.checks);
+			driver.checks.Add(Localization.UiStrings.FailPrefix() + checkFailure);
+			File.WriteAllLines(Path.Combine(driver.output, Localization.UiStrings.ResultsFileName()), driver.checks);
 			// A failing screenshot is swallowed so that the original failure is still logged and 1
 			// is returned.
 			if (driver.window != null) try { driver.CaptureScreenshot(Localization.UiStrings.Hs()); } catch { }

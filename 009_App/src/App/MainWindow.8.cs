@@ -186,8 +186,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             {
             }
 
-            probe.checks.Add(UiStrings.GC() + ex);
-            File.WriteAllLines(Path.Combine(probe.output, UiStrings.fK()), probe.checks);
+            probe.checks.Add(UiStrings.FailPrefix() + ex);
+            File.WriteAllLines(Path.Combine(probe.output, UiStrings.ResultsFileName()), probe.checks);
         }
         finally
         {
@@ -496,7 +496,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
         // Checks are written after finally, so a run that threw still produces its results file,
         // with the exception recorded by the catch.
-        File.WriteAllLines(Path.Combine(state.directory, UiStrings.fK()), state.checks);
+        File.WriteAllLines(Path.Combine(state.directory, UiStrings.ResultsFileName()), state.checks);
         // The exit code is 1 when any line matches StartsWithBase, otherwise 0.
         return state.checks.Any<string>(DelegateCache.Instance.StartsWithBase) ? 1 : 0;
     }

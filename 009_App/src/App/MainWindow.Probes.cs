@@ -116,10 +116,10 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
 		internal void LogCheck(bool passed, string message)
 		{
-			checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
+			checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
 			// The whole list is rewritten on each check, so the file is complete even when the
 			// throw below ends the run.
-			File.WriteAllLines(Path.Combine(output, UiStrings.fK()), checks);
+			File.WriteAllLines(Path.Combine(output, UiStrings.ResultsFileName()), checks);
 			if (!passed)
 				throw new InvalidOperationException(message);
 		}

@@ -56,7 +56,7 @@ internal sealed partial class MainWindow : FluentWindow
 
         internal bool IsWindowType(Type type) => typeof(Window).IsAssignableFrom(type);
 
-        internal bool StartsWithBasePrefix(string value) => value.StartsWith(UiStrings.Gb());
+        internal bool StartsWithBasePrefix(string value) => value.StartsWith(UiStrings.FailPrefix());
 
         internal bool IsPrimaryAutomationButton(Button button) => AutomationProperties.GetAutomationId(button) == UiStrings.asP();
 
@@ -78,7 +78,7 @@ internal sealed partial class MainWindow : FluentWindow
         /// Ordinal prefix match. StartsWithBasePrefix and StartsWithBase test the same prefix with
         /// the culture-sensitive default.
         /// </summary>
-        internal bool HasBasePrefixOrdinal(string value) => value.StartsWith(UiStrings.Gb(), StringComparison.Ordinal);
+        internal bool HasBasePrefixOrdinal(string value) => value.StartsWith(UiStrings.FailPrefix(), StringComparison.Ordinal);
 
         internal string? NoValue() => null;
 
@@ -204,7 +204,7 @@ internal sealed partial class MainWindow : FluentWindow
 
         internal bool IsEnabledButton(Button button) => button.IsEnabled;
 
-        internal bool HasGbPrefixOrdinal(string value) => value.StartsWith(UiStrings.Gb(), StringComparison.Ordinal);
+        internal bool HasGbPrefixOrdinal(string value) => value.StartsWith(UiStrings.FailPrefix(), StringComparison.Ordinal);
 
         internal bool HasFoLabel(Button button) => button.Content is string text && text == UiStrings.FO();
 
@@ -214,7 +214,7 @@ internal sealed partial class MainWindow : FluentWindow
 
         internal bool HasEVLabel(Button button) => button.Content is string text && text == Localizer.Translate(UiStrings.eV());
 
-        internal bool StartsWithBase(string value) => value.StartsWith(UiStrings.Gb());
+        internal bool StartsWithBase(string value) => value.StartsWith(UiStrings.FailPrefix());
 
         internal Task<Preset[]> LoadHostExtensionsAsync(WorkspaceCommand command) => MainWindow.GetOfflinePresets();
 

@@ -246,8 +246,8 @@ internal static class CommandDispatcher
                 ShellHubController.WriteReport(args[1]);
                 // The exit code comes from the written report: 1 when the failure marker appears
                 // anywhere in it, otherwise 0.
-                return File.ReadAllText(Path.Combine(args[1], UiStrings.fK()))
-                    .Contains(UiStrings.GC()) ? 1 : 0;
+                return File.ReadAllText(Path.Combine(args[1], UiStrings.ResultsFileName()))
+                    .Contains(UiStrings.FailPrefix()) ? 1 : 0;
             }
 
             if (args.Length == 2 && args[0] == UiStrings.UpdateCheckCommand())

@@ -309,10 +309,10 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
 
         internal void AppendCheck(bool passed, string message)
         {
-            this.checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
+            this.checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
             // The whole report is rewritten after every check, so the file always lists every
             // result so far even if a later step stops the run.
-            System.IO.File.WriteAllLines(System.IO.Path.Combine(this.directory, UiStrings.fK()), this.checks);
+            System.IO.File.WriteAllLines(System.IO.Path.Combine(this.directory, UiStrings.ResultsFileName()), this.checks);
         }
 
         internal void SavePng(System.Windows.Media.Imaging.BitmapSource image, string name)

@@ -418,7 +418,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         int failed = checks.Count(check => check.StartsWith("FAIL ", StringComparison.Ordinal));
         // The summary is appended rather than overwritten, so repeated runs accumulate in one
         // file. Any failure gives exit code 1.
-        File.AppendAllText(Path.Combine(directory, UiStrings.fK()), $"{checks.Count - failed}{UiStrings.fk()}{failed}{UiStrings.yb()}");
+        File.AppendAllText(Path.Combine(directory, UiStrings.ResultsFileName()), $"{checks.Count - failed}{UiStrings.fk()}{failed}{UiStrings.yb()}");
         return failed != 0 ? 1 : 0;
     }
 }

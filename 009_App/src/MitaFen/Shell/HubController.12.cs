@@ -210,7 +210,7 @@ internal sealed partial class HubController
         // lines must exist before AppendLine is passed as the check callback.
         log.lines = new List<string>();
         RunWorkspaceChecks(log.AppendLine, directory);
-        File.WriteAllLines(Path.Combine(directory, UiStrings.fK()), log.lines);
+        File.WriteAllLines(Path.Combine(directory, UiStrings.ResultsFileName()), log.lines);
         return log.lines.Any(DelegateCache.Instance.StartsWithPrefixB2) ? 1 : 0;
     }
 

@@ -494,10 +494,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         catch (Exception exception)
         {
-            run.checks.Add(UiStrings.GC() + exception);
+            run.checks.Add(UiStrings.FailPrefix() + exception);
         }
         finally { LocalizationManager.SelectLanguage(previousLanguage); }
-        File.WriteAllLines(Path.Combine(run.directory, UiStrings.fK()), run.checks);
+        File.WriteAllLines(Path.Combine(run.directory, UiStrings.ResultsFileName()), run.checks);
         return run.checks.Any(DelegateCache.Instance.StartsWithOrdinal) ? 1 : 0;
     }
 

@@ -469,7 +469,7 @@ sealed partial class HubController
             return;
         }
 
-        if (operation == UiStrings.Np())
+        if (operation == UiStrings.AddSourceCommand())
         {
             CaptureSource source = Sources.SingleOrDefault((candidate) =>
                                        candidate.Id == data.GetProperty(UiStrings.Wd()).GetString())
@@ -486,13 +486,13 @@ sealed partial class HubController
                            ?? throw new InvalidOperationException(UiStrings.Kb());
         // Locked windows reject every remaining operation, including selection.
         if (window.Locked) throw new InvalidOperationException(UiStrings.WH());
-        if (operation == UiStrings.st())
+        if (operation == UiStrings.RemoveWindowCommand())
         {
             this.SelectWindowAndReset(window);
             return;
         }
 
-        if (operation == UiStrings.Wh())
+        if (operation == UiStrings.HideWindowCommand())
         {
             this.ResetWorkspace();
             bool visible = data.GetProperty(UiStrings.Wh()).GetBoolean();

@@ -52,7 +52,7 @@ run.host.OpenSettingsPage(Localization.UiStrings.gH(),Localization.UiStrings.gi(
 run.WriteOutputCheck(run.host.GetSettingsBitmap(),Localization.UiStrings.aHB());
 // Any exception is recorded as a check line and written out. Disposal runs even when the host was
 // never created.
-run.WriteOutputCheck(injection.injected==0,Localization.UiStrings.aHb());}catch(Exception ex){run.checks.Add(Localization.UiStrings.GC()+ex);File.WriteAllLines(Path.Combine(run.output,Localization.UiStrings.fK()),run.checks);}finally{run.host?.Dispose();service.DisposeAsync().AsTask().GetAwaiter().GetResult();}
+run.WriteOutputCheck(injection.injected==0,Localization.UiStrings.aHb());}catch(Exception ex){run.checks.Add(Localization.UiStrings.FailPrefix()+ex);File.WriteAllLines(Path.Combine(run.output,Localization.UiStrings.ResultsFileName()),run.checks);}finally{run.host?.Dispose();service.DisposeAsync().AsTask().GetAwaiter().GetResult();}
 return run.checks.Any(DelegateCache.Instance.StartsWithPrefixD)?1:0;}
 /// <summary>
 /// Builds a chain root → child → grandchild → leaf, each docked to the previous one on a different

@@ -140,7 +140,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// </summary>
     private static void AddCheckResult(bool passed, string message, ref CheckContext state)
     {
-        state.checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
+        state.checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
         if (!passed)
         {
             throw new InvalidOperationException(message);
@@ -370,9 +370,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private static void WriteCheckReport(bool passed, string message, ref CheckContext context)
     {
-        context.checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
+        context.checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
         // Rewrites the whole report on each call, so the file always holds every check so far.
-        File.WriteAllLines(Path.Combine(context.directory, UiStrings.fK()), context.checks);
+        File.WriteAllLines(Path.Combine(context.directory, UiStrings.ResultsFileName()), context.checks);
     }
 
     internal static bool IsSamePoseAlternate(Matrix4x4 first, Matrix4x4 second)

@@ -733,7 +733,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // This StartsWith overload compares with the current culture. The Ordinal variants
             // below compare code units.
-            return text.StartsWith(UiStrings.Gb());
+            return text.StartsWith(UiStrings.FailPrefix());
         }
 
         internal void IgnoreTextM(string text)
@@ -799,7 +799,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal bool StartsWithPrefixB2(string text)
         {
-            return text.StartsWith(UiStrings.Gb());
+            return text.StartsWith(UiStrings.FailPrefix());
         }
 
         internal void ApplyFrameText(OverlaySurface surface, string text)
@@ -939,7 +939,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal bool StartsWithPrefixF(string text)
         {
-            return text.StartsWith(UiStrings.Gb());
+            return text.StartsWith(UiStrings.FailPrefix());
         }
 
         internal bool IsNonZeroAlt(byte value)
@@ -1045,7 +1045,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         internal bool StartsWithOrdinal2(string text)
         {
             // Ordinal comparison, so culture settings never change the result.
-            return text.StartsWith(UiStrings.Gb(), StringComparison.Ordinal);
+            return text.StartsWith(UiStrings.FailPrefix(), StringComparison.Ordinal);
         }
 
         internal bool HasAmAydTooltip(HitRegion region)
@@ -1197,7 +1197,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal bool StartsWithOrdinalB(string text)
         {
-            return text.StartsWith(UiStrings.Gb(), StringComparison.Ordinal);
+            return text.StartsWith(UiStrings.FailPrefix(), StringComparison.Ordinal);
         }
     }
 }

@@ -298,8 +298,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         /// </summary>
         internal void AppendCheck(bool passed, string message)
         {
-            checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
-            File.WriteAllLines(Path.Combine(directory, UiStrings.fK()), checks);
+            checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
+            File.WriteAllLines(Path.Combine(directory, UiStrings.ResultsFileName()), checks);
         }
     }
 
@@ -372,7 +372,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         /// </summary>
         internal void AppendLine(bool passed, string message)
         {
-            lines.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
+            lines.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
         }
     }
 
@@ -383,8 +383,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void AppendCheckToFile(bool passed, string message)
         {
-            checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
-            File.WriteAllLines(Path.Combine(directory, UiStrings.fK()), checks);
+            checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
+            File.WriteAllLines(Path.Combine(directory, UiStrings.ResultsFileName()), checks);
         }
     }
 
@@ -456,8 +456,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void AppendResult(bool passed, string message)
         {
-            results.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
-            File.WriteAllLines(Path.Combine(output, UiStrings.fK()), results);
+            results.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
+            File.WriteAllLines(Path.Combine(output, UiStrings.ResultsFileName()), results);
             if (!passed)
             {
                 throw new InvalidOperationException(message);

@@ -109,7 +109,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
 
     internal bool IsOverflowHit(HitRegion region) => region.Label.StartsWith(Localization.UiStrings.aya(), StringComparison.Ordinal);
 
-    internal bool IsFailure(string check) => check.StartsWith(Localization.UiStrings.GC(), StringComparison.Ordinal);
+    internal bool IsFailure(string check) => check.StartsWith(Localization.UiStrings.FailPrefix(), StringComparison.Ordinal);
   }
 
   /// <summary>

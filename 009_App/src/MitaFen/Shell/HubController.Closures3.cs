@@ -194,8 +194,8 @@ internal sealed partial class HubController
         /// <summary>The report file is rewritten after every check.</summary>
         internal void WriteOutputCheck(bool passed, string message)
         {
-            checks.Add((passed ? UiStrings.Iy() : UiStrings.GC()) + message);
-            File.WriteAllLines(Path.Combine(output, UiStrings.fK()), checks);
+            checks.Add((passed ? UiStrings.PassPrefix() : UiStrings.FailPrefix()) + message);
+            File.WriteAllLines(Path.Combine(output, UiStrings.ResultsFileName()), checks);
         }
 
         internal void WriteOutputCheck(BitmapSource image, string name)

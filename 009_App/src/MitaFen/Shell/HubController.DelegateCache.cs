@@ -345,7 +345,7 @@ internal sealed partial class HubController
 
         internal bool StartsWithPrefixH(string text)
         {
-            return text.StartsWith(UiStrings.Gb(), StringComparison.Ordinal);
+            return text.StartsWith(UiStrings.FailPrefix(), StringComparison.Ordinal);
         }
 
         internal bool HasYGLabelD(HitRegion region)
