@@ -18,7 +18,7 @@ internal static class ProbeRunner
         // Records every check before throwing on failure, so the first failed check aborts the run
         // and the report still lists everything up to and including it.
         void Check(string name, bool ok, object? details = null) { checks.Add(new { Name = name, Ok = ok, Details = details }); if (!ok) throw new InvalidOperationException(name); }
-        string session = Guid.NewGuid().ToString(UiStrings.CM());
+        string session = MitaFen.Shell.HubController.FormatGuid(Guid.NewGuid(), UiStrings.CM());
         // The server's lambda reads this variable on each call, so the later `state = state with
         // ...` reassignments are what it serves.
         SessionSnapshot state = new(1, session, Environment.ProcessId, UiStrings.avm(), true, 1, new SessionState(true, false, UiStrings.Rw(), 0, UiStrings.Bx()), UiStrings.Bx(), 1, Stopwatch.GetTimestamp(), UiStrings.eT(), 0, false, UiStrings.Bx(), false);

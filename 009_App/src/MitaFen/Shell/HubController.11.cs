@@ -25,7 +25,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 {
     private static void RunRestoreScenario(string body, Action<bool, string> r)
     {
-        var directory = Path.Combine(body, "Restore" + Guid.NewGuid().ToString(UiStrings.CM()));
+        var directory = Path.Combine(body, "Restore" + FormatGuid(Guid.NewGuid(), UiStrings.CM()));
         Directory.CreateDirectory(directory);
         try
         {

@@ -85,7 +85,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 run.widget.LayoutWidth = WidgetWidth;
                 run.widget.LayoutHeight = 420;
                 run.runtime.ApplyWidgetEdit(new ContributionChange(Localization.UiStrings.jP(), Localization.UiStrings.zr(), Localization.UiStrings.aAe(), run.first, false, run.runtime.Active.Id));
-                var target = new HostTarget(Localization.UiStrings.aAF(), run.first.ToString(Localization.UiStrings.VU()), run.runtime.Active.Id);
+                var target = new HostTarget(Localization.UiStrings.aAF(), FormatGuid(run.first, Localization.UiStrings.VU()), run.runtime.Active.Id);
                 run.toolbarPanel = new()
                 {
                     Name = Localization.UiStrings.aAd(),

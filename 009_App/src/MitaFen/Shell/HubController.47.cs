@@ -504,7 +504,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             visibility[ToolbarVisibilityKeys.ExtensionView] = definition.ExtensionViewId ?? instance.TypeId;
             visibility[ToolbarVisibilityKeys.Extension] = instance.ExtensionId;
-            visibility[ToolbarVisibilityKeys.Instance] = instance.Id.ToString(UiStrings.VU());
+            visibility[ToolbarVisibilityKeys.Instance] = FormatGuid(instance.Id, UiStrings.VU());
         }
         // The dashboard follows the compact hand workspace; other panels are collapsible when
         // attached to a hand.

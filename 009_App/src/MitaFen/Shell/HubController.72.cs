@@ -34,7 +34,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 {
                     // The stored target id is a string, so the Guid must be formatted the same way
                     // for the comparison to succeed.
-                    return target.Id == this.second.ToString(UiStrings.GuidFormat());
+                    return target.Id == FormatGuid(this.second, UiStrings.GuidFormat());
                 }
             }
 

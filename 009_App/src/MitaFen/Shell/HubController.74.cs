@@ -274,7 +274,7 @@ namespace MitaFen.Shell
                         // The instance name is appended only when it differs ordinally from the
                         // extension name, so the label does not repeat the same name.
                         string presentation2 = !string.Equals(instance.Name, extensionName, StringComparison.Ordinal) ? extensionLabel + Localization.UiStrings.ib() + instance.Name : extensionLabel;
-                        HostTarget instanceTarget = new HostTarget(Localization.UiStrings.aAF(), instance.Id.ToString(Localization.UiStrings.VU()), null);
+                        HostTarget instanceTarget = new HostTarget(Localization.UiStrings.aAF(), FormatGuid(instance.Id, Localization.UiStrings.VU()), null);
                         yield return new EntryChoice(presentation2, new ToolbarEntry(Localization.UiStrings.BAL(), commandTarget, Localization.UiStrings.LM(), instanceTarget, null, null, null, false));
                     }
                 }

@@ -530,7 +530,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		{
 			// The target id is compared as text in GuidFormat, so both sides must use the same
 			// format.
-			return ExtensionJson.Read<ToolbarEntry>(element).Target?.Id == first.ToString(UiStrings.GuidFormat());
+			return ExtensionJson.Read<ToolbarEntry>(element).Target?.Id == FormatGuid(first, UiStrings.GuidFormat());
 		}
 
 		internal void ClearToolbarPanel()
@@ -566,7 +566,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 			if (entry.Id != UiStrings.SetInstanceCheckedActionId())
 				target = entry;
 			else
-				target = entry with { Target = new HostTarget(UiStrings.InstanceTargetKind(), second.ToString(UiStrings.GuidFormat()), runtime.Active.Id) };
+				target = entry with { Target = new HostTarget(UiStrings.InstanceTargetKind(), FormatGuid(second, UiStrings.GuidFormat()), runtime.Active.Id) };
 			return ExtensionJson.Value<ToolbarEntry>(target);
 		}
 	}

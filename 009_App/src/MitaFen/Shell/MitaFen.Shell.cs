@@ -511,7 +511,7 @@ namespace MitaFen.Shell
                 // Each added entry gets a fresh id built from a prefix and a new Guid. Adding the
                 // same choice twice therefore yields two distinct entries. Entries is replaced by
                 // a new array before the panel is saved.
-                Owner.panel.Entries = Owner.panel.Entries.Append(ExtensionJson.Value(choice.Entry with { Id = UiStrings.aZW() + Guid.NewGuid().ToString(UiStrings.CM()) })).ToArray();
+                Owner.panel.Entries = Owner.panel.Entries.Append(ExtensionJson.Value(choice.Entry with { Id = UiStrings.aZW() + FormatGuid(Guid.NewGuid(), UiStrings.CM()) })).ToArray();
                 Owner.Owner.Settings7.SavePanel(Owner.panel);
                 // Adding mode is closed only after the panel has been saved.
                 Owner.Owner.Settings7.toolbarSettingsAdding = false;

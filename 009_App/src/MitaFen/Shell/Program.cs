@@ -43,7 +43,7 @@ if (frame is null)
 return false;
 }
 ExtensionViewTarget target = new ExtensionViewTarget(live.Package.Manifest.Id, context.ViewId, live.Activation, context.ContextRevision, frame.Header.FrameId);
-painter.DrawImageWithHit(SurfaceTextureReader.ToBitmap(frame), bounds, context.ViewId.ToString(UiStrings.GuidFormat()), null, target);
+painter.DrawImageWithHit(SurfaceTextureReader.ToBitmap(frame), bounds, FormatGuid(context.ViewId, UiStrings.GuidFormat()), null, target);
 return true;
 }
 }

@@ -233,6 +233,19 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
     }
 
+    /// <summary>A Guid format that can't be read (a hidden one) gives the default format.</summary>
+    internal static string FormatGuid(Guid id, string format)
+    {
+        try
+        {
+            return id.ToString(format);
+        }
+        catch (FormatException)
+        {
+            return id.ToString();
+        }
+    }
+
     /// <summary>
     /// Builds the item from an enabled extension contribution, or else from a host catalog action.
     /// Returning null drops the entry from the toolbar.
@@ -316,7 +329,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 action.target = action.instance.GetValueOrDefault();
                 // When the action targets an instance other than the source, the tooltip names
                 // that instance.
-                if (action.sourceInstance != action.target.ToString(UiStrings.VU()))
+                if (action.sourceInstance != FormatGuid(action.target, UiStrings.VU()))
                 {
                     ExtensionInstance extensionInstance = extensionSnapshot.Management.Instances.FirstOrDefault(action.MatchesInstance);
                     if (extensionInstance != null)
@@ -401,14 +414,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The refresh key combines extension activation, owner definition identity, source view id
         // and context revision, owner generation, and binding identity. A change in any of them
         // gives a new key.
-        string revision = resolution.live?.Activation.ToString(UiStrings.CM()) ?? UiStrings.Bx();
+        string revision = resolution.live is null ? UiStrings.Bx() : FormatGuid(resolution.live.Activation, UiStrings.CM());
         if (resolution.ownerDefinition != null)
         {
             revision = revision + UiStrings.jr() + RuntimeHelpers.GetHashCode(resolution.ownerDefinition);
         }
         if (sourceView != null)
         {
-            revision = revision + UiStrings.jr() + sourceView.ViewId.ToString(UiStrings.CM()) + UiStrings.jr() + sourceView.ContextRevision;
+            revision = revision + UiStrings.jr() + FormatGuid(sourceView.ViewId, UiStrings.CM()) + UiStrings.jr() + sourceView.ContextRevision;
         }
         // SettingId is filled only for settings-placement entries. All other entries get
         // UiStrings.Bx().
