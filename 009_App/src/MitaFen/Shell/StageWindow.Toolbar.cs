@@ -190,7 +190,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // the key even if its content is equal. Example: generation 3, no definition, binding hash
         // 1234 gives "3", sep, "0", sep, "1234". A null generation adds an empty segment.
         resolver.scopeRevision = $"{panel?.Generation}{UiStrings.jr()}{(definition is null ? 0 : RuntimeHelpers.GetHashCode(definition))}{UiStrings.jr()}{(binding is null ? 0 : RuntimeHelpers.GetHashCode(binding))}";
-        (ResolvedToolbarEntry, ToolbarItem)[] resolved = ToolbarComposition.Resolve(resolver.context, entries, GetRegisteredToolbars(), FindUserToolbarConfiguration(resolver.context))
+        ResolvedToolbarEntry[] composed;
+        // Entries whose placements the composition can't read (hidden names) keep the host's own
+        // groups, as a toolbar that is not composed does.
+        try { composed = ToolbarComposition.Resolve(resolver.context, entries, GetRegisteredToolbars(), FindUserToolbarConfiguration(resolver.context)); }
+        catch (System.IO.InvalidDataException) { return (primary, settings, trailing); }
+        (ResolvedToolbarEntry, ToolbarItem)[] resolved = composed
             .Select(resolver.ResolvePair)
             .Where(DelegateCache.Instance.HasToolbarItem)
             .ToArray();
