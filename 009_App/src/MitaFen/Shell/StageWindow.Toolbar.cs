@@ -69,7 +69,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 return (UiStrings.apO(), owner, noArguments);
             }
-            return (keyboardOpen ? UiStrings.aLm() : UiStrings.aLi(), hostTarget, noArguments);
+            return (keyboardOpen ? Commands.HideKeyboard : Commands.ShowKeyboard, hostTarget, noArguments);
         }
         if (command == UiStrings.nD())
         {
@@ -114,7 +114,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         if (command == UiStrings.nO())
         {
-            return (UiStrings.aLK(), owner, noArguments);
+            return (Commands.FocusPanel, owner, noArguments);
         }
         if (command == UiStrings.nF())
         {
