@@ -313,7 +313,7 @@ namespace App
                 Directory.CreateDirectory(page.runtime);
                 // Starts the runtime in the output folder and waits for its marker file before
                 // reading the status file.
-                journey.owner = Process.Start(ProcessLauncher.CreateStartInfo(new[] { UiStrings.gE(), page.runtime, UiStrings.ge() }));
+                journey.owner = Process.Start(ProcessLauncher.CreateStartInfo(new[] { UiStrings.BootstrapCommand(), page.runtime, UiStrings.ge() }));
                 WaitUntilTrue(page.RuntimeMarkerExists);
                 // The session value read here is used later for the shutdown request sent to the
                 // runtime.

@@ -59,7 +59,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             };
             Directory.CreateDirectory(scenario.runtime);
             probe.owner = System.Diagnostics.Process.Start(ProcessLauncher.CreateStartInfo([
-                UiStrings.gE(),
+                UiStrings.BootstrapCommand(),
                 scenario.runtime, UiStrings.ge()]));
             // The window constructor takes the service process Id and session, so the session must
             // be loaded before the window is built.

@@ -78,7 +78,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 		File.WriteAllText(Path.Combine(packagePath, Localization.UiStrings.hH()), System.Text.Json.JsonSerializer.Serialize(manifest, ExtensionJson.Options));
 		install.runtime = Path.Combine(install.Driver.output, Localization.UiStrings.Cu());
 		Directory.CreateDirectory(install.runtime);
-		install.Driver.owner = Process.Start(ProcessLauncher.CreateStartInfo([Localization.UiStrings.gE(), install.runtime, Localization.UiStrings.ge()]));
+		install.Driver.owner = Process.Start(ProcessLauncher.CreateStartInfo([Localization.UiStrings.BootstrapCommand(), install.runtime, Localization.UiStrings.ge()]));
 		// The runtime file must exist before the snapshot is read for the session. The finally
 		// block later uses that session to ask the helper process to stop.
 		WaitUntilTrueWithMessage(install.RuntimeFileExists);

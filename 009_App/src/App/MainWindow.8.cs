@@ -64,7 +64,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             Directory.CreateDirectory(lookup.runtime);
             lookup.Probe.owner = Process.Start(global::App.Controls.ProcessLauncher.CreateStartInfo(new string[3]
             {
-            UiStrings.gE(),
+            UiStrings.BootstrapCommand(),
             lookup.runtime,
             UiStrings.ge()
             }))!;

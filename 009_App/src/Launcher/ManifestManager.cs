@@ -266,7 +266,7 @@ internal static class ManifestManager
                 array[i].Dispose();
             }
         }
-        ProcessStartInfo startInfo = global::App.Controls.ProcessLauncher.CreateStartInfo([Localization.UiStrings.pw()]);
+        ProcessStartInfo startInfo = global::App.Controls.ProcessLauncher.CreateStartInfo([Localization.UiStrings.ManifestCommand()]);
         startInfo.CreateNoWindow = true;
         return Process.Start(startInfo);
     }
