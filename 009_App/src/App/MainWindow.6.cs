@@ -59,7 +59,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             };
             Directory.CreateDirectory(scenario.runtime);
             probe.owner = System.Diagnostics.Process.Start(ProcessLauncher.CreateStartInfo([
-                UiStrings.gE(),
+                UiStrings.BootstrapCommand(),
                 scenario.runtime, UiStrings.ge()]));
             // The window constructor takes the service process Id and session, so the session must
             // be loaded before the window is built.
@@ -334,8 +334,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     FindVisualChildren<System.Windows.Controls.ListBox>(scenario.manager).Single().SelectedItem,
                     scenario.retainedRow) &&
                 ((System.Windows.Media.SolidColorBrush)FindVisualChildren<ExpanderCard>(scenario.retainedRow).Single().Title.Foreground).Color ==
-                (System.Windows.Media.Color)System.Windows.Media.ColorConverter
-                    .ConvertFromString(UiStrings.Hj()) &&
+                ThemeHelper.ParseColor(UiStrings.Hj()) &&
                 JsonSerializer.Serialize(probe.ReadInfo().Catalog.Instances) == beforePlacementHeaderColors &&
                 !scenario.duplicateWidget.IsEnabled && deleteWidget.IsEnabled,
                 UiStrings.HK());
@@ -643,7 +642,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             probe.ClickButton(expand, false);
             // Results are written only at the end of the run. If the process itself dies before
             // this line, no results file exists.
-            File.WriteAllLines(Path.Combine(probe.directory, UiStrings.fK()), probe.checks);
+            File.WriteAllLines(Path.Combine(probe.directory, UiStrings.ResultsFileName()), probe.checks);
             return 0;
         }
         catch (Exception error)
@@ -651,8 +650,8 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // The exception text goes to its own file and is also added as the last line of the
             // results.
             File.WriteAllText(Path.Combine(probe.directory, UiStrings.GB()), error.ToString());
-            probe.checks.Add(UiStrings.GC() + error);
-            File.WriteAllLines(Path.Combine(probe.directory, UiStrings.fK()), probe.checks);
+            probe.checks.Add(UiStrings.FailPrefix() + error);
+            File.WriteAllLines(Path.Combine(probe.directory, UiStrings.ResultsFileName()), probe.checks);
             if (probe.window != null)
             {
                 // Screenshot errors are swallowed so that a failed capture does not replace the

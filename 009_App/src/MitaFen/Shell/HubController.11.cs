@@ -25,7 +25,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 {
     private static void RunRestoreScenario(string body, Action<bool, string> r)
     {
-        var directory = Path.Combine(body, "Restore" + Guid.NewGuid().ToString(UiStrings.CM()));
+        var directory = Path.Combine(body, "Restore" + FormatGuid(Guid.NewGuid(), UiStrings.CM()));
         Directory.CreateDirectory(directory);
         try
         {
@@ -164,7 +164,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         };
         // ArgumentList quotes each argument separately. Full paths keep the child independent of
         // its working directory.
-        foreach (string argument in new[] { UiStrings.Qp(), Path.GetFullPath(projectPath), Path.GetFullPath(resultPath) })
+        foreach (string argument in new[] { UiStrings.SaveProbeResultCommand(), Path.GetFullPath(projectPath), Path.GetFullPath(resultPath) })
             startInfo.ArgumentList.Add(argument);
         using var process = Process.Start(startInfo) ?? throw new InvalidOperationException();
         // The child is killed after 30 seconds so a hung load cannot stall the whole run.
@@ -418,7 +418,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         int failed = checks.Count(check => check.StartsWith("FAIL ", StringComparison.Ordinal));
         // The summary is appended rather than overwritten, so repeated runs accumulate in one
         // file. Any failure gives exit code 1.
-        File.AppendAllText(Path.Combine(directory, UiStrings.fK()), $"{checks.Count - failed}{UiStrings.fk()}{failed}{UiStrings.yb()}");
+        File.AppendAllText(Path.Combine(directory, UiStrings.ResultsFileName()), $"{checks.Count - failed}{UiStrings.fk()}{failed}{UiStrings.yb()}");
         return failed != 0 ? 1 : 0;
     }
 }

@@ -69,7 +69,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 return (UiStrings.apO(), owner, noArguments);
             }
-            return (keyboardOpen ? UiStrings.aLm() : UiStrings.aLi(), hostTarget, noArguments);
+            return (keyboardOpen ? Commands.HideKeyboard : Commands.ShowKeyboard, hostTarget, noArguments);
         }
         if (command == UiStrings.nD())
         {
@@ -114,7 +114,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         if (command == UiStrings.nO())
         {
-            return (UiStrings.aLK(), owner, noArguments);
+            return (Commands.FocusPanel, owner, noArguments);
         }
         if (command == UiStrings.nF())
         {
@@ -190,7 +190,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // the key even if its content is equal. Example: generation 3, no definition, binding hash
         // 1234 gives "3", sep, "0", sep, "1234". A null generation adds an empty segment.
         resolver.scopeRevision = $"{panel?.Generation}{UiStrings.jr()}{(definition is null ? 0 : RuntimeHelpers.GetHashCode(definition))}{UiStrings.jr()}{(binding is null ? 0 : RuntimeHelpers.GetHashCode(binding))}";
-        (ResolvedToolbarEntry, ToolbarItem)[] resolved = ToolbarComposition.Resolve(resolver.context, entries, GetRegisteredToolbars(), FindUserToolbarConfiguration(resolver.context))
+        ResolvedToolbarEntry[] composed;
+        // Entries whose placements the composition can't read (hidden names) keep the host's own
+        // groups, as a toolbar that is not composed does.
+        try { composed = ToolbarComposition.Resolve(resolver.context, entries, GetRegisteredToolbars(), FindUserToolbarConfiguration(resolver.context)); }
+        catch (System.IO.InvalidDataException) { return (primary, settings, trailing); }
+        (ResolvedToolbarEntry, ToolbarItem)[] resolved = composed
             .Select(resolver.ResolvePair)
             .Where(DelegateCache.Instance.HasToolbarItem)
             .ToArray();
@@ -230,6 +235,19 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             keepVisible.Remove(Active.Id);
             idle.Reset();
+        }
+    }
+
+    /// <summary>A Guid format that can't be read (a hidden one) gives the default format.</summary>
+    internal static string FormatGuid(Guid id, string format)
+    {
+        try
+        {
+            return id.ToString(format);
+        }
+        catch (FormatException)
+        {
+            return id.ToString();
         }
     }
 
@@ -316,7 +334,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 action.target = action.instance.GetValueOrDefault();
                 // When the action targets an instance other than the source, the tooltip names
                 // that instance.
-                if (action.sourceInstance != action.target.ToString(UiStrings.VU()))
+                if (action.sourceInstance != FormatGuid(action.target, UiStrings.VU()))
                 {
                     ExtensionInstance extensionInstance = extensionSnapshot.Management.Instances.FirstOrDefault(action.MatchesInstance);
                     if (extensionInstance != null)
@@ -401,14 +419,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The refresh key combines extension activation, owner definition identity, source view id
         // and context revision, owner generation, and binding identity. A change in any of them
         // gives a new key.
-        string revision = resolution.live?.Activation.ToString(UiStrings.CM()) ?? UiStrings.Bx();
+        string revision = resolution.live is null ? UiStrings.Bx() : FormatGuid(resolution.live.Activation, UiStrings.CM());
         if (resolution.ownerDefinition != null)
         {
             revision = revision + UiStrings.jr() + RuntimeHelpers.GetHashCode(resolution.ownerDefinition);
         }
         if (sourceView != null)
         {
-            revision = revision + UiStrings.jr() + sourceView.ViewId.ToString(UiStrings.CM()) + UiStrings.jr() + sourceView.ContextRevision;
+            revision = revision + UiStrings.jr() + FormatGuid(sourceView.ViewId, UiStrings.CM()) + UiStrings.jr() + sourceView.ContextRevision;
         }
         // SettingId is filled only for settings-placement entries. All other entries get
         // UiStrings.Bx().
