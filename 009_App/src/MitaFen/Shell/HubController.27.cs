@@ -303,9 +303,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 WriteCheckReport(captureSurface is not null && captureSurface.Frames > 0, WidgetProbe.ap(), ref context);
                 restored.HideSurfaces();
             }
-            // Any non-empty entry in checks counts as a failure. The method returns 0 only when
-            // every entry is empty.
-            int probeResult = context.checks.Any(static failure => failure.Length > 0) ? 1 : 0;
+            // Any entry with the failure prefix counts as a failure. The method returns 0 only when
+            // every check passed.
+            int probeResult = context.checks.Any(static failure => failure.StartsWith(global::Localization.UiStrings.FailPrefix(), StringComparison.Ordinal)) ? 1 : 0;
             return probeResult;
         }
         catch (Exception error)
