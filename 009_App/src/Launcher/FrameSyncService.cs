@@ -11,7 +11,7 @@ namespace Launcher;
 
 /// <summary>
 /// Client of the secure-desktop helper. While Active it asks the helper, over the pipe named by
-/// FrameProtocol.WrapLabel for this process, for the primary display's frame, sending the queued
+/// UacProtocol.Pipe for this process, for the primary display's frame, sending the queued
 /// input with each request. Blocked follows the helper's Secure flag; Current keeps the last ready
 /// frame with its pixels, and Version grows whenever new pixels arrive.
 /// </summary>
@@ -19,7 +19,7 @@ internal sealed class FrameSyncService : IDisposable
 {
     internal sealed record SecureFrame(UacFrame Frame, byte[] Pixels, long Version);
 
-    private readonly string pipeName = FrameProtocol.WrapLabel(Environment.ProcessId, Guid.NewGuid().ToString("N"));
+    private readonly string pipeName = UacProtocol.Pipe(Environment.ProcessId, Guid.NewGuid().ToString("N"));
     private readonly ConcurrentQueue<UacInput> inputs = new();
     private readonly AutoResetEvent wake = new(false);
     private readonly CancellationTokenSource stop = new();
