@@ -317,11 +317,14 @@ public sealed class ExtensionProcess : IAsyncDisposable
                 package.ValidateView(snapshot.Document);
                 lock (sync)
                 {
-                    // A snapshot must belong to this activation and the view's current context,
-                    // and must be newer than the one it replaces.
-                    if (snapshot.ActivationId != Activation || ContextRevision(snapshot.ViewId) != snapshot.ContextRevision ||
+                    // A snapshot must belong to this activation and no newer context than the
+                    // view's, and must be newer than the one it replaces. One for a view closed or
+                    // changed while it was in flight is dropped.
+                    var current = ContextRevision(snapshot.ViewId);
+                    if (snapshot.ActivationId != Activation || current != -1 && current < snapshot.ContextRevision ||
                         views.TryGetValue(snapshot.ViewId, out var old) && old.ContextRevision == snapshot.ContextRevision && old.Revision >= snapshot.Revision)
                         throw new InvalidOperationException("stale_context");
+                    if (current != snapshot.ContextRevision) return ExtensionJson.Empty;
                     views[snapshot.ViewId] = snapshot;
                 }
                 dirty();

@@ -200,27 +200,61 @@ public sealed class ExtensionWorkerTests
         return (package, new InstalledExtension(Id, folder, "package", package.Hash, "1", true, true), new ExtensionRepository(Path.Combine(root, "data")));
     }
 
-    [Fact]
-    public async Task AWorkerAnsweringWithAnotherActivationIsFailed()
+    /// <summary>
+    /// Starts ExtensionProcess on a stand-in worker that only records its arguments; the test
+    /// answers on the pipe it returns.
+    /// </summary>
+    private static async Task<(ExtensionProcess, Task, NamedPipeClientStream)> StandIn(string root)
     {
-        var root = Directory.CreateTempSubdirectory("worker-").FullName;
-        // A stand-in worker that only records its arguments; the test answers on its pipe.
         var script = Path.Combine(root, ExtensionProcess.WorkerName);
         File.WriteAllText(script, $"#!/bin/sh\necho \"$1\" > '{root}/pipe'\nsleep 30\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var (package, installed, repository) = Package(root);
-        await using var process = new ExtensionProcess(package, installed, repository, () => { }, false);
+        var process = new ExtensionProcess(package, installed, repository, () => { }, false);
         // Given relative, the worker path is not compared with the running image (here the shell).
         var start = process.StartAsync(Path.GetRelativePath(Environment.CurrentDirectory, root), CancellationToken.None);
-        var name = (await Until(() => File.Exists(Path.Combine(root, "pipe")) ? File.ReadAllText(Path.Combine(root, "pipe")).Trim() : null)).Trim();
-        await using var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        // The shell creates the file before echo writes the name and its newline.
+        var name = (await Until(() => File.Exists(Path.Combine(root, "pipe")) && File.ReadAllText(Path.Combine(root, "pipe")) is var text && text.EndsWith('\n') ? text : null)).Trim();
+        var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         await pipe.ConnectAsync(5000);
+        return (process, start, pipe);
+    }
+
+    [Fact]
+    public async Task AWorkerAnsweringWithAnotherActivationIsFailed()
+    {
+        var (process, start, pipe) = await StandIn(Directory.CreateTempSubdirectory("worker-").FullName);
+        await using var _ = process;
+        await using var __ = pipe;
         var request = await ExtensionWire.ReadAsync(pipe, CancellationToken.None);
         Assert.Equal(("extension.start", process.Activation), (request.Kind, request.ActivationId));
         await ExtensionWire.WriteAsync(pipe, request with { ActivationId = Guid.NewGuid(), Sequence = 1, Reply = true, Payload = ExtensionJson.Value(Array.Empty<string>()) }, CancellationToken.None);
         await Assert.ThrowsAsync<InvalidOperationException>(() => start);
         Assert.True(process.Failed);
         Assert.Equal("stale_context", process.FailureReason);
+    }
+
+    [Fact]
+    public async Task APublishForAPageClosedWhileInFlightIsDroppedAndStalePublishesAreRefused()
+    {
+        var root = Directory.CreateTempSubdirectory("worker-").FullName;
+        var (process, start, pipe) = await StandIn(root);
+        await using var _ = process;
+        await using var worker = new RpcLink(pipe, process.Activation, (kind, _, _) =>
+            Task.FromResult(kind == "extension.start" ? ExtensionJson.Value(Array.Empty<string>()) : ExtensionJson.Empty));
+        await start;
+        var page = new ManagementViewContext(Guid.NewGuid(), process.Activation, "settings", 1, 400, 300, true);
+        var snapshot = new ViewSnapshot(page.ViewId, process.Activation, 1, 1, ExtensionPackage.Load(Path.Combine(root, "package")).Initial("views/loading.json"));
+        await process.ManagementContextAsync(page, CancellationToken.None);
+        await worker.CallAsync("view.publish", snapshot, CancellationToken.None);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => worker.CallAsync("view.publish", snapshot, CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => worker.CallAsync("view.publish", snapshot with { ActivationId = Guid.NewGuid(), Revision = 2 }, CancellationToken.None));
+        await process.DetachManagementAsync(page.ViewId, CancellationToken.None);
+        await worker.CallAsync("view.publish", snapshot with { Revision = 2 }, CancellationToken.None);
+        await process.ManagementContextAsync(page with { ContextRevision = 2 }, CancellationToken.None);
+        await worker.CallAsync("view.publish", snapshot with { Revision = 3 }, CancellationToken.None);
+        Assert.Empty(process.Views);
+        Assert.False(process.Failed);
     }
 
     [Fact]
