@@ -7,7 +7,8 @@ namespace MitaFen.Extensions;
 /// of object, string, number, integer or boolean. Objects take properties, required,
 /// additionalProperties (default true) and requiredAll (every listed property is required);
 /// strings take minLength, maxLength and enum; numbers and integers take inclusive minimum and
-/// maximum. title and description are annotations. Any other keyword makes the schema invalid.
+/// maximum. As in JSON Schema, any other keyword is an annotation, and a node without one of these
+/// types constrains nothing.
 /// </summary>
 public static class ExtensionArgumentSchema
 {
@@ -28,7 +29,7 @@ public static class ExtensionArgumentSchema
     {
         if (schema.ValueKind != JsonValueKind.Object) throw InvalidSchema(path);
         var type = schema.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString()! : "";
-        if (!Types.Contains(type)) throw InvalidSchema(path + "/type");
+        if (!Types.Contains(type)) return;
         string[] allowed = type switch
         {
             "object" => ["properties", "required", "additionalProperties", "requiredAll"],
@@ -46,7 +47,7 @@ public static class ExtensionArgumentSchema
             {
                 "type" => true,
                 "title" or "description" => value.ValueKind == JsonValueKind.String,
-                _ when !allowed.Contains(keyword.Name) => false,
+                _ when !allowed.Contains(keyword.Name) => true,
                 "properties" => value.ValueKind == JsonValueKind.Object,
                 "required" => value.ValueKind == JsonValueKind.Array && value.EnumerateArray().All(v => v.ValueKind == JsonValueKind.String)
                     && value.EnumerateArray().Select(v => v.GetString()).Distinct().Count() == value.GetArrayLength(),
@@ -59,9 +60,9 @@ public static class ExtensionArgumentSchema
             };
             if (!valid) throw InvalidSchema(at);
         }
-        if (schema.TryGetProperty("minLength", out var min) && schema.TryGetProperty("maxLength", out var max) && min.GetInt32() > max.GetInt32())
+        if (type == "string" && schema.TryGetProperty("minLength", out var min) && schema.TryGetProperty("maxLength", out var max) && min.GetInt32() > max.GetInt32())
             throw InvalidSchema(path + "/minLength");
-        if (schema.TryGetProperty("minimum", out var minimum) && schema.TryGetProperty("maximum", out var maximum) && minimum.GetDouble() > maximum.GetDouble())
+        if (type is "number" or "integer" && schema.TryGetProperty("minimum", out var minimum) && schema.TryGetProperty("maximum", out var maximum) && minimum.GetDouble() > maximum.GetDouble())
             throw InvalidSchema(path + "/minimum");
         if (type != "object") return;
         var properties = schema.TryGetProperty("properties", out var p) ? p : default;
@@ -79,7 +80,9 @@ public static class ExtensionArgumentSchema
 
     private static void Check(JsonElement schema, JsonElement value, string path)
     {
-        switch (schema.GetProperty("type").GetString())
+        var type = schema.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString()! : "";
+        if (!Types.Contains(type)) return;
+        switch (type)
         {
             case "object":
                 if (value.ValueKind != JsonValueKind.Object) throw Invalid(path);
@@ -114,7 +117,7 @@ public static class ExtensionArgumentSchema
                 // number and integer; an integer must have no fractional part, so 2.0 passes and 2.5
                 // does not.
                 if (value.ValueKind != JsonValueKind.Number || !value.TryGetDouble(out var number) || !double.IsFinite(number) ||
-                    schema.GetProperty("type").GetString() == "integer" && number != Math.Truncate(number) ||
+                    type == "integer" && number != Math.Truncate(number) ||
                     schema.TryGetProperty("minimum", out var minimum) && number < minimum.GetDouble() ||
                     schema.TryGetProperty("maximum", out var maximum) && number > maximum.GetDouble())
                     throw Invalid(path);

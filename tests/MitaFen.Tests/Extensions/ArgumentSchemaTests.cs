@@ -50,8 +50,6 @@ public sealed class ArgumentSchemaTests
 
     [Theory]
     [InlineData("""[]""")]
-    [InlineData("""{"type":"array"}""")]
-    [InlineData("""{"type":"object","pattern":"x"}""")]
     [InlineData("""{"type":"object","required":["a"],"properties":{}}""")]
     [InlineData("""{"type":"object","properties":{"a":{"type":"integer","minimum":3,"maximum":2}}}""")]
     [InlineData("""{"type":"string","minLength":-1}""")]

@@ -5,8 +5,8 @@ namespace MitaFen.Tests.Extensions;
 
 /// <summary>
 /// Writes content-only extension packages (runtime "none", so no worker process is needed) with
-/// PackageFolder and builds ExtensionService the way the app does: data root, host path, no
-/// deferred start, no local directory.
+/// PackageFolder and builds ExtensionService the way the app does: data root, the program's own
+/// folder as host path, a bundled folder, no deferred start, no local directory.
 /// </summary>
 internal sealed class ServiceFixture : IAsyncDisposable
 {
@@ -17,7 +17,7 @@ internal sealed class ServiceFixture : IAsyncDisposable
 
     public ServiceFixture() => Service = Open();
 
-    public ExtensionService Open() => new(Data, Path.Combine(Root, "Extensions"), false, null);
+    public ExtensionService Open() => new(Data, AppContext.BaseDirectory, Path.Combine(Root, "Extensions"), false, null);
 
     /// <summary>Disposes the current service and starts a new one on the same data root.</summary>
     public async Task<ExtensionService> ReopenAsync()
