@@ -17,12 +17,15 @@ namespace MitaFen.Extensions;
 /// management.update/detach/invoke, features.changed, host.event, surface.input, state.migrate,
 /// extension.ping, extension.shutdown.
 /// Worker to host: view.publish, actions.publish, state.save, state.read, capability.request,
-/// surface.open, surface.close, backend.request.
+/// surface.open, surface.close, backend.request, backend.subscribe, backend.unsubscribe; the host
+/// answers a subscription with backend.event notifications.
 /// </summary>
 public sealed class ExtensionProcess : IAsyncDisposable
 {
     public const string WorkerName = "MitaFen.ExtensionWorker";
     private sealed record BackendCall(string Method, JsonElement Parameters);
+    private sealed record BackendSubscription(Guid Id, string[] Topics);
+    private sealed record BackendNotice(Guid Subscription, BackendEvent? Event, string? Error = null);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetNamedPipeClientProcessId(nint handle, out uint process);
@@ -40,6 +43,7 @@ public sealed class ExtensionProcess : IAsyncDisposable
     private readonly Dictionary<Guid, ViewSnapshot> views = [];
     private readonly Dictionary<Guid, ExtensionSurfaceChannel> surfaces = [];
     private readonly Dictionary<Guid, (long Context, long Revision)> documents = [];
+    private readonly Dictionary<Guid, IBackendEventSubscription> subscriptions = [];
     private readonly Queue<string> errors = new();
     private ActionStateSnapshot actions = new(0, []);
     private Process? process;
@@ -380,18 +384,55 @@ public sealed class ExtensionProcess : IAsyncDisposable
             case "backend.request":
             {
                 var call = ExtensionJson.Read<BackendCall>(payload);
-                var entry = package.Manifest.Runtime.Backend ?? throw new InvalidOperationException("backend_not_supported");
-                lock (sync)
-                    backend ??= new BackendEventSession(package.Root, entry, (child, token) =>
-                    {
-                        ExtensionWorkerLaunch.ValidateProcess(child);
-                        return Task.CompletedTask;
-                    });
-                return await backend.RequestAsync(call.Method, call.Parameters, ct);
+                return await Backend().RequestAsync(call.Method, call.Parameters, ct);
+            }
+            case "backend.subscribe":
+            {
+                var request = ExtensionJson.Read<BackendSubscription>(payload);
+                var subscription = await Backend().SubscribeAsync(request.Topics, stopping.Token);
+                lock (sync) subscriptions[request.Id] = subscription;
+                _ = Forward(request.Id, subscription);
+                return ExtensionJson.Value(subscription.SessionId);
+            }
+            case "backend.unsubscribe":
+            {
+                IBackendEventSubscription? subscription;
+                lock (sync) subscriptions.Remove(ExtensionJson.Read<Guid>(payload), out subscription);
+                if (subscription is not null) await subscription.DisposeAsync();
+                return ExtensionJson.Empty;
             }
             default:
                 throw new InvalidOperationException("unknown_method");
         }
+    }
+
+    private BackendEventSession Backend()
+    {
+        var entry = package.Manifest.Runtime.Backend ?? throw new InvalidOperationException("backend_not_supported");
+        lock (sync)
+            return backend ??= new BackendEventSession(package.Root, entry, (child, token) =>
+            {
+                ExtensionWorkerLaunch.ValidateProcess(child);
+                return Task.CompletedTask;
+            });
+    }
+
+    /// <summary>
+    /// Sends each event of a subscription to the worker under the id the worker gave it; a notice
+    /// without an event, carrying the failure if any, ends it.
+    /// </summary>
+    private async Task Forward(Guid id, IBackendEventSubscription subscription)
+    {
+        var error = "";
+        try
+        {
+            await foreach (var value in subscription.ReadAllAsync(stopping.Token))
+                link!.Notify("backend.event", new BackendNotice(id, value));
+        }
+        catch (Exception failure) { error = failure.Message; }
+        lock (sync) subscriptions.Remove(id);
+        try { link!.Notify("backend.event", new BackendNotice(id, null, error)); }
+        catch (Exception failure) when (failure is IOException or InvalidOperationException) { }
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.Json;
+using System.Threading.Channels;
 using MitaFen.ExtensionContracts;
 
 namespace MitaFen.ExtensionWorker;
@@ -65,6 +66,8 @@ public static class Program
     }
 
     private sealed record BackendCall(string Method, JsonElement Parameters);
+    private sealed record BackendSubscription(Guid Id, string[] Topics);
+    private sealed record BackendNotice(Guid Subscription, BackendEvent? Event, string? Error = null);
 
     /// <summary>
     /// Serves the host's calls, one at a time in arrival order, on the extension.
@@ -73,13 +76,14 @@ public static class Program
     {
         internal readonly TaskCompletionSource<RpcLink> Link = new(TaskCreationOptions.RunContinuationsAsynchronously);
         internal long? ShutdownAt;
+        private Context? context;
 
         internal async Task<JsonElement> Handle(string kind, JsonElement payload, CancellationToken ct)
         {
             switch (kind)
             {
                 case "extension.start":
-                    await extension.InitializeAsync(new Context(await Link.Task, ExtensionJson.Read<ExtensionBootstrap>(payload)), ct);
+                    await extension.InitializeAsync(context = new Context(await Link.Task, ExtensionJson.Read<ExtensionBootstrap>(payload)), ct);
                     // The host learns whether the extension takes surface input.
                     return ExtensionJson.Value(extension is IExtensionSurfaceInput ? new[] { "surface-input" } : []);
                 case "extension.ping":
@@ -128,6 +132,9 @@ public static class Program
                     return ExtensionJson.Value(extension is IExtensionSurfaceInput input
                         ? await input.HandleSurfaceInputAsync(ExtensionJson.Read<SurfaceInputEvent>(payload), ct)
                         : new SurfaceInputResult(false));
+                case "backend.event":
+                    context?.Deliver(ExtensionJson.Read<BackendNotice>(payload));
+                    return ExtensionJson.Empty;
                 default:
                     throw new InvalidOperationException("unknown_method");
             }
@@ -141,8 +148,10 @@ public static class Program
     /// What the extension calls: each member is one request to the host.
     /// </summary>
     private sealed class Context(RpcLink link, ExtensionBootstrap bootstrap) :
-        IExtensionContext, IExtensionStateContext, IExtensionBackendContext, IExtensionSurfaceContext
+        IExtensionContext, IExtensionStateContext, IExtensionBackendContext, IExtensionBackendEventsContext, IExtensionSurfaceContext
     {
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, Channel<BackendEvent>> subscriptions = new();
+
         public ExtensionBootstrap Bootstrap => bootstrap;
 
         private async ValueTask<T> Call<T, TArg>(string kind, TArg payload, CancellationToken ct)
@@ -167,5 +176,45 @@ public static class Program
             Call<SurfaceStreamLease, SurfaceStreamRequest>("surface.open", request, ct);
         public async ValueTask CloseSurfaceStreamAsync(Guid streamId, CancellationToken ct) =>
             await Call<JsonElement, Guid>("surface.close", streamId, ct);
+
+        /// <summary>
+        /// The subscription is named before the host is asked, so the events the host sends right
+        /// after subscribing find it.
+        /// </summary>
+        public async ValueTask<IBackendEventSubscription> SubscribeBackendEventsAsync(string[] topics, CancellationToken ct)
+        {
+            var id = Guid.NewGuid();
+            var events = Channel.CreateBounded<BackendEvent>(64);
+            subscriptions[id] = events;
+            try { return new Subscription(this, id, await Call<Guid, BackendSubscription>("backend.subscribe", new(id, topics), ct), events); }
+            catch { subscriptions.TryRemove(id, out _); throw; }
+        }
+
+        /// <summary>
+        /// A notice without an event ends the subscription; an extension that falls 64 events
+        /// behind loses it, as the host's own queue does.
+        /// </summary>
+        internal void Deliver(BackendNotice notice)
+        {
+            if (!subscriptions.TryGetValue(notice.Subscription, out var events) || notice.Event is { } value && events.Writer.TryWrite(value)) return;
+            subscriptions.TryRemove(notice.Subscription, out _);
+            events.Writer.TryComplete(notice.Event is not null ? new IOException("backend_event_overflow")
+                : notice.Error is { Length: > 0 } error ? new IOException(error) : null);
+            if (notice.Event is not null) _ = Call<JsonElement, Guid>("backend.unsubscribe", notice.Subscription, CancellationToken.None).AsTask();
+        }
+
+        private sealed class Subscription(Context owner, Guid id, Guid session, Channel<BackendEvent> events) : IBackendEventSubscription
+        {
+            public Guid SessionId => session;
+
+            public IAsyncEnumerable<BackendEvent> ReadAllAsync(CancellationToken ct = default) => events.Reader.ReadAllAsync(ct);
+
+            public async ValueTask DisposeAsync()
+            {
+                if (!owner.subscriptions.TryRemove(id, out _)) return;
+                events.Writer.TryComplete();
+                await owner.Call<JsonElement, Guid>("backend.unsubscribe", id, CancellationToken.None);
+            }
+        }
     }
 }

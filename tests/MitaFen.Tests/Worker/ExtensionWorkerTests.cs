@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using MitaFen.ExtensionContracts;
 using MitaFen.Extensions;
 
@@ -255,6 +256,59 @@ public sealed class ExtensionWorkerTests
         await worker.CallAsync("view.publish", snapshot with { Revision = 3 }, CancellationToken.None);
         Assert.Empty(process.Views);
         Assert.False(process.Failed);
+    }
+
+    /// <summary>
+    /// An extension of this assembly that subscribes to its backend's events when it starts and
+    /// publishes the action revision each event names.
+    /// </summary>
+    public sealed class BackendEventsExtension : ExtensionBase
+    {
+        protected override async ValueTask OnInitializeAsync(CancellationToken ct)
+        {
+            var subscription = await Context.SubscribeBackendEventsAsync(["media.state"], ct);
+            _ = Task.Run(async () =>
+            {
+                await foreach (var value in subscription.ReadAllAsync())
+                    await Context.PublishActionsAsync(new ActionStateSnapshot(value.Data.GetProperty("n").GetInt64(), []), CancellationToken.None);
+            });
+        }
+    }
+
+    [Fact]
+    public async Task BackendEventsReachTheExtensionThatSubscribed()
+    {
+        var root = Directory.CreateTempSubdirectory("worker-").FullName;
+        var folder = Copy(Built("SteamVrControls"), Path.Combine(root, "package"));
+        File.Copy(typeof(BackendEventsExtension).Assembly.Location, Path.Combine(folder, "MitaFen.Tests.dll"));
+        // The backend is the system shell, copied so that it runs as the packaged file; it passes
+        // its standard streams through two FIFOs to the BackendEventServer served here.
+        File.Copy("/bin/sh", Path.Combine(folder, "backend"));
+        File.SetUnixFileMode(Path.Combine(folder, "backend"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        foreach (var fifo in new[] { "requests", "events" }) Process.Start("mkfifo", Path.Combine(root, fifo)).WaitForExit();
+        var manifest = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "manifest.json")))!;
+        manifest["runtime"] = new JsonObject
+        {
+            ["kind"] = "managed", ["entryAssembly"] = "MitaFen.Tests.dll", ["entryType"] = typeof(BackendEventsExtension).FullName,
+            ["backend"] = new JsonObject { ["executable"] = "backend", ["timeoutMs"] = 10000,
+                ["arguments"] = new JsonArray("-c", $"exec 3<&0; cat <&3 > '{root}/requests' & cat '{root}/events'") }
+        };
+        manifest["requiredFeatures"]!.AsArray().Add("runtime.backend");
+        File.WriteAllText(Path.Combine(folder, "manifest.json"), manifest.ToJsonString());
+        var package = ExtensionPackage.Load(folder);
+        var server = new BackendEventServer();
+        _ = Task.Run(async () =>
+        {
+            await using var requests = new FileStream(Path.Combine(root, "requests"), FileMode.Open, FileAccess.Read);
+            await using var events = new FileStream(Path.Combine(root, "events"), FileMode.Open, FileAccess.Write);
+            await server.RunAsync(requests, events, (_, _) => ValueTask.FromResult(ExtensionJson.Empty));
+        });
+        await using var process = new ExtensionProcess(package, new InstalledExtension(Id, folder, "package", package.Hash, "1", true, true),
+            new ExtensionRepository(Path.Combine(root, "data")), () => { }, false);
+        await process.StartAsync(Built("ExtensionWorker"), CancellationToken.None);
+        await Until(() => server.HasSubscribers("media.state"));
+        foreach (var n in new[] { 1, 2 }) await server.PublishAsync("media.state", ExtensionJson.Value(new { n }));
+        await Until(() => process.Actions.Revision == 2);
     }
 
     [Fact]
