@@ -5,7 +5,7 @@ namespace MitaFen.Extensions;
 
 /// <summary>
 /// The on-disk registry under Root: registry.json holds the installed packages and instances,
-/// packages/&lt;folder&gt; the imported package copies, and state/&lt;extension&gt;/&lt;generation&gt;/ one
+/// packages/&lt;folder&gt; the imported package copies, and data/&lt;extension&gt;/&lt;generation&gt;/ one
 /// VersionedData file per instance plus global.json. Every file is written to a temporary name and
 /// moved over the old one, so a reader sees either the old or the new content.
 /// </summary>
@@ -95,7 +95,7 @@ public sealed class ExtensionRepository
     /// </summary>
     public Task DeleteInstanceStateAsync(string extensionId, Guid instance, CancellationToken ct = default)
     {
-        var directory = ExtensionPackage.Resolve(Root, "state/" + extensionId);
+        var directory = ExtensionPackage.Resolve(Root, "data/" + extensionId);
         if (!Directory.Exists(directory)) return Task.CompletedTask;
         foreach (var generation in Directory.EnumerateDirectories(directory))
         {
@@ -185,7 +185,7 @@ public sealed class ExtensionRepository
     }
 
     private string StatePath(string extensionId, string generation, Guid? instance)
-        => ExtensionPackage.Resolve(Root, $"state/{extensionId}/{generation}/{(instance is Guid id ? id.ToString("N") : "global")}.json");
+        => ExtensionPackage.Resolve(Root, $"data/{extensionId}/{generation}/{(instance is Guid id ? id.ToString("N") : "global")}.json");
 
     private static void Validate(ExtensionRegistry value)
     {

@@ -9,7 +9,7 @@ public static class MigrationText
     {
         public const string Workspaces = nameof(HubProject.Workspaces);
         public const string Windows = nameof(Workspace.Windows);
-        public const string DockEdgeOutsets = "DockEdgeOutsets";
+        public const string DockEdgeOutsets = nameof(Workspace.PlacementOffsets);
         public const string SettingsBackgroundTransparency = nameof(HubProject.SettingsBackgroundTransparency);
 
         public const string Profile = "The profile is empty.";

@@ -93,7 +93,7 @@ internal sealed partial class HubController : IDisposable
         // This must be read before the extension service is constructed, because it is passed to
         // it.
         waitingForUpdateCommit = IsUpdatePending();
-        var extensionState = Path.Combine(logDirectory, "extensions.json");
+        var extensionState = Path.Combine(logDirectory, "mods");
         var updateResult = ProcessLaunchMode.Executable(Path.Combine(AppContext.BaseDirectory, "updater", "MitaFen.Updater.exe"));
         // The worker sits beside this executable and the bundled packages under Extensions; a
         // test run loads only its own corpus. Startup is deferred while an update waits to be

@@ -22,10 +22,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var generation = view.Generation;
         var identity = (view as WidgetView)?.Definition;
         var instance = extensionSnapshot.Management.Instances
-            .FirstOrDefault(instance => identity != null && instance.Id == identity.ExtensionInstanceId);
+            .FirstOrDefault(instance => identity != null && instance.Id == (identity.ExtensionInstanceId ?? identity.Id));
         var activity = extensionSnapshot.Live.FirstOrDefault(activity =>
             instance != null && activity.Package.Manifest.Id == instance.ExtensionId &&
-            activity.Contexts.Any(context => context.Visible && context.WorkspaceId == workspace && context.InstanceId == instance.Id))?.Activation;
+            activity.Contexts.Any(context => context.Visible && context.Kind == global::MitaFen.ExtensionContracts.ViewKind.Widget &&
+                context.WorkspaceId == workspace && context.InstanceId == instance.Id &&
+                context.ContributionId == (identity!.ExtensionViewId ?? instance.TypeId)))?.Activation;
         // The scope captures everything the layout depends on. The callback below only marks the
         // widget dirty if the settings are still in this same scope.
         var scope = (workspace, generation, identity, binding, binding?.Target, activity);
@@ -252,9 +254,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var activeBinding = FindHandPanel(key);
         var advancedActivity = key != Hits.Workspaces && IsWindowAtDefaultSize(key, view);
         var definition = (view as WidgetView)?.Definition;
-        var extension = extensionSnapshot.Management.Instances.FirstOrDefault(instance => definition != null && instance.Id == definition.ExtensionInstanceId);
+        var extension = extensionSnapshot.Management.Instances.FirstOrDefault(instance => definition != null && instance.Id == (definition.ExtensionInstanceId ?? definition.Id));
         var activation = extensionSnapshot.Live.FirstOrDefault(activity => extension != null && activity.Package.Manifest.Id == extension.ExtensionId &&
-            activity.Contexts.Any(context => context.Visible && context.WorkspaceId == Active.Id && context.InstanceId == extension.Id))?.Activation;
+            activity.Contexts.Any(context => context.Visible && context.Kind == global::MitaFen.ExtensionContracts.ViewKind.Widget && context.WorkspaceId == Active.Id &&
+                context.InstanceId == extension.Id && context.ContributionId == (definition!.ExtensionViewId ?? extension.TypeId)))?.Activation;
         var state = $"{GetPanelEdge(key, 1)}:{size.Width}:{size.Height}:{Active.Id}:{view.Generation}:{view.Pinned}:{view.AutoHide}:" +
             $"{activeBinding?.AlwaysVisible}:{activeBinding?.AutoHide}:{activeBinding?.RevealInView}:{activeBinding?.Target}:" +
             $"{activeBinding?.DesktopTouchMode}:{advancedActivity}:" +

@@ -47,18 +47,6 @@ internal sealed record ConfigurationLayout(Rect Rows, Rect Track, Rect Actions)
 }
 
 /// <summary>
-/// Where a managed extension instance came from.
-/// </summary>
-internal abstract record ExtensionOrigin
-{
-    /// <summary>
-    /// Installed on a panel of a workspace: the workspace, the panel generation it was made for
-    /// and the widget definition it shows, if any.
-    /// </summary>
-    internal sealed record Installed(Guid WorkspaceId, int ViewGeneration, WidgetDefinition? WidgetIdentity) : ExtensionOrigin;
-}
-
-/// <summary>
 /// Hit kinds and panel keys that the toolbar hover tests compare against.
 /// </summary>
 internal static class Hits
