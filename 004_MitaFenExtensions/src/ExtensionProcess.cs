@@ -13,7 +13,7 @@ namespace MitaFen.Extensions;
 /// MitaFen.ExtensionWorker) with the arguments pipe name, activation, package root, entry assembly
 /// and entry type, and talks to it over RpcLink on that pipe.
 /// Host to worker: extension.start (ExtensionBootstrap, replies the optional interfaces),
-/// instance.create/restore/deleted, view.attach/update/detach, action.invoke,
+/// instance.create/duplicate/restore/deleted, view.attach/update/detach, action.invoke,
 /// management.update/detach/invoke, features.changed, host.event, surface.input, state.migrate,
 /// extension.ping, extension.shutdown.
 /// Worker to host: view.publish, actions.publish, state.save, state.read, capability.request,

@@ -456,13 +456,67 @@ public sealed partial class ExtensionService : IAsyncDisposable
     }
 
     /// <summary>
-    /// CreateCore copies the instance with its stored state under the new name.
+    /// If "instance.duplicate" returns null, a fresh seed from "instance.create" is stored instead
+    /// of the source's state.
     /// </summary>
     public async Task<Guid> CopyInstanceAsync(Guid instanceId, string name,
         CancellationToken ct = default)
     {
         var created = Guid.NewGuid();
-        await Locked(token => CreateCore(instanceId, name, created, token), ct);
+        await Locked(async token =>
+        {
+            var source = repository.Registry.Instances.SingleOrDefault(i => i.Id == instanceId) ??
+                throw new InvalidOperationException("实例已不存在。");
+            var entry = entries.GetValueOrDefault(source.ExtensionId) ?? throw new InvalidOperationException("扩展不存在。");
+            await Wake(entry, token);
+            if (entry.Package.InstanceTypes.Single(t => t.Id == source.TypeId).FeatureId is { } feature && entry.Installed.DisabledFeatures.Contains(feature))
+                throw new InvalidOperationException("实例已禁用。");
+            if (repository.Registry.Instances.Length >= 64) throw new InvalidOperationException("实例数量达到上限。");
+            if (string.IsNullOrWhiteSpace(name) || name.Length > 80) throw new InvalidOperationException("名称需为 1–80 个字符。");
+            bool externalSeed = false;
+            // Without a worker (a content-only extension) the source's state is copied as it is.
+            InstanceSeed? seed = new(ExtensionJson.Empty);
+            try
+            {
+                if (entry.Process is not null)
+                    seed = await entry.Process.CallAsync<InstanceSeed?, DuplicateInstanceRequest>("instance.duplicate",
+                        new DuplicateInstanceRequest(instanceId, created, name), token);
+                if (seed is null)
+                {
+                    externalSeed = true;
+                    seed = await entry.Process!.CallAsync<InstanceSeed, CreateInstanceRequest>("instance.create",
+                        new CreateInstanceRequest(created, source.TypeId, name), token);
+                }
+            }
+            catch (Exception error)
+            {
+                // Any failure while fetching the seed faults the whole extension. A cancellation
+                // is rethrown unchanged; other errors are wrapped.
+                await Fault(entry, error);
+                if (error is OperationCanceledException) throw;
+                throw new InvalidOperationException("扩展无法复制此实例。", error);
+            }
+            if (seed is null || JsonSerializer.SerializeToUtf8Bytes(seed.Data).Length > 512 * 1024)
+                throw new InvalidDataException("初始数据过大。");
+            // When duplicating, the source's stored state is copied, and the returned seed is only
+            // checked for size.
+            var state = repository.ReadState(entry.Installed, instanceId, entry.Package.Manifest.DataVersion);
+            var copy = new ExtensionInstance(created, source.ExtensionId, source.TypeId, name);
+            await repository.WriteCandidateAsync(entry.Installed, created,
+                externalSeed ? new VersionedData(entry.Package.Manifest.DataVersion, 0, seed.Data) : state, token);
+            await repository.CommitAsync(r => r with { Instances = [.. r.Instances, copy] }, token);
+            try { if (entry.Process is not null) await Restore(entry, copy, token); }
+            catch (Exception ex)
+            {
+                // This is the same rollback as in CreateInstance: the registry first, then the
+                // extension's notice, then the stored state.
+                await repository.CommitAsync(r => r with { Instances = r.Instances.Where(i => i.Id != created).ToArray() }, CancellationToken.None);
+                try { await entry.Process!.CallAsync("instance.deleted", new InstanceDeleted(created), CancellationToken.None); }
+                catch (Exception cleanup) { await Fault(entry, cleanup); }
+                await repository.DeleteInstanceStateAsync(source.ExtensionId, created);
+                throw new InvalidOperationException("扩展无法导入实例数据。", ex);
+            }
+        }, ct);
         return created;
     }
 

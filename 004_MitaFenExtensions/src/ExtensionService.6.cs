@@ -10,10 +10,12 @@ public sealed partial class ExtensionService : IAsyncDisposable
 {
     /// <summary>
     /// Waits up to 500 polls of 10 ms (about 5 s) for the entry to appear, then reports
-    /// "extension_unavailable" unless the entry is ready and declares the action. Otherwise
-    /// InvokeActionAsync checks and runs it, and a refusal comes back as the result's error.
+    /// "extension_unavailable" unless the entry is ready and declares the action. "open-content-ui"
+    /// is served locally, by focusing the view, only when ViewId names a context still live in the
+    /// process. Otherwise InvokeActionAsync checks and runs it, and a refusal comes back as the
+    /// result's error.
     /// </summary>
-    public async Task<ActionResult> InvokeAsync(string extensionId, ActionInvocation action, CancellationToken ct = default) { var result = new ActionResult(false, "extension_unavailable"); await Locked(async token => { for (var restore = 0; !entries.TryGetValue(extensionId, out _) && restore++ < 500; await Task.Delay(10, token)) { } if (entries.TryGetValue(extensionId, out var entry) && entry.State == "ready" && entry.Package.Manifest.Contributes.Actions.Any(a => a.Id == action.ActionId)) { try { await InvokeActionAsync(extensionId, action, value => result = value, token); } catch (Exception error) when (error is InvalidOperationException or InvalidDataException) { result = new(false, error.Message); } } }, ct, false); return result; }
+    public async Task<ActionResult> InvokeAsync(string extensionId, ActionInvocation action, CancellationToken ct = default) { var result = new ActionResult(false, "extension_unavailable"); await Locked(async token => { for (var restore = 0; !entries.TryGetValue(extensionId, out _) && restore++ < 500; await Task.Delay(10, token)) { } if (entries.TryGetValue(extensionId, out var entry) && entry.State == "ready" && entry.Package.Manifest.Contributes.Actions.Any(a => a.Id == action.ActionId)) { if (action.ActionId == "open-content-ui" && action.ViewId is { } viewId && entry.Process?.Contexts.SingleOrDefault(c => c.ViewId == viewId) is { } context && ViewRequestHandler is not null && (await ViewRequestHandler(new ExtensionViewRequest(extensionId, context, new ViewControlRequest(viewId, context.ActivationId, context.ContextRevision, "focus")) { ExpectedState = entry.ViewStates.GetValueOrDefault(viewId) }, token)).Available) { entry.LastActivity = Environment.TickCount64; result = new(true, null); } else try { await InvokeActionAsync(extensionId, action, value => result = value, token); } catch (Exception error) when (error is InvalidOperationException or InvalidDataException) { result = new(false, error.Message); } } }, ct, false); return result; }
     public Task ApplyUpdateAsync(string id, CancellationToken ct = default) => Locked(token => UpdateAsync(id, token), ct, true);
 
     private async Task RestoreManagement(Entry entry, ManagementLease[] leases, CancellationToken ct)
@@ -146,8 +148,19 @@ public sealed partial class ExtensionService : IAsyncDisposable
 
     public Task SelectProviderAsync(string slot, string? key, CancellationToken ct = default)
     {
-        // SetProviderAsync checks and saves the choice; a null key clears the slot.
-        return Locked(token => SetProviderAsync(slot, key, token), ct, true);
+        return Locked(async token =>
+        {
+            var providerId = key?[(key.IndexOf('/') + 1)..];
+            // Candidates from the extension named in the key come first, then higher versions.
+            // Versions compare ordinally, so "1.9.0" sorts above "1.10.0" because '9' > '1' at
+            // index 2. Each is kept awake for the slot's new provider.
+            var candidates = entries.Values.Where(e => e.State == "ready" && (e.Package.Manifest.Contributes.Providers ?? []).Any(p => p.Id == providerId && p.Slot == slot))
+                .OrderByDescending(e => key?.StartsWith(e.Package.Manifest.Id + "/", StringComparison.Ordinal) == true).ThenByDescending(e => e.Package.Manifest.Version, StringComparer.Ordinal).ToArray();
+            foreach (var entry in candidates) entry.LastActivity = Environment.TickCount64;
+            // SetProviderAsync checks and saves the choice, which the next snapshot carries to the
+            // slot; a null key clears the slot.
+            await SetProviderAsync(slot, key, token);
+        }, ct, true);
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Text.Json;
 namespace MitaFen.ExtensionContracts;
 
 public sealed record CreateInstanceRequest(Guid InstanceId, string TypeId, string? Name);
+public sealed record DuplicateInstanceRequest(Guid SourceInstanceId, Guid InstanceId, string Name);
 public sealed record InstanceSeed(JsonElement Data);
 
 public sealed record InstanceContext(

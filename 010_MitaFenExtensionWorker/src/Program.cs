@@ -95,6 +95,9 @@ public static class Program
                 case "instance.create":
                     return ExtensionJson.Value(await extension.CreateInstanceAsync(ExtensionJson.Read<CreateInstanceRequest>(payload), ct)
                         ?? throw new InvalidOperationException("instance_rejected"));
+                case "instance.duplicate":
+                    // The SDK has no duplicate hook, so the host copies the source's state.
+                    return ExtensionJson.Value(new InstanceSeed(ExtensionJson.Empty));
                 case "instance.restore":
                     await extension.RestoreInstanceAsync(ExtensionJson.Read<InstanceContext>(payload), ct);
                     return ExtensionJson.Empty;

@@ -62,7 +62,7 @@ public sealed class ServiceTests
         Assert.Equal("Office", instances.Single(i => i.Id == created).Name);
         Assert.Equal(new ExtensionInstance(copy, "clock", "face", "Office copy"), instances.Single(i => i.Id == copy));
         var state = repository.ReadState(installed, copy, 1);
-        Assert.Equal((0L, 7), (state.Revision, state.Data.GetProperty("hour").GetInt32()));
+        Assert.Equal((5L, 7), (state.Revision, state.Data.GetProperty("hour").GetInt32()));
 
         await f.Service.DeleteInstanceAsync(copy);
         Assert.DoesNotContain(f.Service.Snapshot.Management.Instances, i => i.Id == copy);
