@@ -14,7 +14,7 @@ namespace MitaFen.Extensions;
 /// and entry type, and talks to it over RpcLink on that pipe.
 /// Host to worker: extension.start (ExtensionBootstrap, replies the optional interfaces),
 /// instance.create/duplicate/restore/deleted, view.attach/update/detach, action.invoke,
-/// management.update/detach/invoke, features.changed, host.event, surface.input, state.migrate,
+/// management.update/detach/invoke, host.event, surface.input, state.migrate,
 /// extension.ping, extension.shutdown.
 /// Worker to host: view.publish, actions.publish, state.save, state.read, capability.request,
 /// surface.open, surface.close, backend.request, backend.subscribe, backend.unsubscribe; the host
@@ -50,6 +50,8 @@ public sealed class ExtensionProcess : IAsyncDisposable
     private NamedPipeServerStream? pipe;
     private RpcLink? link;
     private BackendEventSession? backend;
+    private ExtensionSandbox? sandbox;
+    private IAsyncDisposable[] relays = [];
     private Task? started;
     private string[] interfaces = [];
     private string? failure;
@@ -128,8 +130,10 @@ public sealed class ExtensionProcess : IAsyncDisposable
         var name = $"MitaFen.Extension.{Guid.NewGuid():N}";
         foreach (var argument in new[] { name, Activation.ToString("D"), package.Root, runtime.EntryAssembly, runtime.EntryType })
             info.ArgumentList.Add(argument);
-        pipe = BridgePipe(name);
-        process = ExtensionWorkerLaunch.Start(info);
+        // On Windows the worker runs in the package's AppContainer, which the pipe admits too.
+        if (OperatingSystem.IsWindows()) sandbox = ExtensionSandbox.ForPackage(package.Manifest.Id, package.Root, Path.GetDirectoryName(Path.GetFullPath(worker))!);
+        pipe = BridgePipe(name, OperatingSystem.IsWindows() ? sandbox?.Sid : null);
+        process = ExtensionWorkerLaunch.Start(info, sandbox);
         ProcessId = process.Id;
         process.ErrorDataReceived += (_, line) =>
         {
@@ -157,7 +161,9 @@ public sealed class ExtensionProcess : IAsyncDisposable
         // Only the launched worker may be served.
         if (OperatingSystem.IsWindows() && (!GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out var client) || client != process.Id))
             throw new IOException("extension_worker_mismatch");
-        ExtensionWorkerLaunch.ValidateProcess(process);
+        if (OperatingSystem.IsWindows() && sandbox is not null) sandbox.Validate(process);
+        else ExtensionWorkerLaunch.ValidateProcess(process);
+        if (OperatingSystem.IsWindows() && sandbox is not null && installed.GrantedCapabilities.Contains("network.local")) relays = Relays(sandbox);
         link = new RpcLink(pipe, Activation, Handle);
         if (!deferStart) await EnsureStarted(ct);
     }
@@ -181,6 +187,24 @@ public sealed class ExtensionProcess : IAsyncDisposable
             Features = [.. package.Features.Select(f => new FeatureState(f.Id, !installed.DisabledFeatures.Contains(f.Id)))]
         };
         interfaces = await Send<string[], ExtensionBootstrap>("extension.start", bootstrap, ct, 30000);
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static IAsyncDisposable[] Relays(ExtensionSandbox sandbox) =>
+        [new ExtensionLoopbackHttp(sandbox), new ExtensionLoopbackReceiver(sandbox), new ExtensionNetworkOwners(sandbox)];
+
+    /// <summary>
+    /// A grant changed while the worker runs: network.local exempts the sandbox from loopback
+    /// isolation around commit and starts or stops the loopback relays. Every other capability is
+    /// checked on each request, so only commit runs.
+    /// </summary>
+    public async Task ChangeCapabilityAsync(string capability, bool granted, Func<Task> commit, CancellationToken ct)
+    {
+        if (capability != "network.local" || !OperatingSystem.IsWindows() || sandbox is null) { await commit(); return; }
+        await ExtensionSandboxNetwork.ChangeAsync(sandbox.Sid, granted, commit, ct);
+        var previous = relays;
+        relays = granted ? Relays(sandbox) : [];
+        foreach (var relay in previous) await relay.DisposeAsync();
     }
 
     public async Task CallAsync<TArg>(string method, TArg arg, CancellationToken ct) =>
@@ -482,6 +506,7 @@ public sealed class ExtensionProcess : IAsyncDisposable
         lock (sync) { channels = [.. surfaces.Values]; surfaces.Clear(); }
         foreach (var channel in channels) await channel.DisposeAsync();
         if (backend is not null) await backend.DisposeAsync();
+        foreach (var relay in relays) await relay.DisposeAsync();
         if (process is not null)
         {
             try { await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(3)); }

@@ -156,31 +156,27 @@ public sealed partial class ExtensionService : IAsyncDisposable
         if (enabled) disabled.Remove(feature); else disabled.Add(feature);
         var next = installed with { DisabledFeatures = [.. disabled] };
         await repository.CommitAsync(r => WithPackage(r, next), view);
-        if (entries.TryGetValue(id, out var entry))
-        {
-            entry.Installed = next;
-            // A running worker is told the new feature states; one that cannot take them is faulted.
-            try { if (entry.Process is not null) await entry.Process.CallAsync("features.changed", entry.Package.Features.Select(f => new FeatureState(f.Id, !next.DisabledFeatures.Contains(f.Id))).ToArray(), view); }
-            catch (Exception error) { await Fault(entry, error); }
-        }
+        if (entries.TryGetValue(id, out var entry)) entry.Installed = next;
         StructureChanged();
     }, ct, structure: true);
 
     public Task SetCapabilityAsync(string id, string capability, bool granted, CancellationToken ct = default) => Locked(async view =>
     {
         var installed = repository.Registry.Packages.SingleOrDefault(p => p.Id == id) ?? throw new KeyNotFoundException();
-        // Grants are taken when an extension starts, so a started one is put to sleep before the
-        // grant is persisted; it starts again with the new grants when next needed.
-        if (entries.GetValueOrDefault(installed.Id) is { State: "ready" } running) await Sleep(running);
         var granted_set = installed.GrantedCapabilities.ToHashSet(StringComparer.Ordinal);
         if (granted) granted_set.Add(capability); else granted_set.Remove(capability);
         var next = installed with { GrantedCapabilities = [.. granted_set] };
-        await repository.CommitAsync(r => WithPackage(r, next), view);
+        // The running process's capability runtime is changed before the grant is persisted. If
+        // that throws or is cancelled, the registry keeps the old grant.
+        if (entries.GetValueOrDefault(installed.Id)?.Process is { } running)
+            await running.ChangeCapabilityAsync(capability, granted, () => repository.CommitAsync(r => WithPackage(r, next), view), view);
+        else await repository.CommitAsync(r => WithPackage(r, next), view);
         // A dormant entry is checked again, so a required grant moves it out of, or into,
-        // permission-required.
+        // permission-required; a started one that loses a required grant is put to sleep first.
         if (entries.TryGetValue(id, out var entry))
         {
             entry.Installed = next;
+            if (!granted && entry.State == "ready" && entry.Package.Manifest.Capabilities.Required.Contains(capability)) await Sleep(entry);
             if (next.Enabled && entry.State is "dormant" or "permission-required") SetDormant(entry);
         }
         StructureChanged();

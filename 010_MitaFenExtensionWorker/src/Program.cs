@@ -125,9 +125,6 @@ public static class Program
                     return ExtensionJson.Empty;
                 case "management.invoke":
                     return ExtensionJson.Value(await Management().InvokeManagementAsync(ExtensionJson.Read<ManagementActionInvocation>(payload), ct));
-                case "features.changed":
-                    if (extension is IExtensionFeatures features) await features.FeaturesChangedAsync(ExtensionJson.Read<FeatureState[]>(payload), ct);
-                    return ExtensionJson.Empty;
                 case "host.event":
                     if (extension is IExtensionHostEvents events) await events.HostEventAsync(ExtensionJson.Read<HostEvent>(payload), ct);
                     return ExtensionJson.Empty;
