@@ -28,7 +28,8 @@ internal sealed class ExtensionSandbox
 
     /// <summary>
     /// The container of one package, made on first use; the given folders (the package and the
-    /// worker's own) are opened to it for reading and running.
+    /// worker's own) are opened to it for reading and running. A folder whose access list this
+    /// user may not change (under Program Files, which containers may read already) is left.
     /// </summary>
     internal static ExtensionSandbox ForPackage(string id, params string[] folders)
     {
@@ -45,7 +46,8 @@ internal sealed class ExtensionSandbox
             var security = directory.GetAccessControl();
             security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.ReadAndExecute,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-            directory.SetAccessControl(security);
+            try { directory.SetAccessControl(security); }
+            catch (UnauthorizedAccessException) { }
         }
         return new(sid);
     }
