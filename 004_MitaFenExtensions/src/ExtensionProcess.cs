@@ -13,16 +13,19 @@ namespace MitaFen.Extensions;
 /// MitaFen.ExtensionWorker) with the arguments pipe name, activation, package root, entry assembly
 /// and entry type, and talks to it over RpcLink on that pipe.
 /// Host to worker: extension.start (ExtensionBootstrap, replies the optional interfaces),
-/// instance.create/restore/deleted, view.attach/update/detach, action.invoke,
-/// management.update/detach/invoke, features.changed, host.event, surface.input, state.migrate,
+/// instance.create/duplicate/restore/deleted, view.attach/update/detach, action.invoke,
+/// management.update/detach/invoke, host.event, surface.input, state.migrate,
 /// extension.ping, extension.shutdown.
 /// Worker to host: view.publish, actions.publish, state.save, state.read, capability.request,
-/// surface.open, surface.close, backend.request.
+/// surface.open, surface.close, backend.request, backend.subscribe, backend.unsubscribe; the host
+/// answers a subscription with backend.event notifications.
 /// </summary>
 public sealed class ExtensionProcess : IAsyncDisposable
 {
     public const string WorkerName = "MitaFen.ExtensionWorker";
     private sealed record BackendCall(string Method, JsonElement Parameters);
+    private sealed record BackendSubscription(Guid Id, string[] Topics);
+    private sealed record BackendNotice(Guid Subscription, BackendEvent? Event, string? Error = null);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetNamedPipeClientProcessId(nint handle, out uint process);
@@ -40,12 +43,15 @@ public sealed class ExtensionProcess : IAsyncDisposable
     private readonly Dictionary<Guid, ViewSnapshot> views = [];
     private readonly Dictionary<Guid, ExtensionSurfaceChannel> surfaces = [];
     private readonly Dictionary<Guid, (long Context, long Revision)> documents = [];
+    private readonly Dictionary<Guid, IBackendEventSubscription> subscriptions = [];
     private readonly Queue<string> errors = new();
     private ActionStateSnapshot actions = new(0, []);
     private Process? process;
     private NamedPipeServerStream? pipe;
     private RpcLink? link;
     private BackendEventSession? backend;
+    private ExtensionSandbox? sandbox;
+    private IAsyncDisposable[] relays = [];
     private Task? started;
     private string[] interfaces = [];
     private string? failure;
@@ -124,8 +130,10 @@ public sealed class ExtensionProcess : IAsyncDisposable
         var name = $"MitaFen.Extension.{Guid.NewGuid():N}";
         foreach (var argument in new[] { name, Activation.ToString("D"), package.Root, runtime.EntryAssembly, runtime.EntryType })
             info.ArgumentList.Add(argument);
-        pipe = BridgePipe(name);
-        process = ExtensionWorkerLaunch.Start(info);
+        // On Windows the worker runs in the package's AppContainer, which the pipe admits too.
+        if (OperatingSystem.IsWindows()) sandbox = ExtensionSandbox.ForPackage(package.Manifest.Id, package.Root, Path.GetDirectoryName(Path.GetFullPath(worker))!);
+        pipe = BridgePipe(name, OperatingSystem.IsWindows() ? sandbox?.Sid : null);
+        process = ExtensionWorkerLaunch.Start(info, sandbox);
         ProcessId = process.Id;
         process.ErrorDataReceived += (_, line) =>
         {
@@ -153,7 +161,9 @@ public sealed class ExtensionProcess : IAsyncDisposable
         // Only the launched worker may be served.
         if (OperatingSystem.IsWindows() && (!GetNamedPipeClientProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out var client) || client != process.Id))
             throw new IOException("extension_worker_mismatch");
-        ExtensionWorkerLaunch.ValidateProcess(process);
+        if (OperatingSystem.IsWindows() && sandbox is not null) sandbox.Validate(process);
+        else ExtensionWorkerLaunch.ValidateProcess(process);
+        if (OperatingSystem.IsWindows() && sandbox is not null && installed.GrantedCapabilities.Contains("network.local")) relays = Relays(sandbox);
         link = new RpcLink(pipe, Activation, Handle);
         if (!deferStart) await EnsureStarted(ct);
     }
@@ -177,6 +187,24 @@ public sealed class ExtensionProcess : IAsyncDisposable
             Features = [.. package.Features.Select(f => new FeatureState(f.Id, !installed.DisabledFeatures.Contains(f.Id)))]
         };
         interfaces = await Send<string[], ExtensionBootstrap>("extension.start", bootstrap, ct, 30000);
+    }
+
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+    private static IAsyncDisposable[] Relays(ExtensionSandbox sandbox) =>
+        [new ExtensionLoopbackHttp(sandbox), new ExtensionLoopbackReceiver(sandbox), new ExtensionNetworkOwners(sandbox)];
+
+    /// <summary>
+    /// A grant changed while the worker runs: network.local exempts the sandbox from loopback
+    /// isolation around commit and starts or stops the loopback relays. Every other capability is
+    /// checked on each request, so only commit runs.
+    /// </summary>
+    public async Task ChangeCapabilityAsync(string capability, bool granted, Func<Task> commit, CancellationToken ct)
+    {
+        if (capability != "network.local" || !OperatingSystem.IsWindows() || sandbox is null) { await commit(); return; }
+        await ExtensionSandboxNetwork.ChangeAsync(sandbox.Sid, granted, commit, ct);
+        var previous = relays;
+        relays = granted ? Relays(sandbox) : [];
+        foreach (var relay in previous) await relay.DisposeAsync();
     }
 
     public async Task CallAsync<TArg>(string method, TArg arg, CancellationToken ct) =>
@@ -317,11 +345,14 @@ public sealed class ExtensionProcess : IAsyncDisposable
                 package.ValidateView(snapshot.Document);
                 lock (sync)
                 {
-                    // A snapshot must belong to this activation and the view's current context,
-                    // and must be newer than the one it replaces.
-                    if (snapshot.ActivationId != Activation || ContextRevision(snapshot.ViewId) != snapshot.ContextRevision ||
+                    // A snapshot must belong to this activation and no newer context than the
+                    // view's, and must be newer than the one it replaces. One for a view closed or
+                    // changed while it was in flight is dropped.
+                    var current = ContextRevision(snapshot.ViewId);
+                    if (snapshot.ActivationId != Activation || current != -1 && current < snapshot.ContextRevision ||
                         views.TryGetValue(snapshot.ViewId, out var old) && old.ContextRevision == snapshot.ContextRevision && old.Revision >= snapshot.Revision)
                         throw new InvalidOperationException("stale_context");
+                    if (current != snapshot.ContextRevision) return ExtensionJson.Empty;
                     views[snapshot.ViewId] = snapshot;
                 }
                 dirty();
@@ -377,18 +408,55 @@ public sealed class ExtensionProcess : IAsyncDisposable
             case "backend.request":
             {
                 var call = ExtensionJson.Read<BackendCall>(payload);
-                var entry = package.Manifest.Runtime.Backend ?? throw new InvalidOperationException("backend_not_supported");
-                lock (sync)
-                    backend ??= new BackendEventSession(package.Root, entry, (child, token) =>
-                    {
-                        ExtensionWorkerLaunch.ValidateProcess(child);
-                        return Task.CompletedTask;
-                    });
-                return await backend.RequestAsync(call.Method, call.Parameters, ct);
+                return await Backend().RequestAsync(call.Method, call.Parameters, ct);
+            }
+            case "backend.subscribe":
+            {
+                var request = ExtensionJson.Read<BackendSubscription>(payload);
+                var subscription = await Backend().SubscribeAsync(request.Topics, stopping.Token);
+                lock (sync) subscriptions[request.Id] = subscription;
+                _ = Forward(request.Id, subscription);
+                return ExtensionJson.Value(subscription.SessionId);
+            }
+            case "backend.unsubscribe":
+            {
+                IBackendEventSubscription? subscription;
+                lock (sync) subscriptions.Remove(ExtensionJson.Read<Guid>(payload), out subscription);
+                if (subscription is not null) await subscription.DisposeAsync();
+                return ExtensionJson.Empty;
             }
             default:
                 throw new InvalidOperationException("unknown_method");
         }
+    }
+
+    private BackendEventSession Backend()
+    {
+        var entry = package.Manifest.Runtime.Backend ?? throw new InvalidOperationException("backend_not_supported");
+        lock (sync)
+            return backend ??= new BackendEventSession(package.Root, entry, (child, token) =>
+            {
+                ExtensionWorkerLaunch.ValidateProcess(child);
+                return Task.CompletedTask;
+            });
+    }
+
+    /// <summary>
+    /// Sends each event of a subscription to the worker under the id the worker gave it; a notice
+    /// without an event, carrying the failure if any, ends it.
+    /// </summary>
+    private async Task Forward(Guid id, IBackendEventSubscription subscription)
+    {
+        var error = "";
+        try
+        {
+            await foreach (var value in subscription.ReadAllAsync(stopping.Token))
+                link!.Notify("backend.event", new BackendNotice(id, value));
+        }
+        catch (Exception failure) { error = failure.Message; }
+        lock (sync) subscriptions.Remove(id);
+        try { link!.Notify("backend.event", new BackendNotice(id, null, error)); }
+        catch (Exception failure) when (failure is IOException or InvalidOperationException) { }
     }
 
     /// <summary>
@@ -438,6 +506,7 @@ public sealed class ExtensionProcess : IAsyncDisposable
         lock (sync) { channels = [.. surfaces.Values]; surfaces.Clear(); }
         foreach (var channel in channels) await channel.DisposeAsync();
         if (backend is not null) await backend.DisposeAsync();
+        foreach (var relay in relays) await relay.DisposeAsync();
         if (process is not null)
         {
             try { await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(3)); }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using MitaFen.ExtensionContracts;
 using MitaFen.Extensions;
 
@@ -200,27 +201,114 @@ public sealed class ExtensionWorkerTests
         return (package, new InstalledExtension(Id, folder, "package", package.Hash, "1", true, true), new ExtensionRepository(Path.Combine(root, "data")));
     }
 
-    [Fact]
-    public async Task AWorkerAnsweringWithAnotherActivationIsFailed()
+    /// <summary>
+    /// Starts ExtensionProcess on a stand-in worker that only records its arguments; the test
+    /// answers on the pipe it returns.
+    /// </summary>
+    private static async Task<(ExtensionProcess, Task, NamedPipeClientStream)> StandIn(string root)
     {
-        var root = Directory.CreateTempSubdirectory("worker-").FullName;
-        // A stand-in worker that only records its arguments; the test answers on its pipe.
         var script = Path.Combine(root, ExtensionProcess.WorkerName);
         File.WriteAllText(script, $"#!/bin/sh\necho \"$1\" > '{root}/pipe'\nsleep 30\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var (package, installed, repository) = Package(root);
-        await using var process = new ExtensionProcess(package, installed, repository, () => { }, false);
+        var process = new ExtensionProcess(package, installed, repository, () => { }, false);
         // Given relative, the worker path is not compared with the running image (here the shell).
         var start = process.StartAsync(Path.GetRelativePath(Environment.CurrentDirectory, root), CancellationToken.None);
-        var name = (await Until(() => File.Exists(Path.Combine(root, "pipe")) ? File.ReadAllText(Path.Combine(root, "pipe")).Trim() : null)).Trim();
-        await using var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+        // The shell creates the file before echo writes the name and its newline.
+        var name = (await Until(() => File.Exists(Path.Combine(root, "pipe")) && File.ReadAllText(Path.Combine(root, "pipe")) is var text && text.EndsWith('\n') ? text : null)).Trim();
+        var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         await pipe.ConnectAsync(5000);
+        return (process, start, pipe);
+    }
+
+    [Fact]
+    public async Task AWorkerAnsweringWithAnotherActivationIsFailed()
+    {
+        var (process, start, pipe) = await StandIn(Directory.CreateTempSubdirectory("worker-").FullName);
+        await using var _ = process;
+        await using var __ = pipe;
         var request = await ExtensionWire.ReadAsync(pipe, CancellationToken.None);
         Assert.Equal(("extension.start", process.Activation), (request.Kind, request.ActivationId));
         await ExtensionWire.WriteAsync(pipe, request with { ActivationId = Guid.NewGuid(), Sequence = 1, Reply = true, Payload = ExtensionJson.Value(Array.Empty<string>()) }, CancellationToken.None);
         await Assert.ThrowsAsync<InvalidOperationException>(() => start);
         Assert.True(process.Failed);
         Assert.Equal("stale_context", process.FailureReason);
+    }
+
+    [Fact]
+    public async Task APublishForAPageClosedWhileInFlightIsDroppedAndStalePublishesAreRefused()
+    {
+        var root = Directory.CreateTempSubdirectory("worker-").FullName;
+        var (process, start, pipe) = await StandIn(root);
+        await using var _ = process;
+        await using var worker = new RpcLink(pipe, process.Activation, (kind, _, _) =>
+            Task.FromResult(kind == "extension.start" ? ExtensionJson.Value(Array.Empty<string>()) : ExtensionJson.Empty));
+        await start;
+        var page = new ManagementViewContext(Guid.NewGuid(), process.Activation, "settings", 1, 400, 300, true);
+        var snapshot = new ViewSnapshot(page.ViewId, process.Activation, 1, 1, ExtensionPackage.Load(Path.Combine(root, "package")).Initial("views/loading.json"));
+        await process.ManagementContextAsync(page, CancellationToken.None);
+        await worker.CallAsync("view.publish", snapshot, CancellationToken.None);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => worker.CallAsync("view.publish", snapshot, CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => worker.CallAsync("view.publish", snapshot with { ActivationId = Guid.NewGuid(), Revision = 2 }, CancellationToken.None));
+        await process.DetachManagementAsync(page.ViewId, CancellationToken.None);
+        await worker.CallAsync("view.publish", snapshot with { Revision = 2 }, CancellationToken.None);
+        await process.ManagementContextAsync(page with { ContextRevision = 2 }, CancellationToken.None);
+        await worker.CallAsync("view.publish", snapshot with { Revision = 3 }, CancellationToken.None);
+        Assert.Empty(process.Views);
+        Assert.False(process.Failed);
+    }
+
+    /// <summary>
+    /// An extension of this assembly that subscribes to its backend's events when it starts and
+    /// publishes the action revision each event names.
+    /// </summary>
+    public sealed class BackendEventsExtension : ExtensionBase
+    {
+        protected override async ValueTask OnInitializeAsync(CancellationToken ct)
+        {
+            var subscription = await Context.SubscribeBackendEventsAsync(["media.state"], ct);
+            _ = Task.Run(async () =>
+            {
+                await foreach (var value in subscription.ReadAllAsync())
+                    await Context.PublishActionsAsync(new ActionStateSnapshot(value.Data.GetProperty("n").GetInt64(), []), CancellationToken.None);
+            });
+        }
+    }
+
+    [Fact]
+    public async Task BackendEventsReachTheExtensionThatSubscribed()
+    {
+        var root = Directory.CreateTempSubdirectory("worker-").FullName;
+        var folder = Copy(Built("SteamVrControls"), Path.Combine(root, "package"));
+        File.Copy(typeof(BackendEventsExtension).Assembly.Location, Path.Combine(folder, "MitaFen.Tests.dll"));
+        // The backend is the system shell, copied so that it runs as the packaged file; it passes
+        // its standard streams through two FIFOs to the BackendEventServer served here.
+        File.Copy("/bin/sh", Path.Combine(folder, "backend"));
+        File.SetUnixFileMode(Path.Combine(folder, "backend"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        foreach (var fifo in new[] { "requests", "events" }) Process.Start("mkfifo", Path.Combine(root, fifo)).WaitForExit();
+        var manifest = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "manifest.json")))!;
+        manifest["runtime"] = new JsonObject
+        {
+            ["kind"] = "managed", ["entryAssembly"] = "MitaFen.Tests.dll", ["entryType"] = typeof(BackendEventsExtension).FullName,
+            ["backend"] = new JsonObject { ["executable"] = "backend", ["timeoutMs"] = 10000,
+                ["arguments"] = new JsonArray("-c", $"exec 3<&0; cat <&3 > '{root}/requests' & cat '{root}/events'") }
+        };
+        manifest["requiredFeatures"]!.AsArray().Add("runtime.backend");
+        File.WriteAllText(Path.Combine(folder, "manifest.json"), manifest.ToJsonString());
+        var package = ExtensionPackage.Load(folder);
+        var server = new BackendEventServer();
+        _ = Task.Run(async () =>
+        {
+            await using var requests = new FileStream(Path.Combine(root, "requests"), FileMode.Open, FileAccess.Read);
+            await using var events = new FileStream(Path.Combine(root, "events"), FileMode.Open, FileAccess.Write);
+            await server.RunAsync(requests, events, (_, _) => ValueTask.FromResult(ExtensionJson.Empty));
+        });
+        await using var process = new ExtensionProcess(package, new InstalledExtension(Id, folder, "package", package.Hash, "1", true, true),
+            new ExtensionRepository(Path.Combine(root, "data")), () => { }, false);
+        await process.StartAsync(Built("ExtensionWorker"), CancellationToken.None);
+        await Until(() => server.HasSubscribers("media.state"));
+        foreach (var n in new[] { 1, 2 }) await server.PublishAsync("media.state", ExtensionJson.Value(new { n }));
+        await Until(() => process.Actions.Revision == 2);
     }
 
     [Fact]
