@@ -47,30 +47,13 @@ namespace Launcher
         private static object EnumSchema(params string[] values)
             => new Dictionary<string, object> { [UiStrings.sc()] = UiStrings.sC(), [UiStrings.sD()] = values };
 
-        /// <summary>
-        /// A parameter schema the validator can't read (hidden keywords) gives null, so the action
-        /// takes the empty schema, a blank placeholder.
-        /// </summary>
-        private static JsonElement? ReadableSchema(JsonElement? schema)
-        {
-            try
-            {
-                if (schema is { } value) ExtensionArgumentSchema.ValidateDefinition(value);
-                return schema;
-            }
-            catch (System.IO.InvalidDataException)
-            {
-                return null;
-            }
-        }
-
         private static HostActionDescriptor[] BuildActions()
         {
             List<HostActionDescriptor> result = new();
             // The label key is always "BUILTIN." plus the identifier. CreateSnapshot looks up the
             // same prefix, so the two must stay in step. Omitted parameters get the empty schema.
             void Add(string identifier, string label, string[] capabilities, string icon, JsonElement? parameters = null)
-                => result.Add(new(identifier, label, capabilities, ReadableSchema(parameters) ?? BuildSchema(),
+                => result.Add(new(identifier, label, capabilities, parameters ?? BuildSchema(),
                     new UiText(null, "BUILTIN." + identifier), new IconReference("Toolbar.tsx", icon)));
             // Each listed value becomes its own action, with the value appended to the shared
             // prefix.
