@@ -404,7 +404,7 @@ private sealed class ExtensionStepChecks{
 
     internal bool MatchesExtensionKind(ContributionItem placement)
     {
-        return placement.ExtensionId==this.ExtensionId && placement.Kind==Localization.UiStrings.jP();
+        return placement.ExtensionId==this.ExtensionId && placement.Kind==Localization.UiStrings.WristWindow();
     }
 
     internal bool MatchesComboBoxId(ComboBox comboBox)
@@ -416,7 +416,7 @@ private sealed class ExtensionStepChecks{
 
     internal bool MatchesWristId(ContributionItem placement)
     {
-        return placement.Kind==Localization.UiStrings.jP() && placement.Id==this.wrist.Id;
+        return placement.Kind==Localization.UiStrings.WristWindow() && placement.Id==this.wrist.Id;
     }
 
     internal bool IsSecondDropCompleted()

@@ -964,7 +964,7 @@ internal sealed class ExtensionListPanel : StackPanel
         settings.Children.Add(spaces);
         foreach (ContributionItem entry in entries)
         {
-            settings.Children.Add(ThemeHelper.CreateTextBlock(Localizer.Format(entry.Kind == UiStrings.jP() ? UiStrings.Mg() : UiStrings.MG(), new object[] { entry.Title }), 12.5, true));
+            settings.Children.Add(ThemeHelper.CreateTextBlock(Localizer.Format(entry.Kind == UiStrings.WristWindow() ? UiStrings.Mg() : UiStrings.MG(), new object[] { entry.Title }), 12.5, true));
             // The first choice is the remove entry with an empty id. Untyped entries add one
             // choice titled after the entry; typed ones list this extension's instances of that
             // type.

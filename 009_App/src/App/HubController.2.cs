@@ -193,7 +193,7 @@ internal sealed partial class HubController : IDisposable
             {
                 service.Pause();
             }
-            else if (kind == UiStrings.cG())
+            else if (kind == UiStrings.FrameWindow())
             {
                 // bool.Parse throws on text other than true or false. The catch below reports it
                 // as a failure.
@@ -203,7 +203,7 @@ internal sealed partial class HubController : IDisposable
             {
                 service.Suspend();
             }
-            else if (kind == UiStrings.cH())
+            else if (kind == UiStrings.SettingsWindow())
             {
                 service.Resume();
             }

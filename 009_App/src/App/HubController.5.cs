@@ -21,7 +21,7 @@ internal sealed partial class HubController
         {
             var key = Extension.Package.Manifest.Id + UiStrings.jr() + contribution.Id;
             Guid? binding = Context.Workspace.ExtensionWristBindings.TryGetValue(key, out var bound) ? bound : null;
-            return new ContributionItem(Extension.Package.Manifest.Id, UiStrings.jP(), contribution.Id, Extension.Package.Text(contribution.TitleKey, Context.Owner.read.Language), contribution.InstanceTypeId,
+            return new ContributionItem(Extension.Package.Manifest.Id, UiStrings.WristWindow(), contribution.Id, Extension.Package.Text(contribution.TitleKey, Context.Owner.read.Language), contribution.InstanceTypeId,
                 binding,
                 Context.Workspace.ExtensionWristBindings.ContainsKey(Extension.Package.Manifest.Id + UiStrings.jr() + contribution.Id) ? 1 : 0);
         }
@@ -221,7 +221,7 @@ internal sealed partial class HubController
 
         internal HostContentPresentation BuildPresentation(HubWindow window)
         {
-            var key = workspace.ContentWindows.ContainsKey(window.Id) ? WindowTarget.Content(window.Id) : UiStrings.cG();
+            var key = workspace.ContentWindows.ContainsKey(window.Id) ? WindowTarget.Content(window.Id) : UiStrings.FrameWindow();
             var panel = workspace.HandPanels.FirstOrDefault(pair => pair.Value.Target == key);
             // FirstOrDefault on the dictionary yields a default pair whose Value is null when no
             // panel targets this key. That null value is what marks the window as not on a hand.
@@ -229,7 +229,7 @@ internal sealed partial class HubController
             ContentWindowPlacement placement;
             return new HostContentPresentation(
                 window.Id,
-                onHand ? UiStrings.wc() : key == UiStrings.cG() ? UiStrings.cG() : UiStrings.sF(),
+                onHand ? UiStrings.wc() : key == UiStrings.FrameWindow() ? UiStrings.FrameWindow() : UiStrings.LayoutDrag(),
                 onHand ? (panel.Key == FollowTarget.LeftHand ? UiStrings.No() : UiStrings.Nq()) : null,
                 key,
                 workspace.ContentWindows.TryGetValue(window.Id, out placement) ? placement.Open : window.Visible,

@@ -100,7 +100,7 @@ namespace App
             Workspace workspace = project.Workspaces.SingleOrDefault((Workspace workspace) => workspace.Id == edit.WorkspaceId) ?? throw new InvalidOperationException(UiStrings.jO());
             ExtensionLive extensionLive = snapshot.Live.SingleOrDefault((ExtensionLive extension) => extension.Package.Manifest.Id == edit.ExtensionId) ?? throw new InvalidOperationException(UiStrings.jo());
             string type;
-            if (edit.Kind == UiStrings.jP())
+            if (edit.Kind == UiStrings.WristWindow())
             {
                 type = extensionLive.Package.Manifest.Contributes.WristPages.Single((WristContribution page) => page.Id == edit.ContributionId).InstanceTypeId;
             }
@@ -121,7 +121,7 @@ namespace App
             {
                 throw new InvalidOperationException(UiStrings.jR());
             }
-            if (edit.Kind == UiStrings.jP())
+            if (edit.Kind == UiStrings.WristWindow())
             {
                 string key = edit.ExtensionId + UiStrings.jr() + edit.ContributionId;
                 if (edit.Remove)

@@ -472,7 +472,7 @@ internal sealed partial class HudPainter {
                 draw!.DrawRoundedRectangle(muted, null, new Rect(centerX - tile - spacing / 2.0, centerY + spacing / 2.0, tile, tile), 3.0, 3.0);
                 draw!.DrawRoundedRectangle(muted, null, new Rect(centerX + spacing / 2.0, centerY + spacing / 2.0, tile, tile), 3.0, 3.0);
             }
-            else if (key == Localization.UiStrings.jP()) {
+            else if (key == Localization.UiStrings.WristWindow()) {
                 var facePen = new Pen(textBrush, Math.Max(1.5, size * 0.06));
                 facePen.Freeze();
                 draw!.DrawRoundedRectangle(muted, null, new Rect(centerX - size * 0.14, centerY - size * 0.4, size * 0.28, size * 0.8), 2.0, 2.0);

@@ -72,7 +72,7 @@ internal sealed partial class HudPainter
                 DrawIconWithShadow(UiStrings.kx(), new Rect(cx - 10, cy - 18, 24, 24));
                 Rect now2 = new(cx - 32, cy + 25, 68, 12);
                 draw.DrawRoundedRectangle(CreateBrush(theme.Control), new Pen(CreateBrush(theme.ControlBorder), 1), now2, 3, 3);
-                DrawIconAt(UiStrings.jP(), cx + 95, cy + 4, 0.5, false, false);
+                DrawIconAt(UiStrings.WristWindow(), cx + 95, cy + 4, 0.5, false, false);
                 break;
             case string g when g == UiStrings.kQ() || g == UiStrings.ku():
                 DrawIconAt(UiStrings.KG(), cx - 78, cy + 4, 0.52, true, true);
@@ -114,12 +114,12 @@ internal sealed partial class HudPainter
                 DrawIconWithShadow(UiStrings.kx(), new Rect(cx - 16, cy - 28, 32, 32));
                 Rect closer = new(cx - 90, cy + 16, 180, 22);
                 draw.DrawRoundedRectangle(CreateBrush(theme.ControlBorder), new Pen(CreateBrush(theme.Attention), 1), closer, 3, 3);
-                DrawIconWithShadow(UiStrings.cH(), new Rect(cx - 60, cy + 19, 16, 16));
+                DrawIconWithShadow(UiStrings.SettingsWindow(), new Rect(cx - 60, cy + 19, 16, 16));
                 DrawIconWithShadow(UiStrings.kY(), new Rect(cx - 8, cy + 19, 16, 16));
-                DrawIconWithShadow(UiStrings.ks(), new Rect(cx + 44, cy + 19, 16, 16));
+                DrawIconWithShadow(UiStrings.KeyboardWindow(), new Rect(cx + 44, cy + 19, 16, 16));
                 break;
             case string g when g == UiStrings.kS():
-                DrawIconAt(UiStrings.jP(), cx - 80, cy + 4, 0.52, true, false);
+                DrawIconAt(UiStrings.WristWindow(), cx - 80, cy + 4, 0.52, true, false);
                 DrawIconAt(UiStrings.KG(), cx + 80, cy + 4, 0.52, false, true);
                 Rect rootChip = new(cx - 20, cy - 24, 40, 48);
                 draw.DrawRoundedRectangle(CreateBrush(theme.Control), new Pen(CreateBrush(theme.Attention), 1.5), rootChip, 4, 4);
@@ -153,17 +153,17 @@ internal sealed partial class HudPainter
                 DrawIconWithShadow(UiStrings.kY(), new Rect(cx + 40, cy - 12, 24, 24));
                 draw.DrawLine(new Pen(CreateBrush(theme.Text), 1.5), new(cx - 1, cy), new(cx + 11, cy));
                 break;
-            case string g when g == UiStrings.ks():
+            case string g when g == UiStrings.KeyboardWindow():
                 Rect band = new(cx - 95, cy - 34, 156, 68);
                 draw.DrawRoundedRectangle(CreateBrush(theme.Control), new Pen(CreateBrush(theme.Attention), 1.5), band, 6, 6);
-                DrawIconWithShadow(UiStrings.ks(), new Rect(cx - 41, cy - 24, 48, 48));
+                DrawIconWithShadow(UiStrings.KeyboardWindow(), new Rect(cx - 41, cy - 24, 48, 48));
                 DrawIconAt(UiStrings.Kg(), cx + 86, cy + 6, 0.46, false, true);
                 break;
-            case string g when g == UiStrings.jP():
-                DrawIconAt(UiStrings.jP(), cx - 54, cy + 4, 0.56, true, false);
+            case string g when g == UiStrings.WristWindow():
+                DrawIconAt(UiStrings.WristWindow(), cx - 54, cy + 4, 0.56, true, false);
                 Rect shelfOrb = new(cx - 6, cy - 26, 48, 52);
                 draw.DrawRoundedRectangle(CreateBrush(theme.Control), new Pen(CreateBrush(theme.Attention), 1.5), shelfOrb, 5, 5);
-                DrawIconWithShadow(UiStrings.cH(), new Rect(cx + 8, cy - 10, 20, 20));
+                DrawIconWithShadow(UiStrings.SettingsWindow(), new Rect(cx + 8, cy - 10, 20, 20));
                 DrawIconAt(UiStrings.KG(), cx + 74, cy + 4, 0.48, false, true);
                 break;
             case string g when g == UiStrings.kw() || g == UiStrings.cb():

@@ -52,7 +52,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
         for (var index = 0; index < 4; ++index) {
             configurationProject.Workspaces[0].Windows.Add(new HubWindow { Name = UiStrings.fa() + index });
         }
-        configurationProject.Workspaces[0].HandPanels[FollowTarget.LeftHand] = new HandPanelBinding { Target = UiStrings.cG(), BodySize = new WidgetLayoutSize(560, 0) };
+        configurationProject.Workspaces[0].HandPanels[FollowTarget.LeftHand] = new HandPanelBinding { Target = UiStrings.FrameWindow(), BodySize = new WidgetLayoutSize(560, 0) };
         // The serialized project goes to the suffixed path, while the store keeps a different
         // project at the main path, so any write to either file shows up in the byte comparisons.
         File.WriteAllText(configurationPath + UiStrings.cW(), JsonSerializer.Serialize(configurationProject));

@@ -345,7 +345,7 @@ namespace App
                     UiStrings.gJ());
                 journey.Log(FindLogicalDescendants<TextBlock>(page.manager).Any(DelegateCache.Instance.IsTextEqualToExpected), UiStrings.gj());
                 // This request is expected to be rejected.
-                journey.Log(!journey.Execute(UiStrings.gK(), new ViewRequest(UiStrings.gH(), UiStrings.cH(), default(Guid), 640, 480, UiStrings.fR(), 1, null)).Ok, UiStrings.gk());
+                journey.Log(!journey.Execute(UiStrings.gK(), new ViewRequest(UiStrings.gH(), UiStrings.SettingsWindow(), default(Guid), 640, 480, UiStrings.fR(), 1, null)).Ok, UiStrings.gk());
                 page.GetTextBox().Text = UiStrings.gL();
                 // The first view id is kept so later requests can target the closed view.
                 page.previous = journey.snapshot.Context.ViewId;

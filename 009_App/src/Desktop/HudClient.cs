@@ -122,9 +122,9 @@ internal sealed class HudClient : HostService, IDisposable
     /// <summary>
     /// Sends the inverse of the last polled value, so a stale snapshot can repeat a toggle.
     /// </summary>
-    public void SetWorkspaceVisibility() => this.Post(Localization.UiStrings.cG(), (!Status.WorkspaceShown).ToString());
+    public void SetWorkspaceVisibility() => this.Post(Localization.UiStrings.FrameWindow(), (!Status.WorkspaceShown).ToString());
     public void RequestPause() => this.Post(Localization.UiStrings.cB(), Localization.UiStrings.Bx());
-    public void RequestResume() => this.Post(Localization.UiStrings.cH(), Localization.UiStrings.Bx());
+    public void RequestResume() => this.Post(Localization.UiStrings.SettingsWindow(), Localization.UiStrings.Bx());
     internal void RequestPriorityRestart() => this.Post(Localization.UiStrings.Cx(), Localization.UiStrings.Bx());
 
     public ServiceState State => System.Enum.TryParse<ServiceState>(this.Snapshot.State, out var state) ? state : ServiceState.Waiting;

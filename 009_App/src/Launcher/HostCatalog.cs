@@ -75,32 +75,32 @@ namespace Launcher
             // Each listed value becomes its own action, with the value appended to the shared
             // prefix.
             foreach (string action in new[] { UiStrings.sd(), UiStrings.kp() })
-                Add(UiStrings.sE() + action, UiStrings.lK(), new[] { UiStrings.se(), UiStrings.sF() }, UiStrings.ks());
+                Add(UiStrings.sE() + action, UiStrings.lK(), new[] { UiStrings.se(), UiStrings.LayoutDrag() }, UiStrings.KeyboardWindow());
             foreach (string action in new[] { UiStrings.sf(), UiStrings.nF(), UiStrings.sG(), UiStrings.sg(), UiStrings.jZ() })
-                Add(UiStrings.sH() + action, UiStrings.lJ(), new[] { UiStrings.cG() }, UiStrings.nF());
-            Add(UiStrings.sh(), UiStrings.lK(), new[] { UiStrings.se(), UiStrings.sF() }, UiStrings.cH(),
+                Add(UiStrings.sH() + action, UiStrings.lJ(), new[] { UiStrings.FrameWindow() }, UiStrings.nF());
+            Add(UiStrings.sh(), UiStrings.lK(), new[] { UiStrings.se(), UiStrings.LayoutDrag() }, UiStrings.SettingsWindow(),
                 BuildSchema(new Dictionary<string, object>
                 {
-                    [UiStrings.sI()] = EnumSchema(UiStrings.cG(), UiStrings.ks(), UiStrings.jP(), UiStrings.kX(), UiStrings.si(), UiStrings.sJ(), UiStrings.Cd()),
+                    [UiStrings.sI()] = EnumSchema(UiStrings.FrameWindow(), UiStrings.KeyboardWindow(), UiStrings.WristWindow(), UiStrings.kX(), UiStrings.si(), UiStrings.sJ(), UiStrings.Cd()),
                     [UiStrings.RX()] = NumberSchema(0, 6, true)
                 }));
-            Add(UiStrings.sj(), UiStrings.lK(), new[] { UiStrings.se(), UiStrings.sF() }, UiStrings.cH());
+            Add(UiStrings.sj(), UiStrings.lK(), new[] { UiStrings.se(), UiStrings.LayoutDrag() }, UiStrings.SettingsWindow());
             foreach (string action in new[] { UiStrings.sd(), UiStrings.kp(), UiStrings.Mn() })
-                Add(UiStrings.sK() + action, UiStrings.lK(), new[] { UiStrings.sF(), UiStrings.sk() }, UiStrings.kp());
-            Add(UiStrings.sL(), UiStrings.lj(), new[] { UiStrings.sF(), UiStrings.sk() }, UiStrings.nD(),
+                Add(UiStrings.sK() + action, UiStrings.lK(), new[] { UiStrings.LayoutDrag(), UiStrings.sk() }, UiStrings.kp());
+            Add(UiStrings.sL(), UiStrings.lj(), new[] { UiStrings.LayoutDrag(), UiStrings.sk() }, UiStrings.nD(),
                 BuildSchema(new Dictionary<string, object>
                 {
                     [UiStrings.sl()] = NumberSchema(1, 16384, true),
                     [UiStrings.sM()] = NumberSchema(1, 16384, true),
                     [UiStrings.sm()] = NumberSchema(0.45, 2)
                 }));
-            Add(UiStrings.sN(), UiStrings.lj(), new[] { UiStrings.sF(), UiStrings.sk() }, UiStrings.nD());
-            Add(UiStrings.sn(), UiStrings.lK(), new[] { UiStrings.sF(), UiStrings.sk() }, UiStrings.nB(),
+            Add(UiStrings.sN(), UiStrings.lj(), new[] { UiStrings.LayoutDrag(), UiStrings.sk() }, UiStrings.nD());
+            Add(UiStrings.sn(), UiStrings.lK(), new[] { UiStrings.LayoutDrag(), UiStrings.sk() }, UiStrings.nB(),
                 BuildSchema(new Dictionary<string, object> { [UiStrings.nB()] = NumberSchema(0.1, 1) }, UiStrings.nB()));
-            Add(UiStrings.sO(), UiStrings.lK(), new[] { UiStrings.sF(), UiStrings.sk() }, UiStrings.Ns(),
+            Add(UiStrings.sO(), UiStrings.lK(), new[] { UiStrings.LayoutDrag(), UiStrings.sk() }, UiStrings.Ns(),
                 BuildSchema(new Dictionary<string, object> { [UiStrings.so()] = EnumSchema(UiStrings.No(), UiStrings.Nq()) }, UiStrings.so()));
-            Add(UiStrings.sP(), UiStrings.lK(), new[] { UiStrings.sF(), UiStrings.sk() }, UiStrings.nO());
-            Add(UiStrings.sp(), UiStrings.lK(), new[] { UiStrings.sF(), UiStrings.sk() }, UiStrings.nA(),
+            Add(UiStrings.sP(), UiStrings.lK(), new[] { UiStrings.LayoutDrag(), UiStrings.sk() }, UiStrings.nO());
+            Add(UiStrings.sp(), UiStrings.lK(), new[] { UiStrings.LayoutDrag(), UiStrings.sk() }, UiStrings.nA(),
                 BuildSchema(new Dictionary<string, object>
                 {
                     [UiStrings.sQ()] = new { type = UiStrings.sq() },
@@ -108,10 +108,10 @@ namespace Launcher
                     [UiStrings.sr()] = new { type = UiStrings.sq() },
                     [UiStrings.sS()] = new { type = UiStrings.sq() }
                 }));
-            Add(UiStrings.ss(), UiStrings.lI(), new[] { UiStrings.cG() }, UiStrings.Np(),
+            Add(UiStrings.ss(), UiStrings.lI(), new[] { UiStrings.FrameWindow() }, UiStrings.Np(),
                 BuildSchema(new Dictionary<string, object> { [UiStrings.sT()] = StringSchema(256) }, UiStrings.sT()));
             foreach (string action in new[] { UiStrings.st(), UiStrings.sU(), UiStrings.kr() })
-                Add(UiStrings.su() + action, UiStrings.lI(), new[] { UiStrings.sF() }, UiStrings.nR());
+                Add(UiStrings.su() + action, UiStrings.lI(), new[] { UiStrings.LayoutDrag() }, UiStrings.nR());
             return result.ToArray();
         }
 

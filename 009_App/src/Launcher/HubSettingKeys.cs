@@ -103,6 +103,6 @@ internal static class HubScope
 {
     internal static class Workspace
     {
-        internal static string Code => UiStrings.cG();
+        internal static string Code => UiStrings.FrameWindow();
     }
 }

@@ -147,7 +147,7 @@ internal static class ManagementPageTests
 		state.activation = Guid.NewGuid();
 		state.page = new ManagementPage(
 			UiStrings.qx(),
-			UiStrings.cH(),
+			UiStrings.SettingsWindow(),
 			state.HandleRequest,
 			static _ => { });
 		try
@@ -798,7 +798,7 @@ internal static class ManagementPageTests
 										UiNode(
 											UiStrings.LG(),
 											UiStrings
-												.Wi(),
+												.Help(),
 											new
 												UiText(
 													UiStrings.aVB())),
@@ -1339,7 +1339,7 @@ internal static class ManagementPageTests
 				]),
 				new UiNode(UiStrings.Lg(), UiStrings.RB(), Children: rows)
 			]));
-			return new(UiStrings.qx(), UiStrings.aVo(), new ManagementViewContext(view, activation, UiStrings.cH(), 1, 820, 520, true, UiStrings.fR()),
+			return new(UiStrings.qx(), UiStrings.aVo(), new ManagementViewContext(view, activation, UiStrings.SettingsWindow(), 1, 820, 520, true, UiStrings.fR()),
 				new ViewSnapshot(view, activation, 1, ++revision, document), new ActionStateSnapshot(revision, [new ActionState(UiStrings.aVn(), null, true)]));
 		}
 

@@ -321,7 +321,6 @@ internal static class UiStrings
     public static string aFD() => nameof(aFD);
     public static string aFd() => nameof(aFd);
     public static string afD() => nameof(afD);
-    public static string afd() => nameof(afd);
     public static string aFE() => nameof(aFE);
     public static string aFe() => nameof(aFe);
     public static string afE() => nameof(afE);
@@ -677,7 +676,6 @@ internal static class UiStrings
     public static string ajP() => nameof(ajP);
     public static string ajp() => nameof(ajp);
     public static string aJQ() => nameof(aJQ);
-    public static string aJq() => nameof(aJq);
     public static string ajQ() => nameof(ajQ);
     public static string ajq() => nameof(ajq);
     public static string aJR() => nameof(aJR);
@@ -696,7 +694,6 @@ internal static class UiStrings
     public static string aJw() => nameof(aJw);
     public static string aJX() => nameof(aJX);
     public static string aJx() => nameof(aJx);
-    public static string aJY() => nameof(aJY);
     public static string aJy() => nameof(aJy);
     public static string aJZ() => nameof(aJZ);
     public static string aJz() => nameof(aJz);
@@ -1820,11 +1817,9 @@ internal static class UiStrings
     public static string cF() => nameof(cF);
     public static string cf() => nameof(cf);
     public static string Cg() => nameof(Cg);
-    public static string cG() => nameof(cG);
     public static string cg() => nameof(cg);
     public static string CH() => nameof(CH);
     public static string Ch() => nameof(Ch);
-    public static string cH() => nameof(cH);
     public static string ch() => nameof(ch);
     public static string CheckedKey() => nameof(CheckedKey);
     public static string ChecksFileName() => nameof(ChecksFileName);
@@ -1984,7 +1979,6 @@ internal static class UiStrings
     public static string DiagnosticsCommand() => nameof(DiagnosticsCommand);
     public static string Dialog() => nameof(Dialog);
     public static string DialogPanelKey() => nameof(DialogPanelKey);
-    public static string DialogTarget() => nameof(DialogTarget);
     public static string DisableCheck() => nameof(DisableCheck);
     public static string DisableCommand() => nameof(DisableCommand);
     public static string DisabledStateLabel() => nameof(DisabledStateLabel);
@@ -2753,7 +2747,6 @@ internal static class UiStrings
     public static string jo() => nameof(jo);
     public static string JP() => nameof(JP);
     public static string Jp() => nameof(Jp);
-    public static string jP() => nameof(jP);
     public static string jp() => nameof(jp);
     public static string JQ() => nameof(JQ);
     public static string Jq() => nameof(Jq);
@@ -2853,7 +2846,6 @@ internal static class UiStrings
     public static string kR() => nameof(kR);
     public static string kr() => nameof(kr);
     public static string kS() => nameof(kS);
-    public static string ks() => nameof(ks);
     public static string kT() => nameof(kT);
     public static string kt() => nameof(kt);
     public static string kU() => nameof(kU);
@@ -2929,7 +2921,6 @@ internal static class UiStrings
     public static string lI() => nameof(lI);
     public static string li() => nameof(li);
     public static string LiftCheck() => nameof(LiftCheck);
-    public static string LinkedOpacityKey() => nameof(LinkedOpacityKey);
     public static string ListNodeType() => nameof(ListNodeType);
     public static string LiveReadyState() => nameof(LiveReadyState);
     public static string LiveStateLoading() => nameof(LiveStateLoading);
@@ -3213,10 +3204,8 @@ internal static class UiStrings
     public static string og() => nameof(og);
     public static string oH() => nameof(oH);
     public static string oh() => nameof(oh);
-    public static string Oi() => nameof(Oi);
     public static string oI() => nameof(oI);
     public static string oi() => nameof(oi);
-    public static string OJ() => nameof(OJ);
     public static string oJ() => nameof(oJ);
     public static string oj() => nameof(oj);
     public static string oK() => nameof(oK);
@@ -3230,10 +3219,8 @@ internal static class UiStrings
     public static string oP() => nameof(oP);
     public static string op() => nameof(op);
     public static string OpacityBubble() => nameof(OpacityBubble);
-    public static string OpacityBubbleKey() => nameof(OpacityBubbleKey);
     public static string OpacityButtonLabel() => nameof(OpacityButtonLabel);
     public static string OpacityKey() => nameof(OpacityKey);
-    public static string OpacityKind() => nameof(OpacityKind);
     public static string OpacityLabel() => nameof(OpacityLabel);
     public static string OpenTransitionCheck() => nameof(OpenTransitionCheck);
     public static string OpenVRInitializationFailed() => nameof(OpenVRInitializationFailed);
@@ -3584,7 +3571,6 @@ internal static class UiStrings
     public static string SettingsHitKind() => nameof(SettingsHitKind);
     public static string SettingsIcon() => nameof(SettingsIcon);
     public static string SettingsKey() => nameof(SettingsKey);
-    public static string SettingsKind() => nameof(SettingsKind);
     public static string SettingsLabel() => nameof(SettingsLabel);
     public static string SettingsLayoutDragCheck() => nameof(SettingsLayoutDragCheck);
     public static string SettingsPageCheckAlternateCommand() => nameof(SettingsPageCheckAlternateCommand);
@@ -3597,7 +3583,6 @@ internal static class UiStrings
     public static string SetupVerificationCommand() => nameof(SetupVerificationCommand);
     public static string SeventhProvider() => nameof(SeventhProvider);
     public static string SeventhProviderSlot() => nameof(SeventhProviderSlot);
-    public static string sF() => nameof(sF);
     public static string sf() => nameof(sf);
     public static string sG() => nameof(sG);
     public static string sg() => nameof(sg);
@@ -3681,7 +3666,6 @@ internal static class UiStrings
     public static string StageList() => nameof(StageList);
     public static string StageScaleDragKind() => nameof(StageScaleDragKind);
     public static string StageScrollKind() => nameof(StageScrollKind);
-    public static string StageTarget() => nameof(StageTarget);
     public static string StageVisibleCheck() => nameof(StageVisibleCheck);
     public static string StageWindowName() => nameof(StageWindowName);
     public static string StageWorkspaceCommand() => nameof(StageWorkspaceCommand);
@@ -3884,7 +3868,6 @@ internal static class UiStrings
     public static string vo() => nameof(vo);
     public static string VP() => nameof(VP);
     public static string Vp() => nameof(Vp);
-    public static string vP() => nameof(vP);
     public static string vp() => nameof(vp);
     public static string VQ() => nameof(VQ);
     public static string Vq() => nameof(Vq);
@@ -3956,7 +3939,6 @@ internal static class UiStrings
     public static string wH() => nameof(wH);
     public static string wh() => nameof(wh);
     public static string WI() => nameof(WI);
-    public static string Wi() => nameof(Wi);
     public static string wI() => nameof(wI);
     public static string wi() => nameof(wi);
     public static string WidgetClose() => nameof(WidgetClose);
@@ -3976,13 +3958,11 @@ internal static class UiStrings
     public static string WindowActionCheck() => nameof(WindowActionCheck);
     public static string WindowCapability() => nameof(WindowCapability);
     public static string WindowHit() => nameof(WindowHit);
-    public static string WindowHitKind() => nameof(WindowHitKind);
     public static string WindowIdPrefix() => nameof(WindowIdPrefix);
     public static string WindowIdProperty() => nameof(WindowIdProperty);
     public static string WindowKeyPrefix() => nameof(WindowKeyPrefix);
     public static string WindowKind() => nameof(WindowKind);
     public static string WindowNamePrefix() => nameof(WindowNamePrefix);
-    public static string WindowScaleDragKind() => nameof(WindowScaleDragKind);
     public static string WindowTargetPrefix() => nameof(WindowTargetPrefix);
     public static string WindowTitle() => nameof(WindowTitle);
     public static string WindowTransferDragKind() => nameof(WindowTransferDragKind);
@@ -4006,20 +3986,16 @@ internal static class UiStrings
     public static string wo() => nameof(wo);
     public static string WorkingToolDropRelease() => nameof(WorkingToolDropRelease);
     public static string WorkspaceActions() => nameof(WorkspaceActions);
-    public static string WorkspaceActionsKind() => nameof(WorkspaceActionsKind);
     public static string WorkspaceCapability() => nameof(WorkspaceCapability);
     public static string WorkspaceChangeCapability() => nameof(WorkspaceChangeCapability);
     public static string WorkspaceCommandKind() => nameof(WorkspaceCommandKind);
     public static string WorkspaceDesktopKind() => nameof(WorkspaceDesktopKind);
     public static string WorkspaceDrag() => nameof(WorkspaceDrag);
-    public static string WorkspaceDragKind() => nameof(WorkspaceDragKind);
     public static string WorkspaceGrabFocusAppearanceKeyPrefix() => nameof(WorkspaceGrabFocusAppearanceKeyPrefix);
     public static string WorkspaceGrabFocusSurface() => nameof(WorkspaceGrabFocusSurface);
     public static string WorkspaceIdKey() => nameof(WorkspaceIdKey);
     public static string WorkspaceIdProperty() => nameof(WorkspaceIdProperty);
-    public static string WorkspaceKey() => nameof(WorkspaceKey);
     public static string WorkspaceMenuMode() => nameof(WorkspaceMenuMode);
-    public static string WorkspaceMoveKind() => nameof(WorkspaceMoveKind);
     public static string WorkspaceReadyLabel() => nameof(WorkspaceReadyLabel);
     public static string WorkspaceReturnTarget() => nameof(WorkspaceReturnTarget);
     public static string WorkspaceScaleKind() => nameof(WorkspaceScaleKind);
@@ -4040,17 +4016,14 @@ internal static class UiStrings
     public static string wR() => nameof(wR);
     public static string WristBindingKey() => nameof(WristBindingKey);
     public static string WristDateWindow() => nameof(WristDateWindow);
-    public static string WristDragKind() => nameof(WristDragKind);
     public static string WristFlatOption() => nameof(WristFlatOption);
     public static string WristFollowViewLabel() => nameof(WristFollowViewLabel);
     public static string WristHitKind() => nameof(WristHitKind);
     public static string WristKind() => nameof(WristKind);
-    public static string WristPageKind() => nameof(WristPageKind);
     public static string WristPresentationLabel() => nameof(WristPresentationLabel);
     public static string WristRingHit() => nameof(WristRingHit);
     public static string WristRingLowerWindow() => nameof(WristRingLowerWindow);
     public static string WristRingWindow() => nameof(WristRingWindow);
-    public static string WristSizeDragKind() => nameof(WristSizeDragKind);
     public static string WristSizeLabel() => nameof(WristSizeLabel);
     public static string WristTimeWindow() => nameof(WristTimeWindow);
     public static string WristViewKind() => nameof(WristViewKind);
@@ -4069,7 +4042,6 @@ internal static class UiStrings
     public static string Wu() => nameof(Wu);
     public static string WV() => nameof(WV);
     public static string Wv() => nameof(Wv);
-    public static string wv() => nameof(wv);
     public static string WW() => nameof(WW);
     public static string Ww() => nameof(Ww);
     public static string wW() => nameof(wW);
@@ -4079,16 +4051,7 @@ internal static class UiStrings
     public static string WY() => nameof(WY);
     public static string WZ() => nameof(WZ);
     public static string Wz() => nameof(Wz);
-    public static string Xd() => nameof(Xd);
-    public static string XE() => nameof(XE);
-    public static string Xe() => nameof(Xe);
-    public static string XF() => nameof(XF);
     public static string XG() => nameof(XG);
-    public static string Xg() => nameof(Xg);
-    public static string XH() => nameof(XH);
-    public static string Xh() => nameof(Xh);
-    public static string XI() => nameof(XI);
-    public static string Xi() => nameof(Xi);
     public static string XJ() => nameof(XJ);
     public static string Xj() => nameof(Xj);
     public static string xj() => nameof(xj);

@@ -74,14 +74,14 @@ internal static class IconRenderer
     {
         UiStrings.Np(), UiStrings.nA(), UiStrings.Mv(), UiStrings.Ed(), UiStrings.kp(), UiStrings.KA(),
         UiStrings.ia(), UiStrings.eH(), UiStrings.nq(), UiStrings.kf(), UiStrings.NQ(), UiStrings.Cd(),
-        UiStrings.nF(), UiStrings.NR(), UiStrings.ky(), UiStrings.ks(), UiStrings.No(), UiStrings.Kf(),
+        UiStrings.nF(), UiStrings.NR(), UiStrings.ky(), UiStrings.KeyboardWindow(), UiStrings.No(), UiStrings.Kf(),
         UiStrings.NZ(), UiStrings.NY(), UiStrings.NX(), UiStrings.Ny(), UiStrings.NP(), UiStrings.MV(),
         UiStrings.MT(), UiStrings.nC(), UiStrings.nh(), UiStrings.eq(), UiStrings.nB(), UiStrings.eE(),
         UiStrings.nR(), UiStrings.Cf(), UiStrings.no(), UiStrings.eG(), UiStrings.nE(), UiStrings.Nq(),
-        UiStrings.kx(), UiStrings.cH(), UiStrings.nr(), UiStrings.nS(), UiStrings.ED(), UiStrings.Ns(),
+        UiStrings.kx(), UiStrings.SettingsWindow(), UiStrings.nr(), UiStrings.nS(), UiStrings.ED(), UiStrings.Ns(),
         UiStrings.nD(), UiStrings.Cg(), UiStrings.NT(), UiStrings.nJ(), UiStrings.nI(), UiStrings.Nr(),
         UiStrings.nO(), UiStrings.nG(), UiStrings.kF(), UiStrings.Ec(), UiStrings.kY(), UiStrings.MU(),
-        UiStrings.Mu(), UiStrings.ns(), UiStrings.jP(),
+        UiStrings.Mu(), UiStrings.ns(), UiStrings.WristWindow(),
     }.Order(StringComparer.Ordinal).ToArray().AsReadOnly();
 
     /// <summary>Name of the icon that the specified Segoe glyph stands for, or the name itself.</summary>
@@ -91,7 +91,7 @@ internal static class IconRenderer
         "\uE70B" => UiStrings.NQ(),
         "\uE70D" => UiStrings.kf(),
         "\uE710" => UiStrings.Np(),
-        "\uE713" => UiStrings.cH(),
+        "\uE713" => UiStrings.SettingsWindow(),
         "\uE72E" => UiStrings.ED(),
         "\uE74C" => UiStrings.Cd(),
         "\uE76C" => UiStrings.Nq(),
@@ -135,7 +135,7 @@ internal static class IconRenderer
         {
             drawing.DrawGeometry(null!, pen, SingleHandGeometry);
         }
-        else if (name == UiStrings.cH())
+        else if (name == UiStrings.SettingsWindow())
         {
             // 32 spokes, 11.25° apart, around (10,10) form one closed outline. Spokes whose index
             // mod 4 is 1 or 2 reach out 9 units; the others reach 7.
@@ -241,7 +241,7 @@ internal static class IconRenderer
 
                 drawing.Pop();
         }
-        else if (name == UiStrings.ks())
+        else if (name == UiStrings.KeyboardWindow())
         {
             drawing.DrawRoundedRectangle(null, pen, new(1, 3, 18, 14), 2, 2);
 
@@ -271,7 +271,7 @@ internal static class IconRenderer
 
                 drawing.DrawEllipse(brush, null!, new(4 + (dot * 6), 10), Stroke, Stroke);
         }
-        else if (name == UiStrings.jP())
+        else if (name == UiStrings.WristWindow())
         {
             drawing.DrawRoundedRectangle(null, pen, new(4, 5, 12, 10), 3, 3);
             drawing.DrawGeometry(null!, pen, ParseGeometry(UiStrings.nc()));

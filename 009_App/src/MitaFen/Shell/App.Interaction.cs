@@ -86,7 +86,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     }
     public void HideAllPanels()
     {
-        if (settingsOpen) ToggleWindow(UiStrings.cH());
+        if (settingsOpen) ToggleWindow(UiStrings.SettingsWindow());
         else { ResetWorkspace(); settingsOpen = true; nextUi = 0; }
     }
     string IHeadsetSession.BackgroundStage => diagnosticStage;

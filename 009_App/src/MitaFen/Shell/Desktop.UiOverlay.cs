@@ -180,7 +180,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
 	string ResolveOpacityKey(string key)
 	{
-		if (key == UiStrings.LinkedOpacityKey()) return opacityTarget;
+		if (key == UiStrings.OpacityBubble()) return opacityTarget;
 		return MapFromLinkedKey(key) ?? key;
 	}
 

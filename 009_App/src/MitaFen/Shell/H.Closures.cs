@@ -838,7 +838,7 @@ internal sealed partial class HubController : IHeadsetSession, System.IDisposabl
         {
             // The notification is sent before the action runs, so it is issued even if the action
             // throws.
-            this.Host.CloseWindow(UiStrings.aJY());
+            this.Host.CloseWindow(UiStrings.Dialog());
             this.action.Invoke();
         }
     }

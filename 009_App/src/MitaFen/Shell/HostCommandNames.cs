@@ -42,8 +42,8 @@ internal static class Commands
 /// </summary>
 internal static class Kinds
 {
-    internal const string Workspace = nameof(UiStrings.cG);
-    internal const string Panel = nameof(UiStrings.sF);
+    internal const string Workspace = nameof(UiStrings.FrameWindow);
+    internal const string Panel = nameof(UiStrings.LayoutDrag);
     internal const string Widget = nameof(UiStrings.sk);
     internal const string ServiceRestart = nameof(UiStrings.se);
 }
@@ -111,9 +111,9 @@ internal static class ContentWindow
 /// </summary>
 internal static class Panels
 {
-    internal const string Keyboard = nameof(UiStrings.ks);
-    internal const string Settings = nameof(UiStrings.cH);
-    internal const string SourcePicker = nameof(UiStrings.vP);
+    internal const string Keyboard = nameof(UiStrings.KeyboardWindow);
+    internal const string Settings = nameof(UiStrings.SettingsWindow);
+    internal const string SourcePicker = nameof(UiStrings.SourceWindow);
     internal const string WidgetMenu = nameof(UiStrings.WI);
     internal const string Help = nameof(UiStrings.Help);
 }

@@ -241,15 +241,15 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                         session.hands[1] = new ControllerState(2u, true, Matrix4x4.CreateTranslation(0.2f, 0f, -0.2f), false, false, 0f, true, false, 0f, false, false, null, true, null, null, false, false, false);
                         session.gesture.DoubleGrab(FollowTarget.Head);
                         session.gesture.CommitPreview();
-                        Check(session.OpenOrMoveHandPanel(UiStrings.cG(), hand), UiStrings.Yk() + label);
-                        session.FindHandPanel(UiStrings.cG()).AlwaysVisible = true;
-                        session.FindHandPanel(UiStrings.cG()).DesktopTouchMode = true;
+                        Check(session.OpenOrMoveHandPanel(UiStrings.FrameWindow(), hand), UiStrings.Yk() + label);
+                        session.FindHandPanel(UiStrings.FrameWindow()).AlwaysVisible = true;
+                        session.FindHandPanel(UiStrings.FrameWindow()).DesktopTouchMode = true;
                         session.UpdateHandPanels(10, false);
                         // 1 - hand selects the other controller, which grabs and then releases.
-                        Check(session.BeginHandMove(1 - hand, UiStrings.Xh()), UiStrings.YL() + label);
+                        Check(session.BeginHandMove(1 - hand, UiStrings.HandFrameWindow()), UiStrings.YL() + label);
                         var released = session.hands[1 - hand] with { Grip = false };
                         Check(session.BeginHandMove(released), UiStrings.Yl() + label);
-                        var binding = session.FindHandPanel(UiStrings.cG());
+                        var binding = session.FindHandPanel(UiStrings.FrameWindow());
                         Check(binding.BodySize is null && binding.ReturnBodySize is null, UiStrings.YM() + label);
                         workspaceId = session.Active.Id;
                         windowIds = session.Active.Windows.Select(window => window.Id).ToArray();
@@ -353,7 +353,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             legacyProject.Workspaces[0].Name = UiStrings.fA();
             for (int index = 0; index < 4; index++)
                 legacyProject.Workspaces[0].Windows.Add(new HubWindow { Name = UiStrings.fa() + index.ToString() });
-            legacyProject.Workspaces[0].HandPanels[FollowTarget.LeftHand] = new HandPanelBinding { Target = UiStrings.cG(), BodySize = new WidgetLayoutSize(560, 0) };
+            legacyProject.Workspaces[0].HandPanels[FollowTarget.LeftHand] = new HandPanelBinding { Target = UiStrings.FrameWindow(), BodySize = new WidgetLayoutSize(560, 0) };
             // The legacy project goes straight to the cW() path as plain JSON, bypassing
             // ProjectStore. The primary then holds a fresh project.
             File.WriteAllText(legacyPath + UiStrings.cW(), JsonSerializer.Serialize(legacyProject));

@@ -79,7 +79,7 @@ internal sealed partial class HubController
             // then decides the result.
             var first = window.workspaceActionHits.FirstOrDefault()?.Label ?? UiStrings.Bx();
             var last = window.workspaceActionHits.LastOrDefault()?.Label ?? UiStrings.Bx();
-            check((first == UiStrings.yG() || first == UiStrings.yg() || first == UiStrings.cH())
+            check((first == UiStrings.yG() || first == UiStrings.yg() || first == UiStrings.SettingsWindow())
                     && last == UiStrings.yH(),
                 "physical toolbar order follows correctable width on edge " + edge + " alignment " + alignment);
             // One screenshot per edge, taken only at alignment 1, gives four files.

@@ -84,12 +84,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 run.widget.Open = run.widget.Visible = true;
                 run.widget.LayoutWidth = WidgetWidth;
                 run.widget.LayoutHeight = 420;
-                run.runtime.ApplyWidgetEdit(new ContributionChange(Localization.UiStrings.jP(), Localization.UiStrings.zr(), Localization.UiStrings.aAe(), run.first, false, run.runtime.Active.Id));
+                run.runtime.ApplyWidgetEdit(new ContributionChange(Localization.UiStrings.WristWindow(), Localization.UiStrings.zr(), Localization.UiStrings.aAe(), run.first, false, run.runtime.Active.Id));
                 var target = new HostTarget(Localization.UiStrings.aAF(), FormatGuid(run.first, Localization.UiStrings.VU()), run.runtime.Active.Id);
                 run.toolbarPanel = new()
                 {
                     Name = Localization.UiStrings.aAd(),
-                    AttachedTo = Localization.UiStrings.cG(),
+                    AttachedTo = Localization.UiStrings.FrameWindow(),
                     Entries =
                     [
                     ExtensionJson.Value(new ToolbarEntry(Localization.UiStrings.aAf(), Localization.UiStrings.aAG(), Localization.UiStrings.aAg(), target, null, null, null, false)),
@@ -180,7 +180,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // pending subpage may remain, and both subpages must still be listed.
                 var nextContext = run.wristContext with { ContextRevision = run.wristContext.ContextRevision + 1L };
                 run.ReplaceContextsAndViews(nextContext, twoPages);
-                run.Recorder.RecordCheck(run.runtime.FindPendingSubpage(Localization.UiStrings.aAU(), Localization.UiStrings.jP()) is null && run.runtime.SelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.HX() && run.runtime.WristSubpages(Localization.UiStrings.aAU()).Length == 2, Localization.UiStrings.aAV());
+                run.Recorder.RecordCheck(run.runtime.FindPendingSubpage(Localization.UiStrings.aAU(), Localization.UiStrings.WristWindow()) is null && run.runtime.SelectedSubpage(Localization.UiStrings.aAU()) == Localization.UiStrings.HX() && run.runtime.WristSubpages(Localization.UiStrings.aAU()).Length == 2, Localization.UiStrings.aAV());
                 // The same two subpages in swapped order. The selection follows the id, so its
                 // index moves from 1 to 0.
                 var reordered = twoPages with
@@ -238,8 +238,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // survive serialization of the project.
                 var reloaded = JsonSerializer.Deserialize<HubProject>(JsonSerializer.Serialize(run.runtime.Project))!;
                 run.Recorder.RecordCheck(reloaded.Workspaces[0].ToolbarPanels.Single().Entries.Length == 2 && reloaded.Workspaces[0].ToolbarPanels.Single().Entries.All(run.IsToolbarEntryTarget) && reloaded.Workspaces[0].ExtensionWristBindings.Values.Contains(run.first), Localization.UiStrings.aab());
-                run.runtime.toolbarSettingsOwner = Localization.UiStrings.cG();
-                run.runtime.toolbarSettingsSlot = Localization.UiStrings.cG();
+                run.runtime.toolbarSettingsOwner = Localization.UiStrings.FrameWindow();
+                run.runtime.toolbarSettingsSlot = Localization.UiStrings.FrameWindow();
                 // The guarded action is created while workspace 0 is active and invoked only after
                 // switching to the new workspace.
                 var guarded = run.runtime.CreateRevisionGuardedAction(run.ClearToolbarPanel, false);
@@ -299,10 +299,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 panel.Entries = [.. panel.Entries.Select(DelegateCache.Instance.ReadToolbarEntry).Select(run.ToRetargetedJson)];
                 run.runtime.SavePanel(panel);
                 run.Recorder.RecordCheck(run.runtime.Active.ToolbarPanels.Single().Entries.Length == 2 && run.runtime.Active.ToolbarPanels.Single().Entries.Any(run.MatchesToolbarEntry), Localization.UiStrings.aal());
-                var toolbar = run.runtime.QueryToolbar(Localization.UiStrings.cG(), null);
+                var toolbar = run.runtime.QueryToolbar(Localization.UiStrings.FrameWindow(), null);
                 var overrideId = Localization.UiStrings.aaM() + toolbar.Defaults.Single(DelegateCache.Instance.HasToolbarActionId).Id;
-                run.runtime.SaveToolbarConfiguration(Localization.UiStrings.cG(), new ToolbarUserConfiguration(toolbar.Context.Slot, toolbar.Context.Owner.Id, [new ToolbarEntryOverride(overrideId, true, null, null)], []));
-                run.Recorder.RecordCheck(run.runtime.QueryToolbar(Localization.UiStrings.cG(), null).Effective.Count(DelegateCache.Instance.HasResolvedPrefix) == 1 && run.runtime.Active.ToolbarPanels.Single().Entries.Length == 2 && run.runtime.Active.ExtensionWristBindings[Localization.UiStrings.aAU()] == run.second && run.Recorder.service.Snapshot.Management.Instances.Any(run.MatchesFirstInstance), Localization.UiStrings.aam());
+                run.runtime.SaveToolbarConfiguration(Localization.UiStrings.FrameWindow(), new ToolbarUserConfiguration(toolbar.Context.Slot, toolbar.Context.Owner.Id, [new ToolbarEntryOverride(overrideId, true, null, null)], []));
+                run.Recorder.RecordCheck(run.runtime.QueryToolbar(Localization.UiStrings.FrameWindow(), null).Effective.Count(DelegateCache.Instance.HasResolvedPrefix) == 1 && run.runtime.Active.ToolbarPanels.Single().Entries.Length == 2 && run.runtime.Active.ExtensionWristBindings[Localization.UiStrings.aAU()] == run.second && run.Recorder.service.Snapshot.Management.Instances.Any(run.MatchesFirstInstance), Localization.UiStrings.aam());
                 run.runtime.ApplySettingsPage(0);
                 run.runtime.foldedSettings.UnionWith([Localization.UiStrings.aaN(), Localization.UiStrings.aan(), Localization.UiStrings.aaO(), Localization.UiStrings.aao(), Localization.UiStrings.aaP()]);
                 run.Recorder.SavePng(run.runtime.GetSettingsBitmap(), Localization.UiStrings.aap());
@@ -333,9 +333,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 run.runtime.SyncWidgetViews([.. run.runtime.EnumerateWidgetDefinitions()]);
                 // Restores the placement, toolbar panel and toolbar configuration that earlier
                 // steps changed.
-                run.runtime.PlaceInstanceOnWorkspace(Localization.UiStrings.jP(), Localization.UiStrings.zr(), Localization.UiStrings.aAe(), run.first, run.runtime.Active.Id);
+                run.runtime.PlaceInstanceOnWorkspace(Localization.UiStrings.WristWindow(), Localization.UiStrings.zr(), Localization.UiStrings.aAe(), run.first, run.runtime.Active.Id);
                 run.runtime.SavePanel(run.toolbarPanel);
-                run.runtime.RemoveToolbarConfiguration(Localization.UiStrings.cG(), null);
+                run.runtime.RemoveToolbarConfiguration(Localization.UiStrings.FrameWindow(), null);
                 run.runtime.CreateWidgetInstance(Localization.UiStrings.zr(), Localization.UiStrings.zz(), run.runtime.Active.Id, Localization.UiStrings.sk(), Localization.UiStrings.Bx(), null);
                 run.Recorder.WaitUntilTrue(run.CreationSucceeded, Localization.UiStrings.aaT());
                 var createdWidgetId = run.runtime.extensionCreations.Single().Result.Result;

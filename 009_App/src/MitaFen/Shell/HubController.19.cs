@@ -191,8 +191,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             UiStrings.kS(),
             UiStrings.kw(),
             UiStrings.kX(),
-            UiStrings.jP(),
-            UiStrings.ks()
+            UiStrings.WristWindow(),
+            UiStrings.KeyboardWindow()
         ]), UiStrings.aDG());
         scratchpad.RenderHelp();
         check(scratchpad.helpView.Regions[1].Viewport.Right < scratchpad.helpView.Regions[0].Viewport.Left, UiStrings.aDg());
@@ -273,7 +273,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.RenderHelp();
         // The wrapped label must jump to the last topic. It resets region 0 to the top but keeps
         // region 1's offset.
-        check(scratchpad.helpTopic == UiStrings.ks() && scratchpad.helpView.Offsets[0] == 0
+        check(scratchpad.helpTopic == UiStrings.KeyboardWindow() && scratchpad.helpView.Offsets[0] == 0
             && scratchpad.helpView.Offsets[1] == regions.right.Max, UiStrings.aDM());
         scratchpad.helpView.LayoutWidth = textSize.w;
         scratchpad.helpView.LayoutHeight = textSize.h;
@@ -286,8 +286,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             Grip = true
         };
         var regularPose = scratchpad.helpView.Pose;
-        scratchpad.BeginDrag(0, UiStrings.Wi(), null);
-        scratchpad.ApplyWindowScale(UiStrings.Wi(), scratchpad.helpView, 1f, 100);
+        scratchpad.BeginDrag(0, UiStrings.Help(), null);
+        scratchpad.ApplyWindowScale(UiStrings.Help(), scratchpad.helpView, 1f, 100);
         // Scaling during a drag enlarges the view but must not change LayoutWidth.
         check(scratchpad.helpView.Scale > 1 && scratchpad.helpView.LayoutWidth == textSize.w,
             UiStrings.aDm());
@@ -295,7 +295,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // Finishing the drag discards the scale and pose changes made while scaling.
         check(scratchpad.helpView.Scale == 1 && scratchpad.helpView.Pose == regularPose, UiStrings.aDN());
 
-        scratchpad.BeginDrag(0, UiStrings.Wi(), null);
+        scratchpad.BeginDrag(0, UiStrings.Help(), null);
         scratchpad.hands[0] = guard with
         {
             Grip = true,
@@ -307,9 +307,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.UpdatePanelGrabs(false);
         // A plain grab, moved 0.08 on x and released, must keep its new pose.
         check(scratchpad.helpView.Pose != regularPose, UiStrings.aDn());
-        check(scratchpad.spatialTransfer == null && !scratchpad.OpenOrMoveHandPanel(UiStrings.Wi(), 0), UiStrings.aDO());
+        check(scratchpad.spatialTransfer == null && !scratchpad.OpenOrMoveHandPanel(UiStrings.Help(), 0), UiStrings.aDO());
         // The help window must not be docked or saved into the project.
-        check(!scratchpad.panelDocks.Links.ContainsKey(UiStrings.Wi())
+        check(!scratchpad.panelDocks.Links.ContainsKey(UiStrings.Help())
             && JsonSerializer.Serialize(scratchpad.Project) == snapshot, UiStrings.aDo());
         scratchpad.gesture.DoubleGrab(scratchpad.SharedOptions.Follow);
         scratchpad.gesture.CommitPreview();
@@ -328,7 +328,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // A double grab and release twice, at 0, 10, 90 and 170, must end Hidden and leave help
         // open.
         check(scratchpad.gesture.Phase == WorkspacePhase.Hidden && scratchpad.helpView.Open, UiStrings.aDP());
-        scratchpad.CloseWindow(UiStrings.Wi());
+        scratchpad.CloseWindow(UiStrings.Help());
         scratchpad.persist = true;
         scratchpad.Project.GuidedTutorialSeen = true;
         scratchpad.Project.GuidedTutorialCompleted = false;
@@ -354,14 +354,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         scratchpad.PromptFirstRunHelp(1000);
         scratchpad.PromptFirstRunHelp(1600);
         check(scratchpad.helpView.Open && !scratchpad.Project.GuidedTutorialCompleted, UiStrings.aDQ());
-        scratchpad.CloseWindow(UiStrings.Wi());
+        scratchpad.CloseWindow(UiStrings.Help());
         scratchpad.PromptFirstRunHelp(2000);
         scratchpad.PromptFirstRunHelp(HandRevealMilliseconds);
         check(!scratchpad.helpView.Open, UiStrings.aDq());
         // The saved file must keep the tutorial seen but not completed. Closing help must not
         // store a layout for it.
         var reloaded = ProjectStore.Load(Path.Combine(directory, UiStrings.aDF()));
-        check(reloaded.GuidedTutorialSeen && !reloaded.GuidedTutorialCompleted && !reloaded.WindowLayouts.ContainsKey(UiStrings.Wi()), UiStrings.aDR());
+        check(reloaded.GuidedTutorialSeen && !reloaded.GuidedTutorialCompleted && !reloaded.WindowLayouts.ContainsKey(UiStrings.Help()), UiStrings.aDR());
         using (var reopened = new HubController(DelegateCache.Instance.OnFilter, true, Path.Combine(directory, UiStrings.aDF()), counter.CountKeyInjection, null, null, null, false))
         {
             reopened.input = new OpenVrInputSource(Matrix4x4.Identity, true, true);

@@ -525,9 +525,9 @@ sealed partial class HubController
         };
         targets.AddRange(Project.Workspaces.Select((workspace) =>
             new HostTargetDescriptor(new HostTarget(UiStrings.vZ(), workspace.Id.ToString(), workspace.Id), workspace.Name, null, null, null)));
-        foreach (string panel in new[] { UiStrings.ks(), UiStrings.cH(), UiStrings.WI(), UiStrings.vP(), UiStrings.Wi() })
+        foreach (string panel in new[] { UiStrings.KeyboardWindow(), UiStrings.SettingsWindow(), UiStrings.WI(), UiStrings.SourceWindow(), UiStrings.Help() })
         {
-            targets.Add(new HostTargetDescriptor(new HostTarget(UiStrings.sF(), panel, Active.Id), null,
+            targets.Add(new HostTargetDescriptor(new HostTarget(UiStrings.LayoutDrag(), panel, Active.Id), null,
                 this.IsWindowOpen(panel), null, null));
         }
 
@@ -589,7 +589,7 @@ sealed partial class HubController
         // of looping. It returns the first key that has no link.
         for (int depth = 0; depth <= panelDocks.Links.Count; depth++)
         {
-            if (key.StartsWith(UiStrings.Wk(), StringComparison.Ordinal)) key = UiStrings.cG();
+            if (key.StartsWith(UiStrings.Wk(), StringComparison.Ordinal)) key = UiStrings.FrameWindow();
             if (!panelDocks.Links.TryGetValue(key, out PanelDock dock)) return key;
             key = dock.Parent;
         }

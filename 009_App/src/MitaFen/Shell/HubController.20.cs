@@ -55,7 +55,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // A grip on the other hand takes over as a settings drag and releases hand 0's
             // pointer.
             state.Owner.ProcessHands(1d, DelegateCache.Instance.CreateWindowSpec, true);
-            check(state.Owner.dragHand == 1 && state.Owner.dragKind == UiStrings.SettingsKind() && !state.Owner.pointer.Busy, UiStrings.GripTransfersDragCheck());
+            check(state.Owner.dragHand == 1 && state.Owner.dragKind == UiStrings.SettingsWindow() && !state.Owner.pointer.Busy, UiStrings.GripTransfersDragCheck());
 
             ResetToNeutralState(ref state);
             state.Owner.pointer.TryAcquire(0, null);
@@ -74,7 +74,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             state.Owner.UpdateLayoutDrag(DelegateCache.Instance.CreateEmptySpec, true);
             check(state.Owner.layoutDragHand == 0 && state.Owner.dragHand < 0, UiStrings.LayoutDragHoldsCheck());
             state.Owner.UpdateLayoutDrag(DelegateCache.Instance.CreateWindowSpecIfDevice, true);
-            check(state.Owner.layoutDragHand < 0 && state.Owner.dragHand == 1 && state.Owner.dragKind == UiStrings.SettingsKind() && state.Owner.SerializeProject() == snapshot, UiStrings.LayoutDragHandoverCheck());
+            check(state.Owner.layoutDragHand < 0 && state.Owner.dragHand == 1 && state.Owner.dragKind == UiStrings.SettingsWindow() && state.Owner.SerializeProject() == snapshot, UiStrings.LayoutDragHandoverCheck());
 
             RunSettingsOpenSequence(ref state);
             state.Owner.hands[1] = state.neutral with { Device = 2u, Grip = true };
@@ -454,7 +454,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             host.SelectSettingsPage(2);
             host.GetSettingsBitmap();
             host.componentScrollMax = 2000d;
-            PointerHit hit = new PointerHit(UiStrings.SettingsKind(), null, new Vector2(0.8f, 0.5f), 1f, null);
+            PointerHit hit = new PointerHit(UiStrings.SettingsWindow(), null, new Vector2(0.8f, 0.5f), 1f, null);
             ControllerState scrolling = new ControllerState(1u, true, Matrix4x4.Identity, false, false, -1f, true, false, 0f, false, false, null, true, null, null, false, false, false);
             // Ten frames at 16 ms with the stick at -1 on hand 1 over the panel. Hand 0 reports
             // zero scroll, and the result must pass 90.

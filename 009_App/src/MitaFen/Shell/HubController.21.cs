@@ -288,13 +288,13 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     // The revision is taken before Attach so DockAdvanced can wait for a newer
                     // one. The dock angle of 23 set here is checked in the reported placement.
                     session.beforeDock = session.Query.GetContext().ContextRevision;
-                    session.runtime.panelDocks.Attach(session.key, new PanelDock(UiStrings.cG(), MitaFen.Core.DockSide.Right, .15f, 23, null));
+                    session.runtime.panelDocks.Attach(session.key, new PanelDock(UiStrings.FrameWindow(), MitaFen.Core.DockSide.Right, .15f, 23, null));
                     session.WaitUntil(session.DockAdvanced, UiStrings.aFG());
 
                     HostViewContext dockedView = ExtensionJson.Read<HostContextSnapshot>(session.InvokeCapability(UiStrings.ll(), new EmptyRequest()).Data).Views.Single(DelegateCache.Instance.IsContributionMatchF);
 
                     placement = dockedView.State?.Placement;
-                    session.Query.Logger.CheckAndWrite(placement is not null && placement.Reference == UiStrings.WY() && placement.DockParent == UiStrings.cG() && placement.DockSide == UiStrings.aFg() && placement.DockAngleDegrees == 23, UiStrings.aFH());
+                    session.Query.Logger.CheckAndWrite(placement is not null && placement.Reference == UiStrings.WY() && placement.DockParent == UiStrings.FrameWindow() && placement.DockSide == UiStrings.aFg() && placement.DockAngleDegrees == 23, UiStrings.aFH());
 
                     // Same pattern for undocking: the revision is recorded first, then the wait
                     // requires it to move on.

@@ -164,16 +164,16 @@ internal sealed partial class HubController
             0, false, true, null, true, null, null, false, false, false);
         fb.hands[1] = new ControllerState(2, true, Matrix4x4.CreateTranslation(0, 0, 1), true, false, 0, true, false,
             0, false, true, null, true, null, null, false, false, false);
-        fb.BeginDrag(0, UiStrings.Xd(), null);
+        fb.BeginDrag(0, UiStrings.WorkspaceDrag(), null);
         // The drag start is put at -1000, well before the 0 to 200 timestamps used below.
         fb.dragStartedAt = -1000;
-        scenario.target = new PointerHit(UiStrings.XE(), null, new Vector2(.5f), 1, fb.GetPresentedWindows()[0]);
+        scenario.target = new PointerHit(UiStrings.WindowHit(), null, new Vector2(.5f), 1, fb.GetPresentedWindows()[0]);
         fa.Invoke(fb.HandEngagedBy(1, scenario.target), UiStrings.afc());
-        fa.Invoke(fb.HandEngagedBy(1, new PointerHit(UiStrings.XE(), null, new Vector2(.5f), 1, fb.GetStageWindow())),
+        fa.Invoke(fb.HandEngagedBy(1, new PointerHit(UiStrings.WindowHit(), null, new Vector2(.5f), 1, fb.GetStageWindow())),
             UiStrings.afD());
         fb.waitForRelease[0] = fb.waitForRelease[1] = false;
         fb.ProcessHands(0, scenario.ResolveTarget, true);
-        fa.Invoke(fb.dragKind == UiStrings.afd() && fb.anchorHand == 0, UiStrings.afE());
+        fa.Invoke(fb.dragKind == UiStrings.StageScaleDragKind() && fb.anchorHand == 0, UiStrings.afE());
         double scale = fb.Active.StagePreviewScale;
         fb.AdvanceDragScale(0);
         fb.hands[0] = fb.hands[0] with { Scroll = 1 };
@@ -195,14 +195,14 @@ internal sealed partial class HubController
         // to edge 3 from the loop.
         fa.Invoke(fb.Active.StagePreviewScale == scale && fb.StageEdge == 3,
             UiStrings.afG());
-        fb.BeginDrag(0, UiStrings.Xd(), null);
+        fb.BeginDrag(0, UiStrings.WorkspaceDrag(), null);
         fb.dragStartedAt = -1000;
         fb.TryBeginDragTarget(1, scenario.target);
         fb.SetStageEdge(1);
         // After EndDrag, the edge set mid-drag stays. The drag is back to the single-hand kind on
         // hand 0 with no anchor.
         fb.EndDrag();
-        fa.Invoke(fb.StageEdge == 1 && fb.dragKind == UiStrings.Xd() && fb.dragHand == 0
+        fa.Invoke(fb.StageEdge == 1 && fb.dragKind == UiStrings.WorkspaceDrag() && fb.dragHand == 0
             && fb.anchorHand < 0, UiStrings.afg());
         fb.FinishDrag();
     }
@@ -251,7 +251,7 @@ internal sealed partial class HubController
                 Scroll = 0,
                 StickBound = true
             };
-            fc.BeginDrag(0, UiStrings.Xd(), null);
+            fc.BeginDrag(0, UiStrings.WorkspaceDrag(), null);
             fc.AdvanceDragScale(1000);
             double num = height / fc.WorkspaceUnits;
             fc.hands[0] = fc.hands[0] with { Scroll = 1 };
@@ -287,7 +287,7 @@ internal sealed partial class HubController
             Workspace workspace = JsonSerializer.Deserialize<Workspace>(
                 JsonSerializer.Serialize(fc.Active))!;
             fa.Invoke(workspace.StageHeight == height, UiStrings.afM());
-            fc.OpenOrMoveHandPanel(UiStrings.cG(), 0);
+            fc.OpenOrMoveHandPanel(UiStrings.FrameWindow(), 0);
             fc.UpdateHandPanels(2000.0, false);
             // MiniWorkspaceScale must not depend on which window is on stage.
             float num2 = fc.MiniWorkspaceScale;
@@ -298,7 +298,7 @@ internal sealed partial class HubController
                     UiStrings.afm());
             }
             fc.EnterStageWithWindow(fc.Active.Windows[1]);
-            fc.ShowWindowToolbar(UiStrings.cG(), null);
+            fc.ShowWindowToolbar(UiStrings.FrameWindow(), null);
             fa.Invoke(fc.Active.StageHeight == height
                 && fc.GetWindowDisplayRect(fc.GetStageWindow()).Height == height,
                 UiStrings.afN());
@@ -379,8 +379,8 @@ internal sealed partial class HubController
             // the stage bounds.
             fa.Invoke(r.IsWindowHidden(all[all.Length - 1]) && r.GetStageBounds().Contains(r.GetVisibleWindowRect(all[all.Length - 1])),
                 UiStrings.afS() + func.edge);
-            r.OpenOrMoveHandPanel(UiStrings.cG(), 0);
-            HandPanelBinding handBinding = r.FindHandPanel(UiStrings.cG());
+            r.OpenOrMoveHandPanel(UiStrings.FrameWindow(), 0);
+            HandPanelBinding handBinding = r.FindHandPanel(UiStrings.FrameWindow());
             handBinding.AutoHide = true;
             handBinding.RevealInView = false;
             Rect selectedWorkspaceRect = r.GetWindowDisplayRect(r.GetStageWindow()), fromWorkspaceRect = r.GetStageBounds();
@@ -403,23 +403,23 @@ internal sealed partial class HubController
             // Hand 1 is placed on the gap between the shelf and the stage window, so the hand
             // panel must be both shown and hovered.
             r.UpdateHandPanels(1000d, false);
-            fa.Invoke(r.IsTargetShown(UiStrings.cG()) && r.IsHandOverPanel(UiStrings.cG(), r.handWorkspaceView, false),
+            fa.Invoke(r.IsTargetShown(UiStrings.FrameWindow()) && r.IsHandOverPanel(UiStrings.FrameWindow(), r.handWorkspaceView, false),
                 UiStrings.afs() + func.edge);
             // Hand 1 is lost at the 1100 call, and the panel must still be shown at 4099, just
             // under 3000 later.
             r.hands[1] = r.hands[1] with { Valid = false };
             r.UpdateHandPanels(1100d, false);
             r.UpdateHandPanels(4099d, false);
-            fa.Invoke(r.IsTargetShown(UiStrings.cG()), UiStrings.afT() + func.edge);
+            fa.Invoke(r.IsTargetShown(UiStrings.FrameWindow()), UiStrings.afT() + func.edge);
             r.hands[1] = r.hands[1] with { Valid = true };
             r.UpdateHandPanels(4100d, false);
-            fa.Invoke(r.IsTargetShown(UiStrings.cG()), UiStrings.aft() + func.edge);
+            fa.Invoke(r.IsTargetShown(UiStrings.FrameWindow()), UiStrings.aft() + func.edge);
             // Lost again at 4200, the panel must be gone by 7200, so auto-hide really takes
             // effect.
             r.hands[1] = r.hands[1] with { Valid = false };
             r.UpdateHandPanels(4200d, false); r.UpdateHandPanels(7200d, false);
-            fa.Invoke(!r.IsTargetShown(UiStrings.cG()), UiStrings.afU() + func.edge);
-            r.ShowWindowToolbar(UiStrings.cG(), null);
+            fa.Invoke(!r.IsTargetShown(UiStrings.FrameWindow()), UiStrings.afU() + func.edge);
+            r.ShowWindowToolbar(UiStrings.FrameWindow(), null);
             Matrix4x4 groupPose = r.GetWorkspaceOffsetPose();
             // Switching to edge 3 must leave the stored frames and the workspace offset unchanged.
             r.SetStageEdge(3);

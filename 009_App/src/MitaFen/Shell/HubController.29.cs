@@ -59,7 +59,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 BindingFactory factory = new BindingFactory();
                 context.RunGesture();
                 context.SavePng(context.runtime.RenderToolbar(context.key, (PanelState)context.view, Array.Empty<ToolbarItem>()), Strings.aip());
-                context.AppendCheck(context.view.Toolbar.Hits.Select(DelegateCache.Instance.GetLabel).SequenceEqual(new[] { Strings.yG(), Strings.ks(), Strings.aiQ(), Strings.aiq() }), Strings.aiR());
+                context.AppendCheck(context.view.Toolbar.Hits.Select(DelegateCache.Instance.GetLabel).SequenceEqual(new[] { Strings.yG(), Strings.KeyboardWindow(), Strings.aiQ(), Strings.aiq() }), Strings.aiR());
                 context.AppendCheck(ReferenceEquals(context.runtime.FindWidgetByKey(MapToLinkedKey(context.key)), context.view) && !context.runtime.IsDockedPanelKey(MapToLinkedKey(context.key)), Strings.air());
 
                 (int, int) size = context.runtime.ViewToolbarSize((PanelState)context.view, Array.Empty<ToolbarItem>());
@@ -107,8 +107,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // active workspace stays at 1.
                 context.AppendCheck(context.view.Opacity == 0.63 && context.runtime.Project.WidgetPlacements[definition.Id].Opacity == 0.63 && context.runtime.Active.Opacity == 1d, Strings.aiX());
 
-                context.runtime.ToggleOpacityTarget(Strings.cG());
-                context.runtime.SetTargetOpacity(Strings.cG(), 0.72);
+                context.runtime.ToggleOpacityTarget(Strings.FrameWindow());
+                context.runtime.SetTargetOpacity(Strings.FrameWindow(), 0.72);
                 context.SavePng(context.runtime.RenderOpacityImage(), Strings.aix());
                 context.AppendCheck(context.runtime.Active.Opacity == 0.72 && context.view.Opacity == 0.63, Strings.aiY());
                 context.runtime.RenderWorkspaceActions();

@@ -204,7 +204,7 @@ namespace MitaFen.Shell
                 // Guid.Empty is stored as a null instance on the pin.
                 Active.ExtensionToolbar.Add(new ExtensionToolbarPin(state.@extension, state.contribution, state.instance == Guid.Empty ? (Guid?)null : state.instance));
             }
-            else if (state.kind == UiStrings.jP())
+            else if (state.kind == UiStrings.WristWindow())
             {
                 var key = state.@extension + UiStrings.jr() + state.contribution;
                 // Binding a wrist page clears its unselected mark for this workspace. The key is
@@ -229,7 +229,7 @@ namespace MitaFen.Shell
                 liveContext.live = current;
                 // The wrist kind lists wrist pages. Every other kind lists actions that have a
                 // toolbar placement.
-                IEnumerable<(string, string)> entries = liveContext.kindContext.kind != UiStrings.jP()
+                IEnumerable<(string, string)> entries = liveContext.kindContext.kind != UiStrings.WristWindow()
                     ? liveContext.live.Package.Manifest.Contributes.Actions.Where(DelegateCache.Instance.HasToolbarPlacement).Select(DelegateCache.Instance.GetActionEntry)
                     : liveContext.live.Package.Manifest.Contributes.WristPages.Select(DelegateCache.Instance.GetWristEntry);
                 foreach (var (id, titleKey) in entries)
@@ -259,7 +259,7 @@ namespace MitaFen.Shell
         {
             var state = new OptionsBuildContext();
             state.hub = this;
-            state.kind = selector.StartsWith(UiStrings.WS(), StringComparison.Ordinal) ? UiStrings.jP() : UiStrings.jp();
+            state.kind = selector.StartsWith(UiStrings.WS(), StringComparison.Ordinal) ? UiStrings.WristWindow() : UiStrings.jp();
             // Everything after the first ':' is used. With no ':', IndexOf gives -1, so the whole
             // selector is used.
             var value = selector.Substring(selector.IndexOf(':') + 1);
@@ -295,7 +295,7 @@ namespace MitaFen.Shell
                 options.Add((name, apply.choice.Selected, new Action(apply.ApplyChoice)));
             }
 
-            state.type = state.kind == UiStrings.jP()
+            state.type = state.kind == UiStrings.WristWindow()
                 ? live.Package.Manifest.Contributes.WristPages.FirstOrDefault(state.MatchesWristId)?.InstanceTypeId
                 : live.Package.Manifest.Contributes.Actions.FirstOrDefault(state.MatchesActionContribution)?.InstanceTypeId;
             state.widget = GetWidgetEntries().FirstOrDefault(state.MatchesWidgetTuple);
@@ -347,7 +347,7 @@ namespace MitaFen.Shell
             var palette = theme.Palette;
             // Index -1 means no follow target and sends null. Index 0 and any other index map to
             // two different strings.
-            var followTarget = GetFollowTargetIndex(UiStrings.cG());
+            var followTarget = GetFollowTargetIndex(UiStrings.FrameWindow());
             extensions.SetRuntimeContext(new HostRuntimeContext(Active.Id, WidgetWorkspaceActive || HandWorkspaceVisible, idle.Hidden, !Project.DesktopInputEnabled, settings?.Visible ?? settingsOpen, keyboard?.Visible ?? keyboardOpen, followTarget >= 0 ? followTarget == 0 ? UiStrings.No() : UiStrings.Nq() : null, ExtensionLanguage, Project.InterfaceFontScale, theme.Id, ReducedMotion)
             {
                 VrConnected = connected,

@@ -30,7 +30,7 @@ hands[0]=new(1u,true,MatrixMath.Translate(m.view.Surface.Pose,0,-m.view.Surface.
 fc(m.bar.Visible&&FindHitTarget(hands[0],null)is null,Localization.UiStrings.aJN());
 settings=new OverlaySurface(Localization.UiStrings.aJn(),62u);
 settings.UploadBitmap(new HudPainter(200,80,true,default(Point?),false,2,null,null,Localization.UiStrings.Bx(),0d,null).RenderBitmap());settings.SetPlacement(MatrixMath.Translate(hands[0].PointerPose,0,0,-.2f),.25f,1f);settings.SetVisible(true);settings.Interactive=true;
-m.ApplyScaleAndRefresh(2160);fc(FindHitTarget(hands[0],null)?.Kind==Localization.UiStrings.cH(),Localization.UiStrings.aJO());
+m.ApplyScaleAndRefresh(2160);fc(FindHitTarget(hands[0],null)?.Kind==Localization.UiStrings.SettingsWindow(),Localization.UiStrings.aJO());
 settings.SetVisible(false);settings.Interactive=false;
 
 hands[0]=CreateCenteredPointer(m.view.Surface,280,140);m.ApplyScaleAndRefresh(2170);var c=Enumerable.Range(1,9).Select(DelegateCache.Instance.CreateWidgetEntry).ToArray();
@@ -52,7 +52,7 @@ m.ApplyScaleAndRefresh(2300);var x=(float)((o.Bounds.X+o.Bounds.Width/2)/m.bar.L
 hands[0]=new(1u,true,MatrixMath.Translate(m.bar.Pose,x,-m.bar.Height/2-.00375f,.5f),false,false,0f,true,false,0f,false,false,null,true,null,null,false,false,false);
 m.ApplyScaleAndRefresh(2350);fc(m.bar.Visible&&opacityBubble.Visible&&FindHitTarget(hands[0],null)is null,Localization.UiStrings.aJQ());
 hands[0]=CreateCenteredPointer(opacityBubble,150,30);m.ApplyScaleAndRefresh(2400);
-fc(m.bar.Visible&&opacityBubble.Visible&&FindHitTarget(hands[0],null)?.Kind==Localization.UiStrings.aJq(),Localization.UiStrings.aJR());
+fc(m.bar.Visible&&opacityBubble.Visible&&FindHitTarget(hands[0],null)?.Kind==Localization.UiStrings.OpacityBubble(),Localization.UiStrings.aJR());
 var slider=opacityHits.Single();
 // Pressing at 75% of the slider must give opacity 0.75, as checked after the refresh at 2700.
 hands[0]=CreateCenteredPointer(opacityBubble,slider.Bounds.X+slider.Bounds.Width*.75,slider.Bounds.Y+20)with{Trigger=true};
@@ -80,13 +80,13 @@ fc(!m.view.Open&&!m.view.Surface.Interactive&&!m.bar.Visible,Localization.UiStri
 foreach(var edge in new[]{0,1,2,3}){
 Active.ToolbarEdge=edge;workspaceActions??=new OverlaySurface(Localization.UiStrings.aJv(),26u);
 workspaceActions.UploadBitmap(RenderWorkspaceActions());workspaceActions.SetPlacement(Matrix4x4.CreateTranslation(2,-100,-2),ActionBarWidth/800f,1f);workspaceActions.SetVisible(true);workspaceActions.Interactive=true;
-ToggleOpacityTarget(Localization.UiStrings.cG());UpdateOpacityBubble();
+ToggleOpacityTarget(Localization.UiStrings.FrameWindow());UpdateOpacityBubble();
 Matrix4x4.Invert(workspaceActions.Pose,out var inverse);var local=Vector3.Transform(opacityBubble.Pose.Translation,inverse);
 var gap=edge switch{0=>local.Y-opacityBubble.Height/2-workspaceActions.Height/2,1=>local.Y+opacityBubble.Height/2+workspaceActions.Height/2,2=>local.X+opacityBubble.Width/2+workspaceActions.Width/2,_=>local.X-opacityBubble.Width/2-workspaceActions.Width/2};
 // 6/800 = 0.0075, the same gap as under a window toolbar; the sign depends on the edge.
 var expected=(edge==0||edge==3?1:-1)*6/800f;
 fc(Math.Abs(gap-expected)<.00001,Localization.UiStrings.aJW()+edge);
-fc(FindHitTarget(CreateCenteredPointer(opacityBubble,100,30),null)?.Kind==Localization.UiStrings.aJq(),Localization.UiStrings.aJw()+edge);
+fc(FindHitTarget(CreateCenteredPointer(opacityBubble,100,30),null)?.Kind==Localization.UiStrings.OpacityBubble(),Localization.UiStrings.aJw()+edge);
 m.SaveBitmap(opacityBubble,Localization.UiStrings.aJX()+edge);ClearOpacityTarget(null);}
 workspaceActions.SetVisible(false);
 }
@@ -133,37 +133,37 @@ p.Boxes[search.moving.Id]=exact;best=p;
 bestAlignment=horizontal?exact.Y-b.Y-(b.Height-layoutHeight)/2:exact.X-b.X-(b.Width-layoutWidth)/2;}
 // Set even when no candidate fits, which resets the slide to 0.
 layoutEdgeSlide=bestAlignment;return best;}
-string ResolveWindowTarget(PanelState view)=>view==dialogView?Localization.UiStrings.aJY():view==helpView?Localization.UiStrings.Wi():view==settingsView?Localization.UiStrings.cH():view==keyboardView?Localization.UiStrings.ks():view==sourceView?Localization.UiStrings.vP():view==widgetMenuView?Localization.UiStrings.WI():view is WidgetView widget?WindowTarget.Widget(widget.Definition.Id):view is ContentWindowState content?WindowTarget.Content(content.Content.Id):Localization.UiStrings.cG();
+string ResolveWindowTarget(PanelState view)=>view==dialogView?Localization.UiStrings.Dialog():view==helpView?Localization.UiStrings.Help():view==settingsView?Localization.UiStrings.SettingsWindow():view==keyboardView?Localization.UiStrings.KeyboardWindow():view==sourceView?Localization.UiStrings.SourceWindow():view==widgetMenuView?Localization.UiStrings.WI():view is WidgetView widget?WindowTarget.Widget(widget.Definition.Id):view is ContentWindowState content?WindowTarget.Content(content.Content.Id):Localization.UiStrings.FrameWindow();
 /// <summary>
 /// Help views are checked first. Fixed views are synced to the current project before being
 /// returned; unknown keys give null.
 /// </summary>
 PanelState GetViewForKey(string fa)
-{if(surfaces(fa)is{} places)return places;SyncLayoutsWithProject();return fa==Localization.UiStrings.cH()?settingsView:fa==Localization.UiStrings.ks()?keyboardView:fa==Localization.UiStrings.vP()?sourceView:fa==Localization.UiStrings.WI()?widgetMenuView:null;}
+{if(surfaces(fa)is{} places)return places;SyncLayoutsWithProject();return fa==Localization.UiStrings.SettingsWindow()?settingsView:fa==Localization.UiStrings.KeyboardWindow()?keyboardView:fa==Localization.UiStrings.SourceWindow()?sourceView:fa==Localization.UiStrings.WI()?widgetMenuView:null;}
 void SyncLayoutsWithProject()
 {if(windowLayoutProject==Project)return;windowLayoutProject=Project;
 // A saved layout overrides these defaults. The settings height is 560 × SettingsScale clamped to
 // 0.8–2, so 1.5 gives 840. The source height is 550 × SettingsScale clamped to 0.65–1.6.
-foreach(string fa in new[]{Localization.UiStrings.cH(),Localization.UiStrings.ks(),Localization.UiStrings.vP(),Localization.UiStrings.WI()}){var bh=fa==Localization.UiStrings.cH()?settingsView:fa==Localization.UiStrings.ks()?keyboardView:fa==Localization.UiStrings.vP()?sourceView:widgetMenuView;var fd=fa==Localization.UiStrings.cH()?new WindowLayoutState(1000,(int)Math.Round(560*Math.Clamp(Project.SettingsScale,.8,2)),1,1):fa==Localization.UiStrings.ks()?new WindowLayoutState(KeyboardWidth,KeyboardHeight,Project.KeyboardScale,1):fa==Localization.UiStrings.vP()?new WindowLayoutState(760,(int)Math.Round(550*Math.Clamp(Project.SettingsScale,.65,1.6)),1,1):new WindowLayoutState(WidgetWidth,Project.WidgetPickerHeight>0?Project.WidgetPickerHeight:WidgetHeight,1,1);var state=Project.WindowLayouts.GetValueOrDefault(fa)??fd;
+foreach(string fa in new[]{Localization.UiStrings.SettingsWindow(),Localization.UiStrings.KeyboardWindow(),Localization.UiStrings.SourceWindow(),Localization.UiStrings.WI()}){var bh=fa==Localization.UiStrings.SettingsWindow()?settingsView:fa==Localization.UiStrings.KeyboardWindow()?keyboardView:fa==Localization.UiStrings.SourceWindow()?sourceView:widgetMenuView;var fd=fa==Localization.UiStrings.SettingsWindow()?new WindowLayoutState(1000,(int)Math.Round(560*Math.Clamp(Project.SettingsScale,.8,2)),1,1):fa==Localization.UiStrings.KeyboardWindow()?new WindowLayoutState(KeyboardWidth,KeyboardHeight,Project.KeyboardScale,1):fa==Localization.UiStrings.SourceWindow()?new WindowLayoutState(760,(int)Math.Round(550*Math.Clamp(Project.SettingsScale,.65,1.6)),1,1):new WindowLayoutState(WidgetWidth,Project.WidgetPickerHeight>0?Project.WidgetPickerHeight:WidgetHeight,1,1);var state=Project.WindowLayouts.GetValueOrDefault(fa)??fd;
 // Generation and Dirty force the views to repaint at the new size.
 bh.LayoutWidth=state.Width;bh.LayoutHeight=state.Height;bh.Scale=state.Scale;bh.Opacity=state.Opacity;bh.Dirty=true;bh.Generation++;}}
-bool IsWindowOpen(string fa)=>surfaces(fa)is{} places?places.Open:fa==Localization.UiStrings.cH()?settingsOpen:fa==Localization.UiStrings.ks()?keyboardOpen:fa==Localization.UiStrings.vP()?sourcePicker!=Localization.UiStrings.Bx():fa==Localization.UiStrings.WI()&&widgetMenuOpen;
+bool IsWindowOpen(string fa)=>surfaces(fa)is{} places?places.Open:fa==Localization.UiStrings.SettingsWindow()?settingsOpen:fa==Localization.UiStrings.KeyboardWindow()?keyboardOpen:fa==Localization.UiStrings.SourceWindow()?sourcePicker!=Localization.UiStrings.Bx():fa==Localization.UiStrings.WI()&&widgetMenuOpen;
 /// <summary>
 /// Only ever closes the window.
 /// </summary>
 void ToggleWindow(string fa){if(surfaces(fa)is not null){CloseWindow(fa);return;}ResetWorkspace();
-if(fa==Localization.UiStrings.cH()){EndSourcePicker();settingsOpen=false;}
-else if(fa==Localization.UiStrings.ks())HideKeyboard();
-else if(fa==Localization.UiStrings.vP())EndSourcePicker();
+if(fa==Localization.UiStrings.SettingsWindow()){EndSourcePicker();settingsOpen=false;}
+else if(fa==Localization.UiStrings.KeyboardWindow())HideKeyboard();
+else if(fa==Localization.UiStrings.SourceWindow())EndSourcePicker();
 else if(fa==Localization.UiStrings.WI())widgetMenuOpen=false;
 var bh=ResolvePanel(fa);if(bh is not null)HideToolbar(bh);
 // Both hands must release before new input counts.
 waitForRelease[0]=waitForRelease[1]=true;nextUi=0;}
-int GetLayoutWidth(string fa,PanelState fb)=>fa==Localization.UiStrings.ks()?KeyboardWidth:fb is ContentWindowState?WidgetWidth:fb.LayoutWidth;
+int GetLayoutWidth(string fa,PanelState fb)=>fa==Localization.UiStrings.KeyboardWindow()?KeyboardWidth:fb is ContentWindowState?WidgetWidth:fb.LayoutWidth;
 /// <summary>
 /// Content height keeps the content's aspect at width 560; 1920x1080 gives 315, never below 1.
 /// </summary>
-int GetLayoutHeight(string fa,PanelState fb)=>fa==Localization.UiStrings.ks()?KeyboardHeight:fb is ContentWindowState content?Math.Max(1,(int)Math.Round(560*content.Content.Height/content.Content.Width)):fb is WidgetView widget?GetWidgetHeight(widget):fb.LayoutHeight;
+int GetLayoutHeight(string fa,PanelState fb)=>fa==Localization.UiStrings.KeyboardWindow()?KeyboardHeight:fb is ContentWindowState content?Math.Max(1,(int)Math.Round(560*content.Content.Height/content.Content.Width)):fb is WidgetView widget?GetWidgetHeight(widget):fb.LayoutHeight;
 /// <summary>
 /// Once the surface has rendered frames, its logical size wins over the layout size.
 /// </summary>
@@ -172,27 +172,27 @@ int GetSurfaceWidth(string fa,PanelState fb)=>fb.Surface is{Frames:>0}o?o.Logica
 /// Metres per layout pixel before panel scale. 0.0011607 × 560 = 0.65, 0.00094737 × 760 = 0.72 and
 /// 0.001125 × 800 = 0.9. Content windows use their width over 560.
 /// </summary>
-float GetPixelScale(string fa,PanelState fb)=>((fb is ContentWindowState content?(float)(FindHandPanel(fa)?.Width??content.Width)/560:FindHandPanel(fa) is{} panel?ResolvePanelScale(fa,fb,panel):fa==Localization.UiStrings.cH()?.0009f:fa==Localization.UiStrings.vP()?.00094736845f:fa==Localization.UiStrings.ks()?6e-4f:fa==Localization.UiStrings.Wi()?.001125f:.0011607142857142858f))*(float)GetPanelScale(fa,0);
+float GetPixelScale(string fa,PanelState fb)=>((fb is ContentWindowState content?(float)(FindHandPanel(fa)?.Width??content.Width)/560:FindHandPanel(fa) is{} panel?ResolvePanelScale(fa,fb,panel):fa==Localization.UiStrings.SettingsWindow()?.0009f:fa==Localization.UiStrings.SourceWindow()?.00094736845f:fa==Localization.UiStrings.KeyboardWindow()?6e-4f:fa==Localization.UiStrings.Help()?.001125f:.0011607142857142858f))*(float)GetPanelScale(fa,0);
 /// <summary>
 /// When resizing from the top-left and the window is not docked, the centre shifts by half the size
 /// change so the top-left corner stays put. For example, a 100 px narrower layout at 0.001 m per
 /// pixel moves the centre 0.05 m right.
 /// </summary>
 Matrix4x4 GetResizedPose(string fa,PanelState fb)=>GetPanelPose(fa,fb.ResizeFromTopLeft&&!panelDocks.Links.ContainsKey(fa)?MatrixMath.Translate(fb.Pose,GetPixelScale(fa,fb)*(GetSurfaceWidth(fa,fb)-GetLayoutWidth(fa,fb))/2f,-GetPixelScale(fa,fb)*(GetSurfaceHeight(fa,fb)-GetLayoutHeight(fa,fb))/2f,0):fb.Pose);
-(int Min,int MinHeight,int Max,int MaxHeight)GetSizeLimits(string fa,PanelState fb)=>fa==Localization.UiStrings.cH()?(640,NoticeWidth,1600,1280):fa==Localization.UiStrings.vP()?(480,320,1280,1120):fa==Localization.UiStrings.WI()?(298,228,1084,714):fa==Localization.UiStrings.Wi()?(480,384,1280,1120):fb is WidgetView?WindowSizePolicy.WidgetLimits:(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));
+(int Min,int MinHeight,int Max,int MaxHeight)GetSizeLimits(string fa,PanelState fb)=>fa==Localization.UiStrings.SettingsWindow()?(640,NoticeWidth,1600,1280):fa==Localization.UiStrings.SourceWindow()?(480,320,1280,1120):fa==Localization.UiStrings.WI()?(298,228,1084,714):fa==Localization.UiStrings.Help()?(480,384,1280,1120):fb is WidgetView?WindowSizePolicy.WidgetLimits:(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));
 WidgetLayoutSize GetLayoutSize(string fa,PanelState fb)
 {if(fb is ContentWindowState)return new(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));
 if(!IsSpecialTarget(fa)&&fb is WidgetView panel)return GetWidgetLayoutSize(panel,HasHandPanel(fa));
-var(minimumWidth,minimumHeight,maxWidth,maxHeight)=GetSizeLimits(fa,fb);var(width,height)=fa==Localization.UiStrings.cH()?(1000,WidgetWidth):fa==Localization.UiStrings.vP()?(760,550):fa==Localization.UiStrings.ks()?(KeyboardWidth,KeyboardHeight):fa==Localization.UiStrings.Wi()?(800,640):(WidgetWidth,WidgetHeight);
+var(minimumWidth,minimumHeight,maxWidth,maxHeight)=GetSizeLimits(fa,fb);var(width,height)=fa==Localization.UiStrings.SettingsWindow()?(1000,WidgetWidth):fa==Localization.UiStrings.SourceWindow()?(760,550):fa==Localization.UiStrings.KeyboardWindow()?(KeyboardWidth,KeyboardHeight):fa==Localization.UiStrings.Help()?(800,640):(WidgetWidth,WidgetHeight);
 // Only resizable presentations clamp the defaults to their size limits.
 return ClassifyPresentation(fa).CanResizeArea?new(WindowSizePolicy.Default(width,minimumWidth,maxWidth),WindowSizePolicy.Default(height,minimumHeight,maxHeight)):new(width,height);}
 void SaveLayoutState(string fa,PanelState fb)
-{if(fa==Localization.UiStrings.cG()||surfaces(fa)is not null)return;if(FindHandPanel(fa) is{} binding){if(fb is not ContentWindowState)binding.BodySize=new(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));binding.Scale=fb.Scale;return;}
+{if(fa==Localization.UiStrings.FrameWindow()||surfaces(fa)is not null)return;if(FindHandPanel(fa) is{} binding){if(fb is not ContentWindowState)binding.BodySize=new(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));binding.Scale=fb.Scale;return;}
 // The keyboard scale is also mirrored into Project.KeyboardScale.
-if(fb is ContentWindowState content){content.State.Scale=fb.Scale;return;}if(IsSpecialTarget(fa)){Project.WindowLayouts[fa]=new WindowLayoutState(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),fb.Scale,fb.Opacity);if(fa==Localization.UiStrings.ks())Project.KeyboardScale=fb.Scale;}
+if(fb is ContentWindowState content){content.State.Scale=fb.Scale;return;}if(IsSpecialTarget(fa)){Project.WindowLayouts[fa]=new WindowLayoutState(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),fb.Scale,fb.Opacity);if(fa==Localization.UiStrings.KeyboardWindow())Project.KeyboardScale=fb.Scale;}
 else if(fb is WidgetView panel)UseLiveSize(panel);}
 void MarkViewDirty(string fa,PanelState fb)
-{fb.Dirty=true;if(fa==Localization.UiStrings.WI())widgetMenuDirty=true;if(fa==Localization.UiStrings.vP())sourcePaintAt=0;nextUi=0;
+{fb.Dirty=true;if(fa==Localization.UiStrings.WI())widgetMenuDirty=true;if(fa==Localization.UiStrings.SourceWindow())sourcePaintAt=0;nextUi=0;
 }
 /// <summary>
 /// The chevrons highlight only while this key is hovered and the hover UV, scaled to pixels, falls

@@ -54,7 +54,7 @@ namespace MitaFen.Shell
                     Math.Abs(Active.Scale - workspaceDragScale) > 0.001)
                     CompletePracticeStep(1);
                 string dragKind = this.dragKind;
-                if (dragKind == UiStrings.sF() || dragKind == UiStrings.afd() || dragKind == UiStrings.aKO() ||
+                if (dragKind == UiStrings.LayoutDrag() || dragKind == UiStrings.StageScaleDragKind() || dragKind == UiStrings.aKO() ||
                     anchorHand >= 0 || dragKind.StartsWith(UiStrings.aKo(), StringComparison.Ordinal) ||
                     dragKind.StartsWith(UiStrings.wD(), StringComparison.Ordinal))
                     CompletePracticeStep(3);
@@ -170,7 +170,7 @@ namespace MitaFen.Shell
                     // The help panel is placed up-left relative to the head and then pulled into
                     // view, so it stays reachable whatever the head pose.
                     var helpAt = MatrixMath.LookAt(new Vector3(-0.72f, -0.08f, -1.15f), Vector3.Zero) * input.Head;
-                    var (_, helpWidth, helpHeight) = practice.GetPanelMetrics(UiStrings.Wi(), practice.helpView);
+                    var (_, helpWidth, helpHeight) = practice.GetPanelMetrics(UiStrings.Help(), practice.helpView);
                     practice.helpView.Pose = PullPanelIntoView(new MitaFen.Core.DockPanelState(helpAt, helpWidth, helpHeight,
                         true, 1, true), input.Head, FloatingPanelFar);
                 }
@@ -327,7 +327,7 @@ namespace MitaFen.Shell
 
         private bool HandleWindowClick(int hand, ControllerState state, PointerHit hit, double now)
         {
-            if (hit?.Kind != UiStrings.XE() || hit.Window == null || IsStageCandidate(hit.Window))
+            if (hit?.Kind != UiStrings.WindowHit() || hit.Window == null || IsStageCandidate(hit.Window))
                 return false;
             // Only the trigger's rising edge counts as a click. For a hand index outside 0..1
             // there is no previous state, so every frame with the trigger down counts.
@@ -361,7 +361,7 @@ namespace MitaFen.Shell
             if (helpTopic == UiStrings.jp())
                 return (activeWindowToolbar.Length > 0 && ResolvePanel(activeWindowToolbar)?.Toolbar.Settings.Expanded == true) ||
                        workspaceToolbar.Settings.Expanded
-                    ? UiStrings.cH()
+                    ? UiStrings.SettingsWindow()
                     : UiStrings.Bx();
             if (spatialTransfer?.WorkspaceCandidate == true) return UiStrings.kr();
             if (spatialTransfer?.Destination >= 0) return UiStrings.aKT();
@@ -370,18 +370,18 @@ namespace MitaFen.Shell
             {
                 // During a drag, the hint is suppressed when the dragged kind does not match what
                 // the current help topic is teaching.
-                if (dragKind == UiStrings.Wi() ||
-                    helpTopic == UiStrings.jP() && dragKind != UiStrings.jP() ||
-                    helpTopic == UiStrings.ks() && dragKind != UiStrings.ks() ||
+                if (dragKind == UiStrings.Help() ||
+                    helpTopic == UiStrings.WristWindow() && dragKind != UiStrings.WristWindow() ||
+                    helpTopic == UiStrings.KeyboardWindow() && dragKind != UiStrings.KeyboardWindow() ||
                     helpTopic == UiStrings.cb() && !IsWidgetKey(dragKind))
                     return UiStrings.Bx();
                 if (helpTopic == UiStrings.kW() && anchorHand >= 0)
                     return UiStrings.NQ();
                 if (helpTopic == UiStrings.kv() || helpTopic == UiStrings.kW())
-                    return dragKind == UiStrings.Xd() && FrameTime - dragStartedAt >= ModifierDoubleTapMs
+                    return dragKind == UiStrings.WorkspaceDrag() && FrameTime - dragStartedAt >= ModifierDoubleTapMs
                         ? UiStrings.abe()
                         : UiStrings.Bx();
-                return ScaleGrabbed || dragKind == UiStrings.Xd() || dragKind == UiStrings.jP()
+                return ScaleGrabbed || dragKind == UiStrings.WorkspaceDrag() || dragKind == UiStrings.WristWindow()
                     ? UiStrings.abe()
                     : UiStrings.Bx();
             }
@@ -401,13 +401,13 @@ namespace MitaFen.Shell
             ], int.MaxValue, false);
             // This is a measuring pass only. It finds the button height for a 448-wide row before
             // the real bitmap is sized.
-            var hitMeasure = BuildRenderContext(UiStrings.Xi(), 480, 100);
+            var hitMeasure = BuildRenderContext(UiStrings.PracticeActions(), 480, 100);
             var buttonHeight = completeButton.GetSize(hitMeasure, 448);
             hitMeasure.CloseDrawing();
             // Total height is the button height plus 28 for the header row and divider, and 34 of
             // padding. The header fills 10..32, the divider sits at 36, and the buttons start at
             // 44.
-            var draw = BuildRenderContext(UiStrings.Xi(), 480, (int)Math.Ceiling(buttonHeight + 28 + 34));
+            var draw = BuildRenderContext(UiStrings.PracticeActions(), 480, (int)Math.Ceiling(buttonHeight + 28 + 34));
             draw.DrawAttentionRow(
                 $"{LocalizationManager.Lookup(UiStrings.aKI())}{UiStrings.ib()}{PracticeKey(UiStrings.aKP())}{UiStrings.aKV()}{PracticeCompletedStepCount}{UiStrings.jr()}{practiceStepDone.Length}{UiStrings.aKv()}",
                 new Rect(18, 10, 444, 22), true);
@@ -429,7 +429,7 @@ namespace MitaFen.Shell
                 return;
             }
 
-            practiceActions ??= new OverlaySurface(UiStrings.Xi(), FloatingPanelOrder);
+            practiceActions ??= new OverlaySurface(UiStrings.PracticeActions(), FloatingPanelOrder);
             // The paint key combines every input that changes the image. The bitmap is rebuilt
             // only when one of them changes, for example a hover move or a newly completed step.
             var paint =
@@ -463,7 +463,7 @@ namespace MitaFen.Shell
                 : Project.SecondaryGrabStick;
         }
 
-        private bool GrabDistanceAvailable => dragHand >= 0 && (dragKind == UiStrings.Xd() || dragKind == UiStrings.jP() || IsManagedTarget(dragKind) ||
+        private bool GrabDistanceAvailable => dragHand >= 0 && (dragKind == UiStrings.WorkspaceDrag() || dragKind == UiStrings.WristWindow() || IsManagedTarget(dragKind) ||
                                                                 FindHandPanel(HandDragTarget) != null ||
                                                                 spatialTransfer is { Detached: true, Content: not null });
 
@@ -471,7 +471,7 @@ namespace MitaFen.Shell
                                                   Project.SecondaryGrabStick != GrabStickAction.None &&
                                                   (Project.SecondaryGrabStick == GrabStickAction.Scale ||
                                                    GrabDistanceAvailable) &&
-                                                  dragKind != UiStrings.Oi();
+                                                  dragKind != UiStrings.WorkspaceActions();
 
         private float ResolveGrabScroll(GrabStickAction action, bool[] ready, ref int owner)
         {
@@ -580,9 +580,9 @@ namespace MitaFen.Shell
                 ? handPanelDragPose
                 : transfer is { Detached: true, Content: not null }
                     ? transfer.Preview
-                    : dragKind == UiStrings.Xd()
+                    : dragKind == UiStrings.WorkspaceDrag()
                         ? groupPose
-                        : dragKind == UiStrings.jP()
+                        : dragKind == UiStrings.WristWindow()
                             ? wristDragPose
                             : ResolvePanel(dragKind).Pose;
             var forward = Vector3.TransformNormal(-Vector3.UnitZ, pose.RayPose);
@@ -597,7 +597,7 @@ namespace MitaFen.Shell
             if (current + delta < 0.1f && delta < 0 || current + delta > 8 && delta > 0)
                 return;
             var proposedTranslation = target.Translation + forward * delta;
-            var targetHand = dragKind == UiStrings.jP()
+            var targetHand = dragKind == UiStrings.WristWindow()
                 ? Project.Wrist.RightHand ? 1 : 0
                 : GetFollowTargetIndex(HandDragTarget);
             // Targets that follow a hand cannot be pushed more than 0.95 m from that hand's palm
@@ -629,13 +629,13 @@ namespace MitaFen.Shell
         private string ResolveFollowTarget(string target)
         {
             // Workspace-level drag kinds all follow the same target as the workspace key.
-            if (target == UiStrings.Xe() || target == UiStrings.Xh() || target == UiStrings.Xd() || target == UiStrings.Oi() || target == UiStrings.afd())
-                target = UiStrings.cG();
+            if (target == UiStrings.StageList() || target == UiStrings.HandFrameWindow() || target == UiStrings.WorkspaceDrag() || target == UiStrings.WorkspaceActions() || target == UiStrings.StageScaleDragKind())
+                target = UiStrings.FrameWindow();
             var visible = ResolveVisibleTarget(target);
             if (visible.Length > 0)
                 return visible;
             return GetDockRoot(target).StartsWith(UiStrings.Wk(), StringComparison.Ordinal)
-                ? ResolveVisibleTarget(UiStrings.cG())
+                ? ResolveVisibleTarget(UiStrings.FrameWindow())
                 : UiStrings.Bx();
         }
 
@@ -650,10 +650,10 @@ namespace MitaFen.Shell
         {
             var window = hit.Window;
             return window == null
-                ? MapFromLinkedKey(hit.Kind) ?? (hit.Kind == UiStrings.aJq() ? opacityTarget : hit.Kind)
+                ? MapFromLinkedKey(hit.Kind) ?? (hit.Kind == UiStrings.OpacityBubble() ? opacityTarget : hit.Kind)
                 : Active.ContentWindows.ContainsKey(window.Id)
                     ? MitaFen.Core.WindowTarget.Content(window.Id)
-                    : UiStrings.cG();
+                    : UiStrings.FrameWindow();
         }
 
         private bool TryHandleHoverExit(int hand, PointerHit hit)
@@ -694,7 +694,7 @@ namespace MitaFen.Shell
         {
             for (var i = 0; i <= panelDocks.Links.Count; i++)
             {
-                if (FindHandPanel(target) != null && (target != UiStrings.cG() || HandWorkspaceCompact))
+                if (FindHandPanel(target) != null && (target != UiStrings.FrameWindow() || HandWorkspaceCompact))
                     return target;
                 if (!panelDocks.Links.TryGetValue(target, out var next))
                     return UiStrings.Bx();
@@ -704,16 +704,16 @@ namespace MitaFen.Shell
             return UiStrings.Bx();
         }
 
-        private bool HandWorkspaceCompact => FindHandPanel(UiStrings.cG()) != null && gesture.Phase == WorkspacePhase.Hidden;
+        private bool HandWorkspaceCompact => FindHandPanel(UiStrings.FrameWindow()) != null && gesture.Phase == WorkspacePhase.Hidden;
 
-        private bool HandWorkspaceVisible => HandWorkspaceCompact && IsTargetShown(UiStrings.cG()) && !handWorkspaceView.Idle.Hidden;
+        private bool HandWorkspaceVisible => HandWorkspaceCompact && IsTargetShown(UiStrings.FrameWindow()) && !handWorkspaceView.Idle.Hidden;
 
         private bool IsTargetShown(string target)
         {
             if (GetFollowTargetIndex(target) is >= 0 and var i && handPanels[i].Shown &&
                 FindHandPanel(target) is { Collapsed: false } entry && ResolvePanel(target) is { } panel &&
                 (IsSpecialTarget(target) ? IsWindowOpen(target) : panel.Open))
-                return target != UiStrings.cG() || gesture.Phase == WorkspacePhase.Hidden;
+                return target != UiStrings.FrameWindow() || gesture.Phase == WorkspacePhase.Hidden;
             return false;
         }
 
@@ -775,12 +775,12 @@ namespace MitaFen.Shell
                 : GetHandPanelPose(target);
         }
 
-        private string HandDragTarget => dragKind == UiStrings.Xh()
-            ? UiStrings.cG()
+        private string HandDragTarget => dragKind == UiStrings.HandFrameWindow()
+            ? UiStrings.FrameWindow()
             : dragKind;
 
         private float WorkspaceHandScale =>
-            FindHandPanel(UiStrings.cG()) == null
+            FindHandPanel(UiStrings.FrameWindow()) == null
                 ? 1
                 : handPresentationWorkspace == Active.Id
                     ? handPresentationScale
@@ -801,7 +801,7 @@ namespace MitaFen.Shell
                     source = new Rect(0, 0, width, height);
                 }
 
-                var target = FindHandPanel(UiStrings.cG())?.Width ?? 0.24f;
+                var target = FindHandPanel(UiStrings.FrameWindow())?.Width ?? 0.24f;
                 // The height limit is the target width * 0.18 / 0.24, so the panel is three
                 // quarters as tall as it is wide. Both dimensions are floored at 20 to avoid
                 // dividing by zero. For example, a 0.24 target with 1000x600 bounds gives

@@ -21,15 +21,15 @@ internal sealed partial class HubController
         const double HandPresentationMillis = 240;
         var compact = HandWorkspaceCompact;
         var (x, y) = GetStageCenter();
-        var target = compact ? GetPanelPose(UiStrings.cG(), normalGroupPose) :
+        var target = compact ? GetPanelPose(UiStrings.FrameWindow(), normalGroupPose) :
             MatrixMath.Translate(normalGroupPose, (float)x / NormalWorkspaceUnits, (float)-y / NormalWorkspaceUnits, 0f);
         var targetScale = compact ? MiniWorkspaceScale : 1f;
-        if (handPresentationWorkspace != Active.Id || FindHandPanel(UiStrings.cG()) is null)
+        if (handPresentationWorkspace != Active.Id || FindHandPanel(UiStrings.FrameWindow()) is null)
         {
             handPresentationWorkspace = Active.Id;
             handPresentationCompact = compact;
             // Backdating the start by the full duration makes elapsed time already equal 240 ms,
-            // so on a workspace switch or when no UiStrings.cG() hand panel exists the pose jumps
+            // so on a workspace switch or when no UiStrings.FrameWindow() hand panel exists the pose jumps
             // straight to the target instead of animating.
             handPresentationStartedAt = now - HandPresentationMillis;
             handPresentationBlend = handPresentationFromBlend = compact ? 1f : 0f;
@@ -68,7 +68,7 @@ internal sealed partial class HubController
         var flat = GetStageCenter();
         // The animated center is used only if it was computed for the active workspace. Otherwise
         // the panel pose is read directly.
-        return MatrixMath.Translate(handPresentationWorkspace == Active.Id ? handPresentationCenter : GetPanelPose(UiStrings.cG(), normalGroupPose),
+        return MatrixMath.Translate(handPresentationWorkspace == Active.Id ? handPresentationCenter : GetPanelPose(UiStrings.FrameWindow(), normalGroupPose),
             (float)-flat.Item1 / WorkspaceUnits, (float)flat.Item2 / WorkspaceUnits, 0f);
     }
     float ResolvePanelScale(string key, PanelState panel, HandPanelBinding binding)
@@ -85,11 +85,11 @@ internal sealed partial class HubController
         return (float)(1 / binding.PixelsPerMeter);
     }
     /// <summary>
-    /// Hand-held targets use the smaller scale, except UiStrings.cG(), which uses it only when
+    /// Hand-held targets use the smaller scale, except UiStrings.FrameWindow(), which uses it only when
     /// compact.
     /// </summary>
-    float ResolveWristScale(string key) => FindHandPanel(key) is not null && (key != UiStrings.cG() || HandWorkspaceCompact) ? 0.00065f : 0.00125f;
-    bool IsPanelAttachedToHand(string key) => (HandWorkspaceCompact || HandWorkspaceMoving) && key != UiStrings.cG() && IsPanelDockedTo(key, UiStrings.cG());
+    float ResolveWristScale(string key) => FindHandPanel(key) is not null && (key != UiStrings.FrameWindow() || HandWorkspaceCompact) ? 0.00065f : 0.00125f;
+    bool IsPanelAttachedToHand(string key) => (HandWorkspaceCompact || HandWorkspaceMoving) && key != UiStrings.FrameWindow() && IsPanelDockedTo(key, UiStrings.FrameWindow());
     bool IsPanelDockedTo(string key, string ancestor)
     {
         var search = new DockSearch { key = key, Owner = this };
@@ -101,9 +101,9 @@ internal sealed partial class HubController
             // The walk stops at any panel held by a hand, so a hand-bound panel is never treated
             // as docked under an ancestor above it.
             if (FindHandPanel(search.key) is not null) return false;
-            // Under UiStrings.cG(), keys starting with UiStrings.Wk() are resolved by matching the
+            // Under UiStrings.FrameWindow(), keys starting with UiStrings.Wk() are resolved by matching the
             // active windows, not by dock links. The predicate is created once and reused.
-            if (ancestor == UiStrings.cG() && search.key.StartsWith(UiStrings.Wk(), StringComparison.Ordinal))
+            if (ancestor == UiStrings.FrameWindow() && search.key.StartsWith(UiStrings.Wk(), StringComparison.Ordinal))
                 return Active.Windows.Any(search.Predicate ??= search.Matches);
             // A key without a link is a root, so the ancestor was not found.
             if (!panelDocks.Links.TryGetValue(search.key, out var link)) return false;
@@ -112,13 +112,13 @@ internal sealed partial class HubController
         return false;
     }
     bool IsTargetActive(string key) =>
-        dragHand >= 0 && dragKind == UiStrings.jP() && key == HandWristTarget ||
+        dragHand >= 0 && dragKind == UiStrings.WristWindow() && key == HandWristTarget ||
         dragHand >= 0 && ResolveVisibleTarget(HandDragTarget) == key ||
         windowResize is { } resize && ResolveVisibleTarget(resize.Key) == key ||
         buttonPress is { } press && ResolveVisibleTarget(MapFromLinkedKey(press.Kind) ?? press.Kind) == key ||
         sliderCapture is not null && (opacityTarget == key || ResolvePanel(key)?.Surface == sliderSurface) ||
         pointer.Busy && pointer.Window is { } id
-            && (key == UiStrings.cG() && !Active.ContentWindows.ContainsKey(id) || key == WindowTarget.Content(id)) ||
+            && (key == UiStrings.FrameWindow() && !Active.ContentWindows.ContainsKey(id) || key == WindowTarget.Content(id)) ||
         !string.IsNullOrEmpty(widgetScrollKey) && ResolveVisibleTarget(widgetScrollKey) == key;
     bool TryGetHeadPose(out Matrix4x4 head)
     {
@@ -138,7 +138,7 @@ internal sealed partial class HubController
         // The dock link is removed before SavePanelDocks, so the dropped panel is saved as
         // free-standing.
         panelDocks.Links.Remove(id);
-        if (id == UiStrings.cG() && !binding.Collapsed)
+        if (id == UiStrings.FrameWindow() && !binding.Collapsed)
         {
             gesture.Hide();
             gesture.DoubleGrab(SharedOptions.Follow);
@@ -159,7 +159,7 @@ internal sealed partial class HubController
     }
     void ApplyMotionPreference(string id)
     {
-        if (id == UiStrings.cG())
+        if (id == UiStrings.FrameWindow())
         {
             foreach (var window in Active.Windows) windows.GetValueOrDefault(window.Id)?.BeginPlacement(ReducedMotion);
         }
@@ -167,7 +167,7 @@ internal sealed partial class HubController
     }
     void RevealPanel(string id)
     {
-        if (id == UiStrings.cG())
+        if (id == UiStrings.FrameWindow())
         {
             projection.BeginReveal(); projectionTarget = true; projectionPreview = false;
             foreach (var window in Active.Windows) windows.GetValueOrDefault(window.Id)?.CancelPlacement();
@@ -202,7 +202,7 @@ internal sealed partial class HubController
     /// If any condition fails, this returns UiStrings.Bx().
     /// </summary>
     string HandWristTarget => Active.HandPanels.TryGetValue(Project.Wrist.RightHand ? FollowTarget.RightHand : FollowTarget.LeftHand, out var binding) && !binding.Collapsed &&
-        binding.Target is var target && (target != UiStrings.cG() || HandWorkspaceCompact) && ResolvePanel(target) is { } window &&
+        binding.Target is var target && (target != UiStrings.FrameWindow() || HandWorkspaceCompact) && ResolvePanel(target) is { } window &&
         (IsSpecialTarget(target) ? IsWindowOpen(target) : window.Open) && IsPanelVisible2(target, window) ? target : UiStrings.Bx();
     bool FlatWristPresentation => Project.FlatWrist || HandWristTarget.Length > 0;
     void ApplyWristLayoutTarget()
@@ -211,7 +211,7 @@ internal sealed partial class HubController
         if (wristLayoutTarget == t) return;
         // A wrist drag is finished before the target changes, so it does not continue on a panel
         // it no longer refers to.
-        if (dragHand >= 0 && dragKind == UiStrings.jP()) FinishDrag();
+        if (dragHand >= 0 && dragKind == UiStrings.WristWindow()) FinishDrag();
         wristLayoutTarget = t;
         // Clearing the hits and painted markers and zeroing nextUi forces the wrist UI to repaint
         // for the new target.
@@ -227,7 +227,7 @@ internal sealed partial class HubController
     ToolbarItem[] GetWristToolbarEntries()
     {
         var (left, right, center) = BuildToolbarGroups(HandWristTarget, [],
-            [], CreateWristToolbarEntries().Item3, UiStrings.jP());
+            [], CreateWristToolbarEntries().Item3, UiStrings.WristWindow());
         return [.. left, .. right, .. center];
     }
     /// <summary>
@@ -274,12 +274,12 @@ internal sealed partial class HubController
     }
     void HandleToolbarPress(PointerHit? button)
     {
-        // Presses on UiStrings.jP() or UiStrings.wv() entries leave the expansion unchanged. Any
+        // Presses on UiStrings.WristWindow() or UiStrings.WristDateWindow() entries leave the expansion unchanged. Any
         // other press, including a null hit, collapses it unless it falls inside the time bounds.
-        if (!handWristExpanded || button?.Kind == UiStrings.jP() || button?.Kind == UiStrings.wv()) return;
+        if (!handWristExpanded || button?.Kind == UiStrings.WristWindow() || button?.Kind == UiStrings.WristDateWindow()) return;
         // The hit UV is scaled to toolbar pixels so it can be compared with handWristTimeBounds,
         // which is recorded in render pixels.
-        if (button?.Kind == UiStrings.Xg() &&
+        if (button?.Kind == UiStrings.HandWristToolbar() &&
             handWristTimeBounds.Contains(new Point(button.Uv.X * (handWristToolbar?.LogicalWidth ?? PresentedHandWristToolbarWidth), button.Uv.Y * HandWristToolbarHeight)))
             return;
         SetWristExpanded(false);
@@ -292,19 +292,19 @@ internal sealed partial class HubController
             Project.Clock12Hour ? UiStrings.akb() : UiStrings.akB(),
             LocalizationManager.Current.Culture);
         var actions = new ToolbarItem[] {
-            new(UiStrings.jP(), time, time, guard.RunRefresh, handWristExpanded, true, null, UiStrings.Bx(),
+            new(UiStrings.WristWindow(), time, time, guard.RunRefresh, handWristExpanded, true, null, UiStrings.Bx(),
                 false, false, false, UiStrings.akC(), UiStrings.akc(), UiStrings.Bx()),
             new(UiStrings.Ns(), LocalizationManager.Lookup(UiStrings.akD()), LocalizationManager.Lookup(Project.SingleHandMode ? UiStrings.akE() : UiStrings.akd()),
                 guard.RunReload, Project.SingleHandMode, true, null, UiStrings.Bx(), false, false, false, UiStrings.Ns(), UiStrings.Bx(), UiStrings.Bx()),
-            new(UiStrings.cH(), UiStrings.ake(), UiStrings.ake(), guard.RunWithCachedCallback, settingsOpen, true, null, UiStrings.Bx(),
-                false, false, false, UiStrings.cH(), UiStrings.Bx(), UiStrings.Bx())
+            new(UiStrings.SettingsWindow(), UiStrings.ake(), UiStrings.ake(), guard.RunWithCachedCallback, settingsOpen, true, null, UiStrings.Bx(),
+                false, false, false, UiStrings.SettingsWindow(), UiStrings.Bx(), UiStrings.Bx())
         };
         return ([], [], actions);
     }
     BitmapSource GetToolbarBitmap() => RenderToolbar(GetWristToolbarEntries());
     BitmapSource RenderToolbar(ToolbarItem[] actions)
     {
-        var e = BuildRenderContext(UiStrings.Xg(), MeasureToolbarWidth(actions), HandWristToolbarHeight);
+        var e = BuildRenderContext(UiStrings.HandWristToolbar(), MeasureToolbarWidth(actions), HandWristToolbarHeight);
         // The start offset and 6 px spacing must match MeasureToolbarWidth, or the last entry can
         // fall outside the bitmap.
         var x = 8.0;
@@ -339,17 +339,17 @@ internal sealed partial class HubController
         WristMedia(shown && handWristExpanded);
         wristRing?.SetVisible(false);
         wristRingLower?.SetVisible(false); wristTime?.SetVisible(false); wristDate?.SetVisible(false);
-        handWristToolbar ??= new OverlaySurface(UiStrings.Xg(), PanelOrderFor(key));
+        handWristToolbar ??= new OverlaySurface(UiStrings.HandWristToolbar(), PanelOrderFor(key));
         var actions = GetWristToolbarEntries();
         var toolbarSignature = JoinEntryLabels(actions);
         // The hovered entry's bounds are part of the signature, so moving between entries forces a
         // repaint.
-        var toolbarPresentationChanged = hoverKind == UiStrings.Xg() ? handWristToolbarHits.Find(IsHoverInsideToolbar)?.Bounds : null;
+        var toolbarPresentationChanged = hoverKind == UiStrings.HandWristToolbar() ? handWristToolbarHits.Find(IsHoverInsideToolbar)?.Bounds : null;
         // Every input that changes the toolbar bitmap must appear in this signature, or the
         // toolbar keeps showing a stale image. The time formatted with UiStrings.akf() makes it
         // repaint when that text changes.
         var handWristToolbarPresentationSignature =
-            $"{MeasureToolbarWidth(actions)}{UiStrings.jr()}{toolbarSignature}{UiStrings.jr()}{key}{UiStrings.jr()}{Active.Id}{UiStrings.jr()}{DateTime.Now.ToString(UiStrings.akf())}{UiStrings.jr()}{Project.Clock12Hour}{UiStrings.jr()}{Project.SingleHandMode}{UiStrings.jr()}{settingsOpen}{UiStrings.jr()}{handWristExpanded}{UiStrings.jr()}{LocalizationManager.Current.Revision}{UiStrings.jr()}{Project.InterfaceFontScale}{UiStrings.jr()}{Project.InterfaceBackgroundTransparency}{UiStrings.jr()}{theme.GetHashCode()}{UiStrings.jr()}{toolbarPresentationChanged}{UiStrings.jr()}{hoverKind == UiStrings.Xg() && hoverPressed}";
+            $"{MeasureToolbarWidth(actions)}{UiStrings.jr()}{toolbarSignature}{UiStrings.jr()}{key}{UiStrings.jr()}{Active.Id}{UiStrings.jr()}{DateTime.Now.ToString(UiStrings.akf())}{UiStrings.jr()}{Project.Clock12Hour}{UiStrings.jr()}{Project.SingleHandMode}{UiStrings.jr()}{settingsOpen}{UiStrings.jr()}{handWristExpanded}{UiStrings.jr()}{LocalizationManager.Current.Revision}{UiStrings.jr()}{Project.InterfaceFontScale}{UiStrings.jr()}{Project.InterfaceBackgroundTransparency}{UiStrings.jr()}{theme.GetHashCode()}{UiStrings.jr()}{toolbarPresentationChanged}{UiStrings.jr()}{hoverKind == UiStrings.HandWristToolbar() && hoverPressed}";
         // Painting happens only while shown, and only when the signature changed or controls are
         // moving.
         if (shown && (handWristToolbarPainted != handWristToolbarPresentationSignature || ControlsMoving))
@@ -358,7 +358,7 @@ internal sealed partial class HubController
             handWristToolbarPainted = handWristToolbarPresentationSignature;
         }
         var toolbarPose = ComputeToolbarPose(key);
-        UpdateSurfaceDim(handWristToolbar, dragKind == UiStrings.jP() ? UiStrings.jP() : key, now);
+        UpdateSurfaceDim(handWristToolbar, dragKind == UiStrings.WristWindow() ? UiStrings.WristWindow() : key, now);
         handWristToolbar.SetPlacement(toolbarPose.Pose, toolbarPose.Width, 1);
         handWristToolbar.UpdateFade(shown, now, ReducedMotion, false);
         // Because of &=, this can only clear interactivity: it is off during any drag or while the
@@ -366,7 +366,7 @@ internal sealed partial class HubController
         handWristToolbar.Interactive &= dragHand < 0 && !HandWorkspaceMoving;
         if (shown && handWristExpanded) { UpdateTelemetry(now); RepaintWrist(now); }
         var wristPose = ComputeWristPanelPose(key);
-        UpdateSurfaceDim(wrist, dragKind == UiStrings.jP() ? UiStrings.jP() : key, now);
+        UpdateSurfaceDim(wrist, dragKind == UiStrings.WristWindow() ? UiStrings.WristWindow() : key, now);
         wrist.SetPlacement(wristPose.Pose, wristPose.Width, (float)Project.Wrist.Opacity);
         wrist.UpdateFade(shown && handWristExpanded, now, ReducedMotion, false);
         wrist.Interactive &= shown && handWristExpanded && dragHand < 0;

@@ -17,7 +17,7 @@ internal sealed partial class HubController
 	private string HoverHint()
 	{
 		// Hints exist only for the settings surface. Everything else gets the default hint.
-		if (hoverKind != UiStrings.cH())
+		if (hoverKind != UiStrings.SettingsWindow())
 		{
 			return UiStrings.Bx();
 		}

@@ -26,7 +26,7 @@ internal sealed partial class HubController
         // with false instead of looping. A chain of N links has at most N parents.
         for (int hop = 0; hop <= panelDocks.Links.Count; hop++)
         {
-            if (key == UiStrings.WorkspaceKey())
+            if (key == UiStrings.FrameWindow())
                 return WorkspaceShown && !idle.Hidden || HandWorkspaceVisible;
             if (key.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal))
             {
@@ -59,7 +59,7 @@ internal sealed partial class HubController
             if (parent == null)
                 return true;
 
-            if (parent == UiStrings.WorkspaceKey() || parent.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal))
+            if (parent == UiStrings.FrameWindow() || parent.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal))
             {
                 if (gesture.Phase == WorkspacePhase.Preview || HandWorkspaceMoving || (gesture.Phase == WorkspacePhase.Visible && !projection.Ready)) return false;
             }
@@ -75,7 +75,7 @@ internal sealed partial class HubController
         if (parent == null) return true;
         if (!IsPanelVisible2(parent)) return false;
         string root = GetDockRoot(parent);
-        return root == UiStrings.WorkspaceKey() || root.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal) ? WidgetWorkspaceActive : IsPanelInteractive(root);
+        return root == UiStrings.FrameWindow() || root.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal) ? WidgetWorkspaceActive : IsPanelInteractive(root);
     }
 
     private (PanelDock Link, Matrix4x4 Pose, float W, float H)? ResolveDockPlacement(string key, Dictionary<string, DockPanelState> states)
@@ -152,12 +152,12 @@ internal sealed partial class HubController
         // their parent. The hop cap matches the other dock-chain walks.
         for (int hop = 0; hop <= panelDocks.Links.Count; hop++)
         {
-            bool workspaceOwned = key == UiStrings.WorkspaceKey() || key.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal);
+            bool workspaceOwned = key == UiStrings.FrameWindow() || key.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal);
             // Here && binds tighter than ||, so each line is one independent reason to dim. A
             // spatial transfer dims both its target and the transferred content's panel.
             bool dragged = HandDragTarget == key
-                || dragKind == UiStrings.WristDragKind() && key == HandWristTarget
-                || workspaceOwned && (dragKind == UiStrings.WorkspaceMoveKind() || dragKind == UiStrings.WorkspaceScaleKind() || dragKind == UiStrings.WorkspaceActionsKind())
+                || dragKind == UiStrings.WristWindow() && key == HandWristTarget
+                || workspaceOwned && (dragKind == UiStrings.WorkspaceDrag() || dragKind == UiStrings.WorkspaceScaleKind() || dragKind == UiStrings.WorkspaceActions())
                 || dragKind == UiStrings.AuxiliaryDragKind() && key == UiStrings.AuxiliaryPanelKey()
                 || dragWindow != null && key == UiStrings.ContentKeyPrefix() + dragWindow.Id.ToString()
                 || spatialTransfer?.Content != null
@@ -214,19 +214,19 @@ internal sealed partial class HubController
 
     private bool HasPanelOverride(string key)
     {
-        return FindHandPanel(key) != null && (key != UiStrings.WorkspaceKey() || HandWorkspaceCompact);
+        return FindHandPanel(key) != null && (key != UiStrings.FrameWindow() || HandWorkspaceCompact);
     }
 
     private bool IsWorkspaceActive(string key)
     {
-        return key == UiStrings.WorkspaceKey() && !HandWorkspaceCompact ? WidgetWorkspaceActive : IsPanelInteractive(key);
+        return key == UiStrings.FrameWindow() && !HandWorkspaceCompact ? WidgetWorkspaceActive : IsPanelInteractive(key);
     }
 
     private double GetTargetOpacity(string key)
     {
         if (HasPanelOverride(key))
             return FindHandPanel(key).Opacity;
-        if (key == UiStrings.WorkspaceKey())
+        if (key == UiStrings.FrameWindow())
             return Active.Opacity;
         return ResolvePanel(key)?.Opacity ?? 1d;
     }
@@ -244,7 +244,7 @@ internal sealed partial class HubController
         {
             FindHandPanel(key).Opacity = value;
         }
-        else if (key == UiStrings.WorkspaceKey())
+        else if (key == UiStrings.FrameWindow())
         {
             Active.Opacity = value;
         }
@@ -266,7 +266,7 @@ internal sealed partial class HubController
         // The target is copied so the callback stays tied to this panel even if opacityTarget
         // changes later.
         string target = opacityTarget;
-        HudPainter painter = BuildRenderContext(UiStrings.OpacityBubbleKey(), OpacityWidth, OpacityHeight);
+        HudPainter painter = BuildRenderContext(UiStrings.OpacityBubble(), OpacityWidth, OpacityHeight);
         painter.DrawSliderRow(UiStrings.OpacityLabel(), new Rect(14, 10, 152, 36), GetTargetOpacity(target), value => SetTargetOpacity(target, value), true);
         opacityHits = painter.Hits;
         return painter.RenderBitmap();
@@ -276,7 +276,7 @@ internal sealed partial class HubController
     {
         if (opacityTarget.Length == 0)
             return;
-        OverlaySurface anchor = opacityTarget == UiStrings.WorkspaceKey() && !HandWorkspaceCompact
+        OverlaySurface anchor = opacityTarget == UiStrings.FrameWindow() && !HandWorkspaceCompact
             ? workspaceActions
             : ResolvePanel(opacityTarget)?.Toolbar.Surface;
         // The bubble closes when the workspace changed, the panel became docked or inactive, any
@@ -287,7 +287,7 @@ internal sealed partial class HubController
             ClearOpacityTarget(null);
             return;
         }
-        opacityBubble ??= new OverlaySurface(UiStrings.OpacityBubbleKey(), ActiveHintSortOrder);
+        opacityBubble ??= new OverlaySurface(UiStrings.OpacityBubble(), ActiveHintSortOrder);
         opacityBubble.SetSortOrder(ActiveHintSortOrder);
         string separator = UiStrings.Separator();
         // The bubble repaints only when an input to its image changes: target, value, theme, font
@@ -307,7 +307,7 @@ internal sealed partial class HubController
 
     private Matrix4x4 GetBubblePose(OverlaySurface anchor)
     {
-        bool workspaceBar = opacityTarget == UiStrings.WorkspaceKey() && !HandWorkspaceCompact;
+        bool workspaceBar = opacityTarget == UiStrings.FrameWindow() && !HandWorkspaceCompact;
         List<HitRegion> hits = workspaceBar ? workspaceActionHits : ResolvePanel(opacityTarget).Toolbar.Hits;
         // Find returns null when the toolbar has no opacity button. ComputeBubblePose then starts
         // from the anchor centre.
@@ -371,10 +371,10 @@ internal sealed partial class HubController
     {
         // A hit on the bubble keeps it open. A hit on anything other than its owning toolbar
         // closes it.
-        if (opacityTarget.Length == 0 || hit?.Kind == UiStrings.OpacityBubbleKey())
+        if (opacityTarget.Length == 0 || hit?.Kind == UiStrings.OpacityBubble())
             return;
-        string ownerKind = opacityTarget == UiStrings.WorkspaceKey() && !HandWorkspaceCompact
-            ? UiStrings.WorkspaceActionsKind()
+        string ownerKind = opacityTarget == UiStrings.FrameWindow() && !HandWorkspaceCompact
+            ? UiStrings.WorkspaceActions()
             : MapToLinkedKey(opacityTarget);
         if (hit?.Kind != ownerKind)
             ClearOpacityTarget(null);

@@ -86,7 +86,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
    if(!IsWindowHidden(workspace)){surface.SetVisible(false);surface.Interactive=false;continue;}
    // During a hand drag of this window, bounds follow the live drag rectangle instead of the
    // stored stage rect.
-   Rect bounds;if(!contentRenderable&&dragKind==UiStrings.sF()&&dragHand>=0&&layoutDragged?.Id==workspace.Id)bounds=new(layoutPosition.X,layoutPosition.Y,layoutWidth,layoutHeight);
+   Rect bounds;if(!contentRenderable&&dragKind==UiStrings.LayoutDrag()&&dragHand>=0&&layoutDragged?.Id==workspace.Id)bounds=new(layoutPosition.X,layoutPosition.Y,layoutWidth,layoutHeight);
    else bounds=contentRenderable?new(0,0,workspace.Width,workspace.Height):StageRectFor(workspace);
    var mask=IsStageCandidate(workspace)?ClipToStage(bounds):bounds;
    // A window clipped away entirely is hidden and made non-interactive.
@@ -108,10 +108,10 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
    var interactive=contentRenderable?IsPanelInteractive(key)&&content!=null&&!content.Idle.Hidden:
     renderable&&projection.Ready&&(!idle.Hidden&&idle.Opacity>=.99f||HandWorkspaceVisible);
    // The alpha is the window opacity times the hand panel's opacity, or 1 when no panel is found.
-   if(HandWorkspaceVisible&&!contentRenderable)surface.SetPlacedAlpha((float)(workspace.Opacity*(FindHandPanel(UiStrings.cG())?.Opacity??1d)));
+   if(HandWorkspaceVisible&&!contentRenderable)surface.SetPlacedAlpha((float)(workspace.Opacity*(FindHandPanel(UiStrings.FrameWindow())?.Opacity??1d)));
    // When a source with a frame exists, interaction also needs a full-ready stream. Outside stage
    // mode, it also needs no recorded capture failure.
-   surface.Interactive=interactive&&IsPanelVisible(contentRenderable?key:UiStrings.cG())&&!StageMoving&&(contentRenderable||!HandWorkspaceMoving)&&
+   surface.Interactive=interactive&&IsPanelVisible(contentRenderable?key:UiStrings.FrameWindow())&&!StageMoving&&(contentRenderable||!HandWorkspaceMoving)&&
     (missingSourceHits.ContainsKey(workspace.Id)||FindSourceWithFrame(workspace) is not{} frameSource||(gpuCapture?.UpsertStream(frameSource).FullReady??false))&&
     (IsStageCandidate(workspace)||missingSourceHits.ContainsKey(workspace.Id)||!captureFailures.ContainsKey(workspace.SourceId));
    var visible=contentRenderable?IsWindowVisible(workspace):HandWorkspaceCompact?HandWorkspaceVisible&&reveal>0:reveal>0&&idle.Opacity>0;
@@ -133,7 +133,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
    }else{surface.SetVisible(visible&&workspace.Visible&&surface.Frames>0);surface.Interactive&=!surface.PlacementMoving;}
   }
   UpdateStageDragHighlight(i);if(i>=nextCapture)nextCapture=i+2000;
-  diagnosticStage=UiStrings.jP();
+  diagnosticStage=UiStrings.WristWindow();
   liveTrace?.EndStage(LiveTracePhases.Capture);
   var handToolsMoved=UpdateHandToolPlacement(i,preview);
   diagnosticStage=UiStrings.aOf();
@@ -156,11 +156,11 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
      (settingsOpen&&(settings.Frames==0||SettingsSizePending))||
      (handControls&&tools.Frames==0)){
    if(handToolsMoved)RepaintWrist(i);
-   if(settingsOpen&&(settingsRasterJob!=null||SettingsSizePending||nextUi==0||settings.Frames==0||ControlsMoving||hoverKind==UiStrings.cH()||i>=nextSettingsPaint)){
+   if(settingsOpen&&(settingsRasterJob!=null||SettingsSizePending||nextUi==0||settings.Frames==0||ControlsMoving||hoverKind==UiStrings.SettingsWindow()||i>=nextSettingsPaint)){
     // Settings are repainted at least every 500 ms while open.
     var raster=Stopwatch.GetTimestamp();UpdateSettingsRaster();liveTrace?.AddStageElapsed(LiveTracePhases.SettingsRaster,raster);nextSettingsPaint=i+500;
    }
-   if(keyboardWanted&&(keyboardRasterJob!=null||nextUi==0||keyboard.Frames==0||!cachedKeyboardMotionComplete||hoverKind==UiStrings.ks()||i>=nextKeyboardPaint)){var raster=Stopwatch.GetTimestamp();RefreshKeyboardRaster();liveTrace?.AddStageElapsed(LiveTracePhases.KeyboardRaster,raster);nextKeyboardPaint=i+500;}
+   if(keyboardWanted&&(keyboardRasterJob!=null||nextUi==0||keyboard.Frames==0||!cachedKeyboardMotionComplete||hoverKind==UiStrings.KeyboardWindow()||i>=nextKeyboardPaint)){var raster=Stopwatch.GetTimestamp();RefreshKeyboardRaster();liveTrace?.AddStageElapsed(LiveTracePhases.KeyboardRaster,raster);nextKeyboardPaint=i+500;}
    if(handControls)tools.UploadBitmap(BuildToolbarBitmap());
    // While UI is moving, the next repaint is due immediately; otherwise it waits 100 ms.
    nextUi=i+(UiMoving?0:100);
@@ -168,9 +168,9 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   // The keyboard takes input only once the published raster matches the current context.
   keyboard.Interactive=keyboardWanted&&publishedKeyboardContext==KeyboardContextKey();
   settings.Interactive=settingsOpen;
-  UpdateSurfaceState(UiStrings.ks(),keyboard,keyboardWanted,i);
+  UpdateSurfaceState(UiStrings.KeyboardWindow(),keyboard,keyboardWanted,i);
   UpdateSourcePicker(i,settingsOpen);
-  UpdateSurfaceState(UiStrings.cH(),settings,settingsOpen,i);
+  UpdateSurfaceState(UiStrings.SettingsWindow(),settings,settingsOpen,i);
   // The toolbar is centred under the window bounds, 0.105 below their bottom edge and slightly in
   // front of them.
   if(handControls){var rect=GetWindowsBounds();tools.SetPlacement(MatrixMath.Translate(groupPose,(float)(rect.X+rect.Width/2)/WorkspaceUnits,(float)(-(rect.Y+rect.Height))/WorkspaceUnits-.105f,.006f),.8325f,1);}
@@ -194,7 +194,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  void ToggleEdit(){if(gesture.Phase==WorkspacePhase.Hidden)ActivateWorkspace();
   if(gesture.Phase!=WorkspacePhase.Visible)return;
   FinishDrag();CloseKeyboard(true);edit=!edit;nextUi=0;}
- internal BitmapSource BuildToolbarBitmap(){var r=BuildRenderContext(UiStrings.OJ(),740,48);
+ internal BitmapSource BuildToolbarBitmap(){var r=BuildRenderContext(UiStrings.ToolsHit(),740,48);
   r.DrawButton(UiStrings.aOG(),new(640,8,94,30),ReloadSources,false,true,false,true,OpacityPaddingX,true,false,false,false,null);
   r.DrawButton(UiStrings.xt(),new(6,8,34,30),SetScaleSmall,false,selected?.Locked==false,false,true,OpacityPaddingX,true,false,false,false,null);
   r.DrawButton(UiStrings.alV(),new(44,8,50,30),ResetScale,false,selected?.Locked==false,false,true,OpacityPaddingX,true,false,false,false,null);

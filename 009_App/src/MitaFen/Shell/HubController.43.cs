@@ -35,7 +35,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     private void UpdateSettingsRaster()
     {
         CompleteConfigurationRead();
-        bool completeFrame = sourcePicker == Localization.UiStrings.Bx() && workspaceMenu == Localization.UiStrings.Bx() && workspaceSelect == Localization.UiStrings.Bx() && layoutDragHand < 0 && sliderCapture == null && (settingsPanHand >= 0 || Array.Exists(hands, static candidate => candidate.Trigger) && hoverKind == Localization.UiStrings.cH());
+        bool completeFrame = sourcePicker == Localization.UiStrings.Bx() && workspaceMenu == Localization.UiStrings.Bx() && workspaceSelect == Localization.UiStrings.Bx() && layoutDragHand < 0 && sliderCapture == null && (settingsPanHand >= 0 || Array.Exists(hands, static candidate => candidate.Trigger) && hoverKind == Localization.UiStrings.SettingsWindow());
         var job = settingsRasterJob;
         if (job != null)
         {
@@ -84,7 +84,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                             }
                             if (resized)
                             {
-                                SyncDockedPanels(Localization.UiStrings.cH());
+                                SyncDockedPanels(Localization.UiStrings.SettingsWindow());
                             }
                         }
                         else
@@ -183,7 +183,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     // top row.
                     pointerY = (0.5 - localPoint.Y / settings.Height) * SettingsHeight;
                 }
-                else if (hit?.Kind == Localization.UiStrings.cH())
+                else if (hit?.Kind == Localization.UiStrings.SettingsWindow())
                 {
                     pointerY = hit.Uv.Y * SettingsHeight;
                 }
@@ -230,7 +230,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         }
         // A reorder starts only on the trigger's rising edge, with no grip, popup or other drag
         // active.
-        if (hit?.Kind != Localization.UiStrings.cH() || sourcePicker != Localization.UiStrings.Bx() || workspaceSelect != Localization.UiStrings.Bx() || controller.Grip || !controller.Trigger || previousTrigger[hand] || pointer.Busy || dragHand >= 0 || layoutDragHand >= 0)
+        if (hit?.Kind != Localization.UiStrings.SettingsWindow() || sourcePicker != Localization.UiStrings.Bx() || workspaceSelect != Localization.UiStrings.Bx() || controller.Grip || !controller.Trigger || previousTrigger[hand] || pointer.Busy || dragHand >= 0 || layoutDragHand >= 0)
         {
             return false;
         }
@@ -412,7 +412,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     // A press on a button only acts on release, and only if all of these hold: no
                     // pan passed the 8-pixel threshold, the content key is unchanged, and the
                     // release point is still inside the same button.
-                    var clickedAction = !settingsPanning && settingsPanContentKey == BuildPanContentKey(settingsPanTarget) && hit?.Kind == Localization.UiStrings.cH() && settingsPanButton is { } pressed && pressed.Bounds.Contains(new System.Windows.Point(hit.Uv.X * SettingsWidth, hit.Uv.Y * SettingsHeight)) ? pressed : null;
+                    var clickedAction = !settingsPanning && settingsPanContentKey == BuildPanContentKey(settingsPanTarget) && hit?.Kind == Localization.UiStrings.SettingsWindow() && settingsPanButton is { } pressed && pressed.Bounds.Contains(new System.Windows.Point(hit.Uv.X * SettingsWidth, hit.Uv.Y * SettingsHeight)) ? pressed : null;
                     CloseKeyboard(true);
                     settingsPanButton = null;
                     if (clickedAction != null)
@@ -445,7 +445,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             settingsPanButton = null;
             return !controller.Grip;
         }
-        if (hit?.Kind != Localization.UiStrings.cH() || sourcePicker != Localization.UiStrings.Bx() || controller.Grip || !controller.Trigger || previousTrigger[hand] || pointer.Busy || dragHand >= 0 || layoutDragHand >= 0)
+        if (hit?.Kind != Localization.UiStrings.SettingsWindow() || sourcePicker != Localization.UiStrings.Bx() || controller.Grip || !controller.Trigger || previousTrigger[hand] || pointer.Busy || dragHand >= 0 || layoutDragHand >= 0)
         {
             return false;
         }
@@ -616,7 +616,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             Project.SingleHandGripOnly = handSummonMode[1 - hand] == 2;
         }
         ResetWorkspace();
-        CloseWindow(Localization.UiStrings.aJY());
+        CloseWindow(Localization.UiStrings.Dialog());
         Project.SingleHandMode = active;
         // A pending gesture was started under the old mode, so it is cancelled.
         if (gesture.Phase == WorkspacePhase.Preview)
@@ -659,7 +659,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     private void ApplySingleHandMode(bool enabled)
     {
         ResetWorkspace();
-        CloseWindow(Localization.UiStrings.aJY());
+        CloseWindow(Localization.UiStrings.Dialog());
         Project.SingleHandMode = enabled;
         twoHandSummonEnabled = true;
         handSummonMode[0] = handSummonMode[1] = enabled ? Project.SingleHandGripOnly ? 2 : 1 : 0;
@@ -723,7 +723,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
     private bool CanPresentHitWindow(PointerHit hit)
     {
-        if (Active.StageMode && (hit?.Kind == Localization.UiStrings.XE() || hit?.Kind == Localization.UiStrings.XI()) && hit.Window is { Visible: true } window && !window.Locked && window == GetStageWindow())
+        if (Active.StageMode && (hit?.Kind == Localization.UiStrings.WindowHit() || hit?.Kind == Localization.UiStrings.MissingSourceHit()) && hit.Window is { Visible: true } window && !window.Locked && window == GetStageWindow())
         {
             return Active.Presents(window);
         }

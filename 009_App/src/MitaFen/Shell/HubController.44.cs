@@ -31,13 +31,13 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return false;
         }
 
-        if (dragKind == Localization.UiStrings.WorkspaceDragKind() && !Active.StageMode)
+        if (dragKind == Localization.UiStrings.WorkspaceDrag() && !Active.StageMode)
         {
             // Only after ModifierDoubleTapMs since the first grab does a second grab turn the
             // workspace drag into a two-hand drag.
             if (clock.Elapsed.TotalMilliseconds - dragStartedAt >= ModifierDoubleTapMs)
             {
-                if (target?.Kind == Localization.UiStrings.WindowHitKind())
+                if (target?.Kind == Localization.UiStrings.WindowHit())
                 {
                     var window = target.Window;
                     if (window != null && window.Visible && !window.Locked && Active.Presents(window) && Active.Windows.Contains(window))
@@ -55,7 +55,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                             RecordPlacementOffset(false);
                         }
 
-                        BeginDrag(hand, Localization.UiStrings.WindowScaleDragKind(), window);
+                        BeginDrag(hand, Localization.UiStrings.LayoutDrag(), window);
                         // Set after BeginDrag; the first hand becomes the anchor of the two-hand
                         // drag.
                         anchorHand = firstHand;
@@ -71,7 +71,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
         }
 
-        if (dragKind == Localization.UiStrings.WorkspaceDragKind() && Active.StageMode)
+        if (dragKind == Localization.UiStrings.WorkspaceDrag() && Active.StageMode)
         {
             if (clock.Elapsed.TotalMilliseconds - dragStartedAt >= ModifierDoubleTapMs)
             {
@@ -92,7 +92,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
         }
 
-        if (dragKind == Localization.UiStrings.WorkspaceDragKind())
+        if (dragKind == Localization.UiStrings.WorkspaceDrag())
         {
             if (clock.Elapsed.TotalMilliseconds - dragStartedAt >= ModifierDoubleTapMs && CanPresentHitWindow(target))
             {
@@ -136,7 +136,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         dock = null;
         if (firstHand >= 0 && hands[firstHand].Valid && hands[firstHand].Bound && hands[firstHand].Grip)
         {
-            BeginDrag(firstHand, Localization.UiStrings.WorkspaceDragKind(), null);
+            BeginDrag(firstHand, Localization.UiStrings.WorkspaceDrag(), null);
         }
 
         nextUi = nextCapture = 0;
@@ -187,7 +187,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 dragWindow = null;
                 if (hands[remaining].Grip)
                 {
-                    BeginDrag(remaining, Localization.UiStrings.WorkspaceDragKind(), null);
+                    BeginDrag(remaining, Localization.UiStrings.WorkspaceDrag(), null);
                 }
 
                 return true;
@@ -214,7 +214,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         if (presentation.CanScale && !presentation.CanResizeArea)
         {
-            if (dragKind == Localization.UiStrings.WorkspaceDragKind())
+            if (dragKind == Localization.UiStrings.WorkspaceDrag())
             {
                 ApplyWorkspaceScale(ScaleTowards(Active.Scale, stick, elapsed));
                 return;
@@ -229,7 +229,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return;
         }
 
-        if (dragKind == Localization.UiStrings.WristSizeDragKind())
+        if (dragKind == Localization.UiStrings.WristWindow())
         {
             // Floor passed as 0.3; the outer clamp also caps the result at 1.5, under the default
             // 2.
@@ -250,7 +250,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // id give Capture. Everything else gives Layout.
         var isPenetration = isKeyboard
             ? WindowPresentation.Keyboard
-            : kind == Localization.UiStrings.WindowScaleDragKind() || kind == Localization.UiStrings.WorkspaceDragKind() || TryResolveWindowId(kind) ? WindowPresentation.Capture : WindowPresentation.Layout;
+            : kind == Localization.UiStrings.LayoutDrag() || kind == Localization.UiStrings.WorkspaceDrag() || TryResolveWindowId(kind) ? WindowPresentation.Capture : WindowPresentation.Layout;
         return isPenetration;
     }
 
@@ -530,7 +530,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
 
         // During a wrist size drag, the stored drag pose is used instead of the live wrist pose.
-        return dragHand >= 0 && dragKind == Localization.UiStrings.WristSizeDragKind()
+        return dragHand >= 0 && dragKind == Localization.UiStrings.WristWindow()
             ? wristDragPose
             : GetWristLocalPose() * GetHandLocalPose();
     }
@@ -886,7 +886,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
             if (preferredHand >= 0 && hands[preferredHand].Valid && hands[preferredHand].Grip)
             {
-                BeginDrag(preferredHand, Localization.UiStrings.WorkspaceDragKind(), null);
+                BeginDrag(preferredHand, Localization.UiStrings.WorkspaceDrag(), null);
             }
 
             return true;

@@ -128,7 +128,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         if (stageListSurface == null)
         {
-            stageListSurface = new OverlaySurface(Localization.UiStrings.Xe(), FloatingPanelOrder);
+            stageListSurface = new OverlaySurface(Localization.UiStrings.StageList(), FloatingPanelOrder);
         }
 
         layout.controlSize = StageBarLogicalSize;
@@ -136,7 +136,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // swaps width and height.
         if (repaint || stageListSurface.LogicalWidth != layout.controlSize.Item1 || stageListSurface.LogicalHeight != layout.controlSize.Item2)
         {
-            HudPainter painter = BuildRenderContext(Localization.UiStrings.Xe(), layout.controlSize.Item1, layout.controlSize.Item2);
+            HudPainter painter = BuildRenderContext(Localization.UiStrings.StageList(), layout.controlSize.Item1, layout.controlSize.Item2);
             painter.DrawIconButton(StageHorizontal ? Localization.UiStrings.No() : Localization.UiStrings.kF(), layout.SlotRect(0), layout.MoveUp, false, null, StageHorizontal ? Localization.UiStrings.aPz() : Localization.UiStrings.aPZ(), false);
             painter.DrawIconButton(StageHorizontal ? Localization.UiStrings.Nq() : Localization.UiStrings.kf(), layout.SlotRect(1), layout.MoveDown, false, null, StageHorizontal ? Localization.UiStrings.apa() : Localization.UiStrings.apA(), false);
             painter.DrawIconButton(Localization.UiStrings.Np(), layout.SlotRect(2), layout.ClearWorkspace, false, null, Localization.UiStrings.apB(), false);
@@ -149,7 +149,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
 
         (Matrix4x4 Pose, float PixelScale) barPose = GetStageBarPose();
-        UpdateSurfaceDim(stageListSurface, Localization.UiStrings.Xe(), now);
+        UpdateSurfaceDim(stageListSurface, Localization.UiStrings.StageList(), now);
         stageListSurface.SetPlacement(barPose.Pose, barPose.PixelScale, 1f);
         // An aim that can be used with no mouse hand, a pending press or delete mode keeps the bar
         // from timing out.
@@ -162,7 +162,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         stageListSurface.UpdateFade(showBar, now, ReducedMotion, true);
         // The &= only narrows whatever interactivity UpdateFade left. It never turns interaction
         // back on while a drag, stage move or toolbar motion is under way.
-        stageListSurface.Interactive &= dragHand < 0 && !StageMoving && !HandWorkspaceMoving && !HasMotion(Localization.UiStrings.afd());
+        stageListSurface.Interactive &= dragHand < 0 && !StageMoving && !HandWorkspaceMoving && !HasMotion(Localization.UiStrings.StageScaleDragKind());
     }
 
     private (int Width, int Height) StageBarLogicalSize
@@ -171,7 +171,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // Edges 0 and 1 lay the bar out horizontally (158 wide). Other edges swap the
             // dimensions for a vertical bar.
-            if (GetPanelEdge(Localization.UiStrings.afd(), StageEdge != 0 ? 1 : 0) < 2)
+            if (GetPanelEdge(Localization.UiStrings.StageScaleDragKind(), StageEdge != 0 ? 1 : 0) < 2)
             {
                 return (158, HandWristToolbarHeight);
             }
@@ -187,9 +187,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         DockPanelState panelState =
             new DockPanelState(GetStageTransform(r), (float)r.Width / WorkspaceUnits, (float)r.Height / WorkspaceUnits, true, 1f, true);
         var (itemWidth, itemHeight) = StageBarLogicalSize;
-        float scale = ResolveWristScale(Localization.UiStrings.cG());
+        float scale = ResolveWristScale(Localization.UiStrings.FrameWindow());
         Vector2 size = new Vector2(itemWidth * scale, itemHeight * scale);
-        Matrix4x4 pose = ResolveToolbarPose(Localization.UiStrings.afd(), panelState, GetStageBarParams(), size);
+        Matrix4x4 pose = ResolveToolbarPose(Localization.UiStrings.StageScaleDragKind(), panelState, GetStageBarParams(), size);
         return (pose, itemWidth * scale);
     }
 
@@ -208,17 +208,17 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             size,
             offset,
             StageEdge != 0 ? 1 : 0,
-            8f * ResolveWristScale(Localization.UiStrings.cG()),
+            8f * ResolveWristScale(Localization.UiStrings.FrameWindow()),
             0.006f);
     }
 
     private (Matrix4x4 Pose, float PixelScale) GetStageBarTransform()
     {
         Rect rect = GetStageBounds();
-        float width = 158f * ResolveWristScale(Localization.UiStrings.cG());
+        float width = 158f * ResolveWristScale(Localization.UiStrings.FrameWindow());
         double cardWidth = width * WorkspaceUnits;
         double cardHeight = cardWidth * 44.0 / 158.0;
-        double spacing = 8f * ResolveWristScale(Localization.UiStrings.cG()) * WorkspaceUnits;
+        double spacing = 8f * ResolveWristScale(Localization.UiStrings.FrameWindow()) * WorkspaceUnits;
         // The default card is centered on the stage bounds. It sits above them when StageEdge is 0
         // and below them otherwise, separated by the scaled 8-pixel spacing.
         Rect cardRect = new Rect(rect.X + (rect.Width - cardWidth) / 2.0,

@@ -51,7 +51,7 @@ list.DrawMeter(GetTrackRect(widget),widget.Scroll,widget.ContentHeight,bounds.He
 /// revision or the target list yields a different string.
 /// </summary>
 string ToolbarSettingsEditorState=>$"{toolbarSettingsOwner}\0{toolbarSettingsSlot}\0{toolbarSettingsPanel}\0{toolbarSettingsDelete}\0{toolbarSettingsAdding}\0{toolbarSettingsUiRevision}\0{toolbarConfigurationRevision}\0"+string.Join(';',BuildSettingsTargets().Select(BuildDefinitionKey));
-KeyLabel[]BuildSettingsTargets(){List<KeyLabel>sources=[new(UiStrings.cG(),LocalizationManager.Translate(UiStrings.Eq()))];foreach(string key in BuiltinWindowKeys.Where(CanOpenPanel))sources.Add(new(key,LocalizationManager.Lookup(UiStrings.aQa()+key)));sources.AddRange(contentWindows.Where(item=>CanOpenPanel(item.Key,item.Value)).Select(item=>new KeyLabel(item.Key,item.Value.Content?.Name??item.Key)));sources.AddRange(widgetViews.Where(item=>CanOpenPanel(item.Key,item.Value)).Select(item=>new KeyLabel(item.Key,item.Value.Definition.Name)));return[..sources];}
+KeyLabel[]BuildSettingsTargets(){List<KeyLabel>sources=[new(UiStrings.FrameWindow(),LocalizationManager.Translate(UiStrings.Eq()))];foreach(string key in BuiltinWindowKeys.Where(CanOpenPanel))sources.Add(new(key,LocalizationManager.Lookup(UiStrings.aQa()+key)));sources.AddRange(contentWindows.Where(item=>CanOpenPanel(item.Key,item.Value)).Select(item=>new KeyLabel(item.Key,item.Value.Content?.Name??item.Key)));sources.AddRange(widgetViews.Where(item=>CanOpenPanel(item.Key,item.Value)).Select(item=>new KeyLabel(item.Key,item.Value.Definition.Name)));return[..sources];}
 void ResetUiRevision(){toolbarSettingsUiRevision++;ClearLayoutCaches();nextUi=0;}
 /// <summary>
 /// Captures the workspace, owner, slot and all three revisions when the button is built. When it is
@@ -117,12 +117,12 @@ void SetContributionEnabled(string id,bool enabled)
 /// </summary>
 string GetEntryDisplayName(ResolvedToolbarEntry entry)
 {if(entry.Id==UiStrings.aQc() || entry.ActionId==UiStrings.apM())return LocalizationManager.Lookup(UiStrings.aQD());if(entry.Id==UiStrings.akF()||entry.ActionId==UiStrings.akc())return LocalizationManager.Translate(UiStrings.aQd());
-(ToolbarItem[],ToolbarItem[],ToolbarItem[])groups=toolbarSettingsSlot==UiStrings.jP()?CreateWristToolbarEntries():toolbarSettingsOwner==UiStrings.cG()?BuildToolbarButtons(false):BuildToolbarSections(toolbarSettingsOwner,ResolvePanel(toolbarSettingsOwner),BuildToolbarItems(toolbarSettingsOwner==null?null:ResolvePanel(toolbarSettingsOwner)),false);
+(ToolbarItem[],ToolbarItem[],ToolbarItem[])groups=toolbarSettingsSlot==UiStrings.WristWindow()?CreateWristToolbarEntries():toolbarSettingsOwner==UiStrings.FrameWindow()?BuildToolbarButtons(false):BuildToolbarSections(toolbarSettingsOwner,ResolvePanel(toolbarSettingsOwner),BuildToolbarItems(toolbarSettingsOwner==null?null:ResolvePanel(toolbarSettingsOwner)),false);
 // Built-in items are matched by rebuilding their entry id with the same prefix and owner/slot
 // context.
 foreach(ToolbarItem known in groups.Item1.Concat(groups.Item2).Concat(groups.Item3))
 if(UiStrings.aaM()+CreateToolbarEntry(known,UiStrings.LM(),CreateToolbarContext(toolbarSettingsOwner,toolbarSettingsSlot)).Id==entry.Id)
-{if(known.IsTitle)return LocalizationManager.Lookup(UiStrings.aQD());string label=known.Label;return label==UiStrings.ks()?LocalizationManager.Translate(UiStrings.aQF()):label==UiStrings.cH()?LocalizationManager.Translate(UiStrings.ake()):label==UiStrings.aQE()||label==UiStrings.aQe()?LocalizationManager.Lookup(UiStrings.aQf()):LocalizationManager.Translate(known.Label);}
+{if(known.IsTitle)return LocalizationManager.Lookup(UiStrings.aQD());string label=known.Label;return label==UiStrings.KeyboardWindow()?LocalizationManager.Translate(UiStrings.aQF()):label==UiStrings.SettingsWindow()?LocalizationManager.Translate(UiStrings.ake()):label==UiStrings.aQE()||label==UiStrings.aQe()?LocalizationManager.Lookup(UiStrings.aQf()):LocalizationManager.Translate(known.Label);}
 HostActionDescriptor? descriptor=HostCatalog.FindAction(entry.ActionId);if(descriptor!=null)return LocalizationManager.Lookup(UiStrings.sV()+descriptor.Id);
 string id=entry.Id;
 if(id==UiStrings.aQG())return LocalizationManager.Translate(UiStrings.ake());
@@ -149,7 +149,7 @@ foreach(ExtensionLive live in extensionSnapshot.Live){ActionContribution? action
 return LocalizationManager.Lookup(UiStrings.aQS());
 }
 StackPanel2 BuildSettingsPage(HudPainter list)
-{StackPanel2 body=new();KeyLabel[] sources=BuildSettingsTargets();if(!sources.Any(source=>source.Key==toolbarSettingsOwner)){toolbarSettingsOwner=UiStrings.cG();toolbarSettingsSlot=UiStrings.Bx();toolbarSettingsPanel=null;}
+{StackPanel2 body=new();KeyLabel[] sources=BuildSettingsTargets();if(!sources.Any(source=>source.Key==toolbarSettingsOwner)){toolbarSettingsOwner=UiStrings.FrameWindow();toolbarSettingsSlot=UiStrings.Bx();toolbarSettingsPanel=null;}
 // An empty or unknown slot is replaced by the owner's default slot.
 ToolbarContext defaultContext=QueryToolbar(toolbarSettingsOwner!,null).Context;if(toolbarSettingsSlot.Length==0||!ToolbarSlots.Any(slot=>slot.Id==toolbarSettingsSlot))toolbarSettingsSlot=defaultContext.Slot;
 // Reset saves an empty configuration. It is enabled only while a saved configuration exists.

@@ -61,7 +61,7 @@ internal sealed partial class HubController
  //Clamps saved docking to the four edge slots used by the action bar.
  private int DefaultToolbarEdge=>global::System.Math.Clamp(Active.ToolbarEdge,0,3);
  //Displays live preview state without changing the saved workspace.
- private int ToolbarEdge=>toolbarPreviewEdge??GetPanelEdge(global::Localization.UiStrings.cG(),DefaultToolbarEdge);
+ private int ToolbarEdge=>toolbarPreviewEdge??GetPanelEdge(global::Localization.UiStrings.FrameWindow(),DefaultToolbarEdge);
  //Reads the alignment hover separately from saved alignment so the preview stays temporary.
  private int ToolbarAlignment=>toolbarPreviewAlignment??Active.ToolbarAlignment;
  //Keeps orientation and rendering attached to edge/preview instead of an optional free-position flag.
@@ -175,13 +175,13 @@ internal sealed partial class HubController
  {
   // Alignment 0, 1 and 2 are saved as along 0, 0.5 and 1.
   Active.ToolbarFree=false;Active.ToolbarEdge=global::System.Math.Clamp(edge,0,3);if(alignment is{}value){Active.ToolbarAlignment=value;Active.ToolbarAlong=value/2d;}
-  RemoveToolbarPlacement(global::Localization.UiStrings.cG());nextAccessories=nextUi=0;
+  RemoveToolbarPlacement(global::Localization.UiStrings.FrameWindow());nextAccessories=nextUi=0;
  }
  //Commits the authored freedom and exact coordinates shown by the live preview.
  private void CommitToolbarPreview()
  {
   // The preview edge is always set together with the position, so it is present here.
-  if(toolbarPreviewPosition is{}p){Active.ToolbarFree=toolbarPreviewFree;Active.ToolbarX=p.X;Active.ToolbarY=p.Y;Active.ToolbarZ=p.Z;Active.ToolbarEdge=toolbarPreviewEdge!.Value;Active.ToolbarAlignment=toolbarPreviewAlignment??-1;Active.ToolbarAlong=toolbarPreviewAlong;RemoveToolbarPlacement(global::Localization.UiStrings.cG());}
+  if(toolbarPreviewPosition is{}p){Active.ToolbarFree=toolbarPreviewFree;Active.ToolbarX=p.X;Active.ToolbarY=p.Y;Active.ToolbarZ=p.Z;Active.ToolbarEdge=toolbarPreviewEdge!.Value;Active.ToolbarAlignment=toolbarPreviewAlignment??-1;Active.ToolbarAlong=toolbarPreviewAlong;RemoveToolbarPlacement(global::Localization.UiStrings.FrameWindow());}
   ClearToolbarPreview();nextAccessories=0;
  }
  //Follows the drag preview, else the pose solved for the current panel layout.
@@ -191,8 +191,8 @@ internal sealed partial class HubController
   if(toolbarPreviewPosition is{}p)
   {var g=GetPreviewOffset(ToolbarVertical);return global::App.Controls.MatrixMath.Translate(groupPose,p.X+g.X,p.Y+g.Y,p.Z);}
   var frame=BuildActionFrame(false);
-  var (matrix,width,height)=GetPanelMetrics(global::Localization.UiStrings.cG(),handWorkspaceView);
-  return ResolveToolbarPose(global::Localization.UiStrings.cG(),new MitaFen.Core.DockPanelState(matrix,width,height,true,1f,true),BuildHandLayout(frame),new global::System.Numerics.Vector2(ActionBarWidth/800f,ActionBarHeight/800f));
+  var (matrix,width,height)=GetPanelMetrics(global::Localization.UiStrings.FrameWindow(),handWorkspaceView);
+  return ResolveToolbarPose(global::Localization.UiStrings.FrameWindow(),new MitaFen.Core.DockPanelState(matrix,width,height,true,1f,true),BuildHandLayout(frame),new global::System.Numerics.Vector2(ActionBarWidth/800f,ActionBarHeight/800f));
  }
  private bool ToolbarPlacementBusy=>dragHand>=0||windowResize is not null||layoutDragHand>=0||sliderCapture is not null||buttonPress is not null||presetHoldHand>=0||pointer.Busy;
  //Forces all placements to be solved again.
@@ -217,13 +217,13 @@ internal sealed partial class HubController
   if(Active.StageMode&&!GetWindowsBounds().IsEmpty)
   {
    var b=GetStageBounds();
-   nodes[global::Localization.UiStrings.afd()]=new MitaFen.Core.DockPanelState(GetStageTransform(b,0),(float)b.Width/WorkspaceUnits,(float)b.Height/WorkspaceUnits,gesture.Phase==MitaFen.Core.WorkspacePhase.Visible&&projection.Ready&&!idle.Hidden||HandWorkspaceVisible,1f,true);
+   nodes[global::Localization.UiStrings.StageScaleDragKind()]=new MitaFen.Core.DockPanelState(GetStageTransform(b,0),(float)b.Width/WorkspaceUnits,(float)b.Height/WorkspaceUnits,gesture.Phase==MitaFen.Core.WorkspacePhase.Visible&&projection.Ready&&!idle.Hidden||HandWorkspaceVisible,1f,true);
   }
   var host=HandWristTarget;
   if(host is not null&&host.Length>0&&IsTargetShown(host))
   {
    var (matrix,width,height)=ComputeToolbarPose(host);
-   nodes[global::Localization.UiStrings.Xg()]=new MitaFen.Core.DockPanelState(matrix,width,height,true,1f,true);
+   nodes[global::Localization.UiStrings.HandWristToolbar()]=new MitaFen.Core.DockPanelState(matrix,width,height,true,1f,true);
    if(handWristExpanded)
    {
     var (panelMatrix,panelWidth,panelHeight)=ComputeWristPanelPose(host);
@@ -254,7 +254,7 @@ internal sealed partial class HubController
    toolbarShelfControlsVisible=shelfControlsVisible;
    unchecked{toolbarLayoutRevision++;}
   }
-  if(shelfControlsVisible&&nodes.TryGetValue(global::Localization.UiStrings.afd(),out var shelf)&&shelf.Visible)PlaceToolbarPanel(global::Localization.UiStrings.afd(),shelf,GetStageBarParams(),Active.Id);
+  if(shelfControlsVisible&&nodes.TryGetValue(global::Localization.UiStrings.StageScaleDragKind(),out var shelf)&&shelf.Visible)PlaceToolbarPanel(global::Localization.UiStrings.StageScaleDragKind(),shelf,GetStageBarParams(),Active.Id);
  }
  //Measures one panel's visible world footprint and asks the solver only when placement inputs changed.
  private void PlaceToolbarPanel(string key,MitaFen.Core.DockPanelState panel,DockLayout target,object scope)

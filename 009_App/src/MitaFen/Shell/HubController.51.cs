@@ -320,12 +320,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if(open)
         {
             // The source picker cannot open while sourcePicker is empty.
-            if(key == Localization.UiStrings.vP() && sourcePicker == "") { error = w.Py; return false; }
+            if(key == Localization.UiStrings.SourceWindow() && sourcePicker == "") { error = w.Py; return false; }
             if(FindHandPanel(key) is { } visiblePanel) visiblePanel.Collapsed = false;
             if(IsSpecialTarget(key))
             {
-                if(key == Localization.UiStrings.cH()) settingsOpen = true;
-                else if(key == Localization.UiStrings.ks()) keyboardOpen = true;
+                if(key == Localization.UiStrings.SettingsWindow()) settingsOpen = true;
+                else if(key == Localization.UiStrings.KeyboardWindow()) keyboardOpen = true;
                 else if(key == Localization.UiStrings.WI()) widgetMenuOpen = true;
                 else if(sourcePicker == "") { error = w.Py; return false; }
             }

@@ -25,7 +25,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (!barVisible) workspaceToolbar.Settings.Hide();
         // The action surface is created only once the bar is first visible. Until then the method
         // returns early and UpdateAccessories does not run.
-        if (workspaceActions == null && barVisible) workspaceActions = new OverlaySurface(UiStrings.Oi(), FloatingPanelOrder);
+        if (workspaceActions == null && barVisible) workspaceActions = new OverlaySurface(UiStrings.WorkspaceActions(), FloatingPanelOrder);
         if (workspaceActions == null) return;
         if (barVisible)
         {
@@ -33,8 +33,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             bool aimed = hands.Any(aim.IsAimInRange);
             // bottomBar.Update runs only while something holds the bar open: auto-hide off, no
             // windows shown, a chooser open, the bar as opacity target, a hand holding a chooser,
-            // or a drag of kind Xd or Oi.
-            bool holdOpen = !Active.AutoHideToolbar || barRequested || presetChooser.Open || addChooser.Open || opacityTarget == UiStrings.cG() || presetHoldHand >= 0 || addHoldHand >= 0 || (dragHand >= 0 && (dragKind == UiStrings.Xd() || dragKind == UiStrings.Oi()));
+            // or a drag of kind WorkspaceDrag or WorkspaceActions.
+            bool holdOpen = !Active.AutoHideToolbar || barRequested || presetChooser.Open || addChooser.Open || opacityTarget == UiStrings.FrameWindow() || presetHoldHand >= 0 || addHoldHand >= 0 || (dragHand >= 0 && (dragKind == UiStrings.WorkspaceDrag() || dragKind == UiStrings.WorkspaceActions()));
             if (holdOpen) bottomBar.Expand(now);
             bottomBar.Update(now, true, aimed, barRequested || edit || dragHand >= 0 || pointer.Busy);
             // When collapsed, settings, the opacity target and action groups are cleared before
@@ -43,12 +43,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             else
             {
                 workspaceToolbar.Settings.Hide();
-                ClearOpacityTarget(UiStrings.cG());
+                ClearOpacityTarget(UiStrings.FrameWindow());
                 workspaceToolbar.Settings.ClearScope();
             }
             var toolbarPlacement = BuildActionFrame(false);
-            var toolbarDock = GetPanelMetrics(UiStrings.cG(), handWorkspaceView);
-            PlaceToolbarPanel(UiStrings.cG(), new DockPanelState(toolbarDock.Item1, toolbarDock.Item2, toolbarDock.Item3, true, 1, true), BuildHandLayout(toolbarPlacement), Active.Id);
+            var toolbarDock = GetPanelMetrics(UiStrings.FrameWindow(), handWorkspaceView);
+            PlaceToolbarPanel(UiStrings.FrameWindow(), new DockPanelState(toolbarDock.Item1, toolbarDock.Item2, toolbarDock.Item3, true, 1, true), BuildHandLayout(toolbarPlacement), Active.Id);
             UpdateLayoutStamp(workspaceToolbar, workspaceActions, toolbarPlacement);
             // The pose is read again after the toolbar panel is placed, so the bar and launcher
             // use the view matrix as it stands after placement.
@@ -56,7 +56,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // These view flags are packed into one int so a single comparison detects a change
             // between frames.
             int state = (keyboardOpen ? 1 : 0) | (edit ? 2 : 0) | (settingsOpen ? 4 : 0) | (AutoHideEnabled ? 8 : 0) | (Project.DesktopInputEnabled ? HelpGap : 0) | (Active.StageMode ? 32 : 0) | (addChooser.Open ? 64 : 0);
-            var highlighted = hoverKind == UiStrings.Oi() ? workspaceActionHits.Find(IsHoverOverBounds)?.Bounds : null;
+            var highlighted = hoverKind == UiStrings.WorkspaceActions() ? workspaceActionHits.Find(IsHoverOverBounds)?.Bounds : null;
             // Every value that changes the drawn bar goes into this string, joined by Ke() so
             // neighbouring fields cannot merge into the same text. A repaint happens only when it
             // or the state mask differs.
@@ -72,10 +72,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 lastBarState = state;
             }
             barWasMoving = ControlsMoving;
-            UpdateSurfaceDim(workspaceActions, UiStrings.cG(), now);
+            UpdateSurfaceDim(workspaceActions, UiStrings.FrameWindow(), now);
             // The width scale is ActionBarWidth / 800, so a 400-wide bar gets 0.5.
             workspaceActions.SetPlacement(aim.pose, ActionBarWidth / 800f, 1);
-            keyboardLauncher ??= new OverlaySurface(UiStrings.XH(), FloatingPanelOrder);
+            keyboardLauncher ??= new OverlaySurface(UiStrings.KeyboardLauncher(), FloatingPanelOrder);
             if (keyboardLauncher.Frames == 0 || launcherWasVertical != ToolbarVertical)
             {
                 launcherWasVertical = ToolbarVertical;
@@ -96,10 +96,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The bar and the launcher fade on opposite conditions, so only one of them is shown at a
         // time.
         workspaceActions.UpdateFade(barVisible && bottomBar.Expanded, now, ReducedMotion, false);
-        if (dragHand >= 0 || HasMotion(UiStrings.cG())) workspaceActions.Interactive = false;
+        if (dragHand >= 0 || HasMotion(UiStrings.FrameWindow())) workspaceActions.Interactive = false;
         keyboardLauncher?.UpdateFade(barVisible && !bottomBar.Expanded, now, ReducedMotion, true);
         if (keyboardLauncher != null)
-            keyboardLauncher.Interactive &= barVisible && !bottomBar.Expanded && dragHand < 0 && !HasMotion(UiStrings.cG());
+            keyboardLauncher.Interactive &= barVisible && !bottomBar.Expanded && dragHand < 0 && !HasMotion(UiStrings.FrameWindow());
         UpdateChoosers(now);
     }
 
@@ -155,17 +155,17 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             (OverlaySurface? Surface, List<HitRegion> Hits, int Width, int Height) source = hoverKind switch
             {
-                var kind when kind == UiStrings.Xe() => (stageListSurface, stageListHits, StageBarLogicalSize.Item1, StageBarLogicalSize.Item2),
-                var kind when kind == UiStrings.Oi() => (workspaceActions, workspaceActionHits, ActionBarWidth, ActionBarHeight),
-                var kind when kind == UiStrings.XH() => (keyboardLauncher, keyboardLauncherHits, ToolbarVertical ? 10 : 160, ToolbarVertical ? 160 : 10),
-                var kind when kind == UiStrings.ks() => (keyboard, keyboardHits, KeyboardWidth, KeyboardHeight),
-                var kind when kind == UiStrings.cH() => (settings, settingsHits, SettingsWidth, SettingsHeight),
-                var kind when kind == UiStrings.jP() => (wrist, wristHits, WristUiWidth, WristUiHeight),
-                var kind when kind == UiStrings.wv() => (wristDate, wristDateHits, WristDateUiWidth, WristDateUiHeight),
-                var kind when kind == UiStrings.Xg() => (handWristToolbar, handWristToolbarHits, handWristToolbar?.LogicalWidth ?? 1, HandWristToolbarHeight),
+                var kind when kind == UiStrings.StageList() => (stageListSurface, stageListHits, StageBarLogicalSize.Item1, StageBarLogicalSize.Item2),
+                var kind when kind == UiStrings.WorkspaceActions() => (workspaceActions, workspaceActionHits, ActionBarWidth, ActionBarHeight),
+                var kind when kind == UiStrings.KeyboardLauncher() => (keyboardLauncher, keyboardLauncherHits, ToolbarVertical ? 10 : 160, ToolbarVertical ? 160 : 10),
+                var kind when kind == UiStrings.KeyboardWindow() => (keyboard, keyboardHits, KeyboardWidth, KeyboardHeight),
+                var kind when kind == UiStrings.SettingsWindow() => (settings, settingsHits, SettingsWidth, SettingsHeight),
+                var kind when kind == UiStrings.WristWindow() => (wrist, wristHits, WristUiWidth, WristUiHeight),
+                var kind when kind == UiStrings.WristDateWindow() => (wristDate, wristDateHits, WristDateUiWidth, WristDateUiHeight),
+                var kind when kind == UiStrings.HandWristToolbar() => (handWristToolbar, handWristToolbarHits, handWristToolbar?.LogicalWidth ?? 1, HandWristToolbarHeight),
                 _ => ((OverlaySurface?)null, new List<HitRegion>(), 1, 1)
             };
-            if (hoverKind == UiStrings.XI() && hoveredSurface is { Window: { } hoveredWindow } && missingSourceHits.TryGetValue(hoveredWindow.Id, out var unmatched))
+            if (hoverKind == UiStrings.MissingSourceHit() && hoveredSurface is { Window: { } hoveredWindow } && missingSourceHits.TryGetValue(hoveredWindow.Id, out var unmatched))
                 source = (hoveredSurface.Surface, unmatched, hoveredSurface.Surface.LogicalWidth, hoveredSurface.Surface.LogicalHeight);
             var popupSource = FindWindowByKey(hoverKind);
             // This assignment comes last, so a popup window's own toolbar wins over the kind table
@@ -176,18 +176,18 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             if (surface is { Visible: true, Interactive: true })
                 tip.hit = HudPainter.FindHitAt(source.Hits, hoverUv.X, hoverUv.Y, hoveredWidth, hoveredHeight);
         }
-        if (surface is { Visible: true, Interactive: true } && hoverKind == UiStrings.ks() && !Project.DesktopInputEnabled && tip.hit == null)
+        if (surface is { Visible: true, Interactive: true } && hoverKind == UiStrings.KeyboardWindow() && !Project.DesktopInputEnabled && tip.hit == null)
             tip.hit = new HitRegion(new Rect(0, 44, hoveredWidth, hoveredHeight - HandWristToolbarHeight), static _ => { }, false, UiStrings.aqV(), null, false, UiStrings.aqv(), null);
         // Later overrides win. The Ns... label checks run in order and aqu() is applied last.
         tip.description = tip.hit?.Tooltip ?? UiStrings.Bx();
-        if (tip.hit?.Label == UiStrings.cH()) tip.description = UiStrings.aqW();
-        if (hoverKind == UiStrings.ks() && tip.hit?.Label == UiStrings.fP()) tip.description = UiStrings.aqw();
-        if (hoverKind == UiStrings.ks() && tip.hit?.Label == UiStrings.Gl()) tip.description = UiStrings.aqX();
+        if (tip.hit?.Label == UiStrings.SettingsWindow()) tip.description = UiStrings.aqW();
+        if (hoverKind == UiStrings.KeyboardWindow() && tip.hit?.Label == UiStrings.fP()) tip.description = UiStrings.aqw();
+        if (hoverKind == UiStrings.KeyboardWindow() && tip.hit?.Label == UiStrings.Gl()) tip.description = UiStrings.aqX();
         if (tip.hit?.Label is var hitLabel && (hitLabel == UiStrings.kp() || hitLabel == UiStrings.ajC())) tip.description = UiStrings.aqx();
-        if (hoverKind == UiStrings.ks() && tip.hit?.Label == UiStrings.Xw()) tip.description = BuildKeyboardStatus();
+        if (hoverKind == UiStrings.KeyboardWindow() && tip.hit?.Label == UiStrings.Xw()) tip.description = BuildKeyboardStatus();
         // The HoverHint text is appended after the hit's tooltip, or used alone when the tooltip
         // is empty.
-        if (hoverKind == UiStrings.cH() && tip.hit != null && HoverHint() is { Length: > 0 } volume) tip.description = tip.hit.Tooltip.Length > 0 ? $"{tip.description}{UiStrings.aqY()}{volume}" : volume;
+        if (hoverKind == UiStrings.SettingsWindow() && tip.hit != null && HoverHint() is { Length: > 0 } volume) tip.description = tip.hit.Tooltip.Length > 0 ? $"{tip.description}{UiStrings.aqY()}{volume}" : volume;
         if (tip.hit?.Label == UiStrings.aqu()) tip.description = UiStrings.aqy();
         tip.title = GetHitTitle(tip.hit);
         if (tip.title.Length == 0) tip.title = UiStrings.aoB();
@@ -197,10 +197,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         string report = tip.description.Length <= 0 ? UiStrings.Bx() : $"{hoverKind}{UiStrings.jr()}{tip.hit?.Bounds}{UiStrings.jr()}{tip.title}{UiStrings.jr()}{tip.description}{UiStrings.jr()}{tip.hit?.Icon}";
         if (target != barTooltipTarget) { barTooltipTarget = target; barTooltipSince = now; }
         barTooltipText = report;
-        bool fromToolbar = hoverKind == UiStrings.Xg() || FindWindowByKey(hoverKind) != null || hoverKind == UiStrings.Oi() || hoverKind == UiStrings.Xe();
+        bool fromToolbar = hoverKind == UiStrings.HandWristToolbar() || FindWindowByKey(hoverKind) != null || hoverKind == UiStrings.WorkspaceActions() || hoverKind == UiStrings.StageList();
         // These hints skip HintHoverDelay: toolbar sources, hits that have an icon, the launcher
         // strip, and keyboard hits lying fully within the top HandWristToolbarHeight rows.
-        bool immediate = fromToolbar || tip.hit?.Icon is { Length: > 0 } || hoverKind == UiStrings.XH() || (hoverKind == UiStrings.ks() && tip.hit != null && tip.hit.Bounds.Bottom <= HandWristToolbarHeight);
+        bool immediate = fromToolbar || tip.hit?.Icon is { Length: > 0 } || hoverKind == UiStrings.KeyboardLauncher() || (hoverKind == UiStrings.KeyboardWindow() && tip.hit != null && tip.hit.Bounds.Bottom <= HandWristToolbarHeight);
         // Toolbar hints stay hidden while an opacity target or either chooser is open, so they do
         // not cover those controls.
         bool show = report.Length > 0 && (immediate || now - barTooltipSince >= HintHoverDelay) && input?.HeadValid == true && surface is { Visible: true, Interactive: true } && (!fromToolbar || (opacityTarget.Length == 0 && !presetChooser.Open && !addChooser.Open));
@@ -216,7 +216,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 if (fromToolbar)
                 {
-                    var edge = hoverKind == UiStrings.Oi() ? GetPanelEdge(UiStrings.cG(), ToolbarEdge) : hoverKind == UiStrings.Xg() ? 3 : GetPanelEdge(hoverKind == UiStrings.Xe() ? UiStrings.afd() : MapFromLinkedKey(hoverKind) ?? UiStrings.Bx(), 1);
+                    var edge = hoverKind == UiStrings.WorkspaceActions() ? GetPanelEdge(UiStrings.FrameWindow(), ToolbarEdge) : hoverKind == UiStrings.HandWristToolbar() ? 3 : GetPanelEdge(hoverKind == UiStrings.StageList() ? UiStrings.StageScaleDragKind() : MapFromLinkedKey(hoverKind) ?? UiStrings.Bx(), 1);
                     // The scale gives the hint the same metres-per-pixel as the hovered surface. A
                     // 360-wide hint over a 1000-wide, 0.5 m surface comes out 0.18 m wide.
                     SetNoticeAnimation(barTooltip, ComputeBubblePose(surface, tip.hit, barTooltip.LogicalWidth, barTooltip.LogicalHeight, edge), barTooltip.LogicalWidth * surface.Width / surface.LogicalWidth, 0, true);
@@ -249,8 +249,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         var label when label == UiStrings.Ns() => LocalizationManager.Lookup(UiStrings.akD()),
         var label when label == UiStrings.aqz() => LocalizationManager.Lookup(UiStrings.aQD()),
-        var label when label == UiStrings.cH() => UiStrings.ake(),
-        var label when label == UiStrings.ks() => UiStrings.aQF(),
+        var label when label == UiStrings.SettingsWindow() => UiStrings.ake(),
+        var label when label == UiStrings.KeyboardWindow() => UiStrings.aQF(),
         var label when label == UiStrings.kp() => LocalizationManager.Lookup(UiStrings.aRA()),
         var label when label == UiStrings.ajC() => LocalizationManager.Lookup(UiStrings.aRA()),
         var label when label == UiStrings.kF() => UiStrings.aPZ(),
@@ -278,16 +278,16 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     (ToolbarItem[] Top, ToolbarItem[] Bottom, ToolbarItem[] Bar) BuildToolbarButtons(bool requestWorkspaceBar = true)
     {
         var toggles = new ActiveStageToggler { host = this };
-        var top = new List<ToolbarItem> { new ToolbarItem(UiStrings.cH(), UiStrings.cH(), UiStrings.ake(), HideAllPanels, settingsOpen, true, null, UiStrings.Bx(), false, false, false, UiStrings.cH(), UiStrings.Bx(), UiStrings.Bx()) };
+        var top = new List<ToolbarItem> { new ToolbarItem(UiStrings.SettingsWindow(), UiStrings.SettingsWindow(), UiStrings.ake(), HideAllPanels, settingsOpen, true, null, UiStrings.Bx(), false, false, false, UiStrings.SettingsWindow(), UiStrings.Bx(), UiStrings.Bx()) };
         var bottom = new ToolbarItem[]
         {
             WithSetting(UiStrings.kR(), new ToolbarItem(UiStrings.NT(), UiStrings.aLz(), Active.StageMode ? UiStrings.aRe() : UiStrings.aRE(), toggles.ToggleStageMode, Active.StageMode, true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), false),
             WithSetting(UiStrings.eT(), new ToolbarItem(UiStrings.nA(), AutoHideEnabled ? UiStrings.ait() : UiStrings.ait(), AutoHideEnabled ? UiStrings.aRf() : UiStrings.aRF(), ToggleAutoHide, AutoHideEnabled, true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), true),
             WithSetting(UiStrings.Kf(), new ToolbarItem(Project.DesktopInputEnabled ? UiStrings.nG() : UiStrings.Kf(), Project.DesktopInputEnabled ? UiStrings.aQp() : UiStrings.aRG(), Project.DesktopInputEnabled ? UiStrings.aRH() : UiStrings.aRg(), toggles.ToggleDesktopInput, !Project.DesktopInputEnabled, true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), true),
             WithSetting(UiStrings.agc(), CreateDockButton(null, null), true),
-            WithSetting(UiStrings.nB(), new ToolbarItem(UiStrings.nB(), UiStrings.aiu(), UiStrings.aRh(), toggles.ApplyCurrentWorkspace, opacityTarget == UiStrings.cG(), true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), false)
+            WithSetting(UiStrings.nB(), new ToolbarItem(UiStrings.nB(), UiStrings.aiu(), UiStrings.aRh(), toggles.ApplyCurrentWorkspace, opacityTarget == UiStrings.FrameWindow(), true, null, UiStrings.Bx(), false, false, false, UiStrings.Bx(), UiStrings.Bx(), UiStrings.Bx()), false)
         };
-        toggles.handBinding = FindHandPanel(UiStrings.cG());
+        toggles.handBinding = FindHandPanel(UiStrings.FrameWindow());
         if (toggles.handBinding != null)
         {
             var pin = new HandBindingContext { context3 = toggles, workspace = Active.Id };
@@ -297,12 +297,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         ToolbarItem[] bar =
         [
             .. ShowWorkspaceTitle ? new[] { new ToolbarItem(UiStrings.Bx(), UiStrings.aqz(), UiStrings.aRI(), SwitchToNextWorkspace, false, Project.Workspaces.Count > 1, null, UiStrings.Bx(), false, true, false, UiStrings.apl(), UiStrings.Bx(), UiStrings.Bx()) } : Array.Empty<ToolbarItem>(),
-            new ToolbarItem(UiStrings.ks(), UiStrings.ks(), UiStrings.aRi(), ToggleKeyboard, keyboardOpen, true, null, UiStrings.Bx(), false, false, false, UiStrings.ks(), UiStrings.Bx(), UiStrings.Bx()),
+            new ToolbarItem(UiStrings.KeyboardWindow(), UiStrings.KeyboardWindow(), UiStrings.aRi(), ToggleKeyboard, keyboardOpen, true, null, UiStrings.Bx(), false, false, false, UiStrings.KeyboardWindow(), UiStrings.Bx(), UiStrings.Bx()),
             .. Active.StageMode ? new[] { BuildToolbarState() } : Array.Empty<ToolbarItem>(),
             new ToolbarItem(UiStrings.Np(), UiStrings.aQe(), UiStrings.aRJ(), ToggleAddChooser, addChooser.Open || widgetMenuOpen || sourcePicker != UiStrings.Bx(), true, null, UiStrings.Bx(), false, false, false, UiStrings.Np(), UiStrings.Bx(), UiStrings.Bx()),
             new ToolbarItem(UiStrings.nF(), UiStrings.yH(), UiStrings.Fk(), DeactivateWorkspace, false, true, null, UiStrings.Bx(), false, false, false, UiStrings.nF(), UiStrings.Bx(), UiStrings.Bx())
         ];
         // Groups are built only on request. Otherwise the raw arrays are returned.
-        return requestWorkspaceBar ? BuildToolbarGroups(UiStrings.cG(), top.ToArray(), bottom, bar, null) : (top.ToArray(), bottom, bar);
+        return requestWorkspaceBar ? BuildToolbarGroups(UiStrings.FrameWindow(), top.ToArray(), bottom, bar, null) : (top.ToArray(), bottom, bar);
     }
 }

@@ -31,7 +31,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private BitmapSource RenderActionFrame(ActionFrame frame)
     {
         var frameWidth = MeasureFrameWidth(frame, false, ToolbarVertical);
-        var layout = BuildRenderContext(UiStrings.Oi(), ToolbarVertical ? HandWristToolbarHeight : frameWidth, ToolbarVertical ? frameWidth : HandWristToolbarHeight);
+        var layout = BuildRenderContext(UiStrings.WorkspaceActions(), ToolbarVertical ? HandWristToolbarHeight : frameWidth, ToolbarVertical ? frameWidth : HandWristToolbarHeight);
         var main = new List<Rect>();
         var tbX = 6.0;
         foreach (var state in frame.Actions)
@@ -80,7 +80,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// Cached per name. Width is measured at 14 pt, rounded up and at least 48, e.g. 30.2 → 48 and
     /// 75.3 → 76.
     /// </summary>
-    private int ActionNameWidth { get { if (measuredActionName == Active.Name) return measuredActionNameWidth; measuredActionName = Active.Name; var text = new FormattedText(Active.Name, LocalizationManager.Current.Culture, FlowDirection.LeftToRight, new Typeface(LocalizationManager.Current.FontFamily), 14, Brushes.White, Palette.A(UiStrings.Oi())); return measuredActionNameWidth = (int)Math.Ceiling(Math.Max(text.WidthIncludingTrailingWhitespace, 48)); } }
+    private int ActionNameWidth { get { if (measuredActionName == Active.Name) return measuredActionNameWidth; measuredActionName = Active.Name; var text = new FormattedText(Active.Name, LocalizationManager.Current.Culture, FlowDirection.LeftToRight, new Typeface(LocalizationManager.Current.FontFamily), 14, Brushes.White, Palette.A(UiStrings.WorkspaceActions())); return measuredActionNameWidth = (int)Math.Ceiling(Math.Max(text.WidthIncludingTrailingWhitespace, 48)); } }
     private bool ShowWorkspaceTitle => Project.Workspaces.Count > 1 || Active.Name != UiStrings.aRj();
     /// <summary>
     /// Disabled items are drawn at 0.4 opacity, and that layer must be popped. A disabled item with
@@ -122,7 +122,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private void SelectWorkspaceFromChooser(Guid workspaceId) { ClosePresetChooser(); SelectWorkspace(workspaceId); nextUi = nextAccessories = 0; }
     private bool HandleAddChooserInput(int hand, ControllerState input, PointerHit hit, double now)
     {
-        var actionHit = hit?.Kind == UiStrings.Oi() ? HudPainter.FindHitAt(workspaceActionHits, hit.Uv.X, hit.Uv.Y, ActionBarWidth, ActionBarHeight) : null;
+        var actionHit = hit?.Kind == UiStrings.WorkspaceActions() ? HudPainter.FindHitAt(workspaceActionHits, hit.Uv.X, hit.Uv.Y, ActionBarWidth, ActionBarHeight) : null;
         var addOpenAction = actionHit is not null && (actionHit.Label == UiStrings.aQe() || actionHit.Label == UiStrings.aQE() || actionHit.Icon == UiStrings.Np());
         if (addHoldHand < 0)
         {
@@ -149,7 +149,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     }
     private bool HandlePresetChooserInput(int hand, ControllerState input, PointerHit hit, double now)
     {
-        var presetOpenAction = hit?.Kind == UiStrings.Oi() && HudPainter.FindHitAt(workspaceActionHits, hit.Uv.X, hit.Uv.Y, ActionBarWidth, ActionBarHeight)?.Label == UiStrings.aqz();
+        var presetOpenAction = hit?.Kind == UiStrings.WorkspaceActions() && HudPainter.FindHitAt(workspaceActionHits, hit.Uv.X, hit.Uv.Y, ActionBarWidth, ActionBarHeight)?.Label == UiStrings.aqz();
         if (presetHoldHand < 0)
         {
             if (presetChooser.Open && input.Trigger && !previousTrigger[hand] && hit?.Kind != UiStrings.anM() && !presetOpenAction) ClosePresetChooser();
@@ -213,7 +213,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (presetHoldHand >= 0) { var hand = hands[presetHoldHand]; if (!hand.Valid || !hand.Bound || !hand.AimAvailable || waitForRelease[presetHoldHand]) ClosePresetChooser(); }
         if (addHoldHand >= 0) { var hand = hands[addHoldHand]; if (!hand.Valid || !hand.Bound || !hand.AimAvailable || waitForRelease[addHoldHand]) CloseAddChooser(); }
         if (!WorkspaceBarVisible || dragHand >= 0) { ClosePresetChooser(); CloseAddChooser(); }
-        var edge = GetPanelEdge(UiStrings.cG(), ToolbarEdge);
+        var edge = GetPanelEdge(UiStrings.FrameWindow(), ToolbarEdge);
         if (presetChooser.Open && workspaceActions is { Visible: true } presetActions)
         {
             var surface = presetChooser.Surface ??= new OverlaySurface(UiStrings.anM(), 63);
@@ -297,10 +297,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         // When the phase changes, placement and toolbars reset, and entering Preview expands the
         // collapsed toolbar panel.
-        if (previousPhase != gesture.Phase) { ResetPlacementState(); HideWindowToolbar(); workspaceToolbar.Settings.Hide(); if (gesture.Phase == WorkspacePhase.Preview) { var barB = FindHandPanel(UiStrings.cG()); if (barB is not null) barB.Collapsed = false; } }
+        if (previousPhase != gesture.Phase) { ResetPlacementState(); HideWindowToolbar(); workspaceToolbar.Settings.Hide(); if (gesture.Phase == WorkspacePhase.Preview) { var barB = FindHandPanel(UiStrings.FrameWindow()); if (barB is not null) barB.Collapsed = false; } }
         if (!active || previousPhase != gesture.Phase) CancelLayoutDrag();
         // Back in Hidden the keyboard hides fully only when no visible target still uses it.
-        if (previousPhase != gesture.Phase && gesture.Phase == WorkspacePhase.Hidden) { SetWristExpanded(false); FinishDrag(); CloseKeyboard(true); if (ResolveVisibleTarget(UiStrings.ks()).Length == 0) HideKeyboard(); edit = false; }
+        if (previousPhase != gesture.Phase && gesture.Phase == WorkspacePhase.Hidden) { SetWristExpanded(false); FinishDrag(); CloseKeyboard(true); if (ResolveVisibleTarget(UiStrings.KeyboardWindow()).Length == 0) HideKeyboard(); edit = false; }
     }
     private bool KeyboardFocused => keyboardOpen && hands.Any(HasMatchingAimKind);
     /// <summary>
@@ -310,5 +310,5 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// still in the active workspace. The keyboard counts only while docked, because &amp;&amp;
     /// binds tighter than ||.
     /// </summary>
-    private bool IsAnchoredToToolbar(string panelId) { for (int depth = 0; panelId is not null && depth <= panelDocks.Links.Count; panelId = panelDocks.Links.TryGetValue(panelId, out var dock) ? dock.Parent : null, depth++) { if (panelId == UiStrings.cG() || panelId == UiStrings.ks() && keyboardDocked) return true; if (panelId.StartsWith(UiStrings.Wk(), StringComparison.Ordinal) && Guid.TryParse(panelId.AsSpan(7), out var id)) return Active.Windows.Any(window => window.Id == id); } return false; }
+    private bool IsAnchoredToToolbar(string panelId) { for (int depth = 0; panelId is not null && depth <= panelDocks.Links.Count; panelId = panelDocks.Links.TryGetValue(panelId, out var dock) ? dock.Parent : null, depth++) { if (panelId == UiStrings.FrameWindow() || panelId == UiStrings.KeyboardWindow() && keyboardDocked) return true; if (panelId.StartsWith(UiStrings.Wk(), StringComparison.Ordinal) && Guid.TryParse(panelId.AsSpan(7), out var id)) return Active.Windows.Any(window => window.Id == id); } return false; }
 }

@@ -150,7 +150,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     bool HandleWristTouchpad(int hand,ControllerState state,PointerHit? hit,double now)
     {
         // A press in progress stays on the panel where it started.
-        var panel=wristPressHand>=0?wristPressPanel:hit?.Kind==Localization.UiStrings.jP()?WristPanelAt(hit!.Uv.Y*WristUiHeight):0;
+        var panel=wristPressHand>=0?wristPressPanel:hit?.Kind==Localization.UiStrings.WristWindow()?WristPanelAt(hit!.Uv.Y*WristUiHeight):0;
         var handled=false;
         RunForPanel(panel,()=>handled=CommitWrist(hand,state,hit,now));
         return handled;
@@ -165,7 +165,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // A second hand is not handled during a press. Its input is still consumed when it
             // points at the wrist or date surface.
-            if(hand!=wristPressHand){kind=hit?.Kind;return kind==Localization.UiStrings.jP()||kind==Localization.UiStrings.wv();}
+            if(hand!=wristPressHand){kind=hit?.Kind;return kind==Localization.UiStrings.WristWindow()||kind==Localization.UiStrings.WristDateWindow();}
             var surface=wristPressSurface;if(surface is null||!surface.Visible){CloseKeyboard(true);return true;}
             dateHit=ReferenceEquals(surface,wristDate);
             uiWidth=dateHit?WristDateUiWidth:WristUiWidth;
@@ -214,8 +214,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return true;
         }
         kind=hit?.Kind;
-        if(!(kind==Localization.UiStrings.jP()||kind==Localization.UiStrings.wv())||dragHand>=0||state.Grip||pointer.Busy)return false;
-        dateHit=hit!.Kind==Localization.UiStrings.wv();
+        if(!(kind==Localization.UiStrings.WristWindow()||kind==Localization.UiStrings.WristDateWindow())||dragHand>=0||state.Grip||pointer.Busy)return false;
+        dateHit=hit!.Kind==Localization.UiStrings.WristDateWindow();
         uiWidth=dateHit?WristDateUiWidth:WristUiWidth;
         uiHeight=dateHit?WristDateUiHeight:WristUiHeight;
         var locationUnmapped=new Point(hit.Uv.X*uiWidth,hit.Uv.Y*uiHeight);

@@ -302,7 +302,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         widgetMenuView.ContentHeight = rows.Length * 55;
         HudPainter palette = BuildRenderContext(Localization.UiStrings.WI(), widgetMenuView.LayoutWidth, height);
         palette.BuildDialogPanel(widgetFunctionMenu ? Localization.UiStrings.aru() : widgetCreating ? Localization.UiStrings.ic() : Localization.UiStrings.aQE(), ShowWidgetMenu, Localization.UiStrings.vs(), false, false,
-            widgetCreating || widgetFunctionMenu ? new HudPainter.ActionButton2(Localization.UiStrings.NO(), Localization.UiStrings.La(), ResetWidgetMenu, true, false) : BuildToolbarButtons().Length > 0 ? new HudPainter.ActionButton2(Localization.UiStrings.cH(), Localization.UiStrings.aru(), ShowWidgetFunctionMenu, true, false) : null,
+            widgetCreating || widgetFunctionMenu ? new HudPainter.ActionButton2(Localization.UiStrings.NO(), Localization.UiStrings.La(), ResetWidgetMenu, true, false) : BuildToolbarButtons().Length > 0 ? new HudPainter.ActionButton2(Localization.UiStrings.SettingsWindow(), Localization.UiStrings.aru(), ShowWidgetFunctionMenu, true, false) : null,
             widgetCreating || widgetFunctionMenu ? null : new HudPainter.ActionButton2(Localization.UiStrings.Np(), Localization.UiStrings.ic(), ShowWidgetCreateMenu, true, false));
         Rect rowBounds = GetContentRect(widgetMenuView);
         // Scroll is clamped every paint, so a shorter list cannot leave it past the GetMaxScroll

@@ -238,7 +238,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         Rect card = Rect.Intersect(state.Owner.layoutCards.Values.First(), state.Owner.settingsContentViewport);
         state.Owner.hands[0] = state.neutral with { Trigger = true };
         state.Owner.previousTrigger[0] = true;
-        state.Owner.HandleLayoutClick(0, new PointerHit(UiStrings.cH(), null, new Vector2((float)((card.X + card.Width / 2d) / state.Owner.SettingsWidth), (float)((card.Y + card.Height / 2d) / state.Owner.SettingsHeight)), 1f, null));
+        state.Owner.HandleLayoutClick(0, new PointerHit(UiStrings.SettingsWindow(), null, new Vector2((float)((card.X + card.Width / 2d) / state.Owner.SettingsWidth), (float)((card.Y + card.Height / 2d) / state.Owner.SettingsHeight)), 1f, null));
     }
 
     private static void ApplyGripTrigger(double time, bool grip, ref HarnessState state)
@@ -477,7 +477,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return null;
         }
         PointerHit hit = context.hitTest == null ? FindHitTarget(hand, null) : context.hitTest(hand);
-        if (hit?.Kind == UiStrings.XE())
+        if (hit?.Kind == UiStrings.WindowHit())
         {
             HubWindow window = hit.Window;
             if (window != null
@@ -635,7 +635,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             keyboardRasterWorker = new StaRenderer();
         }
-        keyboardRasterJob = keyboardRasterWorker.RenderScene(UiStrings.ks(), surface, keyboard.UiVersion, false);
+        keyboardRasterJob = keyboardRasterWorker.RenderScene(UiStrings.KeyboardWindow(), surface, keyboard.UiVersion, false);
         return emptySettingsRaster;
     }
 

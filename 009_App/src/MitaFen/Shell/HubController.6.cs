@@ -51,7 +51,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 string title = live.Package.Text(wrist.TitleKey, ExtensionLanguage);
                 // The name is not repeated when the title equals the instance name.
                 string label = string.Equals(match.instance.Name, title, StringComparison.Ordinal) ? match.instance.Name : match.instance.Name + Localization.UiStrings.ib() + title;
-                options.Add(new(Localization.UiStrings.jP(), match.instance.ExtensionId, wrist.Id, match.instance.Id, label, this.ResolveWristInstance(match.instance.ExtensionId + Localization.UiStrings.jr() + wrist.Id, null) == match.instance.Id));
+                options.Add(new(Localization.UiStrings.WristWindow(), match.instance.ExtensionId, wrist.Id, match.instance.Id, label, this.ResolveWristInstance(match.instance.ExtensionId + Localization.UiStrings.jr() + wrist.Id, null) == match.instance.Id));
             }
             foreach (ActionContribution action in live.Package.Manifest.Contributes.Actions.Where(match.MatchesActionContribution))
             {
@@ -74,7 +74,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The edit is accepted only if it matches an option in a menu freshly built after
         // SyncExtensions.
         if (!BuildWidgetMenu().Options.Any(matcher.MatchesEdit)) throw new InvalidOperationException(Localization.UiStrings.wj());
-        if (string.Equals(matcher.edit.Kind, Localization.UiStrings.jP(), StringComparison.Ordinal))
+        if (string.Equals(matcher.edit.Kind, Localization.UiStrings.WristWindow(), StringComparison.Ordinal))
         {
             string key = matcher.edit.ExtensionId + Localization.UiStrings.jr() + matcher.edit.ContributionId;
             // Removal is recorded per workspace in unselectedSingletonWristPages, and adding
@@ -98,7 +98,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         nextUi = nextAccessories = 0;
     }
     private string VrSettingsFormKey => Localization.UiStrings.wK() + vrSettingsExtension + Localization.UiStrings.jr() + vrSettingsPage + Localization.UiStrings.jr() + (vrSettingsInstance?.ToString() ?? Localization.UiStrings.wk());
-    private bool VrSettingsVisible => settingsOpen && ComponentCategory == 6 && this.CanOpenPanel(Localization.UiStrings.cH(), settingsView);
+    private bool VrSettingsVisible => settingsOpen && ComponentCategory == 6 && this.CanOpenPanel(Localization.UiStrings.SettingsWindow(), settingsView);
     private bool VrSettingsHasContent
     {
         get

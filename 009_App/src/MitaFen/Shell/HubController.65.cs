@@ -129,7 +129,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal HostTargetDescriptor CreateWorkspaceTarget(Workspace workspace)
         {
-            return new HostTargetDescriptor(new HostTarget(UiStrings.cG(), UiStrings.cG(), new Guid?(workspace.Id)), workspace.Name, (bool?)null, (Guid?)null, (string?)null);
+            return new HostTargetDescriptor(new HostTarget(UiStrings.FrameWindow(), UiStrings.FrameWindow(), new Guid?(workspace.Id)), workspace.Name, (bool?)null, (Guid?)null, (string?)null);
         }
 
         internal bool IsViewVisible(ViewContext context)

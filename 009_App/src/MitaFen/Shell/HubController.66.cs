@@ -361,7 +361,7 @@ namespace MitaFen.Shell
                 internal PointerHit CreateWindowSpec(ControllerState fa)
                 {
                     return fa.Device != 2 ? null :
-                                                                new PointerHit(cH(),
+                                                                new PointerHit(SettingsWindow(),
                                                                     null,
                                        new Vector2(0.5f), 1,
                                        null);
@@ -374,7 +374,7 @@ namespace MitaFen.Shell
                 internal PointerHit CreateWindowSpecIfDevice(ControllerState fa)
                 {
                     return fa.Device != 2 ? null :
-                                                                new PointerHit(cH(),
+                                                                new PointerHit(SettingsWindow(),
                                                                     null,
                                        new Vector2(0.5f), 1,
                                        null);
@@ -383,7 +383,7 @@ namespace MitaFen.Shell
                 /// <summary>
                 /// Unlike CreateWindowSpec, this returns the same hit for every device.
                 /// </summary>
-                internal PointerHit CreateDefaultSpec(ControllerState fa) => new PointerHit(cH(),
+                internal PointerHit CreateDefaultSpec(ControllerState fa) => new PointerHit(SettingsWindow(),
                                        null,
                        new Vector2(0.5f), 1,
                        null);

@@ -688,7 +688,7 @@ internal void CollectHit(string kind, OverlaySurface surface, HubWindow window =
 bool excluded = excludedTransfer != null && excludedTransfer == owner9.HandWristTarget;
 if (excluded)
 {
-excluded = kind == UiStrings.HandWristKind() || kind == UiStrings.WristPageKind();
+excluded = kind == UiStrings.HandWristKind() || kind == UiStrings.WristWindow();
 }
 if (excluded)
 {
@@ -704,14 +704,14 @@ else
 {
 // A window registered as a content window maps to its own content target. Every other window maps
 // to the stage.
-target = owner9.Active.ContentWindows.ContainsKey(window.Id) ? WindowTarget.Content(window.Id) : UiStrings.StageTarget();
+target = owner9.Active.ContentWindows.ContainsKey(window.Id) ? WindowTarget.Content(window.Id) : UiStrings.FrameWindow();
 }
 if (excludedTransfer != null)
 {
 // Parsed as docked || (opacity kind && opacity target matches). A surface counts as transferred
 // when it is docked to the excluded target or is the opacity control aimed at it.
-bool transferred = owner9.IsPanelDockedTo(target, excludedTransfer) || kind == UiStrings.OpacityKind() && owner9.opacityTarget == excludedTransfer;
-if (!transferred && excludedTransfer == UiStrings.StageTarget())
+bool transferred = owner9.IsPanelDockedTo(target, excludedTransfer) || kind == UiStrings.OpacityBubble() && owner9.opacityTarget == excludedTransfer;
+if (!transferred && excludedTransfer == UiStrings.FrameWindow())
 {
 // When the stage itself is excluded, every window the active workspace presents and both stage
 // kinds are also skipped.
@@ -746,7 +746,7 @@ if (surface != null && surface.Visible && surface.Interactive | held | helpOpen 
 {
 // Wrist page hits whose V coordinate lies beyond the page are dropped. Other kinds keep every UV
 // hit.
-if (kind != UiStrings.WristPageKind() || !owner9.IsBeyondWristPage(uv.Y))
+if (kind != UiStrings.WristWindow() || !owner9.IsBeyondWristPage(uv.Y))
 {
 hits.Add(new PointerHit(kind, surface, uv, distance, window));
 }
@@ -757,7 +757,7 @@ internal int GetHitLayerA(PointerHit hit)
 {
 // Returns 0 only for a hit resolving to the dialog target while the dialog is open. All other hits
 // get 1.
-if (!owner9.dialogView.Open || owner9.ResolveOpacityKey(hit.Kind) != UiStrings.DialogTarget())
+if (!owner9.dialogView.Open || owner9.ResolveOpacityKey(hit.Kind) != UiStrings.Dialog())
 {
 return 1;
 }

@@ -129,7 +129,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void ApplyCurrentWorkspace()
         {
-            host.ToggleOpacityTarget(UiStrings.cG());
+            host.ToggleOpacityTarget(UiStrings.FrameWindow());
         }
     }
 
@@ -141,9 +141,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         internal void TogglePinnedHandPanel()
         {
             // The callback is ignored if the workspace changed or this hand panel binding is no
-            // longer the one found under cG(). This keeps a stale button from flipping the wrong
+            // longer the one found under FrameWindow(). This keeps a stale button from flipping the wrong
             // panel.
-            if (context3.host.Active.Id != workspace || !ReferenceEquals(context3.handBinding, context3.host.FindHandPanel(UiStrings.cG())))
+            if (context3.host.Active.Id != workspace || !ReferenceEquals(context3.handBinding, context3.host.FindHandPanel(UiStrings.FrameWindow())))
             {
                 return;
             }
@@ -170,7 +170,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 return;
             }
             state.Toggle(host.BuildToolbarButtons(true).Item2);
-            host.ClearOpacityTarget(UiStrings.cG());
+            host.ClearOpacityTarget(UiStrings.FrameWindow());
             host.bottomBar.Expand(host.FrameTime);
             host.nextAccessories = 0d;
         }

@@ -1055,7 +1055,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         internal bool IsEnabled(MitaFen.ExtensionContracts.WristContribution fa)
         {
-            return this.live.Enabled(Localization.UiStrings.jP(), fa.Id);
+            return this.live.Enabled(Localization.UiStrings.WristWindow(), fa.Id);
         }
     }
 

@@ -397,8 +397,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     }
     private void UpdateWristDate(double frameTime = 0)
     {
-        var hoveredIndex = hoverKind == UiStrings.wv() ? wristDateHits.FindIndex(GetUserConfiguration) : -1;
-        var key = $"{FormatClockText()}|{LocalizationManager.Current.Revision}|{Project.SingleHandMode}|{settingsOpen}|{theme.GetHashCode()}|{hoveredIndex}|{hoverKind == UiStrings.wv() && hoverPressed}";
+        var hoveredIndex = hoverKind == UiStrings.WristDateWindow() ? wristDateHits.FindIndex(GetUserConfiguration) : -1;
+        var key = $"{FormatClockText()}|{LocalizationManager.Current.Revision}|{Project.SingleHandMode}|{settingsOpen}|{theme.GetHashCode()}|{hoveredIndex}|{hoverKind == UiStrings.WristDateWindow() && hoverPressed}";
         // An unchanged key skips the upload unless the previous paint happened during interface
         // motion.
         if (wristDate.Frames > 0 && wristDatePaintKey == key && !wristDatePaintAnimating) return;

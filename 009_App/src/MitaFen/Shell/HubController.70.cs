@@ -33,7 +33,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 return;
             }
 
-            (ExtensionLive live, ViewContext context, ViewSnapshot snapshot) = host.ResolveRuntime(instanceId.Value, UiStrings.jP(), page.Id);
+            (ExtensionLive live, ViewContext context, ViewSnapshot snapshot) = host.ResolveRuntime(instanceId.Value, UiStrings.WristWindow(), page.Id);
             Rect viewport = new Rect(0d, 0d, host.WristInformationWidth, host.WristDetailViewportHeight);
             // A live surface frame takes precedence. When it draws, the document render and the
             // slider are both skipped for this frame.
@@ -51,7 +51,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
             // The scroll offset is passed in as a pixel shift of offset rows times
             // WristDetailRowHeight.
-            double contentHeight = host.RenderExtensionView(ui, viewport, snapshot.Document, live, context, UiStrings.jP(), host.wristDetailOffset * WristDetailRowHeight);
+            double contentHeight = host.RenderExtensionView(ui, viewport, snapshot.Document, live, context, UiStrings.WristWindow(), host.wristDetailOffset * WristDetailRowHeight);
             host.wristPanels[host.wristPanel].ContentHeight = contentHeight;
             // Rows scroll in 36-unit steps. For example, a content height of 200 in a viewport of
             // 128 gives ceil(72 / 36) = 2, and content that fits gives 0.

@@ -267,11 +267,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         public Func<HelpTopic, HudPainter.MenuItem> ItemFactory;
         public void GoToHome()
         {
-            Owner.CloseWindow(Localization.UiStrings.Wi());
+            Owner.CloseWindow(Localization.UiStrings.Help());
         }
         public void ReturnToHome()
         {
-            Owner.CloseWindow(Localization.UiStrings.Wi());
+            Owner.CloseWindow(Localization.UiStrings.Help());
         }
         public bool IsCurrentTopic(HelpTopic candidate)
         {

@@ -197,9 +197,9 @@ namespace MitaFen.Shell
                     Guid? profileId = null;
                     hubTargetRef = new HostTarget(kind, id, profileId);
                 }
-                else if (hostActionDescriptor.TargetKinds.Contains(Localization.UiStrings.cG()))
+                else if (hostActionDescriptor.TargetKinds.Contains(Localization.UiStrings.FrameWindow()))
                 {
-                    hubTargetRef = new HostTarget(Localization.UiStrings.cG(), Localization.UiStrings.cG(), Active.Id);
+                    hubTargetRef = new HostTarget(Localization.UiStrings.FrameWindow(), Localization.UiStrings.FrameWindow(), Active.Id);
                 }
                 else
                 {

@@ -20,7 +20,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
   /// <summary>
   /// The kind the keyboard panel's hits, hover and docks are recorded under.
   /// </summary>
-  static string LocalDesktopKind => Localization.UiStrings.ks();
+  static string LocalDesktopKind => Localization.UiStrings.KeyboardWindow();
 
   /// <summary>
   /// Looks the key up in the current language; a key the language lacks gives the fallback when

@@ -24,7 +24,7 @@ internal sealed partial class HubController
     // The drag kind BeginDrag hands to BeginLayoutDrag.
     private const string KindWindow = nameof(Localization.UiStrings.LayoutDrag);
     // Dock parents: the workspace, and captured windows by id after the prefix.
-    private const string DockWorkspace = nameof(Localization.UiStrings.cG);
+    private const string DockWorkspace = nameof(Localization.UiStrings.FrameWindow);
     private const string DockWindowPrefix = nameof(Localization.UiStrings.Wk);
     // A dock key no panel uses any more; SyncPanelDocks drops its links once.
     private const string LegacyDockKey = "legacy-dock";

@@ -14,7 +14,7 @@ internal sealed partial class HubController
     /// <summary>
     /// The help panel's window key.
     /// </summary>
-    private static string LeftKey => Localization.UiStrings.Wi();
+    private static string LeftKey => Localization.UiStrings.Help();
 
     /// <summary>
     /// The first help topic, which an unknown topic also falls back to, is the one the first-run

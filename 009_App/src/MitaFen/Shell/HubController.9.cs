@@ -55,7 +55,7 @@ internal sealed partial class HubController
             if (TryHandleHoverExit(i, direct)) { hoveredDesktop = true; continue; }
             // While local text is being edited, hits of this kind are dropped, so later handlers
             // treat the hand as pointing at nothing.
-            if (LocalTextEditing && direct?.Kind == Localization.UiStrings.XE()) direct = null;
+            if (LocalTextEditing && direct?.Kind == Localization.UiStrings.WindowHit()) direct = null;
             // A held view that is not selected absorbs the hand unless it is gripping or resizing
             // that same view.
             if (direct is not null && surfaces(direct.Kind) is { } held && !PublicationCurrent(direct.Kind, held) && !hand.Grip &&
@@ -86,7 +86,7 @@ internal sealed partial class HubController
             if (HandleWidgetPointer(i, hand, direct, now)) { hoveredDesktop = true; continue; }
             if (HandleAddChooserInput(i, hand, direct, now)) { hoveredDesktop = true; continue; }
             if (HandleKeyboardTrigger(i, hand, direct, now)) { hoveredDesktop = true; continue; }
-            if (sourcePicker != Localization.UiStrings.Bx() && direct is not null && direct.Kind != Localization.UiStrings.vP() && hand.Trigger && !previousTrigger[i]) EndSourcePicker();
+            if (sourcePicker != Localization.UiStrings.Bx() && direct is not null && direct.Kind != Localization.UiStrings.SourceWindow() && hand.Trigger && !previousTrigger[i]) EndSourcePicker();
             // These handlers continue without setting hoveredDesktop, so the hover update at the
             // end still runs.
             if (HandleSourceInput(i, hand, direct, now)) continue;
@@ -96,50 +96,50 @@ internal sealed partial class HubController
             if (TryHandleComponentScroll(i, direct, hand, now)) continue;
             // Returning ends the frame for both hands; waitForRelease stops the same press from
             // being handled again.
-            if (direct?.Kind == Localization.UiStrings.cH() && workspaceSelect != Localization.UiStrings.Bx() && !hand.Grip && hand.Trigger && !previousTrigger[i] &&
+            if (direct?.Kind == Localization.UiStrings.SettingsWindow() && workspaceSelect != Localization.UiStrings.Bx() && !hand.Grip && hand.Trigger && !previousTrigger[i] &&
                 CloseWorkspaceSelect(direct)) { waitForRelease[i] = true; return; }
             if (!pointer.Busy || pointer.Hand == i)
             {
                 if (dragHand < 0 && !hand.Grip && hand.Trigger && !previousTrigger[i])
                 {
-                    if (direct?.Kind == Localization.UiStrings.cH() && HandleLayoutClick(i, direct)) return;
+                    if (direct?.Kind == Localization.UiStrings.SettingsWindow() && HandleLayoutClick(i, direct)) return;
                 }
             }
-            if (direct?.Kind == Localization.UiStrings.XE() && !IsStageCandidate(direct.Window!) && hand.Trigger && !previousTrigger[i])
+            if (direct?.Kind == Localization.UiStrings.WindowHit() && !IsStageCandidate(direct.Window!) && hand.Trigger && !previousTrigger[i])
                 direct = ApplyDoubleClick(direct, i, now);
             if (hand.Grip)
             {
                 // && binds tighter than ||: a drag target is tried on a new grip, or during an
                 // ongoing drag of this kind once ModifierDoubleTapMs has passed since it started.
-                if (!previousGrip[i] || dragKind == Localization.UiStrings.Xd() && clock.Elapsed.TotalMilliseconds - dragStartedAt >= ModifierDoubleTapMs)
+                if (!previousGrip[i] || dragKind == Localization.UiStrings.WorkspaceDrag() && clock.Elapsed.TotalMilliseconds - dragStartedAt >= ModifierDoubleTapMs)
                     if (TryBeginDragTarget(i, direct)) continue;
             }
             if (dragHand < 0 && hand.Grip && !previousGrip[i])
             {
                 // These kinds can only be grabbed by the hand whose index differs from the wrist
                 // side (index 1 when Project.Wrist.RightHand is set).
-                if ((direct?.Kind == Localization.UiStrings.jP() || direct?.Kind == Localization.UiStrings.wv() || direct?.Kind == Localization.UiStrings.XF() || direct?.Kind == Localization.UiStrings.Xg()) &&
-                    i != (Project.Wrist.RightHand ? 1 : 0)) BeginDrag(i, Localization.UiStrings.jP(), null);
-                else if (direct?.Kind == Localization.UiStrings.Oi() || direct?.Kind == Localization.UiStrings.XH()) BeginDrag(i, Localization.UiStrings.Oi(), null);
+                if ((direct?.Kind == Localization.UiStrings.WristWindow() || direct?.Kind == Localization.UiStrings.WristDateWindow() || direct?.Kind == Localization.UiStrings.WristRingHit() || direct?.Kind == Localization.UiStrings.HandWristToolbar()) &&
+                    i != (Project.Wrist.RightHand ? 1 : 0)) BeginDrag(i, Localization.UiStrings.WristWindow(), null);
+                else if (direct?.Kind == Localization.UiStrings.WorkspaceActions() || direct?.Kind == Localization.UiStrings.KeyboardLauncher()) BeginDrag(i, Localization.UiStrings.WorkspaceActions(), null);
                 else if (direct is not null && MapFromLinkedKey(direct.Kind) is { } grabKind)
-                    BeginDrag(i, grabKind == Localization.UiStrings.cG() ? Localization.UiStrings.Xh() : grabKind, null);
+                    BeginDrag(i, grabKind == Localization.UiStrings.FrameWindow() ? Localization.UiStrings.HandFrameWindow() : grabKind, null);
                 else if (direct?.Window is { } directWindow && Active.ContentWindows.ContainsKey(directWindow.Id))
                     BeginDrag(i, WindowTarget.Content(directWindow.Id), null);
-                else if (HandWorkspaceVisible && direct?.Window is not null) BeginDrag(i, Localization.UiStrings.Xh(), null);
+                else if (HandWorkspaceVisible && direct?.Window is not null) BeginDrag(i, Localization.UiStrings.HandFrameWindow(), null);
                 else if (direct is not null && IsManagedTarget(direct.Kind))
                     BeginDrag(i, direct.Kind, null);
-                else if (direct?.Kind == Localization.UiStrings.XE() && gesture.Phase == WorkspacePhase.Visible &&
+                else if (direct?.Kind == Localization.UiStrings.WindowHit() && gesture.Phase == WorkspacePhase.Visible &&
                          direct.Window is { } movedWindow &&
                          (edit || gesture.LayoutHeld))
                 {
                     // A locked window is not moved; the grip is then swallowed by the grip check
                     // below.
-                    if (!movedWindow.Locked) BeginDrag(i, Localization.UiStrings.sF(), movedWindow);
+                    if (!movedWindow.Locked) BeginDrag(i, Localization.UiStrings.LayoutDrag(), movedWindow);
                 }
-                else if (direct is not null && (direct.Kind == Localization.UiStrings.XE() || direct.Kind == Localization.UiStrings.XI()))
+                else if (direct is not null && (direct.Kind == Localization.UiStrings.WindowHit() || direct.Kind == Localization.UiStrings.MissingSourceHit()))
                 {
                     if (IsHandOverGroup(hand))
-                        BeginDrag(i, Localization.UiStrings.Xd(), null);
+                        BeginDrag(i, Localization.UiStrings.WorkspaceDrag(), null);
                 }
             }
             // Any active drag, or the setup phase, suppresses pointer actions for this hand.
@@ -203,7 +203,7 @@ internal sealed partial class HubController
                 ApplyScroll(hand, now);
                 continue;
             }
-            if (direct?.Kind == Localization.UiStrings.XE() && IsStageCandidate(direct.Window!))
+            if (direct?.Kind == Localization.UiStrings.WindowHit() && IsStageCandidate(direct.Window!))
             {
                 // Returning ends the frame for both hands once the press begins.
                 if (hand.Trigger && !previousTrigger[i]) { BeginStagePress(i, direct.Window!); return; }
@@ -217,32 +217,32 @@ internal sealed partial class HubController
                 List<HitRegion>? actions = direct?.Kind switch
                 {
                     string kind when surfaces(kind) is { } heldView => heldView.Hits,
-                    string kind when kind == Localization.UiStrings.XI() => direct!.Window?.Id is { } windowId && missingSourceHits.TryGetValue(windowId, out List<HitRegion>? missing) ? missing : null,
-                    string kind when kind == Localization.UiStrings.Xi() => practiceActionHits,
-                    string kind when kind == Localization.UiStrings.Xe() => stageListHits,
-                    string kind when kind == Localization.UiStrings.XH() => keyboardLauncherHits,
-                    string kind when kind == Localization.UiStrings.Oi() => workspaceActionHits,
-                    string kind when kind == Localization.UiStrings.ks() => keyboardHits,
-                    string kind when kind == Localization.UiStrings.jP() => wristHits,
-                    string kind when kind == Localization.UiStrings.wv() => wristDateHits,
-                    string kind when kind == Localization.UiStrings.cH() => settingsHits,
-                    string kind when kind == Localization.UiStrings.vP() => sourceHits,
-                    string kind when kind == Localization.UiStrings.OJ() => toolHits,
+                    string kind when kind == Localization.UiStrings.MissingSourceHit() => direct!.Window?.Id is { } windowId && missingSourceHits.TryGetValue(windowId, out List<HitRegion>? missing) ? missing : null,
+                    string kind when kind == Localization.UiStrings.PracticeActions() => practiceActionHits,
+                    string kind when kind == Localization.UiStrings.StageList() => stageListHits,
+                    string kind when kind == Localization.UiStrings.KeyboardLauncher() => keyboardLauncherHits,
+                    string kind when kind == Localization.UiStrings.WorkspaceActions() => workspaceActionHits,
+                    string kind when kind == Localization.UiStrings.KeyboardWindow() => keyboardHits,
+                    string kind when kind == Localization.UiStrings.WristWindow() => wristHits,
+                    string kind when kind == Localization.UiStrings.WristDateWindow() => wristDateHits,
+                    string kind when kind == Localization.UiStrings.SettingsWindow() => settingsHits,
+                    string kind when kind == Localization.UiStrings.SourceWindow() => sourceHits,
+                    string kind when kind == Localization.UiStrings.ToolsHit() => toolHits,
                     _ => direct is null ? null : GetHitsForKey(direct.Kind)
                 };
                 if (direct is not null && actions is not null)
                 {
                     // Keyboard regions are laid out in keyboard size, not in the surface's logical
                     // size.
-                    int actionWidth = direct.Kind == Localization.UiStrings.ks() ? KeyboardWidth : direct.Surface.LogicalWidth;
-                    int actionHeight = direct.Kind == Localization.UiStrings.ks() ? KeyboardHeight : direct.Surface.LogicalHeight;
+                    int actionWidth = direct.Kind == Localization.UiStrings.KeyboardWindow() ? KeyboardWidth : direct.Surface.LogicalWidth;
+                    int actionHeight = direct.Kind == Localization.UiStrings.KeyboardWindow() ? KeyboardHeight : direct.Surface.LogicalHeight;
                     HitRegion? triggered = HudPainter.FindHitAt(actions,
                         direct.Uv.X, direct.Uv.Y, actionWidth, actionHeight);
                     if (triggered is not null)
                     {
                         // Discrete buttons, except keyboard keys, are deferred to SetButtonPress.
                         // Continuous regions and keys activate immediately below.
-                        if (!triggered.Continuous && direct.Kind != Localization.UiStrings.ks())
+                        if (!triggered.Continuous && direct.Kind != Localization.UiStrings.KeyboardWindow())
                         {
                             SetButtonPress(i, direct, triggered);
                             hoveredDesktop = true;
@@ -255,8 +255,8 @@ internal sealed partial class HubController
                             sliderCapture = triggered;
                             sliderSurface = direct.Surface;
                         }
-                        if (direct.Kind == Localization.UiStrings.ks()) keyboardIdle.MarkActivity(now);
-                        if (direct.Kind == Localization.UiStrings.ks()) RepeatHeldKey(i, triggered, now);
+                        if (direct.Kind == Localization.UiStrings.KeyboardWindow()) keyboardIdle.MarkActivity(now);
+                        if (direct.Kind == Localization.UiStrings.KeyboardWindow()) RepeatHeldKey(i, triggered, now);
                         PulseHaptic(i);
                         // Activation value is the clamped fraction of the hit across the region.
                         // Uv.X 0.5 with width 800 gives 400; Bounds.X 300 and Width 200 give 0.5.
@@ -555,7 +555,7 @@ internal sealed partial class HubController
     bool IsWindowTouchMode(HubWindow window)
     {
         string surface = Active.ContentWindows.ContainsKey(window.Id)
-            ? WindowTarget.Content(window.Id) : Localization.UiStrings.cG();
+            ? WindowTarget.Content(window.Id) : Localization.UiStrings.FrameWindow();
         string target = ResolveVisibleTarget(surface);
         if (target.Length > 0 && FindHandPanel(target) is { } binding) return binding.DesktopTouchMode;
         return Active.ContentWindows.TryGetValue(window.Id, out ContentWindowPlacement? placement)

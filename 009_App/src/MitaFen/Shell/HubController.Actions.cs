@@ -81,7 +81,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private BitmapSource RequestSettingsRaster(LayeredSurface surface)
     {
         settingsRasterWorker ??= new();
-        settingsRasterJob = settingsRasterWorker.RenderScene(cH(), surface, settings?.UiVersion ?? 0L, false);
+        settingsRasterJob = settingsRasterWorker.RenderScene(SettingsWindow(), surface, settings?.UiVersion ?? 0L, false);
         return emptySettingsRaster;
     }
 
@@ -128,7 +128,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private string BuildDefinitionKey(KeyLabel entry) => entry.Key + aSW() + entry.Label + Ke() + (FindHandPanel(entry.Key) is null ? apH() : so());
 
-    private bool CanOpenPanel(string key) => key != aJY() && IsWindowOpen(key);
+    private bool CanOpenPanel(string key) => key != Dialog() && IsWindowOpen(key);
 
     private bool IsOpenAndAvailable(KeyValuePair<string, WidgetView> entry) => entry.Value.Open && IsWidgetAvailable(entry.Value.Definition);
     private bool HasOpenDefinition(KeyValuePair<string, WidgetView> entry) => IsWidgetAvailable(entry.Value.Definition);
@@ -165,7 +165,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         nextAccessories = 0d;
     }
 
-    private bool HasMatchingAimKind(ControllerState state) => state.Valid && state.Bound && state.AimAvailable && FindHitTarget(state, null)?.Kind == ks();
+    private bool HasMatchingAimKind(ControllerState state) => state.Valid && state.Bound && state.AimAvailable && FindHitTarget(state, null)?.Kind == KeyboardWindow();
 
     private string GetWindowLabel(HubWindow window) => GetWindowDisplayRect(window).ToString();
 

@@ -99,7 +99,7 @@ internal sealed partial class HubController
         internal void RemoveToolbarEntry()
         {
             if (hub.Active.Id != workspace) return;
-            if (kind == UiStrings.jP())
+            if (kind == UiStrings.WristWindow())
             {
                 string key = @extension + UiStrings.jr() + contribution;
                 hub.unselectedSingletonWristPages.Add((hub.Active.Id, key));

@@ -493,7 +493,7 @@ internal sealed partial class HubController
 
         internal bool IsVisibleCGDock(KeyValuePair<string, DockPanelState> pair)
         {
-            return pair.Key == UiStrings.cG() && pair.Value.Visible;
+            return pair.Key == UiStrings.FrameWindow() && pair.Value.Visible;
         }
 
         internal DockPanelState SelectDockStateC(KeyValuePair<string, DockPanelState> pair)
@@ -874,7 +874,7 @@ internal sealed partial class HubController
         internal int GetGestureRank(PointerHit hit)
         {
             string kind = hit.Kind;
-            return kind == UiStrings.ayD() || kind == UiStrings.aJq() ? 0 : 1;
+            return kind == UiStrings.ayD() || kind == UiStrings.OpacityBubble() ? 0 : 1;
         }
 
         internal float GetHitDistance(PointerHit hit)
@@ -1140,7 +1140,7 @@ internal sealed partial class HubController
 
         internal bool IsCHPlacement((ResolvedToolbarEntry, ToolbarItem) item)
         {
-            return item.Item1.Placement == UiStrings.cH();
+            return item.Item1.Placement == UiStrings.SettingsWindow();
         }
 
         internal ToolbarItem GetToolbarItemB((ResolvedToolbarEntry, ToolbarItem) item)

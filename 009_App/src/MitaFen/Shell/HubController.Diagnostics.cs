@@ -125,7 +125,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // Blocking starts only after the press above, so the button-down goes through and only
             // later moves are refused.
             recorder.blockedMove = true;
-            var frame = new PointerHit(Localization.UiStrings.XE(), null, new Vector2(0.5f), 1, middle);
+            var frame = new PointerHit(Localization.UiStrings.WindowHit(), null, new Vector2(0.5f), 1, middle);
             // Stage drag attempts come in pairs 500 apart, and each later pair starts after the
             // previous pair's second call. Shifting these times changes which attempts are seen as
             // one toggle.
@@ -134,7 +134,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 && !recorder.dragEvents.Contains(4u),
                 "고정되지 않은 Stage 창은 주 손 토글에서 전면으로 회전해야 하며 마우스 이동용 우클릭·작업 표시줄 전환 토글 입력은 현재 상호작용을 방해하지 않고 통과해야 합니다.");
             recorder.blockedMove = false;
-            frame = new PointerHit(Localization.UiStrings.XE(), null, new Vector2(0.5f), 1, top);
+            frame = new PointerHit(Localization.UiStrings.WindowHit(), null, new Vector2(0.5f), 1, top);
             workspace.TryBeginStageDrag(0, hand, frame, 800); workspace.TryBeginStageDrag(0, hand, frame, 1300);
             check(ReferenceEquals(workspace.GetStageWindow(), top) && workspace.pointer.Window == front.Id && !recorder.dragEvents.Contains(4u),
                 "마우스 모드가 아닌 잠긴 창의 우클릭은 해당 Stage 창을 최상단으로 올려야 합니다.");
@@ -144,7 +144,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // was ignored.
             check(workspace.GetDragCoordinateSource(moved).Bounds == bounds,
                 "Stage 모드에서는 씬 동기화에서 창 위치/크기 변경 요청을 모두 거부해야 합니다.");
-            frame = new PointerHit(Localization.UiStrings.XE(), null, new Vector2(0.5f), 1, front);
+            frame = new PointerHit(Localization.UiStrings.WindowHit(), null, new Vector2(0.5f), 1, front);
             workspace.TryBeginStageDrag(0, hand, frame, 1400); workspace.TryBeginStageDrag(0, hand, frame, 1900);
             check(ReferenceEquals(workspace.GetStageWindow(), front) && workspace.pointer.Window == front.Id && workspace.pointer.Busy,
                 "작업 표시줄 버튼으로 전환되는 상호작용 중 우클릭은 피크 창에 전달하고 즉시 실행을 종료해야 합니다.");

@@ -339,8 +339,8 @@ internal sealed partial class HubController
 
     private List<HitRegion>? GetToolbarHits(string key)
     {
-        if (key == UiStrings.Xg()) return handWristToolbarHits;
-        if (key == UiStrings.aJq()) return opacityHits;
+        if (key == UiStrings.HandWristToolbar()) return handWristToolbarHits;
+        if (key == UiStrings.OpacityBubble()) return opacityHits;
         return FindWindowByKey(key)?.Toolbar.Hits;
     }
 
@@ -388,7 +388,7 @@ internal sealed partial class HubController
             // RevealInViewCommand is enabled only while auto-hide is on.
             items.Add(new ToolbarItem(UiStrings.kY(), UiStrings.acx(), commands.binding.AutoHide ? UiStrings.aql() : UiStrings.aqL(), commands.RevealInViewCommand,
                 commands.binding.AutoHide && commands.binding.RevealInView, commands.binding.AutoHide, null, UiStrings.apS(), true, false, false, string.Empty, string.Empty, string.Empty));
-            if (commands.key == UiStrings.cG() || commands.view is ContentWindowState)
+            if (commands.key == UiStrings.FrameWindow() || commands.view is ContentWindowState)
                 items.Add(WithSetting(UiStrings.agc(), CreateDockButton(commands.DockCommand, commands.binding.DesktopTouchMode), true));
         }
         else if (!IsSpecialTarget(commands.key))
@@ -409,18 +409,18 @@ internal sealed partial class HubController
                 commands.content.FixedInWorld, true, null, UiStrings.ns(), true, false, false, string.Empty, string.Empty, string.Empty));
         ToolbarItem[] placement = items.ToArray();
         items.Clear();
-        if (commands.key == UiStrings.cG() && Active.StageMode)
+        if (commands.key == UiStrings.FrameWindow() && Active.StageMode)
             items.Add(BuildToolbarState());
-        if (commands.key != UiStrings.ks())
-            items.Add(new ToolbarItem(UiStrings.ks(), UiStrings.ks(), UiStrings.aQF(), commands.CloseCommand,
-                keyboardOpen, true, null, string.Empty, false, false, false, UiStrings.ks(), string.Empty, string.Empty));
-        if (commands.key != UiStrings.cG())
+        if (commands.key != UiStrings.KeyboardWindow())
+            items.Add(new ToolbarItem(UiStrings.KeyboardWindow(), UiStrings.KeyboardWindow(), UiStrings.aQF(), commands.CloseCommand,
+                keyboardOpen, true, null, string.Empty, false, false, false, UiStrings.KeyboardWindow(), string.Empty, string.Empty));
+        if (commands.key != UiStrings.FrameWindow())
             items.Add(new ToolbarItem(UiStrings.nD(), UiStrings.aiQ(), UiStrings.aqo(), commands.HideCommand,
                 false, !IsWindowAtDefaultSize(commands.key, commands.view), null, string.Empty, false, false, false, UiStrings.nD(), string.Empty, string.Empty));
         commands.settingsWidget = commands.view as WidgetView;
         if (commands.settingsWidget != null && FindManagementPages(commands.settingsWidget).Length != 0)
-            items.Add(new ToolbarItem(UiStrings.cH(), UiStrings.aqP(), UiStrings.aqp(), commands.SettingsCommand,
-                false, true, null, string.Empty, false, false, false, UiStrings.cH(), string.Empty, string.Empty));
+            items.Add(new ToolbarItem(UiStrings.SettingsWindow(), UiStrings.aqP(), UiStrings.aqp(), commands.SettingsCommand,
+                false, true, null, string.Empty, false, false, false, UiStrings.SettingsWindow(), string.Empty, string.Empty));
         if (commands.binding != null)
         {
             items.Add(new ToolbarItem(UiStrings.nJ(), UiStrings.aQq(), UiStrings.aqQ(), commands.RecallCommand,

@@ -298,7 +298,7 @@ internal sealed partial class HubController {
         }
 
         internal void BuildClockSection(StackPanel2 panel) {
-            panel.AddChild(Owner.BuildActionMenu(UiStrings.jP()));
+            panel.AddChild(Owner.BuildActionMenu(UiStrings.WristWindow()));
         }
 
         internal void BuildWristSection(StackPanel2 panel) {

@@ -123,7 +123,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 p.OpenHelpTopic(UiStrings.kv());
                 p.hands[0] = sink.hand with { Grip = true };
                 p.hands[1] = persistenceOwner.hands[1] with { Grip = true };
-                p.BeginDrag(0, UiStrings.Xd(), null);
+                p.BeginDrag(0, UiStrings.WorkspaceDrag(), null);
                 // Backdating the start by 500 FrameTime units makes the drag appear already held
                 // before the hint is resolved.
                 p.dragStartedAt = p.FrameTime - 500;

@@ -124,9 +124,9 @@ internal sealed partial class HubController
         missingSourceHits.Clear();
     }
 
-    private int SourcePickerWidth => GetLayoutWidth(UiStrings.vP(), GetViewForKey(UiStrings.vP()));
+    private int SourcePickerWidth => GetLayoutWidth(UiStrings.SourceWindow(), GetViewForKey(UiStrings.SourceWindow()));
 
-    private int SourcePickerHeight => GetLayoutHeight(UiStrings.vP(), GetViewForKey(UiStrings.vP()));
+    private int SourcePickerHeight => GetLayoutHeight(UiStrings.SourceWindow(), GetViewForKey(UiStrings.SourceWindow()));
 
     private int SourceDisplayHeight => sourceWindow is { Frames: > 0 } ? sourceWindow.LogicalHeight : SourcePickerHeight;
 
@@ -172,7 +172,7 @@ internal sealed partial class HubController
     private void BeginSourcePicker(string built)
     {
         SyncPanelDocks();
-        panelDocks.Links.Remove(UiStrings.vP());
+        panelDocks.Links.Remove(UiStrings.SourceWindow());
         sourceDockVisible = true;
         ResetWorkspace();
         sourcePicker = built;
@@ -196,8 +196,8 @@ internal sealed partial class HubController
             var distance = Math.Clamp(wallDistance - 0.15f, 0.15f, 0.80f);
             sourcePose = PlaceInFront(wall.head, 0, -0.08f, distance);
         }
-        var gap = GetPixelScale(UiStrings.vP(), sourceView) * SourcePickerWidth;
-        sourcePose = PlaceDockedPanels(UiStrings.vP(), sourcePose, gap, gap * SourcePickerHeight / SourcePickerWidth, sourceFromSettings);
+        var gap = GetPixelScale(UiStrings.SourceWindow(), sourceView) * SourcePickerWidth;
+        sourcePose = PlaceDockedPanels(UiStrings.SourceWindow(), sourcePose, gap, gap * SourcePickerHeight / SourcePickerWidth, sourceFromSettings);
         UpdateSourceDragOffset();
         SavePanelDocks(false);
         // Zero forces PaintSourcePicker to paint on the next update.
@@ -208,8 +208,8 @@ internal sealed partial class HubController
     private void EndSourcePicker()
     {
         // End any drag, resize or scroll this panel owns before it is hidden.
-        if (dragKind == UiStrings.vP() && dragHand >= 0) FinishDrag();
-        if (windowResize?.Key == UiStrings.vP()) CloseKeyboard(true);
+        if (dragKind == UiStrings.SourceWindow() && dragHand >= 0) FinishDrag();
+        if (windowResize?.Key == UiStrings.SourceWindow()) CloseKeyboard(true);
         if (sourceScrollHand >= 0) CloseKeyboard(true);
         sourcePicker = UiStrings.Bx();
         sourceReplaceTarget = null;
@@ -236,7 +236,7 @@ internal sealed partial class HubController
 
     private BitmapSource BuildCatalogImage()
     {
-        var s = BuildRenderContext(UiStrings.vP(), SourcePickerWidth, SourcePickerHeight);
+        var s = BuildRenderContext(UiStrings.SourceWindow(), SourcePickerWidth, SourcePickerHeight);
         s.DrawPanel(catalogArea);
         var sources = SortedSources();
         // Re-clamp in case the source list shrank since the last scroll.
@@ -266,7 +266,7 @@ internal sealed partial class HubController
         s.DrawTextInRect(sources.Length == 0 ? UiStrings.vR() : (catalogOffset + 1) + UiStrings.vQ() + observedRows + UiStrings.vq() + sources.Length, new Rect(catalogArea.X + 4, status, 240, 32), 14, Palette.Muted, TextAlignment.Left, false, false);
         s.DrawIconButton(UiStrings.eG(), new Rect(SourceFrame.Close.X, status, SourceFrame.Close.Width, SourceFrame.Close.Height), new System.Action(ResetViewState), false, UiStrings.dv(), null, false);
         s.BuildDialogPanel(sourcePicker == UiStrings.Mo() ? UiStrings.vS() : UiStrings.vr(), EndSourcePicker, UiStrings.vs(), false, false, null, null);
-        ApplyRenderState(s, UiStrings.vP(), sourceView);
+        ApplyRenderState(s, UiStrings.SourceWindow(), sourceView);
         sourceHits = s.Hits;
         // Stores the offset that was actually painted, so input maps to the image on screen and
         // not to a scroll still being rendered.
@@ -278,8 +278,8 @@ internal sealed partial class HubController
 
     private void UpdateSourcePicker(double now, bool settingsVisible)
     {
-        var targeted = ResolveVisibleTarget(UiStrings.vP()).Length > 0;
-        var docked = GetDockParent(UiStrings.vP()) != null;
+        var targeted = ResolveVisibleTarget(UiStrings.SourceWindow()).Length > 0;
+        var docked = GetDockParent(UiStrings.SourceWindow()) != null;
         // Close when the workspace has changed, or when an undocked picker with no target has lost
         // the panel it floats over.
         if (sourcePicker != UiStrings.Bx() &&
@@ -288,16 +288,16 @@ internal sealed partial class HubController
             EndSourcePicker();
         }
         var visible = sourceDockVisible && sourcePicker != UiStrings.Bx() &&
-            (docked ? IsPanelVisible2(UiStrings.vP()) : targeted ? CanOpenPanel(UiStrings.vP(), sourceView) : sourceFromSettings ? settingsVisible : WorkspaceShown);
+            (docked ? IsPanelVisible2(UiStrings.SourceWindow()) : targeted ? CanOpenPanel(UiStrings.SourceWindow(), sourceView) : sourceFromSettings ? settingsVisible : WorkspaceShown);
         if (!visible)
         {
             sourceWindow?.SetVisible(false);
             ProcessSourceRaster(false);
             return;
         }
-        sourceWindow ??= new OverlaySurface(UiStrings.vP(), PanelOrderFor(UiStrings.vP()));
+        sourceWindow ??= new OverlaySurface(UiStrings.SourceWindow(), PanelOrderFor(UiStrings.SourceWindow()));
         PaintSourcePicker();
-        UpdateSurfaceState(UiStrings.vP(), sourceWindow, true, now);
+        UpdateSurfaceState(UiStrings.SourceWindow(), sourceWindow, true, now);
         // Input is accepted only while the published image matches the current content, so a press
         // never reaches rows that have changed.
         sourceWindow.Interactive &= sourcePublishedContentKey == BuildSourceContentKey();
@@ -320,7 +320,7 @@ internal sealed partial class HubController
                 // press, and the release falls inside the pressed bounds.
                 var released = !sourcePanning &&
                     sourceScrollContentKey == BuildSourceContentKey() &&
-                    hit?.Kind == UiStrings.vP() &&
+                    hit?.Kind == UiStrings.SourceWindow() &&
                     sourceScrollButton is { } pressed &&
                     pressed.Bounds.Contains(new Point(hit.Uv.X * SourcePickerWidth, hit.Uv.Y * SourceDisplayHeight))
                         ? sourceScrollButton
@@ -347,7 +347,7 @@ internal sealed partial class HubController
             }
             return true;
         }
-        if (hit?.Kind != UiStrings.vP() || sourcePicker == UiStrings.Bx() || state.Grip || dragHand >= 0) return false;
+        if (hit?.Kind != UiStrings.SourceWindow() || sourcePicker == UiStrings.Bx() || state.Grip || dragHand >= 0) return false;
         var containment = new PointerContainment();
         containment.Pointer = new Point(hit.Uv.X * SourcePickerWidth, hit.Uv.Y * SourceDisplayHeight);
         var region = sourceDisplayedRegion ?? CatalogRegion;
@@ -393,8 +393,8 @@ internal sealed partial class HubController
     {
         var bounds = new PointerBoundsCheck();
         bounds.pointer = new Point(hoverUv.X * SourcePickerWidth, hoverUv.Y * SourceDisplayHeight);
-        var overTrack = hoverKind == UiStrings.vP() && sourceDisplayedRegion is { Max: > 0 } region && region.Track.Contains(bounds.pointer);
-        var hoverKey = hoverKind == UiStrings.vP()
+        var overTrack = hoverKind == UiStrings.SourceWindow() && sourceDisplayedRegion is { Max: > 0 } region && region.Track.Contains(bounds.pointer);
+        var hoverKey = hoverKind == UiStrings.SourceWindow()
             ? $"{sourceHits.Find(bounds.ContainsPointerBounds)?.Bounds}{UiStrings.jr()}{overTrack}{UiStrings.jr()}{hoverPressed}"
             : UiStrings.Bx();
         // Adds size, scroll and hover state to the content key, so hover and scroll changes
@@ -430,7 +430,7 @@ internal sealed partial class HubController
                         sourceDisplayedRegion = pendingSourceRegion;
                         // A change of image size moves panels docked to the picker, so they are
                         // placed again.
-                        if (geometry) SyncDockedPanels(UiStrings.vP());
+                        if (geometry) SyncDockedPanels(UiStrings.SourceWindow());
                     }
                     else lastSourcePaintKey = UiStrings.Bx();
                 }

@@ -34,14 +34,14 @@ internal sealed partial class HubController
         state.groups = recommended
             ? new[]
             {
-                UiStrings.Wi(), UiStrings.aON(), UiStrings.aOn(), UiStrings.aOO(), UiStrings.kq(), UiStrings.oa(), UiStrings.ob(), UiStrings.aOo()
+                UiStrings.Help(), UiStrings.aON(), UiStrings.aOn(), UiStrings.aOO(), UiStrings.kq(), UiStrings.oa(), UiStrings.ob(), UiStrings.aOo()
             }
             : SettingsPages[category][Math.Clamp(settingsPageIndex[category], 0, SettingsPages[category].Length - 1)].Groups;
         // The action row is built for the recommended view and for category 4, but it only appears
         // if that page's group list names it.
         if (recommended || category == 4)
         {
-            state.AddSection(UiStrings.Wi(), UiStrings.aOP(), state.AddActionRow);
+            state.AddSection(UiStrings.Help(), UiStrings.aOP(), state.AddActionRow);
         }
         if (category == 0)
         {
@@ -150,7 +150,7 @@ internal sealed partial class HubController
             new[] { UiStrings.kR(), UiStrings.aOO(), UiStrings.eT() },
             new[] { UiStrings.aOv(), UiStrings.kq(), UiStrings.aOz() },
             new[] { UiStrings.aoa(), UiStrings.aOv(), UiStrings.aOO() },
-            new[] { UiStrings.aOv(), UiStrings.oa(), UiStrings.Wi() },
+            new[] { UiStrings.aOv(), UiStrings.oa(), UiStrings.Help() },
             new[] { UiStrings.aoe(), UiStrings.aAy() },
         };
         var pageGroups = new[]
@@ -357,18 +357,18 @@ internal sealed partial class HubController
             return;
         }
         // A fresh grip is one that is down now, was up last frame and is not waiting for release.
-        // On the dragging hand it always switches to a cH drag. On the other hand it does so only
-        // when that hand's ray hits a cH target.
+        // On the dragging hand it always switches to a SettingsWindow drag. On the other hand it does so only
+        // when that hand's ray hits a SettingsWindow target.
         for (int candidate = 0; candidate < 2; candidate++)
         {
             var other = hands[candidate];
             if (!other.Valid || !other.Bound || !other.AimAvailable || !other.Grip || previousGrip[candidate] || waitForRelease[candidate]
                 || !(stage || input?.IsCaptured(candidate) != false)) continue;
             var action = hitTest == null ? FindHitTarget(other, null) : hitTest(other);
-            if (candidate != hand && action?.Kind != UiStrings.cH()) continue;
+            if (candidate != hand && action?.Kind != UiStrings.SettingsWindow()) continue;
             CancelLayoutDrag();
             waitForRelease[hand] = true;
-            BeginDrag(candidate, UiStrings.cH(), null);
+            BeginDrag(candidate, UiStrings.SettingsWindow(), null);
             return;
         }
         var now = clock.Elapsed.TotalMilliseconds;

@@ -33,7 +33,7 @@ namespace MitaFen.Shell
             public HubController Owner;
             internal bool MatchesSlot(ToolbarSlotDescriptor slot) => slot.Id == context.Slot;
             internal ToolbarEntry BuildAllEntries(ToolbarItem item) => Owner.CreateToolbarEntry(item, UiStrings.aAg(), context);
-            internal ToolbarEntry BuildDefaultEntries(ToolbarItem item) => Owner.CreateToolbarEntry(item, UiStrings.cH(), context);
+            internal ToolbarEntry BuildDefaultEntries(ToolbarItem item) => Owner.CreateToolbarEntry(item, UiStrings.SettingsWindow(), context);
             internal ToolbarEntry BuildLastEntries(ToolbarItem item) => Owner.CreateToolbarEntry(item, UiStrings.LM(), context);
         }
         sealed class SaveConfigurationContext

@@ -431,7 +431,7 @@ internal sealed partial class HubController
     // Reusable local action dialog.
     private void ShowDialog(Func<MessageRecord> fa)
     {
-        CloseWindow(UiStrings.aJY());
+        CloseWindow(UiStrings.Dialog());
         // The content is a factory, called again at each measure and render, so text follows the
         // current language.
         dialogContent = fa;
@@ -441,7 +441,7 @@ internal sealed partial class HubController
         dialogView.Scale = 1;
         dialogView.Opacity = 1;
         MeasureDialog();
-        ShowWindow(UiStrings.aJY(), dialogView, 0f);
+        ShowWindow(UiStrings.Dialog(), dialogView, 0f);
     }
 
     private StackPanel2 BuildDialogContent()
@@ -483,7 +483,7 @@ internal sealed partial class HubController
     {
         MeasureDialog();
         HelpView fa = dialogView;
-        HudPainter fb = BuildRenderContext(UiStrings.aJY(), fa.LayoutWidth, fa.LayoutHeight);
+        HudPainter fb = BuildRenderContext(UiStrings.Dialog(), fa.LayoutWidth, fa.LayoutHeight);
         SettingsLayout fc = SettingsLayout.Fit(fa.LayoutWidth, fa.LayoutHeight, fb.Metrics);
         BuildDialogContent().ArrangeItem(fb, fc.Content);
         fa.Hits = fb.Hits;

@@ -7,22 +7,22 @@ namespace MitaFen.Shell;
 /// </summary>
 internal static class UiKind
 {
-    public static string WristPanel => UiStrings.jP();
+    public static string WristPanel => UiStrings.WristWindow();
 
-    public static string WristDate => UiStrings.wv();
+    public static string WristDate => UiStrings.WristDateWindow();
 
-    public static string WristNotice => UiStrings.XF();
+    public static string WristNotice => UiStrings.WristRingHit();
 
-    public static string Keyboard => UiStrings.ks();
+    public static string Keyboard => UiStrings.KeyboardWindow();
 
     public static string WidgetPlacement => UiStrings.CustomPlacement();
 
     /// <summary>The layout cards are picked up on the settings surface.</summary>
-    public static string WidgetLayout => UiStrings.cH();
+    public static string WidgetLayout => UiStrings.SettingsWindow();
 
-    public static string Grab => UiStrings.Xd();
+    public static string Grab => UiStrings.WorkspaceDrag();
 
-    public static string WorkspaceWindow => UiStrings.XE();
+    public static string WorkspaceWindow => UiStrings.WindowHit();
 
     public static string DesktopContent => UiStrings.ContentKind();
 }
@@ -38,7 +38,7 @@ internal static class UiNodeKind
 /// <summary>Panel key under which the workspace is carried on a hand.</summary>
 internal static class WindowPockets
 {
-    public static string Workspace => UiStrings.cG();
+    public static string Workspace => UiStrings.FrameWindow();
 }
 
 /// <summary>Placement mode of a view shown on the wrist.</summary>
@@ -117,7 +117,7 @@ internal static class NativeShell
     internal static class InteractionSurfaceKind
     {
         /// <summary>A desktop window shown in the workspace.</summary>
-        public static string Desktop => UiStrings.XE();
+        public static string Desktop => UiStrings.WindowHit();
     }
 }
 

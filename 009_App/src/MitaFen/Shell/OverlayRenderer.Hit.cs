@@ -50,7 +50,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         windowLayoutProject = null;
         SyncLayoutsWithProject();
-        foreach (var key in new[] { UiStrings.cH(), UiStrings.ks(), UiStrings.vP(), UiStrings.WI() })
+        foreach (var key in new[] { UiStrings.SettingsWindow(), UiStrings.KeyboardWindow(), UiStrings.SourceWindow(), UiStrings.WI() })
         {
             var state = GetViewForKey(key);
             state.ResizeFromTopLeft = false;
@@ -66,23 +66,23 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // null rather than one of the fixed lists.
         if (view != null)
             return IsViewPaintable(surface, view) ? view.Hits : null;
-        if (surface == UiStrings.Xe())
+        if (surface == UiStrings.StageList())
             return stageListHits;
-        if (surface == UiStrings.Xi())
+        if (surface == UiStrings.PracticeActions())
             return practiceActionHits;
-        if (surface == UiStrings.Oi())
+        if (surface == UiStrings.WorkspaceActions())
             return workspaceActionHits;
-        if (surface == UiStrings.XH())
+        if (surface == UiStrings.KeyboardLauncher())
             return keyboardLauncherHits;
-        if (surface == UiStrings.cH())
+        if (surface == UiStrings.SettingsWindow())
             return settingsHits;
-        if (surface == UiStrings.vP())
+        if (surface == UiStrings.SourceWindow())
             return sourceHits;
-        if (surface == UiStrings.OJ())
+        if (surface == UiStrings.ToolsHit())
             return toolHits;
         // Missing-source hits exist only per window of the active button press; with no press
         // there are none.
-        if (surface == UiStrings.XI())
+        if (surface == UiStrings.MissingSourceHit())
             return buttonPress?.Window is { } window && missingSourceHits.TryGetValue(window.Id, out var hits) ? hits : null;
         return GetHitsForKey(surface);
     }
@@ -216,7 +216,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var elapsedMs = previousTick > 0 ? Math.Clamp(now - previousTick, 0, 50) : 16;
         lastComponentScrollTick[hand] = now;
 
-        if (hit?.Kind != UiStrings.cH() || sourcePicker != UiStrings.Bx() ||
+        if (hit?.Kind != UiStrings.SettingsWindow() || sourcePicker != UiStrings.Bx() ||
             state.Grip || state.Trigger || layoutDragHand >= 0 || pointer.Busy ||
             Math.Abs(state.Scroll) < 0.3)
             return false;
@@ -259,7 +259,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         var navigationFactor = SwitchProgress(settingsNavigationChanged);
         var pageFactor = SwitchProgress(pageChanged);
-        var surface = BuildRenderContext(UiStrings.cH(), SettingsWidth, SettingsHeight);
+        var surface = BuildRenderContext(UiStrings.SettingsWindow(), SettingsWidth, SettingsHeight);
         var layout = ComputeLayout(surface);
         surface.DrawSection(layout.Sidebar, false);
         var h = surface.Metrics.ControlHeight;
@@ -407,7 +407,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         surface.DrawIconButton(UiStrings.kp(), layout.Close, () => ClearSettingsState(true), false,
             UiStrings.ajC(), null, false);
         BuildWorkspaceSelectMenu(surface);
-        ApplyRenderState(surface, UiStrings.cH(), settingsView);
+        ApplyRenderState(surface, UiStrings.SettingsWindow(), settingsView);
         settingsHits = surface.Hits;
         settingsReorderRegions = surface.ReorderRegions;
         return surface.RenderBitmap();

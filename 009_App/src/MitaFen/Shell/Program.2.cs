@@ -235,7 +235,7 @@ namespace MitaFen.Shell
                     var compactPanel = AddDefaultWidgetView(Localization.UiStrings.ahM(), ref link);
                     var opacityPanel = AddDefaultWidgetView(Localization.UiStrings.ahm(), ref link);
                     var infoPanel = AddDefaultWidgetView(Localization.UiStrings.ahN(), ref link);
-                    link.Host.panelDocks.Attach(compactPanel, new PanelDock(Localization.UiStrings.cG(), DockSide.Right, 0, 0f));
+                    link.Host.panelDocks.Attach(compactPanel, new PanelDock(Localization.UiStrings.FrameWindow(), DockSide.Right, 0, 0f));
                     link.Host.panelDocks.Attach(opacityPanel, new PanelDock(compactPanel, DockSide.Bottom, 0, 0f));
                     link.Host.panelDocks.Attach(infoPanel, new PanelDock(opacityPanel, DockSide.Right, 0, 0f));
                     var keyboardWasOpen = false;

@@ -312,7 +312,7 @@ internal sealed partial class HubController
     }
 
     private static readonly Geometry[] ClockSegments = ClockSegmentGeometries();
-    private static readonly string[] BuiltinWindowKeys = { UiStrings.cH(), UiStrings.ks(), UiStrings.vP(), UiStrings.WI(), UiStrings.Wi(), UiStrings.aJY() };
+    private static readonly string[] BuiltinWindowKeys = { UiStrings.SettingsWindow(), UiStrings.KeyboardWindow(), UiStrings.SourceWindow(), UiStrings.WI(), UiStrings.Help(), UiStrings.Dialog() };
     private static readonly string[] ComponentNames = { UiStrings.Eq(), UiStrings.aQF(), UiStrings.aQd(), UiStrings.ary(), UiStrings.arZ(), UiStrings.arz(), UiStrings.Es(), UiStrings.aSA() };
     private static readonly ControllerButton[] ControllerButtons = Enum.GetValues<ControllerButton>();
 
@@ -358,19 +358,19 @@ internal sealed partial class HubController
             [UiStrings.abe()] = new HelpAction(UiStrings.Ko(), UiStrings.aSB()),
         }),
         new HelpTopic(UiStrings.kX(), UiStrings.aSc(), new Dictionary<string, HelpAction>()),
-        new HelpTopic(UiStrings.jP(), UiStrings.aSc(), new Dictionary<string, HelpAction>
+        new HelpTopic(UiStrings.WristWindow(), UiStrings.aSc(), new Dictionary<string, HelpAction>
         {
             [UiStrings.abe()] = new HelpAction(UiStrings.Ko(), UiStrings.aSf()),
         }),
-        new HelpTopic(UiStrings.ks(), UiStrings.aSc(), new Dictionary<string, HelpAction>
+        new HelpTopic(UiStrings.KeyboardWindow(), UiStrings.aSc(), new Dictionary<string, HelpAction>
         {
             [UiStrings.abe()] = new HelpAction(UiStrings.Ko(), UiStrings.aSG()),
-            [UiStrings.aKU()] = new HelpAction(UiStrings.ks(), UiStrings.aSg()),
+            [UiStrings.aKU()] = new HelpAction(UiStrings.KeyboardWindow(), UiStrings.aSg()),
         }),
     };
 
-    private static readonly string[] LearningWindowKeys = { UiStrings.Wi(), UiStrings.aJY() };
-    private static readonly string[] HostSettingsCategories = { UiStrings.cG(), UiStrings.ks(), UiStrings.jP(), UiStrings.kX(), UiStrings.si(), UiStrings.sJ(), UiStrings.Cd() };
+    private static readonly string[] LearningWindowKeys = { UiStrings.Help(), UiStrings.Dialog() };
+    private static readonly string[] HostSettingsCategories = { UiStrings.FrameWindow(), UiStrings.KeyboardWindow(), UiStrings.WristWindow(), UiStrings.kX(), UiStrings.si(), UiStrings.sJ(), UiStrings.Cd() };
 
     private static readonly SettingsPage[][] SettingsPages =
     {
@@ -403,7 +403,7 @@ internal sealed partial class HubController
         {
             new SettingsPage(new[] { UiStrings.ch(), UiStrings.LG(), UiStrings.aOv() }),
             new SettingsPage(new[] { UiStrings.oa() }),
-            new SettingsPage(new[] { UiStrings.Wi() }),
+            new SettingsPage(new[] { UiStrings.Help() }),
         },
         new[]
         {
@@ -512,7 +512,7 @@ internal sealed partial class HubController
         // Same pattern as RasterizeDrawing: the render runs in the background and the blank bitmap
         // is returned now.
         sourceRasterWorker ??= new StaRenderer();
-        sourceRasterJob = sourceRasterWorker.RenderScene(UiStrings.vP(), surface, sourceWindow.UiVersion, false);
+        sourceRasterJob = sourceRasterWorker.RenderScene(UiStrings.SourceWindow(), surface, sourceWindow.UiVersion, false);
         return emptySettingsRaster;
     }
 
@@ -586,7 +586,7 @@ internal sealed partial class HubController
     private HostTargetDescriptor CreateHostTarget(HubWindow window)
     {
         return new HostTargetDescriptor(
-            new HostTarget(UiStrings.sF(), WindowTarget.Content(window.Id), Active.Id),
+            new HostTarget(UiStrings.LayoutDrag(), WindowTarget.Content(window.Id), Active.Id),
             window.Name,
             Active.ContentWindows.TryGetValue(window.Id, out ContentWindowPlacement placement) ? placement.Open : window.Visible,
             null,
@@ -596,7 +596,7 @@ internal sealed partial class HubController
     private HostContentPresentation CreateContentPresentation(HubWindow window)
     {
         bool isContent = Active.ContentWindows.ContainsKey(window.Id);
-        string target = isContent ? WindowTarget.Content(window.Id) : UiStrings.cG();
+        string target = isContent ? WindowTarget.Content(window.Id) : UiStrings.FrameWindow();
         string follow = ResolveVisibleTarget(target);
         int followIndex = follow.Length > 0 ? GetFollowTargetIndex(follow) : -1;
         // In stage mode, only content windows and the current stage window count as presented.
@@ -633,7 +633,7 @@ internal sealed partial class HubController
 
         return new HostContentPresentation(
             window.Id,
-            followIndex >= 0 ? UiStrings.wc() : isContent ? UiStrings.sF() : UiStrings.cG(),
+            followIndex >= 0 ? UiStrings.wc() : isContent ? UiStrings.LayoutDrag() : UiStrings.FrameWindow(),
             followIndex < 0 ? null : followIndex == 0 ? UiStrings.No() : UiStrings.Nq(),
             ResolvePanelDock(target),
             open,

@@ -9,8 +9,8 @@ namespace MitaFen.Shell;
 internal static class BuiltinSource
 {
     internal static string None => UiStrings.Bx();
-    internal static string Keyboard => UiStrings.ks();
-    internal static string Toolbar => UiStrings.Oi();
+    internal static string Keyboard => UiStrings.KeyboardWindow();
+    internal static string Toolbar => UiStrings.WorkspaceActions();
     internal static string LayoutResize => UiStrings.ResizeDragKind();
     internal const string KeyboardDictation = "keyboard-dictation";
     internal const string MouseHovermap = "mouse-hovermap";
@@ -188,7 +188,7 @@ internal static class ExtensionToolbarProperties
 /// </summary>
 internal static class ExtensionToolbarSlots
 {
-    internal static string Hand => UiStrings.jP();
+    internal static string Hand => UiStrings.WristWindow();
 }
 
 /// <summary>

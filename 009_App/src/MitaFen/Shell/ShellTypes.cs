@@ -64,13 +64,13 @@ internal abstract record ExtensionOrigin
 internal static class Hits
 {
     /// <summary>The key of the hand workspace panel.</summary>
-    internal static string Workspaces => UiStrings.cG();
+    internal static string Workspaces => UiStrings.FrameWindow();
 
     /// <summary>The workspace action bar, which opens the workspaces.</summary>
     internal static string WorkspacesTrigger => UiStrings.WorkspaceActions();
 
     /// <summary>The opacity control aimed at a panel.</summary>
-    internal static string Opacity => UiStrings.OpacityKind();
+    internal static string Opacity => UiStrings.OpacityBubble();
 
     internal const string Advanced = "advanced";
 

@@ -33,7 +33,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return (item.ActionId, owner, noArguments);
         }
         // For this owner id, every command is forwarded with the prefix and nothing below applies.
-        if (owner.Id == UiStrings.vP())
+        if (owner.Id == UiStrings.SourceWindow())
         {
             return (UiStrings.apk() + command, owner, noArguments);
         }
@@ -49,9 +49,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             return (UiStrings.apm(), owner, noArguments);
         }
-        if (command == UiStrings.cH())
+        if (command == UiStrings.SettingsWindow())
         {
-            if (!(context.Slot == UiStrings.jP()))
+            if (!(context.Slot == UiStrings.WristWindow()))
             {
                 if (!(context.Owner.Kind == UiStrings.sk()))
                 {
@@ -63,9 +63,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             return (UiStrings.apn(), owner, noArguments);
         }
-        if (command == UiStrings.ks())
+        if (command == UiStrings.KeyboardWindow())
         {
-            if (!(context.Owner.Kind == UiStrings.cG()) || !(context.Presentation == UiStrings.apH()))
+            if (!(context.Owner.Kind == UiStrings.FrameWindow()) || !(context.Presentation == UiStrings.apH()))
             {
                 return (UiStrings.apO(), owner, noArguments);
             }
@@ -77,28 +77,28 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         if (command == UiStrings.nJ())
         {
-            if (!(owner.Kind == UiStrings.cG()))
+            if (!(owner.Kind == UiStrings.FrameWindow()))
             {
                 // The chosen value depends on whether the owner's follow-target index is 0.
                 return (UiStrings.sO(), owner, ToolbarChoiceArguments[(UiStrings.so(), GetFollowTargetIndex(owner.Id) == 0 ? UiStrings.Nq() : UiStrings.No())]);
             }
             return (UiStrings.apo(), owner, noArguments);
         }
-        // nR is tested twice on purpose. For cG owners the stage window is checked before the
+        // nR is tested twice on purpose. For FrameWindow owners the stage window is checked before the
         // hand-panel branch. For other owners the hand-panel branch comes first and the later nR
         // check only catches owners without a hand panel.
-        if (command == UiStrings.nR() && owner.Kind == UiStrings.cG())
+        if (command == UiStrings.nR() && owner.Kind == UiStrings.FrameWindow())
         {
             HubWindow stageWindow = GetStageWindow();
             if (stageWindow != null)
             {
-                return (UiStrings.aLM(), new HostTarget(UiStrings.sF(), WindowTarget.Content(stageWindow.Id), Active.Id), noArguments);
+                return (UiStrings.aLM(), new HostTarget(UiStrings.LayoutDrag(), WindowTarget.Content(stageWindow.Id), Active.Id), noArguments);
             }
         }
         bool togglesPanel = command == UiStrings.nE() || command == UiStrings.nR();
         if (togglesPanel && FindHandPanel(owner.Id) != null)
         {
-            if (!(owner.Kind == UiStrings.cG()))
+            if (!(owner.Kind == UiStrings.FrameWindow()))
             {
                 return (UiStrings.sP(), owner, noArguments);
             }
@@ -109,7 +109,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             HubWindow stageWindow = GetStageWindow();
             if (stageWindow != null)
             {
-                return (UiStrings.aLM(), new HostTarget(UiStrings.sF(), WindowTarget.Content(stageWindow.Id), Active.Id), noArguments);
+                return (UiStrings.aLM(), new HostTarget(UiStrings.LayoutDrag(), WindowTarget.Content(stageWindow.Id), Active.Id), noArguments);
             }
         }
         if (command == UiStrings.nO())
@@ -118,7 +118,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         if (command == UiStrings.nF())
         {
-            if (!(owner.Kind == UiStrings.cG()))
+            if (!(owner.Kind == UiStrings.FrameWindow()))
             {
                 return (UiStrings.aLn(), owner, noArguments);
             }
@@ -133,17 +133,17 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // Toggle-style commands send the inverse of the current state, so each press flips it.
             return (UiStrings.apQ(), owner, ToolbarChoiceArguments[(UiStrings.jT(), Active.StageMode ? UiStrings.Ta() : UiStrings.Mn())]);
         }
-        if (command == UiStrings.eT() && owner.Kind == UiStrings.cG() && context.Presentation == UiStrings.apH())
+        if (command == UiStrings.eT() && owner.Kind == UiStrings.FrameWindow() && context.Presentation == UiStrings.apH())
         {
             return (UiStrings.apq(), owner, ToolbarBooleanArguments[(UiStrings.jT(), !AutoHideEnabled)]);
         }
-        if (command == UiStrings.agc() && owner.Kind == UiStrings.cG() && context.Presentation == UiStrings.apH())
+        if (command == UiStrings.agc() && owner.Kind == UiStrings.FrameWindow() && context.Presentation == UiStrings.apH())
         {
             return (UiStrings.apR(), hostTarget, ToolbarChoiceArguments[(UiStrings.jT(), Project.DesktopTouchMode ? UiStrings.nh() : UiStrings.nI())]);
         }
-        // These three commands apply only to non-cG owners. Each flips the item's or the hand
+        // These three commands apply only to non-FrameWindow owners. Each flips the item's or the hand
         // panel's current flag, and a missing hand panel counts as false.
-        if (owner.Kind != UiStrings.cG())
+        if (owner.Kind != UiStrings.FrameWindow())
         {
             if (command == UiStrings.apr())
             {
@@ -176,7 +176,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // ToArray runs ResolveAll over every input before the revision fields below are set. Only
         // ResolvePair sees those fields.
         ToolbarEntry[] entries = resolver.ResolveAll(primary, UiStrings.aAg())
-            .Concat(resolver.ResolveAll(settings, UiStrings.cH()))
+            .Concat(resolver.ResolveAll(settings, UiStrings.SettingsWindow()))
             .Concat(resolver.ResolveAll(trailing, UiStrings.LM()))
             .Concat(CollectPanelEntries(panelKey, resolver.context.Slot))
             .ToArray();
@@ -264,8 +264,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         resolution.live = extensionSnapshot.Live.FirstOrDefault(resolution.MatchesLive);
         resolution.contributionAction = resolution.live?.Package.Manifest.Contributes.Actions.FirstOrDefault(resolution.MatchesAction);
         resolution.workspace = Active.Id;
-        // All cG-kind owners share the cG key, while other owners use their own id.
-        resolution.ownerKey = resolution.context.Owner.Kind == UiStrings.cG() ? UiStrings.cG() : resolution.context.Owner.Id;
+        // All FrameWindow-kind owners share the FrameWindow key, while other owners use their own id.
+        resolution.ownerKey = resolution.context.Owner.Kind == UiStrings.FrameWindow() ? UiStrings.FrameWindow() : resolution.context.Owner.Id;
         resolution.ownerView = ResolvePanel(resolution.ownerKey);
         resolution.generation = resolution.ownerView?.Generation;
         resolution.ownerDefinition = (resolution.ownerView as WidgetView)?.Definition;
@@ -432,7 +432,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // UiStrings.Bx().
         return result with
         {
-            SettingId = resolution.entry.Placement == UiStrings.cH() ? resolution.entry.Id : UiStrings.Bx(),
+            SettingId = resolution.entry.Placement == UiStrings.SettingsWindow() ? resolution.entry.Id : UiStrings.Bx(),
             EntryId = resolution.entry.Id,
             ActionId = resolution.entry.ActionId,
             ExposeWhenSelected = resolution.entry.ExposeWhenChecked,

@@ -9,9 +9,9 @@ namespace MitaFen.Shell;
 /// </summary>
 internal static class Slot
 {
-    public static string Dashboard => UiStrings.cG();
+    public static string Dashboard => UiStrings.FrameWindow();
 
-    public static string GlobalTopToolbar => UiStrings.sF();
+    public static string GlobalTopToolbar => UiStrings.LayoutDrag();
 
     public static string GlobalBottomToolbar => UiStrings.sk();
 
@@ -76,7 +76,7 @@ internal static class MitaFenContract
     public const string RadialMenuToolbarOwner = "radial-menu";
 
     /// <summary>The settings panel.</summary>
-    public static string SettingsWindowTarget => UiStrings.cH();
+    public static string SettingsWindowTarget => UiStrings.SettingsWindow();
 
     /// <summary>The slot of floating toolbar panels (the detach slot).</summary>
     public static string OverflowWorkspaceToolbarSlot => Slot.WidgetDetachButton;
