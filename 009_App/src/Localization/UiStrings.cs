@@ -2815,7 +2815,6 @@ internal static class UiStrings
     public static string KeyboardHidePrefix() => nameof(KeyboardHidePrefix);
     public static string KeyboardHideSuffix() => nameof(KeyboardHideSuffix);
     public static string KeyboardHitKind() => nameof(KeyboardHitKind);
-    public static string KeyboardKey() => nameof(KeyboardKey);
     public static string KeyboardLauncher() => nameof(KeyboardLauncher);
     public static string KeyboardLayoutSlot() => nameof(KeyboardLayoutSlot);
     public static string KeyboardManual() => nameof(KeyboardManual);
@@ -3570,7 +3569,6 @@ internal static class UiStrings
     public static string SettingsHit() => nameof(SettingsHit);
     public static string SettingsHitKind() => nameof(SettingsHitKind);
     public static string SettingsIcon() => nameof(SettingsIcon);
-    public static string SettingsKey() => nameof(SettingsKey);
     public static string SettingsLabel() => nameof(SettingsLabel);
     public static string SettingsLayoutDragCheck() => nameof(SettingsLayoutDragCheck);
     public static string SettingsPageCheckAlternateCommand() => nameof(SettingsPageCheckAlternateCommand);
@@ -3638,7 +3636,6 @@ internal static class UiStrings
     public static string SourceStatusCheck() => nameof(SourceStatusCheck);
     public static string SourceWindow() => nameof(SourceWindow);
     public static string SourceWindowGrabTitle() => nameof(SourceWindowGrabTitle);
-    public static string SourceWindowKey() => nameof(SourceWindowKey);
     public static string SP() => nameof(SP);
     public static string Sp() => nameof(Sp);
     public static string sP() => nameof(sP);
@@ -3660,7 +3657,6 @@ internal static class UiStrings
     public static string ST() => nameof(ST);
     public static string sT() => nameof(sT);
     public static string st() => nameof(st);
-    public static string StageDrag() => nameof(StageDrag);
     public static string StageHintImageName() => nameof(StageHintImageName);
     public static string StageKind() => nameof(StageKind);
     public static string StageList() => nameof(StageList);
@@ -3938,7 +3934,6 @@ internal static class UiStrings
     public static string Wh() => nameof(Wh);
     public static string wH() => nameof(wH);
     public static string wh() => nameof(wh);
-    public static string WI() => nameof(WI);
     public static string wI() => nameof(wI);
     public static string wi() => nameof(wi);
     public static string WidgetClose() => nameof(WidgetClose);
@@ -3948,7 +3943,6 @@ internal static class UiStrings
     public static string WidgetKeyPrefix() => nameof(WidgetKeyPrefix);
     public static string WidgetKind() => nameof(WidgetKind);
     public static string WidgetMenu() => nameof(WidgetMenu);
-    public static string WidgetMenuKey() => nameof(WidgetMenuKey);
     public static string WidgetMenuTarget() => nameof(WidgetMenuTarget);
     public static string WidgetMinimize() => nameof(WidgetMinimize);
     public static string WidgetRefresh() => nameof(WidgetRefresh);
@@ -3964,7 +3958,6 @@ internal static class UiStrings
     public static string WindowKind() => nameof(WindowKind);
     public static string WindowNamePrefix() => nameof(WindowNamePrefix);
     public static string WindowTargetPrefix() => nameof(WindowTargetPrefix);
-    public static string WindowTitle() => nameof(WindowTitle);
     public static string WindowTransferDragKind() => nameof(WindowTransferDragKind);
     public static string WithdrawCheck() => nameof(WithdrawCheck);
     public static string WJ() => nameof(WJ);

@@ -429,7 +429,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 ? new Point(uv.X * WorkspaceUnits - window.X, -uv.Y * WorkspaceUnits - window.Y)
                 : new Point(window.Width / 2, window.Height / 2);
         }
-        if (kind == UiStrings.StageDrag()) BeginStageGrab();
+        if (kind == UiStrings.StageScaleDragKind()) BeginStageGrab();
         if (kind == UiStrings.WorkspaceActions()) BeginToolbarDrag(hands[hand]);
         if (kind == UiStrings.SourceWindow()) sourceFromSettings = false;
         if (kind == UiStrings.SettingsWindow()) UpdateSourceDragOffset();
@@ -497,7 +497,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (CancelHandMove()) return;
         ClearOpacityTarget(null);
         CancelPanelDrag();
-        if (dragKind == UiStrings.StageDrag() && dragHand >= 0) EndStageGrab();
+        if (dragKind == UiStrings.StageScaleDragKind() && dragHand >= 0) EndStageGrab();
         ClearToolbarPreview();
         if (ScaleGrabbed || anchorHand >= 0) waitForRelease[0] = waitForRelease[1] = true;
         anchorHand = -1;

@@ -74,7 +74,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 				PlacementCancelCue
 			}.Where(IsPlacementIconFreeOther).ToArray());
 		}
-		if (anchorHand >= 0 && dragKind == UiStrings.WindowTitle()) return new(UiStrings.MainWindowLayoutTitle(),
+		if (anchorHand >= 0 && dragKind == UiStrings.LayoutDrag()) return new(UiStrings.MainWindowLayoutTitle(),
 			new CancelCue[]
 			{
 				new(UiStrings.GestureHintSingleGrip(), dragHand == 0
@@ -100,10 +100,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		{
 			string kind = dragKind;
 			string title;
-			if (kind == UiStrings.KeyboardKey()) title = UiStrings.KeyboardGrabTitle();
-			else if (kind == UiStrings.SettingsKey()) title = UiStrings.SettingsGrabTitle();
-			else if (kind == UiStrings.SourceWindowKey()) title = UiStrings.SourceWindowGrabTitle();
-			else if (IsWidgetKey(kind) || kind == UiStrings.WidgetMenuKey()) title = LocalizationManager.Lookup(UiStrings.WidgetGrabTitleKey());
+			if (kind == UiStrings.KeyboardWindow()) title = UiStrings.KeyboardGrabTitle();
+			else if (kind == UiStrings.SettingsWindow()) title = UiStrings.SettingsGrabTitle();
+			else if (kind == UiStrings.SourceWindow()) title = UiStrings.SourceWindowGrabTitle();
+			else if (IsWidgetKey(kind) || kind == UiStrings.WidgetMenu()) title = LocalizationManager.Lookup(UiStrings.WidgetGrabTitleKey());
 			else if (IsContentWindowKey(kind)) title = LocalizationManager.Lookup(UiStrings.ContentWindowGrabTitleKey());
 			else if (TryResolveWindowId(kind)) title = UiStrings.MainWindowLayoutTitle();
 			else if (kind == UiStrings.PanelToolbarKey()) title = UiStrings.PanelToolbarGrabTitle();
@@ -205,11 +205,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 	void SetFloatingForeground(string key)
 	{
 		floatingForeground = key;
-		settings?.SetSortOrder(PanelOrderFor(UiStrings.SettingsKey()));
-		sourceWindow?.SetSortOrder(PanelOrderFor(UiStrings.SourceWindowKey()));
-		widgetMenu?.SetSortOrder(PanelOrderFor(UiStrings.WidgetMenuKey()));
-		keyboard?.SetSortOrder(PanelOrderFor(UiStrings.KeyboardKey()));
-		foreach (string panel in new[] { UiStrings.SettingsKey(), UiStrings.KeyboardKey(), UiStrings.SourceWindowKey(), UiStrings.WidgetMenuKey() })
+		settings?.SetSortOrder(PanelOrderFor(UiStrings.SettingsWindow()));
+		sourceWindow?.SetSortOrder(PanelOrderFor(UiStrings.SourceWindow()));
+		widgetMenu?.SetSortOrder(PanelOrderFor(UiStrings.WidgetMenu()));
+		keyboard?.SetSortOrder(PanelOrderFor(UiStrings.KeyboardWindow()));
+		foreach (string panel in new[] { UiStrings.SettingsWindow(), UiStrings.KeyboardWindow(), UiStrings.SourceWindow(), UiStrings.WidgetMenu() })
 			GetViewForKey(panel)?.Toolbar.Surface?.SetSortOrder(PanelOrderFor(panel));
 		foreach (string learning in LearningWindowKeys)
 		{

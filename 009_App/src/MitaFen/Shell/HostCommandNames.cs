@@ -114,6 +114,6 @@ internal static class Panels
     internal const string Keyboard = nameof(UiStrings.KeyboardWindow);
     internal const string Settings = nameof(UiStrings.SettingsWindow);
     internal const string SourcePicker = nameof(UiStrings.SourceWindow);
-    internal const string WidgetMenu = nameof(UiStrings.WI);
+    internal const string WidgetMenu = nameof(UiStrings.WidgetMenu);
     internal const string Help = nameof(UiStrings.Help);
 }

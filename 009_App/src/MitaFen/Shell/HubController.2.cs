@@ -525,7 +525,7 @@ sealed partial class HubController
         };
         targets.AddRange(Project.Workspaces.Select((workspace) =>
             new HostTargetDescriptor(new HostTarget(UiStrings.vZ(), workspace.Id.ToString(), workspace.Id), workspace.Name, null, null, null)));
-        foreach (string panel in new[] { UiStrings.KeyboardWindow(), UiStrings.SettingsWindow(), UiStrings.WI(), UiStrings.SourceWindow(), UiStrings.Help() })
+        foreach (string panel in new[] { UiStrings.KeyboardWindow(), UiStrings.SettingsWindow(), UiStrings.WidgetMenu(), UiStrings.SourceWindow(), UiStrings.Help() })
         {
             targets.Add(new HostTargetDescriptor(new HostTarget(UiStrings.LayoutDrag(), panel, Active.Id), null,
                 this.IsWindowOpen(panel), null, null));

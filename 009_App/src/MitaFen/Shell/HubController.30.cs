@@ -133,21 +133,21 @@ p.Boxes[search.moving.Id]=exact;best=p;
 bestAlignment=horizontal?exact.Y-b.Y-(b.Height-layoutHeight)/2:exact.X-b.X-(b.Width-layoutWidth)/2;}
 // Set even when no candidate fits, which resets the slide to 0.
 layoutEdgeSlide=bestAlignment;return best;}
-string ResolveWindowTarget(PanelState view)=>view==dialogView?Localization.UiStrings.Dialog():view==helpView?Localization.UiStrings.Help():view==settingsView?Localization.UiStrings.SettingsWindow():view==keyboardView?Localization.UiStrings.KeyboardWindow():view==sourceView?Localization.UiStrings.SourceWindow():view==widgetMenuView?Localization.UiStrings.WI():view is WidgetView widget?WindowTarget.Widget(widget.Definition.Id):view is ContentWindowState content?WindowTarget.Content(content.Content.Id):Localization.UiStrings.FrameWindow();
+string ResolveWindowTarget(PanelState view)=>view==dialogView?Localization.UiStrings.Dialog():view==helpView?Localization.UiStrings.Help():view==settingsView?Localization.UiStrings.SettingsWindow():view==keyboardView?Localization.UiStrings.KeyboardWindow():view==sourceView?Localization.UiStrings.SourceWindow():view==widgetMenuView?Localization.UiStrings.WidgetMenu():view is WidgetView widget?WindowTarget.Widget(widget.Definition.Id):view is ContentWindowState content?WindowTarget.Content(content.Content.Id):Localization.UiStrings.FrameWindow();
 /// <summary>
 /// Help views are checked first. Fixed views are synced to the current project before being
 /// returned; unknown keys give null.
 /// </summary>
 PanelState GetViewForKey(string fa)
-{if(surfaces(fa)is{} places)return places;SyncLayoutsWithProject();return fa==Localization.UiStrings.SettingsWindow()?settingsView:fa==Localization.UiStrings.KeyboardWindow()?keyboardView:fa==Localization.UiStrings.SourceWindow()?sourceView:fa==Localization.UiStrings.WI()?widgetMenuView:null;}
+{if(surfaces(fa)is{} places)return places;SyncLayoutsWithProject();return fa==Localization.UiStrings.SettingsWindow()?settingsView:fa==Localization.UiStrings.KeyboardWindow()?keyboardView:fa==Localization.UiStrings.SourceWindow()?sourceView:fa==Localization.UiStrings.WidgetMenu()?widgetMenuView:null;}
 void SyncLayoutsWithProject()
 {if(windowLayoutProject==Project)return;windowLayoutProject=Project;
 // A saved layout overrides these defaults. The settings height is 560 × SettingsScale clamped to
 // 0.8–2, so 1.5 gives 840. The source height is 550 × SettingsScale clamped to 0.65–1.6.
-foreach(string fa in new[]{Localization.UiStrings.SettingsWindow(),Localization.UiStrings.KeyboardWindow(),Localization.UiStrings.SourceWindow(),Localization.UiStrings.WI()}){var bh=fa==Localization.UiStrings.SettingsWindow()?settingsView:fa==Localization.UiStrings.KeyboardWindow()?keyboardView:fa==Localization.UiStrings.SourceWindow()?sourceView:widgetMenuView;var fd=fa==Localization.UiStrings.SettingsWindow()?new WindowLayoutState(1000,(int)Math.Round(560*Math.Clamp(Project.SettingsScale,.8,2)),1,1):fa==Localization.UiStrings.KeyboardWindow()?new WindowLayoutState(KeyboardWidth,KeyboardHeight,Project.KeyboardScale,1):fa==Localization.UiStrings.SourceWindow()?new WindowLayoutState(760,(int)Math.Round(550*Math.Clamp(Project.SettingsScale,.65,1.6)),1,1):new WindowLayoutState(WidgetWidth,Project.WidgetPickerHeight>0?Project.WidgetPickerHeight:WidgetHeight,1,1);var state=Project.WindowLayouts.GetValueOrDefault(fa)??fd;
+foreach(string fa in new[]{Localization.UiStrings.SettingsWindow(),Localization.UiStrings.KeyboardWindow(),Localization.UiStrings.SourceWindow(),Localization.UiStrings.WidgetMenu()}){var bh=fa==Localization.UiStrings.SettingsWindow()?settingsView:fa==Localization.UiStrings.KeyboardWindow()?keyboardView:fa==Localization.UiStrings.SourceWindow()?sourceView:widgetMenuView;var fd=fa==Localization.UiStrings.SettingsWindow()?new WindowLayoutState(1000,(int)Math.Round(560*Math.Clamp(Project.SettingsScale,.8,2)),1,1):fa==Localization.UiStrings.KeyboardWindow()?new WindowLayoutState(KeyboardWidth,KeyboardHeight,Project.KeyboardScale,1):fa==Localization.UiStrings.SourceWindow()?new WindowLayoutState(760,(int)Math.Round(550*Math.Clamp(Project.SettingsScale,.65,1.6)),1,1):new WindowLayoutState(WidgetWidth,Project.WidgetPickerHeight>0?Project.WidgetPickerHeight:WidgetHeight,1,1);var state=Project.WindowLayouts.GetValueOrDefault(fa)??fd;
 // Generation and Dirty force the views to repaint at the new size.
 bh.LayoutWidth=state.Width;bh.LayoutHeight=state.Height;bh.Scale=state.Scale;bh.Opacity=state.Opacity;bh.Dirty=true;bh.Generation++;}}
-bool IsWindowOpen(string fa)=>surfaces(fa)is{} places?places.Open:fa==Localization.UiStrings.SettingsWindow()?settingsOpen:fa==Localization.UiStrings.KeyboardWindow()?keyboardOpen:fa==Localization.UiStrings.SourceWindow()?sourcePicker!=Localization.UiStrings.Bx():fa==Localization.UiStrings.WI()&&widgetMenuOpen;
+bool IsWindowOpen(string fa)=>surfaces(fa)is{} places?places.Open:fa==Localization.UiStrings.SettingsWindow()?settingsOpen:fa==Localization.UiStrings.KeyboardWindow()?keyboardOpen:fa==Localization.UiStrings.SourceWindow()?sourcePicker!=Localization.UiStrings.Bx():fa==Localization.UiStrings.WidgetMenu()&&widgetMenuOpen;
 /// <summary>
 /// Only ever closes the window.
 /// </summary>
@@ -155,7 +155,7 @@ void ToggleWindow(string fa){if(surfaces(fa)is not null){CloseWindow(fa);return;
 if(fa==Localization.UiStrings.SettingsWindow()){EndSourcePicker();settingsOpen=false;}
 else if(fa==Localization.UiStrings.KeyboardWindow())HideKeyboard();
 else if(fa==Localization.UiStrings.SourceWindow())EndSourcePicker();
-else if(fa==Localization.UiStrings.WI())widgetMenuOpen=false;
+else if(fa==Localization.UiStrings.WidgetMenu())widgetMenuOpen=false;
 var bh=ResolvePanel(fa);if(bh is not null)HideToolbar(bh);
 // Both hands must release before new input counts.
 waitForRelease[0]=waitForRelease[1]=true;nextUi=0;}
@@ -179,7 +179,7 @@ float GetPixelScale(string fa,PanelState fb)=>((fb is ContentWindowState content
 /// pixel moves the centre 0.05 m right.
 /// </summary>
 Matrix4x4 GetResizedPose(string fa,PanelState fb)=>GetPanelPose(fa,fb.ResizeFromTopLeft&&!panelDocks.Links.ContainsKey(fa)?MatrixMath.Translate(fb.Pose,GetPixelScale(fa,fb)*(GetSurfaceWidth(fa,fb)-GetLayoutWidth(fa,fb))/2f,-GetPixelScale(fa,fb)*(GetSurfaceHeight(fa,fb)-GetLayoutHeight(fa,fb))/2f,0):fb.Pose);
-(int Min,int MinHeight,int Max,int MaxHeight)GetSizeLimits(string fa,PanelState fb)=>fa==Localization.UiStrings.SettingsWindow()?(640,NoticeWidth,1600,1280):fa==Localization.UiStrings.SourceWindow()?(480,320,1280,1120):fa==Localization.UiStrings.WI()?(298,228,1084,714):fa==Localization.UiStrings.Help()?(480,384,1280,1120):fb is WidgetView?WindowSizePolicy.WidgetLimits:(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));
+(int Min,int MinHeight,int Max,int MaxHeight)GetSizeLimits(string fa,PanelState fb)=>fa==Localization.UiStrings.SettingsWindow()?(640,NoticeWidth,1600,1280):fa==Localization.UiStrings.SourceWindow()?(480,320,1280,1120):fa==Localization.UiStrings.WidgetMenu()?(298,228,1084,714):fa==Localization.UiStrings.Help()?(480,384,1280,1120):fb is WidgetView?WindowSizePolicy.WidgetLimits:(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));
 WidgetLayoutSize GetLayoutSize(string fa,PanelState fb)
 {if(fb is ContentWindowState)return new(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));
 if(!IsSpecialTarget(fa)&&fb is WidgetView panel)return GetWidgetLayoutSize(panel,HasHandPanel(fa));
@@ -192,7 +192,7 @@ void SaveLayoutState(string fa,PanelState fb)
 if(fb is ContentWindowState content){content.State.Scale=fb.Scale;return;}if(IsSpecialTarget(fa)){Project.WindowLayouts[fa]=new WindowLayoutState(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),fb.Scale,fb.Opacity);if(fa==Localization.UiStrings.KeyboardWindow())Project.KeyboardScale=fb.Scale;}
 else if(fb is WidgetView panel)UseLiveSize(panel);}
 void MarkViewDirty(string fa,PanelState fb)
-{fb.Dirty=true;if(fa==Localization.UiStrings.WI())widgetMenuDirty=true;if(fa==Localization.UiStrings.SourceWindow())sourcePaintAt=0;nextUi=0;
+{fb.Dirty=true;if(fa==Localization.UiStrings.WidgetMenu())widgetMenuDirty=true;if(fa==Localization.UiStrings.SourceWindow())sourcePaintAt=0;nextUi=0;
 }
 /// <summary>
 /// The chevrons highlight only while this key is hovered and the hover UV, scaled to pixels, falls

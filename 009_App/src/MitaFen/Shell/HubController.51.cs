@@ -326,7 +326,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 if(key == Localization.UiStrings.SettingsWindow()) settingsOpen = true;
                 else if(key == Localization.UiStrings.KeyboardWindow()) keyboardOpen = true;
-                else if(key == Localization.UiStrings.WI()) widgetMenuOpen = true;
+                else if(key == Localization.UiStrings.WidgetMenu()) widgetMenuOpen = true;
                 else if(sourcePicker == "") { error = w.Py; return false; }
             }
             else

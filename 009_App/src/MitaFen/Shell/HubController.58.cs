@@ -185,7 +185,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         SyncWidgetState();
         // An open menu that is not hand-bound and not off-head stays open and is re-placed. In
         // every other case the state flips.
-        bool keepOpen = widgetMenuOpen && FindHandPanel(Localization.UiStrings.WI()) is null && !IsPoseOffHead(widgetMenuPose);
+        bool keepOpen = widgetMenuOpen && FindHandPanel(Localization.UiStrings.WidgetMenu()) is null && !IsPoseOffHead(widgetMenuPose);
         widgetMenuOpen = keepOpen || !widgetMenuOpen;
         if (widgetMenuOpen)
         {
@@ -193,11 +193,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             widgetFunctionMenu = false;
             // The link is removed first so the menu is placed fresh rather than following an old
             // dock.
-            panelDocks.Links.Remove(Localization.UiStrings.WI());
+            panelDocks.Links.Remove(Localization.UiStrings.WidgetMenu());
             menuDockVisible = true;
             // 560 pixels map to 0.65 units. For example, a WidgetMenuHeight of 280 gives a height
             // of 0.325.
-            widgetMenuPose = PlaceDockedPanels(Localization.UiStrings.WI(), GetAnchorPose(), 0.65f, 0.65f * WidgetMenuHeight / 560f, false);
+            widgetMenuPose = PlaceDockedPanels(Localization.UiStrings.WidgetMenu(), GetAnchorPose(), 0.65f, 0.65f * WidgetMenuHeight / 560f, false);
             SavePanelDocks(false);
         }
         widgetMenuView.Scroll = 0;
@@ -300,7 +300,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The 55-pixel row height must match the one passed to DrawItemList. For example, 8 rows
         // give 440.
         widgetMenuView.ContentHeight = rows.Length * 55;
-        HudPainter palette = BuildRenderContext(Localization.UiStrings.WI(), widgetMenuView.LayoutWidth, height);
+        HudPainter palette = BuildRenderContext(Localization.UiStrings.WidgetMenu(), widgetMenuView.LayoutWidth, height);
         palette.BuildDialogPanel(widgetFunctionMenu ? Localization.UiStrings.aru() : widgetCreating ? Localization.UiStrings.ic() : Localization.UiStrings.aQE(), ShowWidgetMenu, Localization.UiStrings.vs(), false, false,
             widgetCreating || widgetFunctionMenu ? new HudPainter.ActionButton2(Localization.UiStrings.NO(), Localization.UiStrings.La(), ResetWidgetMenu, true, false) : BuildToolbarButtons().Length > 0 ? new HudPainter.ActionButton2(Localization.UiStrings.SettingsWindow(), Localization.UiStrings.aru(), ShowWidgetFunctionMenu, true, false) : null,
             widgetCreating || widgetFunctionMenu ? null : new HudPainter.ActionButton2(Localization.UiStrings.Np(), Localization.UiStrings.ic(), ShowWidgetCreateMenu, true, false));
@@ -310,7 +310,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         widgetMenuView.Scroll = Math.Clamp(widgetMenuView.Scroll, 0, GetMaxScroll(widgetMenuView));
         palette.DrawItemList(rowBounds, rows, widgetMenuView.Scroll, 55, false, Localization.UiStrings.Bx(), false, false);
         palette.DrawMeter(GetTrackRect(widgetMenuView), widgetMenuView.Scroll, widgetMenuView.ContentHeight, rowBounds.Height, false);
-        ApplyRenderState(palette, Localization.UiStrings.WI(), widgetMenuView);
+        ApplyRenderState(palette, Localization.UiStrings.WidgetMenu(), widgetMenuView);
         widgetMenuHits = widgetMenuView.Hits = palette.Hits;
         CapturePaintState(widgetMenuView);
         return palette.RenderBitmap();
@@ -445,8 +445,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             UpdateToolbar(item.Key, view, now);
         }
-        Vector2 menuHover = hoverKind == Localization.UiStrings.WI() ? hoverUv : new Vector2(-1, -1);
-        bool menuPressed = hoverKind == Localization.UiStrings.WI() && hoverPressed;
+        Vector2 menuHover = hoverKind == Localization.UiStrings.WidgetMenu() ? hoverUv : new Vector2(-1, -1);
+        bool menuPressed = hoverKind == Localization.UiStrings.WidgetMenu() && hoverPressed;
         if (menuHover != widgetMenuPaintedHover || menuPressed != widgetMenuPaintedPressed)
         {
             widgetMenuDirty = true;
@@ -455,16 +455,16 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         bool menuShown = widgetMenuOpen && menuDockVisible && WidgetsWorkspaceReady;
         if (menuShown)
         {
-            widgetMenu ??= new OverlaySurface(Localization.UiStrings.WI(), PanelOrderFor(Localization.UiStrings.WI()));
+            widgetMenu ??= new OverlaySurface(Localization.UiStrings.WidgetMenu(), PanelOrderFor(Localization.UiStrings.WidgetMenu()));
             widgetMenuView.Surface = widgetMenu;
             // The menu takes the slot when its paint time is no later than the best widget's, or
             // when it is the one resizing.
             if (now >= widgetMenuPaintAt && (widgetMenuDirty || widgetMenuView.Dirty || widgetMenu.Frames == 0 || now < widgetMenuHoverUntil)
-                && (resizing == Localization.UiStrings.WI() || widgetMenuPaintAt <= bestAt))
+                && (resizing == Localization.UiStrings.WidgetMenu() || widgetMenuPaintAt <= bestAt))
             {
-                best = widgetMenuView; id = Localization.UiStrings.WI();
+                best = widgetMenuView; id = Localization.UiStrings.WidgetMenu();
             }
-            UpdateSurfaceState(Localization.UiStrings.WI(), widgetMenu, true, now);
+            UpdateSurfaceState(Localization.UiStrings.WidgetMenu(), widgetMenu, true, now);
         }
         else widgetMenu?.SetVisible(false);
         if (widgetMenu is not null)
@@ -476,7 +476,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             best.Dirty = false;
             // For example, at now = 1000 the resizing target repaints at 1016 and others at 1033.
             double delay = id == resizing ? 16 : 33;
-            if (id == Localization.UiStrings.WI())
+            if (id == Localization.UiStrings.WidgetMenu())
             {
                 widgetMenuDirty = false;
                 widgetMenuPaintedHover = menuHover;

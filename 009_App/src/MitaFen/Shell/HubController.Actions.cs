@@ -179,7 +179,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         wristSampler.Dispose();
     }
 
-    private void ShowWidgetMenu() => ToggleWindow(WI());
+    private void ShowWidgetMenu() => ToggleWindow(WidgetMenu());
 
     /// <summary>
     /// This clears both menu modes. The Show methods below each set one flag without clearing the

@@ -50,7 +50,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         windowLayoutProject = null;
         SyncLayoutsWithProject();
-        foreach (var key in new[] { UiStrings.SettingsWindow(), UiStrings.KeyboardWindow(), UiStrings.SourceWindow(), UiStrings.WI() })
+        foreach (var key in new[] { UiStrings.SettingsWindow(), UiStrings.KeyboardWindow(), UiStrings.SourceWindow(), UiStrings.WidgetMenu() })
         {
             var state = GetViewForKey(key);
             state.ResizeFromTopLeft = false;

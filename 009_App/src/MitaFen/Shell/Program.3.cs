@@ -138,7 +138,7 @@ internal sealed partial class HubController
             return presetChooser.Open ? presetChooser : null;
         if (key == UiStrings.anm())
             return addChooser.Open ? addChooser : null;
-        if (key == UiStrings.WI())
+        if (key == UiStrings.WidgetMenu())
             return widgetMenuOpen && menuDockVisible ? widgetMenuView : null;
         return widgetViews.TryGetValue(key, out WidgetView view) ? view : null;
     }
@@ -312,7 +312,7 @@ internal sealed partial class HubController
     }
 
     private static readonly Geometry[] ClockSegments = ClockSegmentGeometries();
-    private static readonly string[] BuiltinWindowKeys = { UiStrings.SettingsWindow(), UiStrings.KeyboardWindow(), UiStrings.SourceWindow(), UiStrings.WI(), UiStrings.Help(), UiStrings.Dialog() };
+    private static readonly string[] BuiltinWindowKeys = { UiStrings.SettingsWindow(), UiStrings.KeyboardWindow(), UiStrings.SourceWindow(), UiStrings.WidgetMenu(), UiStrings.Help(), UiStrings.Dialog() };
     private static readonly string[] ComponentNames = { UiStrings.Eq(), UiStrings.aQF(), UiStrings.aQd(), UiStrings.ary(), UiStrings.arZ(), UiStrings.arz(), UiStrings.Es(), UiStrings.aSA() };
     private static readonly ControllerButton[] ControllerButtons = Enum.GetValues<ControllerButton>();
 
