@@ -3641,12 +3641,6 @@ internal static class UiStrings
     public static string sP() => nameof(sP);
     public static string sp() => nameof(sp);
     public static string Space() => nameof(Space);
-    public static string SpecialTarget1() => nameof(SpecialTarget1);
-    public static string SpecialTarget2() => nameof(SpecialTarget2);
-    public static string SpecialTarget3() => nameof(SpecialTarget3);
-    public static string SpecialTarget4() => nameof(SpecialTarget4);
-    public static string SpecialTarget5() => nameof(SpecialTarget5);
-    public static string SpecialTarget6() => nameof(SpecialTarget6);
     public static string sQ() => nameof(sQ);
     public static string sq() => nameof(sq);
     public static string Sr() => nameof(Sr);
