@@ -167,7 +167,6 @@ internal static class UiStrings
     public static string AcceptCheck() => nameof(AcceptCheck);
     public static string acT() => nameof(acT);
     public static string act() => nameof(act);
-    public static string ActionHit() => nameof(ActionHit);
     public static string ActionHoverLogMessage() => nameof(ActionHoverLogMessage);
     public static string ActionHoverStateLabel() => nameof(ActionHoverStateLabel);
     public static string ActionIdSuffix() => nameof(ActionIdSuffix);
@@ -974,8 +973,6 @@ internal static class UiStrings
     public static string aNK() => nameof(aNK);
     public static string aNk() => nameof(aNk);
     public static string anl() => nameof(anl);
-    public static string anM() => nameof(anM);
-    public static string anm() => nameof(anm);
     public static string aNz() => nameof(aNz);
     public static string aoA() => nameof(aoA);
     public static string aoa() => nameof(aoa);
@@ -985,7 +982,6 @@ internal static class UiStrings
     public static string aoc() => nameof(aoc);
     public static string aoD() => nameof(aoD);
     public static string aod() => nameof(aod);
-    public static string aOE() => nameof(aOE);
     public static string aOe() => nameof(aOe);
     public static string aoE() => nameof(aoE);
     public static string aoe() => nameof(aoe);
@@ -2806,7 +2802,6 @@ internal static class UiStrings
     public static string Ke() => nameof(Ke);
     public static string kE() => nameof(kE);
     public static string ke() => nameof(ke);
-    public static string Keyboard() => nameof(Keyboard);
     public static string KeyboardAutoPopup() => nameof(KeyboardAutoPopup);
     public static string KeyboardDragKind() => nameof(KeyboardDragKind);
     public static string KeyboardGrabTitle() => nameof(KeyboardGrabTitle);
@@ -3566,7 +3561,6 @@ internal static class UiStrings
     public static string SettingsGroupB() => nameof(SettingsGroupB);
     public static string SettingsGroupC() => nameof(SettingsGroupC);
     public static string SettingsGroupD() => nameof(SettingsGroupD);
-    public static string SettingsHit() => nameof(SettingsHit);
     public static string SettingsHitKind() => nameof(SettingsHitKind);
     public static string SettingsIcon() => nameof(SettingsIcon);
     public static string SettingsLabel() => nameof(SettingsLabel);

@@ -482,7 +482,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 headConnected = OpenVR.System.IsTrackedDeviceConnected(OpenVR.k_unTrackedDeviceIndex_Hmd); gpuCapture.SetVrConnected(headConnected);
                 ApplySteamVrStartup();
                 input = new(log);
-                keyboard = new(Localization.UiStrings.Keyboard(), FloatingPanelOrder);
+                keyboard = new(Localization.UiStrings.KeyboardWindow(), FloatingPanelOrder);
                 wristSystem = new();
                 wristSystem.SetOptions(Project.WristMediaEnabled, Project.SystemNotificationsEnabled, false);
                 wristFpsSampler.Reset();

@@ -128,7 +128,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // A fresh trigger press outside both the chooser and the add button closes the
             // chooser. Return false so that same press still reaches whatever it hit.
-            if (addChooser.Open && input.Trigger && !previousTrigger[hand] && hit?.Kind != UiStrings.anm() && !addOpenAction) CloseAddChooser();
+            if (addChooser.Open && input.Trigger && !previousTrigger[hand] && hit?.Kind != UiStrings.AddChooser() && !addOpenAction) CloseAddChooser();
             if (!addOpenAction || !input.Trigger || previousTrigger[hand] || input.Grip || dragHand >= 0) return false;
             // waitForRelease stops the still-held trigger from being taken as a new press.
             if (addChooser.Open) { CloseAddChooser(); waitForRelease[hand] = true; nextAccessories = 0; return true; }
@@ -141,10 +141,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (input.Trigger) return true;
         addHoldHand = -1;
         // Press, drag and release: letting go over a chooser row runs that row's choice.
-        if (hit?.Kind == UiStrings.anm()) { var row = HudPainter.FindHitAt(addChooser.Hits, hit.Uv.X, hit.Uv.Y, GetLayoutWidth(addChooser), GetWidgetHeight(addChooser)); if (row is not null && (row.Label == UiStrings.ob() || row.Label == UiStrings.sk())) { RunAddChoice(row.Label); return true; } }
+        if (hit?.Kind == UiStrings.AddChooser()) { var row = HudPainter.FindHitAt(addChooser.Hits, hit.Uv.X, hit.Uv.Y, GetLayoutWidth(addChooser), GetWidgetHeight(addChooser)); if (row is not null && (row.Label == UiStrings.ob() || row.Label == UiStrings.sk())) { RunAddChoice(row.Label); return true; } }
         // A release on the add button itself leaves the chooser open, so a plain tap opens it and
         // it stays open.
-        if (!addOpenAction && hit?.Kind != UiStrings.anm()) CloseAddChooser();
+        if (!addOpenAction && hit?.Kind != UiStrings.AddChooser()) CloseAddChooser();
         return true;
     }
     private bool HandlePresetChooserInput(int hand, ControllerState input, PointerHit hit, double now)
@@ -152,7 +152,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var presetOpenAction = hit?.Kind == UiStrings.WorkspaceActions() && HudPainter.FindHitAt(workspaceActionHits, hit.Uv.X, hit.Uv.Y, ActionBarWidth, ActionBarHeight)?.Label == UiStrings.aqz();
         if (presetHoldHand < 0)
         {
-            if (presetChooser.Open && input.Trigger && !previousTrigger[hand] && hit?.Kind != UiStrings.anM() && !presetOpenAction) ClosePresetChooser();
+            if (presetChooser.Open && input.Trigger && !previousTrigger[hand] && hit?.Kind != UiStrings.PresetChooser() && !presetOpenAction) ClosePresetChooser();
             if (!presetOpenAction || !input.Trigger || previousTrigger[hand] || input.Grip || dragHand >= 0) return false;
             if (presetChooser.Open) { ClosePresetChooser(); waitForRelease[hand] = true; return true; }
             // Opening is deferred: the press only claims the hand and records when the hold
@@ -179,33 +179,33 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // next workspace.
         if (!presetChooser.Open) { if (presetOpenAction) SwitchToNextWorkspace(); return true; }
         // Rows are labelled with the workspace Id string, which is parsed back here.
-        if (hit?.Kind == UiStrings.anM()) { var row = HudPainter.FindHitAt(presetChooser.Hits, hit.Uv.X, hit.Uv.Y, GetLayoutWidth(presetChooser), GetWidgetHeight(presetChooser)); if (row is not null && Guid.TryParse(row.Label, out var workspace)) { SelectWorkspaceFromChooser(workspace); return true; } }
-        if (!presetOpenAction && hit?.Kind != UiStrings.anM()) ClosePresetChooser();
+        if (hit?.Kind == UiStrings.PresetChooser()) { var row = HudPainter.FindHitAt(presetChooser.Hits, hit.Uv.X, hit.Uv.Y, GetLayoutWidth(presetChooser), GetWidgetHeight(presetChooser)); if (row is not null && Guid.TryParse(row.Label, out var workspace)) { SelectWorkspaceFromChooser(workspace); return true; } }
+        if (!presetOpenAction && hit?.Kind != UiStrings.PresetChooser()) ClosePresetChooser();
         return true;
     }
     /// <summary>
     /// Each row's hit is relabelled with its action by row index: floor((y − viewport.Y + scroll) /
     /// rowHeight). With row height 40, viewport.Y 8 and scroll 0, a hit at y 48 is row 1.
     /// </summary>
-    private BitmapSource RenderAddChooser() { var choices = new (string Action, string Hint)[] { (UiStrings.ob(), UiStrings.apB()), (UiStrings.sk(), UiStrings.aRk()) }; LayoutAddChooser(choices.Length); var width = GetLayoutWidth(addChooser); var height = GetWidgetHeight(addChooser); var layout = BuildRenderContext(UiStrings.anm(), width, height); var viewport = GetContentRect(addChooser); addChooser.Scroll = Math.Clamp(addChooser.Scroll, 0, GetMaxScroll(addChooser)); var entries = choices.Select(CreateLabeledItem).ToArray(); var start = layout.Hits.Count; layout.DrawItemList(viewport, entries, addChooser.Scroll, ChooserRowHeight, false, UiStrings.Bx(), false, false); foreach (var hit in layout.Hits.Skip(start).ToArray()) { var row = (int)Math.Floor((hit.Bounds.Y - viewport.Y + addChooser.Scroll) / ChooserRowHeight); if (row >= 0 && row < choices.Length) { var phsin = layout.Hits.IndexOf(hit); layout.Hits[phsin] = hit with { Label = choices[row].Action, Tooltip = choices[row].Hint }; } } if (addChooser.ContentHeight > viewport.Height) layout.DrawMeter(GetTrackRect(addChooser), addChooser.Scroll, addChooser.ContentHeight, viewport.Height, false); addChooser.Hits = layout.Hits; CapturePaintState(addChooser); return layout.RenderBitmap(); }
+    private BitmapSource RenderAddChooser() { var choices = new (string Action, string Hint)[] { (UiStrings.ob(), UiStrings.apB()), (UiStrings.sk(), UiStrings.aRk()) }; LayoutAddChooser(choices.Length); var width = GetLayoutWidth(addChooser); var height = GetWidgetHeight(addChooser); var layout = BuildRenderContext(UiStrings.AddChooser(), width, height); var viewport = GetContentRect(addChooser); addChooser.Scroll = Math.Clamp(addChooser.Scroll, 0, GetMaxScroll(addChooser)); var entries = choices.Select(CreateLabeledItem).ToArray(); var start = layout.Hits.Count; layout.DrawItemList(viewport, entries, addChooser.Scroll, ChooserRowHeight, false, UiStrings.Bx(), false, false); foreach (var hit in layout.Hits.Skip(start).ToArray()) { var row = (int)Math.Floor((hit.Bounds.Y - viewport.Y + addChooser.Scroll) / ChooserRowHeight); if (row >= 0 && row < choices.Length) { var phsin = layout.Hits.IndexOf(hit); layout.Hits[phsin] = hit with { Label = choices[row].Action, Tooltip = choices[row].Hint }; } } if (addChooser.ContentHeight > viewport.Height) layout.DrawMeter(GetTrackRect(addChooser), addChooser.Scroll, addChooser.ContentHeight, viewport.Height, false); addChooser.Hits = layout.Hits; CapturePaintState(addChooser); return layout.RenderBitmap(); }
     /// <summary>
     /// Returns null when nothing visible changed, so no bitmap is uploaded. The state key covers
     /// hover label, press, language revision and the theme reference. motionPending forces one more
     /// render after the controls stop moving.
     /// </summary>
-    private BitmapSource RefreshAddChooser() { LayoutAddChooser(2); var hover = hoverKind == UiStrings.anm() ? HudPainter.FindHitAt(addChooser.Hits, hoverUv.X, hoverUv.Y, GetLayoutWidth(addChooser), GetWidgetHeight(addChooser))?.Label ?? UiStrings.Bx() : UiStrings.Bx(); var state = $"{hover}{UiStrings.Ke()}{hoverPressed}{UiStrings.jr()}{LocalizationManager.Current.Revision}"; if (state == addChooserState && !addChooser.Dirty && ReferenceEquals(addChooserTheme, theme) && !ControlsMoving && !addChooserMotionPending) return null; var image = RenderAddChooser(); addChooserState = state; addChooserTheme = theme; addChooser.Dirty = false; addChooserMotionPending = ControlsMoving; return image; }
-    private BitmapSource RenderPresetChooser() { LayoutPresetChooser(); var width = GetLayoutWidth(presetChooser); var height = GetWidgetHeight(presetChooser); var layout = BuildRenderContext(UiStrings.anM(), width, height); var viewport = GetContentRect(presetChooser); presetChooser.Scroll = Math.Clamp(presetChooser.Scroll, 0, GetMaxScroll(presetChooser)); var entries = Project.Workspaces.Select(CreateWorkspaceItem).ToArray(); var start = layout.Hits.Count; layout.DrawItemList(viewport, entries, presetChooser.Scroll, ChooserRowHeight, false, UiStrings.Bx(), false, false); foreach (var hit in layout.Hits.Skip(start).ToArray()) { var row = (int)Math.Floor((hit.Bounds.Y - viewport.Y + presetChooser.Scroll) / ChooserRowHeight); if (row >= 0 && row < Project.Workspaces.Count) { var phsin = layout.Hits.IndexOf(hit); layout.Hits[phsin] = hit with { Label = Project.Workspaces[row].Id.ToString(), Tooltip = Project.Workspaces[row].Name }; } } if (presetChooser.ContentHeight > viewport.Height) layout.DrawMeter(GetTrackRect(presetChooser), presetChooser.Scroll, presetChooser.ContentHeight, viewport.Height, false); presetChooser.Hits = layout.Hits; CapturePaintState(presetChooser); return layout.RenderBitmap(); }
+    private BitmapSource RefreshAddChooser() { LayoutAddChooser(2); var hover = hoverKind == UiStrings.AddChooser() ? HudPainter.FindHitAt(addChooser.Hits, hoverUv.X, hoverUv.Y, GetLayoutWidth(addChooser), GetWidgetHeight(addChooser))?.Label ?? UiStrings.Bx() : UiStrings.Bx(); var state = $"{hover}{UiStrings.Ke()}{hoverPressed}{UiStrings.jr()}{LocalizationManager.Current.Revision}"; if (state == addChooserState && !addChooser.Dirty && ReferenceEquals(addChooserTheme, theme) && !ControlsMoving && !addChooserMotionPending) return null; var image = RenderAddChooser(); addChooserState = state; addChooserTheme = theme; addChooser.Dirty = false; addChooserMotionPending = ControlsMoving; return image; }
+    private BitmapSource RenderPresetChooser() { LayoutPresetChooser(); var width = GetLayoutWidth(presetChooser); var height = GetWidgetHeight(presetChooser); var layout = BuildRenderContext(UiStrings.PresetChooser(), width, height); var viewport = GetContentRect(presetChooser); presetChooser.Scroll = Math.Clamp(presetChooser.Scroll, 0, GetMaxScroll(presetChooser)); var entries = Project.Workspaces.Select(CreateWorkspaceItem).ToArray(); var start = layout.Hits.Count; layout.DrawItemList(viewport, entries, presetChooser.Scroll, ChooserRowHeight, false, UiStrings.Bx(), false, false); foreach (var hit in layout.Hits.Skip(start).ToArray()) { var row = (int)Math.Floor((hit.Bounds.Y - viewport.Y + presetChooser.Scroll) / ChooserRowHeight); if (row >= 0 && row < Project.Workspaces.Count) { var phsin = layout.Hits.IndexOf(hit); layout.Hits[phsin] = hit with { Label = Project.Workspaces[row].Id.ToString(), Tooltip = Project.Workspaces[row].Name }; } } if (presetChooser.ContentHeight > viewport.Height) layout.DrawMeter(GetTrackRect(presetChooser), presetChooser.Scroll, presetChooser.ContentHeight, viewport.Height, false); presetChooser.Hits = layout.Hits; CapturePaintState(presetChooser); return layout.RenderBitmap(); }
     /// <summary>
     /// Lays the help out in two passes. The first context, 216 high, is used only to measure the
     /// content height. Its bitmap is discarded. The second context is sized to that height plus 28
     /// of padding on each side, e.g. content 160 gives 160 + 56 = 216.
     /// </summary>
-    private BitmapSource RenderEmptyWorkspaceHelp() { var help = new StackPanel2 { Gap = 20 }; help.AddChild(new TextBlock2(UiStrings.aRL(), 22, false, false)); help.AddChild(new TextBlock2(UiStrings.aRl(), HelpGap, false, false)); help.AddChild(new ActionGrid(new[] { new ActionItem(UiStrings.aRM(), ShowWarningNotice, false, true, false, UiStrings.Bx()) }, int.MaxValue, false)); const double padding = 28; var layout = BuildRenderContext(UiStrings.aOE(), WidgetWidth, 216); var contentHeight = help.GetSize(layout, WidgetWidth - 2 * padding); layout.RenderBitmap(); layout = BuildRenderContext(UiStrings.aOE(), WidgetWidth, (int)Math.Ceiling(contentHeight + 2 * padding)); help.ArrangeItem(layout, new Rect(padding, padding, WidgetWidth - 2 * padding, contentHeight)); emptyWorkspaceHits = layout.Hits; return layout.RenderBitmap(); }
+    private BitmapSource RenderEmptyWorkspaceHelp() { var help = new StackPanel2 { Gap = 20 }; help.AddChild(new TextBlock2(UiStrings.aRL(), 22, false, false)); help.AddChild(new TextBlock2(UiStrings.aRl(), HelpGap, false, false)); help.AddChild(new ActionGrid(new[] { new ActionItem(UiStrings.aRM(), ShowWarningNotice, false, true, false, UiStrings.Bx()) }, int.MaxValue, false)); const double padding = 28; var layout = BuildRenderContext(UiStrings.EmptyWorkspace(), WidgetWidth, 216); var contentHeight = help.GetSize(layout, WidgetWidth - 2 * padding); layout.RenderBitmap(); layout = BuildRenderContext(UiStrings.EmptyWorkspace(), WidgetWidth, (int)Math.Ceiling(contentHeight + 2 * padding)); help.ArrangeItem(layout, new Rect(padding, padding, WidgetWidth - 2 * padding, contentHeight)); emptyWorkspaceHits = layout.Hits; return layout.RenderBitmap(); }
     /// <summary>
     /// Workspace descriptions and the active id are part of the key, so a rename or a switch
     /// repaints the list.
     /// </summary>
-    private BitmapSource RefreshPresetChooser() { LayoutPresetChooser(); var hover = hoverKind == UiStrings.anM() ? HudPainter.FindHitAt(presetChooser.Hits, hoverUv.X, hoverUv.Y, GetLayoutWidth(presetChooser), GetWidgetHeight(presetChooser))?.Label ?? UiStrings.Bx() : UiStrings.Bx(); var workspaceNames = string.Join(';', Project.Workspaces.Select(DelegateCache.Instance.DescribeWorkspace)); var state = workspaceNames + $"{UiStrings.jr()}{Active.Id}{UiStrings.jr()}{hover}{UiStrings.Ke()}{hoverPressed}{UiStrings.jr()}{LocalizationManager.Current.Revision}"; if (state == presetChooserState && !presetChooser.Dirty && ReferenceEquals(presetChooserTheme, theme) && !ControlsMoving && !presetChooserMotionPending) return null; var image = RenderPresetChooser(); presetChooserState = state; presetChooserTheme = theme; presetChooser.Dirty = false; presetChooserMotionPending = ControlsMoving; return image; }
+    private BitmapSource RefreshPresetChooser() { LayoutPresetChooser(); var hover = hoverKind == UiStrings.PresetChooser() ? HudPainter.FindHitAt(presetChooser.Hits, hoverUv.X, hoverUv.Y, GetLayoutWidth(presetChooser), GetWidgetHeight(presetChooser))?.Label ?? UiStrings.Bx() : UiStrings.Bx(); var workspaceNames = string.Join(';', Project.Workspaces.Select(DelegateCache.Instance.DescribeWorkspace)); var state = workspaceNames + $"{UiStrings.jr()}{Active.Id}{UiStrings.jr()}{hover}{UiStrings.Ke()}{hoverPressed}{UiStrings.jr()}{LocalizationManager.Current.Revision}"; if (state == presetChooserState && !presetChooser.Dirty && ReferenceEquals(presetChooserTheme, theme) && !ControlsMoving && !presetChooserMotionPending) return null; var image = RenderPresetChooser(); presetChooserState = state; presetChooserTheme = theme; presetChooser.Dirty = false; presetChooserMotionPending = ControlsMoving; return image; }
     private void UpdateChoosers(double now)
     {
         // A holding hand that loses tracking, binding or aim, or is waiting for release, closes
@@ -216,7 +216,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var edge = GetPanelEdge(UiStrings.FrameWindow(), ToolbarEdge);
         if (presetChooser.Open && workspaceActions is { Visible: true } presetActions)
         {
-            var surface = presetChooser.Surface ??= new OverlaySurface(UiStrings.anM(), 63);
+            var surface = presetChooser.Surface ??= new OverlaySurface(UiStrings.PresetChooser(), 63);
             if (RefreshPresetChooser() is { } image) surface.UploadBitmap(image);
             var hit = workspaceActionHits.FirstOrDefault(DelegateCache.Instance.IsLabelMatchAlt);
             var x = GetLayoutWidth(presetChooser); var y = GetWidgetHeight(presetChooser);
@@ -227,7 +227,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         if (addChooser.Open && workspaceActions is { Visible: true } addActions)
         {
-            var surface = addChooser.Surface ??= new OverlaySurface(UiStrings.anm(), 63);
+            var surface = addChooser.Surface ??= new OverlaySurface(UiStrings.AddChooser(), 63);
             if (RefreshAddChooser() is { } image) surface.UploadBitmap(image);
             var hit = workspaceActionHits.FirstOrDefault(DelegateCache.Instance.IsLabelOrIconMatch);
             var x = GetLayoutWidth(addChooser); var y = GetWidgetHeight(addChooser);
@@ -238,7 +238,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var empty = gesture.Phase == WorkspacePhase.Visible && Active.Windows.Count == 0 && sourcePicker == UiStrings.Bx();
         if (empty)
         {
-            emptyWorkspace ??= new OverlaySurface(UiStrings.aOE(), FloatingPanelOrder);
+            emptyWorkspace ??= new OverlaySurface(UiStrings.EmptyWorkspace(), FloatingPanelOrder);
             // Re-rendered only on first use, after a language change or after a theme change.
             if (emptyWorkspace.Frames == 0 || emptyWorkspaceLanguage != LocalizationManager.Current.Revision || !ReferenceEquals(emptyWorkspaceTheme, theme))
             {

@@ -420,7 +420,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             return hits;
         }
-        if (key == UiStrings.aOE())
+        if (key == UiStrings.EmptyWorkspace())
         {
             return emptyWorkspaceHits;
         }

@@ -239,8 +239,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     void UpdateKeyboardDetachHint(double now)
     {
         // Skipped during a keyboard drag, so a link changing mid-drag does not fire the hint.
-        if (dragHand >= 0 && dragKind == UiStrings.Keyboard()) return;
-        bool detached = keyboardDocked || panelDocks.Links.ContainsKey(UiStrings.Keyboard());
+        if (dragHand >= 0 && dragKind == UiStrings.KeyboardWindow()) return;
+        bool detached = keyboardDocked || panelDocks.Links.ContainsKey(UiStrings.KeyboardWindow());
         if (detached)
         {
             keyboardDetachHintArmed = true;
@@ -256,7 +256,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     bool HandleKeyboardTrigger(int hand, ControllerState state, PointerHit? hit, double t)
     {
-        bool keyboardChip = hit?.Kind == UiStrings.ActionHit() && HudPainter.FindHitAt(workspaceActionHits, hit.Uv.X, hit.Uv.Y, ActionBarWidth, ActionBarHeight)?.Label == UiStrings.Keyboard();
+        bool keyboardChip = hit?.Kind == UiStrings.WorkspaceActions() && HudPainter.FindHitAt(workspaceActionHits, hit.Uv.X, hit.Uv.Y, ActionBarWidth, ActionBarHeight)?.Label == UiStrings.KeyboardWindow();
         if (keyboardReturnHand < 0)
         {
             // A hold starts only on a fresh press over the keyboard chip, with no grip and no drag
@@ -302,7 +302,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         ResetModifierState();
         bool detached = gesture.Phase == WorkspacePhase.Visible && !GetWindowsBounds().IsEmpty;
         SyncPanelDocks();
-        panelDocks.Links.Remove(UiStrings.Keyboard());
+        panelDocks.Links.Remove(UiStrings.KeyboardWindow());
         SavePanelDocks(false);
         SharedOptions.KeyboardOffset = 0;
         SharedOptions.KeyboardCenterWorkspace = true;
@@ -380,7 +380,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     void ResetPendingConfirmations(PointerHit? hit)
     {
         if (removePending == null && removeWorkspacePending == null && !resetDefaultsPending) return;
-        string label = hit?.Kind == UiStrings.SettingsHit() ? HudPainter.FindHitAt(settingsHits, hit.Uv.X, hit.Uv.Y, SettingsWidth, SettingsHeight)?.Label ?? UiStrings.Blank() : UiStrings.Blank();
+        string label = hit?.Kind == UiStrings.SettingsWindow() ? HudPainter.FindHitAt(settingsHits, hit.Uv.X, hit.Uv.Y, SettingsWidth, SettingsHeight)?.Label ?? UiStrings.Blank() : UiStrings.Blank();
         // Any pointer hit other than the matching settings button drops that pending confirmation.
         // A second click must land on the same button.
         if (label != UiStrings.RemoveWindow()) removePending = null;

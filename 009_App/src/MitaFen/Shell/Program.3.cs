@@ -78,7 +78,7 @@ internal sealed partial class HubController
         string kind = view.Definition.Kind;
         // The two chooser kinds reserve the scrollbar track once the content is taller
         // than the widget height less 12; for a 300 px widget, content of 290 px already counts.
-        return kind == UiStrings.anM() || kind == UiStrings.anm()
+        return kind == UiStrings.PresetChooser() || kind == UiStrings.AddChooser()
             ? SettingsLayout.Create(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics, view.ContentHeight > GetWidgetHeight(view) - 12)
             : SettingsLayout.Create(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics);
     }
@@ -87,7 +87,7 @@ internal sealed partial class HubController
     {
         Rect content = GetWidgetLayout(view).Content;
         string kind = view.Definition.Kind;
-        if (kind == UiStrings.anM() || kind == UiStrings.anm())
+        if (kind == UiStrings.PresetChooser() || kind == UiStrings.AddChooser())
             return content;
         double offset = GetNoteOffset(view);
         // The footer is 28 px for NP, 24 px when feedback text is shown, and 0 otherwise. The
@@ -134,9 +134,9 @@ internal sealed partial class HubController
     private WidgetView FindWidgetView(string key)
     {
         // A closed chooser or hidden menu resolves to null, so callers treat it as unavailable.
-        if (key == UiStrings.anM())
+        if (key == UiStrings.PresetChooser())
             return presetChooser.Open ? presetChooser : null;
-        if (key == UiStrings.anm())
+        if (key == UiStrings.AddChooser())
             return addChooser.Open ? addChooser : null;
         if (key == UiStrings.WidgetMenu())
             return widgetMenuOpen && menuDockVisible ? widgetMenuView : null;
@@ -176,7 +176,7 @@ internal sealed partial class HubController
             var matcher = new ButtonMatcher();
             WidgetView view = FindWidgetView(key);
             bool unavailable = view == null || !view.Open || !view.Visible;
-            if (!unavailable && !WidgetsWorkspaceReady && key != UiStrings.anM() && key != UiStrings.anm())
+            if (!unavailable && !WidgetsWorkspaceReady && key != UiStrings.PresetChooser() && key != UiStrings.AddChooser())
                 unavailable = true;
             // Abort the gesture if the view went away, the grip is held, a drag started, the paint
             // is stale, or the definition, generation or (for GT) clipboard revision changed since
@@ -252,7 +252,7 @@ internal sealed partial class HubController
 
         WidgetView target = hit == null ? null : FindWidgetView(hit.Kind);
         bool blocked = target == null || !target.Open || !target.Visible;
-        if (!blocked && !WidgetsWorkspaceReady && hit.Kind != UiStrings.anM() && hit.Kind != UiStrings.anm())
+        if (!blocked && !WidgetsWorkspaceReady && hit.Kind != UiStrings.PresetChooser() && hit.Kind != UiStrings.AddChooser())
             blocked = true;
         if (blocked || state.Grip || dragHand >= 0 || pointer.Busy)
             return false;
