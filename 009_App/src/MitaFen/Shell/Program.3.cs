@@ -78,7 +78,7 @@ internal sealed partial class HubController
         string kind = view.Definition.Kind;
         // The two chooser kinds reserve the scrollbar track once the content is taller
         // than the widget height less 12; for a 300 px widget, content of 290 px already counts.
-        return kind == UiStrings.anM() || kind == UiStrings.anm()
+        return kind == UiStrings.PresetChooser() || kind == UiStrings.AddChooser()
             ? SettingsLayout.Create(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics, view.ContentHeight > GetWidgetHeight(view) - 12)
             : SettingsLayout.Create(GetLayoutWidth(view), GetWidgetHeight(view), ThemeDefinition.Default.Metrics);
     }
@@ -87,7 +87,7 @@ internal sealed partial class HubController
     {
         Rect content = GetWidgetLayout(view).Content;
         string kind = view.Definition.Kind;
-        if (kind == UiStrings.anM() || kind == UiStrings.anm())
+        if (kind == UiStrings.PresetChooser() || kind == UiStrings.AddChooser())
             return content;
         double offset = GetNoteOffset(view);
         // The footer is 28 px for NP, 24 px when feedback text is shown, and 0 otherwise. The
@@ -134,11 +134,11 @@ internal sealed partial class HubController
     private WidgetView FindWidgetView(string key)
     {
         // A closed chooser or hidden menu resolves to null, so callers treat it as unavailable.
-        if (key == UiStrings.anM())
+        if (key == UiStrings.PresetChooser())
             return presetChooser.Open ? presetChooser : null;
-        if (key == UiStrings.anm())
+        if (key == UiStrings.AddChooser())
             return addChooser.Open ? addChooser : null;
-        if (key == UiStrings.WI())
+        if (key == UiStrings.WidgetMenu())
             return widgetMenuOpen && menuDockVisible ? widgetMenuView : null;
         return widgetViews.TryGetValue(key, out WidgetView view) ? view : null;
     }
@@ -176,7 +176,7 @@ internal sealed partial class HubController
             var matcher = new ButtonMatcher();
             WidgetView view = FindWidgetView(key);
             bool unavailable = view == null || !view.Open || !view.Visible;
-            if (!unavailable && !WidgetsWorkspaceReady && key != UiStrings.anM() && key != UiStrings.anm())
+            if (!unavailable && !WidgetsWorkspaceReady && key != UiStrings.PresetChooser() && key != UiStrings.AddChooser())
                 unavailable = true;
             // Abort the gesture if the view went away, the grip is held, a drag started, the paint
             // is stale, or the definition, generation or (for GT) clipboard revision changed since
@@ -252,7 +252,7 @@ internal sealed partial class HubController
 
         WidgetView target = hit == null ? null : FindWidgetView(hit.Kind);
         bool blocked = target == null || !target.Open || !target.Visible;
-        if (!blocked && !WidgetsWorkspaceReady && hit.Kind != UiStrings.anM() && hit.Kind != UiStrings.anm())
+        if (!blocked && !WidgetsWorkspaceReady && hit.Kind != UiStrings.PresetChooser() && hit.Kind != UiStrings.AddChooser())
             blocked = true;
         if (blocked || state.Grip || dragHand >= 0 || pointer.Busy)
             return false;
@@ -312,7 +312,7 @@ internal sealed partial class HubController
     }
 
     private static readonly Geometry[] ClockSegments = ClockSegmentGeometries();
-    private static readonly string[] BuiltinWindowKeys = { UiStrings.cH(), UiStrings.ks(), UiStrings.vP(), UiStrings.WI(), UiStrings.Wi(), UiStrings.aJY() };
+    private static readonly string[] BuiltinWindowKeys = { UiStrings.SettingsWindow(), UiStrings.KeyboardWindow(), UiStrings.SourceWindow(), UiStrings.WidgetMenu(), UiStrings.Help(), UiStrings.Dialog() };
     private static readonly string[] ComponentNames = { UiStrings.Eq(), UiStrings.aQF(), UiStrings.aQd(), UiStrings.ary(), UiStrings.arZ(), UiStrings.arz(), UiStrings.Es(), UiStrings.aSA() };
     private static readonly ControllerButton[] ControllerButtons = Enum.GetValues<ControllerButton>();
 
@@ -358,19 +358,19 @@ internal sealed partial class HubController
             [UiStrings.abe()] = new HelpAction(UiStrings.Ko(), UiStrings.aSB()),
         }),
         new HelpTopic(UiStrings.kX(), UiStrings.aSc(), new Dictionary<string, HelpAction>()),
-        new HelpTopic(UiStrings.jP(), UiStrings.aSc(), new Dictionary<string, HelpAction>
+        new HelpTopic(UiStrings.WristWindow(), UiStrings.aSc(), new Dictionary<string, HelpAction>
         {
             [UiStrings.abe()] = new HelpAction(UiStrings.Ko(), UiStrings.aSf()),
         }),
-        new HelpTopic(UiStrings.ks(), UiStrings.aSc(), new Dictionary<string, HelpAction>
+        new HelpTopic(UiStrings.KeyboardWindow(), UiStrings.aSc(), new Dictionary<string, HelpAction>
         {
             [UiStrings.abe()] = new HelpAction(UiStrings.Ko(), UiStrings.aSG()),
-            [UiStrings.aKU()] = new HelpAction(UiStrings.ks(), UiStrings.aSg()),
+            [UiStrings.aKU()] = new HelpAction(UiStrings.KeyboardWindow(), UiStrings.aSg()),
         }),
     };
 
-    private static readonly string[] LearningWindowKeys = { UiStrings.Wi(), UiStrings.aJY() };
-    private static readonly string[] HostSettingsCategories = { UiStrings.cG(), UiStrings.ks(), UiStrings.jP(), UiStrings.kX(), UiStrings.si(), UiStrings.sJ(), UiStrings.Cd() };
+    private static readonly string[] LearningWindowKeys = { UiStrings.Help(), UiStrings.Dialog() };
+    private static readonly string[] HostSettingsCategories = { UiStrings.FrameWindow(), UiStrings.KeyboardWindow(), UiStrings.WristWindow(), UiStrings.kX(), UiStrings.si(), UiStrings.sJ(), UiStrings.Cd() };
 
     private static readonly SettingsPage[][] SettingsPages =
     {
@@ -403,7 +403,7 @@ internal sealed partial class HubController
         {
             new SettingsPage(new[] { UiStrings.ch(), UiStrings.LG(), UiStrings.aOv() }),
             new SettingsPage(new[] { UiStrings.oa() }),
-            new SettingsPage(new[] { UiStrings.Wi() }),
+            new SettingsPage(new[] { UiStrings.Help() }),
         },
         new[]
         {
@@ -512,7 +512,7 @@ internal sealed partial class HubController
         // Same pattern as RasterizeDrawing: the render runs in the background and the blank bitmap
         // is returned now.
         sourceRasterWorker ??= new StaRenderer();
-        sourceRasterJob = sourceRasterWorker.RenderScene(UiStrings.vP(), surface, sourceWindow.UiVersion, false);
+        sourceRasterJob = sourceRasterWorker.RenderScene(UiStrings.SourceWindow(), surface, sourceWindow.UiVersion, false);
         return emptySettingsRaster;
     }
 
@@ -586,7 +586,7 @@ internal sealed partial class HubController
     private HostTargetDescriptor CreateHostTarget(HubWindow window)
     {
         return new HostTargetDescriptor(
-            new HostTarget(UiStrings.sF(), WindowTarget.Content(window.Id), Active.Id),
+            new HostTarget(UiStrings.LayoutDrag(), WindowTarget.Content(window.Id), Active.Id),
             window.Name,
             Active.ContentWindows.TryGetValue(window.Id, out ContentWindowPlacement placement) ? placement.Open : window.Visible,
             null,
@@ -596,7 +596,7 @@ internal sealed partial class HubController
     private HostContentPresentation CreateContentPresentation(HubWindow window)
     {
         bool isContent = Active.ContentWindows.ContainsKey(window.Id);
-        string target = isContent ? WindowTarget.Content(window.Id) : UiStrings.cG();
+        string target = isContent ? WindowTarget.Content(window.Id) : UiStrings.FrameWindow();
         string follow = ResolveVisibleTarget(target);
         int followIndex = follow.Length > 0 ? GetFollowTargetIndex(follow) : -1;
         // In stage mode, only content windows and the current stage window count as presented.
@@ -633,7 +633,7 @@ internal sealed partial class HubController
 
         return new HostContentPresentation(
             window.Id,
-            followIndex >= 0 ? UiStrings.wc() : isContent ? UiStrings.sF() : UiStrings.cG(),
+            followIndex >= 0 ? UiStrings.wc() : isContent ? UiStrings.LayoutDrag() : UiStrings.FrameWindow(),
             followIndex < 0 ? null : followIndex == 0 ? UiStrings.No() : UiStrings.Nq(),
             ResolvePanelDock(target),
             open,
