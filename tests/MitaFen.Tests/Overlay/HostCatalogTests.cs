@@ -18,7 +18,7 @@ public sealed class HostCatalogTests
             type = "object",
             properties = new Dictionary<string, object>
             {
-                [UiStrings.sI()] = new Dictionary<string, object> { [UiStrings.sc()] = UiStrings.sC(), [UiStrings.sD()] = new[] { UiStrings.cG() } },
+                [UiStrings.sI()] = new Dictionary<string, object> { [UiStrings.sc()] = UiStrings.sC(), [UiStrings.sD()] = new[] { UiStrings.FrameWindow() } },
                 [UiStrings.RX()] = new { type = UiStrings.sb(), minimum = 0, maximum = 6 },
                 [UiStrings.sq()] = new { type = UiStrings.sq() }
             },
