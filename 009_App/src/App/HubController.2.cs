@@ -125,7 +125,7 @@ internal sealed partial class HubController : IDisposable
 
         // Only the desktop handshake and the quit request pass while an update is being prepared.
         if ((preparingUpdate || waitingForUpdateCommit) &&
-            request.Kind != UiStrings.CX() && request.Kind != UiStrings.Cx())
+            request.Kind != UiStrings.StateCommand() && request.Kind != UiStrings.Cx())
         {
             item.Completion.TrySetResult(new OperationResult(false, UiStrings.Bx(), UiStrings.CY(), null));
 
@@ -163,7 +163,7 @@ internal sealed partial class HubController : IDisposable
                 desktopHidden = hello.Hidden;
                 UpdateSleepState();
             }
-            else if (kind == UiStrings.CX())
+            else if (kind == UiStrings.StateCommand())
             {
                 // Only the state refresh below applies.
             }

@@ -67,7 +67,7 @@ internal sealed class HudClient : HostService, IDisposable
                     var state = observer?.Read();
                     if (state is null)
                     {
-                        var result = await PipeProtocol.SendRequestAsync(ProcessId, Session, Localization.UiStrings.CX(), Localization.UiStrings.Bx(), 0, 1500).ConfigureAwait(false);
+                        var result = await PipeProtocol.SendRequestAsync(ProcessId, Session, Localization.UiStrings.StateCommand(), Localization.UiStrings.Bx(), 0, 1500).ConfigureAwait(false);
                         if (!result.Ok) throw new System.InvalidOperationException(result.Error);
                         state = result.State;
                     }

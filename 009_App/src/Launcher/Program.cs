@@ -61,7 +61,7 @@ internal static class ProbeRunner
                 {
                     // 12 workers × 80 requests = 960. Any failed request throws, so the count
                     // check sees only full success.
-                    for (int i = 0; i < 80; i++) { OperationResult result = await PipeProtocol.SendRequestAsync(Environment.ProcessId, session, worker % 3 == 0 ? UiStrings.CW() : UiStrings.CX(), UiStrings.Bx(), 0, 3000); if (!result.Ok) throw new InvalidOperationException(result.Error); Interlocked.Increment(ref calls); }
+                    for (int i = 0; i < 80; i++) { OperationResult result = await PipeProtocol.SendRequestAsync(Environment.ProcessId, session, worker % 3 == 0 ? UiStrings.CW() : UiStrings.StateCommand(), UiStrings.Bx(), 0, 3000); if (!result.Ok) throw new InvalidOperationException(result.Error); Interlocked.Increment(ref calls); }
                 })); Check(UiStrings.avN(), calls == 960, new { Calls = calls, ElapsedMilliseconds = stopwatch.ElapsedMilliseconds }); Check(UiStrings.avn(), mailbox.Pending == 0);
                 using (HudClient remote = new(Environment.ProcessId, session, _ => { }))
                 {

@@ -1909,7 +1909,6 @@ internal static class UiStrings
     public static string Cw() => nameof(Cw);
     public static string cW() => nameof(cW);
     public static string cw() => nameof(cw);
-    public static string CX() => nameof(CX);
     public static string Cx() => nameof(Cx);
     public static string cX() => nameof(cX);
     public static string cx() => nameof(cx);
