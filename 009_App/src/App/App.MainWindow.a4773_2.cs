@@ -29,7 +29,7 @@ namespace App
                 {
                     // The stop request is awaited before closing, so a failed send leaves the
                     // window open and goes to the catch.
-                    await client.SendAsync(UiStrings.Cx(), UiStrings.Bx(), 0);
+                    await client.SendAsync(UiStrings.ExitCommand(), UiStrings.Bx(), 0);
                 }
                 // The flag is set before Close, so it is already true for code that runs while the
                 // window closes.

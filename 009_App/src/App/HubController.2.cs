@@ -125,7 +125,7 @@ internal sealed partial class HubController : IDisposable
 
         // Only the desktop handshake and the quit request pass while an update is being prepared.
         if ((preparingUpdate || waitingForUpdateCommit) &&
-            request.Kind != UiStrings.StateCommand() && request.Kind != UiStrings.Cx())
+            request.Kind != UiStrings.StateCommand() && request.Kind != UiStrings.ExitCommand())
         {
             item.Completion.TrySetResult(new OperationResult(false, UiStrings.Bx(), UiStrings.CY(), null));
 
@@ -281,7 +281,7 @@ internal sealed partial class HubController : IDisposable
 
                 return;
             }
-            else if (kind == UiStrings.Cx())
+            else if (kind == UiStrings.ExitCommand())
             {
                 // Move to the shutdown sequence after acknowledging, so another quit cannot queue a second exit.
                 completion.TrySetResult(new OperationResult(true, UiStrings.Bx(), UiStrings.Bx(), null));

@@ -28,7 +28,7 @@ internal sealed partial class MainWindow : FluentWindow
 
             if (this.service is global::Desktop.HudClient remote)
             {
-                await remote.SendAsync(global::Localization.UiStrings.Cx(), global::Localization.UiStrings.Bx(), 0);
+                await remote.SendAsync(global::Localization.UiStrings.ExitCommand(), global::Localization.UiStrings.Bx(), 0);
             }
 
             this.exiting = true;

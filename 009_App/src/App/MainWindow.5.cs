@@ -396,7 +396,7 @@ namespace App
                         // Asks the runtime to shut down with a 5000 ms timeout and waits up to 10
                         // seconds for it to exit. If it is still running after that, or if any
                         // step throws, it is killed.
-                        WaitForTask(PipeProtocol.SendRequestAsync(journey.owner.Id, journey.session, UiStrings.Cx(), UiStrings.Bx(), 0, 5000));
+                        WaitForTask(PipeProtocol.SendRequestAsync(journey.owner.Id, journey.session, UiStrings.ExitCommand(), UiStrings.Bx(), 0, 5000));
                         if (!journey.owner.WaitForExit(10000)) journey.owner.Kill();
                     }
                     catch { if (!journey.owner.HasExited) journey.owner.Kill(); }

@@ -684,7 +684,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             {
                 try
                 {
-                    WaitForTaskResultPumped(PipeProtocol.SendRequestAsync(probe.owner.Id, probe.session, UiStrings.Cx(), UiStrings.Bx(), 0, 5000));
+                    WaitForTaskResultPumped(PipeProtocol.SendRequestAsync(probe.owner.Id, probe.session, UiStrings.ExitCommand(), UiStrings.Bx(), 0, 5000));
                     if (!probe.owner.WaitForExit(10000))
                     {
                         probe.owner.Kill();

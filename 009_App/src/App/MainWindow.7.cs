@@ -250,7 +250,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 					// The helper is first asked to stop over the pipe with a 5000 ms timeout, then
 					// given 10 s to exit before it is killed. If the request throws, the process
 					// is killed when still running.
-					WaitForTaskResultWithMessage(PipeProtocol.SendRequestAsync(driver.owner.Id, driver.session, Localization.UiStrings.Cx(), Localization.UiStrings.Bx(), 0, 5000));
+					WaitForTaskResultWithMessage(PipeProtocol.SendRequestAsync(driver.owner.Id, driver.session, Localization.UiStrings.ExitCommand(), Localization.UiStrings.Bx(), 0, 5000));
 					if (!driver.owner.WaitForExit(10000)) driver.owner.Kill();
 				} catch {
 					if (!driver.owner.HasExited) driver.owner.Kill();

@@ -202,7 +202,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
                     // before the process is killed. If the request throws, the process is killed
                     // at once if still running.
                     WaitForTaskResultOrTimeout<OperationResult>(PipeProtocol.SendRequestAsync(probe.owner.Id, probe.session,
-                        UiStrings.Cx(), UiStrings.Bx(), 0, 5000));
+                        UiStrings.ExitCommand(), UiStrings.Bx(), 0, 5000));
                     if (!probe.owner.WaitForExit(10000))
                         probe.owner.Kill();
                 }

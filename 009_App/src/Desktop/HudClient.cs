@@ -103,7 +103,7 @@ internal sealed class HudClient : HostService, IDisposable
 
     internal async System.Threading.Tasks.Task<OperationResult> SendAsync(string kind, string data = "", int revision = 0)
     {
-        var semaphore = kind == Localization.UiStrings.cF() || kind == Localization.UiStrings.Cx() || kind == Localization.UiStrings.ci() ? priorityActions : actions;
+        var semaphore = kind == Localization.UiStrings.cF() || kind == Localization.UiStrings.ExitCommand() || kind == Localization.UiStrings.ci() ? priorityActions : actions;
         // Does not wait. A full pool fails the request immediately.
         if (!semaphore.Wait(0)) throw new System.InvalidOperationException(Localization.UiStrings.BaH());
         try { var result = await PipeProtocol.SendRequestAsync(ProcessId, Session, kind, data, revision, kind == Localization.UiStrings.cC() ? 60000 : kind == Localization.UiStrings.CZ() ? 14000 : 12000).ConfigureAwait(false); return result.Ok ? result : throw new System.InvalidOperationException(result.Error); }
@@ -125,7 +125,7 @@ internal sealed class HudClient : HostService, IDisposable
     public void SetWorkspaceVisibility() => this.Post(Localization.UiStrings.cG(), (!Status.WorkspaceShown).ToString());
     public void RequestPause() => this.Post(Localization.UiStrings.cB(), Localization.UiStrings.Bx());
     public void RequestResume() => this.Post(Localization.UiStrings.cH(), Localization.UiStrings.Bx());
-    internal void RequestPriorityRestart() => this.Post(Localization.UiStrings.Cx(), Localization.UiStrings.Bx());
+    internal void RequestPriorityRestart() => this.Post(Localization.UiStrings.ExitCommand(), Localization.UiStrings.Bx());
 
     public ServiceState State => System.Enum.TryParse<ServiceState>(this.Snapshot.State, out var state) ? state : ServiceState.Waiting;
     public bool Enabled => this.Snapshot.Enabled;

@@ -40,7 +40,7 @@ internal static class ProbeRunner
                         // While hold is 1, requests of this kind are queued without completing,
                         // which builds a backlog on the server.
                         if (request.Request.Kind == UiStrings.avM() && Volatile.Read(ref hold) == 1) held.Enqueue(request);
-                        else if (request.Request.Kind == UiStrings.Cx() && Volatile.Read(ref rejectExit) == 1) request.Completion.TrySetResult(new OperationResult(false, UiStrings.Bx(), UiStrings.BaG(), null));
+                        else if (request.Request.Kind == UiStrings.ExitCommand() && Volatile.Read(ref rejectExit) == 1) request.Completion.TrySetResult(new OperationResult(false, UiStrings.Bx(), UiStrings.BaG(), null));
                         else request.Completion.TrySetResult(new OperationResult(true, UiStrings.Bx(), UiStrings.Bx(), state));
                         // Skips the delay so queued requests drain back to back. The 1 ms delay
                         // applies only when nothing was taken.
