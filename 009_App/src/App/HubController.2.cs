@@ -185,11 +185,11 @@ internal sealed partial class HubController : IDisposable
 
                 return;
             }
-            else if (kind == UiStrings.Cy())
+            else if (kind == UiStrings.EnableCommand())
             {
                 service.Start();
             }
-            else if (kind == UiStrings.cF())
+            else if (kind == UiStrings.DisableCommand())
             {
                 service.Pause();
             }

@@ -103,7 +103,7 @@ internal sealed class HudClient : HostService, IDisposable
 
     internal async System.Threading.Tasks.Task<OperationResult> SendAsync(string kind, string data = "", int revision = 0)
     {
-        var semaphore = kind == Localization.UiStrings.cF() || kind == Localization.UiStrings.ExitCommand() || kind == Localization.UiStrings.ci() ? priorityActions : actions;
+        var semaphore = kind == Localization.UiStrings.DisableCommand() || kind == Localization.UiStrings.ExitCommand() || kind == Localization.UiStrings.ci() ? priorityActions : actions;
         // Does not wait. A full pool fails the request immediately.
         if (!semaphore.Wait(0)) throw new System.InvalidOperationException(Localization.UiStrings.BaH());
         try { var result = await PipeProtocol.SendRequestAsync(ProcessId, Session, kind, data, revision, kind == Localization.UiStrings.cC() ? 60000 : kind == Localization.UiStrings.CZ() ? 14000 : 12000).ConfigureAwait(false); return result.Ok ? result : throw new System.InvalidOperationException(result.Error); }
@@ -116,8 +116,8 @@ internal sealed class HudClient : HostService, IDisposable
     private async void Post(string kind, string data = "")
     { try { await SendAsync(kind, data); } catch (System.Exception exception) { log(exception.Message); } }
 
-    public void RequestRefresh() => this.Post(Localization.UiStrings.Cy(), Localization.UiStrings.Bx());
-    public void RequestPriorityUpdate() => this.Post(Localization.UiStrings.cF(), Localization.UiStrings.Bx());
+    public void RequestRefresh() => this.Post(Localization.UiStrings.EnableCommand(), Localization.UiStrings.Bx());
+    public void RequestPriorityUpdate() => this.Post(Localization.UiStrings.DisableCommand(), Localization.UiStrings.Bx());
     public void OnIdle() { }
     /// <summary>
     /// Sends the inverse of the last polled value, so a stale snapshot can repeat a toggle.

@@ -73,7 +73,7 @@ internal static class ProbeRunner
                     {
                         long deadline = Environment.TickCount64 + 3000;
                         while (held.Count < 8 && Environment.TickCount64 < deadline) await Task.Delay(10);
-                        try { OperationResult control = await remote.SendAsync(UiStrings.cF(), UiStrings.Bx(), 0); controlOk = control.Ok; } catch (Exception ex) { controlDetails = ex.Message; }
+                        try { OperationResult control = await remote.SendAsync(UiStrings.DisableCommand(), UiStrings.Bx(), 0); controlOk = control.Ok; } catch (Exception ex) { controlDetails = ex.Message; }
                     }
                     finally
                     {

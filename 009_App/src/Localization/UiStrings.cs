@@ -1817,7 +1817,6 @@ internal static class UiStrings
     public static string cE() => nameof(cE);
     public static string ce() => nameof(ce);
     public static string Cf() => nameof(Cf);
-    public static string cF() => nameof(cF);
     public static string cf() => nameof(cf);
     public static string Cg() => nameof(Cg);
     public static string cG() => nameof(cG);
@@ -1913,7 +1912,6 @@ internal static class UiStrings
     public static string cX() => nameof(cX);
     public static string cx() => nameof(cx);
     public static string CY() => nameof(CY);
-    public static string Cy() => nameof(Cy);
     public static string cY() => nameof(cY);
     public static string cy() => nameof(cy);
     public static string CZ() => nameof(CZ);
