@@ -234,13 +234,13 @@ internal sealed partial class HubController : IDisposable
                     nextDiagnostic = nextMemory = nextRecentMemory = 0;
                 }
             }
-            else if (kind == UiStrings.cb())
+            else if (kind == UiStrings.GetConfigurationCommand())
             {
                 RunInBackground(item, operations.SerializeWidgets);
 
                 return;
             }
-            else if (kind == UiStrings.cI())
+            else if (kind == UiStrings.SetConfigurationCommand())
             {
                 RunInBackground(item, operations.ApplyWidgetConfig);
 
@@ -335,7 +335,7 @@ internal sealed partial class HubController : IDisposable
 
         // Only config applies and kinds with this ordinal prefix are tracked, so Dispose waits for
         // these. Other background commands are not awaited at shutdown.
-        if (item.Request.Kind == UiStrings.cI() || item.Request.Kind.StartsWith(UiStrings.Cd(), StringComparison.Ordinal))
+        if (item.Request.Kind == UiStrings.SetConfigurationCommand() || item.Request.Kind.StartsWith(UiStrings.Cd(), StringComparison.Ordinal))
         {
             pendingWrites.RemoveAll(static pending => pending.IsCompleted);
             pendingWrites.Add(task);

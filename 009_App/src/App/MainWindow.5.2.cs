@@ -19,7 +19,7 @@ internal sealed partial class MainWindow : FluentWindow
             global::App.Host.IWidgetConfigurationStore? widgetManager = null;
             if (this.service is global::Desktop.HudClient remote)
             {
-                var reply = await remote.SendAsync(global::Localization.UiStrings.cb(), global::Localization.UiStrings.Bx(), 0);
+                var reply = await remote.SendAsync(global::Localization.UiStrings.GetConfigurationCommand(), global::Localization.UiStrings.Bx(), 0);
                 widgetManager = new global::Desktop.WidgetConfigurationSource(remote, System.Text.Json.JsonSerializer.Deserialize<global::Launcher.WidgetState>(reply.Data));
             }
 

@@ -10,7 +10,7 @@ internal sealed partial class MainWindow : FluentWindow
         this.loadingDesktopWidgets = true;
         try
         {
-            var reply = await remote.SendAsync(global::Localization.UiStrings.cb(), global::Localization.UiStrings.Bx(), 0);
+            var reply = await remote.SendAsync(global::Localization.UiStrings.GetConfigurationCommand(), global::Localization.UiStrings.Bx(), 0);
             var state = System.Text.Json.JsonSerializer.Deserialize<global::Launcher.WidgetState>(reply.Data) ?? throw new System.IO.InvalidDataException();
             // A reply that arrives after exit or dispatcher shutdown is discarded.
             if (this.exiting || this.Dispatcher.HasShutdownStarted)

@@ -20,6 +20,6 @@ internal sealed class WidgetConfigurationSource(HudClient client, WidgetState in
     /// Sends the held revision and stores the one returned. A failed send leaves the state
     /// unchanged.
     /// </summary>
-    public async System.Threading.Tasks.Task SaveAsync(WidgetConfiguration c) { var json = System.Text.Json.JsonSerializer.Serialize(c); var response = await client.SendAsync(Localization.UiStrings.cI(), json, current.Revision); current = new WidgetState(System.Text.Json.JsonSerializer.Deserialize<WidgetConfiguration>(json)!, int.Parse(response.Data)); }
+    public async System.Threading.Tasks.Task SaveAsync(WidgetConfiguration c) { var json = System.Text.Json.JsonSerializer.Serialize(c); var response = await client.SendAsync(Localization.UiStrings.SetConfigurationCommand(), json, current.Revision); current = new WidgetState(System.Text.Json.JsonSerializer.Deserialize<WidgetConfiguration>(json)!, int.Parse(response.Data)); }
     internal async System.Threading.Tasks.Task<bool> SendTextAsync(string text) { await client.SendAsync(Localization.UiStrings.cg(), text); return true; }
 }

@@ -1832,7 +1832,6 @@ internal static class UiStrings
     public static string ChromeImageName() => nameof(ChromeImageName);
     public static string CI() => nameof(CI);
     public static string Ci() => nameof(Ci);
-    public static string cI() => nameof(cI);
     public static string ci() => nameof(ci);
     public static string CJ() => nameof(CJ);
     public static string Cj() => nameof(Cj);
