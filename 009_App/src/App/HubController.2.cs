@@ -167,7 +167,7 @@ internal sealed partial class HubController : IDisposable
             {
                 // Only the state refresh below applies.
             }
-            else if (kind == UiStrings.ca() || kind == UiStrings.cc())
+            else if (kind == UiStrings.GetPresetsCommand() || kind == UiStrings.ApplyWorkspaceCommand())
             {
                 Task changed = SubmitConfigurationAsync(item);
                 // Completed tasks are pruned before adding, so the list holds only work that
@@ -641,7 +641,7 @@ internal sealed partial class HubController : IDisposable
 
     private string PresetConfigPath => Path.Combine(
         testDirectory ?? Roots.Root,
-        UiStrings.cs());
+        UiStrings.ProjectFile());
 
     /// <summary>Returns the stored preset catalog, or a new one when no project file exists yet.</summary>
     private MitaFen.Core.HubProject LoadStoredProject()

@@ -154,7 +154,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
 
     internal async Task<Preset[]> LoadPresetsAsync()
     {
-      OperationResult response = await remote.SendAsync(UiStrings.ca(), UiStrings.Bx(), 0);
+      OperationResult response = await remote.SendAsync(UiStrings.GetPresetsCommand(), UiStrings.Bx(), 0);
       // A JSON null body gives an empty array, never null.
       return JsonSerializer.Deserialize<Preset[]>(response.Data) ?? Array.Empty<Preset>();
     }
@@ -162,7 +162,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
     internal async Task<Preset[]> SendCommandAsync(WorkspaceCommand command)
     {
       Owner.debugLogs.LogText(UiStrings.BAy(), command.Operation + UiStrings.Ke() + command.ExpectedName);
-      OperationResult response = await remote.SendAsync(UiStrings.cc(), JsonSerializer.Serialize(command), 0);
+      OperationResult response = await remote.SendAsync(UiStrings.ApplyWorkspaceCommand(), JsonSerializer.Serialize(command), 0);
       return JsonSerializer.Deserialize<Preset[]>(response.Data) ?? Array.Empty<Preset>();
     }
 

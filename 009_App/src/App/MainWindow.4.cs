@@ -42,7 +42,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
         report.checks = new List<string>();
 
         var configurationDirectory = Path.Combine(report.directory, UiStrings.Fz());
-        var configurationPath = Path.Combine(configurationDirectory, UiStrings.cs());
+        var configurationPath = Path.Combine(configurationDirectory, UiStrings.ProjectFile());
         Directory.CreateDirectory(configurationDirectory);
         var configurationProject = new HubProject();
         configurationProject.Workspaces[0].Name = UiStrings.fA();

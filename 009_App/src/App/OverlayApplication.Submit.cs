@@ -60,7 +60,7 @@ internal sealed partial class HubController : IDisposable
                     projectHolder.offline.ActiveWorkspaceId = projectHolder.offline.Workspaces[0].Id;
                 }
                 long revision = 0;
-                if (command.Request.Kind == UiStrings.cc())
+                if (command.Request.Kind == UiStrings.ApplyWorkspaceCommand())
                 {
                     WorkspaceCommand workspaceCommand = JsonSerializer.Deserialize<WorkspaceCommand>(command.Request.Data) ?? throw new InvalidDataException();
                     string configuration;

@@ -1807,7 +1807,6 @@ internal static class UiStrings
     public static string cb() => nameof(cb);
     public static string Cc() => nameof(Cc);
     public static string cC() => nameof(cC);
-    public static string cc() => nameof(cc);
     public static string CD() => nameof(CD);
     public static string Cd() => nameof(Cd);
     public static string cD() => nameof(cD);
@@ -1888,7 +1887,6 @@ internal static class UiStrings
     public static string CrashLogFileName() => nameof(CrashLogFileName);
     public static string CrashLogSeparator() => nameof(CrashLogSeparator);
     public static string cS() => nameof(cS);
-    public static string cs() => nameof(cs);
     public static string cT() => nameof(cT);
     public static string CU() => nameof(CU);
     public static string Cu() => nameof(Cu);
