@@ -446,12 +446,12 @@ sealed partial class MainWindow : UiControls.FluentWindow
       statusMsg.Text = Localizer.Translate(UiStrings.BAZ());
       try
       {
-        string target = Path.Combine(AppContext.BaseDirectory, targetCompat ? UiStrings.pv() : UiStrings.oQ());
+        string target = Path.Combine(AppContext.BaseDirectory, targetCompat ? UiStrings.pv() : UiStrings.DashboardExecutable());
         if (!File.Exists(target))
           throw new FileNotFoundException(UiStrings.BAz(), target);
         // Falls back to running the target itself when no launcher executable is present; the
         // target must exist either way.
-        string launcher = ProcessLaunchMode.Executable(Path.Combine(AppContext.BaseDirectory, UiStrings.oQ()));
+        string launcher = ProcessLaunchMode.Executable(Path.Combine(AppContext.BaseDirectory, UiStrings.DashboardExecutable()));
         if (!File.Exists(launcher))
           launcher = target;
         // The bool is appended as text, giving the argument suffix True or False.

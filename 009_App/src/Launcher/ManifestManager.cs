@@ -15,7 +15,7 @@ namespace Launcher;
 /// </summary>
 internal static class ManifestManager
 {
-    private static string GetImagePath(string baseDirectory, bool compatibility) => Path.GetFullPath(Path.Combine(baseDirectory, compatibility ? Localization.UiStrings.pv() : Localization.UiStrings.oQ()));
+    private static string GetImagePath(string baseDirectory, bool compatibility) => Path.GetFullPath(Path.Combine(baseDirectory, compatibility ? Localization.UiStrings.pv() : Localization.UiStrings.DashboardExecutable()));
 
     /// <summary>
     /// A missing manifest or an entry with no matching key falls back to the default from
@@ -23,7 +23,7 @@ internal static class ManifestManager
     /// </summary>
     internal static bool IsCompatibilityEnabled(string baseDirectory)
     {
-        string path = Path.Combine(baseDirectory, Localization.UiStrings.pJ());
+        string path = Path.Combine(baseDirectory, Localization.UiStrings.ManifestFile());
         if (!File.Exists(path))
         {
             return MitaFen.UpdateCore.ProcessLaunchMode.Compatibility;
@@ -120,7 +120,7 @@ internal static class ManifestManager
     {
         bool useCompatibility = compatibility ?? IsCompatibilityEnabled(baseDirectory);
         string imagePath = GetImagePath(baseDirectory, useCompatibility);
-        string manifestPath = Path.GetFullPath(Path.Combine(baseDirectory, Localization.UiStrings.pJ()));
+        string manifestPath = Path.GetFullPath(Path.Combine(baseDirectory, Localization.UiStrings.ManifestFile()));
         string registeredPath = GetRegisteredBinaryPath();
         bool previousAutoLaunch = OpenVR.Applications.GetApplicationAutoLaunch(Localization.UiStrings.pM());
         bool desiredAutoLaunch = autoLaunch ?? previousAutoLaunch;
@@ -164,7 +164,7 @@ internal static class ManifestManager
                     {
                         manifestListed = true;
                     }
-                    else if (string.Equals(Path.GetFileName(text), Localization.UiStrings.pJ(), StringComparison.OrdinalIgnoreCase) && (IsOnlyAppRegistered(text) || (!File.Exists(text) && registeredPath.Length > 0 && string.Equals(Path.GetDirectoryName(Path.GetFullPath(text)), Path.GetDirectoryName(Path.GetFullPath(registeredPath)), StringComparison.OrdinalIgnoreCase))) && !staleManifests.Contains(text))
+                    else if (string.Equals(Path.GetFileName(text), Localization.UiStrings.ManifestFile(), StringComparison.OrdinalIgnoreCase) && (IsOnlyAppRegistered(text) || (!File.Exists(text) && registeredPath.Length > 0 && string.Equals(Path.GetDirectoryName(Path.GetFullPath(text)), Path.GetDirectoryName(Path.GetFullPath(registeredPath)), StringComparison.OrdinalIgnoreCase))) && !staleManifests.Contains(text))
                     {
                         staleManifests.Add(text);
                     }
@@ -237,7 +237,7 @@ internal static class ManifestManager
     internal static void WriteManifest(string baseDirectory, bool? compatibility = null)
     {
         string imagePath = GetImagePath(baseDirectory, compatibility ?? IsCompatibilityEnabled(baseDirectory));
-        string text = Path.Combine(baseDirectory, Localization.UiStrings.pJ());
+        string text = Path.Combine(baseDirectory, Localization.UiStrings.ManifestFile());
         string content = MitaFen.Shell.HubController.BuildSettingsJson(imagePath);
         // Writes only when the content differs, leaving an unchanged file untouched.
         if (!File.Exists(text) || File.ReadAllText(text) != content)
@@ -285,7 +285,7 @@ internal static class ManifestManager
         {
             RegisterApplication(AppContext.BaseDirectory, autoLaunch, compatibility);
             bool useCompatibility = compatibility ?? IsCompatibilityEnabled(AppContext.BaseDirectory);
-            string fullPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, useCompatibility ? Localization.UiStrings.pv() : Localization.UiStrings.oQ()));
+            string fullPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, useCompatibility ? Localization.UiStrings.pv() : Localization.UiStrings.DashboardExecutable()));
             string registeredPath = GetRegisteredBinaryPath();
             // A registered binary in this folder is recorded as the image chosen now.
             if (!string.IsNullOrWhiteSpace(registeredPath) && string.Equals(Path.GetDirectoryName(Path.GetFullPath(registeredPath)), Path.GetDirectoryName(fullPath), StringComparison.OrdinalIgnoreCase))

@@ -3234,7 +3234,6 @@ internal static class UiStrings
     public static string OperationalStateInactive() => nameof(OperationalStateInactive);
     public static string OperationalStateReady() => nameof(OperationalStateReady);
     public static string OptionTitleKey() => nameof(OptionTitleKey);
-    public static string oQ() => nameof(oQ);
     public static string OtherApplicationPath() => nameof(OtherApplicationPath);
     public static string OtherHandFreeHitCheck() => nameof(OtherHandFreeHitCheck);
     public static string OtherHandWindowHitCheck() => nameof(OtherHandWindowHitCheck);
@@ -3285,7 +3284,6 @@ internal static class UiStrings
     public static string PinRejectReason() => nameof(PinRejectReason);
     public static string PipeServer() => nameof(PipeServer);
     public static string PipeSessionCommand() => nameof(PipeSessionCommand);
-    public static string pJ() => nameof(pJ);
     public static string pj() => nameof(pj);
     public static string pL() => nameof(pL);
     public static string pl() => nameof(pl);

@@ -15,7 +15,7 @@ public sealed class StartupValueTests
     private static string WriteManifest(object manifest)
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(directory, UiStrings.pJ()), JsonSerializer.Serialize(manifest));
+        File.WriteAllText(Path.Combine(directory, UiStrings.ManifestFile()), JsonSerializer.Serialize(manifest));
         return directory;
     }
 

@@ -156,7 +156,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private static WorkspaceState LoadProbeResult(string projectPath)
     {
         string resultPath = projectPath + UiStrings.Yh();
-        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, UiStrings.oQ()))
+        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, UiStrings.DashboardExecutable()))
         {
             UseShellExecute = false,
             CreateNoWindow = true,
