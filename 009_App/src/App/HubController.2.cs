@@ -125,7 +125,7 @@ internal sealed partial class HubController : IDisposable
 
         // Only the desktop handshake and the quit request pass while an update is being prepared.
         if ((preparingUpdate || waitingForUpdateCommit) &&
-            request.Kind != UiStrings.CX() && request.Kind != UiStrings.Cx())
+            request.Kind != UiStrings.StateCommand() && request.Kind != UiStrings.ExitCommand())
         {
             item.Completion.TrySetResult(new OperationResult(false, UiStrings.Bx(), UiStrings.CY(), null));
 
@@ -163,11 +163,11 @@ internal sealed partial class HubController : IDisposable
                 desktopHidden = hello.Hidden;
                 UpdateSleepState();
             }
-            else if (kind == UiStrings.CX())
+            else if (kind == UiStrings.StateCommand())
             {
                 // Only the state refresh below applies.
             }
-            else if (kind == UiStrings.ca() || kind == UiStrings.cc())
+            else if (kind == UiStrings.GetPresetsCommand() || kind == UiStrings.ApplyWorkspaceCommand())
             {
                 Task changed = SubmitConfigurationAsync(item);
                 // Completed tasks are pruned before adding, so the list holds only work that
@@ -185,11 +185,11 @@ internal sealed partial class HubController : IDisposable
 
                 return;
             }
-            else if (kind == UiStrings.Cy())
+            else if (kind == UiStrings.EnableCommand())
             {
                 service.Start();
             }
-            else if (kind == UiStrings.cF())
+            else if (kind == UiStrings.DisableCommand())
             {
                 service.Pause();
             }
@@ -234,13 +234,13 @@ internal sealed partial class HubController : IDisposable
                     nextDiagnostic = nextMemory = nextRecentMemory = 0;
                 }
             }
-            else if (kind == UiStrings.cb())
+            else if (kind == UiStrings.GetConfigurationCommand())
             {
                 RunInBackground(item, operations.SerializeWidgets);
 
                 return;
             }
-            else if (kind == UiStrings.cI())
+            else if (kind == UiStrings.SetConfigurationCommand())
             {
                 RunInBackground(item, operations.ApplyWidgetConfig);
 
@@ -281,7 +281,7 @@ internal sealed partial class HubController : IDisposable
 
                 return;
             }
-            else if (kind == UiStrings.Cx())
+            else if (kind == UiStrings.ExitCommand())
             {
                 // Move to the shutdown sequence after acknowledging, so another quit cannot queue a second exit.
                 completion.TrySetResult(new OperationResult(true, UiStrings.Bx(), UiStrings.Bx(), null));
@@ -335,7 +335,7 @@ internal sealed partial class HubController : IDisposable
 
         // Only config applies and kinds with this ordinal prefix are tracked, so Dispose waits for
         // these. Other background commands are not awaited at shutdown.
-        if (item.Request.Kind == UiStrings.cI() || item.Request.Kind.StartsWith(UiStrings.Cd(), StringComparison.Ordinal))
+        if (item.Request.Kind == UiStrings.SetConfigurationCommand() || item.Request.Kind.StartsWith(UiStrings.Cd(), StringComparison.Ordinal))
         {
             pendingWrites.RemoveAll(static pending => pending.IsCompleted);
             pendingWrites.Add(task);
@@ -641,7 +641,7 @@ internal sealed partial class HubController : IDisposable
 
     private string PresetConfigPath => Path.Combine(
         testDirectory ?? Roots.Root,
-        UiStrings.cs());
+        UiStrings.ProjectFile());
 
     /// <summary>Returns the stored preset catalog, or a new one when no project file exists yet.</summary>
     private MitaFen.Core.HubProject LoadStoredProject()

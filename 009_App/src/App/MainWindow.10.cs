@@ -154,7 +154,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
 
     internal async Task<Preset[]> LoadPresetsAsync()
     {
-      OperationResult response = await remote.SendAsync(UiStrings.ca(), UiStrings.Bx(), 0);
+      OperationResult response = await remote.SendAsync(UiStrings.GetPresetsCommand(), UiStrings.Bx(), 0);
       // A JSON null body gives an empty array, never null.
       return JsonSerializer.Deserialize<Preset[]>(response.Data) ?? Array.Empty<Preset>();
     }
@@ -162,7 +162,7 @@ sealed partial class MainWindow : UiControls.FluentWindow
     internal async Task<Preset[]> SendCommandAsync(WorkspaceCommand command)
     {
       Owner.debugLogs.LogText(UiStrings.BAy(), command.Operation + UiStrings.Ke() + command.ExpectedName);
-      OperationResult response = await remote.SendAsync(UiStrings.cc(), JsonSerializer.Serialize(command), 0);
+      OperationResult response = await remote.SendAsync(UiStrings.ApplyWorkspaceCommand(), JsonSerializer.Serialize(command), 0);
       return JsonSerializer.Deserialize<Preset[]>(response.Data) ?? Array.Empty<Preset>();
     }
 
@@ -446,12 +446,12 @@ sealed partial class MainWindow : UiControls.FluentWindow
       statusMsg.Text = Localizer.Translate(UiStrings.BAZ());
       try
       {
-        string target = Path.Combine(AppContext.BaseDirectory, targetCompat ? UiStrings.pv() : UiStrings.oQ());
+        string target = Path.Combine(AppContext.BaseDirectory, targetCompat ? UiStrings.pv() : UiStrings.DashboardExecutable());
         if (!File.Exists(target))
           throw new FileNotFoundException(UiStrings.BAz(), target);
         // Falls back to running the target itself when no launcher executable is present; the
         // target must exist either way.
-        string launcher = ProcessLaunchMode.Executable(Path.Combine(AppContext.BaseDirectory, UiStrings.oQ()));
+        string launcher = ProcessLaunchMode.Executable(Path.Combine(AppContext.BaseDirectory, UiStrings.DashboardExecutable()));
         if (!File.Exists(launcher))
           launcher = target;
         // The bool is appended as text, giving the argument suffix True or False.

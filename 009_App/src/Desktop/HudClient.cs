@@ -67,7 +67,7 @@ internal sealed class HudClient : HostService, IDisposable
                     var state = observer?.Read();
                     if (state is null)
                     {
-                        var result = await PipeProtocol.SendRequestAsync(ProcessId, Session, Localization.UiStrings.CX(), Localization.UiStrings.Bx(), 0, 1500).ConfigureAwait(false);
+                        var result = await PipeProtocol.SendRequestAsync(ProcessId, Session, Localization.UiStrings.StateCommand(), Localization.UiStrings.Bx(), 0, 1500).ConfigureAwait(false);
                         if (!result.Ok) throw new System.InvalidOperationException(result.Error);
                         state = result.State;
                     }
@@ -103,7 +103,7 @@ internal sealed class HudClient : HostService, IDisposable
 
     internal async System.Threading.Tasks.Task<OperationResult> SendAsync(string kind, string data = "", int revision = 0)
     {
-        var semaphore = kind == Localization.UiStrings.cF() || kind == Localization.UiStrings.Cx() || kind == Localization.UiStrings.ci() ? priorityActions : actions;
+        var semaphore = kind == Localization.UiStrings.DisableCommand() || kind == Localization.UiStrings.ExitCommand() || kind == Localization.UiStrings.ci() ? priorityActions : actions;
         // Does not wait. A full pool fails the request immediately.
         if (!semaphore.Wait(0)) throw new System.InvalidOperationException(Localization.UiStrings.BaH());
         try { var result = await PipeProtocol.SendRequestAsync(ProcessId, Session, kind, data, revision, kind == Localization.UiStrings.cC() ? 60000 : kind == Localization.UiStrings.CZ() ? 14000 : 12000).ConfigureAwait(false); return result.Ok ? result : throw new System.InvalidOperationException(result.Error); }
@@ -116,8 +116,8 @@ internal sealed class HudClient : HostService, IDisposable
     private async void Post(string kind, string data = "")
     { try { await SendAsync(kind, data); } catch (System.Exception exception) { log(exception.Message); } }
 
-    public void RequestRefresh() => this.Post(Localization.UiStrings.Cy(), Localization.UiStrings.Bx());
-    public void RequestPriorityUpdate() => this.Post(Localization.UiStrings.cF(), Localization.UiStrings.Bx());
+    public void RequestRefresh() => this.Post(Localization.UiStrings.EnableCommand(), Localization.UiStrings.Bx());
+    public void RequestPriorityUpdate() => this.Post(Localization.UiStrings.DisableCommand(), Localization.UiStrings.Bx());
     public void OnIdle() { }
     /// <summary>
     /// Sends the inverse of the last polled value, so a stale snapshot can repeat a toggle.
@@ -125,7 +125,7 @@ internal sealed class HudClient : HostService, IDisposable
     public void SetWorkspaceVisibility() => this.Post(Localization.UiStrings.FrameWindow(), (!Status.WorkspaceShown).ToString());
     public void RequestPause() => this.Post(Localization.UiStrings.cB(), Localization.UiStrings.Bx());
     public void RequestResume() => this.Post(Localization.UiStrings.SettingsWindow(), Localization.UiStrings.Bx());
-    internal void RequestPriorityRestart() => this.Post(Localization.UiStrings.Cx(), Localization.UiStrings.Bx());
+    internal void RequestPriorityRestart() => this.Post(Localization.UiStrings.ExitCommand(), Localization.UiStrings.Bx());
 
     public ServiceState State => System.Enum.TryParse<ServiceState>(this.Snapshot.State, out var state) ? state : ServiceState.Waiting;
     public bool Enabled => this.Snapshot.Enabled;

@@ -40,7 +40,7 @@ internal static class ProbeRunner
                         // While hold is 1, requests of this kind are queued without completing,
                         // which builds a backlog on the server.
                         if (request.Request.Kind == UiStrings.avM() && Volatile.Read(ref hold) == 1) held.Enqueue(request);
-                        else if (request.Request.Kind == UiStrings.Cx() && Volatile.Read(ref rejectExit) == 1) request.Completion.TrySetResult(new OperationResult(false, UiStrings.Bx(), UiStrings.BaG(), null));
+                        else if (request.Request.Kind == UiStrings.ExitCommand() && Volatile.Read(ref rejectExit) == 1) request.Completion.TrySetResult(new OperationResult(false, UiStrings.Bx(), UiStrings.BaG(), null));
                         else request.Completion.TrySetResult(new OperationResult(true, UiStrings.Bx(), UiStrings.Bx(), state));
                         // Skips the delay so queued requests drain back to back. The 1 ms delay
                         // applies only when nothing was taken.
@@ -61,7 +61,7 @@ internal static class ProbeRunner
                 {
                     // 12 workers × 80 requests = 960. Any failed request throws, so the count
                     // check sees only full success.
-                    for (int i = 0; i < 80; i++) { OperationResult result = await PipeProtocol.SendRequestAsync(Environment.ProcessId, session, worker % 3 == 0 ? UiStrings.CW() : UiStrings.CX(), UiStrings.Bx(), 0, 3000); if (!result.Ok) throw new InvalidOperationException(result.Error); Interlocked.Increment(ref calls); }
+                    for (int i = 0; i < 80; i++) { OperationResult result = await PipeProtocol.SendRequestAsync(Environment.ProcessId, session, worker % 3 == 0 ? UiStrings.CW() : UiStrings.StateCommand(), UiStrings.Bx(), 0, 3000); if (!result.Ok) throw new InvalidOperationException(result.Error); Interlocked.Increment(ref calls); }
                 })); Check(UiStrings.avN(), calls == 960, new { Calls = calls, ElapsedMilliseconds = stopwatch.ElapsedMilliseconds }); Check(UiStrings.avn(), mailbox.Pending == 0);
                 using (HudClient remote = new(Environment.ProcessId, session, _ => { }))
                 {
@@ -73,7 +73,7 @@ internal static class ProbeRunner
                     {
                         long deadline = Environment.TickCount64 + 3000;
                         while (held.Count < 8 && Environment.TickCount64 < deadline) await Task.Delay(10);
-                        try { OperationResult control = await remote.SendAsync(UiStrings.cF(), UiStrings.Bx(), 0); controlOk = control.Ok; } catch (Exception ex) { controlDetails = ex.Message; }
+                        try { OperationResult control = await remote.SendAsync(UiStrings.DisableCommand(), UiStrings.Bx(), 0); controlOk = control.Ok; } catch (Exception ex) { controlDetails = ex.Message; }
                     }
                     finally
                     {

@@ -1800,7 +1800,6 @@ internal static class UiStrings
     public static string cb() => nameof(cb);
     public static string Cc() => nameof(Cc);
     public static string cC() => nameof(cC);
-    public static string cc() => nameof(cc);
     public static string CD() => nameof(CD);
     public static string Cd() => nameof(Cd);
     public static string cD() => nameof(cD);
@@ -1810,7 +1809,6 @@ internal static class UiStrings
     public static string cE() => nameof(cE);
     public static string ce() => nameof(ce);
     public static string Cf() => nameof(Cf);
-    public static string cF() => nameof(cF);
     public static string cf() => nameof(cf);
     public static string Cg() => nameof(Cg);
     public static string cg() => nameof(cg);
@@ -1824,7 +1822,6 @@ internal static class UiStrings
     public static string ChromeImageName() => nameof(ChromeImageName);
     public static string CI() => nameof(CI);
     public static string Ci() => nameof(Ci);
-    public static string cI() => nameof(cI);
     public static string ci() => nameof(ci);
     public static string CJ() => nameof(CJ);
     public static string Cj() => nameof(Cj);
@@ -1881,7 +1878,6 @@ internal static class UiStrings
     public static string CrashLogFileName() => nameof(CrashLogFileName);
     public static string CrashLogSeparator() => nameof(CrashLogSeparator);
     public static string cS() => nameof(cS);
-    public static string cs() => nameof(cs);
     public static string cT() => nameof(cT);
     public static string CU() => nameof(CU);
     public static string Cu() => nameof(Cu);
@@ -1900,12 +1896,10 @@ internal static class UiStrings
     public static string Cw() => nameof(Cw);
     public static string cW() => nameof(cW);
     public static string cw() => nameof(cw);
-    public static string CX() => nameof(CX);
     public static string Cx() => nameof(Cx);
     public static string cX() => nameof(cX);
     public static string cx() => nameof(cx);
     public static string CY() => nameof(CY);
-    public static string Cy() => nameof(Cy);
     public static string cY() => nameof(cY);
     public static string cy() => nameof(cy);
     public static string CZ() => nameof(CZ);
@@ -3221,7 +3215,6 @@ internal static class UiStrings
     public static string OperationalStateInactive() => nameof(OperationalStateInactive);
     public static string OperationalStateReady() => nameof(OperationalStateReady);
     public static string OptionTitleKey() => nameof(OptionTitleKey);
-    public static string oQ() => nameof(oQ);
     public static string OtherApplicationPath() => nameof(OtherApplicationPath);
     public static string OtherHandFreeHitCheck() => nameof(OtherHandFreeHitCheck);
     public static string OtherHandWindowHitCheck() => nameof(OtherHandWindowHitCheck);
@@ -3272,7 +3265,6 @@ internal static class UiStrings
     public static string PinRejectReason() => nameof(PinRejectReason);
     public static string PipeServer() => nameof(PipeServer);
     public static string PipeSessionCommand() => nameof(PipeSessionCommand);
-    public static string pJ() => nameof(pJ);
     public static string pj() => nameof(pj);
     public static string pL() => nameof(pL);
     public static string pl() => nameof(pl);
