@@ -62,9 +62,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             for (var count = 1; count <= 3; count++) { var value = count; choices.Add((value.ToString(), WristPanelCount == value, () => PatchActive(w => SetWristPanelCount(value)))); }
         }
-        else if (kind.StartsWith(UiStrings.aRW(), StringComparison.Ordinal) && int.TryParse(kind[13..], out var slot) && slot is >= 0 and < 3)
+        else if (kind.StartsWith(UiStrings.aRW(), StringComparison.Ordinal) && int.TryParse(kind[UiStrings.aRW().Length..], out var slot) && slot is >= 0 and < 3)
         {
-            // The slot comes from the characters from index 13 onward and is checked to be 0–2
+            // The slot comes from the characters after the prefix and is checked to be 0–2
             // before it indexes WristMetrics.
             foreach (var metric in Enum.GetValues<WristMetric>()) { var value = metric; choices.Add((MetricTitle(value), Project.WristMetrics[slot] == value, () => AssignMetric(slot, value))); }
         }

@@ -323,15 +323,15 @@ internal sealed partial class HubController
     private bool IsWidgetTargeted(WidgetView widget) => IsPanelVisible(WindowTarget.Widget(widget.Definition.Id), widget);
 
     /// <summary>
-    /// MapFromLinkedKey strips 15 characters for either prefix, and MapToLinkedKey strips 7 from
-    /// keys starting with wD. Round trips hold only while these counts equal the prefix lengths.
+    /// MapFromLinkedKey strips the prefix it found, and MapToLinkedKey strips wD from keys
+    /// starting with it, so a key round-trips whatever the prefixes' lengths.
     /// </summary>
     private static string MapToLinkedKey(string key) =>
-        key.StartsWith(UiStrings.wD(), StringComparison.Ordinal) ? UiStrings.aqi() + key.Substring(7) : UiStrings.aqI() + key;
+        key.StartsWith(UiStrings.wD(), StringComparison.Ordinal) ? UiStrings.aqi() + key.Substring(UiStrings.wD().Length) : UiStrings.aqI() + key;
 
     private string? MapFromLinkedKey(string key) =>
         key.StartsWith(UiStrings.aqi(), StringComparison.Ordinal)
-            ? UiStrings.wD() + key.Substring(15) : key.StartsWith(UiStrings.aqI(), StringComparison.Ordinal) ? key.Substring(15) : null;
+            ? UiStrings.wD() + key.Substring(UiStrings.aqi().Length) : key.StartsWith(UiStrings.aqI(), StringComparison.Ordinal) ? key.Substring(UiStrings.aqI().Length) : null;
 
     private PanelState? FindWindowByKey(string key) => MapFromLinkedKey(key) is { } owner ? ResolvePanel(owner) : null;
 
