@@ -514,7 +514,7 @@ internal sealed partial class HubController
                     // Letters: shift XOR caps keeps uppercase. Code 65 becomes 'A', or 65 + 32 =
                     // 97, 'a', when exactly one of them is not set.
                     if (keyCode is >= 65 and <= 90) edit.Insert(((char)(keyCode + (shift ^ presetNameCaps ? 0 : 32))).ToString());
-                    else if (keyCode is >= 48 and <= 57) edit.Insert(shift ? Localization.UiStrings.XJ()[keyCode - 48].ToString() : ((char)keyCode).ToString());
+                    else if (keyCode is >= 48 and <= 57) edit.Insert(shift && keyCode - 48 < Localization.UiStrings.XJ().Length ? Localization.UiStrings.XJ()[keyCode - 48].ToString() : ((char)keyCode).ToString());
                     else if (keyCode is >= 96 and <= 105) edit.Insert((keyCode - 96).ToString());
                     else
                     {
