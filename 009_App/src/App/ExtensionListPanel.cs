@@ -124,9 +124,15 @@ internal sealed class ExtensionListPanel : StackPanel
     /// </summary>
     private static string? ChooseLocalDirectory()
     {
-        OpenFileDialog dialog = new() { Filter = UiStrings.LS() };
+        OpenFileDialog dialog = new() { Filter = FileFilter(UiStrings.LS()) };
         return dialog.ShowDialog() == true ? dialog.FileName : null;
     }
+
+    /// <summary>
+    /// A file dialog filter that isn't made of name|pattern pairs (a hidden one) gives no filter, a
+    /// blank placeholder.
+    /// </summary>
+    internal static string FileFilter(string filter) => filter.Split('|').Length % 2 == 0 ? filter : string.Empty;
 
     private void DragEventHandler(object? _, DragEventArgs e)
     {

@@ -297,7 +297,7 @@ internal sealed partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 				return;
 			var dialog = new SaveFileDialog
 			{
-				Filter = LocalizationManager.Translate(UiStrings.BAt()),
+				Filter = ExtensionListPanel.FileFilter(LocalizationManager.Translate(UiStrings.BAt())),
 				FileName = $"{UiStrings.BAU()}{ReadManifestVersion()}{UiStrings.BAu()}{DateTime.Now.ToString(UiStrings.BAV())}{UiStrings.BAv()}"
 			};
 			if (!dialog.ShowDialog(Window).GetValueOrDefault())
