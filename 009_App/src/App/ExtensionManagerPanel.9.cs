@@ -39,7 +39,9 @@ internal sealed partial class ExtensionManagerPanel : System.Windows.Controls.Us
 		await RefreshExtensionListAsync();
 		using (global::System.Text.Json.JsonDocument jsonDocument = global::System.Text.Json.JsonDocument.Parse(response.Data))
 		{
-			SelectExtensionRow(jsonDocument.RootElement.GetProperty(UiStrings.apJ()).GetGuid());
+			// A reply without the id (one this build names otherwise) leaves the selection as it is.
+			if (jsonDocument.RootElement.TryGetProperty(UiStrings.apJ(), out global::System.Text.Json.JsonElement created))
+				SelectExtensionRow(created.GetGuid());
 		}
 	}
 
