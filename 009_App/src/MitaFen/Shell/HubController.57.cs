@@ -84,9 +84,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         return result;
     }
     WristPage[] RawWristPages=>[..new[]{
-        new WristPage(Localization.UiStrings.arC(),Localization.UiStrings.arc(),_=>{},GetBatteryPageCount,GetWristBatteryPage,WristBattery){DefaultDetailHeightRatio=3},
-        new WristPage(Localization.UiStrings.arD(),Localization.UiStrings.ard(),_=>{},()=>1,()=>0,_=>{}){DefaultDetailHeightRatio=3},
-        new WristPage(Localization.UiStrings.arE(),Localization.UiStrings.are(),_=>{},()=>1,()=>0,_=>{}){DefaultDetailHeightRatio=1.1578947368421053,SupportsDetails=false},
+        new WristPage(Localization.UiStrings.BatteryPageId(),Localization.UiStrings.arc(),_=>{},GetBatteryPageCount,GetWristBatteryPage,WristBattery){DefaultDetailHeightRatio=3},
+        new WristPage(Localization.UiStrings.PerformancePageId(),Localization.UiStrings.ard(),_=>{},()=>1,()=>0,_=>{}){DefaultDetailHeightRatio=3},
+        new WristPage(Localization.UiStrings.MediaPageId(),Localization.UiStrings.are(),_=>{},()=>1,()=>0,_=>{}){DefaultDetailHeightRatio=1.1578947368421053,SupportsDetails=false},
     }, ..EnumerateExtensionWristPages()];
     WristPage[] AllWristPages=>BuildWristPages(RawWristPages, true);
     /// <summary>
