@@ -9,9 +9,9 @@ namespace App.Host;
 internal static class SessionCommandKinds
 {
     internal static string SelectApp => UiStrings.uZ();
-    internal const string Play = "play";
-    internal const string Previous = "previous";
-    internal const string Next = "next";
+    internal static string Play => UiStrings.PlaybackHint();
+    internal static string Previous => UiStrings.PreviousHint();
+    internal static string Next => UiStrings.NextHint();
     internal const string Seek = "seek";
     internal const string NotificationDismiss = "notification-dismiss";
 }
