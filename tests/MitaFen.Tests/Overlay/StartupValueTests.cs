@@ -38,6 +38,18 @@ public sealed class StartupValueTests
         Assert.True(ManifestManager.IsCompatibilityEnabled(keyed));
     }
 
+    [Fact]
+    public void KeyboardLetterRowsAreTheLetterKeys()
+    {
+        // LocalizationManager itself asks Windows for the display language; this is the translator it
+        // builds from the built-in packs with English chosen.
+        LanguagePack Pack(string code) => JsonSerializer.Deserialize<LanguagePack>(typeof(Translator).Assembly.GetManifestResourceStream("MitaFen.Overlay.Localization." + code + ".json")!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+        var english = new Translator(Pack("en"), Pack("en"), Pack("zh-Hant"), 1);
+        // Each character of a row is both the key's label and its virtual-key code (HubController.10.cs).
+        var keys = new[] { "layout.topRow", "layout.homeRow", "layout.bottomRow" }.SelectMany(english.Lookup).Select(character => (ushort)character);
+        Assert.Equal(Enumerable.Range(65, 26).Select(code => (ushort)code), keys.Order());
+    }
+
     private sealed class Session : IHeadsetSession
     {
         internal int Starts;
