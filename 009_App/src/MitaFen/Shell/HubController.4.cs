@@ -173,7 +173,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		// Only extension widgets depend on a live package. Other kinds are always available.
 		if (definition.Kind != ExtensionRoles.Widget) return true;
 		var extension = extensionSnapshot.Management.Instances.FirstOrDefault(value => value.Id == definition.ExtensionInstanceId);
-		var live = extensionSnapshot.Live.FirstOrDefault(value => value.Package.Manifest.Id == extension?.TypeId);
+		var live = extensionSnapshot.Live.FirstOrDefault(value => value.Package.Manifest.Id == extension?.ExtensionId);
 		var viewId = definition.ExtensionViewId ?? extension?.TypeId;
 		var active = live is not null && viewId is not null && (live.State == ExtensionStates.Open || live.State == ExtensionStates.Ready || live.State == ExtensionStates.Responsive);
 		// active is only true when live and viewId are both non-null.
@@ -184,7 +184,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 	{
 		var definition = widgetViews.GetValueOrDefault(WidgetKeyPrefix + id)?.Definition;
 		var extension = extensionSnapshot.Management.Instances.FirstOrDefault(value => value.Id == id);
-		var live = extensionSnapshot.Live.FirstOrDefault(value => value.Package.Manifest.Id == extension?.TypeId);
+		var live = extensionSnapshot.Live.FirstOrDefault(value => value.Package.Manifest.Id == extension?.ExtensionId);
 		if (live is null) return null;
 		// The result is null when there is no live package or no contribution with the
 		// definition's id.
