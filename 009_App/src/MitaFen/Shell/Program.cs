@@ -590,7 +590,7 @@ if (state.context.Kind != UiStrings.WidgetKind())
 {
 // Non-widget contexts count as visible only while the wrist is shown and their page detail is
 // open.
-visible = wasWristShown && IsPageDetailOpen(instance?.ExtensionId + UiStrings.Separator() + state.context.ContributionId);
+visible = wasWristShown && IsPageDetailOpen(instance?.ExtensionId + UiStrings.jr() + state.context.ContributionId);
 }
 else
 {
@@ -668,7 +668,7 @@ private void MarkWidgetsDirty()
 {
 foreach (WidgetView view in widgetViews.Values)
 {
-if (view.Definition.Kind == UiStrings.WristKind())
+if (view.Definition.Kind == ExtensionRoles.Widget)
 {
 view.Dirty = true;
 }
