@@ -533,11 +533,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     ? ControllerBindingDefaults.Action(control) : press.ExtensionId == null ? press.ActionId : UiStrings.Bx();
                 if (raw && state.Valid && !bindingAwaitNeutral)
                 {
-                    if (action == UiStrings.ajc()) grip = true;
-                    else if (action == UiStrings.ajD()) trigger = true;
-                    else if (action == UiStrings.ajd()) secondary = true;
-                    else if (action == UiStrings.ajE()) rightClick = true;
-                    else if (action == UiStrings.aje()) middle = true;
+                    if (action == ControllerBindingDefaults.Action(ControllerButton.Grip)) grip = true;
+                    else if (action == ControllerBindingDefaults.Action(ControllerButton.Trigger)) trigger = true;
+                    else if (action == ControllerBindingDefaults.Action(ControllerButton.Secondary)) secondary = true;
+                    else if (action == ControllerBindingDefaults.Action(ControllerButton.Primary)) rightClick = true;
+                    else if (action == ControllerBindingDefaults.Action(ControllerButton.Stick)) middle = true;
                 }
                 var doubleBinding = GetControllerBinding(hand, control, ControllerGesture.DoublePress);
                 var holdBinding = GetControllerBinding(hand, control, ControllerGesture.LongPress);
