@@ -245,7 +245,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private static WindowPresentation ClassifyPresentation(string kind)
     {
-        var isKeyboard = kind == Localization.UiStrings.KeyboardDragKind() || kind == Localization.UiStrings.KeyboardPanelDragKind();
+        var isKeyboard = kind == Localization.UiStrings.KeyboardWindow();
         // Keyboard kinds give Keyboard. Window scale, workspace and kinds that resolve to a window
         // id give Capture. Everything else gives Layout.
         var isPenetration = isKeyboard

@@ -221,11 +221,11 @@ surfaceInputQueue?.InvalidateFocusRequests();
 private List<HitRegion> GetHitsForKind(PointerHit hit)
 {
 string kind = hit.Kind;
-if (kind == UiStrings.WristHitKind())
+if (kind == UiStrings.WristWindow())
 {
 return wristHits;
 }
-if (kind == UiStrings.SettingsHitKind())
+if (kind == UiStrings.SettingsWindow())
 {
 return settingsHits;
 }
