@@ -54,8 +54,8 @@ sealed partial class HubController
             // A replacement is searched for only when the stable id is absent from the new list
             // and either lacks the prefix or its handle check returns the given value.
             if (!sources.Any((source) => source.StableId == window.SourceStableId)
-                && (!window.SourceStableId.StartsWith(UiStrings.Sp(), StringComparison.OrdinalIgnoreCase)
-                    || WindowHelper.ValidateWindowHandle(window.SourceStableId) == UiStrings.SO()))
+                && (!window.SourceStableId.StartsWith(UiStrings.WindowIdPrefix(), StringComparison.OrdinalIgnoreCase)
+                    || WindowHelper.ValidateWindowHandle(window.SourceStableId) == UiStrings.Missing()))
             {
                 CaptureSource match = MatchSource(window, sources);
                 if (match is not null)

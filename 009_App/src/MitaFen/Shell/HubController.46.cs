@@ -397,7 +397,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             new ActionItem(Localization.UiStrings.alv(), preview.Pin, false, true, false, Localization.UiStrings.apc()),
             new ActionItem(Localization.UiStrings.alb(), preview.Close, false, true, false, Localization.UiStrings.apD())
         };
-        if (reason == Localization.UiStrings.SP())
+        if (reason == Localization.UiStrings.Hidden())
         {
             actions.Insert(0, new ActionItem(Localization.UiStrings.aos(), preview.ResetCapture, false, true, false, Localization.UiStrings.Bx()));
         }
@@ -405,7 +405,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         ActionGrid actionGrid = new ActionGrid(actions, int.MaxValue, false);
         TextBlock2 reasonText = new TextBlock2(reason, 24, false, false);
         CustomElement previewElement = new CustomElement(preview.ColumnHeight, preview.DrawControl);
-        TextBlock2 hintText = new TextBlock2((reason == Localization.UiStrings.SO()) ? Localization.UiStrings.ape() : ((reason == Localization.UiStrings.aEJ()) ? Localization.UiStrings.apE() : Localization.UiStrings.apd()),
+        TextBlock2 hintText = new TextBlock2((reason == Localization.UiStrings.Missing()) ? Localization.UiStrings.ape() : ((reason == Localization.UiStrings.aEJ()) ? Localization.UiStrings.apE() : Localization.UiStrings.apd()),
             HelpGap,
             false,
             true);
@@ -498,8 +498,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private bool IsCaptureCandidate(HubWindow window)
     {
         // When no source is found, a prefix match on either id decides.
-        return FindSourceForWindow(window)?.IsWindow ?? (window.SourceId.StartsWith(Localization.UiStrings.Sp(),
-            StringComparison.OrdinalIgnoreCase) || window.SourceStableId.StartsWith(Localization.UiStrings.Sp(), StringComparison.OrdinalIgnoreCase));
+        return FindSourceForWindow(window)?.IsWindow ?? (window.SourceId.StartsWith(Localization.UiStrings.WindowIdPrefix(),
+            StringComparison.OrdinalIgnoreCase) || window.SourceStableId.StartsWith(Localization.UiStrings.WindowIdPrefix(), StringComparison.OrdinalIgnoreCase));
     }
 
     private HubWindow[] GetWindowsByOrder()

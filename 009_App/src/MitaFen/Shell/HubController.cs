@@ -530,7 +530,7 @@ internal sealed partial class HubController
         matcher.Window9 = window;
         matcher.title = string.IsNullOrEmpty(window.SourceWindowTitle) ? window.Name : window.SourceWindowTitle;
         // Only windows with this stable id prefix or of window kind are matched again.
-        if (!window.SourceStableId.StartsWith(UiStrings.Sp(), StringComparison.OrdinalIgnoreCase) && window.SourceKind != CaptureKind.Application) return null;
+        if (!window.SourceStableId.StartsWith(UiStrings.WindowIdPrefix(), StringComparison.OrdinalIgnoreCase) && window.SourceKind != CaptureKind.Application) return null;
         var processMatches = sources.Where(matcher.MatchesWindowSource).ToArray();
         var titleMatches = processMatches.Where(matcher.MatchesName).ToArray();
         if (titleMatches.Length == 1) return titleMatches[0];

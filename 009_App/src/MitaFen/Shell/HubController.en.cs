@@ -444,8 +444,8 @@ internal sealed partial class HubController
                 // No capture: status text plus a retry
                 selection.AddChild(new TextBlock2(GetWindowStatusText(current), OpacityPaddingX, false, true));
                 selection.AddChild(new ActionGrid([new(UiStrings.vS(), card.ShowCurrentWindow, false, true, false, UiStrings.Bx())], int.MaxValue, true));
-                // The extra capture action appears only for the SP status.
-                if (GetWindowStatusText(current) == UiStrings.SP())
+                // The extra capture action appears only for the Hidden status.
+                if (GetWindowStatusText(current) == UiStrings.Hidden())
                 {
                     selection.AddChild(new ActionGrid([new(UiStrings.aos(), card.CaptureStableSource, false, true, false, UiStrings.Bx())], int.MaxValue, true));
                 }
