@@ -101,7 +101,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             WidgetDefinition dragPanel = new() { Id = Guid.Empty, Name = WidgetCatalog.Names[1], Kind = WidgetCatalogState.WidgetKind };
             WidgetDefinition closed = new() { Name = WidgetProbe.s(), Kind = WidgetCatalogState.NoteKind };
             WidgetDefinition[] definitions = [root, samplePanel, dragPanel, closed];
-            string project = Path.Combine(directory, global::Localization.UiStrings.ConfigurationFileName());
+            string project = Path.Combine(directory, global::Localization.UiStrings.ProjectFile());
             using (HubController test = new(_ => { }, false, project, _ => { }, null, null, null, false))
             {
                 test.Project = new();

@@ -419,7 +419,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             persist = load;
             // Without an explicit path, the file name is localized and lives under the application
             // root.
-            config = configPath ?? Path.Combine(Roots.Root, Localization.UiStrings.ConfigurationFileName());
+            config = configPath ?? Path.Combine(Roots.Root, Localization.UiStrings.ProjectFile());
             // Practice mode has no screen sources, so the seeding below adds no windows there.
             Sources = practice ? [] : ScreenCapturer2.GetScreens();
             // The latest snapshot is passed only when a snapshot writer exists, otherwise null.
