@@ -28,10 +28,10 @@ internal sealed partial class HubController
         {
             if (key == UiStrings.FrameWindow())
                 return WorkspaceShown && !idle.Hidden || HandWorkspaceVisible;
-            if (key.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal))
+            if (key.StartsWith(UiStrings.Wk(), StringComparison.Ordinal))
             {
                 string contentKey = key;
-                return Active.Windows.Any(window => contentKey == UiStrings.ContentKeyPrefix() + window.Id.ToString() && IsWindowPresented(window));
+                return Active.Windows.Any(window => contentKey == UiStrings.Wk() + window.Id.ToString() && IsWindowPresented(window));
             }
             PanelState panel = ResolvePanel(key);
             if (panel == null || !IsPanelVisible2(key, panel) || panel.Idle.Hidden || IsPanelAttachedToHand(key))
@@ -59,7 +59,7 @@ internal sealed partial class HubController
             if (parent == null)
                 return true;
 
-            if (parent == UiStrings.FrameWindow() || parent.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal))
+            if (parent == UiStrings.FrameWindow() || parent.StartsWith(UiStrings.Wk(), StringComparison.Ordinal))
             {
                 if (gesture.Phase == WorkspacePhase.Preview || HandWorkspaceMoving || (gesture.Phase == WorkspacePhase.Visible && !projection.Ready)) return false;
             }
@@ -75,7 +75,7 @@ internal sealed partial class HubController
         if (parent == null) return true;
         if (!IsPanelVisible2(parent)) return false;
         string root = GetDockRoot(parent);
-        return root == UiStrings.FrameWindow() || root.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal) ? WidgetWorkspaceActive : IsPanelInteractive(root);
+        return root == UiStrings.FrameWindow() || root.StartsWith(UiStrings.Wk(), StringComparison.Ordinal) ? WidgetWorkspaceActive : IsPanelInteractive(root);
     }
 
     private (PanelDock Link, Matrix4x4 Pose, float W, float H)? ResolveDockPlacement(string key, Dictionary<string, DockPanelState> states)
@@ -152,16 +152,16 @@ internal sealed partial class HubController
         // their parent. The hop cap matches the other dock-chain walks.
         for (int hop = 0; hop <= panelDocks.Links.Count; hop++)
         {
-            bool workspaceOwned = key == UiStrings.FrameWindow() || key.StartsWith(UiStrings.ContentKeyPrefix(), StringComparison.Ordinal);
+            bool workspaceOwned = key == UiStrings.FrameWindow() || key.StartsWith(UiStrings.Wk(), StringComparison.Ordinal);
             // Here && binds tighter than ||, so each line is one independent reason to dim. A
             // spatial transfer dims both its target and the transferred content's panel.
             bool dragged = HandDragTarget == key
                 || dragKind == UiStrings.WristWindow() && key == HandWristTarget
                 || workspaceOwned && (dragKind == UiStrings.WorkspaceDrag() || dragKind == UiStrings.WorkspaceScaleKind() || dragKind == UiStrings.WorkspaceActions())
                 || dragKind == UiStrings.AuxiliaryDragKind() && key == UiStrings.AuxiliaryPanelKey()
-                || dragWindow != null && key == UiStrings.ContentKeyPrefix() + dragWindow.Id.ToString()
+                || dragWindow != null && key == UiStrings.Wk() + dragWindow.Id.ToString()
                 || spatialTransfer?.Content != null
-                    && (key == spatialTransfer.Target || key == UiStrings.ContentKeyPrefix() + spatialTransfer.Content.Id.ToString());
+                    && (key == spatialTransfer.Target || key == UiStrings.Wk() + spatialTransfer.Content.Id.ToString());
             if (dragged)
                 return 0.45f;
             string parent = GetDockParent(key);

@@ -156,8 +156,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             panelDocks.Links.Remove(MitaFen.Core.WindowTarget.Content(id));
             // Children docked to the window's old key are re-pointed to its new key, so their
             // docks follow the window when it enters or leaves the content-window set.
-            var from = prepared.ContentWindows.ContainsKey(id) ? Localization.UiStrings.WindowKeyPrefix() + id : MitaFen.Core.WindowTarget.Content(id);
-            var to = prepared.ContentWindows.ContainsKey(id) ? MitaFen.Core.WindowTarget.Content(id) : Localization.UiStrings.WindowKeyPrefix() + id;
+            var from = prepared.ContentWindows.ContainsKey(id) ? Localization.UiStrings.Wk() + id : MitaFen.Core.WindowTarget.Content(id);
+            var to = prepared.ContentWindows.ContainsKey(id) ? MitaFen.Core.WindowTarget.Content(id) : Localization.UiStrings.Wk() + id;
             // The keys are copied into an array first because Attach changes Links during the
             // loop.
             foreach(var child in panelDocks.Links.Where(link => link.Value.Parent == from).Select(link => link.Key).ToArray())

@@ -480,7 +480,7 @@ internal bool MatchesParentKey(HubWindow window)
 {
 // Window keys are the prefix followed by the Guid in its default hyphenated lowercase form. Parent
 // strings must use the same format to match.
-return parent == UiStrings.WindowKeyPrefix() + window.Id.ToString();
+return parent == UiStrings.Wk() + window.Id.ToString();
 }
 }
 
@@ -490,7 +490,7 @@ public KeyValuePair<string, PanelDock> panelEntry;
 
 internal bool MatchesPanelParent(HubWindow window)
 {
-return UiStrings.WindowKeyPrefix() + window.Id.ToString() == panelEntry.Value.Parent;
+return UiStrings.Wk() + window.Id.ToString() == panelEntry.Value.Parent;
 }
 }
 
