@@ -22,6 +22,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   AnimateStageScroll(i);
   SyncContentWindows();
   UpdateHandPresentation(i);
+  UpdateHandPanels(i,gesture.Phase==WorkspacePhase.Preview);
   bool renderable=gesture.Phase==WorkspacePhase.Visible||HandWorkspaceVisible;
   var preview=gesture.Phase==WorkspacePhase.Preview;
   UpdateOpeningTrace(i,preview,renderable);
