@@ -197,6 +197,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 for (int i = 1; i < points.Length; i++)
                     context.LineTo(points[i], true, false);
             }
+            // Frozen so the clock's worker thread can draw the segments the static setup built.
+            pathGeometry.Freeze();
             return (Geometry)pathGeometry;
         });
     private static void DrawDigitSegments(DrawingContext context, char character,
