@@ -524,7 +524,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private Matrix4x4 GetCurrentWristPose()
     {
         var target = HandWristTarget;
-        if (target is { Length: > 0 })
+        if (target != Localization.UiStrings.Bx())
         {
             return ComputeWristPanelPose(target).Item1;
         }

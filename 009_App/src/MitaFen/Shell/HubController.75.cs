@@ -159,7 +159,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
   bool UpdateHandToolPlacement(double now, bool preview)
   {
     var key = HandWristTarget;
-    if (key.Length > 0) return UpdateWristOverlay(now, preview, key);
+    if (key != Localization.UiStrings.Bx()) return UpdateWristOverlay(now, preview, key);
     SetWristExpanded(false);
     handWristToolbar?.UpdateFade(false, now, ReducedMotion, false);
     return UpdateWatch(now, preview);
