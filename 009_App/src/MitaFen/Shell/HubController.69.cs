@@ -1055,7 +1055,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         internal bool IsEnabled(MitaFen.ExtensionContracts.WristContribution fa)
         {
-            return this.live.Enabled(Localization.UiStrings.WristWindow(), fa.Id);
+            // A kind the package doesn't know gives no page rather than a throw in the frame.
+            try { return this.live.Enabled(Localization.UiStrings.WristWindow(), fa.Id); }
+            catch (System.IO.InvalidDataException) { return false; }
         }
     }
 
