@@ -177,7 +177,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private string? rejectedHoverSource;
     private double hoverRetryAt;
     private (string, int, int)? hoverPosition;
-    private const string DialogKey = "dialog";
+    private const string DialogKey = nameof(Localization.UiStrings.Dialog);
     private Func<MessageRecord>? dialogContent;
     private (int, int, double, ThemeDefinition)? dialogMeasureKey;
     private PointerHit? lastDesktopClick;
