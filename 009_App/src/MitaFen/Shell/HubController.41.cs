@@ -184,6 +184,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   PaintWidgets(i);
   AdvanceContentAnimations(i);
   UpdateClockTexture(i);
+  Animate(i);
   foreach(var key in BuiltinWindowKeys)UpdateToolbar(key,GetViewForKey(key),null);
   UpdateOpacityBubble();
  }
