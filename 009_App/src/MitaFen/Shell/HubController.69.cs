@@ -584,7 +584,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                 // if the manifest contributes the action and that action is enabled.
                 if (System.Linq.Enumerable.Any<MitaFen.ExtensionContracts.ActionContribution>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionContribution>)fa.Package.Manifest.Contributes.Actions, this.ActionFilter ?? (this.ActionFilter = new System.Func<MitaFen.ExtensionContracts.ActionContribution, bool>(this.MatchesPinAction))))
                 {
-                    return fa.Enabled(Localization.UiStrings.PZ(), this.pin.ActionId);
+                    return FeatureEnabled(fa, Localization.UiStrings.PZ(), this.pin.ActionId);
                 }
             }
 
@@ -609,7 +609,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             {
                 if (System.Linq.Enumerable.Any<MitaFen.ExtensionContracts.ActionContribution>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionContribution>)fa.Package.Manifest.Contributes.Actions, this.ActionFilter ?? (this.ActionFilter = new System.Func<MitaFen.ExtensionContracts.ActionContribution, bool>(this.MatchesBindingAction))))
                 {
-                    return fa.Enabled(Localization.UiStrings.PZ(), this.Binding2.ActionId);
+                    return FeatureEnabled(fa, Localization.UiStrings.PZ(), this.Binding2.ActionId);
                 }
             }
 
@@ -1055,10 +1055,17 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         internal bool IsEnabled(MitaFen.ExtensionContracts.WristContribution fa)
         {
-            // A kind the package doesn't know gives no page rather than a throw in the frame.
-            try { return this.live.Enabled(Localization.UiStrings.WristWindow(), fa.Id); }
-            catch (System.IO.InvalidDataException) { return false; }
+            return FeatureEnabled(this.live, Localization.UiStrings.WristWindow(), fa.Id);
         }
+    }
+
+    /// <summary>
+    /// A feature kind the package doesn't know counts as not enabled rather than a throw in the frame.
+    /// </summary>
+    private static bool FeatureEnabled(MitaFen.Extensions.ExtensionLive live, string kind, string id)
+    {
+        try { return live.Enabled(kind, id); }
+        catch (System.IO.InvalidDataException) { return false; }
     }
 
     private sealed partial class WristPageKey

@@ -103,7 +103,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
             // A pin is hidden if its extension or action is gone or the action is not enabled for
             // this surface.
-            bool hidden = matcher.live == null || matcher.action == null || !matcher.live.Enabled(UiStrings.PZ(), matcher.action.Id);
+            bool hidden = matcher.live == null || matcher.action == null || !FeatureEnabled(matcher.live, UiStrings.PZ(), matcher.action.Id);
             // Overflow builders skip the toolbar and group checks. Hand toolbars accept only
             // actions that sit on one of the two hand toolbars, and the group is derived from the
             // action Kind, not from its Toolbar.

@@ -232,7 +232,7 @@ namespace MitaFen.Shell
                     actionContext.Owner = liveContext;
                     actionContext.action = action;
                     ExtensionLive live = liveContext.live;
-                    if (!live.Enabled(Localization.UiStrings.PZ(), action.Id))
+                    if (!FeatureEnabled(live, Localization.UiStrings.PZ(), action.Id))
                     {
                         continue;
                     }

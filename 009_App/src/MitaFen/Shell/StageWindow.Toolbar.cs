@@ -290,7 +290,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             {
                 return null;
             }
-            if (!action.Owner.live.Enabled(UiStrings.PZ(), action.Owner.contributionAction.Id))
+            if (!FeatureEnabled(action.Owner.live, UiStrings.PZ(), action.Owner.contributionAction.Id))
             {
                 return null;
             }
