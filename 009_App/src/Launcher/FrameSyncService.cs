@@ -11,7 +11,8 @@ namespace Launcher;
 
 /// <summary>
 /// Client of the secure-desktop helper. While Active it asks the helper, over the pipe named by
-/// UacProtocol.Pipe for this process, for the primary display's frame, sending the queued
+/// UacProtocol.Pipe for this session and the primary instance's mutex name (the task parameters
+/// the logon runtime is run with), for the primary display's frame, sending the queued
 /// input with each request. Blocked follows the helper's Secure flag; Current keeps the last ready
 /// frame with its pixels, and Version grows whenever new pixels arrive.
 /// </summary>
@@ -19,11 +20,12 @@ internal sealed class FrameSyncService : IDisposable
 {
     internal sealed record SecureFrame(UacFrame Frame, byte[] Pixels, long Version);
 
-    private readonly string pipeName = UacProtocol.Pipe(Environment.ProcessId, Guid.NewGuid().ToString("N"));
+    private readonly string pipeName = UacProtocol.Pipe(Process.GetCurrentProcess().SessionId, Localization.UiStrings.SingleInstanceMutexName());
     private readonly ConcurrentQueue<UacInput> inputs = new();
     private readonly AutoResetEvent wake = new(false);
     private readonly CancellationTokenSource stop = new();
     private readonly Thread worker;
+    private readonly Func<string> primaryDisplay;
     private volatile bool active = true;
     private volatile bool blocked;
     private volatile bool ready;
@@ -32,8 +34,13 @@ internal sealed class FrameSyncService : IDisposable
     private double lastRequestMilliseconds;
     private long version;
 
-    internal FrameSyncService()
+    /// <summary>
+    /// Windows Forms names the primary display unless primaryDisplay does, as where Windows Forms
+    /// doesn't load.
+    /// </summary>
+    internal FrameSyncService(Func<string>? primaryDisplay = null)
     {
+        this.primaryDisplay = primaryDisplay ?? (() => System.Windows.Forms.Screen.PrimaryScreen?.DeviceName ?? "");
         worker = new Thread(Run) { IsBackground = true, Name = "MitaFen secure desktop" };
         worker.Start();
     }
@@ -111,7 +118,7 @@ internal sealed class FrameSyncService : IDisposable
     {
         var batch = new System.Collections.Generic.List<UacInput>();
         while (batch.Count < 128 && inputs.TryDequeue(out var input)) batch.Add(input);
-        var request = new UacRequest(System.Windows.Forms.Screen.PrimaryScreen?.DeviceName ?? "", batch.ToArray());
+        var request = new UacRequest(primaryDisplay(), batch.ToArray());
         FrameProtocol.ValidateInputBatch(request);
         long started = Stopwatch.GetTimestamp();
         FrameProtocol.WriteFrameAsync(pipe, request, stop.Token).GetAwaiter().GetResult();

@@ -125,7 +125,7 @@ internal static class StartupManager
                     new XAttribute("version", "1.2"),
                     E("Principals", E("Principal", new XAttribute("id", "Author"), E("UserId", "S-1-5-18"), E("RunLevel", "HighestAvailable"))),
                     E("Settings", E("MultipleInstancesPolicy", "IgnoreNew"), E("DisallowStartIfOnBatteries", "false"), E("StopIfGoingOnBatteries", "false"), E("ExecutionTimeLimit", "PT0S")),
-                    E("Actions", new XAttribute("Context", "Author"), E("Exec", E("Command", Executable), E("Arguments", "startup"), E("WorkingDirectory", directory))));
+                    E("Actions", new XAttribute("Context", "Author"), E("Exec", E("Command", Executable), E("Arguments", "startup $(Arg0) \"$(Arg1)\""), E("WorkingDirectory", directory))));
                 // Flag 6 creates or updates the task. Logon type 5 runs it under the service
                 // account named in the XML.
                 var registered = folder.RegisterTask(TaskName, definition.ToString(), 6, null, null, 5, null);

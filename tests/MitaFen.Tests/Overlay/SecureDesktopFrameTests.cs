@@ -1,4 +1,9 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Reflection;
 using App;
+using Launcher;
+using Localization;
 using MitaFen.Uac;
 
 namespace MitaFen.Tests.Overlay;
@@ -28,6 +33,30 @@ public sealed class SecureDesktopFrameTests
         var frame = await FrameProtocol.ReadFrameAsync<UacFrame>(fromHelper, default);
         FrameProtocol.ValidateFrameHeader(frame);
         Assert.Equal((7L, 2, 1, 8), (frame.Epoch, frame.Width, frame.Height, frame.Bytes));
+    }
+
+    [Fact]
+    public void ClientExchangesWithTheLogonRuntimeOverThePipeItsTaskParametersName()
+    {
+        // The runtime runs from its own copy while that copy's registration is enabled, with
+        // "startup" and the task parameters that Connect hands StartupManager.ExecuteTaskCommand.
+        var built = Path.GetDirectoryName(typeof(SecureDesktopFrameTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "LogonRuntime").Value)!;
+        var copy = Directory.CreateTempSubdirectory().FullName;
+        foreach (var file in Directory.EnumerateFiles(built, "MitaFenOverlay.*")) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+        File.WriteAllText(Path.Combine(copy, "enabled.flag"), "");
+        using var runtime = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(copy, "MitaFenOverlay.dll"), "startup", Process.GetCurrentProcess().SessionId.ToString(CultureInfo.InvariantCulture), UiStrings.SingleInstanceMutexName() } })!;
+        // Windows Forms, which names the primary display, doesn't load here.
+        using var client = new FrameSyncService(() => "\\\\.\\DISPLAY1");
+        try
+        {
+            // A timed request without a failure is a completed exchange.
+            Assert.True(SpinWait.SpinUntil(() => client.LastRequestMilliseconds > 0 && client.LastFailure is null, 60000), client.LastFailure);
+        }
+        finally
+        {
+            File.WriteAllText(Path.Combine(copy, "disabled.flag"), "");
+            runtime.WaitForExit();
+        }
     }
 
     [Theory]

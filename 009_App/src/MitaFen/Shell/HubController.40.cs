@@ -472,6 +472,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // The secure-desktop state starts inactive and is one instance shared by desktop
                 // input and the frame stream hub, so both see the same Active flag.
                 uacDesktop = new() { Active = false };
+                // The logon runtime serves the service's pipe once its task runs, which only an
+                // elevated overlay with the runtime enabled may start.
+                if (ElevationHelper.IsAdministrator && StartupManager.Enabled) StartupManager.ExecuteTaskCommand(Process.GetCurrentProcess().SessionId, Localization.UiStrings.SingleInstanceMutexName());
                 desktopInput.Uac = uacDesktop;
                 gpuCapture = new FrameStreamHub(null, uacDesktop);
                 // Passed as a method group, so desktop input asks the capture hub for the epoch
