@@ -227,7 +227,7 @@ internal sealed partial class HubController : IDisposable
             else if (kind == UiStrings.cf())
             {
                 // Configure diagnostics and restart every schedule when enabled.
-                logs.SetEnabled(bool.Parse(request.Data));
+                logs.SetEnabled(request.Data == UiStrings.Pa());
                 if (logs.Enabled)
                 {
                     // Zero makes every diagnostic schedule due on the next poll.
