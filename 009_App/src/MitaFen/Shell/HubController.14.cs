@@ -259,6 +259,6 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
             // Shutdown runs only in headset mode, the only mode that calls Init.
             if(withHeadset)Valve.VR.OpenVR.Shutdown();
         }
-        return checks.results.Any(r=>r.StartsWith(UiStrings.FailurePrefix()))?1:0;
+        return checks.results.Any(r=>r.StartsWith(UiStrings.FailPrefix()))?1:0;
     }
 }

@@ -808,17 +808,17 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal bool StartsWithPrefixC(string text)
         {
-            return text.StartsWith(UiStrings.rF());
+            return text.StartsWith(UiStrings.PassPrefix());
         }
 
         internal bool StartsWithPrefixD2(string text)
         {
-            return text.StartsWith(UiStrings.re());
+            return text.StartsWith(UiStrings.FailPrefix());
         }
 
         internal bool StartsWithPrefixE(string text)
         {
-            return text.StartsWith(UiStrings.re());
+            return text.StartsWith(UiStrings.FailPrefix());
         }
 
         internal void IgnoreTextN(string text)

@@ -243,7 +243,7 @@ namespace MitaFen.Shell
             /// StartsWith without a comparison argument is culture-sensitive. The Ordinal variants
             /// compare raw characters and can disagree with it on some strings.
             /// </summary>
-            internal bool StartsWithPrefix(string fa) => fa.StartsWith(Gb());
+            internal bool StartsWithPrefix(string fa) => fa.StartsWith(FailPrefix());
 
             internal void OnPrompt(string fa)
             {
@@ -331,7 +331,7 @@ namespace MitaFen.Shell
                 {
                 }
 
-                internal bool StartsWithOrdinal(string fa) => fa.StartsWith(Gb(),
+                internal bool StartsWithOrdinal(string fa) => fa.StartsWith(FailPrefix(),
                                                 StringComparison.Ordinal);
 
                 internal void OnCollapse(string fa)
@@ -749,7 +749,7 @@ namespace MitaFen.Shell
                 {
                 }
 
-                internal bool StartsWithPrefixB(string fa) => fa.StartsWith(Gb());
+                internal bool StartsWithPrefixB(string fa) => fa.StartsWith(FailPrefix());
 
                 internal void OnNoteI(string fa)
                 {
@@ -1000,7 +1000,7 @@ namespace MitaFen.Shell
                                                                 StringComparison
                                                                     .Ordinal);
 
-                internal bool StartsWithPrefixC2(string fa) => fa.StartsWith(Gb(),
+                internal bool StartsWithPrefixC2(string fa) => fa.StartsWith(FailPrefix(),
                                                 StringComparison.Ordinal);
 
                 internal void OnNoteQ(string fa)
@@ -1028,7 +1028,7 @@ namespace MitaFen.Shell
 
                 internal bool HasLabelContainingE(HitRegion fa) => fa.Label.Contains(agS());
 
-                internal bool StartsWithPrefixD(string fa) => fa.StartsWith(Gb(),
+                internal bool StartsWithPrefixD(string fa) => fa.StartsWith(FailPrefix(),
                                                 StringComparison.Ordinal);
 
                 internal void OnNoteR(string fa)
