@@ -35,11 +35,11 @@ internal static class WorkspaceCommands
     internal static void Apply(HubProject project, WorkspaceCommand command)
     {
         var target = FindTarget(project, command);
-        if (command.Operation == UiStrings.ApplyPresetAction())
+        if (command.Operation == UiStrings.ApplyPresetAction() || command.Operation == UiStrings.KA())
         {
             project.ActiveWorkspaceId = WorkspacePresets.Duplicate(project, target).Id;
         }
-        else if (command.Operation == UiStrings.AssignWorkspaceAction())
+        else if (command.Operation == UiStrings.AssignWorkspaceAction() || command.Operation == UiStrings.jz())
         {
             target.Name = WorkspacePresets.Name(command.Name);
         }
@@ -49,7 +49,7 @@ internal static class WorkspaceCommands
             // A blank name keeps the current one.
             if (!string.IsNullOrWhiteSpace(command.Name)) target.Name = WorkspacePresets.Name(command.Name);
         }
-        else if (command.Operation == Remove)
+        else if (command.Operation == Remove || command.Operation == UiStrings.ia())
         {
             if (project.Workspaces.Count == 1) throw new InvalidOperationException("The last workspace cannot be removed.");
             project.Workspaces.Remove(target);

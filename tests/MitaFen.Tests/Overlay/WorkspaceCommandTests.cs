@@ -33,6 +33,21 @@ public sealed class WorkspaceCommandTests
     }
 
     [Fact]
+    public void PresetPanelKindsCopyRenameAndDelete()
+    {
+        var project = Project("Desk");
+        var desk = project.Workspaces[0];
+
+        // The preset panel (Host/F.cs) and the headset session's workspace capability send these.
+        WorkspaceCommands.Apply(project, Sent(UiStrings.KA(), desk));
+        var copy = project.Workspaces[1];
+        WorkspaceCommands.Apply(project, Sent(UiStrings.jz(), desk, "Work"));
+        WorkspaceCommands.Apply(project, Sent(UiStrings.ia(), copy));
+
+        Assert.Equal([new Preset(desk.Id, "Work", 0, true)], WorkspaceCommands.CreatePresets(project));
+    }
+
+    [Fact]
     public void StaleUnknownAndForbiddenCommandsLeaveTheProjectAlone()
     {
         var project = Project("Desk", "Games");
