@@ -276,7 +276,12 @@ internal static class CommandDispatcher
 
             if (args.Length == 1 && args[0] == AdminBrokerClient.BrokerArgument && ElevationHelper.IsAdministrator)
             {
-                AdminBrokerServer.RunAsync(AppContext.BaseDirectory, OverlayCli.ElevationCommand, OverlayCli.Minimized).GetAwaiter().GetResult();
+                // Started as the overlay's image (the logon task), it only hands the broker to the
+                // .NET host, where an update does not count it as a copy of the overlay.
+                if (ProcessLaunchMode.Matches(Environment.ProcessPath, Path.Combine(AppContext.BaseDirectory, UpdatePaths.MainExe)))
+                    AdminBrokerClient.StartIfElevated(AppContext.BaseDirectory);
+                else
+                    AdminBrokerServer.RunAsync(AppContext.BaseDirectory, OverlayCli.ElevationCommand, OverlayCli.Minimized).GetAwaiter().GetResult();
                 return 0;
             }
 
