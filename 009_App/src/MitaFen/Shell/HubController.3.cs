@@ -73,7 +73,7 @@ namespace MitaFen.Shell
                 state.contribution = state.live.Package.Manifest.Contributes.Widgets.FirstOrDefault(state.MatchesWidgetBusinessType)?.Id ?? UiStrings.Bx();
             }
             // The contribution must exist in the manifest and be enabled.
-            if (kind == UiStrings.sk() && (!state.live.Package.Manifest.Contributes.Widgets.Any(state.MatchesWidgetContribution) || !state.live.Enabled(UiStrings.sk(), state.contribution)))
+            if (kind == UiStrings.sk() && (!state.live.Package.Manifest.Contributes.Widgets.Any(state.MatchesWidgetContribution) || !FeatureEnabled(state.live, UiStrings.sk(), state.contribution)))
             {
                 return;
             }
