@@ -280,7 +280,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // returns is not used here, and the previous hook is restored in finally.
         HudPainter.DeferScene = scene =>
         {
-            item.Job = (item.Raster ??= new StaRenderer()).RenderScene(key, scene, item.Generation, false);
+            item.Job = (item.Raster ??= new StaRenderer()).RenderScene(key, scene, item.Surface.UiVersion, false);
             return null;
         };
         try

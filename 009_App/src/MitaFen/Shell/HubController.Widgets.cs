@@ -253,7 +253,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // of drawing it. Only the first scene per call is kept, and the painter receives null.
         HudPainter.DeferScene = image =>
         {
-            task ??= (widgetRasterWorker ??= new()).RenderScene(key, image, view.Generation, false);
+            task ??= (widgetRasterWorker ??= new()).RenderScene(key, image, view.Surface?.UiVersion ?? 0L, false);
             return null!;
         };
         try
