@@ -473,8 +473,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // input and the frame stream hub, so both see the same Active flag.
                 uacDesktop = new() { Active = false };
                 // The logon runtime serves the service's pipe once its task runs, which only an
-                // elevated overlay with the runtime enabled may start.
-                if (ElevationHelper.IsAdministrator && StartupManager.Enabled) StartupManager.ExecuteTaskCommand(Process.GetCurrentProcess().SessionId, Localization.UiStrings.SingleInstanceMutexName());
+                // elevated overlay with the runtime enabled may start. A task that can't be run
+                // leaves the secure desktop unserved, not the session unconnected.
+                if (ElevationHelper.IsAdministrator && StartupManager.Enabled)
+                    try { StartupManager.ExecuteTaskCommand(Process.GetCurrentProcess().SessionId, Localization.UiStrings.SingleInstanceMutexName()); }
+                    catch (System.Runtime.InteropServices.COMException failure) { log(failure.ToString()); }
                 desktopInput.Uac = uacDesktop;
                 gpuCapture = new FrameStreamHub(null, uacDesktop);
                 // Passed as a method group, so desktop input asks the capture hub for the epoch
