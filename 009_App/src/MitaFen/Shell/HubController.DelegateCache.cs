@@ -175,7 +175,7 @@ internal sealed partial class HubController
         {
             // StartsWith without a comparison argument uses the current culture. The other prefix
             // checks here are ordinal.
-            return text.StartsWith(UiStrings.FailPrefix());
+            return text.StartsWith(UiStrings.re());
         }
 
         internal void IgnoreTextY(string text)
