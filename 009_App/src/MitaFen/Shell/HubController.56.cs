@@ -319,11 +319,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         return wristDetailSizes;
     }
-    /// <summary>
-    /// First throws when the id is not among WristPages.
-    /// </summary>
     private double GetDefaultDetailRatio(string id) =>
-        Math.Clamp(WristPages.First(page => page.Id == id).DefaultDetailHeightRatio, 1, 3);
+        Math.Clamp(AllWristPages.First(page => page.Id == id).DefaultDetailHeightRatio, 1, 3);
     private double GetDetailHeightRatio(string id) =>
         ReadDetailSizesSection().Value is { } values
             ? values.GetValueOrDefault(id, GetDefaultDetailRatio(id))
