@@ -188,7 +188,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 	/// The dialog keeps its own fixed order. Every other panel is one step above the floating order
 	/// only while it is the foreground key.
 	/// </summary>
-	uint PanelOrderFor(string key) => key == UiStrings.DialogPanelKey()
+	uint PanelOrderFor(string key) => key == DialogKey
 		? DialogPanelOrder
 		: FloatingPanelOrder + (key == floatingForeground ? 1u : 0u);
 
