@@ -477,7 +477,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // leaves the secure desktop unserved, not the session unconnected.
                 if (ElevationHelper.IsAdministrator && StartupManager.Enabled)
                     try { StartupManager.ExecuteTaskCommand(Process.GetCurrentProcess().SessionId, Localization.UiStrings.SingleInstanceMutexName()); }
-                    catch (System.Runtime.InteropServices.COMException failure) { log(failure.ToString()); }
+                    catch (Exception failure) { log(failure.ToString()); }
                 desktopInput.Uac = uacDesktop;
                 gpuCapture = new FrameStreamHub(null, uacDesktop);
                 // Passed as a method group, so desktop input asks the capture hub for the epoch
