@@ -1968,7 +1968,6 @@ internal static class UiStrings
     public static string DiagnosticsAsyncCommand() => nameof(DiagnosticsAsyncCommand);
     public static string DiagnosticsCommand() => nameof(DiagnosticsCommand);
     public static string Dialog() => nameof(Dialog);
-    public static string DialogPanelKey() => nameof(DialogPanelKey);
     public static string DisableCheck() => nameof(DisableCheck);
     public static string DisableCommand() => nameof(DisableCommand);
     public static string DisabledStateLabel() => nameof(DisabledStateLabel);
@@ -3118,7 +3117,6 @@ internal static class UiStrings
     public static string None() => nameof(None);
     public static string NoneText() => nameof(NoneText);
     public static string NormalStartArgument() => nameof(NormalStartArgument);
-    public static string NoSourceStatus() => nameof(NoSourceStatus);
     public static string NoSourceStatusCheck() => nameof(NoSourceStatusCheck);
     public static string NotificationDetailsId() => nameof(NotificationDetailsId);
     public static string NoVisibleLabelsCheck() => nameof(NoVisibleLabelsCheck);
@@ -3618,7 +3616,6 @@ internal static class UiStrings
     public static string SourcePickerMode() => nameof(SourcePickerMode);
     public static string SourcePickerTarget() => nameof(SourcePickerTarget);
     public static string SourceRefreshFailed() => nameof(SourceRefreshFailed);
-    public static string SourceStatus() => nameof(SourceStatus);
     public static string SourceStatusCheck() => nameof(SourceStatusCheck);
     public static string SourceWindow() => nameof(SourceWindow);
     public static string SourceWindowGrabTitle() => nameof(SourceWindowGrabTitle);

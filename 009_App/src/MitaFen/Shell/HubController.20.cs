@@ -401,9 +401,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             check(!tracker.FailurePending && tracker.MarkFailure(10000d), UiStrings.PersistClearsFailureCheck());
 
             harness.Sources.Clear();
-            check(harness.GetWindowStatusText(window) == UiStrings.NoSourceStatus(), UiStrings.NoSourceStatusCheck());
+            check(harness.GetWindowStatusText(window) == UiStrings.aEJ(), UiStrings.NoSourceStatusCheck());
             harness.Sources.Add(first);
-            check(harness.GetWindowStatusText(window) == UiStrings.SourceStatus(), UiStrings.SourceStatusCheck());
+            check(harness.GetWindowStatusText(window) == UiStrings.aEK(), UiStrings.SourceStatusCheck());
         }
     }
 
