@@ -622,15 +622,10 @@ internal static class UiStrings
     public static string aJC() => nameof(aJC);
     public static string aJc() => nameof(aJc);
     public static string ajC() => nameof(ajC);
-    public static string ajc() => nameof(ajc);
     public static string aJD() => nameof(aJD);
     public static string aJd() => nameof(aJd);
-    public static string ajD() => nameof(ajD);
-    public static string ajd() => nameof(ajd);
     public static string aJE() => nameof(aJE);
     public static string aJe() => nameof(aJe);
-    public static string ajE() => nameof(ajE);
-    public static string aje() => nameof(aje);
     public static string aJF() => nameof(aJF);
     public static string aJf() => nameof(aJf);
     public static string ajF() => nameof(ajF);
@@ -786,18 +781,15 @@ internal static class UiStrings
     public static string alg() => nameof(alg);
     public static string alH() => nameof(alH);
     public static string alh() => nameof(alh);
-    public static string aLi() => nameof(aLi);
     public static string alI() => nameof(alI);
     public static string ali() => nameof(ali);
     public static string alJ() => nameof(alJ);
     public static string alj() => nameof(alj);
-    public static string aLK() => nameof(aLK);
     public static string alK() => nameof(alK);
     public static string alk() => nameof(alk);
     public static string alL() => nameof(alL);
     public static string all() => nameof(all);
     public static string aLM() => nameof(aLM);
-    public static string aLm() => nameof(aLm);
     public static string alM() => nameof(alM);
     public static string alm() => nameof(alm);
     public static string aLN() => nameof(aLN);
@@ -1218,15 +1210,12 @@ internal static class UiStrings
     public static string arb() => nameof(arb);
     public static string aRC() => nameof(aRC);
     public static string aRc() => nameof(aRc);
-    public static string arC() => nameof(arC);
     public static string arc() => nameof(arc);
     public static string aRD() => nameof(aRD);
     public static string aRd() => nameof(aRd);
-    public static string arD() => nameof(arD);
     public static string ard() => nameof(ard);
     public static string aRE() => nameof(aRE);
     public static string aRe() => nameof(aRe);
-    public static string arE() => nameof(arE);
     public static string are() => nameof(are);
     public static string aRF() => nameof(aRF);
     public static string aRf() => nameof(aRf);
@@ -1835,7 +1824,6 @@ internal static class UiStrings
     public static string CloseButtonCheckPrefix() => nameof(CloseButtonCheckPrefix);
     public static string CloseIcon() => nameof(CloseIcon);
     public static string CM() => nameof(CM);
-    public static string cM() => nameof(cM);
     public static string cm() => nameof(cm);
     public static string CN() => nameof(CN);
     public static string Cn() => nameof(Cn);
@@ -1851,11 +1839,9 @@ internal static class UiStrings
     public static string CommittedPoseFrozenCheck() => nameof(CommittedPoseFrozenCheck);
     public static string CompatibilityModeIcon() => nameof(CompatibilityModeIcon);
     public static string ComponentScrollCheck() => nameof(ComponentScrollCheck);
-    public static string ConfigurationFileName() => nameof(ConfigurationFileName);
     public static string ConfirmationPeriod() => nameof(ConfirmationPeriod);
     public static string ConnectionFailed() => nameof(ConnectionFailed);
     public static string ContentHandleKey() => nameof(ContentHandleKey);
-    public static string ContentKeyPrefix() => nameof(ContentKeyPrefix);
     public static string ContentKind() => nameof(ContentKind);
     public static string ContentTargetKind() => nameof(ContentTargetKind);
     public static string ContentWindowGrabTitleKey() => nameof(ContentWindowGrabTitleKey);
@@ -2146,9 +2132,7 @@ internal static class UiStrings
     public static string fA() => nameof(fA);
     public static string fa() => nameof(fa);
     public static string FailPrefix() => nameof(FailPrefix);
-    public static string FailureMarker() => nameof(FailureMarker);
     public static string FailurePendingCheck() => nameof(FailurePendingCheck);
-    public static string FailurePrefix() => nameof(FailurePrefix);
     public static string FailureReportedOnceCheck() => nameof(FailureReportedOnceCheck);
     public static string FB() => nameof(FB);
     public static string Fb() => nameof(Fb);
@@ -2182,7 +2166,6 @@ internal static class UiStrings
     public static string fJ() => nameof(fJ);
     public static string fj() => nameof(fj);
     public static string Fk() => nameof(Fk);
-    public static string fK() => nameof(fK);
     public static string fk() => nameof(fk);
     public static string fL() => nameof(fL);
     public static string fl() => nameof(fl);
@@ -2258,10 +2241,8 @@ internal static class UiStrings
     public static string ga() => nameof(ga);
     public static string GapSeparator() => nameof(GapSeparator);
     public static string GB() => nameof(GB);
-    public static string Gb() => nameof(Gb);
     public static string gB() => nameof(gB);
     public static string gb() => nameof(gb);
-    public static string GC() => nameof(GC);
     public static string Gc() => nameof(Gc);
     public static string gC() => nameof(gC);
     public static string gc() => nameof(gc);
@@ -2271,7 +2252,6 @@ internal static class UiStrings
     public static string gd() => nameof(gd);
     public static string GE() => nameof(GE);
     public static string Ge() => nameof(Ge);
-    public static string gE() => nameof(gE);
     public static string ge() => nameof(ge);
     public static string GestureEndsIdleCheck() => nameof(GestureEndsIdleCheck);
     public static string GestureHint2xGrip() => nameof(GestureHint2xGrip);
@@ -2512,7 +2492,6 @@ internal static class UiStrings
     public static string Ho() => nameof(Ho);
     public static string hO() => nameof(hO);
     public static string ho() => nameof(ho);
-    public static string HostArgument() => nameof(HostArgument);
     public static string HoverChangesColorCheck() => nameof(HoverChangesColorCheck);
     public static string HoverKeyFieldName() => nameof(HoverKeyFieldName);
     public static string HoverLogMessage() => nameof(HoverLogMessage);
@@ -2668,7 +2647,6 @@ internal static class UiStrings
     public static string Ix() => nameof(Ix);
     public static string iX() => nameof(iX);
     public static string ix() => nameof(ix);
-    public static string Iy() => nameof(Iy);
     public static string iY() => nameof(iY);
     public static string iy() => nameof(iy);
     public static string IZ() => nameof(IZ);
@@ -2796,7 +2774,6 @@ internal static class UiStrings
     public static string kE() => nameof(kE);
     public static string ke() => nameof(ke);
     public static string KeyboardAutoPopup() => nameof(KeyboardAutoPopup);
-    public static string KeyboardDragKind() => nameof(KeyboardDragKind);
     public static string KeyboardGrabTitle() => nameof(KeyboardGrabTitle);
     public static string KeyboardHelpTopic() => nameof(KeyboardHelpTopic);
     public static string KeyboardHideDisabled() => nameof(KeyboardHideDisabled);
@@ -2806,7 +2783,6 @@ internal static class UiStrings
     public static string KeyboardLauncher() => nameof(KeyboardLauncher);
     public static string KeyboardLayoutSlot() => nameof(KeyboardLayoutSlot);
     public static string KeyboardManual() => nameof(KeyboardManual);
-    public static string KeyboardPanelDragKind() => nameof(KeyboardPanelDragKind);
     public static string KeyboardRasterCachedCheck() => nameof(KeyboardRasterCachedCheck);
     public static string KeyboardTarget() => nameof(KeyboardTarget);
     public static string KeyboardTitle() => nameof(KeyboardTitle);
@@ -2865,7 +2841,6 @@ internal static class UiStrings
     public static string LatchCheck() => nameof(LatchCheck);
     public static string LatestPayload() => nameof(LatestPayload);
     public static string LaunchCommand() => nameof(LaunchCommand);
-    public static string LaunchesTargetKind() => nameof(LaunchesTargetKind);
     public static string LayoutCapability() => nameof(LayoutCapability);
     public static string LayoutCheck() => nameof(LayoutCheck);
     public static string LayoutDrag() => nameof(LayoutDrag);
@@ -3071,7 +3046,6 @@ internal static class UiStrings
     public static string NamedSourceTitle() => nameof(NamedSourceTitle);
     public static string NameKey() => nameof(NameKey);
     public static string NameMismatchCheck() => nameof(NameMismatchCheck);
-    public static string NativeArgument() => nameof(NativeArgument);
     public static string NavCollapse() => nameof(NavCollapse);
     public static string NavExitMitaFen() => nameof(NavExitMitaFen);
     public static string NavExpand() => nameof(NavExpand);
@@ -3227,7 +3201,6 @@ internal static class UiStrings
     public static string OverlayHiddenLabel() => nameof(OverlayHiddenLabel);
     public static string OverlayIntersectionMissed() => nameof(OverlayIntersectionMissed);
     public static string OverlayStandardBadge() => nameof(OverlayStandardBadge);
-    public static string OverlayTargetKind() => nameof(OverlayTargetKind);
     public static string OverlayVisibleAfterLabel() => nameof(OverlayVisibleAfterLabel);
     public static string Pa() => nameof(Pa);
     public static string pA() => nameof(pA);
@@ -3313,8 +3286,6 @@ internal static class UiStrings
     public static string PresentationKey() => nameof(PresentationKey);
     public static string Preset() => nameof(Preset);
     public static string PresetChooser() => nameof(PresetChooser);
-    public static string PresetListKind() => nameof(PresetListKind);
-    public static string PresetSaveKind() => nameof(PresetSaveKind);
     public static string PressedChangesColorCheck() => nameof(PressedChangesColorCheck);
     public static string PressedKeyFieldName() => nameof(PressedKeyFieldName);
     public static string PressedLogMessage() => nameof(PressedLogMessage);
@@ -3339,13 +3310,11 @@ internal static class UiStrings
     public static string ProjectSettingCapability() => nameof(ProjectSettingCapability);
     public static string pv() => nameof(pv);
     public static string pW() => nameof(pW);
-    public static string pw() => nameof(pw);
     public static string pX() => nameof(pX);
     public static string PZ() => nameof(PZ);
     public static string pZ() => nameof(pZ);
     public static string Qb() => nameof(Qb);
     public static string QE() => nameof(QE);
-    public static string Qp() => nameof(Qp);
     public static string qV() => nameof(qV);
     public static string qv() => nameof(qv);
     public static string qW() => nameof(qW);
@@ -3456,7 +3425,6 @@ internal static class UiStrings
     public static string RevisionConflictKey() => nameof(RevisionConflictKey);
     public static string RF() => nameof(RF);
     public static string Rf() => nameof(Rf);
-    public static string rF() => nameof(rF);
     public static string RG() => nameof(RG);
     public static string Rg() => nameof(Rg);
     public static string RH() => nameof(RH);
@@ -3539,7 +3507,6 @@ internal static class UiStrings
     public static string SelectNodeType() => nameof(SelectNodeType);
     public static string SelfCheckCommand() => nameof(SelfCheckCommand);
     public static string SelfTestReportCommand() => nameof(SelfTestReportCommand);
-    public static string SelfTestReportFileName() => nameof(SelfTestReportFileName);
     public static string Separator() => nameof(Separator);
     public static string ServiceStopping() => nameof(ServiceStopping);
     public static string SessionStatusName() => nameof(SessionStatusName);
@@ -3551,7 +3518,6 @@ internal static class UiStrings
     public static string SettingsGroupB() => nameof(SettingsGroupB);
     public static string SettingsGroupC() => nameof(SettingsGroupC);
     public static string SettingsGroupD() => nameof(SettingsGroupD);
-    public static string SettingsHitKind() => nameof(SettingsHitKind);
     public static string SettingsIcon() => nameof(SettingsIcon);
     public static string SettingsLabel() => nameof(SettingsLabel);
     public static string SettingsLayoutDragCheck() => nameof(SettingsLayoutDragCheck);
@@ -3606,7 +3572,6 @@ internal static class UiStrings
     public static string SmokeWidgetType() => nameof(SmokeWidgetType);
     public static string sN() => nameof(sN);
     public static string sn() => nameof(sn);
-    public static string SO() => nameof(SO);
     public static string sO() => nameof(sO);
     public static string so() => nameof(so);
     public static string SourceIdProperty() => nameof(SourceIdProperty);
@@ -3619,8 +3584,6 @@ internal static class UiStrings
     public static string SourceStatusCheck() => nameof(SourceStatusCheck);
     public static string SourceWindow() => nameof(SourceWindow);
     public static string SourceWindowGrabTitle() => nameof(SourceWindowGrabTitle);
-    public static string SP() => nameof(SP);
-    public static string Sp() => nameof(Sp);
     public static string sP() => nameof(sP);
     public static string sp() => nameof(sp);
     public static string Space() => nameof(Space);
@@ -3958,7 +3921,6 @@ internal static class UiStrings
     public static string WorkspaceActions() => nameof(WorkspaceActions);
     public static string WorkspaceCapability() => nameof(WorkspaceCapability);
     public static string WorkspaceChangeCapability() => nameof(WorkspaceChangeCapability);
-    public static string WorkspaceCommandKind() => nameof(WorkspaceCommandKind);
     public static string WorkspaceDesktopKind() => nameof(WorkspaceDesktopKind);
     public static string WorkspaceDrag() => nameof(WorkspaceDrag);
     public static string WorkspaceGrabFocusAppearanceKeyPrefix() => nameof(WorkspaceGrabFocusAppearanceKeyPrefix);
@@ -3988,8 +3950,6 @@ internal static class UiStrings
     public static string WristDateWindow() => nameof(WristDateWindow);
     public static string WristFlatOption() => nameof(WristFlatOption);
     public static string WristFollowViewLabel() => nameof(WristFollowViewLabel);
-    public static string WristHitKind() => nameof(WristHitKind);
-    public static string WristKind() => nameof(WristKind);
     public static string WristPresentationLabel() => nameof(WristPresentationLabel);
     public static string WristRingHit() => nameof(WristRingHit);
     public static string WristRingLowerWindow() => nameof(WristRingLowerWindow);
