@@ -64,8 +64,8 @@ internal static class EventHandleFactory
         }
         catch
         {
-            // A failed labelling step disposes the handle, so a caller never receives an event
-            // whose label was not applied.
+            // A label that can't be applied disposes the handle, so a caller never receives an
+            // event whose parsed label was refused.
             handle.Dispose();
             throw;
         }
