@@ -4,7 +4,7 @@ namespace MitaFen.Uac;
 
 internal sealed record UacFrame(long Epoch, bool Secure, bool Ready, int X, int Y, int Width, int Height, int Bytes, string Error);
 
-internal sealed record UacInput(int Kind, int Flags, int Key, int X, int Y, int Data = 0, int Scan = 0);
+internal sealed record UacInput(int Kind, int Flags, int Key, int X, int Y, int Data, int Scan);
 
 internal sealed record UacRequest(string Display, UacInput[] Inputs);
 

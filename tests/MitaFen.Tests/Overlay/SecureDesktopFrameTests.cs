@@ -16,7 +16,7 @@ public sealed class SecureDesktopFrameTests
     {
         // The overlay checks and writes its request; the helper reads and checks it with 002's code,
         // the wheel delta and the typed character included.
-        var request = new UacRequest("\\\\.\\DISPLAY1", [new(0, 0xC001, 0, 65535, 0), new(1, 2, 13, 0, 0), new(0, 0x0800, 0, 0, 0, -120), new(1, 4, 0, 0, 0, Scan: 'é')]);
+        var request = new UacRequest("\\\\.\\DISPLAY1", [new(0, 0xC001, 0, 65535, 0, 0, 0), new(1, 2, 13, 0, 0, 0, 0), new(0, 0x0800, 0, 0, 0, -120, 0), new(1, 4, 0, 0, 0, 0, 'é')]);
         FrameProtocol.ValidateInputBatch(request);
         Assert.Throws<InvalidDataException>(() => FrameProtocol.ValidateInputBatch(request with { Inputs = [.. Enumerable.Repeat(request.Inputs[0], 129)] }));
         using var toHelper = new MemoryStream();
@@ -86,7 +86,7 @@ public sealed class SecureDesktopFrameTests
     [InlineData(1, 8, 65, 0, 0, false)]
     public void InputEventLimits(int kind, int flags, int key, int x, int y, bool valid)
     {
-        var error = Record.Exception(() => FrameProtocol.ValidateInputBatch(new UacRequest("d", [new(kind, flags, key, x, y)])));
+        var error = Record.Exception(() => FrameProtocol.ValidateInputBatch(new UacRequest("d", [new(kind, flags, key, x, y, 0, 0)])));
         Assert.Equal(valid, error is null);
     }
 }

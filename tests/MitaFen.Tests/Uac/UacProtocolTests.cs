@@ -4,13 +4,13 @@ namespace MitaFen.Tests.Uac;
 
 public sealed class UacProtocolTests
 {
-    private static readonly UacInput Click = new(0, 2, 0, 0, 0);
+    private static readonly UacInput Click = new(0, 2, 0, 0, 0, 0, 0);
 
     [Fact]
     public async Task FramedRequestRoundTripsAndOversizedRequestIsRefused()
     {
         using var stream = new MemoryStream();
-        var request = new UacRequest("\\\\.\\DISPLAY1", [new(0, 49153, 0, 65535, 100), new(1, 2, 13, 0, 0)]);
+        var request = new UacRequest("\\\\.\\DISPLAY1", [new(0, 49153, 0, 65535, 100, 0, 0), new(1, 2, 13, 0, 0, 0, 0)]);
         await UacProtocol.Write(stream, request, default);
         stream.Position = 0;
 
@@ -55,7 +55,7 @@ public sealed class UacProtocolTests
     [InlineData(2, 2, 0, 0, 0, false)]
     public void InputLimits(int kind, int flags, int key, int x, int y, bool valid)
     {
-        var request = new UacRequest("d", [new(kind, flags, key, x, y)]);
+        var request = new UacRequest("d", [new(kind, flags, key, x, y, 0, 0)]);
         var error = Record.Exception(() => UacProtocol.Validate(request));
         Assert.Equal(valid, error is null);
         if (!valid) Assert.IsType<InvalidDataException>(error);
