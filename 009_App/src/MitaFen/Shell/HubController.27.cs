@@ -305,7 +305,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             // Any entry with the failure prefix counts as a failure. The method returns 0 only when
             // every check passed.
-            int probeResult = context.checks.Any(static failure => failure.StartsWith(global::Localization.UiStrings.FailPrefix(), StringComparison.Ordinal)) ? 1 : 0;
+            int probeResult = context.checks.Any(DelegateCache.Instance.StartsWithOrdinal) ? 1 : 0;
             return probeResult;
         }
         catch (Exception error)

@@ -211,7 +211,7 @@ namespace MitaFen.Shell {
       Rect r = rectangles[frame.FrameFirst]; r.Union(rectangles[frame.FrameLast]); r.Inflate(3, 3);
       const double alpha = .75; painter.PushOpacity(alpha); painter.DrawFocusOutline(r, true, 1f, 1.5); painter.PopLayer(); }
     private static bool TryResolveWindowId(string target) => MitaFen.Core.WindowTarget.TryId(target, Localization.UiStrings.WindowTargetPrefix(), out _);
-    private static bool IsSpecialTarget(string target) => target == Localization.UiStrings.SettingsWindow() || target == Localization.UiStrings.KeyboardWindow() || target == Localization.UiStrings.SourceWindow() || target == Localization.UiStrings.WidgetMenu() || target == Localization.UiStrings.Help() || target == Localization.UiStrings.Dialog();
+    private static bool IsSpecialTarget(string target) => BuiltinWindowKeys.Contains(target);
     private bool IsManagedTarget(string target) => IsWidgetKey(target) || TryResolveWindowId(target) || IsSpecialTarget(target);
     private PanelState ResolvePanel(string key) => key == Localization.UiStrings.HandWorkspaceTarget() ? handWorkspaceView : GetViewForKey(key) ?? (PanelState)widgetViews.GetValueOrDefault(key) ?? contentWindows.GetValueOrDefault(key);
     /// <summary>
