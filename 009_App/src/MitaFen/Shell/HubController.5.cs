@@ -146,8 +146,8 @@ false)
 },
 ThemeVersion = BuildFontTheme().Id
 });
-// The summary strip is a separate view at strip height. It always reports Loading and never takes
-// the editor.
+// The summary strip is a separate view at strip height. It always reports loading, as the degraded
+// block, and never takes the editor.
 if (page.SummaryView is not null)
 desired.Add(new(
 instance,
@@ -601,7 +601,7 @@ parameters,
 ViewKind.
 InformationLens,
 workspace),
-InformationLensOpen,
+actionId => InformationLensOpen(live, actionId),
 0,
 null,
 null,

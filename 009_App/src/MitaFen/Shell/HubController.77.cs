@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Numerics;
 using System.Windows;
 using System.Windows.Media;
@@ -43,7 +42,7 @@ internal sealed partial class HubController
     /// A full-surface wrist view's actions are enabled only while the information lens (the wrist
     /// detail) is open, and only while the extension that declares the action may invoke it.
     /// </summary>
-    private bool InformationLensOpen(string actionId) => wristDetailOpen && extensionSnapshot.Live.Any(live => CanInvokeAction(live, actionId, null));
+    private bool InformationLensOpen(MitaFen.Extensions.ExtensionLive live, string actionId) => wristDetailOpen && CanInvokeAction(live, actionId, null);
 
     private void InformationLensToggle() => SetDetailOpen(!wristDetailOpen);
 
