@@ -3295,7 +3295,6 @@ internal static class UiStrings
     public static string PreviousIcon() => nameof(PreviousIcon);
     public static string PreviousLabel() => nameof(PreviousLabel);
     public static string PrimaryGrabStickKey() => nameof(PrimaryGrabStickKey);
-    public static string PrimaryGrabStickSetting() => nameof(PrimaryGrabStickSetting);
     public static string PriorityCheck() => nameof(PriorityCheck);
     public static string PristineCheck() => nameof(PristineCheck);
     public static string ProbeCommand() => nameof(ProbeCommand);
@@ -3362,9 +3361,7 @@ internal static class UiStrings
     public static string RejectedInputMessage() => nameof(RejectedInputMessage);
     public static string ReleaseDirectory() => nameof(ReleaseDirectory);
     public static string ReleaseWaitClearedCheck() => nameof(ReleaseWaitClearedCheck);
-    public static string RemoveWindow() => nameof(RemoveWindow);
     public static string RemoveWindowCommand() => nameof(RemoveWindowCommand);
-    public static string RemoveWorkspace() => nameof(RemoveWorkspace);
     public static string RenameCheck() => nameof(RenameCheck);
     public static string RenameFirstCheck() => nameof(RenameFirstCheck);
     public static string RenamePresetAction() => nameof(RenamePresetAction);
@@ -3380,7 +3377,6 @@ internal static class UiStrings
     public static string ResetAllKey() => nameof(ResetAllKey);
     public static string ResetCheck() => nameof(ResetCheck);
     public static string ResetCommand() => nameof(ResetCommand);
-    public static string ResetDefaults() => nameof(ResetDefaults);
     public static string ResetDescription() => nameof(ResetDescription);
     public static string ResetDone() => nameof(ResetDone);
     public static string ResetFailed() => nameof(ResetFailed);
@@ -3494,7 +3490,6 @@ internal static class UiStrings
     public static string sE() => nameof(sE);
     public static string se() => nameof(se);
     public static string SecondaryGrabStickKey() => nameof(SecondaryGrabStickKey);
-    public static string SecondaryGrabStickSetting() => nameof(SecondaryGrabStickSetting);
     public static string SecondaryVariant() => nameof(SecondaryVariant);
     public static string SecondExtensionId() => nameof(SecondExtensionId);
     public static string SecondIdleIcon() => nameof(SecondIdleIcon);
@@ -3653,7 +3648,6 @@ internal static class UiStrings
     public static string su() => nameof(su);
     public static string SummonPresetDescriptionKey() => nameof(SummonPresetDescriptionKey);
     public static string SummonPresetKey() => nameof(SummonPresetKey);
-    public static string SummonPresetSetting() => nameof(SummonPresetSetting);
     public static string SupportedRatesCheck() => nameof(SupportedRatesCheck);
     public static string SurfaceInputCommand() => nameof(SurfaceInputCommand);
     public static string SurfaceInputDesktop() => nameof(SurfaceInputDesktop);

@@ -191,9 +191,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         return changed;
     }
 
-    int SettingsWidth => GetLayoutWidth("track", GetViewForKey("track"));
+    int SettingsWidth => GetLayoutWidth(Localization.UiStrings.SettingsWindow(), GetViewForKey(Localization.UiStrings.SettingsWindow()));
 
-    int SettingsHeight => GetLayoutHeight("track", GetViewForKey("track"));
+    int SettingsHeight => GetLayoutHeight(Localization.UiStrings.SettingsWindow(), GetViewForKey(Localization.UiStrings.SettingsWindow()));
 
     int SettingsDisplayHeight => settings is { Frames: > 0 } ? settings.LogicalHeight : SettingsHeight;
 

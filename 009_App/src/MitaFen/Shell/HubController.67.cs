@@ -980,7 +980,7 @@ parent.AddChild(new LabeledField(label, new CustomElement(DelegateCache.Instance
 internal void AddActionRow(StackPanel2 parent)
 {
 // ??= builds the reset delegate once per state object and reuses it on later calls.
-ActionGrid actions = new ActionGrid(new ActionItem[] { new ActionItem(LocalizationManager.Lookup(recommended ? UiStrings.ResetRecommendedKey() : UiStrings.ResetAllKey()), ResetSettingsAction ??= new Action(ResetSettings), false, true, false, UiStrings.DefaultMode()) }, int.MaxValue, true);
+ActionGrid actions = new ActionGrid(new ActionItem[] { new ActionItem(Owner.resetDefaultsPending ? UiStrings.vX() : LocalizationManager.Lookup(recommended ? UiStrings.ResetRecommendedKey() : UiStrings.ResetAllKey()), ResetSettingsAction ??= new Action(ResetSettings), false, true, false, UiStrings.DefaultMode()) }, int.MaxValue, true);
 parent.AddChild(new LabeledField(LocalizationManager.Lookup(UiStrings.ResetRowKey()), actions, true, 440d, 0.45, true, recommended ? null : UiStrings.ResetDescription()));
 }
 
@@ -991,13 +991,13 @@ Owner.ResetDefaults();
 
 internal void AddGrabSticksRow(StackPanel2 parent)
 {
-AddChoiceRow(parent, LocalizationManager.Lookup(UiStrings.PrimaryGrabStickKey()), UiStrings.PrimaryGrabStickSetting(), GetGrabStickLabel(Owner.Project.PrimaryGrabStick), null, true);
-AddChoiceRow(parent, LocalizationManager.Lookup(UiStrings.SecondaryGrabStickKey()), UiStrings.SecondaryGrabStickSetting(), GetGrabStickLabel(Owner.Project.SecondaryGrabStick), null, true);
+AddChoiceRow(parent, LocalizationManager.Lookup(UiStrings.PrimaryGrabStickKey()), UiStrings.aRX(), GetGrabStickLabel(Owner.Project.PrimaryGrabStick), null, true);
+AddChoiceRow(parent, LocalizationManager.Lookup(UiStrings.SecondaryGrabStickKey()), UiStrings.aRx(), GetGrabStickLabel(Owner.Project.SecondaryGrabStick), null, true);
 }
 
 internal void AddPresetRow(StackPanel2 parent)
 {
-AddChoiceRow(parent, LocalizationManager.Lookup(UiStrings.SummonPresetKey()), UiStrings.SummonPresetSetting(), Owner.SummonPresetLabel, recommended ? null : LocalizationManager.Lookup(UiStrings.SummonPresetDescriptionKey()), true);
+AddChoiceRow(parent, LocalizationManager.Lookup(UiStrings.SummonPresetKey()), UiStrings.aRQ(), Owner.SummonPresetLabel, recommended ? null : LocalizationManager.Lookup(UiStrings.SummonPresetDescriptionKey()), true);
 }
 }
 }

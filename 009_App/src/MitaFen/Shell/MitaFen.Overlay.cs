@@ -380,12 +380,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     void ResetPendingConfirmations(PointerHit? hit)
     {
         if (removePending == null && removeWorkspacePending == null && !resetDefaultsPending) return;
-        string label = hit?.Kind == UiStrings.SettingsWindow() ? HudPainter.FindHitAt(settingsHits, hit.Uv.X, hit.Uv.Y, SettingsWidth, SettingsHeight)?.Label ?? UiStrings.Blank() : UiStrings.Blank();
-        // Any pointer hit other than the matching settings button drops that pending confirmation.
+        string label = hit?.Kind == UiStrings.SettingsWindow() ? HudPainter.FindHitAt(settingsHits, hit.Uv.X, hit.Uv.Y, SettingsWidth, SettingsHeight)?.Label ?? UiStrings.Blank()
+            : hit?.Kind == UiStrings.MissingSourceHit() && hit.Window is { } window && missingSourceHits.TryGetValue(window.Id, out var card) ? HudPainter.FindHitAt(card, hit.Uv.X, hit.Uv.Y, hit.Surface.LogicalWidth, hit.Surface.LogicalHeight)?.Label ?? UiStrings.Blank() : UiStrings.Blank();
+        // Any pointer hit other than the matching button drops that pending confirmation: a
+        // window card's remove, or the settings' remove-workspace and reset buttons while pending.
         // A second click must land on the same button.
-        if (label != UiStrings.RemoveWindow()) removePending = null;
-        if (label != UiStrings.RemoveWorkspace()) removeWorkspacePending = null;
-        if (label != UiStrings.ResetDefaults()) resetDefaultsPending = false;
+        if (label != UiStrings.alb()) removePending = null;
+        if (label != UiStrings.Uh()) removeWorkspacePending = null;
+        if (label != UiStrings.vX()) resetDefaultsPending = false;
         nextUi = 0;
     }
 

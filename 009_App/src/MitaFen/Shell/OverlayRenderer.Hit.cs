@@ -311,7 +311,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             var sectionItems = Enumerable.Range(0, SettingsPages[category].Length)
                 .Select(index => new ActionItem(ResolvePageName(category, index), () => SelectSettingsPage(index),
-                    settingsPageIndex[category] == index, false, false, null)).ToArray();
+                    settingsPageIndex[category] == index, true, true, UiStrings.Bx())).ToArray();
             var sectionNavigation = surface.MeasureChipsHeight(layout.Content.Width, sectionItems);
             var sectionRect = new Rect(layout.Content.X, layout.Sidebar.Y, layout.Content.Width, sectionNavigation);
             surface.BeginScrollLayer(UiStrings.ajA() + navigation, sectionRect, 0, false, navigationFactor);
