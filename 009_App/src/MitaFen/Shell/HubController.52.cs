@@ -28,8 +28,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             activity.Contexts.Any(context => context.Visible && context.Kind == global::MitaFen.ExtensionContracts.ViewKind.Widget &&
                 context.WorkspaceId == workspace && context.InstanceId == instance.Id &&
                 context.ContributionId == (identity!.ExtensionViewId ?? instance.TypeId)))?.Activation;
-        // The scope captures everything the layout depends on. The callback below only marks the
-        // widget dirty if the settings are still in this same scope.
+        // The scope captures everything the layout depends on. The callback below toggles the
+        // settings group, and marks the widget dirty only if the settings are still in this scope.
         var scope = (workspace, generation, identity, binding, binding?.Target, activity);
         state.SetScope(scope);
         var (own, available, loaded) = BuildToolbarSections(key, view, extensions, true);
@@ -37,6 +37,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (pruneStale) state.Show(available);
         return state.BuildLayout(own, available, loaded, () =>
         {
+            state.Toggle(available);
+            view.Toolbar.Painted = "";
+            nextUi = 0;
             if (instance == null || !state.IsInScope(scope)) return;
             if (view is WidgetView widget) widget.Dirty = true;
         });

@@ -197,11 +197,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             if(!state.Trigger)
             {
-                var press=control;var axis=wristDragAxis;var preview=wristSeekPreview;var target=press is null?Rect.Empty:Rect.Inflate(press.Bounds,8,8);
+                // Repaints replace the hit list, so the control is found again by label and bounds.
+                var press=control is null?null:hits.FirstOrDefault(item=>item.Label==control.Label&&item.Bounds==control.Bounds);var axis=wristDragAxis;var preview=wristSeekPreview;var target=press is null?Rect.Empty:Rect.Inflate(press.Bounds,8,8);
                 // A release counts as a tap only when no drag axis was locked, the pointer is
                 // still on the pressed surface and within 8 px of the control, and the control is
                 // still in the current hit list.
-                var activate=axis==0&&ReferenceEquals(hit?.Surface,surface)&&press is not null&&target.Contains(new Point(last.X,last.Y))&&hits.Any(item=>ReferenceEquals(item,press));
+                var activate=axis==0&&ReferenceEquals(hit?.Surface,surface)&&press is not null&&target.Contains(new Point(last.X,last.Y));
                 CloseKeyboard(false);
                 if(inDetails&&axis==2&&Math.Abs(move.Y)>=32)ScrollDetail(move.Y<0?1:-1);
                 else if(inWatch&&axis==1&&Math.Abs(move.X)>=32)AdjustWrist(move.X<0?1:-1);

@@ -177,9 +177,11 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
     var facing = offset.Length() > 0.1f && System.Numerics.Vector3.Dot(offset / offset.Length(), System.Numerics.Vector3.TransformNormal(System.Numerics.Vector3.UnitZ, pose)) > (wristVisibility.Visible ? 0.05f : 0.25f);
     var inView = input == null || MatrixMath.IsInView(input.Head, pose, WristProjectionPanelWidth * scale, WristProjectionPanelWidth * scale, CustomizationPolicy.WristViewAngle(Project.WristVisibilityLevel, wristVisibility.Visible));
     var shown = wristVisibility.Update(now, true, facing, inView, hands[Project.Wrist.RightHand ? 1 : 0].Valid && (input?.HeadValid ?? true), preview);
-    // As on the wrist panel, the clock advances each frame and restarts its motion when shown again.
+    // As on the wrist panel, the clock advances each frame and restarts its motion when shown again,
+    // and media and notifications follow while it is shown.
     clockMotion.Update(DateTime.Now, now, shown && !wasWristShown, Project.Clock12Hour, ReducedMotion);
     wasWristShown = shown;
+    WristMedia(shown);
     if (shown) { UpdateTelemetry(now); RepaintWrist(now); }
     var (ring, lower, texts) = ComputeWristPanelMatrices(pose, scale, 0, WristProjectionPanelWidth * scale);
     var width = WristProjectionPanelWidth * scale * 104f / 320f;

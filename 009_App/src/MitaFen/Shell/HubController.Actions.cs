@@ -31,7 +31,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private bool MatchesActiveWorkspace(Workspace workspace) => workspace.Id == Project.ActiveWorkspaceId;
     private int GetBatteryPageCount() => BatteryPageCount;
     private int GetWristBatteryPage() => wristBatteryPage;
-    private void ShowWristPanel() => SetWristExpanded(true);
+    private void ShowWristPanel() => HideAllPanels();
     private void SetWindowVisibility() => SetDetailOpen(false);
 
     private void SetScaleSmall() => FitSelectedWindow(0.9);

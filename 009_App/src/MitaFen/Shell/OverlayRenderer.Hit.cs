@@ -61,7 +61,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private List<HitRegion>? ResolveHits(string surface)
     {
-        var view = FindWidgetByKey(surface);
+        var view = widgetViews.GetValueOrDefault(surface);
         // A view registered under this key takes precedence. If it is not paintable the result is
         // null rather than one of the fixed lists.
         if (view != null)
