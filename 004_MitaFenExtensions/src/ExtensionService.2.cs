@@ -211,7 +211,9 @@ public sealed partial class ExtensionService : IAsyncDisposable
     public Task UninstallAsync(string id, bool clearData = false, CancellationToken ct = default, bool deleteSource = false) => Locked(async view =>
     {
         var e = repository.Registry.Packages.SingleOrDefault(p => p.Id == id);
-        if (e is null) return;
+        // An id no package has is an unreadable source's path: it is deleted on request and its
+        // error dismissed.
+        if (e is null) { if (deleteSource) DeletePhysicalSource(id); ClearSourceState(id, dismissError: true); StructureChanged(); return; }
         if (deleteSource) DeletePhysicalSource(e.SourceKey);
         var running = entries.GetValueOrDefault(id);
         // The record stays marked removed so a directory scan does not import it again; deleting

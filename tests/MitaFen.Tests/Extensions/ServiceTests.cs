@@ -110,6 +110,24 @@ public sealed class ServiceTests
     }
 
     [Fact]
+    public async Task RemovingAnUnreadableLocalSourceDeletesItAndHidesItsError()
+    {
+        await using var f = new ServiceFixture();
+        await f.Service.DisposeAsync();
+        var local = Directory.CreateDirectory(Path.Combine(f.Root, "Local")).FullName;
+        var broken = Path.Combine(local, "broken.vrdhmod.zip");
+        File.WriteAllText(broken, "not a zip");
+        f.Service = new ExtensionService(f.Data, AppContext.BaseDirectory, Path.Combine(f.Root, "Extensions"), false, local);
+        await f.Service.RefreshSourcesAsync();
+        Assert.Equal(broken, f.Service.Snapshot.Management.SourceErrors.Single().Path);
+
+        // The window's remove button sends the source's path where a package id goes.
+        await f.Service.UninstallAsync(broken, true, default, deleteSource: true);
+        Assert.Empty(f.Service.Snapshot.Management.SourceErrors);
+        Assert.False(File.Exists(broken));
+    }
+
+    [Fact]
     public async Task RequiredCapabilityMustBeGrantedBeforeUse()
     {
         await using var f = new ServiceFixture();
