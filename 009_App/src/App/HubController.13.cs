@@ -162,8 +162,8 @@ internal sealed partial class HubController
                     if (dimmed.Length > 0)
                     {
                         HostCatalog.Validation.Validate(write with { Changes = dimmed }, key => true);
-                        if (dimmed.Any(change => !current.Values.Single(value => value.Key == change.Key).Writable))
-                            return new(false, ExtensionJson.Empty, "runtime_unavailable");
+                        if (dimmed.Select(change => current.Values.Single(value => value.Key == change.Key)).FirstOrDefault(value => !value.Writable) is { } refused)
+                            return new(false, ExtensionJson.Empty, refused.Reason);
                         foreach (var change in dimmed)
                             runtime!.screenDimmer.SetDimAmount((float)change.Value.GetDouble());
                         if (updated == project)

@@ -2841,7 +2841,6 @@ internal static class UiStrings
     public static string LatchCheck() => nameof(LatchCheck);
     public static string LatestPayload() => nameof(LatestPayload);
     public static string LaunchCommand() => nameof(LaunchCommand);
-    public static string LayoutCapability() => nameof(LayoutCapability);
     public static string LayoutCheck() => nameof(LayoutCheck);
     public static string LayoutDrag() => nameof(LayoutDrag);
     public static string LayoutDragHandLabel() => nameof(LayoutDragHandLabel);
@@ -3884,7 +3883,6 @@ internal static class UiStrings
     public static string WidgetViewKind() => nameof(WidgetViewKind);
     public static string WidthEditCheck() => nameof(WidthEditCheck);
     public static string WindowActionCheck() => nameof(WindowActionCheck);
-    public static string WindowCapability() => nameof(WindowCapability);
     public static string WindowHit() => nameof(WindowHit);
     public static string WindowIdPrefix() => nameof(WindowIdPrefix);
     public static string WindowIdProperty() => nameof(WindowIdProperty);

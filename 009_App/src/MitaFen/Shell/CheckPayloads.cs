@@ -24,14 +24,14 @@ internal sealed record SourceAddedPayload<TOperation, TWorkspaceId, THash, TSour
     [property: JsonPropertyName(nameof(UiStrings.jY))] TOperation Operation,
     [property: JsonPropertyName(nameof(UiStrings.vZ))] TWorkspaceId WorkspaceId,
     [property: JsonPropertyName(nameof(UiStrings.WC))] THash Hash,
-    [property: JsonPropertyName(nameof(UiStrings.sT))] TSourceId SourceId);
+    [property: JsonPropertyName(nameof(UiStrings.Wd))] TSourceId SourceId);
 
 internal sealed record WindowAddedPayload<TOperation, TWorkspaceId, THash, TWindowId, TVisible>(
     [property: JsonPropertyName(nameof(UiStrings.jY))] TOperation Operation,
     [property: JsonPropertyName(nameof(UiStrings.vZ))] TWorkspaceId WorkspaceId,
     [property: JsonPropertyName(nameof(UiStrings.WC))] THash Hash,
     [property: JsonPropertyName(nameof(UiStrings.Wd))] TWindowId WindowId,
-    TVisible Visible);
+    [property: JsonPropertyName(nameof(UiStrings.Wh))] TVisible Visible);
 
 internal sealed record WindowRemovedPayload<TOperation, TWorkspaceId, THash, TWindowId>(
     [property: JsonPropertyName(nameof(UiStrings.jY))] TOperation Operation,

@@ -40,7 +40,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
             checks.service.SetEnabledAsync(UiStrings.SmokeExtensionId(),true,true).GetAwaiter().GetResult();checks.service.SetEnabledAsync(UiStrings.SecondExtensionId(),true,false).GetAwaiter().GetResult();
             // Capabilities are granted before the instance is created and before the controller is
             // built, which reads them in SyncExtensions.
-            foreach(var p in new[]{UiStrings.FirstCapability(),UiStrings.WorkspaceCapability(),UiStrings.ThirdCapability(),UiStrings.WindowCapability(),UiStrings.LayoutCapability(),UiStrings.SixthCapability()})
+            foreach(var p in new[]{UiStrings.FirstCapability(),UiStrings.WorkspaceCapability(),UiStrings.ThirdCapability(),UiStrings.lI(),UiStrings.lj(),UiStrings.SixthCapability()})
                 checks.service.SetCapabilityAsync(UiStrings.SmokeExtensionId(),p,true).GetAwaiter().GetResult();
             bridge.item=AwaitTask(checks.service.CreateInstanceAsync(UiStrings.SmokeExtensionId(),UiStrings.SmokeWidgetType(),UiStrings.SmokeInstanceName()));
             // The counter starts at zero because CountDesktopInput is handed to the controller.
@@ -134,12 +134,12 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                 // This hash is taken before the width edit, so passing it later as a stale base
                 // must get that edit rejected and leave the width at 400.
                 var saved=HubProjectHelpers.ComputeWorkspaceHash(restored.Active);
-                bridge.InvokeManagementAction(UiStrings.LayoutCapability(),bridge.BuildCreatePayload(400,null),UiStrings.WidthEditCheck());
+                bridge.InvokeManagementAction(UiStrings.lj(),bridge.BuildCreatePayload(400,null),UiStrings.WidthEditCheck());
                 checks.AppendResult(restored.Active.Windows.Single().Width==400&&restored.CanUndoLayout,"undo");
                 // The saved hash predates the 400 edit, so this 500 edit must be refused as stale.
-                bridge.InvokeManagementAction(UiStrings.LayoutCapability(),bridge.BuildCreatePayload(500,saved),UiStrings.BackupEditCheck());
+                bridge.InvokeManagementAction(UiStrings.lj(),bridge.BuildCreatePayload(500,saved),UiStrings.BackupEditCheck());
                 checks.AppendResult(restored.Active.Windows.Single().Width==400,"backup");
-                restored.Active.Windows[0].Locked=true;bridge.InvokeManagementAction(UiStrings.LayoutCapability(),bridge.BuildCreatePayload(500,null),UiStrings.LockedEditCheck());
+                restored.Active.Windows[0].Locked=true;bridge.InvokeManagementAction(UiStrings.lj(),bridge.BuildCreatePayload(500,null),UiStrings.LockedEditCheck());
                 checks.AppendResult(restored.Active.Windows.Single().Width==400,"locked");
                 // Unlock before undoing. A single undo must land on 320, so neither refused edit
                 // may leave an undo step.
@@ -150,13 +150,13 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable
                 restored.Sources.Add(bridge.source);
                 // The hash is recomputed right before each window action so it matches the current
                 // layout and the action is not refused as stale.
-                bridge.InvokeManagementAction(UiStrings.WindowCapability(),new SourceAddedPayload<string,Guid,string,string>(UiStrings.AddSourceCommand(),restored.Active.Id,HubProjectHelpers.ComputeWorkspaceHash(restored.Active),bridge.source.Id),UiStrings.WindowActionCheck());
+                bridge.InvokeManagementAction(UiStrings.lI(),new SourceAddedPayload<string,Guid,string,string>(UiStrings.AddSourceCommand(),restored.Active.Id,HubProjectHelpers.ComputeWorkspaceHash(restored.Active),bridge.source.Id),UiStrings.WindowActionCheck());
                 bridge.added=restored.Active.Windows.Single(bridge.MatchesSourceWindow).Id;
                 // The new window must appear in the capability result's "windows" array.
                 checks.AppendResult(restored.GetCapabilityResult().Data.GetProperty("windows").EnumerateArray().Any(bridge.MatchesSourceProperty),"menu");
-                bridge.InvokeManagementAction(UiStrings.WindowCapability(),new WindowAddedPayload<string,Guid,string,Guid,bool>(UiStrings.HideWindowCommand(),restored.Active.Id,HubProjectHelpers.ComputeWorkspaceHash(restored.Active),bridge.added,false),UiStrings.WindowActionCheck());
+                bridge.InvokeManagementAction(UiStrings.lI(),new WindowAddedPayload<string,Guid,string,Guid,bool>(UiStrings.HideWindowCommand(),restored.Active.Id,HubProjectHelpers.ComputeWorkspaceHash(restored.Active),bridge.added,false),UiStrings.WindowActionCheck());
                 checks.AppendResult(!restored.Active.Windows.Single(bridge.MatchesAddedWindow).Visible,"hide");
-                bridge.InvokeManagementAction(UiStrings.WindowCapability(),new WindowRemovedPayload<string,Guid,string,Guid>(UiStrings.RemoveWindowCommand(),restored.Active.Id,HubProjectHelpers.ComputeWorkspaceHash(restored.Active),bridge.added),UiStrings.WindowActionCheck());
+                bridge.InvokeManagementAction(UiStrings.lI(),new WindowRemovedPayload<string,Guid,string,Guid>(UiStrings.RemoveWindowCommand(),restored.Active.Id,HubProjectHelpers.ComputeWorkspaceHash(restored.Active),bridge.added),UiStrings.WindowActionCheck());
                 // Removing the window must leave its capture source in Sources.
                 checks.AppendResult(restored.Sources.Contains(bridge.source)&&restored.Active.Windows.All(bridge.IsNotAddedWindow),"remove");
                 restored.HandleModifierTap((ushort)16,0);checks.AppendResult(restored.keyboardModifiers.Contains((ushort)16),"extendedDown");

@@ -61,8 +61,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // groups are still built, so an unavailable owner still throws.
         var defaults = context.Slot == MitaFenContract.OverflowWorkspaceToolbarSlot && ResolvePanel(owner) is WidgetView view
             ? GetPanelEntries(view.Definition.Id)
-            : groups.Item1.Select(item => CreateToolbarEntry(item, "prefix", context))
-                .Concat(groups.Item2.Select(item => CreateToolbarEntry(item, "primary", context)))
+            : groups.Item1.Select(item => CreateToolbarEntry(item, "primary", context))
+                .Concat(groups.Item2.Select(item => CreateToolbarEntry(item, "settings", context)))
                 .Concat(groups.Item3.Select(item => CreateToolbarEntry(item, "trailing", context)))
                 .Concat(CollectPanelEntries(owner, context.Slot)).ToArray();
         // `with { }` makes shallow copies of the registered toolbar records for the snapshot.
