@@ -7,8 +7,8 @@ namespace MitaFen.Extensions;
 /// of object, string, number, integer or boolean. Objects take properties, required,
 /// additionalProperties (default true) and requiredAll (every listed property is required);
 /// strings take minLength, maxLength and enum; numbers and integers take inclusive minimum and
-/// maximum. As in JSON Schema, any other keyword is an annotation, and a node without one of these
-/// types constrains nothing.
+/// maximum. Any other keyword is an annotation, as in JSON Schema, and a node whose type is not one
+/// of these constrains nothing.
 /// </summary>
 public static class ExtensionArgumentSchema
 {

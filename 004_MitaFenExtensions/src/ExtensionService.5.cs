@@ -511,7 +511,7 @@ public sealed partial class ExtensionService : IAsyncDisposable
                 // This is the same rollback as in CreateInstance: the registry first, then the
                 // extension's notice, then the stored state.
                 await repository.CommitAsync(r => r with { Instances = r.Instances.Where(i => i.Id != created).ToArray() }, CancellationToken.None);
-                try { await entry.Process!.CallAsync("instance.deleted", new InstanceDeleted(created), CancellationToken.None); }
+                try { await entry.Process!.CallAsync<InstanceDeleted>("instance.deleted", new InstanceDeleted(created), CancellationToken.None); }
                 catch (Exception cleanup) { await Fault(entry, cleanup); }
                 await repository.DeleteInstanceStateAsync(source.ExtensionId, created);
                 throw new InvalidOperationException("扩展无法导入实例数据。", ex);

@@ -56,6 +56,7 @@ public sealed class SecureDesktopFrameTests
         {
             File.WriteAllText(Path.Combine(copy, "disabled.flag"), "");
             runtime.WaitForExit();
+            Directory.Delete(copy, true);
         }
     }
 
