@@ -77,12 +77,12 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                     (painter, bounds) => painter.DrawText(chapterTitle, bounds, HelpBodySize, false, false)));
                 var items = topicGroup.Select(topicDefinition => new HudPainter.MenuItem(
                     LocalizationManager.Lookup(L.HelpTopicPrefix + topicDefinition.Id), () => OpenHelpTopic(topicDefinition.Id),
-                    topicDefinition.Id == helpTopic, Constants.None, false, false, null)).ToArray();
+                    topicDefinition.Id == helpTopic, Constants.None, true, false, null)).ToArray();
                 // Rows are at least 44 px tall, otherwise the sample text height plus 16.
                 double rowHeight = Math.Max(44, r.MeasureTextHeight(L.HelpMenuSample, menuScroll.Width, 14, false) + 16);
                 menuStack.AddChild(new CustomElement(
                     (_, _) => items.Length * rowHeight,
-                    (painter, bounds) => painter.DrawItemList(bounds, items, rowHeight, 0, false, Constants.None, false, false)));
+                    (painter, bounds) => painter.DrawItemList(bounds, items, 0, rowHeight, false, Constants.None, false, false)));
             }
             // The menu uses scroll key 1 and the body key 0. Changing topic resets only offset 0,
             // so the menu keeps its scroll position.
@@ -188,7 +188,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var point = new Point(hit.Uv.X * view2.LayoutWidth, hit.Uv.Y * view2.LayoutHeight);
         // When several tracks hold the point the highest region key wins. With no match the
         // default entry has a null Value, which is rejected below.
-        var entry = view2.Regions.OrderByDescending(r => r.Key).FirstOrDefault(r => r.Value.Track.Contains(point));
+        var entry = view2.Regions.OrderByDescending(r => r.Key).FirstOrDefault(r => r.Value.Viewport.Contains(point) || r.Value.Track.Contains(point));
         var region2 = entry.Value;
         if (region2 == null || region2.Max <= 0) return false;
         if (!h.Trigger)

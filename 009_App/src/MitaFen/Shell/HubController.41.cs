@@ -301,7 +301,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
 
  void ResetInteractionState(){learningScroll=null;ReleaseWindowResize();ResetWidgetScroll();ResetScrollCapture();buttonPress=null;buttonControl=null;mouseLastDragHit=null;sourceScrollHand=settingsPanHand=-1;dragCoordinateSources.Clear();
   stagePressWindow=null;stagePanning=false;stageDragTarget=null;mousePressHit=null;mouseDragStarted=false;
-  heldKey=null;mouseHand=-1;mouseButtons=0;pointer.Release();sliderCapture=null;sliderSurface=null;}
+  heldKey=null;mouseHand=-1;mouseButtons=0;pointer.Release();sliderCapture=null;sliderSurface=null;CancelWristPress();}
 
  void ResetWorkspace(){EndNumberEdit();EndTextEdit(false,false);HideWindowToolbar();ClosePresetChooser();CloseAddChooser();stageDeleteWorkspace=null;CancelLayoutDrag();FinishDrag();CloseKeyboard(true);}
 

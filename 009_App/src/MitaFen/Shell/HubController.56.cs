@@ -85,9 +85,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // A custom mode uses -1 so that none of the three presets shows as selected. A
             // selected row that does nothing is added instead.
             var selectedValue = custom ? -1 : GetHandSummonMode(0);
-            choices.Add((LocalizationManager.Lookup(UiStrings.akX()), selectedValue == 0, () => SetHandSummonMode(0, 0)));
-            choices.Add((LocalizationManager.Lookup(UiStrings.akx()), selectedValue == 1, () => SetHandSummonMode(0, 1)));
-            choices.Add((LocalizationManager.Lookup(UiStrings.aPh()), selectedValue == 2, () => SetHandSummonMode(0, 2)));
+            choices.Add((LocalizationManager.Lookup(UiStrings.akX()), selectedValue == 0, () => SetSingleHandMode(false)));
+            choices.Add((LocalizationManager.Lookup(UiStrings.akx()), selectedValue == 1, () => SetSingleHandMode(true, false)));
+            choices.Add((LocalizationManager.Lookup(UiStrings.aPh()), selectedValue == 2, () => SetSingleHandMode(true, true)));
             if (custom) choices.Add((CustomSummonLabel, true, () => { }));
         }
         if (kind.StartsWith(UiStrings.Wr(), StringComparison.Ordinal)) AppendExtensionOptions(kind, choices);

@@ -61,6 +61,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private List<HitRegion>? ResolveHits(string surface)
     {
+        // A held view (help, dialog) overrides every other kind, as the press took its hits.
+        if (surfaces(surface) is { } held)
+            return held.Hits;
         var view = widgetViews.GetValueOrDefault(surface);
         // A view registered under this key takes precedence. If it is not paintable the result is
         // null rather than one of the fixed lists.
