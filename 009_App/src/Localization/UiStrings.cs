@@ -808,7 +808,6 @@ internal static class UiStrings
     public static string als() => nameof(als);
     public static string alT() => nameof(alT);
     public static string alt() => nameof(alt);
-    public static string AltMatchLabel() => nameof(AltMatchLabel);
     public static string alU() => nameof(alU);
     public static string alu() => nameof(alu);
     public static string aLv() => nameof(aLv);
@@ -2975,10 +2974,6 @@ internal static class UiStrings
     public static string ManifestCompatibilityOption() => nameof(ManifestCompatibilityOption);
     public static string ManifestFile() => nameof(ManifestFile);
     public static string ManifestFileName() => nameof(ManifestFileName);
-    public static string MatchIcon() => nameof(MatchIcon);
-    public static string MatchLabel() => nameof(MatchLabel);
-    public static string MatchLabelA() => nameof(MatchLabelA);
-    public static string MatchLabelB() => nameof(MatchLabelB);
     public static string MB() => nameof(MB);
     public static string Mb() => nameof(Mb);
     public static string MC() => nameof(MC);
@@ -3178,7 +3173,6 @@ internal static class UiStrings
     public static string oP() => nameof(oP);
     public static string op() => nameof(op);
     public static string OpacityBubble() => nameof(OpacityBubble);
-    public static string OpacityButtonLabel() => nameof(OpacityButtonLabel);
     public static string OpacityKey() => nameof(OpacityKey);
     public static string OpacityLabel() => nameof(OpacityLabel);
     public static string OpenTransitionCheck() => nameof(OpenTransitionCheck);

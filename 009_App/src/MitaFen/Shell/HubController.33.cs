@@ -308,12 +308,12 @@ internal sealed partial class HubController
         // The start offset and 6 px spacing must match MeasureToolbarWidth, or the last entry can
         // fall outside the bitmap.
         var x = 8.0;
-        // It is reset to Rect.Empty so that, without a UiStrings.akF() entry, Contains returns
+        // It is reset to Rect.Empty so that, without a clock entry, Contains returns
         // false and no press is treated as a time press.
         handWristTimeBounds = Rect.Empty;
         foreach (var action in actions)
         {
-            var date = action.EntryId == UiStrings.akF();
+            var date = action.EntryId == UiStrings.akF() || action.EntryId == UiStrings.akC();
             var b = new Rect(x, 6, date ? 104 : 32, 32);
             if (date)
             {

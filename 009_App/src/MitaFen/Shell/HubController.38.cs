@@ -311,7 +311,7 @@ internal sealed partial class HubController
         List<HitRegion> hits = workspaceBar ? workspaceActionHits : ResolvePanel(opacityTarget).Toolbar.Hits;
         // Find returns null when the toolbar has no opacity button. ComputeBubblePose then starts
         // from the anchor centre.
-        HitRegion button = hits.Find(hit => hit.Label == UiStrings.OpacityButtonLabel());
+        HitRegion button = hits.Find(hit => hit.Label == UiStrings.aiu());
         int edge = GetPanelEdge(opacityTarget, workspaceBar ? ToolbarEdge : 1);
         return ComputeBubblePose(anchor, button, OpacityWidth, OpacityHeight, edge);
     }

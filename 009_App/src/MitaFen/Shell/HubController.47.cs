@@ -525,8 +525,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     ToolbarEntry CreateToolbarEntry(ToolbarItem hint, string resource, ToolbarContext context = null)
     {
         context ??= CreateToolbarContext(Slot.Dashboard);
-        var id = hint.EntryId.Length > 0 ? hint.EntryId : hint.SettingId;
-        // Falls back to the setting id; an entry with neither cannot be addressed.
+        var id = hint.EntryId.Length > 0 && hint.EntryId != UiStrings.Bx() ? hint.EntryId : hint.SettingId;
+        // Falls back to the setting id when the entry id is empty or Bx(), the host's "none"; an
+        // entry with neither cannot be addressed.
         if (string.IsNullOrEmpty(id)) throw new InvalidDataException(ShellTexts.ToolbarEntryIdMissing);
         // The time entry is shown with the activity icon instead of the generic icon resource.
         if (id == ToolbarEntryIds.Time && resource == ShellTexts.IconResource) resource = MitaFen.ExtensionContracts.Icons.Activity;

@@ -155,7 +155,7 @@ internal void NoOpFloatC(float value)
 
 internal bool IsLabelMatch(HitRegion region)
 {
-return region.Label == UiStrings.MatchLabel();
+return region.Label == UiStrings.KeyboardWindow();
 }
 
 internal void NoOpFloatD(float value)
@@ -169,14 +169,14 @@ return $"{workspace.Id}{UiStrings.FieldSeparator()}{workspace.Name}";
 
 internal bool IsLabelMatchAlt(HitRegion region)
 {
-return region.Label == UiStrings.AltMatchLabel();
+return region.Label == UiStrings.aqz();
 }
 
 internal bool IsLabelOrIconMatch(HitRegion region)
 {
 string label = region.Label;
-bool labelMatches = label == UiStrings.MatchLabelA() || label == UiStrings.MatchLabelB();
-return labelMatches || region.Icon == UiStrings.MatchIcon();
+bool labelMatches = label == UiStrings.aQe() || label == UiStrings.aQE();
+return labelMatches || region.Icon == UiStrings.Np();
 }
 
 internal bool IsTriggered(ControllerState state)

@@ -81,9 +81,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         static string Key(RegisteredToolbar toolbar) => toolbar.ExtensionId + "/" + toolbar.Definition.Id;
         var available = query.Contributions.Where(toolbar => Enabled(toolbar)
             || !query.Contributions.Any(other => Enabled(other) && Key(other) != Key(toolbar) && other.Definition.Slot == toolbar.Definition.Slot)).ToArray();
-        // Ids from the stored configuration stay valid, so overrides that name contributions which
-        // have since gone can be saved again.
-        var knownEntries = query.Defaults.Select(static entry => entry.Id).Concat(available.SelectMany(static toolbar => toolbar.Definition.Entries.Select(static entry => entry.Id)))
+        // Overrides name the resolved ids the composition matches them by: host/<id> for a default
+        // and <extension>/<toolbar>/<entry> for a contribution. Ids from the stored configuration
+        // stay valid, so overrides that name contributions which have since gone can be saved again.
+        var knownEntries = query.Defaults.Select(static entry => MitaFen.Extensions.ToolbarComposition.NormalizeTargetId(entry.Id)!).Concat(available.SelectMany(static toolbar => toolbar.Definition.Entries.Select(entry => Key(toolbar) + "/" + entry.Id)))
             .Concat(query.Configured?.Entries.Select(static entry => entry.Id) ?? []).ToHashSet(StringComparer.Ordinal);
         var knownContributions = available.Select(Key).Concat(query.Configured?.EnabledContributions ?? [])
             .Concat(query.Configured?.DisabledContributions ?? []).ToHashSet(StringComparer.Ordinal);
