@@ -1921,7 +1921,6 @@ internal static class UiStrings
     public static string DedicatedPipeSuffix() => nameof(DedicatedPipeSuffix);
     public static string DefaultArgument() => nameof(DefaultArgument);
     public static string DefaultDragKind() => nameof(DefaultDragKind);
-    public static string DefaultHelpTopic() => nameof(DefaultHelpTopic);
     public static string DefaultLanguage() => nameof(DefaultLanguage);
     public static string DefaultMode() => nameof(DefaultMode);
     public static string DefaultPaintStamp() => nameof(DefaultPaintStamp);

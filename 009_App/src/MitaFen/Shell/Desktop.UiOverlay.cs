@@ -523,7 +523,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 	internal void ShowDefaultHelp()
 	{
 		welcomePanelOpen = false;
-		helpTopic = UiStrings.DefaultHelpTopic();
+		helpTopic = TutorialTopicId;
 		// The scroll offset of the first help page is reset so the default topic opens at the top.
 		helpView.Offsets[0] = 0;
 		helpView.Generation++;

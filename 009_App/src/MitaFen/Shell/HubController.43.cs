@@ -539,9 +539,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             {
                 return true;
             }
-            // Grip-only setup removes trigger bindings, so a trigger tap binding on either hand
-            // means the setup no longer matches the preset.
-            return handSummonMode[0] == 2 && (GetControllerBinding(0, ControllerButton.Trigger, ControllerGesture.Press).ActionId.Length > 0 || GetControllerBinding(1, ControllerButton.Trigger, ControllerGesture.Press).ActionId.Length > 0);
+            // Grip-only setup removes trigger bindings, so a saved trigger press binding on either
+            // hand means the setup no longer matches the preset.
+            return handSummonMode[0] == 2 && Active.ControllerBindings.Any(binding => binding.Button == ControllerButton.Trigger && binding.Gesture == ControllerGesture.Press);
         }
     }
 
