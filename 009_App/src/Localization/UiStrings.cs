@@ -196,7 +196,6 @@ internal static class UiStrings
     public static string aDc() => nameof(aDc);
     public static string adC() => nameof(adC);
     public static string adc() => nameof(adc);
-    public static string Add() => nameof(Add);
     public static string aDD() => nameof(aDD);
     public static string aDd() => nameof(aDd);
     public static string AddChooser() => nameof(AddChooser);
@@ -3276,7 +3275,6 @@ internal static class UiStrings
     public static string PracticeTapHint() => nameof(PracticeTapHint);
     public static string PracticeTapPrompt() => nameof(PracticeTapPrompt);
     public static string PresentationKey() => nameof(PresentationKey);
-    public static string Preset() => nameof(Preset);
     public static string PresetChooser() => nameof(PresetChooser);
     public static string PressedChangesColorCheck() => nameof(PressedChangesColorCheck);
     public static string PressedKeyFieldName() => nameof(PressedKeyFieldName);

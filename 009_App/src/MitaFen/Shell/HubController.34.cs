@@ -186,8 +186,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var view2 = surfaces(hit.Kind);
         if (view2 == null || !view2.Open || h.Grip || dragHand >= 0 || pointer.Busy || !PublicationCurrent(hit.Kind, view2)) return false;
         var point = new Point(hit.Uv.X * view2.LayoutWidth, hit.Uv.Y * view2.LayoutHeight);
-        // When several tracks hold the point the highest region key wins. With no match the
-        // default entry has a null Value, which is rejected below.
+        // When several regions hold the point in their viewport or track, the highest region key
+        // wins. With no match the default entry has a null Value, which is rejected below.
         var entry = view2.Regions.OrderByDescending(r => r.Key).FirstOrDefault(r => r.Value.Viewport.Contains(point) || r.Value.Track.Contains(point));
         var region2 = entry.Value;
         if (region2 == null || region2.Max <= 0) return false;

@@ -383,8 +383,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         private int wristPanelCountValue = 1;
         private double wristSeekPreview = -1;
         private string lastBarPaint = "";
-        private readonly WidgetView presetChooser = new() { Definition = new() { Kind = Localization.UiStrings.Preset() }, LayoutWidth = 220, LayoutHeight = 108 };
-        private readonly WidgetView addChooser = new() { Definition = new() { Kind = Localization.UiStrings.Add() }, LayoutWidth = 200, LayoutHeight = 108 };
+        private readonly WidgetView presetChooser = new() { Definition = new() { Kind = Localization.UiStrings.PresetChooser() }, LayoutWidth = 220, LayoutHeight = 108 };
+        private readonly WidgetView addChooser = new() { Definition = new() { Kind = Localization.UiStrings.AddChooser() }, LayoutWidth = 200, LayoutHeight = 108 };
         private int presetHoldHand = -1;
         private int addHoldHand = -1;
         private string presetChooserState = "";

@@ -541,7 +541,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             }
             // Grip-only setup removes trigger bindings, so a saved trigger press binding on either
             // hand means the setup no longer matches the preset.
-            return handSummonMode[0] == 2 && Active.ControllerBindings.Any(binding => binding.Button == ControllerButton.Trigger && binding.Gesture == ControllerGesture.Press);
+            return handSummonMode[0] == 2 && Active.ControllerBindings.Any(DelegateCache.Instance.IsTriggerPressBinding);
         }
     }
 
