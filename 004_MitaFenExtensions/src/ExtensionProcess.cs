@@ -474,7 +474,7 @@ public sealed class ExtensionProcess : IAsyncDisposable
         lock (sync)
             if (request.ActivationId != Activation || ContextRevision(request.ViewId) != request.ContextRevision)
                 throw new InvalidOperationException("stale_context");
-        var channel = new ExtensionSurfaceChannel(request, name => BridgePipe(name), Authenticate, dirty);
+        var channel = new ExtensionSurfaceChannel(request, name => BridgePipe(name, OperatingSystem.IsWindows() ? sandbox?.Sid : null), Authenticate, dirty);
         channel.BindProducer(stopping.Token);
         ExtensionSurfaceChannel? previous;
         lock (sync) { surfaces.Remove(request.ViewId, out previous); surfaces[request.ViewId] = channel; }

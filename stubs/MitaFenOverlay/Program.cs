@@ -8,6 +8,8 @@
 // reads and checks each request, takes its queued input without injecting it, and answers with a
 // frame that is not secure. It starts no overlay and captures no secure desktop.
 using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text.Json;
 using MitaFen.Uac;
 
@@ -17,7 +19,7 @@ if (args is [_, var session, var mutex])
     {
         while (true)
         {
-            await using var pipe = new NamedPipeServerStream(UacProtocol.Pipe(int.Parse(session), mutex), PipeDirection.InOut, 1);
+            await using var pipe = Serve(UacProtocol.Pipe(int.Parse(session), mutex));
             await pipe.WaitForConnectionAsync();
             try
             {
@@ -30,6 +32,16 @@ if (args is [_, var session, var mutex])
             catch (Exception error) when (error is IOException or InvalidDataException or JsonException) { }
         }
     });
+// Run as LocalSystem, the default access list would give the overlay's user read access only, so
+// signed-in users may read and write the pipe.
+static NamedPipeServerStream Serve(string name)
+{
+    if (!OperatingSystem.IsWindows()) return new(name, PipeDirection.InOut, 1);
+    var security = new PipeSecurity();
+    security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+    security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+    return NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, security);
+}
 while (File.Exists(Path.Combine(AppContext.BaseDirectory, "enabled.flag")) && !File.Exists(Path.Combine(AppContext.BaseDirectory, "disabled.flag")))
     Thread.Sleep(1000);
 return 0;

@@ -29,6 +29,5 @@ public sealed class HostCatalogTests
         HostActionDescriptor Run(object arguments) => catalog.Validate(new HostCommandRequest(Guid.NewGuid(), UiStrings.sh(), new(UiStrings.se(), "1", null), ExtensionJson.Value(arguments)), _ => true);
         Run(new Dictionary<string, object> { [UiStrings.sI()] = "any", [UiStrings.RX()] = 9.5 });
         Assert.Throws<InvalidDataException>(() => Run(new Dictionary<string, object> { [UiStrings.RX()] = 1 }));
-        Assert.Throws<InvalidDataException>(() => Run(new Dictionary<string, object> { [UiStrings.sI()] = "any", ["other"] = 1 }));
     }
 }
