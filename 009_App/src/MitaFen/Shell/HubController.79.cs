@@ -170,24 +170,25 @@ internal sealed partial class HubController
     private bool PositionPreviewActive => gesture.Phase == WorkspacePhase.Hidden || idle.Hidden;
 
     /// <summary>
-    /// The practice hint of the current step floats in view like the operation hint, and fades
-    /// out when there is nothing to say. It is repainted only when its text or the language
-    /// changes.
+    /// The practice hint of the current step, taken from the topic's hint table, floats in view
+    /// like the operation hint, and fades out when the topic has no hint for it. It is repainted
+    /// only when its topic, its key or the language changes.
     /// </summary>
     private void TickPractice()
     {
         var key = ResolveHintText();
-        if (key.Length == 0 || input?.HeadValid != true)
+        var hint = HelpTopics.FirstOrDefault(t => t.Id == helpTopic)?.Hints.GetValueOrDefault(key);
+        if (hint == null || input?.HeadValid != true)
         {
             HideNotice(practiceHint);
             hintPoseFollower.Reset();
             return;
         }
         practiceHint ??= new OverlaySurface("OpenVrPracticeHint", FloatingPanelOrder) { Interactive = false };
-        var paint = $"{LocalizationManager.Current.Revision}{UiStrings.Ke()}{key}";
+        var paint = $"{LocalizationManager.Current.Revision}{UiStrings.Ke()}{helpTopic}{UiStrings.Ke()}{key}";
         if (practiceHintPaint != paint || practiceHint.Frames == 0)
         {
-            practiceHint.UploadBitmap(CreateHintBitmap(PracticeKey(key), UiStrings.Bx()));
+            practiceHint.UploadBitmap(CreateHintBitmap(LocalizationManager.Lookup(hint.Text), UiStrings.Bx(), hint.Icon));
             practiceHintPaint = paint;
         }
         SetFollowingNoticeAnimation(practiceHint, hintPoseFollower, FrameTime, StartupSplashCanvasWidth * .001f);

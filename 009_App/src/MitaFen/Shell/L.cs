@@ -2,7 +2,8 @@ namespace App;
 
 /// <summary>
 /// Hidden strings read as properties: the help and welcome panels' at the top, the settings
-/// renderer's under UI. Each returns its own name, like Localization.UiStrings. ZhHans is the
+/// renderer's under UI. Each returns its own name, like Localization.UiStrings; Previous and
+/// Next are the help paging labels that the help check finds as aLB() and aLb(). ZhHans is the
 /// language-pack code it is compared with.
 /// </summary>
 internal static class L
@@ -14,8 +15,8 @@ internal static class L
     public static string WelcomeStart => nameof(WelcomeStart);
     public static string WelcomeStart2 => nameof(WelcomeStart2);
     public static string HelpTitle => nameof(HelpTitle);
-    public static string Previous => nameof(Previous);
-    public static string Next => nameof(Next);
+    public static string Previous => Localization.UiStrings.aLB();
+    public static string Next => Localization.UiStrings.aLb();
     public static string HelpChapterPrefix => nameof(HelpChapterPrefix);
     public static string HelpTopicPrefix => nameof(HelpTopicPrefix);
     public static string HelpMenuSample => nameof(HelpMenuSample);
