@@ -155,12 +155,14 @@ internal sealed class InputSender : IDisposable
 
     /// <summary>
     /// A zero relative move: the cursor stays where it is, but held buttons get a fresh move
-    /// event, so a drag whose ray has left the window keeps running. The secure desktop's helper
-    /// takes absolute moves only, so none is sent while it is blocked.
+    /// event, so a drag whose ray has left the window keeps running. A touch contact that is down
+    /// is refreshed at its last point instead, so the system does not cancel it. The secure
+    /// desktop's helper takes absolute moves only, so none is sent while it is blocked.
     /// </summary>
     public void SendRelativeMotion()
     {
         if (!Enabled || Uac?.Blocked == true) return;
+        if (touch.Active) { RefreshTouch(); return; }
         SendMouse(new() { type = 0, mouse = new() { dwFlags = 0x0001 } });
     }
 

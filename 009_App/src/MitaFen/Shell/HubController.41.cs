@@ -64,10 +64,10 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   if(traceOpening){openingCaptureMs=Stopwatch.GetElapsedTime(moved).TotalMilliseconds;}
   diagnosticStage=UiStrings.aOe();
   liveTrace?.EndStage(LiveTracePhases.CaptureScheduling);
-  // A hand driving the mouse on an active window closes the keyboard and makes both hands wait for
-  // release.
+  // A hand driving the mouse on an active window that is no longer shown closes the keyboard,
+  // releasing the press, and makes both hands wait for release.
   if(mouseHand>=0)foreach(var workspace in Active.Windows){
-   if(workspace.Id!=pointer.Window)continue;
+   if(workspace.Id!=pointer.Window||IsWindowVisible(workspace))continue;
    CloseKeyboard(true);
    waitForRelease[0]=waitForRelease[1]=true;break;
   }
