@@ -277,6 +277,64 @@ internal static class DesktopUiTheme
               </ControlTemplate.Triggers>
             </ControlTemplate>")!;
         scroll.Setters.Add(new Setter(Control.TemplateProperty, template));
+        // Horizontal scroll bars use a matching template laid out along the X axis, with the
+        // minimum on the left.
+        var horizontalTemplate = (ControlTemplate)XamlReader.Parse(
+            @"<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'
+                                    xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'
+                                    TargetType='ScrollBar'>
+              <Grid Background='Transparent'>
+                <Border x:Name='TrackRail' Background='Transparent' CornerRadius='3' Height='6'
+                        VerticalAlignment='Center' Margin='2,0,2,0' IsHitTestVisible='False'/>
+                <Track x:Name='PART_Track' IsDirectionReversed='False' Margin='2,0,2,0'>
+                  <Track.DecreaseRepeatButton>
+                    <RepeatButton Command='ScrollBar.PageLeftCommand' IsTabStop='False' Focusable='False'>
+                      <RepeatButton.Template>
+                        <ControlTemplate TargetType='RepeatButton'><Border Background='Transparent'/></ControlTemplate>
+                      </RepeatButton.Template>
+                    </RepeatButton>
+                  </Track.DecreaseRepeatButton>
+                  <Track.Thumb>
+                    <Thumb>
+                      <Thumb.Template>
+                        <ControlTemplate TargetType='Thumb'>
+                          <Border x:Name='ThumbBorder' Background='#484848' CornerRadius='2' Height='4'
+                                  VerticalAlignment='Center'/>
+                          <ControlTemplate.Triggers>
+                            <Trigger Property='IsMouseOver' Value='True'>
+                              <Setter TargetName='ThumbBorder' Property='Background' Value='#666666'/>
+                              <Setter TargetName='ThumbBorder' Property='Height' Value='6'/>
+                              <Setter TargetName='ThumbBorder' Property='CornerRadius' Value='3'/>
+                            </Trigger>
+                            <Trigger Property='IsDragging' Value='True'>
+                              <Setter TargetName='ThumbBorder' Property='Background' Value='#7A7A7A'/>
+                              <Setter TargetName='ThumbBorder' Property='Height' Value='6'/>
+                              <Setter TargetName='ThumbBorder' Property='CornerRadius' Value='3'/>
+                            </Trigger>
+                          </ControlTemplate.Triggers>
+                        </ControlTemplate>
+                      </Thumb.Template>
+                    </Thumb>
+                  </Track.Thumb>
+                  <Track.IncreaseRepeatButton>
+                    <RepeatButton Command='ScrollBar.PageRightCommand' IsTabStop='False' Focusable='False'>
+                      <RepeatButton.Template>
+                        <ControlTemplate TargetType='RepeatButton'><Border Background='Transparent'/></ControlTemplate>
+                      </RepeatButton.Template>
+                    </RepeatButton>
+                  </Track.IncreaseRepeatButton>
+                </Track>
+              </Grid>
+              <ControlTemplate.Triggers>
+                <Trigger Property='IsMouseOver' Value='True'>
+                  <Setter TargetName='TrackRail' Property='Background' Value='#14FFFFFF'/>
+                  <Setter TargetName='TrackRail' Property='Height' Value='8'/>
+                </Trigger>
+              </ControlTemplate.Triggers>
+            </ControlTemplate>")!;
+        var horizontalScroll = new Trigger { Property = ScrollBar.OrientationProperty, Value = Orientation.Horizontal };
+        horizontalScroll.Setters.Add(new Setter(Control.TemplateProperty, horizontalTemplate));
+        scroll.Triggers.Add(horizontalScroll);
         window.Resources[typeof(ScrollBar)] = scroll;
         // The same style is also stored under an explicit key, so it can be referenced by name as
         // well as picked up implicitly.
