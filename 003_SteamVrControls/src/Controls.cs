@@ -120,15 +120,14 @@ public sealed class Controls : ExtensionBase, IExtensionHostEvents, IExtensionMa
         if (polling is not null) await polling;
         lifetime.Dispose();
         await Read(ct);
-        // Writes a brightness of 1 whenever it reads as anything else, whether or not sleep mode
-        // set it.
-        if (Writable(Items[4]) && Known(Items[4], out var brightness) &&
-            brightness.Effective.GetDouble() != 1d)
+        // Writes back the brightness saved before sleep mode dimmed it, only while sleep is
+        // active.
+        if (Writable(Items[4]) && SleepActive && sleep.Restore is { } restore)
         {
             await Context.WriteHostSettingsAsync(new HostSettingsWrite(
                 Target,
                 snapshot!.Revision,
-                [new HostSettingChange(Items[4].Key, ExtensionJson.Value(1))]
+                [new HostSettingChange(Items[4].Key, ExtensionJson.Value(restore))]
             ), ct);
         }
     }
