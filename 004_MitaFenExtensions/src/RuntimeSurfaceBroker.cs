@@ -127,6 +127,8 @@ public sealed class ExtensionSurfaceInputQueue
                 if (pending.Count == 0) { running = false; return; }
                 // Exposed so an overflow can also cancel the event being delivered.
                 inFlight = item = pending[0]; pending.RemoveAt(0);
+                if (item.Event.Kind is "down") active[Key(item.Extension, item.Event)] = item.Event;
+                else if (item.Event.Kind is "up" or "cancel") active.Remove(Key(item.Extension, item.Event));
             }
             try
             {
