@@ -135,6 +135,17 @@ public sealed class RpcLink : IAsyncDisposable
         }
     }
 
+    // Replies wait for room in the queue instead of being rejected as "busy".
+    private async Task EnqueueReplyAsync(WireMessage message)
+    {
+        if (IsClosed)
+            throw new IOException("extension_unavailable", Failure);
+        var size = Size(message);
+        Interlocked.Add(ref outgoingBytes, size);
+        try { await outgoing.Writer.WriteAsync(message, stopping.Token); }
+        catch { Interlocked.Add(ref outgoingBytes, -size); throw; }
+    }
+
     private async Task WriteLoop()
     {
         try
@@ -220,7 +231,7 @@ public sealed class RpcLink : IAsyncDisposable
                 {
                     if (cached.Fingerprint != fingerprint)
                         throw new InvalidDataException("Request identity reused with different contents.");
-                    Enqueue(cached.Reply);
+                    await EnqueueReplyAsync(cached.Reply);
                     continue;
                 }
                 JsonElement result = ExtensionJson.Empty;
@@ -244,7 +255,7 @@ public sealed class RpcLink : IAsyncDisposable
                         cacheBytes -= Size(completed[remove].Reply);
                         completed.Remove(remove);
                     }
-                    Enqueue(reply);
+                    await EnqueueReplyAsync(reply);
                 }
                 else if (error is not null)
                     throw new InvalidDataException(error);
