@@ -76,29 +76,25 @@ internal sealed class BackendEventSession(string root, BackendEntry entry,
             // The subscription is registered before the watch is sent, so events that arrive right
             // after the reply reach it.
             lock (connection.Sync) connection.Subscriptions.Add(subscription.Id, subscription);
-            await Exchange(connection, new("watch", connection.Id)
-            {
-                Request = new(Guid.NewGuid(), "watch", ExtensionJson.Empty),
-                Topics = topics
-            }, timeout.Token);
+            await Watch(connection, timeout.Token);
             subscription.Register(ct);
             current = connection;
             return subscription;
         }
         catch (BusinessRejected)
         {
-            if (subscription is not null) await Remove(subscription);
+            if (subscription is not null) Detach(subscription);
             throw;
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            if (subscription is not null) await Remove(subscription, new OperationCanceledException(ct));
+            if (subscription is not null) Detach(subscription, new OperationCanceledException(ct));
             await Stop();
             throw new TimeoutException("backend_timeout");
         }
         catch
         {
-            if (subscription is not null) await Remove(subscription);
+            if (subscription is not null) Detach(subscription);
             await Stop();
             throw;
         }
@@ -263,6 +259,15 @@ internal sealed class BackendEventSession(string root, BackendEntry entry,
             catch (Exception reason) { await Stop(); ExceptionDispatchInfo.Capture(reason).Throw(); }
         }
         finally { operations.Release(); }
+    }
+
+    private static void Detach(Subscription subscription, Exception? error = null)
+    {
+        // Used while the operations semaphore is already held, so no watch is re-sent here.
+        if (Interlocked.Exchange(ref subscription.Removed, 1) != 0) return;
+        lock (subscription.Connection.Sync) subscription.Connection.Subscriptions.Remove(subscription.Id);
+        subscription.Complete(error);
+        subscription.Cancellation.Dispose();
     }
 
     private async Task Stop()
