@@ -366,13 +366,20 @@ internal sealed class FrameStreamHub : IDisposable
                         var next = new List<PublishedFrame>();
                         foreach (var item in state.Items)
                         {
+                            try
+                            {
                             if (!producers.TryGetValue(item.Source.Id, out var producer)) producers[item.Source.Id] = producer = new ProducerState(capture.GetStream(item.Source), Interlocked.Increment(ref sessionCount));
                             // Each producer gets its own ring because each stream imports slots
                             // per ring.
-                            if (producer.Exchange is null || !producer.Exchange.MatchesDescription(cachedImport)) { var stale = producer.Exchange; if (stale is not null) disposables.Add(stale); producer.Exchange = new TextureRing(importer, cachedImport); }
+                            if (producer.Exchange is null || !producer.Exchange.MatchesDescription(cachedImport)) { var stale = producer.Exchange; if (stale is not null) disposables.Add(stale); producer.Exchange = null; producer.Exchange = new TextureRing(importer, cachedImport); }
                             if (producer.PublishedVersion != cachedImportVersion || producer.PublishedGeneration != state.Generation)
                                 if (producer.Exchange.TryCopyIntoSlot(importer, cachedImport, cachedImportVersion, state.Generation, true)) { producer.PublishedVersion = cachedImportVersion; producer.PublishedGeneration = state.Generation; }
                             next.Add(new PublishedFrame(item.Source, producer.Exchange, state.Generation, true, true, null, "Last verified frame", "Dimmed last frame", false, 30, 30, cachedImportVersion, 0, 0, producer.Session, true, cachedFrame.Epoch));
+                            }
+                            catch (Exception)
+                            {
+                                // The item is left unpublished this cycle and retried on the next.
+                            }
                         }
                         Volatile.Write(ref published, next.ToArray());
                     }
