@@ -397,6 +397,7 @@ internal sealed partial class HubController : IDisposable
 
         // The previous handle belongs to an exited child and is released before it is replaced.
         desktop?.Dispose();
+        desktop = null;
         desktopActive = !hidden;
         desktopHidden = hidden;
         UpdateSleepState();
