@@ -55,6 +55,7 @@ internal static class ProjectOpener
         {
         project=MitaFen.Core.ProjectStore.Load(path+Localization.UiStrings.cw());
         index=Math.Max(0,project.Workspaces.FindIndex(workspace=>workspace.Id==project.ActiveWorkspaceId));
+        project.ActiveWorkspaceId=project.Workspaces[index].Id;
         restored=true;reportNotice(Localization.UiStrings.cX());
         }
         catch(Exception ex){lastError=ex;reportError(Localization.UiStrings.cx()+ex.Message);}}
@@ -62,6 +63,7 @@ internal static class ProjectOpener
     {
     project=MitaFen.Core.ProjectStore.Load(path+Localization.UiStrings.cY());
     index=Math.Max(0,project.Workspaces.FindIndex(workspace=>workspace.Id==project.ActiveWorkspaceId));
+    project.ActiveWorkspaceId=project.Workspaces[index].Id;
     restored=true;reportNotice(Localization.UiStrings.cy());
     }
     catch(Exception ex){lastError=ex;reportError(Localization.UiStrings.cZ()+ex.Message);}
@@ -72,6 +74,7 @@ internal static class ProjectOpener
     {
         project=MitaFen.Core.ProjectStore.Parse(snapshot!);
         index=Math.Max(0,project.Workspaces.FindIndex(workspace=>workspace.Id==project.ActiveWorkspaceId));
+        project.ActiveWorkspaceId=project.Workspaces[index].Id;
         restored=true;
     }
     catch(Exception ex){lastError=ex;reportError(Localization.UiStrings.cx()+ex.Message);}}
@@ -87,6 +90,7 @@ internal static class ProjectOpener
      if(latest is not null)
      {project=MitaFen.Core.ProjectStore.Load(latest.Path);
       index=Math.Max(0,project.Workspaces.FindIndex(workspace=>workspace.Id==project.ActiveWorkspaceId));
+      project.ActiveWorkspaceId=project.Workspaces[index].Id;
       restored=true;reportNotice(Localization.UiStrings.cy());}
      else if(lastError!=null || revisions.Count > 0)
         {var prefix=Localization.UiStrings.cv();
