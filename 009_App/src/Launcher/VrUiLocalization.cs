@@ -55,7 +55,7 @@ namespace Launcher
                 var matches = Regex.Matches(sourceText, @"\{(\d+)\}");
                 if (matches.Count > 0)
                 {
-                    var pos = 0; var expression = new StringBuilder(@"^(?=.*[一-鿿])");
+                    var pos = 0; var expression = new StringBuilder(@"^");
                     foreach (Match match in matches) { expression.Append(Regex.Escape(sourceText.Substring(pos, match.Index - pos))).Append(UiStrings.To() + match.Groups[1].Value + UiStrings.TP()); pos = match.Index + match.Length; }
                 expression.Append(Regex.Escape(sourceText[pos..])).Append('$');
                     templates.Add((new Regex(expression.ToString(), RegexOptions.Singleline | RegexOptions.CultureInvariant | RegexOptions.NonBacktracking), translated));
