@@ -29,7 +29,7 @@ private void ResetSpatialTransfer(){spatialTransfer=null;HideTransferHints();}
 private void DisposeTransferHints(){transferPreview?.Dispose();transferExtractHint?.Dispose();workspaceReturnHint?.Dispose();handPopOutHint?.Dispose();foreach(OverlaySurface fh in transferHints)fh?.Dispose();}
 private int StageEdge => Active.StageListEdge<0?(Active.StageListLeft?2:3):Math.Clamp(Active.StageListEdge,0,3);
 private bool StageHorizontal => StageEdge<2;
-private static string GetStageEdgeName(int fa)=>new[]{"tpl.bottom","tpl.top","tpl.right","tpl.left"}[Math.Clamp(fa,0,3)];
+private static string GetStageEdgeName(int fa)=>new[]{"tpl.top","tpl.bottom","tpl.left","tpl.right"}[Math.Clamp(fa,0,3)];
 private void SetStageEdge(int fa){if(StageEdge!=fa){IncrementLayoutRevision();}Matrix4x4 fb=GetWorkspaceOffsetPose();Active.StageListEdge=Math.Clamp(fa,0,3);Active.StageListLeft=fa==2;SetNormalGroupPose(fb);ResetStageScroll();}
 private void SetStagePreviewScale(double fa){Matrix4x4 fb=GetWorkspaceOffsetPose();Active.StagePreviewScale=Math.Clamp(fa,.5,2.0);SetNormalGroupPose(fb);ResetStageScroll();}
 private void ResetStageScroll(){stageOffsets[Active.Id]=stageScrollTargets[Active.Id]=0;Array.Fill(stageScrollHintState,-1);
