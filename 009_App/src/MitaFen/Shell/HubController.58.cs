@@ -205,7 +205,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         nextUi = 0;
     }
 
-    private void ToggleWidget(string key)
+    private void ToggleWidget(string key, bool close = false)
     {
         // An unknown key or an unavailable definition makes this a no-op.
         if (!widgetViews.TryGetValue(key, out WidgetView? view) || !IsWidgetAvailable(view.Definition)) return;
@@ -214,8 +214,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         view.Toolbar.Expanded = false;
         view.Idle.Reset();
         // This uses the same rule as the menu: a visible, unbound, open widget is re-placed
-        // instead of closed.
-        bool keepOpen = view.Open && FindHandPanel(key) is null && !IsPoseOffHead(view.Pose);
+        // instead of closed, unless close asks for it to be closed.
+        bool keepOpen = !close && view.Open && FindHandPanel(key) is null && !IsPoseOffHead(view.Pose);
         view.Open = keepOpen || !view.Open;
         if (view.Open)
         {
