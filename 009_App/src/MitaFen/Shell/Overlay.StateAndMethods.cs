@@ -397,7 +397,13 @@ internal sealed partial class HubController
         }
 
         fc = ApplyDoubleClick(fc!, fb, FrameTime);
-        CaptureSource fe = FindSourceWithFrame(fd);
+        CaptureSource? fe = FindSourceWithFrame(fd);
+        if (fe == null)
+        {
+            desktopHoverHand = -1;
+            hoverPosition = null;
+            return;
+        }
         (string, int, int) ff = (fe.Id, (int)Math.Round((double)(fc.Uv.X * (fe.Bounds.Width - 1))), (int)Math.Round((double)(fc.Uv.Y * (fe.Bounds.Height - 1))));
         // After a rejection, that source is skipped for 1000 FrameTime units.
         if (rejectedHoverSource == fe.Id && FrameTime < hoverRetryAt)
