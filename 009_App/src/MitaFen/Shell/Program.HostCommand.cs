@@ -239,7 +239,7 @@ internal sealed partial class HubController
                     int? category = arguments.TryGetProperty(Keys.Category, out var categoryValue)
                         ? Array.IndexOf(HostSettingsCategories, categoryValue.GetString()) : null;
                     int? childPage = arguments.TryGetProperty(Keys.ChildIndex, out var childValue)
-                        ? childValue.GetInt32() : null;
+                        ? (int)childValue.GetDouble() : null;
                     // A child page needs a category and must be below that category's page count.
                     // For example, a category with 3 pages accepts indexes 0 to 2.
                     if (childPage.HasValue && !category.HasValue ||
@@ -296,9 +296,9 @@ internal sealed partial class HubController
                     // ends as InvalidRequest.
                     if (!arguments.EnumerateObject().Any()) return FailureResult(HostActionErrors.MissingArguments);
                     int? width = arguments.TryGetProperty(Keys.Width, out var widthValue)
-                        ? widthValue.GetInt32() : null;
+                        ? (int)widthValue.GetDouble() : null;
                     int? height = arguments.TryGetProperty(Keys.Height, out var heightValue)
-                        ? heightValue.GetInt32() : null;
+                        ? (int)heightValue.GetDouble() : null;
                     double? scale = arguments.TryGetProperty(Keys.Scale, out var scaleValue)
                         ? scaleValue.GetDouble() : null;
                     accepted = TryResizePanel(id, width, height, scale, false, out outcome);
