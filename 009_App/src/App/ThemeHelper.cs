@@ -345,6 +345,30 @@ internal static class ThemeHelper
     </Grid>
 </ControlTemplate>");
         scrollBarStyle.Setters.Add(new Setter(Control.TemplateProperty, scrollBarTemplate));
+        // Horizontal scroll bars get the same template laid out along X, with the minimum on the
+        // left.
+        var horizontalScrollBarTemplate = (ControlTemplate)global::System.Windows.Markup.XamlReader.Parse(@"
+<ControlTemplate xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation""
+                 xmlns:x=""http://schemas.microsoft.com/winfx/2006/xaml""
+                 TargetType=""{x:Type ScrollBar}"">
+    <Grid Height=""9"" Background=""Transparent"">
+        <Border Height=""9"" VerticalAlignment=""Stretch"" Background=""{TemplateBinding Foreground}"" CornerRadius=""4"" Opacity=""0.45"" />
+        <Track x:Name=""PART_Track"">
+            <Track.Thumb>
+                <Thumb Style=""{x:Null}"" />
+            </Track.Thumb>
+            <Track.DecreaseRepeatButton>
+                <RepeatButton Style=""{x:Null}"" Height=""9"" Background=""Transparent"" BorderThickness=""0"" Focusable=""False"" IsTabStop=""False"" />
+            </Track.DecreaseRepeatButton>
+            <Track.IncreaseRepeatButton>
+                <RepeatButton Style=""{x:Null}"" Height=""9"" Background=""Transparent"" BorderThickness=""0"" Focusable=""False"" IsTabStop=""False"" />
+            </Track.IncreaseRepeatButton>
+        </Track>
+    </Grid>
+</ControlTemplate>");
+        var horizontalScrollBar = new Trigger { Property = ScrollBar.OrientationProperty, Value = Orientation.Horizontal };
+        horizontalScrollBar.Setters.Add(new Setter(Control.TemplateProperty, horizontalScrollBarTemplate));
+        scrollBarStyle.Triggers.Add(horizontalScrollBar);
         window.Resources[typeof(ScrollBar)] = scrollBarStyle;
         // The same style is also stored under this key for lookups by name.
         window.Resources[UiStrings.dO()] = scrollBarStyle;
