@@ -161,4 +161,30 @@ public sealed class WireTests
         Assert.Equal("backend_invalid_open", error.Message);
         client.Dispose();
     }
+
+    [Fact]
+    public async Task AReplyWaitsForRoomInAFullSendQueueInsteadOfEndingTheLink()
+    {
+        var (linkEnd, peerEnd) = await Pipe();
+        var activation = Guid.NewGuid();
+        var called = new TaskCompletionSource();
+        // Completed off the test's context, the result runs the dispatcher on to the reply's enqueue
+        // before SetResult returns.
+        var result = new TaskCompletionSource<JsonElement>();
+        await using var link = new RpcLink(linkEnd, activation, (_, _, _) => { called.SetResult(); return result.Task; });
+        // The peer reads nothing yet, so notifications fill the link's send queue until it refuses them.
+        var fill = new { text = new string('a', 40_000) };
+        for (var i = 0; i < 1000; i++)
+            try { link.Notify("fill", fill); }
+            catch (InvalidOperationException busy) { Assert.Equal("busy", busy.Message); break; }
+        var id = Guid.NewGuid();
+        await ExtensionWire.WriteAsync(peerEnd, new WireMessage(1, activation, 1, id, "echo", ExtensionJson.Empty), Timeout);
+        await called.Task.WaitAsync(Timeout);
+        await Task.Run(() => result.SetResult(ExtensionJson.Value(new { n = 7 })));
+        Assert.False(link.IsClosed);
+        WireMessage reply;
+        do reply = await ExtensionWire.ReadAsync(peerEnd, Timeout); while (!reply.Reply);
+        Assert.Equal((id, 7), (reply.RequestId, reply.Payload.GetProperty("n").GetInt32()));
+        peerEnd.Dispose();
+    }
 }

@@ -112,4 +112,12 @@ public sealed class WorkspaceTests
         Assert.False(graph.Attach("c", new PanelDock("a", DockSide.Left, 0, null, 10)));
         Assert.False(graph.Attach("c", new PanelDock("a", (DockSide)9, 0)));
     }
+
+    [Fact]
+    public void HiddenPanelDoesNotBlockResize()
+    {
+        var nodes = new Dictionary<string, DockPanelState> { ["a"] = new(Matrix4x4.Identity, 1, 1, true), ["b"] = new(Matrix4x4.CreateTranslation(2, 0, 0), 1, 1, true) };
+        var constraints = new PanelResizeConstraints("a", nodes, new Dictionary<string, PanelDock>(), size => new DockPanelState(Matrix4x4.Identity, size.X, size.Y, false));
+        Assert.Equal(new Vector2(4, 1), constraints.Limit(new Vector2(1, 1), new Vector2(4, 1), false));
+    }
 }

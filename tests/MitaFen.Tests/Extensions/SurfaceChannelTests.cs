@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Pipes;
 using MitaFen.ExtensionContracts;
 using MitaFen.Extensions;
@@ -24,5 +25,30 @@ public sealed class SurfaceChannelTests
         Assert.True(await changed.WaitAsync(5000));
         Assert.Equal("surface_not_premultiplied", channel.Failure?.Message);
         Assert.Null(channel.Latest);
+    }
+
+    [Fact]
+    public async Task InputQueue_AnOverflowCancelsAPressAlreadyDelivered()
+    {
+        var sent = new ConcurrentQueue<SurfaceInputEvent>();
+        var hold = new TaskCompletionSource();
+        var queue = new ExtensionSurfaceInputQueue(async (_, input, _) =>
+        {
+            sent.Enqueue(input);
+            if (input.PointerId == 1) await hold.Task;
+            return new SurfaceInputResult(true);
+        });
+        var (view, activation) = (Guid.NewGuid(), Guid.NewGuid());
+        SurfaceInputEvent Input(int pointer, string kind, long frame) => new(view, activation, 1, frame, 0, pointer, kind);
+        async Task Until(Func<bool> probe) { for (var i = 0; i < 200 && !probe(); i++) await Task.Delay(25); Assert.True(probe()); }
+        queue.Enqueue("x", Input(0, "down", 1));
+        await Until(() => sent.Any(e => e.Kind == "down"));
+        // Pointer 1's delivery is held, so the next 65 moves overflow the 64-entry queue.
+        queue.Enqueue("x", Input(1, "enter", 1));
+        await Until(() => sent.Any(e => e.PointerId == 1));
+        for (var frame = 2; frame <= 66; frame++) queue.Enqueue("x", Input(1, "move", frame));
+        hold.SetResult();
+        await Until(() => sent.Any(e => e.PointerId == 0 && e.Kind == "cancel"));
+        Assert.Equal("queue_overflow", sent.Single(e => e.PointerId == 0 && e.Kind == "cancel").Key);
     }
 }

@@ -92,4 +92,14 @@ public sealed class StartupValueTests
         // The probe's own runtime connection is closed again, so the session opens the only one.
         Assert.Null(OpenVR.System);
     }
+
+    [Fact]
+    public void ALanguageWithATranslatedPlaceholderStringBuildsItsTranslator()
+    {
+        static LanguagePack Pack(string code, string text) => new() { Code = code, Culture = "en", Strings = new(StringComparer.Ordinal) { ["saved"] = text } };
+
+        var translator = new Translator(Pack("en", "Saved {0}"), Pack("en", "Saved {0}"), Pack("zh-Hant", "已儲存 {0}"), 1);
+
+        Assert.Equal("已", translator.Translate("已"));
+    }
 }

@@ -64,4 +64,15 @@ public sealed class WorkspaceCommandTests
         Assert.Throws<InvalidOperationException>(() => WorkspaceCommands.Apply(project, Sent(WorkspaceCommands.Remove, games)));
         Assert.Equal(games, Assert.Single(project.Workspaces));
     }
+
+    [Fact]
+    public void ARestoredSnapshotWithAStaleActiveIdMakesItsFirstWorkspaceActive()
+    {
+        var saved = Project("Desk", "Games");
+        saved.ActiveWorkspaceId = Guid.NewGuid();
+
+        var opened = ProjectOpener.OpenProject("unused", false, JsonSerializer.Serialize(saved), error => Assert.Fail(error), _ => { }).Project;
+
+        Assert.Equal(opened.Workspaces[0].Id, opened.ActiveWorkspaceId);
+    }
 }
