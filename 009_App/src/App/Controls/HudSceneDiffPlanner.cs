@@ -15,12 +15,12 @@ internal sealed class TileDiffer
     private LayeredSurface? previous;
     private long version;
     private static long sequence;
-    internal FrameUpdate ComputeDirtyRegions(LayeredSurface? scene, long deviceGeneration, bool forceFull = false)
+    internal FrameUpdate ComputeDirtyRegions(LayeredSurface? scene, long baseVersion, bool forceFull = false)
     {
         var diffStopwatch = Stopwatch.StartNew();
         var dirty = new List<Rect>();
         ScrollState? scroll = null;
-        if (forceFull || previous is null || deviceGeneration != version || previous.Width != scene!.Width || previous.Height != scene.Height || previous.Density != scene.Density ||
+        if (forceFull || previous is null || baseVersion != version || previous.Width != scene!.Width || previous.Height != scene.Height || previous.Density != scene.Density ||
             previous.Layers.Count != scene.Layers.Count)
         {
             dirty.Add(new Rect(0, 0, scene!.Width, scene.Height));
@@ -102,7 +102,7 @@ internal sealed class TileDiffer
             // diffed again against the same earlier scene. Versions come from a shared counter, so
             // they are unique across instances.
             previous = scene; version = Interlocked.Increment(ref sequence); opacityCache.ClearIfFullyOpaque(scene);
-            return new(deviceGeneration, version, scene, tiles, scroll, diff, capture, convert);
+            return new(baseVersion, version, scene, tiles, scroll, diff, capture, convert);
         }
         catch { foreach (var tile in tiles) ArrayPool<byte>.Shared.Return(tile.Pixels); throw; }
     }

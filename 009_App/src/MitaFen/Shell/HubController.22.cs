@@ -149,8 +149,8 @@ internal sealed partial class HubController
             fb.stageOffsets[fb.Active.Id] = fb.GetStageMaxScroll();
             // At the maximum offset the last presented window must be hidden, and every hidden
             // window must lie on the shelf.
-            fa.Invoke(fb.IsWindowHidden(fb.GetPresentedWindows().Last()), UiStrings.afB() + i);
-            fa.Invoke(fb.GetPresentedWindows().Where(fb.IsWindowHidden).All(probe.IsOnShelf),
+            fa.Invoke(fb.HasVisibleArea(fb.GetPresentedWindows().Last()), UiStrings.afB() + i);
+            fa.Invoke(fb.GetPresentedWindows().Where(fb.HasVisibleArea).All(probe.IsOnShelf),
                 UiStrings.afb() + i);
         }
         fb.SetStagePreviewScale(1.6);
@@ -377,7 +377,7 @@ internal sealed partial class HubController
             r.stageOffsets[r.Active.Id] = r.GetStageMaxScroll();
             // At the maximum offset the last window is hidden, yet its visible rect stays inside
             // the stage bounds.
-            fa.Invoke(r.IsWindowHidden(all[all.Length - 1]) && r.GetStageBounds().Contains(r.GetVisibleWindowRect(all[all.Length - 1])),
+            fa.Invoke(r.HasVisibleArea(all[all.Length - 1]) && r.GetStageBounds().Contains(r.GetVisibleWindowRect(all[all.Length - 1])),
                 UiStrings.afS() + func.edge);
             r.OpenOrMoveHandPanel(UiStrings.FrameWindow(), 0);
             HandPanelBinding handBinding = r.FindHandPanel(UiStrings.FrameWindow());

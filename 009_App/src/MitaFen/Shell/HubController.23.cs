@@ -33,7 +33,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             var bounds = hub.GetWindowsBounds();
             var stageWindow = hub.GetStageWindow();
             check(!hub.Active.StageListLeft, UiStrings.afV());
-            foreach (var window in hub.Active.Windows.Where(hub.IsWindowHidden)) {
+            foreach (var window in hub.Active.Windows.Where(hub.HasVisibleArea)) {
                 check(bounds.Contains(hub.GetVisibleWindowRect(window)), UiStrings.afv() + window.Name);
             }
             var boxes = hub.Active.Windows.Select(hub.GetWindowDisplayRect).ToArray();

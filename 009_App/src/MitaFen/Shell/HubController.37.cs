@@ -594,8 +594,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             string key = item.Key;
             DockPanelState state = item.Value;
-            // Hidden when held in a hand, or when IsDockChainBlocked returns false.
-            if (IsPanelAttachedToHand(key) || !IsDockChainBlocked(key))
+            // Hidden when held in a hand, or when its dock chain is not clear.
+            if (IsPanelAttachedToHand(key) || !IsDockChainClear(key))
             {
                 state = state with { Visible = false };
             }

@@ -20,7 +20,7 @@ internal sealed partial class HubController
         // The dock-chain check runs first, so a panel docked anywhere under the workspace or a
         // content window stays hidden while the workspace is opening, while the hand workspace is
         // moving, or while it is open but the projection is not ready.
-        if (!IsDockChainBlocked(key))
+        if (!IsDockChainClear(key))
             return false;
         // The walk is capped at one hop more than the number of dock links, so a cyclic chain ends
         // with false instead of looping. A chain of N links has at most N parents.
@@ -48,7 +48,7 @@ internal sealed partial class HubController
         return false;
     }
 
-    private bool IsDockChainBlocked(string key)
+    private bool IsDockChainClear(string key)
     {
         // The method returns true only when the chain reaches a root within the hop cap and no
         // ancestor is workspace-owned during opening, moving, or an unready projection. Running

@@ -84,7 +84,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
    surface.SetSortOrder((uint)(contentRenderable?(int)PanelOrderFor(key):60));
    var content=contentRenderable?contentWindows.GetValueOrDefault(key):null;
    if(content!=null)content.Surface=surface;
-   if(!IsWindowHidden(workspace)){surface.SetVisible(false);surface.Interactive=false;continue;}
+   if(!HasVisibleArea(workspace)){surface.SetVisible(false);surface.Interactive=false;continue;}
    // During a hand drag of this window, bounds follow the live drag rectangle instead of the
    // stored stage rect.
    Rect bounds;if(!contentRenderable&&dragKind==UiStrings.LayoutDrag()&&dragHand>=0&&layoutDragged?.Id==workspace.Id)bounds=new(layoutPosition.X,layoutPosition.Y,layoutWidth,layoutHeight);
@@ -128,7 +128,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
     // The interactive flag is saved before the fade or reset and ANDed back afterwards, so the
     // fade step can never grant interaction.
     var desktopInteractive=surface.Interactive;
-    if(!IsDockChainBlocked(key))surface.HideAndReset();
+    if(!IsDockChainClear(key))surface.HideAndReset();
     else surface.UpdateFade(visible&&workspace.Visible&&surface.Frames>0,i,ReducedMotion,false);
     surface.Interactive&=desktopInteractive;
    }else{surface.SetVisible(visible&&workspace.Visible&&surface.Frames>0);surface.Interactive&=!surface.PlacementMoving;}

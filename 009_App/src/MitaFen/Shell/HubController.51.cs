@@ -124,7 +124,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if(IsSpecialTarget(key)) { ToggleWindow(key); return; }
         if(residentHand is WidgetView)
         {
-            ActivateWidget(key);
+            CloseWidgetPanel(key);
             return;
         }
         // An active drag on this panel is finished before the panel is hidden.

@@ -48,7 +48,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private ToolbarItem[] ActionsFor(string key, PanelState view,
         ToolbarItem[]? extensions) =>
         BuildLayout(key, view, extensions).Actions;
-    private void ActivateWidget(string key)
+    private void CloseWidgetPanel(string key)
     {
         if (!widgetViews.TryGetValue(key, out var widget) || !widget.Open) return;
         // A drag of this widget is finished before it toggles, so the drag does not outlive it.
@@ -225,9 +225,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             layoutDragHand < 0 && (key != Hits.Workspaces || !HandWorkspaceMoving)))
         {
             if (view.Toolbar.Settings.Visible) RemoveToolbarPlacement(key);
-            // When the dock chain is blocked, the toolbar state is cleared but the surface only
-            // fades out and turns non-interactive instead of being reset.
-            if (IsPanelVisible(key, view) && IsDockChainBlocked(key) &&
+            // While the panel stays shown on a clear dock chain, the toolbar state is cleared but the
+            // surface only fades out and turns non-interactive instead of being reset.
+            if (IsPanelVisible(key, view) && IsDockChainClear(key) &&
                 view.Surface is { Visible: true } && view.Toolbar.Surface is { } linkedToolbar)
             {
                 view.Toolbar.Settings.Hide();

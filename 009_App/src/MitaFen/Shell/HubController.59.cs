@@ -704,7 +704,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     private bool IsWindowPresented(HubWindow window)
     {
-        return Active.Presents(window) && IsWindowHidden(window);
+        return Active.Presents(window) && HasVisibleArea(window);
     }
 
     private void ScrollWorkspaceTabsBack()

@@ -788,7 +788,7 @@ if (window.Visible)
 {
 if (owner10.IsWindowVisible(window) || preview && owner10.Active.Presents(window))
 {
-return owner10.IsWindowHidden(window);
+return owner10.HasVisibleArea(window);
 }
 }
 return false;

@@ -105,7 +105,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         using (var context = visual.RenderOpen()) paint(context);
         var bitmap = new RenderTargetBitmap(
             width * scale, height * scale,
-            FlatWristPageTop * scale, FlatWristPageTop * scale,
+            96 * scale, 96 * scale,
             PixelFormats.Pbgra32);
         bitmap.Render(visual);
         // Frozen so the bitmap cannot change after rendering and can be used from other threads.

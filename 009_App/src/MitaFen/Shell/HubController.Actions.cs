@@ -32,7 +32,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private int GetBatteryPageCount() => BatteryPageCount;
     private int GetWristBatteryPage() => wristBatteryPage;
     private void ShowWristPanel() => HideAllPanels();
-    private void SetWindowVisibility() => SetDetailOpen(false);
+    private void CloseDetail() => SetDetailOpen(false);
 
     private void SetScaleSmall() => FitSelectedWindow(0.9);
     private void ResetScale() => FitSelectedWindow(0d);
@@ -56,8 +56,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private void ShowNotice() => BeginSourcePicker(yq());
     private void ShowWarningNotice() => BeginSourcePicker(yq());
 
-    private bool IsWindowVisibleInHub(HubWindow window) => window.Visible && IsWindowHidden(window);
-    private bool IsPresentedVisible(HubWindow window) => Active.Presents(window) && IsWindowHidden(window);
+    private bool IsWindowVisibleInHub(HubWindow window) => window.Visible && HasVisibleArea(window);
+    private bool IsPresentedVisible(HubWindow window) => Active.Presents(window) && HasVisibleArea(window);
 
     private void ResetLayout()
     {

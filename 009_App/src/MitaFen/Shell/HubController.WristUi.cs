@@ -265,7 +265,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         painter.DrawRoundedFrame(WristPanelBackground, theme.Palette.StrongBorder, panel);
         painter.BeginRegion(8, WristDetailsTop);
         painter.DrawTextInRect(current.Title, new Rect(8, 4, width - 56, 32), HelpBodySize, null, TextAlignment.Left, false, false);
-        painter.DrawIconButton(UiStrings.CloseIcon(), new Rect(width - 36, 4, 32, 32), SetWindowVisibility, false, null, null, true);
+        painter.DrawIconButton(UiStrings.CloseIcon(), new Rect(width - 36, 4, 32, 32), CloseDetail, false, null, null, true);
         // Content starts 40 px below the header. Regions are closed in reverse order at the end.
         painter.BeginRegion(0, 40);
         var wristDetailBox = new Rect(0, 0, width, WristDetailViewportHeight);

@@ -32,7 +32,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // Placement is applied before the hide check below, so a hidden surface still tracks its
         // transform.
         surface.SetPlacement(placement.Item1, placement.Item2, (float)GetPanelOpacity(key));
-        if (IsPanelAttachedToHand(key) || !IsDockChainBlocked(key) || GetDockParent(key) is not null && !IsPanelVisible2(key))
+        if (IsPanelAttachedToHand(key) || !IsDockChainClear(key) || GetDockParent(key) is not null && !IsPanelVisible2(key))
         {
             surface.HideAndReset();
             HideToolbar(state);

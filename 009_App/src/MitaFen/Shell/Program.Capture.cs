@@ -800,9 +800,9 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         foreach (HubWindow window in Active.Windows.Where(window => !IsLayoutOnly(window)))
         {
             // A window is skipped for this call when it has no surface, its surface is hidden, it
-            // fails IsWindowHidden, or no source frame is found for it.
+            // has no visible area, or no source frame is found for it.
             if (!windows.TryGetValue(window.Id, out OverlaySurface? surface) || !surface.Visible
-                || !IsWindowHidden(window) || FindSourceFrame(window) is not { } source)
+                || !HasVisibleArea(window) || FindSourceFrame(window) is not { } source)
             {
                 continue;
             }
