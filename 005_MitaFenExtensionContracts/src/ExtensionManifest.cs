@@ -1,36 +1,23 @@
-using System.Text.Json.Serialization;
-
 namespace MitaFen.ExtensionContracts;
 
-public sealed record InstanceTypeContribution(
+/// <summary>
+/// Only the last four parameters default to null; every earlier one must be supplied.
+/// </summary>
+public sealed record ExtensionManifest(
+    int ManifestVersion,
     string Id,
-    string TitleKey,
-    bool SupportsMultipleInstances = true)
-{
-    /// <summary>
-    /// Written as an explicit null when unset.
-    /// </summary>
-    public string? FeatureId { get; init; }
-}
-
-public sealed record ManagementPageContribution(
-    string Id,
-    string TitleKey,
-    string InitialView)
-{
-    /// <summary>
-    /// When null, these three properties are left out of written JSON rather than written as null.
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? InstanceTypeId { get; init; }
-
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string[]? Surfaces { get; init; }
-
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? Purpose { get; init; }
-}
-
-public sealed record FeatureContribution(string Id, string TitleKey);
-
-public sealed record FeatureState(string Id, bool Enabled);
+    string Version,
+    string NameKey,
+    string Author,
+    string DefaultLanguage,
+    Dictionary<string, string> Languages,
+    ApiRange Api,
+    int DataVersion,
+    RuntimeEntry Runtime,
+    Contributions Contributes,
+    Capabilities Capabilities,
+    string[] RequiredFeatures,
+    string? DescriptionKey = null,
+    string? Icon = null,
+    string? Preview = null,
+    string? LicenseFile = null);

@@ -1,7 +1,7 @@
 namespace MitaFen.Shell;
 
 /// <summary>
-/// Hidden strings of the panel commands (HubController.51.cs), read as properties. Each returns
+/// Hidden strings of the panel commands (HubController.PanelCommands.cs), read as properties. Each returns
 /// its own name, like Localization.UiStrings.
 /// </summary>
 internal static class w
