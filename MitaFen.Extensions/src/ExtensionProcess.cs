@@ -9,8 +9,8 @@ using MitaFen.ExtensionContracts;
 namespace MitaFen.Extensions;
 
 /// <summary>
-/// Host side of one running managed extension: starts the worker program (010
-/// MitaFen.ExtensionWorker) with the arguments pipe name, activation, package root, entry assembly
+/// Host side of one running managed extension: starts the worker program
+/// (MitaFen.ExtensionWorker) with the arguments pipe name, activation, package root, entry assembly
 /// and entry type, and talks to it over RpcLink on that pipe.
 /// Host to worker: extension.start (ExtensionBootstrap, replies the optional interfaces),
 /// instance.create/duplicate/restore/deleted, view.attach/update/detach, action.invoke,
