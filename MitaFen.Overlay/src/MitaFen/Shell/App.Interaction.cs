@@ -545,7 +545,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     /// </summary>
     private PointerHit? FindHitTarget(ControllerState hand, string? excludedTransfer = null)
     {
-        var collector = new HitCollector { excludedTransfer = excludedTransfer, owner9 = this, pointerSource = hand };
+        var collector = new HitCollector { excludedTransfer = excludedTransfer, owner = this, pointerSource = hand };
         if (!hand.Valid || !hand.AimAvailable) return null;
         collector.hits = new List<PointerHit>();
         if (sourcePicker != UiStrings.Hidden()) collector.CollectHit(UiStrings.SourceWindow(), sourceWindow, null);

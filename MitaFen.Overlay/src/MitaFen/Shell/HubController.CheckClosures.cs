@@ -538,7 +538,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal Task<CapabilityResult> InvokeCapabilityAsync(string? caller, CapabilityRequest request, CancellationToken cancellationToken)
         {
-            var handler = new CapabilityHandler { owner18 = this, request = request };
+            var handler = new CapabilityHandler { owner = this, request = request };
             // The capability runs on the dispatcher at Background priority, and the token can
             // cancel the queued operation.
             return dispatcher.InvokeAsync(new Func<CapabilityResult>(handler.RunCapability), System.Windows.Threading.DispatcherPriority.Background, cancellationToken).Task;
@@ -567,7 +567,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void InvokeManagementAction(string name, object value, string expected)
         {
-            var wait = new RevisionWait { owner20 = this, expected = expected };
+            var wait = new RevisionWait { owner = this, expected = expected };
             var snapshot = this.GetManagementPage();
             wait.revision = snapshot.View.Revision;
             // The view revision is read before the action is invoked, so IsRevisionAdvanced can
@@ -656,22 +656,22 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     private sealed class CapabilityHandler
     {
         public CapabilityRequest request;
-        public ExtensionBridge owner18;
+        public ExtensionBridge owner;
 
         internal CapabilityResult RunCapability()
         {
             if (request.Capability == UiStrings.lG())
             {
-                return owner18.runtime.GetCapabilityResult();
+                return owner.runtime.GetCapabilityResult();
             }
 
             if (request.Capability == UiStrings.lh())
             {
-                return new CapabilityResult(true, ExtensionJson.Value(new GuidPayload<Guid>(owner18.runtime.Active.Id)), null);
+                return new CapabilityResult(true, ExtensionJson.Value(new GuidPayload<Guid>(owner.runtime.Active.Id)), null);
             }
 
             // Any other capability's reply text must be valid JSON, or deserialization throws.
-            return new CapabilityResult(true, JsonSerializer.Deserialize<JsonElement>(owner18.runtime.HandleCapabilityRequest(request)), null);
+            return new CapabilityResult(true, JsonSerializer.Deserialize<JsonElement>(owner.runtime.HandleCapabilityRequest(request)), null);
         }
     }
 
@@ -679,11 +679,11 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         public long revision;
         public string expected;
-        public ExtensionBridge owner20;
+        public ExtensionBridge owner;
 
         internal bool IsRevisionAdvanced()
         {
-            return owner20.GetManagementPage().View.Revision > revision && owner20.ReadFirstUiText() == expected;
+            return owner.GetManagementPage().View.Revision > revision && owner.ReadFirstUiText() == expected;
         }
     }
 

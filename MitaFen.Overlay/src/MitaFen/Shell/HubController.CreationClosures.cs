@@ -93,13 +93,13 @@ internal sealed partial class HubController
     /// </summary>
     private sealed class ChoiceApplyAction
     {
-        public OptionsBuildContext owner15;
+        public OptionsBuildContext owner;
         public ContributionOption choice;
 
         internal bool MatchesChoiceInstance(ExtensionInstance instance) => instance.Id == choice.InstanceId;
 
         internal void ApplyChoice() =>
-            owner15.hub.PlaceInstanceOnWorkspace(choice.Kind, choice.ExtensionId, choice.ContributionId, choice.InstanceId, owner15.workspace);
+            owner.hub.PlaceInstanceOnWorkspace(choice.Kind, choice.ExtensionId, choice.ContributionId, choice.InstanceId, owner.workspace);
     }
 
     private sealed class ContentWindowMatch

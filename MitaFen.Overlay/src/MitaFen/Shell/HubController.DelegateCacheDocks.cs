@@ -497,11 +497,11 @@ return UiStrings.Wk() + window.Id.ToString() == panelEntry.Value.Parent;
 private sealed class ActiveParentMatcher
 {
 public string parent;
-public HubController owner3;
+public HubController owner;
 
 internal bool MatchesActivePresentParent(HubWindow window)
 {
-return string.Concat(UiStrings.WindowKeyPrefix(), window.Id.ToString()) == parent && owner3.Active.Presents(window);
+return string.Concat(UiStrings.WindowKeyPrefix(), window.Id.ToString()) == parent && owner.Active.Presents(window);
 }
 }
 
@@ -518,14 +518,14 @@ return UiStrings.WindowKeyPrefix() + window.Id.ToString() == root;
 private sealed class DockLookup
 {
 public string key;
-public HubController owner4;
+public HubController owner;
 public Func<HubWindow, bool> presentFilter;
 
 internal bool MatchesVisibleContent(HubWindow window)
 {
 // TryGetValue keeps windows without a surface from throwing. Idle hiding suppresses every match
 // regardless of surface state.
-return string.Concat(UiStrings.WindowKeyPrefix(), window.Id.ToString()) == key && owner4.Active.Presents(window) && owner4.windows.TryGetValue(window.Id, out OverlaySurface surface) && surface.Visible && !owner4.idle.Hidden;
+return string.Concat(UiStrings.WindowKeyPrefix(), window.Id.ToString()) == key && owner.Active.Presents(window) && owner.windows.TryGetValue(window.Id, out OverlaySurface surface) && surface.Visible && !owner.idle.Hidden;
 }
 }
 
@@ -551,12 +551,12 @@ return revision.Id == revisionId && revision.Available;
 
 private sealed class BubbleContext
 {
-public HubController owner5;
+public HubController owner;
 public string target;
 
 internal void ApplyTargetValue(float value)
 {
-owner5.SetTargetOpacity(target, value);
+owner.SetTargetOpacity(target, value);
 }
 }
 
@@ -574,20 +574,20 @@ owner.SelectConfigurationRevision(point.Id);
 private sealed class WorkspaceSwitcher
 {
 public Workspace workspace4;
-public HubController owner6;
+public HubController owner;
 
 internal void SwitchWorkspace()
 {
-if (workspace4.Id != owner6.Active.Id)
+if (workspace4.Id != owner.Active.Id)
 {
 // The menu mode is captured before the switch and then written back explicitly. Workspace menu
 // mode is kept, and any other mode becomes the default mode.
-bool keepMenu = owner6.workspaceMenu == UiStrings.WorkspaceMenuMode();
-owner6.SelectWorkspace(workspace4.Id);
-owner6.workspaceMenu = keepMenu ? UiStrings.WorkspaceMenuMode() : UiStrings.DefaultMode();
+bool keepMenu = owner.workspaceMenu == UiStrings.WorkspaceMenuMode();
+owner.SelectWorkspace(workspace4.Id);
+owner.workspaceMenu = keepMenu ? UiStrings.WorkspaceMenuMode() : UiStrings.DefaultMode();
 }
 // Runs on both paths, including when the chosen workspace is already active.
-owner6.nextUi = 0d;
+owner.nextUi = 0d;
 }
 }
 
@@ -627,7 +627,7 @@ return stream.Secure && stream.Available && stream.FullReady && (source is null 
 private sealed class LayoutCapabilityContext
 {
 public JsonElement data;
-public HubController owner7;
+public HubController owner;
 
 internal bool MatchesPayloadString(CaptureSource source)
 {
@@ -645,13 +645,13 @@ private sealed class LayoutWindowContext
 {
 public HubWindow window;
 public bool visible;
-public LayoutCapabilityContext owner8;
+public LayoutCapabilityContext owner;
 
 internal void ApplyVisibility()
 {
 // Visibility is set before the reflow, so the layout pass sees the new state.
 window.Visible = visible;
-owner8.owner7.Active.Reflow();
+owner.owner.Active.Reflow();
 }
 }
 
@@ -671,7 +671,7 @@ return instance.Id == (instanceId ?? definition.Id);
 private sealed class HitCollector
 {
 public string excludedTransfer;
-public HubController owner9;
+public HubController owner;
 public ControllerState pointerSource;
 public List<PointerHit> hits;
 
@@ -685,7 +685,7 @@ internal void CollectHit(string kind, OverlaySurface surface, HubWindow window =
 {
 // Wrist kinds are skipped only while the transfer being excluded is the hand wrist target. Other
 // kinds fall through to the general transfer check below.
-bool excluded = excludedTransfer != null && excludedTransfer == owner9.HandWristTarget;
+bool excluded = excludedTransfer != null && excludedTransfer == owner.HandWristTarget;
 if (excluded)
 {
 excluded = kind == UiStrings.HandWristKind() || kind == UiStrings.WristWindow();
@@ -698,24 +698,24 @@ string target;
 if (window is null)
 {
 // A kind with no linked key is used as its own target.
-target = owner9.MapFromLinkedKey(kind) ?? kind;
+target = owner.MapFromLinkedKey(kind) ?? kind;
 }
 else
 {
 // A window registered as a content window maps to its own content target. Every other window maps
 // to the stage.
-target = owner9.Active.ContentWindows.ContainsKey(window.Id) ? WindowTarget.Content(window.Id) : UiStrings.FrameWindow();
+target = owner.Active.ContentWindows.ContainsKey(window.Id) ? WindowTarget.Content(window.Id) : UiStrings.FrameWindow();
 }
 if (excludedTransfer != null)
 {
 // Parsed as docked || (opacity kind && opacity target matches). A surface counts as transferred
 // when it is docked to the excluded target or is the opacity control aimed at it.
-bool transferred = owner9.IsPanelDockedTo(target, excludedTransfer) || kind == UiStrings.OpacityBubble() && owner9.opacityTarget == excludedTransfer;
+bool transferred = owner.IsPanelDockedTo(target, excludedTransfer) || kind == UiStrings.OpacityBubble() && owner.opacityTarget == excludedTransfer;
 if (!transferred && excludedTransfer == UiStrings.FrameWindow())
 {
 // When the stage itself is excluded, every window the active workspace presents and both stage
 // kinds are also skipped.
-transferred = window is not null && owner9.Active.Presents(window) || kind == UiStrings.StageKind() || kind == UiStrings.StageScrollKind();
+transferred = window is not null && owner.Active.Presents(window) || kind == UiStrings.StageKind() || kind == UiStrings.StageScrollKind();
 }
 if (transferred)
 {
@@ -725,19 +725,19 @@ return;
 bool held = false;
 // Held is evaluated only while grip is pressed on a managed target with a resolved, visible panel.
 // Special targets use their window's open state instead of interactivity.
-if (pointerSource.Grip && owner9.IsManagedTarget(kind))
+if (pointerSource.Grip && owner.IsManagedTarget(kind))
 {
-PanelState panel = owner9.ResolvePanel(kind);
-if (panel != null && owner9.IsPanelVisible2(kind, panel))
+PanelState panel = owner.ResolvePanel(kind);
+if (panel != null && owner.IsPanelVisible2(kind, panel))
 {
-held = IsSpecialTarget(kind) ? owner9.IsWindowOpen(kind) : owner9.IsPanelInteractive(kind);
+held = IsSpecialTarget(kind) ? owner.IsWindowOpen(kind) : owner.IsPanelInteractive(kind);
 }
 }
-if (!owner9.IsPanelVisible(target))
+if (!owner.IsPanelVisible(target))
 {
 return;
 }
-HelpView help = owner9.surfaces(kind);
+HelpView help = owner.surfaces(kind);
 bool helpOpen = help != null && help.Open;
 // `|` binds tighter than `&&`, so this reads as non-null and visible and (interactive or held or
 // help open) and ray hit. A held panel or an open help view stays hittable even when its surface
@@ -746,7 +746,7 @@ if (surface != null && surface.Visible && surface.Interactive | held | helpOpen 
 {
 // Wrist page hits whose V coordinate lies beyond the page are dropped. Other kinds keep every UV
 // hit.
-if (kind != UiStrings.WristWindow() || !owner9.IsBeyondWristPage(uv.Y))
+if (kind != UiStrings.WristWindow() || !owner.IsBeyondWristPage(uv.Y))
 {
 hits.Add(new PointerHit(kind, surface, uv, distance, window));
 }
@@ -757,7 +757,7 @@ internal int GetHitLayerA(PointerHit hit)
 {
 // Returns 0 only for a hit resolving to the dialog target while the dialog is open. All other hits
 // get 1.
-if (!owner9.dialogView.Open || owner9.ResolveOpacityKey(hit.Kind) != UiStrings.Dialog())
+if (!owner.dialogView.Open || owner.ResolveOpacityKey(hit.Kind) != UiStrings.Dialog())
 {
 return 1;
 }
@@ -767,28 +767,28 @@ return 0;
 internal int GetHitLayerB(PointerHit hit)
 {
 // Returns 0 only for hits resolving to the current floating foreground.
-return owner9.ResolveOpacityKey(hit.Kind) != owner9.floatingForeground ? 1 : 0;
+return owner.ResolveOpacityKey(hit.Kind) != owner.floatingForeground ? 1 : 0;
 }
 }
 
 private sealed class FrameContext
 {
-public HubController owner10;
+public HubController owner;
 public bool preview;
 public Func<Guid, bool> idPredicate;
 
 internal bool IsContentWindowPresent(HubWindow window)
 {
-return owner10.Active.ContentWindows.ContainsKey(window.Id) && owner10.IsWindowVisible(window);
+return owner.Active.ContentWindows.ContainsKey(window.Id) && owner.IsWindowVisible(window);
 }
 
 internal bool IsPreviewablePresent(HubWindow window)
 {
 if (window.Visible)
 {
-if (owner10.IsWindowVisible(window) || preview && owner10.Active.Presents(window))
+if (owner.IsWindowVisible(window) || preview && owner.Active.Presents(window))
 {
-return owner10.HasVisibleArea(window);
+return owner.HasVisibleArea(window);
 }
 }
 return false;
@@ -797,7 +797,7 @@ return false;
 internal bool IsCaptureFailing(HubWindow window)
 {
 // Only the window under the pointer can report a capture failure.
-return owner10.pointer.Window == window.Id && owner10.captureFailures.ContainsKey(window.SourceId);
+return owner.pointer.Window == window.Id && owner.captureFailures.ContainsKey(window.SourceId);
 }
 
 internal bool IsWindowAbsent(Guid id)
@@ -806,7 +806,7 @@ WindowIdMatcher matcher = new WindowIdMatcher();
 matcher.windowId = id;
 // True when the active workspace has no window with this id, including when it has no windows at
 // all.
-return !owner10.Active.Windows.Any(matcher.MatchesWindowId);
+return !owner.Active.Windows.Any(matcher.MatchesWindowId);
 }
 }
 
@@ -822,23 +822,23 @@ return window.Id == windowId;
 
 private sealed class NewWindowContext
 {
-public HubController owner11;
+public HubController owner;
 public HubWindow window3;
 
 internal void AddWindow()
 {
-owner11.Active.Add(window3);
+owner.Active.Add(window3);
 }
 }
 
 private sealed class DuplicateWindowContext
 {
-public HubController owner12;
+public HubController owner;
 public HubWindow copy;
 
 internal void AddWindowCopy()
 {
-owner12.Active.Add(copy);
+owner.Active.Add(copy);
 }
 }
 

@@ -60,12 +60,12 @@ internal sealed partial class HubController
 
     private sealed class OptionLabelContext
     {
-        public OptionItemContext owner14;
+        public OptionItemContext owner;
         public string key;
         public string value;
 
         /// <summary>Draws the select button that opens this entry's choices.</summary>
-        internal void ApplyToolbarPanel(HudPainter painter, Rect bounds) => owner14.liveContext.kindContext.hub.Button(painter, key, value, bounds);
+        internal void ApplyToolbarPanel(HudPainter painter, Rect bounds) => owner.liveContext.kindContext.hub.Button(painter, key, value, bounds);
     }
 
     private sealed class OptionsBuildContext

@@ -239,14 +239,14 @@ namespace MitaFen.Shell
                     item.id = id;
                     item.titleKey = titleKey;
                     var label = new OptionLabelContext();
-                    label.owner14 = item;
-                    var selected = BuildWidgetMenu().Options.Where(label.owner14.MatchesSelectedEntry).ToArray();
+                    label.owner = item;
+                    var selected = BuildWidgetMenu().Options.Where(label.owner.MatchesSelectedEntry).ToArray();
                     // A fallback label is shown when nothing is selected. Otherwise the selected
                     // titles are joined.
-                    label.value = selected.Length == 0 ? LocalizationManager.Lookup(UiStrings.WR()) : string.Join(UiStrings.Wq(), selected.Select(label.owner14.ResolveTitle));
-                    label.key = UiStrings.Wr() + label.owner14.liveContext.kindContext.kind + UiStrings.Ke() + label.owner14.liveContext.live.Package.Manifest.Id + UiStrings.jr() + label.owner14.id;
-                    var name = label.owner14.liveContext.live.Package.Text(label.owner14.liveContext.live.Package.Manifest.NameKey, ExtensionLanguage);
-                    var title = label.owner14.liveContext.live.Package.Text(label.owner14.titleKey, ExtensionLanguage);
+                    label.value = selected.Length == 0 ? LocalizationManager.Lookup(UiStrings.WR()) : string.Join(UiStrings.Wq(), selected.Select(label.owner.ResolveTitle));
+                    label.key = UiStrings.Wr() + label.owner.liveContext.kindContext.kind + UiStrings.Ke() + label.owner.liveContext.live.Package.Manifest.Id + UiStrings.jr() + label.owner.id;
+                    var name = label.owner.liveContext.live.Package.Text(label.owner.liveContext.live.Package.Manifest.NameKey, ExtensionLanguage);
+                    var title = label.owner.liveContext.live.Package.Text(label.owner.titleKey, ExtensionLanguage);
                     // The title is omitted when it equals the extension name, compared ordinally.
                     var text = string.Equals(name, title, StringComparison.Ordinal) ? name : name + UiStrings.ib() + title;
                     panel.AddChild((CachedSizer)new LabeledField(text, new CustomElement(DelegateCache.Instance.GetControlHeight, label.ApplyToolbarPanel), true, 440d, 0.45, true, null));
@@ -287,11 +287,11 @@ namespace MitaFen.Shell
             for (var index = 0; index < installed.Length; index++)
             {
                 var apply = new ChoiceApplyAction();
-                apply.owner15 = state;
+                apply.owner = state;
                 apply.choice = installed[index];
                 var instance = extensionSnapshot.Management.Instances.FirstOrDefault(apply.MatchesChoiceInstance);
                 // Single requires exactly one action with this id. With none or several it throws.
-                var name = instance?.Name ?? live.Package.Text(live.Package.Manifest.Contributes.Actions.Single(apply.owner15.MatchesActionId).LabelKey, ExtensionLanguage);
+                var name = instance?.Name ?? live.Package.Text(live.Package.Manifest.Contributes.Actions.Single(apply.owner.MatchesActionId).LabelKey, ExtensionLanguage);
                 options.Add((name, apply.choice.Selected, new Action(apply.ApplyChoice)));
             }
 
