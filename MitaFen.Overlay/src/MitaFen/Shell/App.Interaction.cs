@@ -49,7 +49,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // one.
         if (input == null || !input.HeadValid) { SetStatus(UiStrings.HeadsetNotReady()); return; }
         FinishDrag();
-        CloseKeyboard(true);
+        ReleasePress(true);
         idle.Reset();
         var framePanel = FindHandPanel(UiStrings.FrameWindow());
         if (framePanel != null) framePanel.Collapsed = false;
@@ -196,7 +196,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // does not act.
         if (blocked != uacWasBlocked || epoch != uacEpoch)
         {
-            CloseKeyboard(true);
+            ReleasePress(true);
             ResetModifierState();
             ResetKeyboardState();
             waitForRelease[0] = waitForRelease[1] = true;
@@ -259,7 +259,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (oldPhase != gesture.Phase)
         {
             log($"{UiStrings.PhaseChanged()}{oldPhase}{UiStrings.PhaseArrow()}{gesture.Phase}{UiStrings.ProgressLabel()}{projection.Progress.ToString(UiStrings.ProgressFormat())}{UiStrings.FrameVisibleLabel()}{frame?.Visible}{UiStrings.FrameCountLabel()}{frame?.Frames}");
-            FinishDrag(); CloseKeyboard(true);
+            FinishDrag(); ReleasePress(true);
             // Entering Preview takes the current placement as the preview reference and resets
             // the distance offset and pose filter, so the preview starts where the workspace is.
             if (gesture.Phase == WorkspacePhase.Preview)
@@ -394,7 +394,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // A hand-off to an ongoing drag returns before any drag state is reset.
         if (BeginHandMove(hand, kind)) return;
         ClearOpacityTarget(null);
-        CloseKeyboard(true);
+        ReleasePress(true);
         BeginPanelDrag(kind);
         stageMotionFrom.Clear();
         dragStartedAt = clock.Elapsed.TotalMilliseconds;

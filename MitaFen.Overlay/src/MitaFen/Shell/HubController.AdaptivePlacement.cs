@@ -15,7 +15,7 @@ namespace MitaFen.Shell;
 
 internal sealed partial class HubController
 {
-    private bool IsPanelVisible2(string key)
+    private bool IsDockChainVisible(string key)
     {
         // The dock-chain check runs first, so a panel docked anywhere under the workspace or a
         // content window stays hidden while the workspace is opening, while the hand workspace is
@@ -34,7 +34,7 @@ internal sealed partial class HubController
                 return Active.Windows.Any(window => contentKey == UiStrings.Wk() + window.Id.ToString() && IsWindowPresented(window));
             }
             PanelState panel = ResolvePanel(key);
-            if (panel == null || !IsPanelVisible2(key, panel) || panel.Idle.Hidden || IsPanelAttachedToHand(key))
+            if (panel == null || !IsPanelAvailable(key, panel) || panel.Idle.Hidden || IsPanelAttachedToHand(key))
                 return false;
             if (!(IsSpecialTarget(key) ? IsWindowOpen(key) : panel.Open))
                 return false;
@@ -73,7 +73,7 @@ internal sealed partial class HubController
     {
         string parent = GetDockParent(key);
         if (parent == null) return true;
-        if (!IsPanelVisible2(parent)) return false;
+        if (!IsDockChainVisible(parent)) return false;
         string root = GetDockRoot(parent);
         return root == UiStrings.FrameWindow() || root.StartsWith(UiStrings.Wk(), StringComparison.Ordinal) ? WidgetWorkspaceActive : IsPanelInteractive(root);
     }
@@ -203,7 +203,7 @@ internal sealed partial class HubController
         if (key != null && opacityTarget != key)
             return;
         if (opacityBubble != null && sliderSurface == opacityBubble)
-            CloseKeyboard(true);
+            ReleasePress(true);
         opacityTarget = UiStrings.Empty();
         opacityHits.Clear();
         opacityBubble?.SetVisible(false);
@@ -612,7 +612,7 @@ internal sealed partial class HubController
         gesture.BlockChord();
         customPlacementSurface?.SetVisible(false);
         editModeHint?.SetVisible(false);
-        CloseKeyboard(true);
+        ReleasePress(true);
         // Both hands must release first, so the press that ended placement does not also act on
         // the UI.
         waitForRelease[0] = waitForRelease[1] = true;

@@ -34,7 +34,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
         internal void ToggleLayoutMenu()
         {
-            Host.CloseKeyboard(true);
+            Host.ReleasePress(true);
             Host.keyboardLayoutMenu = !Host.keyboardLayoutMenu;
             Host.nextUi = 0;
         }

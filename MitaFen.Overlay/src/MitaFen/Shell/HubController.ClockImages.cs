@@ -397,7 +397,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // An auto-hide action is ignored unless auto-hide is enabled.
             if (Project.KeyboardAutoHideEnabled)
-                CloseKeyboard2(false);
+                CloseKeyboard(false);
         }
     }
     string IHeadsetSession.InputWarning => input == null || input.OverrideAvailable
@@ -686,7 +686,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // to a hand the hub no longer owns.
                 if (!captureLatch.Held[i])
                 {
-                    if (pointer.Hand == i) CloseKeyboard(true);
+                    if (pointer.Hand == i) ReleasePress(true);
                     if (dragHand == i || anchorHand == i)
                         FinishDrag();
                 }

@@ -728,7 +728,7 @@ bool held = false;
 if (pointerSource.Grip && owner.IsManagedTarget(kind))
 {
 PanelState panel = owner.ResolvePanel(kind);
-if (panel != null && owner.IsPanelVisible2(kind, panel))
+if (panel != null && owner.IsPanelAvailable(kind, panel))
 {
 held = IsSpecialTarget(kind) ? owner.IsWindowOpen(kind) : owner.IsPanelInteractive(kind);
 }

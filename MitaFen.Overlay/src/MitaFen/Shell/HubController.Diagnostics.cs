@@ -148,8 +148,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             workspace.TryBeginStageDrag(0, hand, frame, 1400); workspace.TryBeginStageDrag(0, hand, frame, 1900);
             check(ReferenceEquals(workspace.GetStageWindow(), front) && workspace.pointer.Window == front.Id && workspace.pointer.Busy,
                 "작업 표시줄 버튼으로 전환되는 상호작용 중 우클릭은 피크 창에 전달하고 즉시 실행을 종료해야 합니다.");
-            workspace.CloseKeyboard(false);
-            // CloseKeyboard(false) must emit the device-four event exactly once. A second release
+            workspace.ReleasePress(false);
+            // ReleasePress(false) must emit the device-four event exactly once. A second release
             // would make the count 2.
             check(recorder.dragEvents.FindAll(DelegateCache.Instance.IsDeviceFour).Count == 1 && !workspace.pointer.Busy,
                 "닫힘/읽기 실패 경로는 보조 손 해제를 기다리지 않고 눌린 마우스 단추를 즉시 해제해야 합니다.");
@@ -185,7 +185,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             check(workspace.pointer.Busy && recorder.events.Contains(2u), "입력 시작 후 대상 잠금은 진행 중인 클릭 궤적을 방해해서는 안 됩니다.");
             // Rejection is switched back on before closing, so the check covers shutdown while the
             // recorder is refusing input.
-            recorder.reject = true; workspace.CloseKeyboard(true);
+            recorder.reject = true; workspace.ReleasePress(true);
             check(!workspace.pointer.Busy && !workspace.desktopInput.Enabled, "프로젝트 전다면은 진행 중인 입력과 마우스 모드를 끝까지 중지해야 합니다.");
         }
     }

@@ -295,7 +295,7 @@ internal sealed partial class HubController
                 initialized = true;
                 RunOverlayDockChecks(log.AppendCheckToFile, log.directory);
                 RunDockScenario(log.AppendCheckToFile);
-                RunChecks2(log.AppendCheckToFile);
+                RunDockConstraintChecks(log.AppendCheckToFile);
                 RunDockingBenchmark(log.AppendCheckToFile, DelegateCache.Instance.ApplyFrameText, log.directory);
             }
         }

@@ -12,7 +12,7 @@ internal sealed partial class HubController : IDisposable
 	/// Runs each scenario and reports through check, which takes a pass flag and a message; the
 	/// checks return nothing themselves.
 	/// </summary>
-	private static void RunChecks2(Action<bool, string> check)
+	private static void RunDockConstraintChecks(Action<bool, string> check)
 	{
 		using (HubController host = new HubController(static (string _) => { }, false, null, static (uint _) => { }, null, null, null, false))
 		{

@@ -245,6 +245,6 @@ namespace MitaFen.Shell {
       // 0.28125.
       if (panel is ContentWindowState s) { float width = (float)((FindHandPanel(key)?.Width ?? s.Width) * GetPanelScale(key, 0)); return (GetPanelPose(key, s.Pose), width, width * (float)(s.Content.Height / s.Content.Width)); }
       float scale = GetPixelScale(key, panel); return (GetResizedPose(key, panel), scale * GetSurfaceWidth(key, panel), scale * GetSurfaceHeight(key, panel)); }
-    private bool IsPanelVisible2(string key, PanelState panel) => key == Localization.UiStrings.HandWorkspaceTarget() || IsSpecialTarget(key) || (panel is WidgetView widget ? IsWidgetAvailable(widget.Definition) : panel is ContentWindowState content && content.Content.Visible && Active.ContentWindows.ContainsKey(content.Content.Id));
+    private bool IsPanelAvailable(string key, PanelState panel) => key == Localization.UiStrings.HandWorkspaceTarget() || IsSpecialTarget(key) || (panel is WidgetView widget ? IsWidgetAvailable(widget.Definition) : panel is ContentWindowState content && content.Content.Visible && Active.ContentWindows.ContainsKey(content.Content.Id));
   }
 }

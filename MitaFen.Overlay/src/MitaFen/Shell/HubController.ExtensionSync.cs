@@ -243,7 +243,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 					// An unavailable widget ends its drag and its keyboard and hides its surface.
 					// It is still checked for repaint below.
 					if (dragHand >= 0 && dragKind == pair.Key) FinishDrag();
-					if (widgetScrollKey == pair.Key) CloseKeyboard(true);
+					if (widgetScrollKey == pair.Key) ReleasePress(true);
 					if (pair.Value.Surface is { } idle)
 					{
 						idle.SetVisible(false);

@@ -308,7 +308,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             harness.ReconcileSources(new List<CaptureSource>());
             // With every source gone, the pointer is freed and only hand 0 must wait for release.
             check(!harness.pointer.Busy && harness.waitForRelease[0] && !harness.waitForRelease[1], UiStrings.LostSourceReleasesPointerCheck());
-            harness.CloseKeyboard(true);
+            harness.ReleasePress(true);
             Array.Clear(harness.waitForRelease);
             harness.pointer.TryAcquire(1, null);
             harness.ReconcileSources(new List<CaptureSource> { first });

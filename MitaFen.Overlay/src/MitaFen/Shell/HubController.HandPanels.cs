@@ -73,7 +73,7 @@ internal sealed partial class HubController
                 && open
                 && !mountedPanel.Collapsed
                 && view != null
-                && IsPanelVisible2(mountedPanel.Target, view);
+                && IsPanelAvailable(mountedPanel.Target, view);
             // This has hysteresis. Becoming visible needs the head within about 75.5 degrees of
             // the panel's +Z normal (cos 0.25). Staying visible allows up to about 87 degrees (cos
             // 0.05), so the panel does not flicker at the edge. The 0.1 m minimum also keeps the
@@ -313,7 +313,7 @@ internal sealed partial class HubController
 
         var widget = ResolvePanel(window);
         if (window != WindowTarget.Workspace
-            && (widget == null || !IsPanelVisible2(window, widget)))
+            && (widget == null || !IsPanelAvailable(window, widget)))
         {
             return false;
         }
@@ -412,7 +412,7 @@ internal sealed partial class HubController
         }
 
         ClearOpacityTarget(null);
-        CloseKeyboard(true);
+        ReleasePress(true);
         var moving = Active.HandPanels[(FollowTarget)previous];
         // If the other hand holds a panel, the two swap hands. Otherwise the old slot is emptied.
         if (Active.HandPanels.Remove((FollowTarget)newHand, out var displaced))
@@ -445,7 +445,7 @@ internal sealed partial class HubController
             return false;
         }
         var grabbedHand = GetFollowTargetIndex(dragWindowKey);
-        if (grabbedHand < 0 || !hands[grabbedHand].Valid || !hands[grabbedHand].Bound || ResolvePanel(dragWindowKey) is not { } grabbedWidget || !IsPanelVisible2(dragWindowKey, grabbedWidget))
+        if (grabbedHand < 0 || !hands[grabbedHand].Valid || !hands[grabbedHand].Bound || ResolvePanel(dragWindowKey) is not { } grabbedWidget || !IsPanelAvailable(dragWindowKey, grabbedWidget))
         {
             FinishDrag();
             return true;
@@ -535,7 +535,7 @@ internal sealed partial class HubController
         ResetSpatialTransfer();
         ClearResizeFeedback();
         ClearOpacityTarget(null);
-        CloseKeyboard(true);
+        ReleasePress(true);
         windowDragSnapshot = State(null);
         dragHand = hand;
         dragKind = windowKey;

@@ -23,7 +23,7 @@ internal sealed partial class HubController
         // The result is a bit mask, bit i set for hand i, marking hands the keyboard pass already
         // consumed this frame.
         int grippedHands = ProcessKeyboardHands(now, hitTest, syntheticTestInput);
-        if (keyboardForDesktop) { CloseKeyboard(true); return; }
+        if (keyboardForDesktop) { ReleasePress(true); return; }
         // An active layout drag owns both hands for the frame, so no per-hand handling runs.
         if (layoutDragHand >= 0) { UpdateLayoutDrag(hitTest, syntheticTestInput); return; }
         bool hoveredDesktop = false;
@@ -40,7 +40,7 @@ internal sealed partial class HubController
             {
                 ReleaseContact(i, true);
                 waitForRelease[i] = true;
-                if (pointer.Hand == i) { CloseKeyboard(true); }
+                if (pointer.Hand == i) { ReleasePress(true); }
                 continue;
             }
             if (waitForRelease[i])
@@ -143,9 +143,9 @@ internal sealed partial class HubController
                 }
             }
             // Any active drag, or the setup phase, suppresses pointer actions for this hand.
-            if (dragHand >= 0 || gesture.Phase == WorkspacePhase.Preview) { CloseKeyboard(true); continue; }
+            if (dragHand >= 0 || gesture.Phase == WorkspacePhase.Preview) { ReleasePress(true); continue; }
             // A grip that started no drag still consumes the hand.
-            if (hand.Grip) { if (pointer.Hand == i) CloseKeyboard(true); continue; }
+            if (hand.Grip) { if (pointer.Hand == i) ReleasePress(true); continue; }
             // Another hand owns the pointer.
             if (pointer.Busy && pointer.Hand != i) continue;
             if (HandleWristTouchpad(i, hand, direct, now)) continue;
@@ -167,7 +167,7 @@ internal sealed partial class HubController
                         nextUi = 0;
                     }
                 }
-                else CloseKeyboard(true);
+                else ReleasePress(true);
                 continue;
             }
             if (heldKey is not null && pointer.Hand == i) { UpdateHeldKey(i, hand, direct, now); continue; }
@@ -177,7 +177,7 @@ internal sealed partial class HubController
             {
                 uint captureButtons = GetMouseButtons(hand);
                 bool buttonDown = captureButtons != 0;
-                if (!RayTargetsPointerWindow(pointer.Window)) { CloseKeyboard(true); continue; }
+                if (!RayTargetsPointerWindow(pointer.Window)) { ReleasePress(true); continue; }
                 if (!buttonDown)
                 {
                     // The release is sent at the last dragged position, or at the press point if
@@ -188,7 +188,7 @@ internal sealed partial class HubController
                         FindSourceWithFrame(pointerWindow) is { } target &&
                         !captureFailures.ContainsKey(pointerWindow.SourceId))
                         SendPointerToDesktop(target, releaseHit.Uv);
-                    CloseKeyboard(false);
+                    ReleasePress(false);
                     continue;
                 }
                 ApplyMouseButtons(captureButtons);
@@ -565,7 +565,7 @@ internal sealed partial class HubController
     void ToggleTouchModeFor(ContentWindowState hit)
     {
         autoKeyboard.Invalidate();
-        CloseKeyboard(true);
+        ReleasePress(true);
         hit.State.DesktopTouchMode = !hit.State.DesktopTouchMode;
         desktopInput.TouchMode = hit.State.DesktopTouchMode;
         // Both hands must release first, so the press that toggled the mode does not reach the
@@ -592,7 +592,7 @@ internal sealed partial class HubController
     void ToggleTouchMode(HandPanelBinding? binding)
     {
         autoKeyboard.Invalidate();
-        CloseKeyboard(true);
+        ReleasePress(true);
         if (binding is null) Project.DesktopTouchMode = !Project.DesktopTouchMode;
         else binding.DesktopTouchMode = !binding.DesktopTouchMode;
         desktopInput.TouchMode = binding?.DesktopTouchMode ?? Project.DesktopTouchMode;

@@ -203,7 +203,7 @@ internal sealed partial class HubController
     /// </summary>
     string HandWristTarget => Active.HandPanels.TryGetValue(Project.Wrist.RightHand ? FollowTarget.RightHand : FollowTarget.LeftHand, out var binding) && !binding.Collapsed &&
         binding.Target is var target && (target != UiStrings.FrameWindow() || HandWorkspaceCompact) && ResolvePanel(target) is { } window &&
-        (IsSpecialTarget(target) ? IsWindowOpen(target) : window.Open) && IsPanelVisible2(target, window) ? target : UiStrings.Bx();
+        (IsSpecialTarget(target) ? IsWindowOpen(target) : window.Open) && IsPanelAvailable(target, window) ? target : UiStrings.Bx();
     bool FlatWristPresentation => Project.FlatWrist || HandWristTarget.Length > 0;
     void ApplyWristLayoutTarget()
     {

@@ -129,7 +129,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     void ResetSlider(string key)
     {
-        if (learningScroll?.Key == key || buttonPress?.Kind == key || sliderSurface != null && surfaces(key)?.Surface == sliderSurface) CloseKeyboard(true);
+        if (learningScroll?.Key == key || buttonPress?.Kind == key || sliderSurface != null && surfaces(key)?.Surface == sliderSurface) ReleasePress(true);
     }
 
     void SetScrollOffset(HelpView item, int key, double offset)
@@ -151,7 +151,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // grip press reach other handlers.
             if (!(!h.Grip && dragHand < 0 && view.Open && view.Generation == drag.Generation && PublicationCurrent(drag.Key, view) && view.Surface?.Visible == true))
             {
-                CloseKeyboard(true);
+                ReleasePress(true);
                 return !h.Grip;
             }
             if (!h.Trigger)
@@ -163,7 +163,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 var released = pressed == null ? null : view.Hits.FirstOrDefault(d => d.Bounds.Contains(pressed.Bounds.Location));
                 // Called before Activate, so the activated control runs after this interaction has
                 // been closed.
-                CloseKeyboard(true);
+                ReleasePress(true);
                 released?.Activate(0f);
                 return true;
             }
@@ -364,7 +364,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     void ShowWindow(string key, HelpView item, float depth)
     {
         ResetSlider(key); if (dragHand >= 0 && dragKind == key) FinishDrag();
-        if (windowResize?.Key == key) CloseKeyboard(true);
+        if (windowResize?.Key == key) ReleasePress(true);
         item.Open = item.Visible = true; item.Generation++; item.Dirty = true;
         if (input?.HeadValid == true)
         {
@@ -380,7 +380,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         var item = surfaces(key); if (item == null) return; if (isPractice && key == LeftKey) practiceExit = true; ResetSlider(key);
         if (dragHand >= 0 && dragKind == key) FinishDrag();
-        if (windowResize?.Key == key) CloseKeyboard(true);
+        if (windowResize?.Key == key) ReleasePress(true);
         item.Open = false; item.Generation++; item.Hits.Clear(); item.Regions.Clear(); item.Surface?.SetVisible(false);
         HideToolbar(item); ClearOpacityTarget(key);
         if (floatingForeground == key) SetFloatingForeground(Constants.None);

@@ -35,7 +35,7 @@ sealed partial class HubController
             if (changedWindows.Contains(pointerWindow))
             {
                 int hand = this.pointer.Hand;
-                this.CloseKeyboard(true);
+                this.ReleasePress(true);
                 if (hand >= 0) this.waitForRelease[hand] = true;
             }
         }
@@ -230,7 +230,7 @@ sealed partial class HubController
         // Teardown runs while the old project is still assigned, before it is replaced.
         this.ResetWorkspace();
         this.DeactivateWorkspace();
-        this.CloseKeyboard(true);
+        this.ReleasePress(true);
         Project = project;
         // FindIndex returns -1 when the saved active id matches no workspace; Max turns that into
         // the first workspace.
@@ -256,7 +256,7 @@ sealed partial class HubController
         // Switching to the hand already in use does nothing.
         if (Project.Wrist.RightHand == rightHand) return;
         this.FinishDrag();
-        this.CloseKeyboard(true);
+        this.ReleasePress(true);
         // The JSON round trip makes separate copies, so the stored per-hand preferences and the
         // live Wrist never share one instance.
         WristPreferences current = JsonSerializer.Deserialize<WristPreferences>(JsonSerializer.Serialize(Project.Wrist));
@@ -282,7 +282,7 @@ sealed partial class HubController
         }
 
         this.FinishDrag();
-        this.CloseKeyboard(true);
+        this.ReleasePress(true);
         bool keyboardWasOpen = keyboardOpen;
         this.DeactivateWorkspace();
         bool adaptivePosition = SharedOptions.AdaptivePosition;

@@ -89,7 +89,7 @@ internal sealed partial class HubController
             }
             else if (reason == null && panel == null)
                 reason = HostActionErrors.Unsupported;
-            else if (reason == null && panel != null && !IsPanelVisible2(target.Id, panel))
+            else if (reason == null && panel != null && !IsPanelAvailable(target.Id, panel))
                 reason = HostActionErrors.Unavailable;
             // A docked panel's opacity cannot be set on its own.
             if (reason == null && actionId == Commands.SetPanelOpacity && GetDockParent(target.Id) != null)

@@ -180,7 +180,7 @@ internal sealed partial class HubController
         // with no hit, (-1, -1) lies outside every key.
         if (!current.Trigger || !keyboardOpen || !KeyboardInputEnabled || hit?.Kind != KindKeyboard || !held.Bounds.Contains(point))
         {
-            CloseKeyboard(true);
+            ReleasePress(true);
             // A still-held trigger must be released before this hand can press anything else.
             if (current.Trigger) waitForRelease[hand] = true;
             return;
@@ -306,15 +306,15 @@ internal sealed partial class HubController
         return pointer.Window == value.Id || FindSourceForWindow(value) is not null;
     }
 
-    private void CloseKeyboard(bool keyboard = true)
+    private void ReleasePress(bool cancelled = true)
     {
         if (!openingSurfaceText) ReleaseAllContacts();
         settingsReorderHand = -1;
         settingsReorderKey = settingsReorderItemId = string.Empty;
         try
         {
-            desktopInput.ReleaseAll(keyboard);
-            CaptureDesktopClick(keyboard);
+            desktopInput.ReleaseAll(cancelled);
+            CaptureDesktopClick(cancelled);
         }
         catch (PauseRequestException ex)
         {

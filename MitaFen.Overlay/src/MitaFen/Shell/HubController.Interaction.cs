@@ -20,7 +20,7 @@ internal sealed partial class HubController
         // other handlers still see the sample.
         if (!IsPanelVisible(key))
         {
-            if (windowResize != null) CloseKeyboard(true);
+            if (windowResize != null) ReleasePress(true);
             return false;
         }
         if (windowResize is { } active)
@@ -31,7 +31,7 @@ internal sealed partial class HubController
             PanelState? activeView = ResolvePanel(active.Key);
             if (activeView == null || !IsPanelVisible(active.Key, activeView) || sample.Grip || dragHand >= 0)
             {
-                CloseKeyboard(true);
+                ReleasePress(true);
                 // The gesture is consumed unless grip is held, which lets the grip go on to start
                 // a grab.
                 return !sample.Grip;
@@ -43,7 +43,7 @@ internal sealed partial class HubController
                 if (activeView.LayoutWidth == active.Width && GetLayoutHeight(active.Key, activeView) == active.Height)
                 {
                     ReleaseWindowResize();
-                    CloseKeyboard(false);
+                    ReleasePress(false);
                     return true;
                 }
                 Remember(active.Snapshot);
@@ -53,10 +53,10 @@ internal sealed partial class HubController
                 if (active.HandMount != null) SetHandWindowPose(active.Key, activeView, windowResizeDisplayPose);
                 if (active.Dock != null && panelDocks.Links.ContainsKey(active.Key)) SyncDockedPanels(active.Key);
                 // waitForRelease stops the still-held trigger from starting another action.
-                SavePanelDocks(false); ApplyPanelState(active.Key, activeView, false); MarkViewDirty(active.Key, activeView); CloseKeyboard(false); waitForRelease[hand] = true;
+                SavePanelDocks(false); ApplyPanelState(active.Key, activeView, false); MarkViewDirty(active.Key, activeView); ReleasePress(false); waitForRelease[hand] = true;
                 return true;
             }
-            if (sample.Secondary) { CloseKeyboard(true); waitForRelease[hand] = true; return true; }
+            if (sample.Secondary) { ReleasePress(true); waitForRelease[hand] = true; return true; }
             // Sizes are applied at most once per 16 after the last change. windowResizePaint is
             // reset to 0 at the start so the first move applies at once.
             if (now < windowResizePaint) return true;

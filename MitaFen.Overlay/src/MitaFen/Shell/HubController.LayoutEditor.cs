@@ -319,7 +319,7 @@ internal sealed partial class HubController
         if (Active.StageMode) { EnterStageWithWindow(window); return true; }
         // Locked windows get selected but are never picked up.
         if (window.Locked) { ShowNotice(UiStrings.aor()); return true; }
-        CloseKeyboard(true);
+        ReleasePress(true);
         layoutDragHand = hand;
         BeginLayoutDrag(window);
         // The pointer is mapped back to stage units minus the window's position. Example: origin

@@ -64,7 +64,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // logically pressed.
             if (idle.Hidden)
             {
-                CloseKeyboard(true);
+                ReleasePress(true);
                 if (keyboardOpen && IsTargetActive(BuiltinSource.MouseHovermap)) ResetModifierState();
                 return;
             }
@@ -453,6 +453,6 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var point = new Point(input.Uv.X * SettingsWidth, input.Uv.Y * SettingsHeight);
         // A hit on the anchor or popup keeps the select open and is not consumed.
         if (workspaceSelectAnchor.Contains(point) || workspaceSelectPopup.Contains(point)) return false;
-        workspaceSelect = BuiltinSource.None; CloseKeyboard(true); nextUi = 0; return true;
+        workspaceSelect = BuiltinSource.None; ReleasePress(true); nextUi = 0; return true;
     }
 }

@@ -181,7 +181,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		verifier.Harness.panelDocks.Links.Remove(verifier.key);
 		extraView.Open = false;
 		extraView.Surface.SetVisible(false);
-		verifier.Harness.CloseKeyboard(true);
+		verifier.Harness.ReleasePress(true);
 		Array.Clear(verifier.Harness.waitForRelease);
 		verifier.Harness.Project.FlatWrist = true;
 		verifier.Harness.Project.Wrist.RightHand = false;

@@ -208,7 +208,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         state.Owner.CancelLayoutDrag();
         state.Owner.FinishDrag();
-        state.Owner.CloseKeyboard(true);
+        state.Owner.ReleasePress(true);
         state.Owner.gesture.Hide();
         state.Owner.gesture.DoubleGrab(FollowTarget.Head);
         state.Owner.gesture.CommitPreview();

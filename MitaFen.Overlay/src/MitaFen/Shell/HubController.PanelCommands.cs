@@ -82,7 +82,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if(!IsPanelVisible(key) || ResolvePanel(key)?.Surface?.PlacementMoving == true) return false;
         // Docked panels are judged only by their dock visibility and activity, ahead of the
         // hand-attachment check.
-        if(GetDockParent(key) is not null) return IsPanelVisible2(key) && IsPanelActive(key);
+        if(GetDockParent(key) is not null) return IsDockChainVisible(key) && IsPanelActive(key);
         if(IsPanelAttachedToHand(key)) return false;
         if(ResolveVisibleTarget(key) is { Length: > 0 } parent) return IsTargetShown(parent);
         // && binds tighter than ||. Fixed content is interactive only when it is unpinned, and a
@@ -97,18 +97,18 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             if(IsPanelAttachedToHand(key)) return false;
             if(IsSpecialTarget(key)) return IsWindowOpen(key);
-            if(!(hand.Open && IsPanelVisible2(key, hand) && WidgetsWorkspaceReady)) return false;
+            if(!(hand.Open && IsPanelAvailable(key, hand) && WidgetsWorkspaceReady)) return false;
             return ResolveVisibleTarget(key) is { Length: > 0 } workspace ? IsTargetShown(workspace) : IsInWidgetWorkspace(key) || IsFixedContent(key) || hand.Pinned;
         }
-        return !IsPanelAttachedToHand(key) && (IsSpecialTarget(key) ? IsWindowOpen(key) : hand.Open) && IsPanelVisible2(key, hand);
+        return !IsPanelAttachedToHand(key) && (IsSpecialTarget(key) ? IsWindowOpen(key) : hand.Open) && IsPanelAvailable(key, hand);
     }
 
     private bool IsPanelVisible(string key, PanelState hand)
     {
-        if(GetDockParent(key) is not null) return IsPanelVisible2(key);
+        if(GetDockParent(key) is not null) return IsDockChainVisible(key);
         if(IsPanelAttachedToHand(key)) return false;
         if(IsSpecialTarget(key)) return IsWindowOpen(key) && (hand.Surface is null || hand.Surface.Visible);
-        if(!(hand.Open && IsPanelVisible2(key, hand) && WidgetsWorkspaceReady)) return false;
+        if(!(hand.Open && IsPanelAvailable(key, hand) && WidgetsWorkspaceReady)) return false;
         // The workspace panel itself shows whenever its target is shown. Other panels also need
         // hand.Visible.
         if(ResolveVisibleTarget(key) is { Length: > 0 } workspace) return IsTargetShown(workspace) && (workspace == key || hand.Visible);
@@ -120,7 +120,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         // The hand workspace is collapsed, not closed, and returns here. Other hand panels are
         // un-collapsed and continue closing.
-        if(FindHandPanel(key) is { } persisted) { CloseKeyboard(true); persisted.Collapsed = key == Localization.UiStrings.HandWorkspaceTarget(); SaveLayoutState(key, residentHand); if(key == Localization.UiStrings.HandWorkspaceTarget()) { HideToolbar(residentHand); waitForRelease[0] = waitForRelease[1] = true; return; } }
+        if(FindHandPanel(key) is { } persisted) { ReleasePress(true); persisted.Collapsed = key == Localization.UiStrings.HandWorkspaceTarget(); SaveLayoutState(key, residentHand); if(key == Localization.UiStrings.HandWorkspaceTarget()) { HideToolbar(residentHand); waitForRelease[0] = waitForRelease[1] = true; return; } }
         if(IsSpecialTarget(key)) { ToggleWindow(key); return; }
         if(residentHand is WidgetView)
         {
@@ -129,7 +129,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
         // An active drag on this panel is finished before the panel is hidden.
         if(dragKind == key && dragHand >= 0) FinishDrag();
-        CloseKeyboard(true); residentHand.Open = false; ApplyPanelState(key, residentHand, false); HideToolbar(residentHand); residentHand.Surface?.SetVisible(false); waitForRelease[0] = waitForRelease[1] = true;
+        ReleasePress(true); residentHand.Open = false; ApplyPanelState(key, residentHand, false); HideToolbar(residentHand); residentHand.Surface?.SetVisible(false); waitForRelease[0] = waitForRelease[1] = true;
     }
 
     private void ApplyWorkspace(MitaFen.Core.Workspace prepared)
@@ -238,7 +238,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // Every change is refused while a drag, a layout drag, a resize, a busy pointer or a
         // preview is in progress.
         if(dragHand >= 0 || layoutDragHand >= 0 || windowResize is not null || pointer.Busy || gesture.Phase == WorkspacePhase.Preview) { error = w.TD; return false; }
-        if(!IsPanelVisible2(target, hand)) { error = w.Py; return false; }
+        if(!IsPanelAvailable(target, hand)) { error = w.Py; return false; }
         return true;
     }
 

@@ -153,7 +153,7 @@ internal sealed partial class HubController : App.Host.IHeadsetSession, IDisposa
     private void ApplyWorkspaceSelect(string kind, Rect bounds, double drawingOffset)
     {
         CancelLayoutDrag();
-        CloseKeyboard(true);
+        ReleasePress(true);
         workspaceSelect = workspaceSelect == kind ? UiStrings.Bx() : kind;
         workspaceSelectAnchor = bounds;
         workspaceSelectAnchor.Offset(0d, drawingOffset);

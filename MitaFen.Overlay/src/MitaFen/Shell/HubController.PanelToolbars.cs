@@ -53,7 +53,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (!widgetViews.TryGetValue(key, out var widget) || !widget.Open) return;
         // A drag of this widget is finished before it toggles, so the drag does not outlive it.
         if (dragHand >= 0 && dragKind == key) FinishDrag();
-        CloseKeyboard(true);
+        ReleasePress(true);
         ToggleWidget(key, true);
         // Sets the release wait on both hands, as is also done when a hidden panel reappears.
         waitForRelease[0] = waitForRelease[1] = true;

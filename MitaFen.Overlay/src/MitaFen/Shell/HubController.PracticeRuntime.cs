@@ -661,7 +661,7 @@ namespace MitaFen.Shell
             if (hit == null || IsPanelVisible(GetWindowTarget(hit)))
                 return false;
             if (pointer.Hand == hand)
-                CloseKeyboard(true);
+                ReleasePress(true);
             return true;
         }
 

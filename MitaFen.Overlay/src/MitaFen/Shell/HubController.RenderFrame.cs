@@ -68,7 +68,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   // releasing the press, and makes both hands wait for release.
   if(mouseHand>=0)foreach(var workspace in Active.Windows){
    if(workspace.Id!=pointer.Window||IsWindowVisible(workspace))continue;
-   CloseKeyboard(true);
+   ReleasePress(true);
    waitForRelease[0]=waitForRelease[1]=true;break;
   }
   var reveal=projection.Reveal;
@@ -195,7 +195,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  /// </summary>
  void ToggleEdit(){if(gesture.Phase==WorkspacePhase.Hidden)ActivateWorkspace();
   if(gesture.Phase!=WorkspacePhase.Visible)return;
-  FinishDrag();CloseKeyboard(true);edit=!edit;nextUi=0;}
+  FinishDrag();ReleasePress(true);edit=!edit;nextUi=0;}
  internal BitmapSource BuildToolbarBitmap(){var r=BuildRenderContext(UiStrings.ToolsHit(),740,48);
   r.DrawButton(UiStrings.aOG(),new(640,8,94,30),ReloadSources,false,true,false,true,OpacityPaddingX,true,false,false,false,null);
   r.DrawButton(UiStrings.xt(),new(6,8,34,30),SetScaleSmall,false,selected?.Locked==false,false,true,OpacityPaddingX,true,false,false,false,null);
@@ -285,7 +285,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   FinishDrag();if(persist&&(Dirty||pendingSaveSnapshot!=null)){try{SaveProject();}catch(Exception ex){
    log.Invoke(UiStrings.aOj()+ex.Message);
    try{ProjectStore.Save(config+UiStrings.cw(),Project);}catch(Exception emergency){log.Invoke(emergency.Message);}}}
-  try{ResetModifierState();CloseKeyboard(true);
+  try{ResetModifierState();ReleasePress(true);
   desktopInput.Dispose();uacDesktop?.Dispose();uacDesktop=null;}
   finally{
   if(connected&&input!=null)try{input.UpdateActionSets();}catch(Exception ex){log.Invoke(UiStrings.aOK()+ex.Message);}
@@ -303,7 +303,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
   stagePressWindow=null;stagePanning=false;stageDragTarget=null;mousePressHit=null;mouseDragStarted=false;
   heldKey=null;mouseHand=-1;mouseButtons=0;pointer.Release();sliderCapture=null;sliderSurface=null;CancelWristPress();}
 
- void ResetWorkspace(){EndNumberEdit();EndTextEdit(false,false);HideWindowToolbar();ClosePresetChooser();CloseAddChooser();stageDeleteWorkspace=null;CancelLayoutDrag();FinishDrag();CloseKeyboard(true);}
+ void ResetWorkspace(){EndNumberEdit();EndTextEdit(false,false);HideWindowToolbar();ClosePresetChooser();CloseAddChooser();stageDeleteWorkspace=null;CancelLayoutDrag();FinishDrag();ReleasePress(true);}
 
  /// <summary>
  /// The first source object seen for a StableId is reused for the whole drag, falling back to Id
@@ -318,7 +318,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  /// A per-target denial only releases the hand and keyboard. The same message is not shown again
  /// within HandRevealMilliseconds. A full pause disables desktop input and persists that choice.
  /// </summary>
- void HandleInputDenied(PauseRequestException exception,int handOverride=-1){if(!exception.PauseAll){int hand=handOverride>=0?handOverride:pointer.Hand;CloseKeyboard(true);if(hand>=0)waitForRelease[hand]=true;hoverPosition=null;desktopHoverHand=-1;
+ void HandleInputDenied(PauseRequestException exception,int handOverride=-1){if(!exception.PauseAll){int hand=handOverride>=0?handOverride:pointer.Hand;ReleasePress(true);if(hand>=0)waitForRelease[hand]=true;hoverPosition=null;desktopHoverHand=-1;
   if(Project.DesktopInputEnabled){if(lastTargetRejection!=exception.Message||FrameTime-lastTargetRejectionAt>HandRevealMilliseconds){
    ShowNotice(exception.Message);lastTargetRejection=exception.Message;lastTargetRejectionAt=FrameTime;}}return;}
  // A further denial while disabling is ignored so the rest of the reset still runs.
@@ -328,7 +328,7 @@ internal sealed partial class HubController:IHeadsetSession,IDisposable{
  }
  void SetDesktopInputEnabled(bool i){try{desktopInput.Enabled=i;Project.DesktopInputEnabled=i;log.Invoke(i?UiStrings.aOM():UiStrings.aOl());}
  catch(PauseRequestException exception){HandleInputDenied(exception);}finally{
-  CloseKeyboard(true);ResetModifierState();waitForRelease[0]=waitForRelease[1]=true;nextUi=0;}}
+  ReleasePress(true);ResetModifierState();waitForRelease[0]=waitForRelease[1]=true;nextUi=0;}}
  void TickScene(double i,Func<ControllerState,PointerHit>hitTest=null){try{ProcessHands(i,hitTest,false);}
   catch(PauseRequestException exception){HandleInputDenied(exception);}}
  /// <summary>

@@ -310,7 +310,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
     void ReloadSources()
     {
-        CloseKeyboard(true);
+        ReleasePress(true);
         FinishDrag();
         ReportSourceCounts();
         BeginSourcePicker("list");
@@ -319,7 +319,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     void ReportSourceCounts()
     {
         sourceVersion++;
-        CloseKeyboard(true);
+        ReleasePress(true);
         ReconcileSources(ScreenCapturer2.GetScreens());
         captureFailures.Clear();
         nextCapture = 0;
@@ -351,7 +351,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return;
         }
         int index = Active.Windows.IndexOf(w);
-        CloseKeyboard(true);
+        ReleasePress(true);
         RunWithPivot(() =>
         {
             ForgetWindowRecovery(w.Id);
@@ -372,7 +372,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             return;
         }
         if (settings is null || renameWorkspace is not null || keyboardForDesktop) return;
-        CloseKeyboard(true);
+        ReleasePress(true);
         var result = OpenVR.Overlay.ShowKeyboardForOverlay(settings.Handle, 0, 0, 0, canvas ? "Workspace name" : "Desktop text", (uint)(canvas ? 48 : 1024), canvas ? Active.Name : "", 0);
         if (result != EVROverlayError.None) ShowNotice("Не удалось открыть клавиатуру \"" + result);
         else if (canvas) renameWorkspace = Active.Id;

@@ -166,7 +166,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     bool wasClick = !settingsReorderMoved;
                     settingsReorderHand = -1;
                     settingsReorderKey = settingsReorderItemId = Localization.UiStrings.Bx();
-                    CloseKeyboard(false);
+                    ReleasePress(false);
                     if (wasClick && item?.Select != null)
                     {
                         PulseHaptic(hand);
@@ -222,7 +222,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             }
             settingsReorderHand = -1;
             settingsReorderKey = settingsReorderItemId = Localization.UiStrings.Bx();
-            CloseKeyboard(true);
+            ReleasePress(true);
             nextUi = 0d;
             // The reorder ends when grip is pressed, settings close, the category changes or the
             // panel is hidden. A grip press is passed on (false) instead of being consumed.
@@ -413,7 +413,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                     // pan passed the 8-pixel threshold, the content key is unchanged, and the
                     // release point is still inside the same button.
                     var clickedAction = !settingsPanning && settingsPanContentKey == BuildPanContentKey(settingsPanTarget) && hit?.Kind == Localization.UiStrings.SettingsWindow() && settingsPanButton is { } pressed && pressed.Bounds.Contains(new System.Windows.Point(hit.Uv.X * SettingsWidth, hit.Uv.Y * SettingsHeight)) ? pressed : null;
-                    CloseKeyboard(true);
+                    ReleasePress(true);
                     settingsPanButton = null;
                     if (clickedAction != null)
                     {
@@ -441,7 +441,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                 }
                 return true;
             }
-            CloseKeyboard(true);
+            ReleasePress(true);
             settingsPanButton = null;
             return !controller.Grip;
         }

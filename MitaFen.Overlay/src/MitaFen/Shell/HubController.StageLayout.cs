@@ -258,7 +258,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // The press is cancelled if the window left the workspace or became the stage window.
         if (!Active.Windows.Contains(pressed) || !IsStageCandidate(pressed))
         {
-            CloseKeyboard(true);
+            ReleasePress(true);
             return;
         }
 
@@ -266,7 +266,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // A release counts as a click only if the drag never passed the pan threshold.
             bool wasClick = !stagePanning;
-            CloseKeyboard(true);
+            ReleasePress(true);
             if (wasClick)
             {
                 HandleStageWindowRelease(pressed);
@@ -833,7 +833,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         }
 
         Matrix4x4 before = GetWorkspaceOffsetPose();
-        CloseKeyboard(true);
+        ReleasePress(true);
         SnapshotStageMotion();
         Active.StageWindowId = window.Id;
         SetNormalGroupPose(before);

@@ -48,7 +48,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		if (fromPrompt) autoKeyboard.OpenPrompt();
 		else autoKeyboard.Close();
 		keyboardIdle.MarkActivity(FrameTime);
-		CloseKeyboard(true);
+		ReleasePress(true);
 		FinishDrag();
 		keyboardOpen = true;
 		ResetModifierState();
@@ -91,10 +91,10 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		EndNumberEdit();
 		EndPresetRename();
 		EndTextEdit(false, false);
-		CloseKeyboard2(true);
+		CloseKeyboard(true);
 	}
 
-	void CloseKeyboard2(bool recordSuppression)
+	void CloseKeyboard(bool recordSuppression)
 	{
 		// Closing with suppression hands the latest focus identity to the auto keyboard; otherwise
 		// it is only dismissed.
@@ -103,7 +103,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 		FinishDrag();
 		// Both hands must release before further input is taken.
 		waitForRelease[0] = waitForRelease[1] = true;
-		CloseKeyboard(true);
+		ReleasePress(true);
 		keyboardOpen = false;
 		keyboardLayoutMenu = false;
 		ResetModifierState();
@@ -149,7 +149,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 
 	void ResetKeyboardState()
 	{
-		CloseKeyboard(true);
+		ReleasePress(true);
 		FinishDrag();
 		keyboardLayoutMenu = false;
 		ResetModifierState();

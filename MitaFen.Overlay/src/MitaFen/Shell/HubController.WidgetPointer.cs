@@ -186,7 +186,7 @@ internal sealed partial class HubController
                 || !ReferenceEquals(widgetScrollDefinition, view.Definition) || widgetScrollGeneration != view.Generation
                 || view.Definition.Kind == UiStrings.GT() && widgetScrollClipboardRevision != (widgetClipboard?.Revision ?? -1))
             {
-                CloseKeyboard(true);
+                ReleasePress(true);
                 return !state.Grip;
             }
 
@@ -236,7 +236,7 @@ internal sealed partial class HubController
                 && !widgetScrollPanning && matcher.button is not null
                 && hit?.Kind == key && bounds.Contains(new Point(hit.Uv.X * GetLayoutWidth(view), hit.Uv.Y * GetWidgetHeight(view)))
                 && view.Hits.Any(matcher.MatchesButton);
-            CloseKeyboard(false);
+            ReleasePress(false);
             if (release)
             {
                 PulseHaptic(hand);

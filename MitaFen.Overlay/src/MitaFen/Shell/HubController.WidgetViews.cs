@@ -236,8 +236,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             view.Surface?.SetVisible(false);
             OverlaySurface? surface = view.Surface;
             if (surface is not null) surface.Interactive = false;
-            // Keyboard focus is only released when this widget owns the scroll target.
-            if (widgetScrollKey == key) CloseKeyboard(true);
+            // A press is only released when this widget owns the scroll target.
+            if (widgetScrollKey == key) ReleasePress(true);
         }
         // A drag or resize in progress makes this skip persisting, because force is false.
         ApplyPlacement(view, false);

@@ -300,7 +300,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         if (previousPhase != gesture.Phase) { ResetPlacementState(); HideWindowToolbar(); workspaceToolbar.Settings.Hide(); if (gesture.Phase == WorkspacePhase.Preview) { var barB = FindHandPanel(UiStrings.FrameWindow()); if (barB is not null) barB.Collapsed = false; } }
         if (!active || previousPhase != gesture.Phase) CancelLayoutDrag();
         // Back in Hidden the keyboard hides fully only when no visible target still uses it.
-        if (previousPhase != gesture.Phase && gesture.Phase == WorkspacePhase.Hidden) { SetWristExpanded(false); FinishDrag(); CloseKeyboard(true); if (ResolveVisibleTarget(UiStrings.KeyboardWindow()).Length == 0) HideKeyboard(); edit = false; }
+        if (previousPhase != gesture.Phase && gesture.Phase == WorkspacePhase.Hidden) { SetWristExpanded(false); FinishDrag(); ReleasePress(true); if (ResolveVisibleTarget(UiStrings.KeyboardWindow()).Length == 0) HideKeyboard(); edit = false; }
     }
     private bool KeyboardFocused => keyboardOpen && hands.Any(HasMatchingAimKind);
     /// <summary>

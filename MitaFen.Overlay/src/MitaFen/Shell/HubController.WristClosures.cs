@@ -149,7 +149,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             }
             // The keyboard is closed before the pin flips. The project is saved after, so the new
             // Pinned value persists.
-            context3.host.CloseKeyboard(true);
+            context3.host.ReleasePress(true);
             context3.handBinding.Pinned = !context3.handBinding.Pinned;
             context3.host.nextAccessories = 0d;
             context3.host.TrySaveProject();
@@ -291,7 +291,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         {
             // A running layout drag and the keyboard are closed before the menu changes.
             host.CancelLayoutDrag();
-            host.CloseKeyboard(true);
+            host.ReleasePress(true);
             // Choosing the kind that is already open closes the menu by setting it to Bx(). Any
             // other kind opens that one, anchored at bounds moved down by drawingOffset, with its
             // scroll reset.
@@ -461,7 +461,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         internal void ActivateItem()
         {
             host.host.workspaceSelect = UiStrings.Bx();
-            host.host.CloseKeyboard(true);
+            host.host.ReleasePress(true);
             item.Item3();
             host.host.nextUi = 0d;
         }

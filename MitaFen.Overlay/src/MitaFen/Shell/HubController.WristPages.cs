@@ -115,7 +115,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         wristSystem?.SetOptions(Project.WristMediaEnabled,Project.SystemNotificationsEnabled,trigger);if(wristSystem?.Snapshot is{}state&&!ReferenceEquals(state,wristSystemState)){wristSystemState=state;nextUi=0;}
         if(!trigger)
         {
-            if(wristPressHand>=0)CloseKeyboard(true);
+            if(wristPressHand>=0)ReleasePress(true);
             // Releasing the trigger collapses any open detail.
             if(wristPanels.Any(p=>p.DetailOpen))ResetPanelState();
         }
@@ -166,7 +166,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             // A second hand is not handled during a press. Its input is still consumed when it
             // points at the wrist or date surface.
             if(hand!=wristPressHand){kind=hit?.Kind;return kind==Localization.UiStrings.WristWindow()||kind==Localization.UiStrings.WristDateWindow();}
-            var surface=wristPressSurface;if(surface is null||!surface.Visible){CloseKeyboard(true);return true;}
+            var surface=wristPressSurface;if(surface is null||!surface.Visible){ReleasePress(true);return true;}
             dateHit=ReferenceEquals(surface,wristDate);
             uiWidth=dateHit?WristDateUiWidth:WristUiWidth;
             uiHeight=dateHit?WristDateUiHeight:WristUiHeight;
@@ -185,7 +185,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // value is sent on release.
                 if(Math.Abs(last.X-wristPressPoint.X)>1.5f)wristDragAxis=1;
                 if(state.Trigger){Dispatch(control,last.X);return true;}
-                CloseKeyboard(false);PulseHaptic(hand);Dispatch(control,last.X);
+                ReleasePress(false);PulseHaptic(hand);Dispatch(control,last.X);
                 return true;
             }
             if(wristDragAxis==0)
@@ -203,7 +203,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 // still on the pressed surface and within 8 px of the control, and the control is
                 // still in the current hit list.
                 var activate=axis==0&&ReferenceEquals(hit?.Surface,surface)&&press is not null&&target.Contains(new Point(last.X,last.Y));
-                CloseKeyboard(false);
+                ReleasePress(false);
                 if(inDetails&&axis==2&&Math.Abs(move.Y)>=32)ScrollDetail(move.Y<0?1:-1);
                 else if(inWatch&&axis==1&&Math.Abs(move.X)>=32)AdjustWrist(move.X<0?1:-1);
                 else if(activate&&press is not null)
@@ -263,7 +263,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         count=Math.Clamp(count,1,3);
         if(count==WristPanelCount)return;
         Project.AdditionalData??= [];ConfigurationSections.Write(Project.AdditionalData,Localization.UiStrings.arF(),1,count,value=>value is >= 1 and <= 3,null);
-        if(wristPressHand>=0)CloseKeyboard(true);
+        if(wristPressHand>=0)ReleasePress(true);
         ResetPanelState();wristPainted=false;
         ClearLayoutCaches();
         nextUi=0;

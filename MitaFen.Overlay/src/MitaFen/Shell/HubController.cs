@@ -209,8 +209,8 @@ internal sealed partial class HubController
     {
         // End any drag, resize or scroll this panel owns before it is hidden.
         if (dragKind == UiStrings.SourceWindow() && dragHand >= 0) FinishDrag();
-        if (windowResize?.Key == UiStrings.SourceWindow()) CloseKeyboard(true);
-        if (sourceScrollHand >= 0) CloseKeyboard(true);
+        if (windowResize?.Key == UiStrings.SourceWindow()) ReleasePress(true);
+        if (sourceScrollHand >= 0) ReleasePress(true);
         sourcePicker = UiStrings.Bx();
         sourceReplaceTarget = null;
         sourceGeneration++;
@@ -288,7 +288,7 @@ internal sealed partial class HubController
             EndSourcePicker();
         }
         var visible = sourceDockVisible && sourcePicker != UiStrings.Bx() &&
-            (docked ? IsPanelVisible2(UiStrings.SourceWindow()) : targeted ? CanOpenPanel(UiStrings.SourceWindow(), sourceView) : sourceFromSettings ? settingsVisible : WorkspaceShown);
+            (docked ? IsDockChainVisible(UiStrings.SourceWindow()) : targeted ? CanOpenPanel(UiStrings.SourceWindow(), sourceView) : sourceFromSettings ? settingsVisible : WorkspaceShown);
         if (!visible)
         {
             sourceWindow?.SetVisible(false);
@@ -309,7 +309,7 @@ internal sealed partial class HubController
         {
             if (state.Grip || sourcePicker == UiStrings.Bx() || sourceWindow is not { Visible: true })
             {
-                CloseKeyboard(true);
+                ReleasePress(true);
                 sourceScrollButton = null;
                 // Grip cancels the scroll. Returning false lets the grip reach other handlers.
                 return !state.Grip;
@@ -325,7 +325,7 @@ internal sealed partial class HubController
                     pressed.Bounds.Contains(new Point(hit.Uv.X * SourcePickerWidth, hit.Uv.Y * SourceDisplayHeight))
                         ? sourceScrollButton
                         : null;
-                CloseKeyboard(true);
+                ReleasePress(true);
                 sourceScrollButton = null;
                 released?.Activate(0.5f);
                 return true;

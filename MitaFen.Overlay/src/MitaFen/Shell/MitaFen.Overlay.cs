@@ -298,7 +298,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     void DockKeyboard(int hand, double now)
     {
         if (!keyboardOpen) ShowKeyboard(false);
-        CloseKeyboard(true);
+        ReleasePress(true);
         ResetModifierState();
         bool detached = gesture.Phase == WorkspacePhase.Visible && !GetWindowsBounds().IsEmpty;
         SyncPanelDocks();
@@ -409,7 +409,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             ProjectStore.Save(config + UiStrings.ProjectFileName(), Project);
             CancelLayoutDrag();
             DeactivateWorkspace();
-            CloseKeyboard(true);
+            ReleasePress(true);
             Project = new HubProject();
             spaceIndex = 0;
             ResetWidgets();

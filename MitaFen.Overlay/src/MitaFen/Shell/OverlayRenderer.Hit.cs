@@ -23,7 +23,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // and for docked panels whose parent is hidden.
         var allowed = !IsPanelAttachedToHand(key)
             && (FindHandPanel(key) is null || IsTargetShown(key))
-            && (GetDockParent(key) is null || IsPanelVisible2(key));
+            && (GetDockParent(key) is null || IsDockChainVisible(key));
         interactive &= allowed;
         if (ReducedMotion)
             surface.CancelPlacement();
@@ -32,7 +32,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         // Placement is applied before the hide check below, so a hidden surface still tracks its
         // transform.
         surface.SetPlacement(placement.Item1, placement.Item2, (float)GetPanelOpacity(key));
-        if (IsPanelAttachedToHand(key) || !IsDockChainClear(key) || GetDockParent(key) is not null && !IsPanelVisible2(key))
+        if (IsPanelAttachedToHand(key) || !IsDockChainClear(key) || GetDockParent(key) is not null && !IsDockChainVisible(key))
         {
             surface.HideAndReset();
             HideToolbar(state);
@@ -123,7 +123,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
                 hit.Uv.Y * (press.Surface?.LogicalHeight ?? SettingsHeight)));
         if (released || current == null || !sameSurface)
         {
-            CloseKeyboard(true);
+            ReleasePress(true);
             nextUi = 0;
             // A cancelled press still consumes input unless grip is held, which lets grip go on to
             // other handlers.
@@ -140,7 +140,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
             - control.Bounds.X) / control.Bounds.Width, 0, 1);
         var v = (float)Math.Clamp((hit!.Uv.Y * (press.Surface?.LogicalHeight ?? SettingsHeight)
             - control.Bounds.Y) / control.Bounds.Height, 0, 1);
-        CloseKeyboard(false);
+        ReleasePress(false);
         PulseHaptic(hand);
         current.ActivateAt(u, v);
         nextUi = 0;
