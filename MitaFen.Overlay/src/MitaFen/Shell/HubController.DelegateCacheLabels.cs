@@ -26,40 +26,40 @@ namespace MitaFen.Shell
             /// the 1.173 from ApplyScale and the 1.129 from ApplyLargeScale never match. A null
             /// State lifts the comparison to false rather than throwing.
             /// </summary>
-            internal bool IsScaledView(HostViewContext fa) =>
-                fa.View.ContributionId == zz() &&
-                fa.State?.Scale == 1.137;
+            internal bool IsScaledView(HostViewContext context) =>
+                context.View.ContributionId == zz() &&
+                context.State?.Scale == 1.137;
 
             /// <summary>
-            /// Builds a sample form tree seeded by fa. Every id and most texts end in
-            /// fa.ToString(), so trees built from different seeds never share ids. A negative seed
+            /// Builds a sample form tree seeded by seed. Every id and most texts end in
+            /// seed.ToString(), so trees built from different seeds never share ids. A negative seed
             /// adds a minus sign to those strings.
             /// </summary>
-            internal UiNode CreateNodeTree(int fa) =>
-                        new UiNode(Lf(), aYH() + fa.ToString(), null, null,
-                            null, fa % 5 != 2, false, 0, 0, 100, 1, pZ(), new[]
+            internal UiNode CreateNodeTree(int seed) =>
+                        new UiNode(Lf(), aYH() + seed.ToString(), null, null,
+                            null, seed % 5 != 2, false, 0, 0, 100, 1, pZ(), new[]
                                 {
-                                    new UiNode(LG(), aYh() + fa.ToString(),
-                                        new UiText(aYI() + fa.ToString() + aYi()),
+                                    new UiNode(LG(), aYh() + seed.ToString(),
+                                        new UiText(aYI() + seed.ToString() + aYi()),
                                         null, null, true, false, 0, 0,
                                         100, 1, pZ()) { Variant =
-                                            fa % 2 == 0 ? Ll()
+                                            seed % 2 == 0 ? Ll()
                                             : Lk() },
-                                    new UiNode(Le(), aYJ() + fa.ToString(), null,
-                                        new UiText(aYj() + fa.ToString()),
-                                        null, true, fa % 3 == 0,
+                                    new UiNode(Le(), aYJ() + seed.ToString(), null,
+                                        new UiText(aYj() + seed.ToString()),
+                                        null, true, seed % 3 == 0,
                                         0, 0, 100, 1, pZ(), new[]
                                         {
                                             new UiNode(
                                                     LG(),
-                                                    aYK() + fa.ToString(),
+                                                    aYK() + seed.ToString(),
                                                     new UiText(aYk()),
                                                     null, null, true,
                                                     false,
                                                     0, 0, 100, 1, pZ())
                                                 { Variant = jT() },
                                             new UiNode(LH(),
-                                                    auz() + fa.ToString(),
+                                                    auz() + seed.ToString(),
                                                     null,
                                                     new UiText(aYL()),
                                                     aAy(), true, false,
@@ -67,14 +67,14 @@ namespace MitaFen.Shell
                                                 { Variant = LJ() },
                                             new UiNode(
                                                     LF(),
-                                                    aYl() + fa.ToString(),
+                                                    aYl() + seed.ToString(),
                                                     null, null, null, true,
                                                     false,
                                                     0, 0, 100, 1, pZ(), new[]
                                                         {
                                                             new UiNode(
                                                                 LH(),
-                                                                aYM() + fa.ToString(),
+                                                                aYM() + seed.ToString(),
                                                                 null,
                                                                 new UiText(aYm()),
                                                                 aAy(),
@@ -85,7 +85,7 @@ namespace MitaFen.Shell
                                                             { Variant = LM() },
                                                             new UiNode(
                                                                 LH(),
-                                                                aYN() + fa.ToString(),
+                                                                aYN() + seed.ToString(),
                                                                 null,
                                                                 new UiText(aYn()),
                                                                 aAy(),
@@ -96,45 +96,45 @@ namespace MitaFen.Shell
                                                         })
                                                     { Variant = MW() }
                                         }) { Variant =
-                                            fa % 2 == 0 ? Lj()
+                                            seed % 2 == 0 ? Lj()
                                             : LK() },
-                                    new UiNode(LF(), aVP() + fa.ToString(), null
+                                    new UiNode(LF(), aVP() + seed.ToString(), null
                                         , null,
                                         null, true, false, 0, 0,
                                         100, 1, pZ(), new[]
                                         {
                                             new UiNode(
                                                  KW(),
-                                                 aYO() + fa.ToString(),
+                                                 aYO() + seed.ToString(),
                                                  null,
                                                  new UiText(aYo() +
-                                                     fa.ToString()),
+                                                     seed.ToString()),
                                                  null, true,
-                                                 fa % 2 == 0, 0, 0, 100, 1,
+                                                 seed % 2 == 0, 0, 0, 100, 1,
                                                  pZ()),
                                             new UiNode(
                                                  LH(),
-                                                 aYP() + fa.ToString(),
+                                                 aYP() + seed.ToString(),
                                                  null,
                                                  new UiText(aYp() +
-                                                     fa.ToString()),
+                                                     seed.ToString()),
                                                  aAy(), true, false,
                                                      0, 0, 100, 1,
                                                      pZ())
                                         }),
-                                    new UiNode(LI(), aYQ() + fa.ToString(),
+                                    new UiNode(LI(), aYQ() + seed.ToString(),
                                         null, new UiText(aYq() +
-                                            fa.ToString()),
+                                            seed.ToString()),
                                         null, true, false, 0, 0,
                                         100, 1,
                                         pZ()) { TextValue =
-                                            aYR() + fa.ToString() },
+                                            aYR() + seed.ToString() },
                                     new UiNode(
                                         jZ(),
-                                        aYr() + fa.ToString(),
+                                        aYr() + seed.ToString(),
                                         null,
                                         new UiText(aYS() +
-                                            fa.ToString()),
+                                            seed.ToString()),
                                         null, true, false, 0, 0,
                                         100, 1, pZ()) { TextValue = Rt(),
                                                 Choices = new[]
@@ -145,7 +145,7 @@ namespace MitaFen.Shell
                                         }
                                 });
 
-            internal void ApplyPayload(string fa, JsonElement fb)
+            internal void ApplyPayload(string id, JsonElement payload)
             {
             }
 
@@ -153,204 +153,204 @@ namespace MitaFen.Shell
             /// Accepts every input, including null and empty strings. AllowState, AllowText and
             /// AllowValue behave the same way.
             /// </summary>
-            internal bool AllowIdentifier(string fa) => true;
+            internal bool AllowIdentifier(string identifier) => true;
 
-            internal void ApplyStatePayload(string fa, JsonElement fb)
+            internal void ApplyStatePayload(string id, JsonElement payload)
             {
             }
 
-            internal bool AllowState(string fa) => true;
+            internal bool AllowState(string state) => true;
 
             /// <summary>
             /// IsEmpty is checked first. A positive width and height are both required, so a
             /// zero-size rectangle fails.
             /// </summary>
-            internal bool GetKeyWidth((Rect rect, string text) fa) =>
-                                                        !fa.rect.IsEmpty &&
-      (fa.rect.Width > 0) && (fa.rect.Height > 0);
+            internal bool GetKeyWidth((Rect rect, string text) entry) =>
+                                                        !entry.rect.IsEmpty &&
+      (entry.rect.Width > 0) && (entry.rect.Height > 0);
 
-            internal bool AllowText(string fa) => true;
+            internal bool AllowText(string text) => true;
 
             /// <summary>
             /// aBm() is also the back label, so any region that IsBackLabel accepts also counts as
             /// a start.
             /// </summary>
-            internal bool IsStartLabel(HitRegion fa) => fa.Label == aBm() ||
-                                                    fa.Label == aBR();
+            internal bool IsStartLabel(HitRegion region) => region.Label == aBm() ||
+                                                    region.Label == aBR();
 
-            internal bool IsPauseLabel(HitRegion fa) => fa.Label == aBQ();
+            internal bool IsPauseLabel(HitRegion region) => region.Label == aBQ();
 
-            internal bool IsResumeLabel(HitRegion fa) => fa.Label == aBl();
+            internal bool IsResumeLabel(HitRegion region) => region.Label == aBl();
 
-            internal bool IsBackLabel(HitRegion fa) => fa.Label == aBm();
+            internal bool IsBackLabel(HitRegion region) => region.Label == aBm();
 
-            internal bool IsNextLabel(HitRegion fa) => fa.Label == Gm();
+            internal bool IsNextLabel(HitRegion region) => region.Label == Gm();
 
-            internal bool AllowValue(string fa) => true;
+            internal bool AllowValue(string input) => true;
 
-            internal bool IsCloseLabel(HitRegion fa) => fa.Label == alV();
+            internal bool IsCloseLabel(HitRegion region) => region.Label == alV();
 
-            internal void ClearSelection(string fa)
+            internal void ClearSelection(string id)
             {
             }
 
-            internal string GetChapterTitle(HelpTopic fa) => fa.Chapter;
+            internal string GetChapterTitle(HelpTopic topic) => topic.Chapter;
 
-            internal bool IsPanelOpen(WidgetView fa) => fa.Open;
+            internal bool IsPanelOpen(WidgetView widget) => widget.Open;
 
             /// <summary>
             /// Both candidates pass through PracticeKey before comparison. Because Cx() is shared
             /// with IsDismissLabel, every dismiss label also matches here.
             /// </summary>
-            internal bool IsConfirmLabel(HitRegion fa) =>
-                                                    fa.Label == HubController.PracticeKey(aKu()) ||
-                                                    fa.Label == HubController.PracticeKey(Cx());
+            internal bool IsConfirmLabel(HitRegion region) =>
+                                                    region.Label == HubController.PracticeKey(aKu()) ||
+                                                    region.Label == HubController.PracticeKey(Cx());
 
-            internal bool IsCancelLabel(HitRegion fa) => fa.Label == akl();
+            internal bool IsCancelLabel(HitRegion region) => region.Label == akl();
 
-            internal bool IsSaveLabel(HitRegion fa) => fa.Label == aLa();
+            internal bool IsSaveLabel(HitRegion region) => region.Label == aLa();
 
-            internal bool PassThrough(bool fa) => fa;
+            internal bool PassThrough(bool flag) => flag;
 
-            internal void OnRefresh(string fa)
+            internal void OnRefresh(string text)
             {
             }
 
-            internal void OnSelect(string fa)
+            internal void OnSelect(string text)
             {
             }
 
-            internal bool IsDismissLabel(HitRegion fa) => fa.Label == HubController.PracticeKey(Cx());
+            internal bool IsDismissLabel(HitRegion region) => region.Label == HubController.PracticeKey(Cx());
 
-            internal void OnStart(string fa)
+            internal void OnStart(string text)
             {
             }
 
-            internal void OnStop(string fa)
+            internal void OnStop(string text)
             {
             }
 
             /// <summary>
             /// IsHelpLabel and IsInfoLabel test the same label and always agree.
             /// </summary>
-            internal bool IsHelpLabel(HitRegion fa) => fa.Label == yH();
+            internal bool IsHelpLabel(HitRegion region) => region.Label == yH();
 
-            internal bool IsInfoLabel(HitRegion fa) => fa.Label == yH();
+            internal bool IsInfoLabel(HitRegion region) => region.Label == yH();
 
-            internal bool IsOptionLabel(HitRegion fa) => fa.Label == ajC();
+            internal bool IsOptionLabel(HitRegion region) => region.Label == ajC();
 
             /// <summary>
             /// StartsWith without a comparison argument is culture-sensitive. The Ordinal variants
             /// compare raw characters and can disagree with it on some strings.
             /// </summary>
-            internal bool StartsWithPrefix(string fa) => fa.StartsWith(FailPrefix());
+            internal bool StartsWithPrefix(string text) => text.StartsWith(FailPrefix());
 
-            internal void OnPrompt(string fa)
+            internal void OnPrompt(string prompt)
             {
             }
 
             /// <summary>
-            /// Always throws, with the same message for every fa. ThrowUnsupportedIndex behaves
+            /// Always throws, with the same message for every index. ThrowUnsupportedIndex behaves
             /// identically.
             /// </summary>
-            internal void ThrowUnsupported(uint fa) => throw new InvalidOperationException(
+            internal void ThrowUnsupported(uint index) => throw new InvalidOperationException(
                                     aYt());
 
                 /// <summary>
                 /// Edit, Search, Rename and Copy all compare against acx(), so one toolbar item
                 /// satisfies all four.
                 /// </summary>
-                internal bool IsEditLabel(ToolbarItem fa) => fa.Label == acx();
+                internal bool IsEditLabel(ToolbarItem item) => item.Label == acx();
 
                 /// <summary>
                 /// Undo and Remove test the same label.
                 /// </summary>
-                internal bool IsUndoLabel(ToolbarItem fa) => fa.Label == ait();
+                internal bool IsUndoLabel(ToolbarItem item) => item.Label == ait();
 
-                internal bool IsDeleteLabel(ToolbarItem fa) => fa.Label == aYU() ||
-                                                        fa.Label == aYu() ||
-                                                        fa.Label == acT();
+                internal bool IsDeleteLabel(ToolbarItem item) => item.Label == aYU() ||
+                                                        item.Label == aYu() ||
+                                                        item.Label == acT();
 
-                internal bool IsTitleLabel(HitRegion fa) => fa.Label == yG();
+                internal bool IsTitleLabel(HitRegion region) => region.Label == yG();
 
-                internal bool IsSearchLabel(ToolbarItem fa) => fa.Label == acx();
+                internal bool IsSearchLabel(ToolbarItem item) => item.Label == acx();
 
                 /// <summary>
                 /// Submit, Accept and ConfirmItem test the same two labels and always agree.
                 /// </summary>
-                internal bool IsSubmitLabel(ToolbarItem fa) => fa.Label == akV() ||
-                                                        fa.Label == akv();
+                internal bool IsSubmitLabel(ToolbarItem item) => item.Label == akV() ||
+                                                        item.Label == akv();
 
-                internal bool Identity(bool fa) => fa;
+                internal bool Identity(bool flag) => flag;
 
-                internal bool IsAcceptLabel(ToolbarItem fa) => fa.Label == akV() ||
-                                                        fa.Label == akv();
+                internal bool IsAcceptLabel(ToolbarItem item) => item.Label == akV() ||
+                                                        item.Label == akv();
 
-                internal bool IsConfirmItem(ToolbarItem fa) => fa.Label == akV() ||
-                                                        fa.Label == akv();
+                internal bool IsConfirmItem(ToolbarItem item) => item.Label == akV() ||
+                                                        item.Label == akv();
 
-                internal bool IsRemoveLabel(ToolbarItem fa) => fa.Label == ait();
+                internal bool IsRemoveLabel(ToolbarItem item) => item.Label == ait();
 
-                internal bool IsRenameLabel(ToolbarItem fa) => fa.Label == acx();
+                internal bool IsRenameLabel(ToolbarItem item) => item.Label == acx();
 
-                internal bool IsCopyLabel(ToolbarItem fa) => fa.Label == acx();
+                internal bool IsCopyLabel(ToolbarItem item) => item.Label == acx();
 
-                internal void OnLog(string fa)
+                internal void OnLog(string message)
                 {
                 }
 
-                internal string GetChapterId(HelpTopic fa) => fa.Id;
+                internal string GetChapterId(HelpTopic topic) => topic.Id;
 
                 /// <summary>
                 /// IsNotPinnedLabel and IsPinnedLabel are exact complements, as are IsFocusLabel
                 /// and IsNotFocusLabel.
                 /// </summary>
-                internal bool IsNotPinnedLabel(HitRegion fa) => fa.Label != aLB();
+                internal bool IsNotPinnedLabel(HitRegion region) => region.Label != aLB();
 
-                internal bool IsFocusLabel(HitRegion fa) => fa.Label == aLb();
+                internal bool IsFocusLabel(HitRegion region) => region.Label == aLb();
 
-                internal bool IsNotFocusLabel(HitRegion fa) => fa.Label != aLb();
+                internal bool IsNotFocusLabel(HitRegion region) => region.Label != aLb();
 
-                internal bool IsPinnedLabel(HitRegion fa) => fa.Label == aLB();
+                internal bool IsPinnedLabel(HitRegion region) => region.Label == aLB();
 
                 /// <summary>
                 /// The label is compared with the text that LocalizationManager.Lookup returns for
                 /// aYV(), not with aYV() itself.
                 /// </summary>
-                internal bool IsWrappedLabel(HitRegion fa) => fa.Label == LocalizationManager.Lookup(aYV());
+                internal bool IsWrappedLabel(HitRegion region) => region.Label == LocalizationManager.Lookup(aYV());
 
-                internal void OnFilter(string fa)
+                internal void OnFilter(string filter)
                 {
                 }
 
-                internal void OnExpand(string fa)
+                internal void OnExpand(string text)
                 {
                 }
 
-                internal void OnIndex(uint fa)
+                internal void OnIndex(uint index)
                 {
                 }
 
-                internal bool StartsWithOrdinal(string fa) => fa.StartsWith(FailPrefix(),
+                internal bool StartsWithOrdinal(string text) => text.StartsWith(FailPrefix(),
                                                 StringComparison.Ordinal);
 
-                internal void OnCollapse(string fa)
+                internal void OnCollapse(string text)
                 {
                 }
 
-                internal void OnCount(uint fa)
+                internal void OnCount(uint count)
                 {
                 }
 
-                internal void OnKeyState(ushort fa, bool fb)
+                internal void OnKeyState(ushort key, bool pressed)
                 {
                 }
 
-                internal void OnTag(string fa)
+                internal void OnTag(string tag)
                 {
                 }
 
-                internal void OnOffset(uint fa)
+                internal void OnOffset(uint offset)
                 {
                 }
 
@@ -358,22 +358,22 @@ namespace MitaFen.Shell
                 /// Only device 2 gets a hit, placed at (0.5, 0.5) because the Vector2 constructor
                 /// fills both components. Every other device gets null.
                 /// </summary>
-                internal PointerHit CreateWindowSpec(ControllerState fa)
+                internal PointerHit CreateWindowSpec(ControllerState controller)
                 {
-                    return fa.Device != 2 ? null :
+                    return controller.Device != 2 ? null :
                                                                 new PointerHit(SettingsWindow(),
                                                                     null,
                                        new Vector2(0.5f), 1,
                                        null);
                 }
 
-                internal PointerHit CreateNoWindow(ControllerState fa) => null;
+                internal PointerHit CreateNoWindow(ControllerState controller) => null;
 
-                internal PointerHit CreateEmptySpec(ControllerState fa) => null;
+                internal PointerHit CreateEmptySpec(ControllerState controller) => null;
 
-                internal PointerHit CreateWindowSpecIfDevice(ControllerState fa)
+                internal PointerHit CreateWindowSpecIfDevice(ControllerState controller)
                 {
-                    return fa.Device != 2 ? null :
+                    return controller.Device != 2 ? null :
                                                                 new PointerHit(SettingsWindow(),
                                                                     null,
                                        new Vector2(0.5f), 1,
@@ -383,122 +383,122 @@ namespace MitaFen.Shell
                 /// <summary>
                 /// Unlike CreateWindowSpec, this returns the same hit for every device.
                 /// </summary>
-                internal PointerHit CreateDefaultSpec(ControllerState fa) => new PointerHit(SettingsWindow(),
+                internal PointerHit CreateDefaultSpec(ControllerState controller) => new PointerHit(SettingsWindow(),
                                        null,
                        new Vector2(0.5f), 1,
                        null);
 
-                internal PointerHit CreateNullSpec(ControllerState fa) => null;
+                internal PointerHit CreateNullSpec(ControllerState controller) => null;
 
-                internal bool ReturnValue(bool fa) => fa;
+                internal bool ReturnValue(bool flag) => flag;
 
-                internal void OnTitle(string fa)
+                internal void OnTitle(string title)
                 {
                 }
 
-                internal void OnHeight(uint fa)
+                internal void OnHeight(uint height)
                 {
                 }
 
-                internal void OnLabel(string fa)
+                internal void OnLabel(string label)
                 {
                 }
 
-                internal void OnWidth(uint fa)
+                internal void OnWidth(uint width)
                 {
                 }
 
-                internal bool Negate(bool fa) => !fa;
+                internal bool Negate(bool flag) => !flag;
 
-                internal bool Invert(bool fa) => !fa;
+                internal bool Invert(bool flag) => !flag;
 
-                internal bool IsNotWindow(CaptureSource fa) => !fa.IsWindow;
+                internal bool IsNotWindow(CaptureSource source) => !source.IsWindow;
 
-                internal void OnFooter(string fa)
+                internal void OnFooter(string footer)
                 {
                 }
 
-                internal void OnScroll(uint fa)
+                internal void OnScroll(uint offset)
                 {
                 }
 
-                internal bool IsVisibleLabel(HitRegion fa)
+                internal bool IsVisibleLabel(HitRegion region)
                 {
-                    return fa.Label == aYv() ||
-                                                        fa.Label == aYW();
+                    return region.Label == aYv() ||
+                                                        region.Label == aYW();
                 }
 
-                internal bool HasPrefixLabel(HitRegion fa) => fa.Label.StartsWith(aEm());
+                internal bool HasPrefixLabel(HitRegion region) => region.Label.StartsWith(aEm());
 
-                internal void OnSearch(string fa)
-                {
-                }
-
-                internal void OnLimit(uint fa)
+                internal void OnSearch(string query)
                 {
                 }
 
-                internal void OnDescribe(string fa)
+                internal void OnLimit(uint limit)
                 {
                 }
 
-                internal void OnPage(uint fa)
+                internal void OnDescribe(string description)
                 {
                 }
 
-                internal void OnHeader(string fa)
+                internal void OnPage(uint page)
                 {
                 }
 
-                internal void OnFooterText(string fa)
+                internal void OnHeader(string header)
                 {
                 }
 
-                internal void OnSubtitle(string fa)
+                internal void OnFooterText(string footer)
                 {
                 }
 
-                internal bool IsDeviceFour(uint fa) => fa == 4;
-
-                internal void OnBadge(string fa)
+                internal void OnSubtitle(string subtitle)
                 {
                 }
 
-                internal PointerHit CreateNoSpec(ControllerState fa) => null;
+                internal bool IsDeviceFour(uint device) => device == 4;
 
-                internal bool IsNotHelpAction(ActionContribution fa) => fa.Id != jp();
+                internal void OnBadge(string badge)
+                {
+                }
 
-                internal void ThrowUnsupportedIndex(uint fa) => throw new InvalidOperationException(
+                internal PointerHit CreateNoSpec(ControllerState controller) => null;
+
+                internal bool IsNotHelpAction(ActionContribution action) => action.Id != jp();
+
+                internal void ThrowUnsupportedIndex(uint index) => throw new InvalidOperationException(
                                     aYt());
 
                 /// <summary>
                 /// Compares against the same contribution id as the HostViewContext checks, but
                 /// reads it straight from the ViewContext.
                 /// </summary>
-                internal bool IsMatchingView(ViewContext fa) => fa.ContributionId ==
+                internal bool IsMatchingView(ViewContext context) => context.ContributionId ==
                                                            zz();
 
-                internal bool IsSameContribution(ViewContext fa) => fa.ContributionId ==
+                internal bool IsSameContribution(ViewContext context) => context.ContributionId ==
                                                            zz();
 
-                internal string GetUiText(UiNode fa) => fa.Content.Text;
+                internal string GetUiText(UiNode node) => node.Content.Text;
 
-                internal Guid GetViewId(HostViewContext fa) => fa.View.ViewId;
+                internal Guid GetViewId(HostViewContext context) => context.View.ViewId;
 
                 /// <summary>
-                /// Record `with` copies fa and changes only the listed members. For example, a
+                /// Record `with` copies request and changes only the listed members. For example, a
                 /// request with Opacity 0.6 keeps 0.6 after this call.
                 /// </summary>
-                internal ViewControlRequest ApplyMediumLayout(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyMediumLayout(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = WW(),
                         Width = 304,
                         Height = 240
                     };
 
-                internal ViewControlRequest ApplyLargeLayout(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyLargeLayout(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = WW(),
                         Width = 1072,
@@ -508,8 +508,8 @@ namespace MitaFen.Shell
                 /// <summary>
                 /// Only Width changes, so the Height from the incoming request stays as it was.
                 /// </summary>
-                internal ViewControlRequest ApplyWidth(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyWidth(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = WW(),
                         Width = 1088
@@ -519,8 +519,8 @@ namespace MitaFen.Shell
                 /// Scale 1.137 is the value IsScaledView tests for with exact equality. Changing
                 /// either one on its own breaks the match.
                 /// </summary>
-                internal ViewControlRequest ApplyScaledLayout(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyScaledLayout(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = WW(),
                         Width = 640,
@@ -534,15 +534,15 @@ namespace MitaFen.Shell
                 /// stored in ViewMatchPredicate, and reused afterwards. Any holds as soon as one
                 /// view passes IsScaledView.
                 /// </summary>
-                internal bool HasMatchingView(HostEvent fa) =>
+                internal bool HasMatchingView(HostEvent hostEvent) =>
                                                         ExtensionJson.Read<
                             HostContextSnapshot>(ExtensionJson.Read<
-                            HostSnapshotEvent>(fa.Data).Data).Views
+                            HostSnapshotEvent>(hostEvent.Data).Data).Views
 
                         .Any(ViewMatchPredicate ?? (ViewMatchPredicate = Instance.IsScaledView));
 
-                internal ViewControlRequest ApplyOperationOnly(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyOperationOnly(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = Wv()
                     };
@@ -551,8 +551,8 @@ namespace MitaFen.Shell
                 /// Sets Pinned and AutoHide together. ApplyAlwaysVisible uses the same operation
                 /// but forces AutoHide off.
                 /// </summary>
-                internal ViewControlRequest ApplyPinnedAutoHide(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyPinnedAutoHide(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = Ww(),
                         Pinned = true,
@@ -562,15 +562,15 @@ namespace MitaFen.Shell
                 /// <summary>
                 /// HideView and ShowView send the same operation and differ only in Visible.
                 /// </summary>
-                internal ViewControlRequest HideView(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest HideView(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = kq(),
                         Visible = false
                     };
 
-                internal ViewControlRequest ShowView(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ShowView(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = kq(),
                         Visible = true
@@ -580,22 +580,22 @@ namespace MitaFen.Shell
                 /// 0.6 and 0.63 (ApplyHighOpacity) differ by only 0.03. A check that tells them
                 /// apart must compare more precisely than that.
                 /// </summary>
-                internal ViewControlRequest ApplyLowOpacity(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyLowOpacity(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = nB(),
                         Opacity = 0.6
                     };
 
-                internal ViewControlRequest ApplyHighOpacity(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyHighOpacity(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = nB(),
                         Opacity = 0.63
                     };
 
-                internal ViewControlRequest ApplyHand(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyHand(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = so(),
                         Hand = No()
@@ -605,16 +605,16 @@ namespace MitaFen.Shell
                 /// AutoHide is cleared explicitly because a copied request may still carry true
                 /// from ApplyPinnedAutoHide or ApplyAutoHide.
                 /// </summary>
-                internal ViewControlRequest ApplyAlwaysVisible(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyAlwaysVisible(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = Ww(),
                         AlwaysVisible = true,
                         AutoHide = false
                     };
 
-                internal ViewControlRequest ApplyNoReveal(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyNoReveal(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = Ww(),
                         RevealInView = false
@@ -623,82 +623,82 @@ namespace MitaFen.Shell
                 /// <summary>
                 /// IsContributionMatch and its B through F variants apply the identical test.
                 /// </summary>
-                internal bool IsContributionMatch(HostViewContext fa) =>
-                    fa.View.ContributionId == zz();
+                internal bool IsContributionMatch(HostViewContext context) =>
+                    context.View.ContributionId == zz();
 
                 /// <summary>
                 /// 1.173 differs from the 1.137 that IsScaledView expects, so a view resized
                 /// through here does not count as scaled.
                 /// </summary>
-                internal ViewControlRequest ApplyScale(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyScale(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = WW(),
                         Scale = 1.173
                     };
 
-                internal ViewControlRequest ApplyOperationNE(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyOperationNE(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = nE()
                     };
 
-                internal ViewControlRequest ApplyOperationMn(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyOperationMn(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = Mn()
                     };
 
-                internal bool IsContributionMatchB(HostViewContext fa) =>
-                    fa.View.ContributionId == zz();
+                internal bool IsContributionMatchB(HostViewContext context) =>
+                    context.View.ContributionId == zz();
 
-                internal bool IsContributionMatchC(HostViewContext fa) =>
-                    fa.View.ContributionId == zz();
+                internal bool IsContributionMatchC(HostViewContext context) =>
+                    context.View.ContributionId == zz();
 
-                internal ViewControlRequest ApplyHandAlt(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyHandAlt(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = so(),
                         Hand = No()
                     };
 
-                internal bool IsContributionMatchD(HostViewContext fa) =>
-                    fa.View.ContributionId == zz();
+                internal bool IsContributionMatchD(HostViewContext context) =>
+                    context.View.ContributionId == zz();
 
-                internal ViewControlRequest ApplyAutoHide(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyAutoHide(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = Ww(),
                         AutoHide = true
                     };
 
-                internal ViewControlRequest ApplyOperationMnAlt(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyOperationMnAlt(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = Mn()
                     };
 
-                internal bool IsContributionMatchE(HostViewContext fa) =>
-                    fa.View.ContributionId == zz();
+                internal bool IsContributionMatchE(HostViewContext context) =>
+                    context.View.ContributionId == zz();
 
-                internal ViewControlRequest ApplyOperationNEAlt(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyOperationNEAlt(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = nE()
                     };
 
-                internal bool IsContributionMatchF(HostViewContext fa) =>
-                    fa.View.ContributionId == zz();
+                internal bool IsContributionMatchF(HostViewContext context) =>
+                    context.View.ContributionId == zz();
 
-                internal ViewControlRequest HideViewAlt(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest HideViewAlt(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = kq(),
                         Visible = false
                     };
 
-                internal ViewControlRequest ShowViewAlt(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ShowViewAlt(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = kq(),
                         Visible = true
@@ -708,8 +708,8 @@ namespace MitaFen.Shell
                 /// Same height as ApplyScaledLayout, but 16 wider and with scale 1.129, so the two
                 /// layouts can be told apart.
                 /// </summary>
-                internal ViewControlRequest ApplyLargeScale(ViewControlRequest fa) =>
-                    fa with
+                internal ViewControlRequest ApplyLargeScale(ViewControlRequest request) =>
+                    request with
                     {
                         Operation = WW(),
                         Width = 656,
@@ -717,59 +717,59 @@ namespace MitaFen.Shell
                         Scale = 1.129
                     };
 
-                internal void OnNoteA(string fa)
+                internal void OnNoteA(string text)
                 {
                 }
 
-                internal void OnNoteB(uint fa)
+                internal void OnNoteB(uint number)
                 {
                 }
 
-                internal void OnNoteC(string fa)
+                internal void OnNoteC(string text)
                 {
                 }
 
-                internal void OnNoteD(uint fa)
+                internal void OnNoteD(uint number)
                 {
                 }
 
-                internal void OnNoteE(string fa)
+                internal void OnNoteE(string text)
                 {
                 }
 
-                internal void OnNoteF(uint fa)
+                internal void OnNoteF(uint number)
                 {
                 }
 
-                internal void OnNoteG(string fa)
+                internal void OnNoteG(string text)
                 {
                 }
 
-                internal void OnNoteH(uint fa)
+                internal void OnNoteH(uint number)
                 {
                 }
 
-                internal bool StartsWithPrefixB(string fa) => fa.StartsWith(FailPrefix());
+                internal bool StartsWithPrefixB(string text) => text.StartsWith(FailPrefix());
 
-                internal void OnNoteI(string fa)
+                internal void OnNoteI(string text)
                 {
                 }
 
-                internal void OnNoteJ(uint fa)
+                internal void OnNoteJ(uint number)
                 {
                 }
 
-                internal void OnNoteK(string fa)
+                internal void OnNoteK(string text)
                 {
                 }
 
-                internal void OnNoteL(uint fa)
+                internal void OnNoteL(uint number)
                 {
                 }
 
-                internal bool ReturnValueB(bool fa) => fa;
+                internal bool ReturnValueB(bool flag) => flag;
 
-                internal void OnNoteM(string fa)
+                internal void OnNoteM(string text)
                 {
                 }
 
@@ -777,10 +777,10 @@ namespace MitaFen.Shell
                 /// `with` on Source requires Source to be non-null. Only ViewId changes, and a
                 /// fresh Guid makes it differ from the incoming one.
                 /// </summary>
-                internal ActionInvocation SetNewViewId(ActionInvocation fa) =>
-                    fa with
+                internal ActionInvocation SetNewViewId(ActionInvocation invocation) =>
+                    invocation with
                     {
-                        Source = fa.Source with
+                        Source = invocation.Source with
                         {
                             ViewId = Guid.NewGuid()
                         }
@@ -790,22 +790,22 @@ namespace MitaFen.Shell
                 /// Raises the revision by exactly one, so a source at revision 5 becomes 6. Source
                 /// must be non-null.
                 /// </summary>
-                internal ActionInvocation IncrementContextRevision(ActionInvocation fa) =>
-                    fa with
+                internal ActionInvocation IncrementContextRevision(ActionInvocation invocation) =>
+                    invocation with
                     {
-                        Source = fa.Source with
+                        Source = invocation.Source with
                         {
                             ContextRevision =
-                                                                                fa.Source
+                                                                                invocation.Source
                                                                                     .ContextRevision +
                                                                                 1
                         }
                     };
 
-                internal ActionInvocation SetSourceContribution(ActionInvocation fa) =>
-                    fa with
+                internal ActionInvocation SetSourceContribution(ActionInvocation invocation) =>
+                    invocation with
                     {
-                        Source = fa.Source with
+                        Source = invocation.Source with
                         {
                             ContributionId = aEG()
                         }
@@ -815,14 +815,14 @@ namespace MitaFen.Shell
                 /// Each call produces a new Guid, so repeated calls never return the same workspace
                 /// id.
                 /// </summary>
-                internal ActionInvocation SetNewWorkspaceId(ActionInvocation fa) =>
-                    fa with
+                internal ActionInvocation SetNewWorkspaceId(ActionInvocation invocation) =>
+                    invocation with
                     {
                         WorkspaceId = Guid.NewGuid()
                     };
 
-                internal ActionInvocation SetNewActivationId(ActionInvocation fa) =>
-                    fa with
+                internal ActionInvocation SetNewActivationId(ActionInvocation invocation) =>
+                    invocation with
                     {
                         ActivationId = Guid.NewGuid()
                     };
@@ -830,8 +830,8 @@ namespace MitaFen.Shell
                 /// <summary>
                 /// Only Source becomes null. The top-level ContextRevision keeps its value.
                 /// </summary>
-                internal ActionInvocation ClearSource(ActionInvocation fa) =>
-                    fa with
+                internal ActionInvocation ClearSource(ActionInvocation invocation) =>
+                    invocation with
                     {
                         Source = null
                     };
@@ -840,35 +840,35 @@ namespace MitaFen.Shell
                 /// Copies the source's revision to the top level so the two agree. Source must be
                 /// non-null, so this cannot follow ClearSource.
                 /// </summary>
-                internal ActionInvocation CopyContextRevision(ActionInvocation fa) =>
-                    fa with
+                internal ActionInvocation CopyContextRevision(ActionInvocation invocation) =>
+                    invocation with
                     {
-                        ContextRevision = fa.Source.ContextRevision
+                        ContextRevision = invocation.Source.ContextRevision
                     };
 
                 /// <summary>
                 /// Copies the context field by field. The last constructor argument is always null,
                 /// and Window is set after construction.
                 /// </summary>
-                internal DesiredExtensionView CreateDesiredView(ViewContext fa) =>
+                internal DesiredExtensionView CreateDesiredView(ViewContext context) =>
                     new(
-                            fa.InstanceId,
-                            fa.Kind,
-                            fa.ContributionId,
-                            fa.WorkspaceId,
-                            fa.Width,
-                            fa.Height,
-                            fa.Visible,
-                            fa.Language,
-                            fa.FontScale,
+                            context.InstanceId,
+                            context.Kind,
+                            context.ContributionId,
+                            context.WorkspaceId,
+                            context.Width,
+                            context.Height,
+                            context.Visible,
+                            context.Language,
+                            context.FontScale,
                             null)
-                        { Window = fa.Window };
+                        { Window = context.Window };
 
-                internal void OnNoteN(string fa)
+                internal void OnNoteN(string text)
                 {
                 }
 
-                internal void OnNoteO(uint fa)
+                internal void OnNoteO(uint number)
                 {
                 }
 
@@ -876,27 +876,27 @@ namespace MitaFen.Shell
                 /// Icon must be non-null, since Length is read directly. This is the exact
                 /// complement of HasIcon.
                 /// </summary>
-                internal bool IsIconEmpty(HudPainter.TextRun fa) => fa.Icon.Length == 0;
+                internal bool IsIconEmpty(HudPainter.TextRun run) => run.Icon.Length == 0;
 
                 /// <summary>
                 /// A non-empty icon wins over Text and is wrapped between aYw() and aJB(). The
                 /// plain text is used only when the icon is empty.
                 /// </summary>
-                internal string GetTextOrIcon(HudPainter.TextRun fa) =>
-            fa.Icon.Length > 0
-                ? aYw() + fa.Icon + aJB()
-                : fa.Text;
+                internal string GetTextOrIcon(HudPainter.TextRun run) =>
+            run.Icon.Length > 0
+                ? aYw() + run.Icon + aJB()
+                : run.Text;
 
-                internal string GetRunTextOrIcon(HudPainter.GlyphRun2 fa) =>
-            fa.Run.Icon.Length > 0
-                ? aYw() + fa.Run.Icon + aJB()
-                : fa.Run.Text;
+                internal string GetRunTextOrIcon(HudPainter.GlyphRun2 glyph) =>
+            glyph.Run.Icon.Length > 0
+                ? aYw() + glyph.Run.Icon + aJB()
+                : glyph.Run.Text;
 
-                internal bool IsNotWhitespace(char fa) => !char.IsWhiteSpace(fa);
+                internal bool IsNotWhitespace(char ch) => !char.IsWhiteSpace(ch);
 
-                internal bool IsNotWhitespaceAlt(char fa) => !char.IsWhiteSpace(fa);
+                internal bool IsNotWhitespaceAlt(char ch) => !char.IsWhiteSpace(ch);
 
-                internal bool IsNotKey(HudPainter.GlyphRun2 fa) => !fa.IsKey;
+                internal bool IsNotKey(HudPainter.GlyphRun2 glyph) => !glyph.IsKey;
 
                 /// <summary>
                 /// An overload that differs only by tuple element types. It is true when Current
@@ -905,83 +905,83 @@ namespace MitaFen.Shell
                 internal bool GetKeyWidth((Rect Current, Rect Next) pair) =>
                     pair.Current.Bottom <= pair.Next.Top;
 
-                internal int GetLine(HudPainter.GlyphRun2 fa) => fa.Line;
+                internal int GetLine(HudPainter.GlyphRun2 glyph) => glyph.Line;
 
-                internal bool HasIcon(HudPainter.GlyphRun2 fa) => fa.Run.Icon.Length > 0;
+                internal bool HasIcon(HudPainter.GlyphRun2 glyph) => glyph.Run.Icon.Length > 0;
 
                 /// <summary>
                 /// A square run is not wide, because equal width and height fail the strict
                 /// comparison.
                 /// </summary>
-                internal bool IsWide(HudPainter.GlyphRun2 fa) => fa.Bounds.Width > fa.Bounds.Height;
+                internal bool IsWide(HudPainter.GlyphRun2 glyph) => glyph.Bounds.Width > glyph.Bounds.Height;
 
-                internal bool IsKeyRun(HudPainter.GlyphRun2 fa) =>
-                                                        fa.IsKey;
+                internal bool IsKeyRun(HudPainter.GlyphRun2 glyph) =>
+                                                        glyph.IsKey;
 
-                internal int GetLineAlt(HudPainter.GlyphRun2 fa) => fa.Line;
+                internal int GetLineAlt(HudPainter.GlyphRun2 glyph) => glyph.Line;
 
-                internal int GetLineAltB(HudPainter.GlyphRun2 fa) => fa.Line;
+                internal int GetLineAltB(HudPainter.GlyphRun2 glyph) => glyph.Line;
 
                 /// <summary>
                 /// Only the first run in each line group is inspected. GroupBy never yields an
                 /// empty group, so First() does not throw there. A null or whitespace text counts
                 /// as blank.
                 /// </summary>
-                internal bool HasDuplicateTitles(IGrouping<int, HudPainter.GlyphRun2> fa) =>
-                                                        !string.IsNullOrWhiteSpace(fa.First()
+                internal bool HasDuplicateTitles(IGrouping<int, HudPainter.GlyphRun2> lineGroup) =>
+                                                        !string.IsNullOrWhiteSpace(lineGroup.First()
                                                             .Run.Text);
 
                 /// <summary>
                 /// Exact zero only. Rect.Empty has a width of negative infinity, so an empty
                 /// rectangle does not count.
                 /// </summary>
-                internal bool IsZeroWidth(Rect fa) => fa.Width == 0;
+                internal bool IsZeroWidth(Rect rect) => rect.Width == 0;
 
-                internal int GetLineAltC(HudPainter.GlyphRun2 fa) => fa.Line;
+                internal int GetLineAltC(HudPainter.GlyphRun2 glyph) => glyph.Line;
 
                 /// <summary>
                 /// True when the first run's text is not in the aYX() collection. Later runs in the
                 /// group are not checked.
                 /// </summary>
-                internal bool GetGroupKey(IGrouping<int, HudPainter.GlyphRun2> fa) =>
-                                                        !aYX().Contains(fa.First()
+                internal bool GetGroupKey(IGrouping<int, HudPainter.GlyphRun2> lineGroup) =>
+                                                        !aYX().Contains(lineGroup.First()
                                                             .Run.Text);
 
-                internal void OnNoteP(string fa)
+                internal void OnNoteP(string text)
                 {
                 }
 
                 /// <summary>
                 /// string.Contains(string) compares ordinally and is case-sensitive.
                 /// </summary>
-                internal bool HasLabelContaining(HitRegion fa) => fa.Label.Contains(ib());
+                internal bool HasLabelContaining(HitRegion region) => region.Label.Contains(ib());
 
-                internal bool IsIdMatch(UiNode fa) => fa.Id == aGy();
+                internal bool IsIdMatch(UiNode node) => node.Id == aGy();
 
-                internal bool IsIdMatchAlt(UiNode fa) => fa.Id == aga();
+                internal bool IsIdMatchAlt(UiNode node) => node.Id == aga();
 
                 /// <summary>
                 /// The whole region must lie inside the 640 by 400 area at the origin, edges
                 /// included. For example, x 600 with width 40 fits, but width 41 does not.
                 /// </summary>
-                internal bool IsWithinBounds(HitRegion fa) =>
+                internal bool IsWithinBounds(HitRegion region) =>
                                                         new Rect(
                                                             0d,
                                                             0d,
                                                             640,
-                                                            400).Contains(fa.Bounds);
+                                                            400).Contains(region.Bounds);
 
-                internal bool IsEsLabel(HitRegion fa) => fa.Label == Es();
+                internal bool IsEsLabel(HitRegion region) => region.Label == Es();
 
-                internal bool IsWoLabel(HitRegion fa) => fa.Label == wO();
+                internal bool IsWoLabel(HitRegion region) => region.Label == wO();
 
-                internal bool HasLabelContainingAlt(HitRegion fa) => fa.Label.Contains(ib());
+                internal bool HasLabelContainingAlt(HitRegion region) => region.Label.Contains(ib());
 
                 /// <summary>
                 /// Returns an already completed task holding the same result for any arguments.
                 /// Bx() fills both text fields.
                 /// </summary>
-                internal Task<OperationResult> FetchResult(string fa, string fb) =>
+                internal Task<OperationResult> FetchResult(string name, string argument) =>
                             Task.FromResult(new OperationResult(
                                 false,
                                 Bx(),
@@ -992,82 +992,82 @@ namespace MitaFen.Shell
                 /// Uses an ordinal prefix match on the automation id, so culture settings do not
                 /// affect which buttons match.
                 /// </summary>
-                internal bool HasAutomationPrefix(Button fa) =>
+                internal bool HasAutomationPrefix(Button button) =>
                                                         AutomationProperties
-                                                            .GetAutomationId(fa)
+                                                            .GetAutomationId(button)
 
                                                             .StartsWith(MB(),
                                                                 StringComparison
                                                                     .Ordinal);
 
-                internal bool StartsWithPrefixC2(string fa) => fa.StartsWith(FailPrefix(),
+                internal bool StartsWithPrefixC2(string text) => text.StartsWith(FailPrefix(),
                                                 StringComparison.Ordinal);
 
-                internal void OnNoteQ(string fa)
+                internal void OnNoteQ(string text)
                 {
                 }
 
-                internal bool IsFLabel(ToolbarItem fa) => fa.Label == aqP();
+                internal bool IsFLabel(ToolbarItem item) => item.Label == aqP();
 
-                internal bool HasLabelContainingB(HitRegion fa) => fa.Label.Contains(agr());
+                internal bool HasLabelContainingB(HitRegion region) => region.Label.Contains(agr());
 
-                internal bool HasLabelContainingC(HitRegion fa) => fa.Label.Contains(agS());
+                internal bool HasLabelContainingC(HitRegion region) => region.Label.Contains(agS());
 
-                internal bool HasLabelContainingD(HitRegion fa) => fa.Label.Contains(agr());
+                internal bool HasLabelContainingD(HitRegion region) => region.Label.Contains(agr());
 
                 /// <summary>
                 /// Label?.Text makes a null Label fail the test instead of throwing.
                 /// IsDefaultNodeAlt checks the Id alone.
                 /// </summary>
-                internal bool IsDefaultNode(UiNode fa) =>
-                                                        fa.Id == aAy() &&
-                                                        fa.Label?.Text ==
+                internal bool IsDefaultNode(UiNode node) =>
+                                                        node.Id == aAy() &&
+                                                        node.Label?.Text ==
                                                         cn();
 
-                internal bool IsDefaultNodeAlt(UiNode fa) => fa.Id == aAy();
+                internal bool IsDefaultNodeAlt(UiNode node) => node.Id == aAy();
 
-                internal bool HasLabelContainingE(HitRegion fa) => fa.Label.Contains(agS());
+                internal bool HasLabelContainingE(HitRegion region) => region.Label.Contains(agS());
 
-                internal bool StartsWithPrefixD(string fa) => fa.StartsWith(FailPrefix(),
+                internal bool StartsWithPrefixD(string text) => text.StartsWith(FailPrefix(),
                                                 StringComparison.Ordinal);
 
-                internal void OnNoteR(string fa)
+                internal void OnNoteR(string text)
                 {
                 }
 
-                internal void OnNoteS(uint fa)
+                internal void OnNoteS(uint number)
                 {
                 }
 
-                internal void OnNoteT(string fa)
+                internal void OnNoteT(string text)
                 {
                 }
 
-                internal void OnNoteU(uint fa)
+                internal void OnNoteU(uint number)
                 {
                 }
 
-                internal void OnNoteV(string fa)
+                internal void OnNoteV(string text)
                 {
                 }
 
-                internal void OnNoteW(uint fa)
+                internal void OnNoteW(uint number)
                 {
                 }
 
-                internal void OnNoteX(string fa)
+                internal void OnNoteX(string text)
                 {
                 }
 
-                internal void OnNoteY(uint fa)
+                internal void OnNoteY(uint number)
                 {
                 }
 
-                internal void OnNoteZ(string fa)
+                internal void OnNoteZ(string text)
                 {
                 }
 
-                internal void OnNoteAA(uint fa)
+                internal void OnNoteAA(uint number)
                 {
                 }
 
@@ -1075,18 +1075,18 @@ namespace MitaFen.Shell
                 /// The &amp;&amp; short-circuits, so Surface is read only for hidden views and may
                 /// be null on visible ones.
                 /// </summary>
-                internal bool IsHiddenNonInteractive(WidgetView fa) => !fa.Visible &&
-                                                        !fa.Surface.Interactive;
+                internal bool IsHiddenNonInteractive(WidgetView widget) => !widget.Visible &&
+                                                        !widget.Surface.Interactive;
 
-                internal void OnNoteAB(string fa)
+                internal void OnNoteAB(string text)
                 {
                 }
 
-                internal void OnNoteAC(uint fa)
+                internal void OnNoteAC(uint number)
                 {
                 }
 
-                internal bool IsILabel(HitRegion fa) => fa.Label == iM();
+                internal bool IsILabel(HitRegion region) => region.Label == iM();
         }
     }
 }

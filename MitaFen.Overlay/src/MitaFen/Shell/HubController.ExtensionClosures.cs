@@ -19,18 +19,18 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         /// A view matches only when its kind is the jQ kind and its owning instance equals
         /// instance. A null or empty contribution accepts any view id of that instance.
         /// </summary>
-        internal bool Matches(KeyValuePair<string, HubController.WidgetView> fa)
+        internal bool Matches(KeyValuePair<string, HubController.WidgetView> entry)
         {
-            if (fa.Value.Definition.Kind == Localization.UiStrings.jQ())
+            if (entry.Value.Definition.Kind == Localization.UiStrings.jQ())
             {
-                Guid? fb = fa.Value.Definition.ExtensionInstanceId;
+                Guid? instanceId = entry.Value.Definition.ExtensionInstanceId;
 
                 // The owning instance is ExtensionInstanceId when set and otherwise the
                 // definition's own Id. For example, with Id X and no instance id the comparison
                 // uses X, and with instance id Y it uses Y.
-                return ((fb.HasValue ? fb.GetValueOrDefault() : fa.Value.Definition.Id) == instance)
+                return ((instanceId.HasValue ? instanceId.GetValueOrDefault() : entry.Value.Definition.Id) == instance)
                     && (string.IsNullOrEmpty(contribution)
-                        || (fa.Value.Definition.ExtensionViewId == contribution));
+                        || (entry.Value.Definition.ExtensionViewId == contribution));
             }
             else
             {
@@ -45,20 +45,20 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public ExtensionInstance instance;
 
-        internal bool MatchesInstance(ExtensionInstance fa)
+        internal bool MatchesInstance(ExtensionInstance candidate)
         {
-            Guid fc = fa.Id;
+            Guid candidateId = candidate.Id;
 
-            Guid? fb = definition.ExtensionInstanceId;
+            Guid? ownerId = definition.ExtensionInstanceId;
 
             // The definition Id stands in when ExtensionInstanceId is null.
-            return fc == (fb.HasValue ? fb.GetValueOrDefault() : definition.Id);
+            return candidateId == (ownerId.HasValue ? ownerId.GetValueOrDefault() : definition.Id);
         }
 
-        internal bool MatchesLive(ExtensionLive fa)
+        internal bool MatchesLive(ExtensionLive live)
         {
             // A null instance compares as null, so only a manifest with a null Id would match.
-            return fa.Package.Manifest.Id == this.instance?.ExtensionId;
+            return live.Package.Manifest.Id == this.instance?.ExtensionId;
         }
     }
 
@@ -70,28 +70,28 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public ExtensionInstance instance;
 
-        internal bool MatchesInstance(ExtensionInstance fa)
+        internal bool MatchesInstance(ExtensionInstance candidate)
         {
-            Guid fc = fa.Id;
+            Guid candidateId = candidate.Id;
 
-            Guid? fb = this.definition?.ExtensionInstanceId;
+            Guid? ownerId = this.definition?.ExtensionInstanceId;
 
             // definition may be null here. Then the nullable is empty and the comparison falls
             // back to the id field.
-            return fc == fb.GetValueOrDefault(this.id);
+            return candidateId == ownerId.GetValueOrDefault(this.id);
         }
 
-        internal bool MatchesLive(ExtensionLive fa)
+        internal bool MatchesLive(ExtensionLive live)
         {
-            return fa.Package.Manifest.Id == instance?.ExtensionId;
+            return live.Package.Manifest.Id == instance?.ExtensionId;
         }
 
-        internal bool MatchesContribution(WidgetContribution fa)
+        internal bool MatchesContribution(WidgetContribution candidate)
         {
             // The contribution id comes from the definition's ExtensionViewId, or from the
             // instance TypeId when that is null. If both are null, only contributions with a null
             // Id match.
-            return fa.Id == (definition?.ExtensionViewId ?? instance?.TypeId);
+            return candidate.Id == (definition?.ExtensionViewId ?? instance?.TypeId);
         }
     }
 
@@ -101,9 +101,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public ViewContext context;
 
-        internal bool MatchesView(ViewContext fa)
+        internal bool MatchesView(ViewContext view)
         {
-            return fa.ViewId == this.context.ViewId;
+            return view.ViewId == this.context.ViewId;
         }
     }
 
@@ -113,9 +113,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public HubController.ActionContext ViewFilter;
 
-        internal bool MatchesPage(global::App.Host.WristPage fa)
+        internal bool MatchesPage(global::App.Host.WristPage page)
         {
-            return fa.Id == this.selectedPage;
+            return page.Id == this.selectedPage;
         }
     }
 
@@ -127,11 +127,11 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public HubController.SelectedPageMatcher PageFilter;
 
-        internal bool MatchesWorkspaceView(MitaFen.ExtensionContracts.ViewContext fa)
+        internal bool MatchesWorkspaceView(MitaFen.ExtensionContracts.ViewContext candidate)
         {
             // All three must hold. The workspace is read from the controller's Active at call
             // time, so a view context from another workspace never matches.
-            return fa.InstanceId == this.pair.Value.Definition.ExtensionInstanceId.GetValueOrDefault(this.instance) && fa.ContributionId == this.pair.Value.Definition.ExtensionViewId && fa.WorkspaceId == this.PageFilter.ViewFilter.Owner.Active.Id;
+            return candidate.InstanceId == this.pair.Value.Definition.ExtensionInstanceId.GetValueOrDefault(this.instance) && candidate.ContributionId == this.pair.Value.Definition.ExtensionViewId && candidate.WorkspaceId == this.PageFilter.ViewFilter.Owner.Active.Id;
         }
     }
 
@@ -141,11 +141,11 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public System.Func<HubController.WidgetView, bool> WidgetFilter;
 
-        internal bool MatchesCall(HubController.WidgetView fa)
+        internal bool MatchesCall(HubController.WidgetView widget)
         {
             // Same fallback as elsewhere: ExtensionInstanceId when set, otherwise the definition
             // Id.
-            return (fa.Definition.ExtensionInstanceId ?? fa.Definition.Id) == this.call.instanceId;
+            return (widget.Definition.ExtensionInstanceId ?? widget.Definition.Id) == this.call.instanceId;
         }
     }
 
@@ -173,24 +173,24 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public System.Func<System.Collections.Generic.KeyValuePair<string, PanelDock>, bool> DockFilter;
 
-        internal bool HasNoLiveExtension(ExtensionInstance fa)
+        internal bool HasNoLiveExtension(ExtensionInstance candidate)
         {
-            ExtensionLiveMatcher fb = new ExtensionLiveMatcher();
-            fb.Instance = fa;
+            ExtensionLiveMatcher matcher = new ExtensionLiveMatcher();
+            matcher.Instance = candidate;
             // True when no live extension in the controller's current snapshot has this instance's
             // extension id.
-            return !this.Host.extensionSnapshot.Live.Any(fb.MatchesExtension);
+            return !this.Host.extensionSnapshot.Live.Any(matcher.MatchesExtension);
         }
         /// <summary>
         /// Retained entries use the wD prefix plus the Guid in its default hyphenated form. Every
         /// IsNot... check below rebuilds exactly this string, so the two formats must stay
         /// identical.
         /// </summary>
-        internal void RetainIds(System.Collections.Generic.IEnumerable<System.Guid> fa)
+        internal void RetainIds(System.Collections.Generic.IEnumerable<System.Guid> ids)
         {
-            foreach (System.Guid fc in fa)
+            foreach (System.Guid id in ids)
             {
-                this.retained.Add(Localization.UiStrings.wD() + fc.ToString());
+                this.retained.Add(Localization.UiStrings.wD() + id.ToString());
             }
         }
         /// <summary>
@@ -199,52 +199,52 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         /// </summary>
         internal void RetainIds(IEnumerable<KeyValuePair<string, PanelDock>> links)
         {
-            foreach (var fb in links)
+            foreach (var link in links)
             {
-                if (Host.IsWidgetKey(fb.Key)) retained.Add(fb.Key);
-                if (Host.IsWidgetKey(fb.Value.Parent)) retained.Add(fb.Value.Parent);
+                if (Host.IsWidgetKey(link.Key)) retained.Add(link.Key);
+                if (Host.IsWidgetKey(link.Value.Parent)) retained.Add(link.Value.Parent);
             }
         }
-        internal bool IsNotKey(string fa)
+        internal bool IsNotKey(string key)
         {
-            return !this.keys.Contains(fa);
+            return !this.keys.Contains(key);
         }
 
-        internal bool IsUnretainedKey(string fa)
+        internal bool IsUnretainedKey(string key)
         {
-            return Host.IsWidgetKey(fa) && !this.retained.Contains(fa);
+            return Host.IsWidgetKey(key) && !this.retained.Contains(key);
         }
 
-        internal bool IsNotRetained(System.Guid fa)
+        internal bool IsNotRetained(System.Guid id)
         {
-            return !retained.Contains(Localization.UiStrings.wD() + fa.ToString());
+            return !retained.Contains(Localization.UiStrings.wD() + id.ToString());
         }
 
-        internal bool IsNotRetainedGuid(System.Guid fa)
+        internal bool IsNotRetainedGuid(System.Guid id)
         {
-            return !this.retained.Contains(Localization.UiStrings.wD() + fa.ToString());
+            return !this.retained.Contains(Localization.UiStrings.wD() + id.ToString());
         }
 
-        internal bool IsUnretainedDock(System.Collections.Generic.KeyValuePair<MitaFen.Core.FollowTarget, MitaFen.Core.HandPanelBinding> fa)
+        internal bool IsUnretainedDock(System.Collections.Generic.KeyValuePair<MitaFen.Core.FollowTarget, MitaFen.Core.HandPanelBinding> entry)
         {
-            return Host.IsWidgetKey(fa.Value.Target) && !retained.Contains(fa.Value.Target);
+            return Host.IsWidgetKey(entry.Value.Target) && !retained.Contains(entry.Value.Target);
         }
 
-        internal bool IsNotRetainedId(Guid fa)
+        internal bool IsNotRetainedId(Guid id)
         {
-            return !this.retained.Contains(Localization.UiStrings.wD() + fa.ToString());
+            return !this.retained.Contains(Localization.UiStrings.wD() + id.ToString());
         }
 
-        internal bool IsNotRetainedKey(System.Guid fa)
+        internal bool IsNotRetainedKey(System.Guid id)
         {
-            return !this.retained.Contains(Localization.UiStrings.wD() + fa.ToString());
+            return !this.retained.Contains(Localization.UiStrings.wD() + id.ToString());
         }
 
-        internal bool IsUnretainedDock(System.Collections.Generic.KeyValuePair<string, MitaFen.Core.PanelDock> fa)
+        internal bool IsUnretainedDock(System.Collections.Generic.KeyValuePair<string, MitaFen.Core.PanelDock> link)
         {
             // && binds tighter than ||. The entry is unretained when either its key or its parent
             // is a widget key missing from retained.
-            return Host.IsWidgetKey(fa.Key) && !this.retained.Contains(fa.Key) || Host.IsWidgetKey(fa.Value.Parent) && !retained.Contains(fa.Value.Parent);
+            return Host.IsWidgetKey(link.Key) && !this.retained.Contains(link.Key) || Host.IsWidgetKey(link.Value.Parent) && !retained.Contains(link.Value.Parent);
         }
     }
 
@@ -252,9 +252,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     {
         public MitaFen.Extensions.ExtensionInstance Instance;
 
-        internal bool MatchesExtension(MitaFen.Extensions.ExtensionLive fa)
+        internal bool MatchesExtension(MitaFen.Extensions.ExtensionLive live)
         {
-            return fa.Package.Manifest.Id == Instance.ExtensionId;
+            return live.Package.Manifest.Id == Instance.ExtensionId;
         }
     }
 
@@ -270,36 +270,36 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         /// </summary>
         internal System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapSource> LoadIcons()
         {
-            System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapSource> fa = new System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapSource>();
+            System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapSource> icons = new System.Collections.Generic.Dictionary<string, System.Windows.Media.Imaging.BitmapSource>();
 
-            foreach (MitaFen.Extensions.ExtensionPackage fd in this.packages)
+            foreach (MitaFen.Extensions.ExtensionPackage package in this.packages)
             {
-                foreach (System.Collections.Generic.KeyValuePair<string, byte[]> ff in fd.Icons)
+                foreach (System.Collections.Generic.KeyValuePair<string, byte[]> iconEntry in package.Icons)
                 {
                     // Only IO, NotSupported, Argument and COM exceptions are swallowed, and each
                     // costs just this icon. Any other exception leaves the method.
                     try
                     {
-                        System.IO.MemoryStream fg = new System.IO.MemoryStream(ff.Value, false);
+                        System.IO.MemoryStream memory = new System.IO.MemoryStream(iconEntry.Value, false);
 
                         try
                         {
                             // OnLoad decodes the whole image now, so the frame stays usable after
                             // the stream is disposed in the finally block.
-                            System.Windows.Media.Imaging.BitmapFrame fh = System.Windows.Media.Imaging.BitmapFrame.Create(
-                                (System.IO.Stream)fg,
+                            System.Windows.Media.Imaging.BitmapFrame decoded = System.Windows.Media.Imaging.BitmapFrame.Create(
+                                (System.IO.Stream)memory,
                                 System.Windows.Media.Imaging.BitmapCreateOptions.None,
                                 System.Windows.Media.Imaging.BitmapCacheOption.OnLoad
                                 );
 
-                            System.Windows.Media.Imaging.BitmapSource fo;
+                            System.Windows.Media.Imaging.BitmapSource pbgraSource;
 
                             // Non-Pbgra32 images are converted first, so the raw copy below always
                             // has the 4-byte layout that the stride assumes.
-                            if (!(fh.Format == System.Windows.Media.PixelFormats.Pbgra32))
+                            if (!(decoded.Format == System.Windows.Media.PixelFormats.Pbgra32))
                             {
-                                fo = new System.Windows.Media.Imaging.FormatConvertedBitmap(
-                                    fh,
+                                pbgraSource = new System.Windows.Media.Imaging.FormatConvertedBitmap(
+                                    decoded,
                                     System.Windows.Media.PixelFormats.Pbgra32,
                                     (System.Windows.Media.Imaging.BitmapPalette)null,
                                     0
@@ -307,53 +307,53 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                             }
                             else
                             {
-                                fo = fh;
+                                pbgraSource = decoded;
                             }
 
-                            System.Windows.Media.Imaging.BitmapSource fi = fo;
+                            System.Windows.Media.Imaging.BitmapSource source = pbgraSource;
 
                             // Pbgra32 is 4 bytes per pixel, so the stride is width times 4. For
                             // example, a 32x32 icon has a stride of 128 and needs a 4096-byte
                             // buffer.
-                            int fj = fi.PixelWidth * 4;
+                            int rowStride = source.PixelWidth * 4;
 
-                            byte[] fk = new byte[fj * fi.PixelHeight];
-                            fi.CopyPixels((System.Array)fk, fj, 0);
+                            byte[] pixels = new byte[rowStride * source.PixelHeight];
+                            source.CopyPixels((System.Array)pixels, rowStride, 0);
 
                             // The bitmap is rebuilt from the copied buffer, so the result holds
                             // only plain pixel data and no longer depends on the decoder or the
                             // stream.
-                            System.Windows.Media.Imaging.BitmapSource fl = System.Windows.Media.Imaging.BitmapSource.Create(
-                                fi.PixelWidth,
-                                fi.PixelHeight,
-                                fi.DpiX,
-                                fi.DpiY,
+                            System.Windows.Media.Imaging.BitmapSource output = System.Windows.Media.Imaging.BitmapSource.Create(
+                                source.PixelWidth,
+                                source.PixelHeight,
+                                source.DpiX,
+                                source.DpiY,
                                 System.Windows.Media.PixelFormats.Pbgra32,
                                 (System.Windows.Media.Imaging.BitmapPalette)null,
-                                (System.Array)fk,
-                                fj
+                                (System.Array)pixels,
+                                rowStride
                                 );
 
                             // A frozen bitmap is immutable and can be used from threads other than
                             // the one that created it.
-                            fl.Freeze();
-                            fa[(fd.Hash + Localization.UiStrings.jr()) + ff.Key] = fl;
+                            output.Freeze();
+                            icons[(package.Hash + Localization.UiStrings.jr()) + iconEntry.Key] = output;
                         }
                         finally
                         {
-                            if (fg != null)
+                            if (memory != null)
                             {
-                                fg.Dispose();
+                                memory.Dispose();
                             }
                         }
                     }
-                    catch (Exception fm) when (fm is System.IO.IOException || fm is System.NotSupportedException || fm is System.ArgumentException || fm is System.Runtime.InteropServices.COMException)
+                    catch (Exception ex) when (ex is System.IO.IOException || ex is System.NotSupportedException || ex is System.ArgumentException || ex is System.Runtime.InteropServices.COMException)
                     {
                     }
                 }
             }
 
-            return fa;
+            return icons;
         }
     }
 
@@ -396,36 +396,36 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         /// Builds one clipboard tile. The label comes from the text, or from the pixel size when
         /// the entry has an image.
         /// </summary>
-        internal global::App.HudPainter.MenuItem CreateTile(global::App.Host.ClipboardEntry fa)
+        internal global::App.HudPainter.MenuItem CreateTile(global::App.Host.ClipboardEntry entry)
         {
-            HubController.TileActions fb = new HubController.TileActions();
-            fb.Renderer = this;
-            fb.item = fa;
-            System.Windows.Media.Imaging.BitmapSource fc = fb.item.Image;
-            string fe;
+            HubController.TileActions actions = new HubController.TileActions();
+            actions.Renderer = this;
+            actions.item = entry;
+            System.Windows.Media.Imaging.BitmapSource image = actions.item.Image;
+            string caption;
 
-            if ((object)fc == null)
+            if ((object)image == null)
             {
                 // CR and LF become spaces so the label stays on one line. A "\r\n" pair turns into
                 // two spaces.
-                fe = fb.item.Text.Replace('\n', ' ').Replace('\r', ' ');
+                caption = actions.item.Text.Replace('\n', ' ').Replace('\r', ' ');
             }
             else
             {
                 // The handler's 8 and 2 are capacity hints for literal length and hole count, not
                 // limits.
-                System.Runtime.CompilerServices.DefaultInterpolatedStringHandler fd = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(8, 2);
-                fd.AppendLiteral(Localization.UiStrings.aZy());
-                fd.AppendFormatted<int>(fc.PixelWidth);
-                fd.AppendLiteral(Localization.UiStrings.aSy());
-                fd.AppendFormatted<int>(fc.PixelHeight);
-                fe = fd.ToStringAndClear();
+                System.Runtime.CompilerServices.DefaultInterpolatedStringHandler builder = new System.Runtime.CompilerServices.DefaultInterpolatedStringHandler(8, 2);
+                builder.AppendLiteral(Localization.UiStrings.aZy());
+                builder.AppendFormatted<int>(image.PixelWidth);
+                builder.AppendLiteral(Localization.UiStrings.aSy());
+                builder.AppendFormatted<int>(image.PixelHeight);
+                caption = builder.ToStringAndClear();
             }
 
             // The tile itself starts a copy through Activate, and its action button runs Copy.
             return new global::App.HudPainter.MenuItem(
-                fe,
-                new System.Action(fb.Activate),
+                caption,
+                new System.Action(actions.Activate),
                 false,
                 Localization.UiStrings.Bx(),
                 true,
@@ -433,7 +433,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
                 new global::App.HudPainter.ActionButton2(
                     Localization.UiStrings.ia(),
                     Localization.UiStrings.aZZ(),
-                    new System.Action(fb.Copy),
+                    new System.Action(actions.Copy),
                     true,
                     false
                     )
@@ -462,13 +462,13 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             {
                 try
                 {
-                    ushort[] fa = global::App.Host.HotkeyParser.ParseChord(this.button.Chord);
+                    ushort[] keyCodes = global::App.Host.HotkeyParser.ParseChord(this.button.Chord);
 
                     // The last parsed code goes first and all codes before it follow as an array.
                     // For example, codes [a, b, c] send c with [a, b], and a one-code chord sends
-                    // that code with an empty array. An empty parse result throws on fa[^1] and
+                    // that code with an empty array. An empty parse result throws on keyCodes[^1] and
                     // lands in the catch.
-                    this.Renderer.Host.desktopInput.PressChord(fa[^1], System.Linq.Enumerable.ToArray<ushort>(System.Linq.Enumerable.Take<ushort>((System.Collections.Generic.IEnumerable<ushort>)fa, fa.Length - 1)));
+                    this.Renderer.Host.desktopInput.PressChord(keyCodes[^1], System.Linq.Enumerable.ToArray<ushort>(System.Linq.Enumerable.Take<ushort>((System.Collections.Generic.IEnumerable<ushort>)keyCodes, keyCodes.Length - 1)));
                     this.Renderer.view.Feedback = Localization.UiStrings.Bx();
                 }
                 catch (System.Exception)
@@ -508,50 +508,50 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public System.Func<HubController.WidgetView, bool> WidgetFilter;
 
-        internal bool IsVisibleKey(string fa)
+        internal bool IsVisibleKey(string widgetKey)
         {
-            HubController.WidgetView fb;
+            HubController.WidgetView existing;
 
             // A key with no widget view counts as visible. Otherwise the view must be open and its
             // hand panel not collapsed, and a missing hand panel counts as not collapsed.
-            return !this.Host.widgetViews.TryGetValue(fa, out fb) || fb.Open && this.Host.FindHandPanel(fa)?.Collapsed != true;
+            return !this.Host.widgetViews.TryGetValue(widgetKey, out existing) || existing.Open && this.Host.FindHandPanel(widgetKey)?.Collapsed != true;
         }
 
-        internal bool IsOpenOrHidden(HubController.WidgetView fa)
+        internal bool IsOpenOrHidden(HubController.WidgetView widget)
         {
-            if (fa.Definition.Kind == Localization.UiStrings.jQ())
+            if (widget.Definition.Kind == Localization.UiStrings.jQ())
             {
-                if (!fa.Open)
+                if (!widget.Open)
                 {
                     // A closed view still counts when its prefixed id is listed in
                     // extensionHiddenViews.
-                    return this.Host.extensionHiddenViews.Contains(Localization.UiStrings.wD() + fa.Definition.Id.ToString());
+                    return this.Host.extensionHiddenViews.Contains(Localization.UiStrings.wD() + widget.Definition.Id.ToString());
                 }
                 return true;
             }
             return false;
         }
 
-        internal bool HasLivePin(MitaFen.Core.ExtensionToolbarPin fa)
+        internal bool HasLivePin(MitaFen.Core.ExtensionToolbarPin toolbarPin)
         {
-            ToolbarPinFilter fb = new ToolbarPinFilter();
-            fb.pin = fa;
-            return System.Linq.Enumerable.Any<MitaFen.Extensions.ExtensionLive>((System.Collections.Generic.IEnumerable<MitaFen.Extensions.ExtensionLive>)this.latest.Live, new System.Func<MitaFen.Extensions.ExtensionLive, bool>(fb.HasEnabledPinAction));
+            ToolbarPinFilter filter = new ToolbarPinFilter();
+            filter.pin = toolbarPin;
+            return System.Linq.Enumerable.Any<MitaFen.Extensions.ExtensionLive>((System.Collections.Generic.IEnumerable<MitaFen.Extensions.ExtensionLive>)this.latest.Live, new System.Func<MitaFen.Extensions.ExtensionLive, bool>(filter.HasEnabledPinAction));
         }
 
-        internal bool HasLiveBinding(MitaFen.Core.ControllerBinding fa)
+        internal bool HasLiveBinding(MitaFen.Core.ControllerBinding controllerBinding)
         {
-            ControllerBindingFilter fb = new ControllerBindingFilter();
-            fb.Binding2 = fa;
+            ControllerBindingFilter filter = new ControllerBindingFilter();
+            filter.Binding2 = controllerBinding;
             // A binding with no extension id is rejected before any live extension is scanned.
-            return fb.Binding2.ExtensionId != null && System.Linq.Enumerable.Any<MitaFen.Extensions.ExtensionLive>((System.Collections.Generic.IEnumerable<MitaFen.Extensions.ExtensionLive>)this.latest.Live, new System.Func<MitaFen.Extensions.ExtensionLive, bool>(fb.HasEnabledBindingAction));
+            return filter.Binding2.ExtensionId != null && System.Linq.Enumerable.Any<MitaFen.Extensions.ExtensionLive>((System.Collections.Generic.IEnumerable<MitaFen.Extensions.ExtensionLive>)this.latest.Live, new System.Func<MitaFen.Extensions.ExtensionLive, bool>(filter.HasEnabledBindingAction));
         }
 
-        internal bool HasLiveExtension(string fa)
+        internal bool HasLiveExtension(string extensionId)
         {
-            ExtensionIdMatcher2 fb = new ExtensionIdMatcher2();
-            fb.extId = fa;
-            return System.Linq.Enumerable.Any<MitaFen.Extensions.ExtensionLive>((System.Collections.Generic.IEnumerable<MitaFen.Extensions.ExtensionLive>)this.latest.Live, new System.Func<MitaFen.Extensions.ExtensionLive, bool>(fb.MatchesExtensionId));
+            ExtensionIdMatcher2 matcher = new ExtensionIdMatcher2();
+            matcher.extId = extensionId;
+            return System.Linq.Enumerable.Any<MitaFen.Extensions.ExtensionLive>((System.Collections.Generic.IEnumerable<MitaFen.Extensions.ExtensionLive>)this.latest.Live, new System.Func<MitaFen.Extensions.ExtensionLive, bool>(matcher.MatchesExtensionId));
         }
     }
 
@@ -559,14 +559,14 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     {
         public HubController.WidgetView widget;
 
-        internal bool MatchesWidgetInstance(MitaFen.Extensions.ExtensionInstance fa)
+        internal bool MatchesWidgetInstance(MitaFen.Extensions.ExtensionInstance candidate)
         {
-            System.Guid fc = fa.Id;
-            System.Nullable<System.Guid> fb = this.widget.Definition.ExtensionInstanceId;
+            System.Guid candidateId = candidate.Id;
+            System.Nullable<System.Guid> ownerId = this.widget.Definition.ExtensionInstanceId;
             // The definition Id stands in when ExtensionInstanceId is null.
-            return fc
+            return candidateId
 
-                == (fb.HasValue ? fb.GetValueOrDefault() : this.widget.Definition.Id);
+                == (ownerId.HasValue ? ownerId.GetValueOrDefault() : this.widget.Definition.Id);
         }
     }
 
@@ -576,24 +576,24 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public System.Func<MitaFen.ExtensionContracts.ActionContribution, bool> ActionFilter;
 
-        internal bool HasEnabledPinAction(MitaFen.Extensions.ExtensionLive fa)
+        internal bool HasEnabledPinAction(MitaFen.Extensions.ExtensionLive live)
         {
-            if (fa.Package.Manifest.Id == this.pin.ExtensionId)
+            if (live.Package.Manifest.Id == this.pin.ExtensionId)
             {
                 // The predicate delegate is created on first use and cached. The pin passes only
                 // if the manifest contributes the action and that action is enabled.
-                if (System.Linq.Enumerable.Any<MitaFen.ExtensionContracts.ActionContribution>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionContribution>)fa.Package.Manifest.Contributes.Actions, this.ActionFilter ?? (this.ActionFilter = new System.Func<MitaFen.ExtensionContracts.ActionContribution, bool>(this.MatchesPinAction))))
+                if (System.Linq.Enumerable.Any<MitaFen.ExtensionContracts.ActionContribution>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionContribution>)live.Package.Manifest.Contributes.Actions, this.ActionFilter ?? (this.ActionFilter = new System.Func<MitaFen.ExtensionContracts.ActionContribution, bool>(this.MatchesPinAction))))
                 {
-                    return FeatureEnabled(fa, Localization.UiStrings.PZ(), this.pin.ActionId);
+                    return FeatureEnabled(live, Localization.UiStrings.PZ(), this.pin.ActionId);
                 }
             }
 
             return false;
         }
 
-        internal bool MatchesPinAction(MitaFen.ExtensionContracts.ActionContribution fa)
+        internal bool MatchesPinAction(MitaFen.ExtensionContracts.ActionContribution action)
         {
-            return fa.Id == this.pin.ActionId;
+            return action.Id == this.pin.ActionId;
         }
     }
 
@@ -603,22 +603,22 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public System.Func<MitaFen.ExtensionContracts.ActionContribution, bool> ActionFilter;
 
-        internal bool HasEnabledBindingAction(MitaFen.Extensions.ExtensionLive fa)
+        internal bool HasEnabledBindingAction(MitaFen.Extensions.ExtensionLive live)
         {
-            if (fa.Package.Manifest.Id == this.Binding2.ExtensionId)
+            if (live.Package.Manifest.Id == this.Binding2.ExtensionId)
             {
-                if (System.Linq.Enumerable.Any<MitaFen.ExtensionContracts.ActionContribution>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionContribution>)fa.Package.Manifest.Contributes.Actions, this.ActionFilter ?? (this.ActionFilter = new System.Func<MitaFen.ExtensionContracts.ActionContribution, bool>(this.MatchesBindingAction))))
+                if (System.Linq.Enumerable.Any<MitaFen.ExtensionContracts.ActionContribution>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionContribution>)live.Package.Manifest.Contributes.Actions, this.ActionFilter ?? (this.ActionFilter = new System.Func<MitaFen.ExtensionContracts.ActionContribution, bool>(this.MatchesBindingAction))))
                 {
-                    return FeatureEnabled(fa, Localization.UiStrings.PZ(), this.Binding2.ActionId);
+                    return FeatureEnabled(live, Localization.UiStrings.PZ(), this.Binding2.ActionId);
                 }
             }
 
             return false;
         }
 
-        internal bool MatchesBindingAction(MitaFen.ExtensionContracts.ActionContribution fa)
+        internal bool MatchesBindingAction(MitaFen.ExtensionContracts.ActionContribution action)
         {
-            return fa.Id == this.Binding2.ActionId;
+            return action.Id == this.Binding2.ActionId;
         }
     }
 
@@ -626,9 +626,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     {
         public string extId;
 
-        internal bool MatchesExtensionId(MitaFen.Extensions.ExtensionLive fa)
+        internal bool MatchesExtensionId(MitaFen.Extensions.ExtensionLive live)
         {
-            return fa.Package.Manifest.Id == this.extId;
+            return live.Package.Manifest.Id == this.extId;
         }
     }
 
@@ -638,21 +638,21 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public MitaFen.ExtensionContracts.ViewContext context;
 
-        internal bool MatchesContext(HubController.WidgetView fa)
+        internal bool MatchesContext(HubController.WidgetView widget)
         {
-            if (fa.Open)
+            if (widget.Open)
             {
                 // Only open views that are paintable under their prefixed id go on to the instance
                 // comparison.
-                if (this.Host.IsViewPaintable(string.Concat(Localization.UiStrings.wD(), fa.Definition.Id.ToString()), fa))
+                if (this.Host.IsViewPaintable(string.Concat(Localization.UiStrings.wD(), widget.Definition.Id.ToString()), widget))
                 {
-                    System.Nullable<System.Guid> fc = fa.Definition.ExtensionInstanceId;
+                    System.Nullable<System.Guid> ownerId = widget.Definition.ExtensionInstanceId;
 
-                    if ((fc.HasValue ? fc.GetValueOrDefault() : fa.Definition.Id) == this.context.InstanceId)
+                    if ((ownerId.HasValue ? ownerId.GetValueOrDefault() : widget.Definition.Id) == this.context.InstanceId)
                     {
                         // A view with no ExtensionViewId accepts whatever contribution the context
                         // names.
-                        return (fa.Definition.ExtensionViewId ?? this.context.ContributionId) == this.context.ContributionId;
+                        return (widget.Definition.ExtensionViewId ?? this.context.ContributionId) == this.context.ContributionId;
                     }
                 }
             }
@@ -665,9 +665,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     {
         public System.Windows.Point point;
 
-        internal bool ContainsPoint(global::App.Controls.HitRegion fa)
+        internal bool ContainsPoint(global::App.Controls.HitRegion region)
         {
-            return fa.Bounds.Contains(this.point);
+            return region.Bounds.Contains(this.point);
         }
     }
 
@@ -675,11 +675,11 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     {
         public global::App.Controls.HitRegion button;
 
-        internal bool MatchesButton(global::App.Controls.HitRegion fa)
+        internal bool MatchesButton(global::App.Controls.HitRegion candidate)
         {
             // Regions are compared by bounds and label, not by reference, so a rebuilt region with
             // the same geometry and label still matches.
-            return fa.Bounds == this.button.Bounds && fa.Label == this.button.Label;
+            return candidate.Bounds == this.button.Bounds && candidate.Label == this.button.Label;
         }
     }
 
@@ -687,9 +687,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     {
         public string key;
 
-        internal (string, bool) WithFlag(bool fa)
+        internal (string, bool) WithFlag(bool flag)
         {
-            return (this.key, fa);
+            return (this.key, flag);
         }
     }
 
@@ -707,41 +707,41 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public MitaFen.ExtensionContracts.ViewContext context;
 
-        internal bool MatchesInstanceId(MitaFen.Extensions.ExtensionInstance fa)
+        internal bool MatchesInstanceId(MitaFen.Extensions.ExtensionInstance candidate)
         {
-            return fa.Id == this.instance;
+            return candidate.Id == this.instance;
         }
 
-        internal bool MatchesRecordExtension(MitaFen.Extensions.ExtensionLive fa)
+        internal bool MatchesRecordExtension(MitaFen.Extensions.ExtensionLive live)
         {
             // A null record compares as null, so only a manifest with a null Id would match.
-            return fa.Package.Manifest.Id == this.record?.ExtensionId;
+            return live.Package.Manifest.Id == this.record?.ExtensionId;
         }
 
-        internal bool MatchesViewContext(MitaFen.ExtensionContracts.ViewContext fa)
+        internal bool MatchesViewContext(MitaFen.ExtensionContracts.ViewContext view)
         {
-            if (fa.InstanceId == this.instance && fa.Kind == this.kind)
+            if (view.InstanceId == this.instance && view.Kind == this.kind)
             {
                 // A null contribution accepts any ContributionId. An empty string matches only an
                 // empty ContributionId.
-                if (this.contribution == null || fa.ContributionId == this.contribution)
+                if (this.contribution == null || view.ContributionId == this.contribution)
                 {
-                    return fa.WorkspaceId == this.Host.Active.Id;
+                    return view.WorkspaceId == this.Host.Active.Id;
                 }
             }
 
             return false;
         }
 
-        internal bool MatchesSnapshot(MitaFen.ExtensionContracts.ViewSnapshot fa)
+        internal bool MatchesSnapshot(MitaFen.ExtensionContracts.ViewSnapshot snapshot)
         {
-            System.Guid fb = fa.ViewId;
-            System.Nullable<System.Guid> fc = this.context?.ViewId;
+            System.Guid snapshotViewId = snapshot.ViewId;
+            System.Nullable<System.Guid> contextViewId = this.context?.ViewId;
 
             // With a null context the left side is false, and && skips the ContextRevision read
             // that would otherwise dereference null.
-            return (fc.HasValue ? fb == fc.GetValueOrDefault() : false)
-                && fa.ContextRevision == this.context.ContextRevision;
+            return (contextViewId.HasValue ? snapshotViewId == contextViewId.GetValueOrDefault() : false)
+                && snapshot.ContextRevision == this.context.ContextRevision;
         }
     }
 
@@ -753,22 +753,22 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public System.Nullable<System.Guid> instance;
 
-        internal bool MatchesAction(MitaFen.ExtensionContracts.ActionContribution fa)
+        internal bool MatchesAction(MitaFen.ExtensionContracts.ActionContribution candidate)
         {
-            return fa.Id == this.action;
+            return candidate.Id == this.action;
         }
 
         internal bool MatchesRunningCall((string extensionId, System.Guid instanceId, System.Guid requestId, System.Threading.Tasks.Task<MitaFen.ExtensionContracts.ActionResult> completed) c)
         {
             if (c.extensionId == this.live.Package.Manifest.Id)
             {
-                System.Guid fb = c.instanceId;
+                System.Guid callInstance = c.instanceId;
 
-                System.Nullable<System.Guid> fa = this.instance;
+                System.Nullable<System.Guid> expected = this.instance;
 
                 // A null instance is compared as Guid.Empty. Only calls that have not completed
                 // count.
-                if (fb == (fa.HasValue ? fa.GetValueOrDefault() : System.Guid.Empty))
+                if (callInstance == (expected.HasValue ? expected.GetValueOrDefault() : System.Guid.Empty))
                 {
                     return !c.completed.IsCompleted;
                 }
@@ -777,17 +777,17 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             return false;
         }
 
-        internal bool MatchesActionState(MitaFen.ExtensionContracts.ActionState fa)
+        internal bool MatchesActionState(MitaFen.ExtensionContracts.ActionState candidate)
         {
-            if (fa.ActionId == this.action)
+            if (candidate.ActionId == this.action)
             {
-                System.Nullable<System.Guid> fb = fa.InstanceId;
-                System.Nullable<System.Guid> fc = this.instance;
+                System.Nullable<System.Guid> stateInstance = candidate.InstanceId;
+                System.Nullable<System.Guid> expectedInstance = this.instance;
                 // Both instance ids null counts as a match, while one null and one set does not.
                 // The state must also be enabled and not busy.
-                if ((fb.HasValue == fc.HasValue ? (fb.HasValue ? fb.GetValueOrDefault() == fc.GetValueOrDefault() : true) : false) && fa.Enabled)
+                if ((stateInstance.HasValue == expectedInstance.HasValue ? (stateInstance.HasValue ? stateInstance.GetValueOrDefault() == expectedInstance.GetValueOrDefault() : true) : false) && candidate.Enabled)
                 {
-                    return !fa.Busy;
+                    return !candidate.Busy;
                 }
             }
 
@@ -813,40 +813,40 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public MitaFen.ExtensionContracts.ActionInvocation request;
 
-        internal bool MatchesDrawnExtension(MitaFen.Extensions.ExtensionLive fa)
+        internal bool MatchesDrawnExtension(MitaFen.Extensions.ExtensionLive candidate)
         {
-            return fa.Package.Manifest.Id == this.drawn.Package.Manifest.Id;
+            return candidate.Package.Manifest.Id == this.drawn.Package.Manifest.Id;
         }
 
-        internal bool MatchesActionId(MitaFen.ExtensionContracts.ActionContribution fa)
+        internal bool MatchesActionId(MitaFen.ExtensionContracts.ActionContribution candidate)
         {
-            return fa.Id == this.actionId;
+            return candidate.Id == this.actionId;
         }
 
-        internal bool MatchesSourceView(MitaFen.ExtensionContracts.ViewContext fa)
+        internal bool MatchesSourceView(MitaFen.ExtensionContracts.ViewContext candidate)
         {
-            return fa.ViewId == this.source.ViewId;
+            return candidate.ViewId == this.source.ViewId;
         }
 
-        internal bool MatchesViewId(MitaFen.ExtensionContracts.ViewContext fa)
+        internal bool MatchesViewId(MitaFen.ExtensionContracts.ViewContext candidate)
         {
-            return fa.ViewId == this.view.ViewId;
+            return candidate.ViewId == this.view.ViewId;
         }
 
-        internal bool MatchesCurrentView(MitaFen.ExtensionContracts.ViewContext fa)
+        internal bool MatchesCurrentView(MitaFen.ExtensionContracts.ViewContext candidate)
         {
-            System.Guid fb = fa.ViewId;
+            System.Guid candidateId = candidate.ViewId;
 
-            System.Nullable<System.Guid> fc = this.view?.ViewId;
+            System.Nullable<System.Guid> currentViewId = this.view?.ViewId;
 
             // With a null view there is no id to compare, so nothing matches.
-            if (!fc.HasValue)
+            if (!currentViewId.HasValue)
             {
                 return false;
             }
             else
             {
-                return fb == fc.GetValueOrDefault();
+                return candidateId == currentViewId.GetValueOrDefault();
             }
         }
 
@@ -863,13 +863,13 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public HubController.ActionInvocationContext Action2;
 
-        internal bool MatchesActionInstance(MitaFen.Extensions.ExtensionInstance fa)
+        internal bool MatchesActionInstance(MitaFen.Extensions.ExtensionInstance candidate)
         {
             // All three must agree: instance id, the live extension's id, and the action's
             // declared instance type.
-            return fa.Id == this.id
-                && fa.ExtensionId == this.Action2.live.Package.Manifest.Id
-                && fa.TypeId == this.Action2.definition.InstanceTypeId;
+            return candidate.Id == this.id
+                && candidate.ExtensionId == this.Action2.live.Package.Manifest.Id
+                && candidate.TypeId == this.Action2.definition.InstanceTypeId;
         }
     }
 
@@ -883,35 +883,35 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public MitaFen.ExtensionContracts.WristContribution page;
 
-        internal bool MatchesExtension(MitaFen.Extensions.ExtensionLive fa)
+        internal bool MatchesExtension(MitaFen.Extensions.ExtensionLive candidate)
         {
-            return fa.Package.Manifest.Id == this.extensionId;
+            return candidate.Package.Manifest.Id == this.extensionId;
         }
 
-        internal bool MatchesPage(MitaFen.ExtensionContracts.WristContribution fa)
+        internal bool MatchesPage(MitaFen.ExtensionContracts.WristContribution candidate)
         {
-            return fa.Id == this.pageId;
+            return candidate.Id == this.pageId;
         }
 
-        internal bool MatchesPageInstance(MitaFen.Extensions.ExtensionInstance fa)
+        internal bool MatchesPageInstance(MitaFen.Extensions.ExtensionInstance candidate)
         {
             // An instance must match the bound id, the extension and the page's instance type
             // together.
-            return fa.Id == this.bound
-                && fa.ExtensionId == this.extensionId
-                && fa.TypeId == this.page.InstanceTypeId;
+            return candidate.Id == this.bound
+                && candidate.ExtensionId == this.extensionId
+                && candidate.TypeId == this.page.InstanceTypeId;
         }
 
-        internal bool MatchesInstanceType(MitaFen.ExtensionContracts.InstanceTypeContribution fa)
+        internal bool MatchesInstanceType(MitaFen.ExtensionContracts.InstanceTypeContribution candidate)
         {
-            return fa.Id == this.page.InstanceTypeId;
+            return candidate.Id == this.page.InstanceTypeId;
         }
 
-        internal bool MatchesPageType(MitaFen.Extensions.ExtensionInstance fa)
+        internal bool MatchesPageType(MitaFen.Extensions.ExtensionInstance candidate)
         {
             // Same as MatchesPageInstance without the id check, so it finds any instance of this
             // page's type.
-            return fa.ExtensionId == this.extensionId && fa.TypeId == this.page.InstanceTypeId;
+            return candidate.ExtensionId == this.extensionId && candidate.TypeId == this.page.InstanceTypeId;
         }
     }
 
@@ -925,15 +925,15 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public HubController Host;
 
-        internal bool MatchesKey(global::App.Host.WristPage fa)
+        internal bool MatchesKey(global::App.Host.WristPage page)
         {
-            return fa.Id == this.key;
+            return page.Id == this.key;
         }
 
-        internal bool IsContentReady(string fa)
+        internal bool IsContentReady(string actionId)
         {
             return this.Host.ExtensionContentReady
-                && this.Host.CanInvokeAction(this.live, fa, new System.Nullable<System.Guid>(this.instance));
+                && this.Host.CanInvokeAction(this.live, actionId, new System.Nullable<System.Guid>(this.instance));
         }
 
         internal void ToggleWrist()
@@ -941,7 +941,7 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
             this.Host.SetDetailOpen(!this.Host.wristDetailOpen);
         }
 
-        internal void ToggleWristScroll(float fa)
+        internal void ToggleWristScroll(float delta)
         {
             // The scroll amount is ignored. Every call flips the detail state exactly as
             // ToggleWrist does.
@@ -960,13 +960,13 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
         /// missing state or a null Checked sends true. The snapshot and view context are passed as
         /// null.
         /// </summary>
-        internal void ApplyChecked(string fa, System.Text.Json.JsonElement fb)
+        internal void ApplyChecked(string action, System.Text.Json.JsonElement args)
         {
-            HubController.ActionStateFinder fc = new HubController.ActionStateFinder();
-            fc.Owner = this;
-            fc.actionId = fa;
-            MitaFen.ExtensionContracts.ActionState fd = System.Linq.Enumerable.FirstOrDefault<MitaFen.ExtensionContracts.ActionState>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionState>)this.ext.live.Actions.Actions, new System.Func<MitaFen.ExtensionContracts.ActionState, bool>(fc.MatchesInstanceAction));
-            this.ext.Host.InvokeExtension(this.ext.live, fc.actionId, new System.Nullable<System.Guid>(this.ext.instance), MitaFen.ExtensionContracts.ExtensionJson.Value<global::JsonValue<bool>>(new global::JsonValue<bool>(fd?.Checked != true)), Localization.UiStrings.jp(), this.workspace, (MitaFen.ExtensionContracts.ViewSnapshot)null, (MitaFen.ExtensionContracts.ViewContext)null);
+            HubController.ActionStateFinder finder = new HubController.ActionStateFinder();
+            finder.Owner = this;
+            finder.actionId = action;
+            MitaFen.ExtensionContracts.ActionState state = System.Linq.Enumerable.FirstOrDefault<MitaFen.ExtensionContracts.ActionState>((System.Collections.Generic.IEnumerable<MitaFen.ExtensionContracts.ActionState>)this.ext.live.Actions.Actions, new System.Func<MitaFen.ExtensionContracts.ActionState, bool>(finder.MatchesInstanceAction));
+            this.ext.Host.InvokeExtension(this.ext.live, finder.actionId, new System.Nullable<System.Guid>(this.ext.instance), MitaFen.ExtensionContracts.ExtensionJson.Value<global::JsonValue<bool>>(new global::JsonValue<bool>(state?.Checked != true)), Localization.UiStrings.jp(), this.workspace, (MitaFen.ExtensionContracts.ViewSnapshot)null, (MitaFen.ExtensionContracts.ViewContext)null);
         }
     }
 
@@ -976,23 +976,23 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public HubController.ActionStateUpdater Owner;
 
-        internal bool MatchesInstanceAction(MitaFen.ExtensionContracts.ActionState fa)
+        internal bool MatchesInstanceAction(MitaFen.ExtensionContracts.ActionState candidate)
         {
-            if (fa.ActionId == this.actionId)
+            if (candidate.ActionId == this.actionId)
             {
-                System.Nullable<System.Guid> fb = fa.InstanceId;
+                System.Nullable<System.Guid> stateInstance = candidate.InstanceId;
 
-                System.Guid fc = this.Owner.ext.instance;
+                System.Guid expectedInstance = this.Owner.ext.instance;
 
                 // States without an instance id never match here, unlike MatchesActionState, where
                 // null matches null.
-                if (!fb.HasValue)
+                if (!stateInstance.HasValue)
                 {
                     return false;
                 }
                 else
                 {
-                    return fb.GetValueOrDefault() == fc;
+                    return stateInstance.GetValueOrDefault() == expectedInstance;
                 }
             }
 
@@ -1004,20 +1004,20 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     {
         public MitaFen.ExtensionContracts.ViewContext context;
 
-        internal bool MatchesContextView(MitaFen.ExtensionContracts.ViewSnapshot fa)
+        internal bool MatchesContextView(MitaFen.ExtensionContracts.ViewSnapshot snapshot)
         {
-            System.Guid fb = fa.ViewId;
+            System.Guid snapshotViewId = snapshot.ViewId;
 
-            System.Nullable<System.Guid> fc = this.context?.ViewId;
+            System.Nullable<System.Guid> contextViewId = this.context?.ViewId;
 
-            if (!fc.HasValue)
+            if (!contextViewId.HasValue)
             {
                 return false;
             }
             else
             {
                 // With a null context the check above returns false before this comparison.
-                return fb == fc.GetValueOrDefault();
+                return snapshotViewId == contextViewId.GetValueOrDefault();
             }
         }
     }
@@ -1026,9 +1026,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
     {
         public string selected;
 
-        internal bool MatchesSelected(MitaFen.ExtensionContracts.Subpage fa)
+        internal bool MatchesSelected(MitaFen.ExtensionContracts.Subpage subpage)
         {
-            return fa.Id == this.selected;
+            return subpage.Id == this.selected;
         }
     }
 
@@ -1038,10 +1038,10 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public string key;
 
-        internal bool MatchesKeySubpage(MitaFen.ExtensionContracts.Subpage fa)
+        internal bool MatchesKeySubpage(MitaFen.ExtensionContracts.Subpage candidate)
         {
             // SelectedSubpage(key) is evaluated again for every subpage tested.
-            return fa.Id == this.Host.SelectedSubpage(this.key);
+            return candidate.Id == this.Host.SelectedSubpage(this.key);
         }
     }
 
@@ -1053,9 +1053,9 @@ internal sealed partial class HubController : global::App.Host.IHeadsetSession, 
 
         public System.Func<MitaFen.ExtensionContracts.WristContribution, bool> PageFilter;
 
-        internal bool IsEnabled(MitaFen.ExtensionContracts.WristContribution fa)
+        internal bool IsEnabled(MitaFen.ExtensionContracts.WristContribution page)
         {
-            return FeatureEnabled(this.live, Localization.UiStrings.WristWindow(), fa.Id);
+            return FeatureEnabled(this.live, Localization.UiStrings.WristWindow(), page.Id);
         }
     }
 

@@ -504,21 +504,21 @@ private MitaFen.Core.TextEditBuffer LocalTextBuffer
 {
 get
 {
-MitaFen.Core.TextEditBuffer fc = presetNameEdit;
-if ((object)fc == null)
+MitaFen.Core.TextEditBuffer buffer = presetNameEdit;
+if ((object)buffer == null)
 {
-fc = extensionText?.Buffer;
-if ((object)fc == null)
+buffer = extensionText?.Buffer;
+if ((object)buffer == null)
 {
-NumberEditState fb = settingNumberEdit;
-if ((object)fb == null)
+NumberEditState numberEdit = settingNumberEdit;
+if ((object)numberEdit == null)
 {
 return null;
 }
-fc = fb.Buffer;
+buffer = numberEdit.Buffer;
 }
 }
-return fc;
+return buffer;
 }
 }
 private ExtensionFormState GetOrUpdateForm(string key, ViewDocument document)

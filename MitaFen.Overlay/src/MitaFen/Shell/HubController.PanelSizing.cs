@@ -14,45 +14,45 @@ using MitaFen.Core;
 namespace MitaFen.Shell;
 sealed partial class HubController : IHeadsetSession,IDisposable
 {
-void RunPreviewScenario(string fa,WidgetView fb,Action<bool,string> fc,Action<System.Windows.Media.Imaging.BitmapSource,string> fd)
+void RunPreviewScenario(string windowKey,WidgetView widgetView,Action<bool,string> check,Action<System.Windows.Media.Imaging.BitmapSource,string> saveImage)
 {
-var m=new PointerHitTester{Host=this,save=fd,key=fa,view=fb};
+var m=new PointerHitTester{Host=this,save=saveImage,key=windowKey,view=widgetView};
 m.view.Toolbar.Expanded=false;m.ApplyScaleAndRefresh(2000);
 hands[0]=CreateCenteredPointer(m.view.Surface,280,140);m.ApplyScaleAndRefresh(2100);
-fc(m.view.Toolbar.Surface is not{Visible:true},Localization.UiStrings.aJL());
+check(m.view.Toolbar.Surface is not{Visible:true},Localization.UiStrings.aJL());
 hands[0]=hands[0]with{Grip=true};BeginDrag(0,m.key,null);m.ApplyScaleAndRefresh(2100);
-fc(m.view.Toolbar.Surface is{Visible:true,Interactive:false},Localization.UiStrings.aJl());
+check(m.view.Toolbar.Surface is{Visible:true,Interactive:false},Localization.UiStrings.aJl());
 hands[0]=hands[0]with{Grip=false};EndDrag();m.ApplyScaleAndRefresh(2110);
 m.bar=m.view.Toolbar.Surface;m.view.Toolbar.Hits.Single(DelegateCache.Instance.IsToolbarPinHit).Activate(0f);m.ApplyScaleAndRefresh(2111);
-fc(m.bar.Visible&&m.bar.Interactive,Localization.UiStrings.aJM());m.SaveBitmap(m.bar,Localization.UiStrings.aJm());
+check(m.bar.Visible&&m.bar.Interactive,Localization.UiStrings.aJM());m.SaveBitmap(m.bar,Localization.UiStrings.aJm());
 // Pointer 5 mm below the window's bottom edge: the toolbar stays visible but nothing is hit.
 hands[0]=new(1u,true,MatrixMath.Translate(m.view.Surface.Pose,0,-m.view.Surface.Height/2-.005f,.5f),false,false,0f,true,false,0f,false,false,null,true,null,null,false,false,false);m.ApplyScaleAndRefresh(2150);
-fc(m.bar.Visible&&FindHitTarget(hands[0],null)is null,Localization.UiStrings.aJN());
+check(m.bar.Visible&&FindHitTarget(hands[0],null)is null,Localization.UiStrings.aJN());
 settings=new OverlaySurface(Localization.UiStrings.aJn(),62u);
 settings.UploadBitmap(new HudPainter(200,80,true,default(Point?),false,2,null,null,Localization.UiStrings.Bx(),0d,null).RenderBitmap());settings.SetPlacement(MatrixMath.Translate(hands[0].PointerPose,0,0,-.2f),.25f,1f);settings.SetVisible(true);settings.Interactive=true;
-m.ApplyScaleAndRefresh(2160);fc(FindHitTarget(hands[0],null)?.Kind==Localization.UiStrings.SettingsWindow(),Localization.UiStrings.aJO());
+m.ApplyScaleAndRefresh(2160);check(FindHitTarget(hands[0],null)?.Kind==Localization.UiStrings.SettingsWindow(),Localization.UiStrings.aJO());
 settings.SetVisible(false);settings.Interactive=false;
 
 hands[0]=CreateCenteredPointer(m.view.Surface,280,140);m.ApplyScaleAndRefresh(2170);var c=Enumerable.Range(1,9).Select(DelegateCache.Instance.CreateWidgetEntry).ToArray();
 m.view.Toolbar.Expanded=true;m.bar.UploadBitmap(RenderToolbar(m.key,m.view,c));var bl=ViewToolbarSize(m.view,c);m.bar.SetPlacement(ComputePanelPose(m.key,m.view,bl.Item2),bl.Item1/800f,1f);
-fc(Math.Abs(m.bar.Height-.055f)<.00001&&m.view.Toolbar.Hits.All(m.IsSingleHitAt),Localization.UiStrings.aJo());
+check(Math.Abs(m.bar.Height-.055f)<.00001&&m.view.Toolbar.Hits.All(m.IsSingleHitAt),Localization.UiStrings.aJo());
 ToggleOpacityTarget(m.key);
 
 UpdateOpacityBubble();Matrix4x4.Invert(m.bar.Pose,out var br);var l=Vector3.Transform(opacityBubble.Pose.Translation,br);
 var opacityBounds=m.view.Toolbar.Hits.Single(DelegateCache.Instance.IsOpacityHit).Bounds;var e=(float)((opacityBounds.X+opacityBounds.Width/2)/m.bar.LogicalWidth-.5)*m.bar.Width;
 // The bubble is centred under the opacity button, with a 7.5 mm gap below the bar.
-fc(Math.Abs(l.X-e)<.00001&&Math.Abs(l.Y+m.bar.Height/2+opacityBubble.Height/2+.0075f)<.00001,Localization.UiStrings.aJP());
+check(Math.Abs(l.X-e)<.00001&&Math.Abs(l.Y+m.bar.Height/2+opacityBubble.Height/2+.0075f)<.00001,Localization.UiStrings.aJP());
 
 ClearOpacityTarget(null);
 m.view.Toolbar.Expanded=false;m.view.Toolbar.Painted=Localization.UiStrings.Bx();m.ApplyScaleAndRefresh(2180);var o=m.view.Toolbar.Hits.Single(DelegateCache.Instance.IsOpacityHit);
 hands[0]=CreateCenteredPointer(m.bar,o.Bounds.X+16,o.Bounds.Y+16);m.ApplyScaleAndRefresh(2200);
-fc(FindHitTarget(hands[0],null)?.Kind==MapToLinkedKey(m.key),Localization.UiStrings.aJp());ToggleOpacityTarget(m.key);
+check(FindHitTarget(hands[0],null)?.Kind==MapToLinkedKey(m.key),Localization.UiStrings.aJp());ToggleOpacityTarget(m.key);
 m.ApplyScaleAndRefresh(2300);var x=(float)((o.Bounds.X+o.Bounds.Width/2)/m.bar.LogicalWidth-.5)*m.bar.Width;
 // 3.75 mm below the bar is inside that gap, which must not hit anything.
 hands[0]=new(1u,true,MatrixMath.Translate(m.bar.Pose,x,-m.bar.Height/2-.00375f,.5f),false,false,0f,true,false,0f,false,false,null,true,null,null,false,false,false);
-m.ApplyScaleAndRefresh(2350);fc(m.bar.Visible&&opacityBubble.Visible&&FindHitTarget(hands[0],null)is null,Localization.UiStrings.aJQ());
+m.ApplyScaleAndRefresh(2350);check(m.bar.Visible&&opacityBubble.Visible&&FindHitTarget(hands[0],null)is null,Localization.UiStrings.aJQ());
 hands[0]=CreateCenteredPointer(opacityBubble,150,30);m.ApplyScaleAndRefresh(2400);
-fc(m.bar.Visible&&opacityBubble.Visible&&FindHitTarget(hands[0],null)?.Kind==Localization.UiStrings.OpacityBubble(),Localization.UiStrings.aJR());
+check(m.bar.Visible&&opacityBubble.Visible&&FindHitTarget(hands[0],null)?.Kind==Localization.UiStrings.OpacityBubble(),Localization.UiStrings.aJR());
 var slider=opacityHits.Single();
 // Pressing at 75% of the slider must give opacity 0.75, as checked after the refresh at 2700.
 hands[0]=CreateCenteredPointer(opacityBubble,slider.Bounds.X+slider.Bounds.Width*.75,slider.Bounds.Y+20)with{Trigger=true};
@@ -61,21 +61,21 @@ hands[0]=CreateCenteredPointer(opacityBubble,slider.Bounds.X+slider.Bounds.Width
 Array.Clear(waitForRelease);previousTrigger[0]=false;ProcessHands(2500,null,true);previousTrigger[0]=true;
 hands[0]=hands[0]with{Trigger=false};ProcessHands(2600,null,true);
 m.ApplyScaleAndRefresh(2700);var alpha=0f;OpenVR.Overlay.GetOverlayAlpha(m.view.Surface.Handle,ref alpha);
-fc(m.view.Opacity==.75&&Math.Abs(alpha-.75)<.001,Localization.UiStrings.aJr());m.SaveBitmap(opacityBubble,Localization.UiStrings.aJS());
+check(m.view.Opacity==.75&&Math.Abs(alpha-.75)<.001,Localization.UiStrings.aJr());m.SaveBitmap(opacityBubble,Localization.UiStrings.aJS());
 hands[0]=hands[0]with{Pose=Matrix4x4.CreateTranslation(5,-100,-1)};
-m.ApplyScaleAndRefresh(2800);fc(m.bar.Visible&&opacityBubble.Visible,Localization.UiStrings.aJs());
+m.ApplyScaleAndRefresh(2800);check(m.bar.Visible&&opacityBubble.Visible,Localization.UiStrings.aJs());
 // Between 2800 and 5901 the toolbar and the bubble hide after the pointer leaves.
-m.ApplyScaleAndRefresh(5901);fc(!m.bar.Visible&&!m.bar.Interactive&&!opacityBubble.Visible,Localization.UiStrings.aJT());
+m.ApplyScaleAndRefresh(5901);check(!m.bar.Visible&&!m.bar.Interactive&&!opacityBubble.Visible,Localization.UiStrings.aJT());
 
 // A pinned window stays visible but must not be hit or engage the hand.
 m.view.Pinned=true;gesture.Hide();m.ApplyScaleAndRefresh(6100);var pointer=CreateCenteredPointer(m.view.Surface,280,140);
-fc(m.view.Surface.Visible&&!m.view.Surface.Interactive&&FindHitTarget(pointer,null)?.Kind!=m.key&&!HandEngagedBy(0,FindHitTarget(pointer,null)),Localization.UiStrings.aJt());
-m.view.Pinned=false;m.ApplyScaleAndRefresh(6200);fc(!m.view.Surface.Visible&&m.view.Open,Localization.UiStrings.aJU());
+check(m.view.Surface.Visible&&!m.view.Surface.Interactive&&FindHitTarget(pointer,null)?.Kind!=m.key&&!HandEngagedBy(0,FindHitTarget(pointer,null)),Localization.UiStrings.aJt());
+m.view.Pinned=false;m.ApplyScaleAndRefresh(6200);check(!m.view.Surface.Visible&&m.view.Open,Localization.UiStrings.aJU());
 gesture.DoubleGrab(FollowTarget.Head);gesture.CommitPreview();projection.Complete();
-hands[0]=pointer;m.ApplyScaleAndRefresh(6300);fc(m.view.Surface.Visible&&m.view.Surface.Interactive&&!m.bar.Visible,Localization.UiStrings.aJu());
+hands[0]=pointer;m.ApplyScaleAndRefresh(6300);check(m.view.Surface.Visible&&m.view.Surface.Interactive&&!m.bar.Visible,Localization.UiStrings.aJu());
 ShowWindowToolbar(m.key,6300d);m.ApplyScaleAndRefresh(6300);
 m.view.Toolbar.Hits.Single(DelegateCache.Instance.IsCloseHit).Activate(0f);m.ApplyScaleAndRefresh(6400);
-fc(!m.view.Open&&!m.view.Surface.Interactive&&!m.bar.Visible,Localization.UiStrings.aJV());
+check(!m.view.Open&&!m.view.Surface.Interactive&&!m.bar.Visible,Localization.UiStrings.aJV());
 
 foreach(var edge in new[]{0,1,2,3}){
 Active.ToolbarEdge=edge;workspaceActions??=new OverlaySurface(Localization.UiStrings.aJv(),26u);
@@ -85,8 +85,8 @@ Matrix4x4.Invert(workspaceActions.Pose,out var inverse);var local=Vector3.Transf
 var gap=edge switch{0=>local.Y-opacityBubble.Height/2-workspaceActions.Height/2,1=>local.Y+opacityBubble.Height/2+workspaceActions.Height/2,2=>local.X+opacityBubble.Width/2+workspaceActions.Width/2,_=>local.X-opacityBubble.Width/2-workspaceActions.Width/2};
 // 6/800 = 0.0075, the same gap as under a window toolbar; the sign depends on the edge.
 var expected=(edge==0||edge==3?1:-1)*6/800f;
-fc(Math.Abs(gap-expected)<.00001,Localization.UiStrings.aJW()+edge);
-fc(FindHitTarget(CreateCenteredPointer(opacityBubble,100,30),null)?.Kind==Localization.UiStrings.OpacityBubble(),Localization.UiStrings.aJw()+edge);
+check(Math.Abs(gap-expected)<.00001,Localization.UiStrings.aJW()+edge);
+check(FindHitTarget(CreateCenteredPointer(opacityBubble,100,30),null)?.Kind==Localization.UiStrings.OpacityBubble(),Localization.UiStrings.aJw()+edge);
 m.SaveBitmap(opacityBubble,Localization.UiStrings.aJX()+edge);ClearOpacityTarget(null);}
 workspaceActions.SetVisible(false);
 }
@@ -94,7 +94,7 @@ workspaceActions.SetVisible(false);
 /// A new preview start opens a 750 ms trace window and resets the counters. The per-frame timing
 /// fields are cleared on every call.
 /// </summary>
-void UpdateOpeningTrace(double fa,bool fb,bool fc){if(fb&&!openingWasPreview){openingTraceUntil=fa+750;openingSamples=openingReports=0;}openingWasPreview=fb;traceOpening=(fb||fc)&&fa<openingTraceUntil;openingOutlineMs=openingCaptureMs=openingOutlineBuildMs=openingOutlineUploadMs=0;}
+void UpdateOpeningTrace(double now,bool preview,bool renderable){if(preview&&!openingWasPreview){openingTraceUntil=now+750;openingSamples=openingReports=0;}openingWasPreview=preview;traceOpening=(preview||renderable)&&now<openingTraceUntil;openingOutlineMs=openingCaptureMs=openingOutlineBuildMs=openingOutlineUploadMs=0;}
 /// <summary>
 /// At most 8 reports per trace window. The first sample is always reported, later ones only when
 /// over the frame budget 1000/max(60,HeadsetHz): 11.1 ms at 90 Hz, and 16.7 ms for anything under
@@ -138,65 +138,65 @@ string ResolveWindowTarget(PanelState view)=>view==dialogView?Localization.UiStr
 /// Help views are checked first. Fixed views are synced to the current project before being
 /// returned; unknown keys give null.
 /// </summary>
-PanelState GetViewForKey(string fa)
-{if(surfaces(fa)is{} places)return places;SyncLayoutsWithProject();return fa==Localization.UiStrings.SettingsWindow()?settingsView:fa==Localization.UiStrings.KeyboardWindow()?keyboardView:fa==Localization.UiStrings.SourceWindow()?sourceView:fa==Localization.UiStrings.WidgetMenu()?widgetMenuView:null;}
+PanelState GetViewForKey(string key)
+{if(surfaces(key)is{} places)return places;SyncLayoutsWithProject();return key==Localization.UiStrings.SettingsWindow()?settingsView:key==Localization.UiStrings.KeyboardWindow()?keyboardView:key==Localization.UiStrings.SourceWindow()?sourceView:key==Localization.UiStrings.WidgetMenu()?widgetMenuView:null;}
 void SyncLayoutsWithProject()
 {if(windowLayoutProject==Project)return;windowLayoutProject=Project;
 // A saved layout overrides these defaults. The settings height is 560 × SettingsScale clamped to
 // 0.8–2, so 1.5 gives 840. The source height is 550 × SettingsScale clamped to 0.65–1.6.
-foreach(string fa in new[]{Localization.UiStrings.SettingsWindow(),Localization.UiStrings.KeyboardWindow(),Localization.UiStrings.SourceWindow(),Localization.UiStrings.WidgetMenu()}){var bh=fa==Localization.UiStrings.SettingsWindow()?settingsView:fa==Localization.UiStrings.KeyboardWindow()?keyboardView:fa==Localization.UiStrings.SourceWindow()?sourceView:widgetMenuView;var fd=fa==Localization.UiStrings.SettingsWindow()?new WindowLayoutState(1000,(int)Math.Round(560*Math.Clamp(Project.SettingsScale,.8,2)),1,1):fa==Localization.UiStrings.KeyboardWindow()?new WindowLayoutState(KeyboardWidth,KeyboardHeight,Project.KeyboardScale,1):fa==Localization.UiStrings.SourceWindow()?new WindowLayoutState(760,(int)Math.Round(550*Math.Clamp(Project.SettingsScale,.65,1.6)),1,1):new WindowLayoutState(WidgetWidth,Project.WidgetPickerHeight>0?Project.WidgetPickerHeight:WidgetHeight,1,1);var state=Project.WindowLayouts.GetValueOrDefault(fa)??fd;
+foreach(string key in new[]{Localization.UiStrings.SettingsWindow(),Localization.UiStrings.KeyboardWindow(),Localization.UiStrings.SourceWindow(),Localization.UiStrings.WidgetMenu()}){var bh=key==Localization.UiStrings.SettingsWindow()?settingsView:key==Localization.UiStrings.KeyboardWindow()?keyboardView:key==Localization.UiStrings.SourceWindow()?sourceView:widgetMenuView;var defaultLayout=key==Localization.UiStrings.SettingsWindow()?new WindowLayoutState(1000,(int)Math.Round(560*Math.Clamp(Project.SettingsScale,.8,2)),1,1):key==Localization.UiStrings.KeyboardWindow()?new WindowLayoutState(KeyboardWidth,KeyboardHeight,Project.KeyboardScale,1):key==Localization.UiStrings.SourceWindow()?new WindowLayoutState(760,(int)Math.Round(550*Math.Clamp(Project.SettingsScale,.65,1.6)),1,1):new WindowLayoutState(WidgetWidth,Project.WidgetPickerHeight>0?Project.WidgetPickerHeight:WidgetHeight,1,1);var state=Project.WindowLayouts.GetValueOrDefault(key)??defaultLayout;
 // Generation and Dirty force the views to repaint at the new size.
 bh.LayoutWidth=state.Width;bh.LayoutHeight=state.Height;bh.Scale=state.Scale;bh.Opacity=state.Opacity;bh.Dirty=true;bh.Generation++;}}
-bool IsWindowOpen(string fa)=>surfaces(fa)is{} places?places.Open:fa==Localization.UiStrings.SettingsWindow()?settingsOpen:fa==Localization.UiStrings.KeyboardWindow()?keyboardOpen:fa==Localization.UiStrings.SourceWindow()?sourcePicker!=Localization.UiStrings.Bx():fa==Localization.UiStrings.WidgetMenu()&&widgetMenuOpen;
+bool IsWindowOpen(string key)=>surfaces(key)is{} places?places.Open:key==Localization.UiStrings.SettingsWindow()?settingsOpen:key==Localization.UiStrings.KeyboardWindow()?keyboardOpen:key==Localization.UiStrings.SourceWindow()?sourcePicker!=Localization.UiStrings.Bx():key==Localization.UiStrings.WidgetMenu()&&widgetMenuOpen;
 /// <summary>
 /// Only ever closes the window.
 /// </summary>
-void ToggleWindow(string fa){if(surfaces(fa)is not null){CloseWindow(fa);return;}ResetWorkspace();
-if(fa==Localization.UiStrings.SettingsWindow()){EndSourcePicker();settingsOpen=false;}
-else if(fa==Localization.UiStrings.KeyboardWindow())HideKeyboard();
-else if(fa==Localization.UiStrings.SourceWindow())EndSourcePicker();
-else if(fa==Localization.UiStrings.WidgetMenu())widgetMenuOpen=false;
-var bh=ResolvePanel(fa);if(bh is not null)HideToolbar(bh);
+void ToggleWindow(string key){if(surfaces(key)is not null){CloseWindow(key);return;}ResetWorkspace();
+if(key==Localization.UiStrings.SettingsWindow()){EndSourcePicker();settingsOpen=false;}
+else if(key==Localization.UiStrings.KeyboardWindow())HideKeyboard();
+else if(key==Localization.UiStrings.SourceWindow())EndSourcePicker();
+else if(key==Localization.UiStrings.WidgetMenu())widgetMenuOpen=false;
+var bh=ResolvePanel(key);if(bh is not null)HideToolbar(bh);
 // Both hands must release before new input counts.
 waitForRelease[0]=waitForRelease[1]=true;nextUi=0;}
-int GetLayoutWidth(string fa,PanelState fb)=>fa==Localization.UiStrings.KeyboardWindow()?KeyboardWidth:fb is ContentWindowState?WidgetWidth:fb.LayoutWidth;
+int GetLayoutWidth(string key,PanelState view)=>key==Localization.UiStrings.KeyboardWindow()?KeyboardWidth:view is ContentWindowState?WidgetWidth:view.LayoutWidth;
 /// <summary>
 /// Content height keeps the content's aspect at width 560; 1920x1080 gives 315, never below 1.
 /// </summary>
-int GetLayoutHeight(string fa,PanelState fb)=>fa==Localization.UiStrings.KeyboardWindow()?KeyboardHeight:fb is ContentWindowState content?Math.Max(1,(int)Math.Round(560*content.Content.Height/content.Content.Width)):fb is WidgetView widget?GetWidgetHeight(widget):fb.LayoutHeight;
+int GetLayoutHeight(string key,PanelState view)=>key==Localization.UiStrings.KeyboardWindow()?KeyboardHeight:view is ContentWindowState content?Math.Max(1,(int)Math.Round(560*content.Content.Height/content.Content.Width)):view is WidgetView widget?GetWidgetHeight(widget):view.LayoutHeight;
 /// <summary>
 /// Once the surface has rendered frames, its logical size wins over the layout size.
 /// </summary>
-int GetSurfaceWidth(string fa,PanelState fb)=>fb.Surface is{Frames:>0}o?o.LogicalWidth:GetLayoutWidth(fa,fb);int GetSurfaceHeight(string fa,PanelState fb)=>fb.Surface is{Frames:>0}o?o.LogicalHeight:GetLayoutHeight(fa,fb);
+int GetSurfaceWidth(string key,PanelState view)=>view.Surface is{Frames:>0}o?o.LogicalWidth:GetLayoutWidth(key,view);int GetSurfaceHeight(string key,PanelState view)=>view.Surface is{Frames:>0}o?o.LogicalHeight:GetLayoutHeight(key,view);
 /// <summary>
 /// Metres per layout pixel before panel scale. 0.0011607 × 560 = 0.65, 0.00094737 × 760 = 0.72 and
 /// 0.001125 × 800 = 0.9. Content windows use their width over 560.
 /// </summary>
-float GetPixelScale(string fa,PanelState fb)=>((fb is ContentWindowState content?(float)(FindHandPanel(fa)?.Width??content.Width)/560:FindHandPanel(fa) is{} panel?ResolvePanelScale(fa,fb,panel):fa==Localization.UiStrings.SettingsWindow()?.0009f:fa==Localization.UiStrings.SourceWindow()?.00094736845f:fa==Localization.UiStrings.KeyboardWindow()?6e-4f:fa==Localization.UiStrings.Help()?.001125f:.0011607142857142858f))*(float)GetPanelScale(fa,0);
+float GetPixelScale(string key,PanelState view)=>((view is ContentWindowState content?(float)(FindHandPanel(key)?.Width??content.Width)/560:FindHandPanel(key) is{} panel?ResolvePanelScale(key,view,panel):key==Localization.UiStrings.SettingsWindow()?.0009f:key==Localization.UiStrings.SourceWindow()?.00094736845f:key==Localization.UiStrings.KeyboardWindow()?6e-4f:key==Localization.UiStrings.Help()?.001125f:.0011607142857142858f))*(float)GetPanelScale(key,0);
 /// <summary>
 /// When resizing from the top-left and the window is not docked, the centre shifts by half the size
 /// change so the top-left corner stays put. For example, a 100 px narrower layout at 0.001 m per
 /// pixel moves the centre 0.05 m right.
 /// </summary>
-Matrix4x4 GetResizedPose(string fa,PanelState fb)=>GetPanelPose(fa,fb.ResizeFromTopLeft&&!panelDocks.Links.ContainsKey(fa)?MatrixMath.Translate(fb.Pose,GetPixelScale(fa,fb)*(GetSurfaceWidth(fa,fb)-GetLayoutWidth(fa,fb))/2f,-GetPixelScale(fa,fb)*(GetSurfaceHeight(fa,fb)-GetLayoutHeight(fa,fb))/2f,0):fb.Pose);
-(int Min,int MinHeight,int Max,int MaxHeight)GetSizeLimits(string fa,PanelState fb)=>fa==Localization.UiStrings.SettingsWindow()?(640,NoticeWidth,1600,1280):fa==Localization.UiStrings.SourceWindow()?(480,320,1280,1120):fa==Localization.UiStrings.WidgetMenu()?(298,228,1084,714):fa==Localization.UiStrings.Help()?(480,384,1280,1120):fb is WidgetView?WindowSizePolicy.WidgetLimits:(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));
-WidgetLayoutSize GetLayoutSize(string fa,PanelState fb)
-{if(fb is ContentWindowState)return new(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));
-if(!IsSpecialTarget(fa)&&fb is WidgetView panel)return GetWidgetLayoutSize(panel,HasHandPanel(fa));
-var(minimumWidth,minimumHeight,maxWidth,maxHeight)=GetSizeLimits(fa,fb);var(width,height)=fa==Localization.UiStrings.SettingsWindow()?(1000,WidgetWidth):fa==Localization.UiStrings.SourceWindow()?(760,550):fa==Localization.UiStrings.KeyboardWindow()?(KeyboardWidth,KeyboardHeight):fa==Localization.UiStrings.Help()?(800,640):(WidgetWidth,WidgetHeight);
+Matrix4x4 GetResizedPose(string key,PanelState view)=>GetPanelPose(key,view.ResizeFromTopLeft&&!panelDocks.Links.ContainsKey(key)?MatrixMath.Translate(view.Pose,GetPixelScale(key,view)*(GetSurfaceWidth(key,view)-GetLayoutWidth(key,view))/2f,-GetPixelScale(key,view)*(GetSurfaceHeight(key,view)-GetLayoutHeight(key,view))/2f,0):view.Pose);
+(int Min,int MinHeight,int Max,int MaxHeight)GetSizeLimits(string key,PanelState view)=>key==Localization.UiStrings.SettingsWindow()?(640,NoticeWidth,1600,1280):key==Localization.UiStrings.SourceWindow()?(480,320,1280,1120):key==Localization.UiStrings.WidgetMenu()?(298,228,1084,714):key==Localization.UiStrings.Help()?(480,384,1280,1120):view is WidgetView?WindowSizePolicy.WidgetLimits:(GetLayoutWidth(key,view),GetLayoutHeight(key,view),GetLayoutWidth(key,view),GetLayoutHeight(key,view));
+WidgetLayoutSize GetLayoutSize(string key,PanelState view)
+{if(view is ContentWindowState)return new(GetLayoutWidth(key,view),GetLayoutHeight(key,view));
+if(!IsSpecialTarget(key)&&view is WidgetView panel)return GetWidgetLayoutSize(panel,HasHandPanel(key));
+var(minimumWidth,minimumHeight,maxWidth,maxHeight)=GetSizeLimits(key,view);var(width,height)=key==Localization.UiStrings.SettingsWindow()?(1000,WidgetWidth):key==Localization.UiStrings.SourceWindow()?(760,550):key==Localization.UiStrings.KeyboardWindow()?(KeyboardWidth,KeyboardHeight):key==Localization.UiStrings.Help()?(800,640):(WidgetWidth,WidgetHeight);
 // Only resizable presentations clamp the defaults to their size limits.
-return ClassifyPresentation(fa).CanResizeArea?new(WindowSizePolicy.Default(width,minimumWidth,maxWidth),WindowSizePolicy.Default(height,minimumHeight,maxHeight)):new(width,height);}
-void SaveLayoutState(string fa,PanelState fb)
-{if(fa==Localization.UiStrings.FrameWindow()||surfaces(fa)is not null)return;if(FindHandPanel(fa) is{} binding){if(fb is not ContentWindowState)binding.BodySize=new(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb));binding.Scale=fb.Scale;return;}
+return ClassifyPresentation(key).CanResizeArea?new(WindowSizePolicy.Default(width,minimumWidth,maxWidth),WindowSizePolicy.Default(height,minimumHeight,maxHeight)):new(width,height);}
+void SaveLayoutState(string key,PanelState view)
+{if(key==Localization.UiStrings.FrameWindow()||surfaces(key)is not null)return;if(FindHandPanel(key) is{} binding){if(view is not ContentWindowState)binding.BodySize=new(GetLayoutWidth(key,view),GetLayoutHeight(key,view));binding.Scale=view.Scale;return;}
 // The keyboard scale is also mirrored into Project.KeyboardScale.
-if(fb is ContentWindowState content){content.State.Scale=fb.Scale;return;}if(IsSpecialTarget(fa)){Project.WindowLayouts[fa]=new WindowLayoutState(GetLayoutWidth(fa,fb),GetLayoutHeight(fa,fb),fb.Scale,fb.Opacity);if(fa==Localization.UiStrings.KeyboardWindow())Project.KeyboardScale=fb.Scale;}
-else if(fb is WidgetView panel)UseLiveSize(panel);}
-void MarkViewDirty(string fa,PanelState fb)
-{fb.Dirty=true;if(fa==Localization.UiStrings.WidgetMenu())widgetMenuDirty=true;if(fa==Localization.UiStrings.SourceWindow())sourcePaintAt=0;nextUi=0;
+if(view is ContentWindowState content){content.State.Scale=view.Scale;return;}if(IsSpecialTarget(key)){Project.WindowLayouts[key]=new WindowLayoutState(GetLayoutWidth(key,view),GetLayoutHeight(key,view),view.Scale,view.Opacity);if(key==Localization.UiStrings.KeyboardWindow())Project.KeyboardScale=view.Scale;}
+else if(view is WidgetView panel)UseLiveSize(panel);}
+void MarkViewDirty(string key,PanelState view)
+{view.Dirty=true;if(key==Localization.UiStrings.WidgetMenu())widgetMenuDirty=true;if(key==Localization.UiStrings.SourceWindow())sourcePaintAt=0;nextUi=0;
 }
 /// <summary>
 /// The chevrons highlight only while this key is hovered and the hover UV, scaled to pixels, falls
 /// in the handle.
 /// </summary>
-void ApplyRenderState(HudPainter panel,string fa,PanelState fb){var width=GetLayoutWidth(fa,fb);var height=GetLayoutHeight(fa,fb);panel.DrawChevrons(ResizeHandleRect(width,height),hoverKind==fa&&ResizeHandleRect(width,height).Contains(new Point(hoverUv.X*width,hoverUv.Y*height)));panel.DrawEdges(width,height,fb.ResizeAlignedEdges,false);panel.DrawEdges(width,height,fb.ResizeBlockedEdges,true);}
+void ApplyRenderState(HudPainter panel,string key,PanelState view){var width=GetLayoutWidth(key,view);var height=GetLayoutHeight(key,view);panel.DrawChevrons(ResizeHandleRect(width,height),hoverKind==key&&ResizeHandleRect(width,height).Contains(new Point(hoverUv.X*width,hoverUv.Y*height)));panel.DrawEdges(width,height,view.ResizeAlignedEdges,false);panel.DrawEdges(width,height,view.ResizeBlockedEdges,true);}
 }
