@@ -224,19 +224,19 @@ internal sealed partial class HubController : IDisposable
         /// Contributions come only from live extensions that have a package with the same manifest
         /// id in the management snapshot. The filter delegate is cached after its first use.
         /// </summary>
-        internal ExtensionWorkspace Project(Workspace aa)
+        internal ExtensionWorkspace Project(Workspace workspace)
         {
-            HostContext v_ = new HostContext();
-            v_.Owner = this;
-            v_.Workspace = aa;
-            return new ExtensionWorkspace(v_.Workspace.Id, v_.Workspace.Name, Enumerable.ToArray<ContributionItem>(Enumerable.SelectMany<ExtensionLive, ContributionItem>(Enumerable.Where<ExtensionLive>(this.snapshot.Live, this.LiveFilter ?? (this.LiveFilter = new Func<ExtensionLive, bool>(this.HasMatchingPackage))), new Func<ExtensionLive, IEnumerable<ContributionItem>>(v_.CollectContributions))));
+            HostContext context = new HostContext();
+            context.Owner = this;
+            context.Workspace = workspace;
+            return new ExtensionWorkspace(context.Workspace.Id, context.Workspace.Name, Enumerable.ToArray<ContributionItem>(Enumerable.SelectMany<ExtensionLive, ContributionItem>(Enumerable.Where<ExtensionLive>(this.snapshot.Live, this.LiveFilter ?? (this.LiveFilter = new Func<ExtensionLive, bool>(this.HasMatchingPackage))), new Func<ExtensionLive, IEnumerable<ContributionItem>>(context.CollectContributions))));
         }
 
-        internal bool HasMatchingPackage(ExtensionLive aa)
+        internal bool HasMatchingPackage(ExtensionLive live)
         {
-            ExtensionPackageMatcher v_ = new ExtensionPackageMatcher();
-            v_.Live = aa;
-            return Enumerable.Any<ExtensionStatus>(this.snapshot.Management.Packages, new Func<ExtensionStatus, bool>(v_.MatchesLive));
+            ExtensionPackageMatcher matcher = new ExtensionPackageMatcher();
+            matcher.Live = live;
+            return Enumerable.Any<ExtensionStatus>(this.snapshot.Management.Packages, new Func<ExtensionStatus, bool>(matcher.MatchesLive));
         }
     }
 
@@ -246,13 +246,13 @@ internal sealed partial class HubController : IDisposable
 
         public ExtensionListRequestHolder Owner;
 
-        internal IEnumerable<ContributionItem> CollectContributions(ExtensionLive aa)
+        internal IEnumerable<ContributionItem> CollectContributions(ExtensionLive extension)
         {
-            ContributionMapper v_ = new ContributionMapper();
-            v_.Context = this;
-            v_.Extension = aa;
+            ContributionMapper mapper = new ContributionMapper();
+            mapper.Context = this;
+            mapper.Extension = extension;
             // All wrist pages are listed first, then only the actions that pass HasToolbar.
-            return Enumerable.Concat<ContributionItem>(Enumerable.Select<WristContribution, ContributionItem>(v_.Extension.Package.Manifest.Contributes.WristPages, new Func<WristContribution, ContributionItem>(v_.CreateWristItem)), Enumerable.Select<ActionContribution, ContributionItem>(Enumerable.Where<ActionContribution>(v_.Extension.Package.Manifest.Contributes.Actions, DelegateCache.ToolbarVisibleFilter ?? (DelegateCache.ToolbarVisibleFilter = new Func<ActionContribution, bool>(DelegateCache.Instance.HasToolbar))), new Func<ActionContribution, ContributionItem>(v_.CreateActionItem)));
+            return Enumerable.Concat<ContributionItem>(Enumerable.Select<WristContribution, ContributionItem>(mapper.Extension.Package.Manifest.Contributes.WristPages, new Func<WristContribution, ContributionItem>(mapper.CreateWristItem)), Enumerable.Select<ActionContribution, ContributionItem>(Enumerable.Where<ActionContribution>(mapper.Extension.Package.Manifest.Contributes.Actions, DelegateCache.ToolbarVisibleFilter ?? (DelegateCache.ToolbarVisibleFilter = new Func<ActionContribution, bool>(DelegateCache.Instance.HasToolbar))), new Func<ActionContribution, ContributionItem>(mapper.CreateActionItem)));
         }
     }
 
@@ -260,10 +260,10 @@ internal sealed partial class HubController : IDisposable
     {
         public ExtensionLive Live;
 
-        internal bool MatchesLive(ExtensionStatus aa)
+        internal bool MatchesLive(ExtensionStatus status)
         {
             // Ids are compared with string ==, which is ordinal and case-sensitive.
-            return aa.Id == this.Live.Package.Manifest.Id;
+            return status.Id == this.Live.Package.Manifest.Id;
         }
     }
 

@@ -134,9 +134,9 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
 
     private global::App.Host.PresetListPanel presetManager;
 
-    private void BuildConfigurationCard(global::System.Windows.Controls.StackPanel ao)
+    private void BuildConfigurationCard(global::System.Windows.Controls.StackPanel parent)
     {
-        var configurationCard = ao;
+        var configurationCard = parent;
         configurationHistoryCard = configurationCard;
         // Height is bounded to 100–260, so a long history scrolls inside the list instead of
         // growing the card.
@@ -208,39 +208,39 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
         RefreshConfigurationButtons();
     }
 
-    private System.Windows.Controls.TextBlock CreateCaptionText(double ao = 13, bool ap = false)
+    private System.Windows.Controls.TextBlock CreateCaptionText(double fontSize = 13, bool muted = false)
     {
-        var text = global::App.ThemeHelper.CreateTextBlock(UiStrings.Bx(), ao, ap);
+        var text = global::App.ThemeHelper.CreateTextBlock(UiStrings.Bx(), fontSize, muted);
         // The set keeps one entry even if the same element is registered twice.
         dynamicDesktopCaptions.Add(text);
         return text;
     }
 
-    private global::System.Windows.Controls.Button CreateActionButton(string ao, System.Action ap, bool aq = false)
+    private global::System.Windows.Controls.Button CreateActionButton(string text, System.Action onClick, bool primary = false)
     {
         // 把按钮上的文字存着（同一种按钮在不同页出现可能文字不一样）。
-        string label = ao;
-        var button = global::App.ThemeHelper.CreateButton(label, aq);
+        string label = text;
+        var button = global::App.ThemeHelper.CreateButton(label, primary);
         var cooldown = new global::Launcher.IntervalGate();
         // Each button owns its own gate, so clicks are throttled per button. A click the gate
         // refuses is dropped, not queued.
-        button.Click += (sender, e) => { if (cooldown.TryAcquire(connectionClock.Elapsed.TotalMilliseconds)) { ap(); } };
+        button.Click += (sender, e) => { if (cooldown.TryAcquire(connectionClock.Elapsed.TotalMilliseconds)) { onClick(); } };
         return button;
     }
 
     // settings 页里的分组卡片
-    private static global::System.Windows.Controls.StackPanel AddSectionHeader(global::System.Windows.Controls.StackPanel ao, string ap)
+    private static global::System.Windows.Controls.StackPanel AddSectionHeader(global::System.Windows.Controls.StackPanel parent, string headingText)
     {
         var panel = new global::System.Windows.Controls.StackPanel();
-        var heading = global::App.ThemeHelper.CreateTextBlock(ap, 14.5, false); heading.FontWeight = global::System.Windows.FontWeights.SemiBold; heading.Margin = new global::System.Windows.Thickness(0, 0, 0, 12);
+        var heading = global::App.ThemeHelper.CreateTextBlock(headingText, 14.5, false); heading.FontWeight = global::System.Windows.FontWeights.SemiBold; heading.Margin = new global::System.Windows.Thickness(0, 0, 0, 12);
         panel.Children.Add(heading);
         // The heading panel is wrapped in a card, but the inner panel is returned, so callers add
         // rows below the heading inside the card.
-        ao.Children.Add(global::App.ThemeHelper.CreateCard(panel, null));
+        parent.Children.Add(global::App.ThemeHelper.CreateCard(panel, null));
         return panel;
     }
 
-    private static void AddButtonRow(global::System.Windows.Controls.Panel ao, params global::System.Windows.Controls.Button[] buttons)
+    private static void AddButtonRow(global::System.Windows.Controls.Panel parent, params global::System.Windows.Controls.Button[] buttons)
     {
         var row = new global::System.Windows.Controls.WrapPanel { Margin = new global::System.Windows.Thickness(0, 12, 0, 0) };
         foreach (var button in buttons)
@@ -250,24 +250,24 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
             button.Margin = new global::System.Windows.Thickness(0, 0, 8, 6);
             row.Children.Add(button);
         }
-        ao.Children.Add(row);
+        parent.Children.Add(row);
     }
 
     // 一行信息卡片：图标在左、标题+描述在右
-    private static global::System.Windows.Controls.Border CreateInfoCard(string ao, string ap, string aq)
+    private static global::System.Windows.Controls.Border CreateInfoCard(string iconGlyph, string titleText, string descriptionText)
     {
         var row = new global::System.Windows.Controls.Border { Background = global::App.ThemeHelper.CreateFrozenBrush(UiStrings.dh()), BorderBrush = global::App.ThemeHelper.CreateFrozenBrush(UiStrings.dI()), BorderThickness = new global::System.Windows.Thickness(1), CornerRadius = new global::System.Windows.CornerRadius(6), Padding = new global::System.Windows.Thickness(12, 10, 12, 10) };
         var grid = new global::System.Windows.Controls.DockPanel();
-        var icon = global::App.ThemeHelper.CreateIconText(ao, 18, null); icon.Foreground = global::App.ThemeHelper.CreateFrozenBrush(UiStrings.DD());
+        var icon = global::App.ThemeHelper.CreateIconText(iconGlyph, 18, null); icon.Foreground = global::App.ThemeHelper.CreateFrozenBrush(UiStrings.DD());
         icon.Margin = new global::System.Windows.Thickness(0, 0, 10, 0);
         // DockPanel gives the remaining space to its last child, so the icon must be added before
         // the text block.
         global::System.Windows.Controls.DockPanel.SetDock(icon, global::System.Windows.Controls.Dock.Left);
         grid.Children.Add(icon);
         var text = new global::System.Windows.Controls.StackPanel();
-        var title = global::App.ThemeHelper.CreateTextBlock(ap, 13, false); title.FontWeight = global::System.Windows.FontWeights.SemiBold;
+        var title = global::App.ThemeHelper.CreateTextBlock(titleText, 13, false); title.FontWeight = global::System.Windows.FontWeights.SemiBold;
         text.Children.Add(title);
-        var description = global::App.ThemeHelper.CreateTextBlock(aq, 11.5, true); description.Margin = new global::System.Windows.Thickness(0, 2, 0, 0);
+        var description = global::App.ThemeHelper.CreateTextBlock(descriptionText, 11.5, true); description.Margin = new global::System.Windows.Thickness(0, 2, 0, 0);
         text.Children.Add(description);
         grid.Children.Add(text);
         row.Child = grid;
@@ -276,29 +276,29 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
 
     // 一行导航按钮：34 高，透明背景，选中态由外部改 Background 控制。
     // 图标在左、标题在右。选中态的颜色由调用方自己改，这里只负责构建结构
-    private global::Wpf.Ui.Controls.Button CreateNavTabButton(string ao, string ap, System.Action aq, out global::System.Windows.Controls.TextBlock ar, out global::System.Windows.Controls.TextBlock @as)
+    private global::Wpf.Ui.Controls.Button CreateNavTabButton(string iconGlyph, string label, System.Action onClick, out global::System.Windows.Controls.TextBlock iconText, out global::System.Windows.Controls.TextBlock titleText)
     {
         // The cast throws InvalidCastException if ThemeHelper.CreateButton returns a plain WPF
         // button. The tab also inherits the per-button click gate.
-        var button = (global::Wpf.Ui.Controls.Button)CreateActionButton(ap, aq);
+        var button = (global::Wpf.Ui.Controls.Button)CreateActionButton(label, onClick);
         // Padding stays 0 because the inner panel carries the 12 horizontal margin.
         button.MinHeight = 34; button.HorizontalAlignment = global::System.Windows.HorizontalAlignment.Stretch; button.HorizontalContentAlignment = global::System.Windows.HorizontalAlignment.Stretch; button.Appearance = global::Wpf.Ui.Controls.ControlAppearance.Transparent; button.Background = global::System.Windows.Media.Brushes.Transparent; button.BorderBrush = global::System.Windows.Media.Brushes.Transparent; button.Padding = new global::System.Windows.Thickness(0); button.CornerRadius = new global::System.Windows.CornerRadius(5);
         var grid = new global::System.Windows.Controls.StackPanel { Orientation = global::System.Windows.Controls.Orientation.Horizontal, Margin = new global::System.Windows.Thickness(12, 0, 12, 0), VerticalAlignment = global::System.Windows.VerticalAlignment.Center };
-        var icon = global::App.ThemeHelper.CreateIconText(ao, 15, UiStrings.dF()); icon.Margin = new global::System.Windows.Thickness(0, 0, 10, 0);
+        var icon = global::App.ThemeHelper.CreateIconText(iconGlyph, 15, UiStrings.dF()); icon.Margin = new global::System.Windows.Thickness(0, 0, 10, 0);
         grid.Children.Add(icon);
-        var title = global::App.ThemeHelper.CreateTextBlock(ap, 12.5, false); title.Foreground = global::App.ThemeHelper.CreateFrozenBrush(UiStrings.dx()); grid.Children.Add(title);
+        var title = global::App.ThemeHelper.CreateTextBlock(label, 12.5, false); title.Foreground = global::App.ThemeHelper.CreateFrozenBrush(UiStrings.dx()); grid.Children.Add(title);
         button.Content = grid;
         // The caller keeps icon and title to restyle the tab on selection, as ShowSettingsCategory
         // does through settingsCategoryTabs.
-        ar = icon; @as = title;
+        iconText = icon; titleText = title;
         return button;
     }
 
     // 左侧导航列表里的一项：图标 + 名称，选中时左侧显示竖条。
     // 这个按钮自己什么也不存，"选中"状态（竖条 Visibility、文字颜色）由页面级别的 desktopNavItems 记录，由调用方切换。
-    private global::Wpf.Ui.Controls.Button CreateDesktopNavButton(string ao, string ap)
+    private global::Wpf.Ui.Controls.Button CreateDesktopNavButton(string buttonName, string iconGlyph)
     {
-        string name = ao;
+        string name = buttonName;
         // Built with CreateButton directly, not CreateActionButton, so navigation clicks have no
         // cooldown gate.
         var button = global::App.ThemeHelper.CreateButton(name, false);
@@ -311,7 +311,7 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
         var bar = new global::System.Windows.Controls.Border { Width = 3, Height = 15, HorizontalAlignment = global::System.Windows.HorizontalAlignment.Left, VerticalAlignment = global::System.Windows.VerticalAlignment.Center, CornerRadius = new global::System.Windows.CornerRadius(1.5), Background = global::App.ThemeHelper.CreateFrozenBrush(UiStrings.DD()), Visibility = global::System.Windows.Visibility.Collapsed };
         grid.Children.Add(bar);
         var text = new global::System.Windows.Controls.StackPanel { Orientation = global::System.Windows.Controls.Orientation.Horizontal, Margin = new global::System.Windows.Thickness(12, 0, 12, 0), VerticalAlignment = global::System.Windows.VerticalAlignment.Center };
-        var icon = global::App.ThemeHelper.CreateIconText(ap, 15, UiStrings.dF()); icon.Margin = new global::System.Windows.Thickness(0, 0, 12, 0);
+        var icon = global::App.ThemeHelper.CreateIconText(iconGlyph, 15, UiStrings.dF()); icon.Margin = new global::System.Windows.Thickness(0, 0, 12, 0);
         text.Children.Add(icon);
         var title = global::App.ThemeHelper.CreateTextBlock(name, 13, false); text.Children.Add(title);
         grid.Children.Add(text);
@@ -326,33 +326,33 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
     }
 
     // 切换 settings 里的分类子页并改变分类栏的高亮样式。
-    private void ShowSettingsCategory(string ao, bool ap = true)
+    private void ShowSettingsCategory(string categoryKey, bool animate = true)
     {
         // An unknown key changes nothing, not even the tab highlight.
-        if (!settingsCategories.ContainsKey(ao)) { return; }
+        if (!settingsCategories.ContainsKey(categoryKey)) { return; }
         // True only when the category actually changes. settingsCategory starts null, so the first
         // call counts as a change.
-        bool annotatedAccountEditBaseTransition = settingsCategory != ao;
-        settingsCategory = ao;
+        bool annotatedAccountEditBaseTransition = settingsCategory != categoryKey;
+        settingsCategory = categoryKey;
         // Runs on every call for this category, including reselecting the one already shown. The
         // returned task is not awaited.
-        if (ao == UiStrings.dY()) { _ = LoadConfigurationHistoryAsync(); }
-        // Only the newly selected panel slides in, and only on a real change with ap true.
+        if (categoryKey == UiStrings.dY()) { _ = LoadConfigurationHistoryAsync(); }
+        // Only the newly selected panel slides in, and only on a real change with animate true.
         // Reselecting the current category just reapplies visibility.
-        foreach (var (category, panel) in settingsCategories) { bool selected = category == ao; panel.Visibility = selected ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed; if (selected && annotatedAccountEditBaseTransition && ap) { global::App.ThemeHelper.SlideInVertical(panel, 8, 160); } }
-        // Every tab is restyled, so only the tab whose key equals ao looks selected. A tab key
+        foreach (var (category, panel) in settingsCategories) { bool selected = category == categoryKey; panel.Visibility = selected ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed; if (selected && annotatedAccountEditBaseTransition && animate) { global::App.ThemeHelper.SlideInVertical(panel, 8, 160); } }
+        // Every tab is restyled, so only the tab whose key equals categoryKey looks selected. A tab key
         // with no category can never be selected, since unknown keys return above.
         foreach (var (category, typed) in settingsCategoryTabs)
         {
             var (button, icon, title) = typed;
-            bool ah = category == ao;
+            bool isSelected = category == categoryKey;
             // Unselected tabs use the same brush for background and border, so the border blends
             // in.
-            button.Background = global::App.ThemeHelper.CreateFrozenBrush(ah ? UiStrings.dy() : UiStrings.dj());
-            button.BorderBrush = global::App.ThemeHelper.CreateFrozenBrush(ah ? UiStrings.dL() : UiStrings.dj());
-            icon.Foreground = global::App.ThemeHelper.CreateFrozenBrush(ah ? UiStrings.DD() : UiStrings.dF());
-            title.Foreground = global::App.ThemeHelper.CreateFrozenBrush(ah ? UiStrings.DD() : UiStrings.dZ());
-            title.FontWeight = ah ? global::System.Windows.FontWeights.SemiBold : global::System.Windows.FontWeights.Normal;
+            button.Background = global::App.ThemeHelper.CreateFrozenBrush(isSelected ? UiStrings.dy() : UiStrings.dj());
+            button.BorderBrush = global::App.ThemeHelper.CreateFrozenBrush(isSelected ? UiStrings.dL() : UiStrings.dj());
+            icon.Foreground = global::App.ThemeHelper.CreateFrozenBrush(isSelected ? UiStrings.DD() : UiStrings.dF());
+            title.Foreground = global::App.ThemeHelper.CreateFrozenBrush(isSelected ? UiStrings.DD() : UiStrings.dZ());
+            title.FontWeight = isSelected ? global::System.Windows.FontWeights.SemiBold : global::System.Windows.FontWeights.Normal;
         }
     }
 
