@@ -368,13 +368,13 @@ internal sealed class FrameStreamHub : IDisposable
                         {
                             try
                             {
-                            if (!producers.TryGetValue(item.Source.Id, out var producer)) producers[item.Source.Id] = producer = new ProducerState(capture.GetStream(item.Source), Interlocked.Increment(ref sessionCount));
-                            // Each producer gets its own ring because each stream imports slots
-                            // per ring.
-                            if (producer.Exchange is null || !producer.Exchange.MatchesDescription(cachedImport)) { var stale = producer.Exchange; if (stale is not null) disposables.Add(stale); producer.Exchange = null; producer.Exchange = new TextureRing(importer, cachedImport); }
-                            if (producer.PublishedVersion != cachedImportVersion || producer.PublishedGeneration != state.Generation)
-                                if (producer.Exchange.TryCopyIntoSlot(importer, cachedImport, cachedImportVersion, state.Generation, true)) { producer.PublishedVersion = cachedImportVersion; producer.PublishedGeneration = state.Generation; }
-                            next.Add(new PublishedFrame(item.Source, producer.Exchange, state.Generation, true, true, null, "Last verified frame", "Dimmed last frame", false, 30, 30, cachedImportVersion, 0, 0, producer.Session, true, cachedFrame.Epoch));
+                                if (!producers.TryGetValue(item.Source.Id, out var producer)) producers[item.Source.Id] = producer = new ProducerState(capture.GetStream(item.Source), Interlocked.Increment(ref sessionCount));
+                                // Each producer gets its own ring because each stream imports slots
+                                // per ring.
+                                if (producer.Exchange is null || !producer.Exchange.MatchesDescription(cachedImport)) { var stale = producer.Exchange; if (stale is not null) disposables.Add(stale); producer.Exchange = null; producer.Exchange = new TextureRing(importer, cachedImport); }
+                                if (producer.PublishedVersion != cachedImportVersion || producer.PublishedGeneration != state.Generation)
+                                    if (producer.Exchange.TryCopyIntoSlot(importer, cachedImport, cachedImportVersion, state.Generation, true)) { producer.PublishedVersion = cachedImportVersion; producer.PublishedGeneration = state.Generation; }
+                                next.Add(new PublishedFrame(item.Source, producer.Exchange, state.Generation, true, true, null, "Last verified frame", "Dimmed last frame", false, 30, 30, cachedImportVersion, 0, 0, producer.Session, true, cachedFrame.Epoch));
                             }
                             catch (Exception)
                             {
