@@ -8,8 +8,8 @@ using MitaFen.ExtensionContracts;
 namespace MitaFen.ExtensionWorker;
 
 /// <summary>
-/// Runs one managed extension for the host (MitaFen.Extensions' ExtensionProcess). Arguments: pipe name,
-/// activation id, package root, entry assembly (package-relative) and entry type. Exit codes: 0
+/// Runs one managed extension for the host (MitaFen.Extensions' ExtensionProcess). Arguments:
+/// pipe name, activation id, package root, entry assembly (package-relative) and entry type. Exit codes: 0
 /// after shutdown, 1 when the link ends otherwise, 2 bad arguments, 3 the extension cannot be
 /// loaded.
 /// </summary>

@@ -4,8 +4,8 @@
 // ExecuteTaskCommand runs it with: the session id and the primary instance's mutex name. This
 // stand-in only stays running while that folder's registration is enabled (enabled.flag without
 // disabled.flag) and exits once it is not. Meanwhile it serves the secure-desktop pipe that
-// UacProtocol.Pipe names from those two parameters, with MitaFen.Uac's protocol, as a plain stand-in: it
-// reads and checks each request, takes its queued input without injecting it, and answers with a
+// UacProtocol.Pipe names from those two parameters, with MitaFen.Uac's protocol, as a plain
+// stand-in: it reads and checks each request, takes its queued input without injecting it, and answers with a
 // frame that is not secure. It starts no overlay and captures no secure desktop.
 using System.IO.Pipes;
 using System.Security.AccessControl;

@@ -340,8 +340,8 @@ internal sealed partial class MainWindow : global::Wpf.Ui.Controls.FluentWindow
         // Only the newly selected panel slides in, and only on a real change with animate true.
         // Reselecting the current category just reapplies visibility.
         foreach (var (category, panel) in settingsCategories) { bool selected = category == categoryKey; panel.Visibility = selected ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed; if (selected && annotatedAccountEditBaseTransition && animate) { global::App.ThemeHelper.SlideInVertical(panel, 8, 160); } }
-        // Every tab is restyled, so only the tab whose key equals categoryKey looks selected. A tab key
-        // with no category can never be selected, since unknown keys return above.
+        // Every tab is restyled, so only the tab whose key equals categoryKey looks selected. A tab
+        // key with no category can never be selected, since unknown keys return above.
         foreach (var (category, typed) in settingsCategoryTabs)
         {
             var (button, icon, title) = typed;

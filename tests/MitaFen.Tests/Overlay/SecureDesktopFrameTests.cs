@@ -14,8 +14,8 @@ public sealed class SecureDesktopFrameTests
     [Fact]
     public async Task InputBatchAndReadyFrameCrossTheHelperProtocol()
     {
-        // The overlay checks and writes its request; the helper reads and checks it with MitaFen.Uac's code,
-        // the wheel delta and the typed character included.
+        // The overlay checks and writes its request; the helper reads and checks it with MitaFen.Uac's
+        // code, the wheel delta and the typed character included.
         var request = new UacRequest("\\\\.\\DISPLAY1", [new(0, 0xC001, 0, 65535, 0, 0, 0), new(1, 2, 13, 0, 0, 0, 0), new(0, 0x0800, 0, 0, 0, -120, 0), new(1, 4, 0, 0, 0, 0, 'é')]);
         FrameProtocol.ValidateInputBatch(request);
         Assert.Throws<InvalidDataException>(() => FrameProtocol.ValidateInputBatch(request with { Inputs = [.. Enumerable.Repeat(request.Inputs[0], 129)] }));

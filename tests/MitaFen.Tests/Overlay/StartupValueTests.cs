@@ -45,7 +45,8 @@ public sealed class StartupValueTests
         // builds from the built-in packs with English chosen.
         LanguagePack Pack(string code) => JsonSerializer.Deserialize<LanguagePack>(typeof(Translator).Assembly.GetManifestResourceStream("MitaFen.Overlay.Localization." + code + ".json")!, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
         var english = new Translator(Pack("en"), Pack("en"), Pack("zh-Hant"), 1);
-        // Each character of a row is both the key's label and its virtual-key code (HubController.VirtualKeyboard.cs).
+        // Each character of a row is both the key's label and its virtual-key code
+        // (HubController.VirtualKeyboard.cs).
         var keys = new[] { "layout.topRow", "layout.homeRow", "layout.bottomRow" }.SelectMany(english.Lookup).Select(character => (ushort)character);
         Assert.Equal(Enumerable.Range(65, 26).Select(code => (ushort)code), keys.Order());
     }

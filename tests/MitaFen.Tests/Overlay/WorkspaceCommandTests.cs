@@ -38,7 +38,8 @@ public sealed class WorkspaceCommandTests
         var project = Project("Desk");
         var desk = project.Workspaces[0];
 
-        // The preset panel (Host/PresetListPanel.cs) and the headset session's workspace capability send these.
+        // The preset panel (Host/PresetListPanel.cs) and the headset session's workspace capability
+        // send these.
         WorkspaceCommands.Apply(project, Sent(UiStrings.KA(), desk));
         var copy = project.Workspaces[1];
         WorkspaceCommands.Apply(project, Sent(UiStrings.jz(), desk, "Work"));

@@ -10,8 +10,8 @@ using MitaFen.Extensions;
 namespace MitaFen.Tests.Worker;
 
 /// <summary>
-/// Runs the built SteamVrControls package in the built MitaFen.ExtensionWorker, through ExtensionService
-/// built the way the overlay builds it. The test project records both output paths as assembly metadata.
+/// Runs the built SteamVrControls package in the built MitaFen.ExtensionWorker, through
+/// ExtensionService built the way the overlay builds it. The test project records both output paths as assembly metadata.
 /// </summary>
 public sealed class ExtensionWorkerTests
 {

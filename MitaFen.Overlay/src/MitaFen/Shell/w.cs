@@ -1,8 +1,8 @@
 namespace MitaFen.Shell;
 
 /// <summary>
-/// Hidden strings of the panel commands (HubController.PanelCommands.cs), read as properties. Each returns
-/// its own name, like Localization.UiStrings.
+/// Hidden strings of the panel commands (HubController.PanelCommands.cs), read as properties.
+/// Each returns its own name, like Localization.UiStrings.
 /// </summary>
 internal static class w
 {
