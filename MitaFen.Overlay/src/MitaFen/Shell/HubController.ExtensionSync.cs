@@ -252,7 +252,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
 				}
 				var instance = pair.Value.Definition.Id;
 				var (candidate, _, snapshotView) = ResolveRuntime(pair.Value.Definition.ExtensionInstanceId ?? instance, CapabilityNames.Surface, pair.Value.Definition.ExtensionViewId);
-				var content = candidate is null ? null : candidate.Contexts.FirstOrDefault(value => PackageContextMatch(value, pair.Value.Definition.ExtensionViewId));
+				var content = candidate is null ? null : candidate.Contexts.FirstOrDefault(value => value.InstanceId == (pair.Value.Definition.ExtensionInstanceId ?? instance) && PackageContextMatch(value, pair.Value.Definition.ExtensionViewId));
 				// The frame is disposed at the end of each loop pass.
 				using var frame = content is null || candidate is null ? null : extensions.GetSurfaceFrame(candidate.Package.Manifest.Id, content.ViewId, candidate.Activation, content.ContextRevision, false);
 				// Any change in activation, view revision, context revision or frame id repaints

@@ -274,6 +274,7 @@ ViewContext? context =
 packageLive?.Contexts.FirstOrDefault(
 candidate => candidate.WorkspaceId
 == Active.Id
+&& candidate.InstanceId == instance
 && candidate.Kind == kind
 && candidate.ContributionId
 == contribution);
