@@ -713,7 +713,8 @@ if (type is not null
 {
 ExtensionInstance? instance =
 current.Management.Instances.FirstOrDefault(
-instance => instance.TypeId == type.Id);
+instance => instance.ExtensionId == extensionId
+&& instance.TypeId == type.Id);
 if (instance is not null)
 return instance.Id;
 }
