@@ -314,8 +314,8 @@ live.Package.Manifest.Id
 == (instance ?? Guid.Empty)))
 return false;
 return contribution.Handler
-== nameof(
-ActionHandler.Host)
+==
+ActionHandler.Host
 || live.Actions.Actions.Any(
 candidate => candidate.ActionId
 == action);
@@ -382,7 +382,7 @@ $"{live.Package.Manifest.Id}/{associatedContext.ContributionId}"))
 return;
 // Host actions never reach the guest. They only open a closed widget, never close one, and queue
 // no call.
-if (definition.Handler == nameof(ActionHandler.Host))
+if (definition.Handler == ActionHandler.Host)
 {
 if (instance is { } id
 && extensionSnapshot.Management.Instances.Any(record => record.Id == id))
@@ -397,7 +397,7 @@ ToggleWidget(key);
 }
 return;
 }
-// Source stays null unless the package requires ContextActions. Without an explicit source it
+// Source stays null unless the package requires actions.origin. Without an explicit source it
 // takes the first context of this kind whose resource matches the instance. If none matches, the
 // origin carries only the kind.
 var request = new ActionInvocation(
@@ -413,7 +413,7 @@ view?.Revision ?? 0,
 live.Actions.Revision,
 view?.ContextRevision ?? 0)
 {
-Source = !live.Package.Manifest.RequiredFeatures.Contains(nameof(ExtensionFeature.ContextActions))
+Source = !live.Package.Manifest.RequiredFeatures.Contains(ExtensionFeature.ContextActions)
 ? null
 : (source
 ?? live.Contexts.FirstOrDefault(

@@ -102,14 +102,18 @@ internal enum ActionTarget
     Package
 }
 
-internal enum ActionHandler
+/// <summary>
+/// The handler of an action the host carries out itself, and the feature under which an action
+/// names its origin, as the package loader and the extension service spell them.
+/// </summary>
+internal static class ActionHandler
 {
-    Host
+    internal const string Host = "host.openWidget";
 }
 
-internal enum ExtensionFeature
+internal static class ExtensionFeature
 {
-    ContextActions
+    internal const string ContextActions = "actions.origin";
 }
 
 /// <summary>
