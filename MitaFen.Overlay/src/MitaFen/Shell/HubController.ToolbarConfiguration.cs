@@ -112,8 +112,8 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     internal void RemoveToolbarConfiguration(string owner, string? slot = null)
     {
         var context = CreateToolbarContext(owner, slot);
-        // Only the slot is matched, so every owner's configuration for that slot is removed.
-        Active.ToolbarConfigurations.RemoveAll(value => value.Slot == context.Slot);
+        // Only this owner's configuration for the slot is removed; other owners keep theirs.
+        Active.ToolbarConfigurations.RemoveAll(value => value.Slot == context.Slot && value.OwnerId == GetToolbarOwnerId(context));
         RefreshToolbarPaint();
         TrySaveProject();
     }
