@@ -240,7 +240,7 @@ internal sealed partial class HubController
 
         internal void SetCurrentOpacity(double percent)
         {
-            current!.Opacity = percent / 100d;
+            current!.Opacity = Math.Clamp(percent / 100d, .1, 1);
             Owner.nextUi = 0d;
         }
 
