@@ -27,14 +27,14 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
         var byId = pages2.ToDictionary(p => p.Id, StringComparer.Ordinal);
         var suppressed = new HashSet<string>(StringComparer.Ordinal);
         var positionOverride = new Dictionary<string, int>(StringComparer.Ordinal);
-        // A page whose Replaces names an existing page takes that page's slot. Only the first
-        // replacement in each group survives. The replaced page and any later replacements are
-        // dropped.
+        // A page whose Replaces names an existing page takes that page's slot until the saved
+        // order lists it. Only the first replacement in each group survives. The replaced page and
+        // any later replacements are dropped.
         foreach(var group in pages2.Where(p => p.Replaces is {} replaced && byId.ContainsKey(replaced)).GroupBy(p => p.Replaces!, StringComparer.Ordinal))
         {
             var replacements = group.ToArray(); var resolved = replacements[0];
             foreach(var page in replacements.Skip(1)) suppressed.Add(page.Id);
-            suppressed.Add(group.Key); positionOverride[resolved.Id] = Array.FindIndex(pages2, candidate => candidate.Id == group.Key);
+            suppressed.Add(group.Key); positionOverride[resolved.Id] = Array.FindIndex(pages2, candidate => candidate.Id == (order.Contains(resolved.Id) ? resolved.Id : group.Key));
         }
         var ordered = pages2.Select((p, i) => (Page: p, Position: positionOverride.TryGetValue(p.Id, out var position) ? position : i)).Where(t => !suppressed.Contains(t.Page.Id)).OrderBy(t => t.Position).Select(t => t.Page).ToArray();
         // If every page ends up suppressed, the unfiltered list is used so the result is never
