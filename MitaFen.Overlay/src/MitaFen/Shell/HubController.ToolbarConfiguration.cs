@@ -113,7 +113,7 @@ internal sealed partial class HubController : IHeadsetSession, IDisposable
     {
         var context = CreateToolbarContext(owner, slot);
         // Only this owner's configuration for the slot is removed; other owners keep theirs.
-        Active.ToolbarConfigurations.RemoveAll(value => value.Slot == context.Slot && value.OwnerId == GetToolbarOwnerId(context));
+        Active.ToolbarConfigurations.RemoveAll(new RemoveConfigurationContext { context = context }.MatchesScope);
         RefreshToolbarPaint();
         TrySaveProject();
     }
