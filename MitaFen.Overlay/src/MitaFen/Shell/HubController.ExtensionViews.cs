@@ -388,8 +388,9 @@ if (instance is { } id
 && extensionSnapshot.Management.Instances.Any(record => record.Id == id))
 {
 // §18.7.17: the host still honours one-shot widget pin semantics,
-// but without choosing or forcing visibility.
-var key = FindWidgetViewKey(id, definition.WidgetTypeId!);
+// but without choosing or forcing visibility. WidgetTypeId is the full
+// ExtensionId/LocalWidgetType key; the widget's definition holds the local part.
+var key = FindWidgetViewKey(id, definition.WidgetTypeId![(definition.WidgetTypeId.IndexOf('/') + 1)..]);
 if (key is not null && widgetViews.TryGetValue(key, out var widget) && !widget.Open)
 {
 ToggleWidget(key);
